@@ -1,0 +1,15 @@
+namespace Zalrotro.Simulation.Json
+{
+    /// <summary>
+    /// Kind of a parsed JSON value.
+    /// </summary>
+    internal enum JsonType
+    {
+        Object,
+        Array,
+        String,
+        Number,
+        Bool,
+        Null,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Zalrotro.Simulation
+{
+    /// <summary>
+    /// Which resource a potion restores.
+    /// </summary>
+    public enum PotionType
+    {
+        Hp = 0,
+        Sp = 1,
+    }
+}
