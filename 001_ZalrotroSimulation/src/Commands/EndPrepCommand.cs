@@ -1,0 +1,7 @@
+namespace Zalrotro.Simulation.Commands
+{
+    /// <summary>Ends the prep phase early. No payload.</summary>
+    public readonly struct EndPrepCommand : ICommand
+    {
+    }
+}
