@@ -271,8 +271,8 @@ namespace Zalrotro.Server.Net.Match
             _catalogue = catalogue ?? throw new ArgumentNullException(nameof(catalogue));
             Reports = new ReportUploader(
                 catalogue,
-                getCurrentTick: () => LastAppliedTick,
-                sendPacket: SendReportPacket);
+                ackedTick: () => LastAppliedTick,
+                sendReliable: SendReportPacket);
             _transport = transport;
             _playerId = playerId;
             _token = token;

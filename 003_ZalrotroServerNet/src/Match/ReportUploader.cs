@@ -117,7 +117,7 @@ namespace Zalrotro.Server.Net.Match
             var meta = Encoding.UTF8.GetBytes((request.Meta ?? new ReportMeta()).ToJson());
             if (meta.Length > MaxMetaBytes)
                 throw new ArgumentException("meta JSON is over 3 KB.", nameof(request));
-            sections.Add(new KeyValuePair<ReportSectionTag, byte[]>(ReportSectionTag.Meta, meta));
+            sections.Add(new KeyValuePair<ReportSectionTag, byte[]>(ReportSectionTag.MetaJson, meta));
 
             var text = request.Text ?? "";
             // Text is counted in UTF-16 characters, not in UTF-8 bytes.

@@ -111,7 +111,7 @@ namespace Zalrotro.Server.Net.Protocol
             // same position on both sides.
             int? seedIndex = DecodeSeedIndex(reader.ReadByte());
 
-            // Visibility is always Public after a read and the argument after erasedCells is
+            // Visibility is always Everyone after a read and the argument after erasedCells is
             // always null, so those fields never compare equal to a non-default source and
             // AreEqual skips them.
             return new GroundEffectSnapshot(
@@ -122,7 +122,7 @@ namespace Zalrotro.Server.Net.Protocol
                 footprintRadiusCells,
                 remainingSeconds,
                 ownerTeam,
-                EventVisibility.Public,
+                EventVisibility.Everyone,
                 hitCounts,
                 shape,
                 blockedHitCount,

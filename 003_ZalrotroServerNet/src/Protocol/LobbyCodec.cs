@@ -37,7 +37,7 @@ namespace Zalrotro.Server.Net.Protocol
             // The writer is disposed at scope end, so the returned array is the only thing that
             // outlives the call.
             using var writer = WireWriter.Rent();
-            writer.WriteByte((byte)ClientMessageType.LobbyRequest);
+            writer.WriteByte((byte)UpMessageType.LobbyRequest);
             writer.WriteByte((byte)r.Kind);
             switch (r.Kind)
             {
@@ -114,6 +114,7 @@ namespace Zalrotro.Server.Net.Protocol
                     break;   // no payload
                 case LobbyRequestKind.PartyCreate:
                 case LobbyRequestKind.PartyLeave:
+                case LobbyRequestKind.Heartbeat:
                     break;   // no payload
                 case LobbyRequestKind.PartyJoin:
                     writer.WriteBoundedString(r.Code ?? "", MaxCodeBytes);
@@ -143,7 +144,7 @@ namespace Zalrotro.Server.Net.Protocol
             // Any read past the end of data throws from the reader, so a truncated body is
             // rejected as malformed.
             var reader = new WireReader(data);
-            if ((ClientMessageType)reader.ReadByte() != ClientMessageType.LobbyRequest)
+            if ((UpMessageType)reader.ReadByte() != UpMessageType.LobbyRequest)
                 throw new MalformedPacketException("LobbyRequest: wrong message type.");
             byte kindByte = reader.ReadByte();
             // The kind byte is checked before the switch, so only defined kinds reach it.
@@ -728,7 +729,7 @@ namespace Zalrotro.Server.Net.Protocol
         private static WireWriter StartPush(LobbyPushKind kind)
         {
             var writer = WireWriter.Rent();
-            writer.WriteByte((byte)ServerMessageType.LobbyPush);
+            writer.WriteByte((byte)DownMessageType.LobbyPush);
             writer.WriteByte((byte)kind);
             return writer;
         }

@@ -38,6 +38,7 @@ namespace Zalrotro.Server.Net.Protocol
         PartyKick = 25,
         MatchAccept = 26,
         MatchDecline = 27,
+        Heartbeat = 28,
     }
 
     // New codes append.

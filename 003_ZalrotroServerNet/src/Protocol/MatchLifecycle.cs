@@ -76,7 +76,7 @@ namespace Zalrotro.Server.Net.Protocol
                     $"MatchRoster: {entries.Count} entries, over the {MaxEntries} limit.", nameof(entries));
             }
             using WireWriter writer = WireWriter.Rent(catalogue ?? throw new System.ArgumentNullException(nameof(catalogue)));
-            writer.WriteByte((byte)PacketType.MatchRoster);
+            writer.WriteByte((byte)DownMessageType.MatchRoster);
             writer.WriteByte((byte)entries.Count);
             foreach (MatchRosterEntry entry in entries)
             {
@@ -199,7 +199,7 @@ namespace Zalrotro.Server.Net.Protocol
         public static byte[] Encode(in KillFeedEntry entry, IdCatalogue catalogue)
         {
             using WireWriter writer = WireWriter.Rent(catalogue ?? throw new System.ArgumentNullException(nameof(catalogue)));
-            writer.WriteByte((byte)PacketType.KillFeed);
+            writer.WriteByte((byte)DownMessageType.KillFeed);
             writer.WriteInt32(entry.VictimPlayerId);
             writer.WriteBool(entry.KillerPlayerId != null);
             if (entry.KillerPlayerId != null)
@@ -287,7 +287,7 @@ namespace Zalrotro.Server.Net.Protocol
                     $"MatchScore: {entries.Count} entries, over the {MaxEntries} limit.", nameof(entries));
             }
             using WireWriter writer = WireWriter.Rent(catalogue ?? throw new System.ArgumentNullException(nameof(catalogue)));
-            writer.WriteByte((byte)PacketType.MatchScore);
+            writer.WriteByte((byte)DownMessageType.MatchScore);
             writer.WriteByte((byte)mode);
             writer.WriteByte((byte)entries.Count);
             foreach (MatchScoreEntry entry in entries)
@@ -327,9 +327,9 @@ namespace Zalrotro.Server.Net.Protocol
         internal static MatchMode ReadMode(WireReader reader, string where)
         {
             byte raw = reader.ReadByte();
-            // Assumes MatchMode values run contiguously from 0 up to Ffa. Ffa must stay the
-            // highest value, or any mode added after it is rejected.
-            if (raw > (byte)MatchMode.Ffa)
+            // Assumes MatchMode values run contiguously from 0 up to FreeForAll. FreeForAll must
+            // stay the highest value, or any mode added after it is rejected.
+            if (raw > (byte)MatchMode.FreeForAll)
             {
                 throw new MalformedPacketException($"{where}: unknown mode {raw}.");
             }
@@ -450,7 +450,7 @@ namespace Zalrotro.Server.Net.Protocol
                 throw new System.ArgumentException("MatchEnd: a list is over its limit.", nameof(m));
             }
             using WireWriter writer = WireWriter.Rent(catalogue ?? throw new System.ArgumentNullException(nameof(catalogue)));
-            writer.WriteByte((byte)PacketType.MatchEnd);
+            writer.WriteByte((byte)DownMessageType.MatchEnd);
             writer.WriteByte((byte)m.Mode);
             writer.WriteByte((byte)m.Reason);
             writer.WriteTeam(m.WinnerTeam);
@@ -498,8 +498,8 @@ namespace Zalrotro.Server.Net.Protocol
                 Mode = MatchScoreCodec.ReadMode(reader, "MatchEnd"),
             };
             byte rawReason = reader.ReadByte();
-            // Assumes MatchEndReason runs from 0 to Timeout with Timeout as its highest value.
-            if (rawReason > (byte)MatchEndReason.Timeout)
+            // Assumes MatchEndReason runs from 0 to LastStanding with LastStanding as its highest value.
+            if (rawReason > (byte)MatchEndReason.LastStanding)
             {
                 throw new MalformedPacketException($"MatchEnd: unknown reason {rawReason}.");
             }

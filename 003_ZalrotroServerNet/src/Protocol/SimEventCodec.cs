@@ -849,10 +849,10 @@ public static class SimEventCodec
                 EntityId targetId = reader.ReadEntityId();
                 Cell atCell = reader.ReadCell();
                 byte blocker = reader.ReadByte();
-                // The comparison treats KnockbackBlocker.Entity as the highest valid value. Adding
+                // The comparison treats KnockbackBlocker.Rooted as the highest valid value. Adding
                 // a blocker kind above it requires changing this bound, or the new kind will be
                 // rejected.
-                if (blocker > (byte)KnockbackBlocker.Entity)
+                if (blocker > (byte)KnockbackBlocker.Rooted)
                     throw new MalformedPacketException(
                         $"SimEventCodec.Read: unknown knockback blocker {blocker}.");
                 return new KnockbackCollisionEvent(

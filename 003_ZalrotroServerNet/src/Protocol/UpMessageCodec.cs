@@ -59,10 +59,10 @@ namespace Zalrotro.Server.Net.Protocol
         /// Dictionary ids never travel on this wire, so its id lists are empty.
         /// </summary>
         public static readonly IdCatalogue ReportWireCatalogue = new IdCatalogue(
-            serializationHash: new string('0', 64),
-            chassisIds: Array.Empty<string>(),
-            weaponIds: Array.Empty<string>(),
-            synergyIds: Array.Empty<string>());
+            designHash: new string('0', 64),
+            skills: Array.Empty<string>(),
+            statuses: Array.Empty<string>(),
+            heldItems: Array.Empty<string>());
 
         /// <summary>
         /// Writes type, tick, then clientSeq and the command body, the same order Decode reads them

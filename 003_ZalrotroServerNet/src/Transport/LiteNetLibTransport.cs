@@ -25,7 +25,8 @@ internal static class DeliveryLaneMapping
 
 /// <summary>
 /// Explicit inbound flooding bounds for the real transport, so that none of
-/// LiteNetLib's limits is left at an invisible default.
+/// LiteNetLib's limits is left at an invisible default. With LiteNetLib 2.1.5
+/// only MaxIncomingFragments and MaxConnections take effect.
 /// </summary>
 public sealed class IngressLimits
 {
@@ -90,31 +91,21 @@ public sealed class LiteNetLibServerTransport : IServerTransport, INetEventListe
     private const ConnectionState AllPeerStates = (ConnectionState)byte.MaxValue;
 
     /// <summary>
-    /// Connection requests refused at the door: our own refusals (receive
-    /// budget exhausted or connection cap reached) plus LiteNetLib's own
-    /// refused connects.
+    /// Connection requests refused at the door because the connection cap
+    /// was reached (LiteNetLib 2.1.5 keeps no ingress counters of its own).
     /// </summary>
     public long RefusedAtDoor =>
-        System.Threading.Interlocked.Read(ref _refusedAtDoor) + _netManager.IngressRefusedConnects;
-
-    public long IngressDroppedUnreliable => _netManager.IngressDroppedUnreliable;
-
-    public long ForbiddenFragmentCount => _netManager.ForbiddenFragmentCount;
-
-    public long IngressDisconnectedPeers => _netManager.IngressDisconnectedPeers;
+        System.Threading.Interlocked.Read(ref _refusedAtDoor);
 
     /// <summary>Peer-table entries across every state — not only
     /// truly-live clients.</summary>
     public int PeerTableCount => _netManager.GetPeersCount(AllPeerStates);
 
-    /// <summary>Receive events queued ahead of dispatch.</summary>
-    public int PendingReceiveEvents => _netManager.PendingReceiveEvents;
-
     public int ConnectionCount => _connections.Count;
 
     public bool IPv6Enabled => _netManager.IPv6Enabled;
 
-    public ushort MaxIncomingFragments => _netManager.MaxIncomingFragmentsCount;
+    public ushort MaxIncomingFragments => _netManager.MaxFragmentsCount;
 
     /// <summary>
     /// Gap between a disconnect request and the actual peer disconnect; converted into Stopwatch
@@ -128,8 +119,7 @@ public sealed class LiteNetLibServerTransport : IServerTransport, INetEventListe
         // Defaults are the explicit IngressLimits bounds; callers override
         // only when they own a reason to.
         limits ??= new IngressLimits();
-        // Kept separately because the door check counts registered connections, while MaxPeers
-        // counts LiteNetLib's own peer table.
+        // Kept for the door check, which counts registered connections.
         _maxConnections = limits.MaxConnections;
 
         _netManager = new NetManager(this)
@@ -140,14 +130,12 @@ public sealed class LiteNetLibServerTransport : IServerTransport, INetEventListe
             // keeps running" is observable, not inferred.
             EnableStatistics = true,
             IPv6Enabled = false,                                   // ADR-0005-clone-024
-            MaxIncomingFragmentsCount = limits.MaxIncomingFragments,
-            MaxPendingReceiveEventsPerPeer = limits.MaxPendingEventsPerPeer,
-            MaxPendingReceiveEvents = limits.MaxPendingEvents,
-            MaxPendingReceiveBytes = limits.MaxPendingBytes,
-            MaxEventsPerPoll = limits.MaxEventsPerPoll,
-            MaxOutgoingQueuedPacketsPerChannel = limits.MaxOutgoingQueuedPackets,
-            MaxPeers = limits.MaxConnections,
-            MaxPendingConnectionRequests = limits.MaxPendingConnectionRequests,
+            // LiteNetLib 2.1.5 has one fragment cap for both directions and no
+            // pending-event, byte, poll, outgoing-queue, peer or backlog limits;
+            // the peer cap is the door check in OnConnectionRequest. A zero
+            // ingress cap would also stop the server's own fragmented sends, so
+            // it leaves LiteNetLib's cap in place.
+            MaxFragmentsCount = limits.MaxIncomingFragments > 0 ? limits.MaxIncomingFragments : ushort.MaxValue,
         };
     }
 
@@ -212,15 +200,13 @@ public sealed class LiteNetLibServerTransport : IServerTransport, INetEventListe
         foreach (var peer in due) peer.Disconnect();
     }
 
-    /// <summary>Refuses every request while the manager's receive budget is
-    /// exhausted or the connection cap is reached, counting each refusal;
-    /// otherwise hands the request to the caller.</summary>
+    /// <summary>Refuses every request while the connection cap is reached,
+    /// counting each refusal; otherwise hands the request to the caller.</summary>
     void INetEventListener.OnConnectionRequest(ConnectionRequest request)
     {
         // Refusal comes before the caller sees the request, so a flood never reaches the handshake
         // handler.
-        if (_netManager.ReceiveBudgetExhausted ||
-            _connections.Count >= _maxConnections)
+        if (_connections.Count >= _maxConnections)
         {
             System.Threading.Interlocked.Increment(ref _refusedAtDoor);
             // RejectForce answers without a reliable reject exchange, keeping the work for each
