@@ -298,7 +298,7 @@ namespace Zalrotro.Simulation
                     stats.Mdef,
                     stats.AttackRangeCells,
                     playerAttackIntervalSeconds,
-                    isTrainingDummy: false,
+                    isImmortal: false,
                     new PlayerBuild(stats.Str, stats.Agi, stats.Vit, stats.IntStat, stats.Dex),
                     stats.ClassBaseHp,
                     stats.ClassBaseSp,
@@ -349,7 +349,7 @@ namespace Zalrotro.Simulation
                         stats.Mdef,
                         attackRangeCells: 0,
                         attackIntervalSeconds: double.MaxValue,
-                        isTrainingDummy: true);
+                        isImmortal: true);
                 }
             }
 

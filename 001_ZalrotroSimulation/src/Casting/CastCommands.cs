@@ -93,7 +93,7 @@ internal sealed class CastCommands
                 SkillRejectReason.UnknownSkill));
             return;
         }
-        if (skill.TargetingType != SkillTargetingType.Entity)
+        if (skill.TargetingType != SkillTargetingType.Unit)
         {
             _pendingEvents.Add(new SkillRejectedEvent(cast.EntityId, caster.Team, cast.SkillId,
                 SkillRejectReason.WrongTargetingType));

@@ -183,9 +183,9 @@ namespace Zalrotro.Simulation.Combat
             Bump(victim.Id, deaths: 1);
             if (executioner.HasValue) Bump(executioner.Value, kills: 1);
             foreach (EntityId v in assistIds) Bump(v, assists: 1);
-            // Scores always update, but no kill event is raised in PvE mode.
-            if (_ctx.Config.Mode != GameMode.Pve)
-                _ctx.PendingEvents.Add(new PlayerKilledEvent(victim.Id, executioner, assistIds));
+            // Scores update and a kill event is raised for every player death (there is no PvE
+            // match mode to leave it out).
+            _ctx.PendingEvents.Add(new PlayerKilledEvent(victim.Id, executioner, assistIds));
         }
 
         private void Bump(EntityId id, int kills = 0, int assists = 0, int deaths = 0)

@@ -64,6 +64,23 @@ namespace Zalrotro.Simulation.Combat
         }
 
         /// <summary>
+        /// One line per tracked skill/caster/target, sorted so the dump does not depend on
+        /// dictionary order.
+        /// </summary>
+        public void AppendLatentState(List<string> lines)
+        {
+            var entries = new List<string>(_entriesByKey.Count);
+            foreach (KeyValuePair<Key, Entry> pair in _entriesByKey)
+            {
+                entries.Add("escalating " + pair.Key.Describe() + " attempts=" + pair.Value.Attempts
+                    + " last=" + pair.Value.LastAttemptElapsedSeconds.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+            }
+
+            entries.Sort(StringComparer.Ordinal);
+            lines.AddRange(entries);
+        }
+
+        /// <summary>
         /// Value key for the tracker dictionary; Equals and GetHashCode must agree on all three
         /// fields or lookups will miss entries.
         /// </summary>

@@ -171,7 +171,7 @@ namespace Zalrotro.Simulation.DesignData
             // Only the two start teams are accepted; any other team is rejected before a list is
             // chosen.
             TeamRules.RequireTwoTeam(team, nameof(ArenaLayout) + "." + nameof(GetTeamSpawnCells));
-            return team == Team.TEAM_A ? _teamASpawnCells : _teamBSpawnCells;
+            return team == Team.A ? _teamASpawnCells : _teamBSpawnCells;
         }
 
         public bool InBounds(Cell cell) =>

@@ -75,8 +75,8 @@ namespace Zalrotro.Simulation.DesignData
                 bestOf = modeRules.BestOf;
             }
 
-            // Without mode rules the match runs in Round mode.
-            Mode = modeRules?.Mode ?? MatchMode.Round;
+            // Without mode rules the match runs in Standard mode.
+            Mode = modeRules?.Mode ?? MatchMode.Standard;
             ModeRules = modeRules;
             TickRateHz = tickRateHz;
             MoveSpeedCellsPerSecond = moveSpeedCellsPerSecond;

@@ -105,6 +105,7 @@ namespace Zalrotro.Simulation.Events
     /// </summary>
     public enum KnockbackBlocker : byte
     {
+        None,
         Wall,
         Character,
         Rooted,

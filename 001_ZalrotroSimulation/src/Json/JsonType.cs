@@ -3,7 +3,7 @@ namespace Zalrotro.Simulation.Json
     /// <summary>
     /// Kind of a parsed JSON value.
     /// </summary>
-    internal enum JsonType
+    public enum JsonType
     {
         Object,
         Array,

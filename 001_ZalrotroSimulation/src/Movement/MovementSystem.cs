@@ -117,7 +117,7 @@ namespace Zalrotro.Simulation.Movement
             _excludedOccupantCell = entity.CurrentCell;
             // A dead character is not counted by IsOccupied, so excluding it would
             // incorrectly unblock its own cell as if a counted occupant had just been removed.
-            _excludedOccupantCounts = entity.Kind != EntityKind.Character || !entity.IsDead;
+            _excludedOccupantCounts = entity.Kind != EntityKind.Player || !entity.IsDead;
             return _isOccupied;
         }
 
@@ -232,7 +232,7 @@ namespace Zalrotro.Simulation.Movement
         private bool IsOccupiedByOtherCharacter(Cell cell, Entity except)
         {
             foreach (Entity entity in _entities.Values)
-                if (!ReferenceEquals(entity, except) && (entity.Kind != EntityKind.Character || !entity.IsDead) && entity.CurrentCell == cell) return true;
+                if (!ReferenceEquals(entity, except) && (entity.Kind != EntityKind.Player || !entity.IsDead) && entity.CurrentCell == cell) return true;
             return false;
         }
 
@@ -274,7 +274,7 @@ namespace Zalrotro.Simulation.Movement
             // Living characters on the cell (dead characters no longer block)
             int coveringCount = 0;
             foreach (Entity entity in _entities.Values)
-                if (entity.Kind == EntityKind.Character && !entity.IsDead && entity.CurrentCell == cell) coveringCount += 1;
+                if (entity.Kind == EntityKind.Player && !entity.IsDead && entity.CurrentCell == cell) coveringCount += 1;
             int distinctLiveOccupants = coveringCount;
             // Exclude a counted entity still recorded on the cell (its own body).
             return distinctLiveOccupants > (cell == _excludedOccupantCell && _excludedOccupantCounts ? 1 : 0);
@@ -300,7 +300,7 @@ namespace Zalrotro.Simulation.Movement
             // Only living-or-dead characters are counted, and only when overlap is off. The
             // previous cell is decremented before the new one is incremented so that a move keeps
             // the total count unchanged.
-            if (!_allowBodyOverlap && entity.Kind == EntityKind.Character && entity.CurrentCell != cell)
+            if (!_allowBodyOverlap && entity.Kind == EntityKind.Player && entity.CurrentCell != cell)
             {
                 Cell previousCell = entity.CurrentCell;
                 if ((uint)previousCell.X < (uint)_occupancyWidth && (uint)previousCell.Y < (uint)_occupancyHeight)

@@ -305,14 +305,14 @@ internal sealed class ResourceSystem
         caster.CurrentSp = newCaster + paid;
         // The target gets the caster's pool net of the cost, clamped to its own range.
         target.CurrentSp = Math.Clamp(casterPre - paid, 0, target.MaxSp);
-        _ctx.PendingEvents.Add(new ManaSwapCompletedEvent(caster.Id, target.Id, newCaster, target.CurrentSp, Paid: true, Refunded: true));
+        _ctx.PendingEvents.Add(new ManaSwapCompletedEvent(caster.Id, target.Id, newCaster, target.CurrentSp, hasCasterSpAfter: true, hasTargetSpAfter: true));
     }
 
     internal void BurnSp(Entity caster, Entity target)
     {
         var burnedAmount = target.CurrentSp;
         target.CurrentSp = 0;
-        _ctx.PendingEvents.Add(new ManaBurnCompletedEvent(caster.Id, target.Id, burnedAmount, Paid: true));
+        _ctx.PendingEvents.Add(new ManaBurnCompletedEvent(caster.Id, target.Id, burnedAmount, hasAmountBurned: true));
     }
 
     internal void HealHp(Entity caster, Entity target, int amount)
@@ -322,7 +322,7 @@ internal sealed class ResourceSystem
         // the requested amount, not the amount applied.
         var heal = Math.Max(0, Math.Min(amount, headroom));
         target.CurrentHp += heal;
-        _ctx.PendingEvents.Add(new HealedEvent(caster.Id, target.Id, Math.Max(0, amount), Paid: true));
+        _ctx.PendingEvents.Add(new HealedEvent(caster.Id, target.Id, Math.Max(0, amount), hasAmount: true));
         // Support credit follows the requested amount, so a heal on a full target still credits
         // the caster.
         if (amount > 0)

@@ -46,7 +46,7 @@ namespace Zalrotro.Simulation.Skills
             }
             double ratio =
                 variant != null ? variant.MatkRatioPercentPerHit : skill.MatkRatioPercentPerHit;
-            DamageApplicationResult hit = services.ApplyMagicDamage(
+            Combat.DamageOutcome hit = services.ApplyMagicDamage(
                 owner,
                 target,
                 ratio,

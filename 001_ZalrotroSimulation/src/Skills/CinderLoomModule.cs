@@ -48,7 +48,7 @@ namespace Zalrotro.Simulation.Skills
         )
         {
             var seeds = new List<GroundEffect>(3);
-            foreach (var effect in services.QueryAllActiveGroundEffects())
+            foreach (var effect in services.QueryAllActiveGroundEffects(null))
             {
                 if (effect.SeedIndex == null)
                 {

@@ -33,7 +33,7 @@ namespace Zalrotro.Simulation.Skills
                 caster.Id,
                 0,
                 elapsedSeconds,
-                refreshDurationOnly: true
+                cureAttackSlowsOnly: true
             );
         }
     }

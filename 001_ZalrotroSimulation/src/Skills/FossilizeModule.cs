@@ -60,8 +60,8 @@ namespace Zalrotro.Simulation.Skills
                 skill.EscalatingChanceLadderPercent,
                 skill.EscalatingChanceDecayGapSeconds,
                 elapsedSeconds,
-                wisdom: StatBuffs.EffectiveInt(target, elapsedSeconds),
-                wisdomDivisor: 20
+                resistanceStat: StatBuffs.EffectiveInt(target, elapsedSeconds),
+                maxStat: 20
             );
             if (!roll)
             {

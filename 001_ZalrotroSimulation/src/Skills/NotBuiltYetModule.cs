@@ -1,5 +1,6 @@
 using Zalrotro.Simulation.DesignData;
 using Zalrotro.Simulation.Events;
+using Zalrotro.Simulation.Grid;
 
 namespace Zalrotro.Simulation.Skills
 {

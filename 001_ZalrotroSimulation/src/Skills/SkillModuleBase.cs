@@ -248,9 +248,9 @@ namespace Zalrotro.Simulation.Skills
                     }
                     break;
                 case SkillTargetRule.AllyNotSelf:
-                // AnyAlive rejects only enemies. Allies and self pass, and a dead non-self target
+                // AllyOrSelf rejects only enemies. Allies and self pass, and a dead non-self target
                 // was already caught above.
-                case SkillTargetRule.AnyAlive:
+                case SkillTargetRule.AllyOrSelf:
                     if (enemy)
                     {
                         return SkillRejectReason.TargetIsEnemy;

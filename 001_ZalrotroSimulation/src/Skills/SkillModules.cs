@@ -308,7 +308,7 @@ namespace Zalrotro.Simulation.Skills
                 // between one and HitsPerMeteor hits from one meteor.
                 for (int hit = 0; hit < skill.HitsPerMeteor && !blocked; hit++)
                 {
-                    HitResult hitResult = services.ApplyMagicDamage(owner, target, ratioPercentPerHit,
+                    DamageOutcome hitResult = services.ApplyMagicDamage(owner, target, ratioPercentPerHit,
                         DamageSource.GroundEffect, elapsedSeconds, null, meteor.IsOvercharged, null);
                     blocked = hitResult.Blocked;
                 }
@@ -433,7 +433,7 @@ namespace Zalrotro.Simulation.Skills
                 // Deep means within DeepRadiusCells of the center in the effect's own shape; every
                 // other footprint cell takes the shallow ratio.
                 double ratio = deep ? effect.DeepRatioPct : effect.ShallowRatioPct;
-                HitResult hitResult = services.ApplyMagicDamage(owner, unit, ratio, DamageSource.GroundEffect, elapsedSeconds,
+                DamageOutcome hitResult = services.ApplyMagicDamage(owner, unit, ratio, DamageSource.GroundEffect, elapsedSeconds,
                     skill.Element, effect.IsOvercharged, null);
                 // Only unblocked hits on a victim that survived get a follow-up effect.
                 if (!hitResult.Blocked && !unit.IsDead) hitVictims.Add((unit, deep));
@@ -489,7 +489,7 @@ namespace Zalrotro.Simulation.Skills
                 // Checks both IsDead and hit points, since the hits above may have brought a
                 // victim to zero.
                 if (victim.IsDead || victim.CurrentHp <= 0) continue;
-                KnockbackOutcome result = services.Knockback(caster, victim, skill.PushCells, elapsedSeconds);
+                KnockbackResult result = services.Knockback(caster, victim, skill.PushCells, elapsedSeconds);
                 // Collision damage uses its own ratio and is only dealt when the push hits
                 // something.
                 if (result.Collided) Hit(caster, skill, victim, skill.CollisionAtkRatioPercent, elapsedSeconds, services);
@@ -505,7 +505,7 @@ namespace Zalrotro.Simulation.Skills
             // that floors to 0 still deals 1.
             int damage = Math.Max(1, (int)Math.Floor(atk * ratioPercent / 100.0));
             int sharpenBonus = HeldItemRules.SharpenBonus(caster, elapsedSeconds);
-            HitResult result = services.ApplyPhysicalDamage(caster, target, damage, DamageSource.Skill, elapsedSeconds, sharpenBonus);
+            DamageOutcome result = services.ApplyPhysicalDamage(caster, target, damage, DamageSource.Skill, elapsedSeconds, sharpenBonus);
             return !result.Blocked;
         }
     }

@@ -16,7 +16,7 @@ namespace Zalrotro.Simulation.Statuses
             string statusId,
             EntityId? sourceId,
             long appliedAtTick,
-            double? expiresAtSeconds,
+            double? expiresAtSeconds = null,
             int data = 0)
         {
             StatusId = statusId;

@@ -590,7 +590,7 @@ namespace Zalrotro.Simulation.Statuses
                 attacker.CurrentHp,
                 attacker.CurrentCell,
                 DamageSource.Reflect,
-                isDot: true));
+                hasTargetHpAfter: true));
             _ctx.Credit.RecordDamage(actualTarget, attacker, reflectDamage);
             // Reflected damage can kill the attacker, so the link teardown runs here.
             EndCoverLinksOfDead(attacker, hit.ElapsedSeconds);

@@ -745,53 +745,53 @@ internal sealed class WorldTuning
 			// The ladder array is cloned, so changes to the snapshot's array never reach the live
 			// skill and later edits never show in the snapshot.
 			snapshot = new SkillTuningSnapshot(
-				BaseCastTimeMs: skill.BaseCastTimeMs,
-				SkillDelayMs: skill.SkillDelayMs,
-				HitsRequiredToFreeze: skill.HitsRequiredToFreeze,
-				FreezeDurationBaseMs: skill.FreezeDurationBaseMs,
-				DurationMs: skill.DurationMs,
-				MeteorCount: skill.MeteorCount,
-				HitsPerMeteor: skill.HitsPerMeteor,
-				MeteorShadowLeadMs: skill.MeteorShadowLeadMs,
-				StunDurationBaseMs: skill.StunDurationBaseMs,
-				SlowMovePercent: skill.SlowMovePercent,
-				SlowCastTimePercent: skill.SlowCastTimePercent,
-				SlowAttackIntervalPercent: skill.SlowAttackIntervalPercent,
-				BlockedHitsLimit: skill.BlockedHitsLimit,
-				EscalatingChanceLadderPercent: skill.EscalatingChanceLadderPercent == null ? null : (double[])skill.EscalatingChanceLadderPercent.Clone(),
-				EscalatingChanceDecayGapSeconds: skill.EscalatingChanceDecayGapSeconds,
-				MeteorSplashRadiusCells: skill.MeteorSplashRadiusCells,
-				RevealDurationMs: skill.RevealDurationMs,
-				RootDurationMs: skill.RootDurationMs,
-				SpeedBuffMovePercent: skill.SpeedBuffMovePercent,
-				SpeedBuffAttackIntervalReductionPercent: skill.SpeedBuffAttackIntervalReductionPercent,
-				BlocksRangedPhysicalAttacksFromCells: skill.BlocksRangedPhysicalAttacksFromCells,
-				StatBonusStr: skill.StatBonusStr,
-				StatBonusInt: skill.StatBonusInt,
-				StatBonusDex: skill.StatBonusDex,
-				AtkBonusFlat: skill.AtkBonusFlat,
-				MatkBonusFlat: skill.MatkBonusFlat,
-				ShieldCapacityPercentOfMaxHp: skill.ShieldCapacityPercentOfMaxHp,
-				ShieldHits: skill.ShieldHits,
-				SpDamageCoefficient: skill.SpDamageCoefficient,
-				SpRegenLockMs: skill.SpRegenLockMs,
-				CooldownMs: skill.CooldownMs,
-				SpCost: skill.SpCost,
-				RangeCells: skill.RangeCells,
-				SeedLifeMs: skill.SeedLifeMs,
-				StrikeDelayTicks: skill.StrikeDelayTicks,
-				RatioOneRayPct: skill.RatioOneRayPct,
-				RatioMultiRayPct: skill.RatioMultiRayPct,
-				CrossingMaxChebyshev: skill.CrossingMaxChebyshev,
-				SeedArmMs: skill.SeedArmMs,
-				EruptDelayMs: skill.EruptDelayMs,
-				DeepRatioPct: skill.DeepRatioPct,
-				ShallowRatioPct: skill.ShallowRatioPct,
-				SlowMoveMs: skill.SlowMoveMs,
-				FrozenBaseRatioPct: skill.FrozenBaseRatioPct,
-				FreshnessRatioPct: skill.FreshnessRatioPct,
-				FreeRatioPct: skill.FreeRatioPct,
-				ImpactDelayTicks: skill.ImpactDelayTicks);
+				baseCastTimeMs: skill.BaseCastTimeMs,
+				skillDelayMs: skill.SkillDelayMs,
+				hitsRequiredToFreeze: skill.HitsRequiredToFreeze,
+				freezeDurationBaseMs: skill.FreezeDurationBaseMs,
+				durationMs: skill.DurationMs,
+				meteorCount: skill.MeteorCount,
+				hitsPerMeteor: skill.HitsPerMeteor,
+				meteorShadowLeadMs: skill.MeteorShadowLeadMs,
+				stunDurationBaseMs: skill.StunDurationBaseMs,
+				slowMovePercent: skill.SlowMovePercent,
+				slowCastTimePercent: skill.SlowCastTimePercent,
+				slowAttackIntervalPercent: skill.SlowAttackIntervalPercent,
+				blockedHitsLimit: skill.BlockedHitsLimit,
+				escalatingChanceLadderPercent: skill.EscalatingChanceLadderPercent == null ? null : (double[])skill.EscalatingChanceLadderPercent.Clone(),
+				escalatingChanceDecayGapSeconds: skill.EscalatingChanceDecayGapSeconds,
+				meteorSplashRadiusCells: skill.MeteorSplashRadiusCells,
+				revealDurationMs: skill.RevealDurationMs,
+				rootDurationMs: skill.RootDurationMs,
+				speedBuffMovePercent: skill.SpeedBuffMovePercent,
+				speedBuffAttackIntervalReductionPercent: skill.SpeedBuffAttackIntervalReductionPercent,
+				blocksRangedPhysicalAttacksFromCells: skill.BlocksRangedPhysicalAttacksFromCells,
+				statBonusStr: skill.StatBonusStr,
+				statBonusInt: skill.StatBonusInt,
+				statBonusDex: skill.StatBonusDex,
+				atkBonusFlat: skill.AtkBonusFlat,
+				matkBonusFlat: skill.MatkBonusFlat,
+				shieldCapacityPercentOfMaxHp: skill.ShieldCapacityPercentOfMaxHp,
+				shieldHits: skill.ShieldHits,
+				spDamageCoefficient: skill.SpDamageCoefficient,
+				spRegenLockMs: skill.SpRegenLockMs,
+				cooldownMs: skill.CooldownMs,
+				spCost: skill.SpCost,
+				rangeCells: skill.RangeCells,
+				seedLifeMs: skill.SeedLifeMs,
+				strikeDelayTicks: skill.StrikeDelayTicks,
+				ratioOneRayPct: skill.RatioOneRayPct,
+				ratioMultiRayPct: skill.RatioMultiRayPct,
+				crossingMaxChebyshev: skill.CrossingMaxChebyshev,
+				seedArmMs: skill.SeedArmMs,
+				eruptDelayMs: skill.EruptDelayMs,
+				deepRatioPct: skill.DeepRatioPct,
+				shallowRatioPct: skill.ShallowRatioPct,
+				slowMoveMs: skill.SlowMoveMs,
+				frozenBaseRatioPct: skill.FrozenBaseRatioPct,
+				freshnessRatioPct: skill.FreshnessRatioPct,
+				freeRatioPct: skill.FreeRatioPct,
+				impactDelayTicks: skill.ImpactDelayTicks);
 			return true;
 		}
 		snapshot = default;
@@ -813,10 +813,10 @@ internal sealed class WorldTuning
 			&& skill.Variants.TryGetValue(variantId, out SkillVariantDefinition? variant))
 		{
 			snapshot = new SkillVariantTuningSnapshot(
-				FootprintRadiusCells: variant.FootprintRadiusCells,
-				HitsRequiredToFreeze: variant.HitsRequiredToFreeze,
-				MatkRatioPercentPerHit: variant.MatkRatioPercentPerHit,
-				CastTimeMultiplier: variant.CastTimeMultiplier);
+				footprintRadiusCells: variant.FootprintRadiusCells,
+				hitsRequiredToFreeze: variant.HitsRequiredToFreeze,
+				matkRatioPercentPerHit: variant.MatkRatioPercentPerHit,
+				castTimeMultiplier: variant.CastTimeMultiplier);
 			return true;
 		}
 		snapshot = default;
@@ -836,183 +836,4 @@ internal sealed class WorldTuning
 		actionType = null;
 		return false;
 	}
-}
-
-/// <summary>
-/// Immutable copy of <see cref="WorldTuning"/>'s per-skill tunable read — see
-/// <see cref="WorldTuning.TryGetSkillTuning"/>.
-/// </summary>
-internal readonly struct SkillTuningSnapshot
-{
-	internal SkillTuningSnapshot(
-		double BaseCastTimeMs,
-		double SkillDelayMs,
-		int HitsRequiredToFreeze,
-		double FreezeDurationBaseMs,
-		double DurationMs,
-		int MeteorCount,
-		int HitsPerMeteor,
-		double MeteorShadowLeadMs,
-		double StunDurationBaseMs,
-		int SlowMovePercent,
-		int SlowCastTimePercent,
-		int SlowAttackIntervalPercent,
-		int BlockedHitsLimit,
-		double[]? EscalatingChanceLadderPercent,
-		double EscalatingChanceDecayGapSeconds,
-		int MeteorSplashRadiusCells,
-		double RevealDurationMs,
-		double RootDurationMs,
-		int SpeedBuffMovePercent,
-		int SpeedBuffAttackIntervalReductionPercent,
-		int BlocksRangedPhysicalAttacksFromCells,
-		int StatBonusStr,
-		int StatBonusInt,
-		int StatBonusDex,
-		int AtkBonusFlat,
-		int MatkBonusFlat,
-		double ShieldCapacityPercentOfMaxHp,
-		int ShieldHits,
-		double SpDamageCoefficient,
-		int SpRegenLockMs,
-		double CooldownMs,
-		int SpCost,
-		int RangeCells,
-		int SeedLifeMs,
-		int StrikeDelayTicks,
-		int RatioOneRayPct,
-		int RatioMultiRayPct,
-		int CrossingMaxChebyshev,
-		int SeedArmMs,
-		int EruptDelayMs,
-		int DeepRatioPct,
-		int ShallowRatioPct,
-		int SlowMoveMs,
-		int FrozenBaseRatioPct,
-		int FreshnessRatioPct,
-		int FreeRatioPct,
-		int ImpactDelayTicks)
-	{
-		this.BaseCastTimeMs = BaseCastTimeMs;
-		this.SkillDelayMs = SkillDelayMs;
-		this.HitsRequiredToFreeze = HitsRequiredToFreeze;
-		this.FreezeDurationBaseMs = FreezeDurationBaseMs;
-		this.DurationMs = DurationMs;
-		this.MeteorCount = MeteorCount;
-		this.HitsPerMeteor = HitsPerMeteor;
-		this.MeteorShadowLeadMs = MeteorShadowLeadMs;
-		this.StunDurationBaseMs = StunDurationBaseMs;
-		this.SlowMovePercent = SlowMovePercent;
-		this.SlowCastTimePercent = SlowCastTimePercent;
-		this.SlowAttackIntervalPercent = SlowAttackIntervalPercent;
-		this.BlockedHitsLimit = BlockedHitsLimit;
-		this.EscalatingChanceLadderPercent = EscalatingChanceLadderPercent;
-		this.EscalatingChanceDecayGapSeconds = EscalatingChanceDecayGapSeconds;
-		this.MeteorSplashRadiusCells = MeteorSplashRadiusCells;
-		this.RevealDurationMs = RevealDurationMs;
-		this.RootDurationMs = RootDurationMs;
-		this.SpeedBuffMovePercent = SpeedBuffMovePercent;
-		this.SpeedBuffAttackIntervalReductionPercent = SpeedBuffAttackIntervalReductionPercent;
-		this.BlocksRangedPhysicalAttacksFromCells = BlocksRangedPhysicalAttacksFromCells;
-		this.StatBonusStr = StatBonusStr;
-		this.StatBonusInt = StatBonusInt;
-		this.StatBonusDex = StatBonusDex;
-		this.AtkBonusFlat = AtkBonusFlat;
-		this.MatkBonusFlat = MatkBonusFlat;
-		this.ShieldCapacityPercentOfMaxHp = ShieldCapacityPercentOfMaxHp;
-		this.ShieldHits = ShieldHits;
-		this.SpDamageCoefficient = SpDamageCoefficient;
-		this.SpRegenLockMs = SpRegenLockMs;
-		this.CooldownMs = CooldownMs;
-		this.SpCost = SpCost;
-		this.RangeCells = RangeCells;
-		this.SeedLifeMs = SeedLifeMs;
-		this.StrikeDelayTicks = StrikeDelayTicks;
-		this.RatioOneRayPct = RatioOneRayPct;
-		this.RatioMultiRayPct = RatioMultiRayPct;
-		this.CrossingMaxChebyshev = CrossingMaxChebyshev;
-		this.SeedArmMs = SeedArmMs;
-		this.EruptDelayMs = EruptDelayMs;
-		this.DeepRatioPct = DeepRatioPct;
-		this.ShallowRatioPct = ShallowRatioPct;
-		this.SlowMoveMs = SlowMoveMs;
-		this.FrozenBaseRatioPct = FrozenBaseRatioPct;
-		this.FreshnessRatioPct = FreshnessRatioPct;
-		this.FreeRatioPct = FreeRatioPct;
-		this.ImpactDelayTicks = ImpactDelayTicks;
-	}
-
-	internal double BaseCastTimeMs { get; }
-	internal double SkillDelayMs { get; }
-	internal int HitsRequiredToFreeze { get; }
-	internal double FreezeDurationBaseMs { get; }
-	internal double DurationMs { get; }
-
-	internal int MeteorCount { get; }
-	internal int HitsPerMeteor { get; }
-	internal double MeteorShadowLeadMs { get; }
-	internal double StunDurationBaseMs { get; }
-	internal int SlowMovePercent { get; }
-	internal int SlowCastTimePercent { get; }
-	internal int SlowAttackIntervalPercent { get; }
-	internal int BlockedHitsLimit { get; }
-	internal double[]? EscalatingChanceLadderPercent { get; }
-	internal double EscalatingChanceDecayGapSeconds { get; }
-	internal int MeteorSplashRadiusCells { get; }
-	internal double RevealDurationMs { get; }
-	internal double RootDurationMs { get; }
-	internal int SpeedBuffMovePercent { get; }
-	internal int SpeedBuffAttackIntervalReductionPercent { get; }
-	internal int BlocksRangedPhysicalAttacksFromCells { get; }
-	internal int StatBonusStr { get; }
-	internal int StatBonusInt { get; }
-	internal int StatBonusDex { get; }
-	internal int AtkBonusFlat { get; }
-	internal int MatkBonusFlat { get; }
-	internal double ShieldCapacityPercentOfMaxHp { get; }
-	internal int ShieldHits { get; }
-	internal double SpDamageCoefficient { get; }
-	internal int SpRegenLockMs { get; }
-	internal double CooldownMs { get; }
-	internal int SpCost { get; }
-	internal int RangeCells { get; }
-	internal int SeedLifeMs { get; }
-	internal int StrikeDelayTicks { get; }
-	internal int RatioOneRayPct { get; }
-	internal int RatioMultiRayPct { get; }
-	internal int CrossingMaxChebyshev { get; }
-	internal int SeedArmMs { get; }
-	internal int EruptDelayMs { get; }
-	internal int DeepRatioPct { get; }
-	internal int ShallowRatioPct { get; }
-	internal int SlowMoveMs { get; }
-	internal int FrozenBaseRatioPct { get; }
-	internal int FreshnessRatioPct { get; }
-	internal int FreeRatioPct { get; }
-	internal int ImpactDelayTicks { get; }
-}
-
-/// <summary>
-/// Immutable copy of <see cref="WorldTuning"/>'s per-variant tunable read (the resolved
-/// <see cref="SkillVariantDefinition"/>'s own values). See
-/// <see cref="WorldTuning.TryGetSkillVariantTuning"/>.
-/// </summary>
-internal readonly struct SkillVariantTuningSnapshot
-{
-	internal SkillVariantTuningSnapshot(
-		int FootprintRadiusCells,
-		int HitsRequiredToFreeze,
-		double MatkRatioPercentPerHit,
-		double CastTimeMultiplier)
-	{
-		this.FootprintRadiusCells = FootprintRadiusCells;
-		this.HitsRequiredToFreeze = HitsRequiredToFreeze;
-		this.MatkRatioPercentPerHit = MatkRatioPercentPerHit;
-		this.CastTimeMultiplier = CastTimeMultiplier;
-	}
-
-	internal int FootprintRadiusCells { get; }
-	internal int HitsRequiredToFreeze { get; }
-	internal double MatkRatioPercentPerHit { get; }
-	internal double CastTimeMultiplier { get; }
 }
