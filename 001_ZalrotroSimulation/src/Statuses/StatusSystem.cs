@@ -228,7 +228,7 @@ namespace Zalrotro.Simulation.Statuses
                 _pendingEvents.Add(new StatusExpiredEvent(
                     entity.Id,
                     BerserkStatusId,
-                    burnedOut ? StatusExpireReason.Consumed : StatusExpireReason.DurationElapsed));
+                    burnedOut ? StatusExpireReason.BurnedOut : StatusExpireReason.DurationElapsed));
             }
         }
 

@@ -430,6 +430,9 @@ namespace Zalrotro.Server.Net.Match
         /// Every remaining player command, one call each (Arq §27.7) — each call builds its
         /// <see cref="ICommand"/> and sends it via <see cref="SendCommand"/>.
         /// </summary>
+        public void SubmitMove(Cell targetCell)
+            => SendCommand(CommandTag.Move, new MoveCommand(Self, targetCell));
+
         public void SubmitCastSkill(string skillId, EntityId targetId)
             => SendCommand(CommandTag.CastSkill, new CastSkillCommand(Self, skillId, targetId));
 

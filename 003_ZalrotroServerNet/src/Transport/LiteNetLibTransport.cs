@@ -113,9 +113,12 @@ public sealed class LiteNetLibServerTransport : IServerTransport, INetEventListe
     /// </summary>
     private const long DisconnectDelayMs = 150;                     // ADR-0005-clone-024
 
-    public LiteNetLibServerTransport(int port, IngressLimits? limits = null)
+    private readonly System.Net.IPAddress _bindAddress;
+
+    public LiteNetLibServerTransport(int port, IngressLimits? limits = null, System.Net.IPAddress? bindAddress = null)
     {
         _port = port;
+        _bindAddress = bindAddress ?? System.Net.IPAddress.Any;
         // Defaults are the explicit IngressLimits bounds; callers override
         // only when they own a reason to.
         limits ??= new IngressLimits();
@@ -144,7 +147,7 @@ public sealed class LiteNetLibServerTransport : IServerTransport, INetEventListe
         // NetManager.Start returns false (never throws) if binding fails —
         // e.g. the port is already in use. Surfacing that here beats running
         // with a manager that's silently dead and reporting "bound" anyway.
-        if (!_netManager.Start(_port))
+        if (!_netManager.Start(_bindAddress, System.Net.IPAddress.IPv6Any, _port))
             throw new InvalidOperationException($"LiteNetLibServerTransport: failed to bind UDP port {_port}.");
     }
 

@@ -120,7 +120,7 @@ namespace Zalrotro.Tests.Net
             using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
             var clients = new List<IClientTransport>();
-            using var server = new LiteNetLibServerTransport(port);
+            using var server = new LiteNetLibServerTransport(port, bindAddress: System.Net.IPAddress.Loopback);
             try
             {
                 RunLobbyAndMatchHandshakes(server, () =>
