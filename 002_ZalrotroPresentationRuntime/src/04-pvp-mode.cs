@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 using Zalrotro.Server.Net.Protocol;
 using Zalrotro.Simulation;
-using Zalrotro.Simulation.Abilities;
-using Zalrotro.Simulation.Classes;
 using Zalrotro.Simulation.Commands;
-using Zalrotro.Simulation.Items;
 using Zalrotro.Simulation.Match;
-using Zalrotro.Simulation.Pvp;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -57,7 +53,7 @@ namespace Zalrotro.Presentation.Runtime
 
             // Scores are shown from the viewer's side: a TeamB viewer sees TeamB's wins on the
             // left. Any other team, or no team, gets the TeamA-left layout.
-            bool sideB = viewerTeam == Team.TeamB;
+            bool sideB = viewerTeam == Team.B;
             int viewerLeft = sideB ? view.WinsTeamB : view.WinsTeamA;
             int viewerRight = sideB ? view.WinsTeamA : view.WinsTeamB;
 
@@ -72,7 +68,7 @@ namespace Zalrotro.Presentation.Runtime
             int seconds = WholeSeconds(view.RemainingSeconds);
             // Pre-match shows the prep text with the round number, sudden death shows its own text
             // with no number, and every other phase shows round n of best-of.
-            string round = view.Phase == MatchPhase.PreMatch ? Loc.T("hud.prep", ("n", view.RoundNumber))
+            string round = view.Phase == MatchPhase.Prep ? Loc.T("hud.prep", ("n", view.RoundNumber))
                 : view.Phase == MatchPhase.SuddenDeath ? Loc.T("hud.sudden")
                 : Loc.T("hud.round", ("n", view.RoundNumber), ("bo", bestOf));
 
@@ -204,6 +200,26 @@ namespace Zalrotro.Presentation.Runtime
             // Every element in the bar ignores picking, so clicks pass through the top bar to
             // whatever lies below it.
             Root.Add(UiPanelDecor.Wrap(bar, 5f, 0.55f));
+        }
+
+        /// <summary>
+        /// Applies one computed state: the two scores (hidden when the mode shows none), the clock
+        /// and the round line, and the sudden-death / waiting / match-over looks as classes.
+        /// </summary>
+        public void Bind(in TopBarState state)
+        {
+            SetText(LeftScore, state.LeftScore.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            SetText(RightScore, state.RightScore.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            DisplayStyle scores = state.ShowScores ? DisplayStyle.Flex : DisplayStyle.None;
+            LeftScore.style.display = scores;
+            RightScore.style.display = scores;
+            SetText(Timer, state.TimerText ?? "");
+            SetText(Round, state.RoundText ?? "");
+            Clock.EnableInClassList("clock-sd", state.SuddenDeath);
+            Clock.EnableInClassList("clock-waiting", state.Waiting);
+            Clock.EnableInClassList("clock-over", state.MatchOver);
+            // The red glow marks the sudden-death clock only.
+            ClockGlow.style.display = state.SuddenDeath ? DisplayStyle.Flex : DisplayStyle.None;
         }
 
         public void SetPing(string text)

@@ -262,10 +262,10 @@ namespace Zalrotro.Presentation.Runtime
                 if (back.Outcome != LoopbackOutcome.Code)
                 {
                     return AccountReply.Fail(back.Outcome == LoopbackOutcome.Denied
-                        ? AccountFailure.LoginDenied
+                        ? AccountFailure.Denied
                         : back.Outcome == LoopbackOutcome.TimedOut
-                            ? AccountFailure.LoginTimedOut
-                            : AccountFailure.LoginCancelled);
+                            ? AccountFailure.TimedOut
+                            : AccountFailure.Cancelled);
                 }
                 if (touchModel) Model.BrowserReturned();
 
@@ -493,7 +493,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             AccountReply confirmed = await BrowserStepAsync(provider, _remember, false,
                 (code, verifier, redirect) => _api.LoginAsync(provider, code, verifier, redirect,
-                    _clientKey(), _remember, expectedPublicId: Model.Account?.PublicId));
+                    _clientKey(), _remember, confirmPublicId: Model.Account?.PublicId));
             if (!confirmed.Ok) return confirmed;
             // A signup ticket means the provider identity has no account yet, so it cannot prove
             // this one.

@@ -234,7 +234,7 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>
         /// A stopped order keeps its state; only polling ends.
         /// </summary>
-        public bool Polling => State == OrderState.AwaitingPayment && !Stopped;
+        public bool Polling => State == OrderState.Open && !Stopped;
     }
 
     /// <summary>One line of purchase history. Only the fields the entry's <see cref="Kind"/> defines are populated.</summary>

@@ -62,7 +62,7 @@ namespace Zalrotro.Presentation.Runtime
                 // The key ON THIS PROFILE — the same one a closed test's reports are
                 // derived from, so switching profiles changes both (SPEC-server §2.1).
                 () => ClientKeys.ToBytes(LocalProfile.Settings.clientKey),
-                settingsSync: new SettingsSync(api));
+                settings: new SettingsSync(api));
             return Client;
         }
 

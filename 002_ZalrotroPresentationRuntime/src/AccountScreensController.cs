@@ -221,7 +221,7 @@ namespace Zalrotro.Presentation.Runtime
             var m = _client.Model;
             // Signed out or offline, the rename entry, panel, deletion and link are cleared before
             // the gate is read, so nothing from the last player is drawn again.
-            if (m.Phase is AccountPhase.SignedOut or AccountPhase.Offline)
+            if (m.Phase is AccountPhase.SignedOut or AccountPhase.Unknown)
                 ResetPlayerSteps();
             var gate = m.Gate;
 
@@ -627,7 +627,7 @@ namespace Zalrotro.Presentation.Runtime
         public async Task DeleteAsync(LoginProvider? confirmWith)
         {
             // the busy state is on screen before the request starts
-            _delete = confirmWith == null ? DeleteStage.Confirm : DeleteStage.Stamping;
+            _delete = confirmWith == null ? DeleteStage.Confirm : DeleteStage.Working;
             _deleteMessage = "";
             DrawDelete();
             AccountReply reply = await _client.DeleteAccountAsync(confirmWith);

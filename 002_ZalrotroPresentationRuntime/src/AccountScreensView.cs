@@ -635,7 +635,7 @@ namespace Zalrotro.Presentation.Runtime
             TermsScroll.scrollOffset = UnityEngine.Vector2.zero;
             // The button labels are refreshed here because the button handlers call ShowLegal,
             // which comes back through this method.
-            LanguageButton.text = Loc.T(_language == LegalLanguage.En ? "account.terms.langEn" : "account.terms.langTh");
+            LanguageButton.text = Loc.T(_language == LegalLanguage.English ? "account.terms.langEn" : "account.terms.langTh");
             DocButton.text = Loc.T(_doc == LegalDoc.Terms ? "account.terms.showPrivacy" : "account.terms.showTerms");
             _termsVersion.text = Loc.T("account.terms.version", ("version", 3.ToString()));
         }
@@ -730,7 +730,7 @@ namespace Zalrotro.Presentation.Runtime
             _termsChanged = Text("account-terms-changed", "acct-line acct-error");
             page.Add(_termsChanged);
             LanguageButton = NewButton("account-terms-lang", "", false,
-                () => ShowLegal(_doc, _language == LegalLanguage.En ? LegalLanguage.Th : LegalLanguage.En));
+                () => ShowLegal(_doc, _language == LegalLanguage.English ? LegalLanguage.Thai : LegalLanguage.English));
             DocButton = NewButton("account-terms-doc", "", false,
                 () => ShowLegal(_doc == LegalDoc.Privacy ? LegalDoc.Terms : LegalDoc.Privacy, _language));
             page.Add(Row(LanguageButton, DocButton));

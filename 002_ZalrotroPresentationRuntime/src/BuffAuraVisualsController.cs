@@ -185,7 +185,7 @@ namespace Zalrotro.Presentation.Runtime
                             break;
                         case TemplarBerserkId:
                             if (_templarBerserks.TryGetValue(expired.TargetId, out var berserk))
-                                berserk.BeginEnd(expired.Reason == StatusExpireReason.Cleanse);
+                                berserk.BeginEnd(expired.Reason == StatusExpireReason.BurnedOut);
                             handled = true;
                             break;
                     }
@@ -955,6 +955,6 @@ namespace Zalrotro.Presentation.Runtime
         internal OverchargeAuraVisual DebugOvercharge(EntityId id) => _overcharge.TryGetValue(id, out var v) ? v : null;
 
         private static Team OwnerTeamOf(IVfxEventSource source, EntityId targetId)
-            => source.TryGetEntitySnapshot(targetId, out var snap) ? snap.Team : Team.Player;
+            => source.TryGetEntitySnapshot(targetId, out var snap) ? snap.Team : Team.A;
     }
 }

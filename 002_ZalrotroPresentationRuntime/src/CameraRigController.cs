@@ -152,7 +152,7 @@ namespace Zalrotro.Presentation.Runtime
                     // The free focus sits on the terrain surface with no extra lift.
                     ComputeTransform(
                         GridWorldMapping.CellPositionToWorld(freeFocus, simulationRunner.SampleTerrainHeight(freeFocus)),
-                        _config.PitchDegrees, YawDegrees, DistanceCells, out var freeFocusPosition, out var freeFocusRotation);
+                        (float)_config.PitchDegrees, YawDegrees, DistanceCells, out var freeFocusPosition, out var freeFocusRotation);
                     rig.transform.SetPositionAndRotation(freeFocusPosition, freeFocusRotation);
                     return true;
                 }
@@ -164,7 +164,7 @@ namespace Zalrotro.Presentation.Runtime
                     // cell plane, so the camera rises and falls with the ridges/pits.
                     ComputeTransform(
                         GridWorldMapping.CellPositionToWorld(cellPosition, simulationRunner.SampleTerrainHeight(cellPosition) + 0.1f),
-                        _config.PitchDegrees, YawDegrees, DistanceCells, out var position, out var rotation);
+                        (float)_config.PitchDegrees, YawDegrees, DistanceCells, out var position, out var rotation);
                     rig.transform.SetPositionAndRotation(position, rotation);
                     return true;
                 }
@@ -180,7 +180,7 @@ namespace Zalrotro.Presentation.Runtime
             var focus = target.position;
             ComputeTransform(
                 new Vector3(focus.x, focus.y, focus.z),
-                _config.PitchDegrees, YawDegrees, DistanceCells, out var fallbackPosition, out var fallbackRotation);
+                (float)_config.PitchDegrees, YawDegrees, DistanceCells, out var fallbackPosition, out var fallbackRotation);
             rig.transform.SetPositionAndRotation(fallbackPosition, fallbackRotation);
             return true;
         }

@@ -1,5 +1,4 @@
 using Zalrotro.Simulation.Grid;
-using Zalrotro.Simulation.Rendering;
 
 namespace Zalrotro.Presentation.Runtime
 {

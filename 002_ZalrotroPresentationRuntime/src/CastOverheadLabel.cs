@@ -1,4 +1,3 @@
-using Zalrotro.Simulation.Rendering;
 
 namespace Zalrotro.Presentation.Runtime
 {

@@ -104,7 +104,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             // A muted notice replaces the line with a system message and skips the block check and
             // the sound.
-            if (entry.Channel == ChatChannel.SystemMuted)
+            if (entry.Channel == ChatChannel.Muted)
             {
                 Model.Add(new ChatDisplayLine(ChatLineKind.System,
                     Loc.T("chat.sys.muted"), ""), Now);
@@ -154,7 +154,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // One announcement per round, however many phase snapshots a
                     // long interval produces, and sudden death announced once.
-                    if (phase.Phase == MatchPhase.RoundActive && phase.RoundNumber != _lastRound)
+                    if (phase.Phase == MatchPhase.Round && phase.RoundNumber != _lastRound)
                     {
                         _lastRound = phase.RoundNumber;
                         _suddenDeathAnnounced = false;

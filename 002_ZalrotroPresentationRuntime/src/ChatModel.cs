@@ -107,6 +107,17 @@ namespace Zalrotro.Presentation.Runtime
             _lastActivity = now;
         }
 
+        /// <summary>Enter closes the field. True with the channel (All for a spectator) and the
+        /// normalized text when the line may be sent (<see cref="ChatRules.TryNormalize"/>);
+        /// false for an empty or invalid line, which is dropped.</summary>
+        public bool TrySubmit(string raw, double now, out ChatChannel channel, out string text)
+        {
+            IsTyping = false;
+            _lastActivity = now;
+            channel = IsSpectator ? ChatChannel.All : Channel;
+            return ChatRules.TryNormalize(raw, out text);
+        }
+
         public void Add(ChatDisplayLine line, double now)
         {
             _lines.Add(line);

@@ -57,8 +57,8 @@ namespace Zalrotro.Presentation.Runtime
         /// <param name="classId">The holder's class id (track 60): when a portrait applies it replaces the
         /// 2-letter badge; otherwise exactly the badge shows.</param>
         /// <param name="sex">Track 67 portrait gender. Identity-change-only like classId.</param>
-        public void Bind(string abbreviation, Simulation.SideRelation relation, bool alive, bool connected,
-                         bool self, string classId = null, CharacterSex sex = CharacterSex.Unspecified)
+        public void Bind(string abbreviation, SideRelation relation, bool alive, bool connected,
+                         bool self, string classId = null, CharacterSex sex = CharacterSex.Male)
         {
             // Portrait lookup runs only when class or sex changes; otherwise the cached result is
             // reused, so per-poll rebinds stay cheap.
@@ -81,8 +81,8 @@ namespace Zalrotro.Presentation.Runtime
             // has no portrait.
             Text.style.display = portrait ? DisplayStyle.None : DisplayStyle.Flex;
             // TeamA and TeamB map onto the same ally and enemy hues as Ally and Enemy.
-            EnableInClassList("rel-ally", relation == Simulation.SideRelation.Ally || relation == Simulation.SideRelation.TeamA);
-            EnableInClassList("rel-enemy", relation == Simulation.SideRelation.Enemy || relation == Simulation.SideRelation.TeamB);
+            EnableInClassList("rel-ally", relation == SideRelation.Ally || relation == SideRelation.TeamA);
+            EnableInClassList("rel-enemy", relation == SideRelation.Enemy || relation == SideRelation.TeamB);
             EnableInClassList("disc-self", self);
             EnableInClassList("disc-dead", !alive);
             // A defeated holder never gets the offline class, even when also disconnected.

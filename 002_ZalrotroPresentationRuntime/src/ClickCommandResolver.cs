@@ -19,7 +19,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             return state.TryGetEntity(actingEntity, out EntitySnapshot acting)
                    && state.TryGetEntity(id, out EntitySnapshot other)
-                   && other.Kind == EntityKind.Character
+                   && other.Kind == EntityKind.Player
                    && other.Team == acting.Team;
         }
 
@@ -91,8 +91,8 @@ namespace Zalrotro.Presentation.Runtime
             if (snapshot.Id.Equals(acting.Id)) return allowSelf && !acting.IsDead;
             if (!UnitPicker.IsPickable(acting, snapshot)) return false;
             // Barriers are eligible whatever their team or state.
-            if (snapshot.Kind == EntityKind.Barrier) return true;
-            return snapshot.Kind == EntityKind.Character && !snapshot.IsDead && (allowSameTeam || snapshot.Team != acting.Team);
+            if (snapshot.Kind == EntityKind.EnemyDummy) return true;
+            return snapshot.Kind == EntityKind.Player && !snapshot.IsDead && (allowSameTeam || snapshot.Team != acting.Team);
         }
 
         /// <summary>The first barrier or living enemy character standing on <paramref name="clickedCell"/>,
@@ -115,7 +115,7 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>True for the target rules that include a self-target option, so a click on the
         /// caster's own tile casts on the caster.</summary>
         public static bool SelfClickResolvesToSelfCast(SkillTargetRule rule)
-            => rule == SkillTargetRule.SelfOrAlly || rule == SkillTargetRule.Any || rule == SkillTargetRule.SelfOrEnemy;
+            => rule == SkillTargetRule.AllyOrSelf || rule == SkillTargetRule.AnyUnit;
 
         /// <summary>The command for casting an armed skill from a unit frame: on the ally itself, or on
         /// its Cell for a ground-targeted skill. Null if the ally is missing or dead.</summary>
@@ -140,8 +140,8 @@ namespace Zalrotro.Presentation.Runtime
             foreach (EntitySnapshot snapshot in state.Entities)
             {
                 if (snapshot.CurrentCell != clickedCell) continue;
-                if (snapshot.Kind == EntityKind.Barrier) return snapshot.Id;
-                if (snapshot.Kind == EntityKind.Character && !snapshot.Id.Equals(actingEntity) && !snapshot.IsDead && (allowSameTeam || snapshot.Team != acting.Team)) return snapshot.Id;
+                if (snapshot.Kind == EntityKind.EnemyDummy) return snapshot.Id;
+                if (snapshot.Kind == EntityKind.Player && !snapshot.Id.Equals(actingEntity) && !snapshot.IsDead && (allowSameTeam || snapshot.Team != acting.Team)) return snapshot.Id;
             }
             return null;
         }

@@ -21,7 +21,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             yield return WaitSkillBar();
             yield return WaitUntil(() => hud.CurrentView.Known, 90f, "first phase event");
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.InProgress, 90f, "round 1");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 90f, "round 1");
             yield return new WaitForSecondsRealtime(2f);
 
             // Arm a skill by tap alone and capture the cast chip.
@@ -90,10 +90,10 @@ namespace Zalrotro.Presentation.Runtime
                       $"mode={simulationRunner.Network?.Score?.Mode}");
             // Waits for the score to report mode "ffa" before going on, because the kill flow and
             // the pvp HUD both expect free-for-all scoring.
-            yield return WaitUntil(() => simulationRunner.Network?.Score is { Mode: "ffa" },
+            yield return WaitUntil(() => simulationRunner.Network?.Score is { Mode: MatchMode.FreeForAll },
                 120f, "an FFA MatchScore");
             yield return WaitUntil(() => simulationRunner.Roster.Count >= 5, 30f, "the roster");
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.InProgress,
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round,
                 120f, "the round");
             yield return new WaitForSecondsRealtime(1.5f);
 
@@ -111,7 +111,7 @@ namespace Zalrotro.Presentation.Runtime
                 return default;
             }
 
-            int KillCount() => pvp.KillCount;
+            int KillCount() => OwnKills();
 
             // 1) a first kill.
             yield return KillPlayer(EntityOfPlayer(2), mySelf, KillCount);
@@ -128,11 +128,11 @@ namespace Zalrotro.Presentation.Runtime
 
             // 3) the respawn: I drop to zero health, then the overlay and its protected chip.
             simulationRunner.SubmitCommand(new SetHealthCommand(mySelf, 0));
-            yield return WaitUntil(() => _respawn.CurrentView.Visible, 15f, "the respawn overlay");
+            yield return WaitUntil(() => pvp.RespawnStateNow.Waiting, 15f, "the respawn overlay");
             yield return new WaitForSecondsRealtime(1.2f);
             FfaLog(pvp, "dead");
             yield return Shot("ffa_respawn_overlay");
-            yield return WaitUntil(() => _respawn.CurrentView.Protected, 20f, "the protected chip");
+            yield return WaitUntil(() => pvp.RespawnStateNow.Protected, 20f, "the protected chip");
             yield return new WaitForSecondsRealtime(0.4f);
             FfaLog(pvp, "protected");
             yield return Shot("ffa_protected_shimmer");
@@ -176,7 +176,7 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new SetHealthCommand(me, 0));
             // The follow target is read only after the viewer reports the dead role, because it is
             // not expected to be set before that.
-            yield return WaitUntil(() => mode.CurrentSelf == ViewerMode.Dead,
+            yield return WaitUntil(() => mode.Mode == HudMode.DeadFollower,
                 20f, "dead follower role");
             yield return WaitUntil(() => net.FollowedEntityId.HasValue,
                 10f, "the watching label");
@@ -241,7 +241,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return WaitReady();
             yield return WaitUntil(() => hud.CurrentView.Known, 120f, "first phase event");
             yield return WaitUntil(() => simulationRunner.Roster.Count >= 5, 60f, "the roster");
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.InProgress, 120f, "round 1");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 120f, "round 1");
 
             _skillInput = FindFirstObjectByType<SkillInputController>();
             var roster = FindFirstObjectByType<RosterHudController>();
@@ -327,7 +327,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return WaitReady();
             yield return WaitUntil(() => hud.CurrentView.Known, 120f, "first phase event");
             yield return WaitUntil(() => simulationRunner.Roster.Count >= 5, 60f, "the roster");
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.InProgress, 120f, "round 1");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 120f, "round 1");
 
             _skillInput = FindFirstObjectByType<SkillInputController>();
             var mine = simulationRunner.LocalEntityId;

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Linq;
 using UnityEngine;
-using Zalrotro.Server.Match;
 using Zalrotro.Server.Net.Protocol;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Commands;
@@ -29,7 +28,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return WaitReady();
             yield return WaitUntil(() => hud.CurrentView.Known, 120f, "first phase event");
             yield return WaitUntil(() => simulationRunner.Roster.Count >= 5, 60f, "the roster");
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Active, 120f, "round 1");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 120f, "round 1");
             // Let an Active snapshot land so the bar reads the round as Active.
             yield return new WaitForSecondsRealtime(2f);
             yield return Shot("party_4live");
@@ -56,7 +55,7 @@ namespace Zalrotro.Presentation.Runtime
                 // Hold the prep panel open past the two-second stay-quiet window before saying
                 // anything into the lobby chat.
                 while (Time.realtimeSinceStartup - openedAt < 2.5f) yield return null;
-                simulationRunner.Network.SubmitChat(ChatChannel.Lobby,
+                simulationRunner.Network.SubmitChat(ChatChannel.Team,
                     "Staff and Shield for me, hold the line");
                 while (Time.realtimeSinceStartup - openedAt < 6f) yield return null;
 
@@ -67,7 +66,7 @@ namespace Zalrotro.Presentation.Runtime
 
             while (Time.realtimeSinceStartup - openedAt < 11f) yield return null;
             simulationRunner.SubmitReadyToggle();
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Active, 90f, "the round");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 90f, "the round");
             yield return new WaitForSecondsRealtime(3f);
             Application.Quit();
         }
@@ -79,9 +78,8 @@ namespace Zalrotro.Presentation.Runtime
             yield return new WaitForSecondsRealtime(2f);
 
             simulationRunner.SubmitReadyToggle();
-            // Round 1 must reach Finished before anyone is killed, so the deaths land in the
-            // end-of-round state rather than during play.
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Finished, 60f, "round 1");
+            // Round 1 must be under way before anyone is killed.
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 60f, "round 1");
             yield return new WaitForSecondsRealtime(2f);
             foreach (var entry in simulationRunner.Roster)
             {
@@ -92,14 +90,13 @@ namespace Zalrotro.Presentation.Runtime
             // seen as a dead follower.
             simulationRunner.SubmitCommand(new SetHealthCommand(simulationRunner.LocalEntityId, 0));
 
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Pregame &&
-                                         hud.CurrentView.NextPhase == MatchPhase.Pregame,
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Prep,
                 30f, "prep 2");
             // A missing ready count becomes "panel-missing", which fails the "0/" prefix test, so
             // the wait keeps going until the count is actually known.
             yield return WaitUntil(
-                () => simulationRunner.HudMode == HudMode.Dead && prep.IsPanelShown &&
-                      (prep.View.ReadyCountKnown ? prep.View.ReadyCountText : "panel-missing")
+                () => simulationRunner.HudMode == HudMode.DeadFollower && prep.IsPanelShown &&
+                      (string.IsNullOrEmpty(prep.View.ReadyCountText) ? "panel-missing" : prep.View.ReadyCountText)
                       .StartsWith("0/"),
                 20f, "the prep panel as a dead follower");
             yield return new WaitForSecondsRealtime(1.5f);
@@ -111,10 +108,9 @@ namespace Zalrotro.Presentation.Runtime
             InjectFourMates(prep);
 
             yield return Shot("round2_banner_four_mates_injected");
-            // Picks the first held item of the assigned class that is not the basic attack; First
-            // throws if the class has none.
+            // Picks the first held item of the assigned class; First throws if the class has none.
             prep.ChooseHeldItem(simulationRunner.Classes[simulationRunner.Network.AssignedClassId]
-                .HeldItems.First(item => !item.IsBasicAttack).Id);
+                .HeldItems.First().Id);
             yield return new WaitForSecondsRealtime(1f);
 
             simulationRunner.SubmitReadyToggle();
@@ -122,7 +118,7 @@ namespace Zalrotro.Presentation.Runtime
             // Requiring more than 42 seconds remaining shows the wait ended at a fresh round
             // start, not late in an old round.
             yield return WaitUntil(
-                () => hud.CurrentView.Phase == MatchPhase.Active && hud.CurrentView.RemainingSeconds > 42f,
+                () => hud.CurrentView.Phase == MatchPhase.Round && hud.CurrentView.RemainingSeconds > 42f,
                 20f, "round 2 after the dead player's Ready");
             Debug.Log($"ClosedTestUiCaptureController: prep[r2-ready] roundStartedAfter=" +
                       $"{Time.realtimeSinceStartup - readySeen:0.00}s remaining=" +
@@ -137,7 +133,7 @@ namespace Zalrotro.Presentation.Runtime
             var localId = simulationRunner.LocalEntityId;
             yield return WaitUntil(() => simulationRunner.Roster.Count >= 5, 90f, "first phase event");
             simulationRunner.SubmitCommand(new SubmitLoadoutCommand(localId, 12, 8));
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Active, 90f, "round 1");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 90f, "round 1");
             yield return new WaitForSecondsRealtime(2f);
             yield return Shot("idle");
             // With no command-line arguments the sequence casts "unweave" at the ground; only that
@@ -155,7 +151,7 @@ namespace Zalrotro.Presentation.Runtime
             // seconds instead of polling the fraction.
             if (warlockKit)
                 yield return WaitUntil(
-                    () => simulationRunner.CastDelayFraction(localId) is > 0.2f,
+                    () => _bar.Model.DelayFraction is > 0.2f,
                     8f, $"skill delay after {castKind}");
             else
                 yield return new WaitForSecondsRealtime(1.2f);
@@ -163,10 +159,10 @@ namespace Zalrotro.Presentation.Runtime
             yield return Shot("after_cast_global_sweep");
             if (warlockKit)
             {
-                // A second cast during the delay is expected to be refused, which raises
-                // BarFlashSerial above zero.
+                // A second cast during the delay is expected to be refused, which flashes its
+                // slot.
                 CastAtOffset("iceField", 5, 0);
-                yield return WaitUntil(() => hud.CurrentView.BarFlashSerial > 0,
+                yield return WaitUntil(() => _bar.Model.State.Any(slot => slot.Flash),
                     2f, "rejected flash");
                 yield return new WaitForSecondsRealtime(0.05f);
                 yield return Shot("rejected_flash");
@@ -174,25 +170,25 @@ namespace Zalrotro.Presentation.Runtime
             // The pattern matches a fraction of exactly 0 or at least 0.05, so the loop ends once
             // the delay is over or close enough to it.
             yield return WaitUntil(
-                () => simulationRunner.CastDelayFraction(localId) is (0f or >= 0.05f),
+                () => _bar.Model.DelayFraction is (0f or >= 0.05f),
                 10f, "delay over");
             if (warlockKit)
             {
                 CastAtOffset("mudsnare", 3, 3);
-                yield return WaitUntil(() => simulationRunner.SkillCooldownSeconds("mudsnare") > 0f,
+                yield return WaitUntil(() => _bar.Model.TryGetIndex("mudsnare", out int mud) && _bar.Model.State[mud].CooldownSeconds > 0d,
                     5f, "mudsnare cooldown");
                 yield return new WaitForSecondsRealtime(0.8f);
                 yield return Shot("cooldown_plus_delay");
             }
             yield return WaitUntil(
-                () => simulationRunner.CastDelayFraction(localId) is (0f or >= 0.05f),
+                () => _bar.Model.DelayFraction is (0f or >= 0.05f),
                 10f, "delay over again");
             // Self-buff and a slow-move debuff on the LOCAL player only: a player's own statuses
             // are never hidden, so these chips show regardless of the fog state.
             if (warlockKit)
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(localId, "overcharge"));
             simulationRunner.SubmitCommand(new SetStatusCommand(localId, "slowMove", 20d));
-            yield return WaitUntil(() => hud.CurrentView.Slots.Any(slot => slot.StatusChips.Count > 0),
+            yield return WaitUntil(() => _bar.Chips.Count > 0,
                 6f, "buff and debuff chips");
             // The skill is armed through the input path, not cast, so the screenshot shows the
             // armed state next to the chips.
@@ -204,7 +200,7 @@ namespace Zalrotro.Presentation.Runtime
             if (_skillInput != null) _skillInput.ClearArmedSkill();
             // The wait allows up to 90 seconds because sudden death only starts on the match's own
             // timer.
-            yield return WaitUntil(() => hud.IsDisabledState(), 90f, "sudden death");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.SuddenDeath, 90f, "sudden death");
             yield return new WaitForSecondsRealtime(3.2f);
             yield return Shot("sd_potions_locked");
             Debug.Log("ClosedTestUiCaptureController: online skill bar capture finished.");

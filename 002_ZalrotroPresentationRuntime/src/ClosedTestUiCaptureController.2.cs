@@ -62,7 +62,7 @@ namespace Zalrotro.Presentation.Runtime
             s.Append($"ClosedTestUiCaptureController: skillbar delay={m.DelaySeconds:0.00}s({m.DelayFraction:0.00}) src={m.DelaySourceSkillId} hp={m.HpPotion.CountText} sp={m.SpPotion.CountText} locked={m.HpPotion.Locked} chips=[");
             foreach (StatusChip c in _bar.Chips)
             {
-                s.Append(c.Label).Append(c.Polarity == SkillBarTone.Buff ? "(buff) " : "(debuff) ");
+                s.Append(c.Label).Append(c.Polarity == Zalrotro.Simulation.DesignData.StatusPolarity.Buff ? "(buff) " : "(debuff) ");
             }
 
             s.Append("] slots:");
@@ -302,7 +302,7 @@ namespace Zalrotro.Presentation.Runtime
 
             // Round 1 must be on before anything is cast.
             yield return WaitUntil(() => hud.CurrentView.Known, 120f, "first phase event");
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.RoundActive, 120f, "round 1");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 120f, "round 1");
             yield return new WaitForSecondsRealtime(1f);
 
             // The two clients go to cells 6 rows apart in the same column, so each is in the
@@ -421,13 +421,13 @@ namespace Zalrotro.Presentation.Runtime
             // The thresholds 2.55, 1.6 and 0.7 are checked against the remaining seconds. They
             // assume the countdown shows 3, 2 and 1 while the remaining time is in those bands, so
             // each shot catches one digit.
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Prepare && hud.CurrentView.RemainingSeconds <= 2.55, 60f, "countdown 3");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Prep && hud.CurrentView.RemainingSeconds <= 2.55, 60f, "countdown 3");
             yield return Shot("countdown_3");
             yield return WaitUntil(() => hud.CurrentView.RemainingSeconds <= 1.6, 5f, "countdown 2");
             yield return Shot("countdown_2");
             yield return WaitUntil(() => hud.CurrentView.RemainingSeconds <= 0.7, 5f, "countdown 1");
             yield return Shot("countdown_1");
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.RoundActive, 10f, "round 1");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 10f, "round 1");
             yield return new WaitForSecondsRealtime(3f);
             yield return Shot("round_topbar");
 
@@ -445,7 +445,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return WaitUntil(() => hud.CurrentView.WinsTeamA == 1, 10f, "round 1 won");
             yield return new WaitForSecondsRealtime(0.7f);
             yield return Shot("round_won");
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.RoundActive && hud.CurrentView.RoundNumber == 2, 60f, "round 2");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round && hud.CurrentView.RoundNumber == 2, 60f, "round 2");
 
             // Round 2 is lost.
             yield return new WaitForSecondsRealtime(1.5f);
@@ -453,7 +453,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return WaitUntil(() => hud.CurrentView.WinsTeamB == 1, 10f, "round 2 lost");
             yield return new WaitForSecondsRealtime(0.7f);
             yield return Shot("round_lost");
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.RoundActive && hud.CurrentView.RoundNumber == 3, 60f, "round 3");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round && hud.CurrentView.RoundNumber == 3, 60f, "round 3");
 
             yield return new WaitForSecondsRealtime(1.5f);
             // The run tag picks the decider. A tag containing "loss" makes the local player lose

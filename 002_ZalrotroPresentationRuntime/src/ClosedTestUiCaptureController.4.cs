@@ -146,7 +146,7 @@ namespace Zalrotro.Presentation.Runtime
                 // Unit skills aimed at allies or the caster are skipped because the poses are shot
                 // against an enemy.
                 if (skill.TargetingType == SkillTargetingType.Unit
-                    && (skill.TargetRule == SkillTargetRule.Ally || skill.TargetRule == SkillTargetRule.Self)) continue;
+                    && (skill.TargetRule == SkillTargetRule.AllyNotSelf || skill.TargetRule == SkillTargetRule.AllyOrSelf)) continue;
                 if (!allowSelf && skill.TargetingType == SkillTargetingType.Self) continue;
                 // The first matching skill with a base cast time of at least 500 ms wins so the
                 // hold pose lasts long enough to shoot; otherwise the first match is kept.
@@ -480,7 +480,7 @@ namespace Zalrotro.Presentation.Runtime
                     && client.Room.Spectators.Count >= 1
                     && client.Room.TeamA.Concat(client.Room.TeamB).All(m => m == null || m.ClassId.Length > 0),
                     90f, "guest and spectator seated with classes");
-                client.OwnerSettings(RoomMap.Default, true, 60);
+                client.OwnerSettings(RoomMap.WardensCross, true, 60);
                 yield return new WaitForSecondsRealtime(1f);
                 Debug.Log($"ClosedTestUiCaptureController: frontend[loop:room] start enabled={fe.RoomView.StartButton.enabledSelf} players='{fe.RoomView.PlayersText}'");
                 yield return FrontendShot("owner_room_ready");

@@ -74,7 +74,7 @@ namespace Zalrotro.Presentation.Runtime
             // 1. SOLO — idle queue with the online and searching counts.
             client.InjectPush(new Server.Net.Protocol.LobbyPush
             {
-                Kind = Server.Net.Protocol.LobbyPushKind.Queue,
+                Kind = Server.Net.Protocol.LobbyPushKind.QueueStatus,
                 Queue = new Server.Net.Protocol.QueueStatusData
                 {
                     State = Server.Net.Protocol.QueueState.Idle, Online = 128, Searching = 14
@@ -88,7 +88,7 @@ namespace Zalrotro.Presentation.Runtime
             // 2. LEADER — a three-member party led by this player.
             client.InjectPush(new Server.Net.Protocol.LobbyPush
             {
-                Kind = Server.Net.Protocol.LobbyPushKind.Party,
+                Kind = Server.Net.Protocol.LobbyPushKind.PartyState,
                 Party = PartyOf(me, me, "Lune", "Warlock", "Faye", "Cantor", "Gale", "Templar")
             });
             yield return new WaitForSecondsRealtime(0.8f);
@@ -99,7 +99,7 @@ namespace Zalrotro.Presentation.Runtime
             // 3. MEMBER — cannot start the search, the panel says to wait for the leader.
             client.InjectPush(new Server.Net.Protocol.LobbyPush
             {
-                Kind = Server.Net.Protocol.LobbyPushKind.Party,
+                Kind = Server.Net.Protocol.LobbyPushKind.PartyState,
                 Party = PartyOf(me, me + 1, "Lune", "Warlock", "Faye", "Cantor", "Gale", "Templar")
             });
             yield return new WaitForSecondsRealtime(0.8f);
@@ -110,7 +110,7 @@ namespace Zalrotro.Presentation.Runtime
             // are captured from the leader's side, not the member's.
             client.InjectPush(new Server.Net.Protocol.LobbyPush
             {
-                Kind = Server.Net.Protocol.LobbyPushKind.Party,
+                Kind = Server.Net.Protocol.LobbyPushKind.PartyState,
                 Party = PartyOf(me, me, "Lune", "Warlock", "Faye", "Cantor", "Gale", "Templar")
             });
 
@@ -118,7 +118,7 @@ namespace Zalrotro.Presentation.Runtime
             //    other tab.
             client.InjectPush(new Server.Net.Protocol.LobbyPush
             {
-                Kind = Server.Net.Protocol.LobbyPushKind.Queue,
+                Kind = Server.Net.Protocol.LobbyPushKind.QueueStatus,
                 Queue = new Server.Net.Protocol.QueueStatusData
                 {
                     State = Server.Net.Protocol.QueueState.Searching, HumansFound = 7,
@@ -139,7 +139,7 @@ namespace Zalrotro.Presentation.Runtime
                 $" '{fe.Lobby.SearchChipText}' partyBox={fe.Lobby.PartyBoxShown} '{fe.Lobby.PartyBoxTitleText}'");
             client.InjectPush(new Server.Net.Protocol.LobbyPush
             {
-                Kind = Server.Net.Protocol.LobbyPushKind.Queue,
+                Kind = Server.Net.Protocol.LobbyPushKind.QueueStatus,
                 Queue = new Server.Net.Protocol.QueueStatusData { State = Server.Net.Protocol.QueueState.Idle, Online = 128, Searching = 14 }
             });
             yield return new WaitForSecondsRealtime(0.6f);
@@ -149,7 +149,7 @@ namespace Zalrotro.Presentation.Runtime
             // 5. MATCH FOUND — the popup with the 10-second clock, the accepted dots and the line.
             client.InjectPush(new Server.Net.Protocol.LobbyPush
             {
-                Kind = Server.Net.Protocol.LobbyPushKind.Queue,
+                Kind = Server.Net.Protocol.LobbyPushKind.QueueStatus,
                 Queue = new Server.Net.Protocol.QueueStatusData
                 {
                     State = Server.Net.Protocol.QueueState.Searching, HumansFound = 9,
@@ -174,15 +174,15 @@ namespace Zalrotro.Presentation.Runtime
             // Everyone in: the matched room arrives and the pick screen opens.
             client.InjectPush(new Server.Net.Protocol.LobbyPush
             {
-                Kind = Server.Net.Protocol.LobbyPushKind.Room,
+                Kind = Server.Net.Protocol.LobbyPushKind.RoomState,
                 State = new Server.Net.Protocol.RoomStateData
                 {
                     Code = "ZZZZZZ", Name = "Find match", OwnerPlayerId = -1, Matched = true,
                     PickSecondsLeft = 14, BotFill = true, IsPublic = false,
                     TeamA = new Server.Net.Protocol.RoomMember[]
                     {
-                        new Server.Net.Protocol.RoomMember(me, "Lune", "", 0, Server.Net.Protocol.CharacterSex.Undecided, false, "", null),
-                        new Server.Net.Protocol.RoomMember(me + 1, "Mira", "Cantor", 0, Server.Net.Protocol.CharacterSex.Undecided, false, "", null),
+                        new Server.Net.Protocol.RoomMember(me, "Lune", "", 0, Server.Net.Protocol.CharacterSex.Male, false, "", null),
+                        new Server.Net.Protocol.RoomMember(me + 1, "Mira", "Cantor", 0, Server.Net.Protocol.CharacterSex.Male, false, "", null),
                         null, null, null
                     },
                     TeamB = new Server.Net.Protocol.RoomMember[5]
@@ -244,7 +244,7 @@ namespace Zalrotro.Presentation.Runtime
             title.SetUpdateModel(Updater.UpdatePanelModel.None());
 
             // The mismatch card — Rejected(ClientOutOfDate) through the title state.
-            fe.TitleState.OnRejected(Server.Net.Protocol.HelloRejectReason.ClientOutOfDate, "https://updates.example/download");
+            fe.TitleState.OnRejected(Server.Net.Protocol.HelloRejectReason.VersionMismatch, "https://updates.example/download");
             // Bind is called again with true after OnRejected, so the title shows the rejected
             // state; the earlier Bind used false.
             title.Bind(fe.TitleState, true);
@@ -354,7 +354,7 @@ namespace Zalrotro.Presentation.Runtime
             // the skip takes.
             var allReadyAt = Time.realtimeSinceStartup;
             simulationRunner.SubmitReadyToggle();
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.InProgress, 20f,
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 20f,
                 "the round to start after all Ready");
             var startedAfter = Time.realtimeSinceStartup - allReadyAt;
             Debug.Log($"ClosedTestUiCaptureController: prep[ready-skip] timerBefore={timerBefore:0.0}s" +
@@ -389,7 +389,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return new WaitForSecondsRealtime(3f);
             // This seat readies only once; the run ends when the round starts.
             simulationRunner.SubmitReadyToggle();
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.InProgress, 60f, "the round");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 60f, "the round");
             yield return new WaitForSecondsRealtime(1f);
             Application.Quit();
         }
@@ -401,13 +401,13 @@ namespace Zalrotro.Presentation.Runtime
             yield return WaitPrepPanel(prep);
             yield return new WaitForSecondsRealtime(3f);
             simulationRunner.SubmitReadyToggle();
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.InProgress, 60f, "round 1");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 60f, "round 1");
             // The bot waits for the next Prep after round 1 and readies up again three seconds
             // after it opens.
             yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Prep, 60f, "prep 2");
             yield return new WaitForSecondsRealtime(3f);
             simulationRunner.SubmitReadyToggle();
-            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.InProgress, 60f, "round 2");
+            yield return WaitUntil(() => hud.CurrentView.Phase == MatchPhase.Round, 60f, "round 2");
             yield return new WaitForSecondsRealtime(2f);
             Application.Quit();
         }

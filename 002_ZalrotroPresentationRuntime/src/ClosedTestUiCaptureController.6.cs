@@ -38,8 +38,8 @@ namespace Zalrotro.Presentation.Runtime
                 // is 0.
                 yield return new WaitForSecondsRealtime(0.8f);
                 yield return FrontendShot("owner_ffa_solo");
-                c.OwnerSetMode(RoomMode.FiveVsFive);
-                yield return WaitUntil(() => c.Room != null && c.Room.Mode == RoomMode.FiveVsFive, 10f, "mode 5v5");
+                c.OwnerSetMode(RoomMode.Standard);
+                yield return WaitUntil(() => c.Room != null && c.Room.Mode == RoomMode.Standard, 10f, "mode 5v5");
                 // The code is written out for a separate guest run, which reads it through
                 // -uiRoomCode. It must be written after the mode change so guests join the 5v5
                 // room.

@@ -284,7 +284,7 @@ namespace Zalrotro.Presentation.Runtime
             // An Open order as the only pending checkout gives the waiting step.
             flow.Preview(ShopFixture.ParsedShop(), ShopFixture.ParsedInventory(),
                          ShopTab.Shop, null, null, "", canRetry: false,
-                         pendingCheckout: new[] { CaptureOrder(OrderState.Open, false) });
+                         pendingCheckout: new[] { MakeTestOrder(OrderState.Open, false) });
             view.Bind(flow, ShopEntry.Gems);
             yield return new WaitForSecondsRealtime(0.3f);
             yield return FrontendShot("checkout_step2_waiting");
@@ -302,13 +302,13 @@ namespace Zalrotro.Presentation.Runtime
             view.Toast.Hide();
             flow.Preview(ShopFixture.ParsedShop(), ShopFixture.ParsedInventory(),
                          ShopTab.Shop, null, null, "", canRetry: false,
-                         pendingCheckout: new[] { CaptureOrder(OrderState.Expired, false) });
+                         pendingCheckout: new[] { MakeTestOrder(OrderState.Expired, false) });
             view.Bind(flow, ShopEntry.Gems);
             yield return new WaitForSecondsRealtime(0.3f);
             yield return FrontendShot("checkout_expired");
             flow.Preview(ShopFixture.ParsedShop(), ShopFixture.ParsedInventory(),
                          ShopTab.Shop, null, null, "", canRetry: false,
-                         pendingCheckout: new[] { CaptureOrder(OrderState.Quarantined, false) });
+                         pendingCheckout: new[] { MakeTestOrder(OrderState.Quarantined, false) });
             view.Bind(flow, ShopEntry.Gems);
             yield return new WaitForSecondsRealtime(0.3f);
             yield return FrontendShot("checkout_under_review");
@@ -418,7 +418,7 @@ namespace Zalrotro.Presentation.Runtime
                     () => hud.CurrentView.Known
                           && simulationRunner.Roster.Count >= 2, 120f, "the roster");
                 yield return WaitUntil(
-                    () => hud.CurrentView.Phase == Simulation.Match.MatchPhase.RoundActive,
+                    () => hud.CurrentView.Phase == Simulation.Match.MatchPhase.Round,
                     120f, "round 1");
                 // The target is the point mirrored through the arena centre. For example, in a
                 // 20-cell-wide arena, X 3 becomes 20 - 1 - 3 = 16.
@@ -576,12 +576,12 @@ namespace Zalrotro.Presentation.Runtime
             yield return WaitUntil(() => simulationRunner.Roster.Count >= 4,
                                    30f, "the roster");
             yield return WaitUntil(
-                () => hud.CurrentView.Phase == Simulation.Match.MatchPhase.RoundActive,
+                () => hud.CurrentView.Phase == Simulation.Match.MatchPhase.Round,
                 120f, "the round");
             yield return new WaitForSecondsRealtime(1.5f);
 
             // One kill before the live board gives the score chip something other than zero.
-            yield return KillPlayer(Player(4), me, ScoreProbe);
+            yield return KillPlayer(EntityIdOfPlayer(4), me, OwnKills);
 
             pvp.ForceScoreboard = true;
             yield return new WaitForSecondsRealtime(0.6f);
@@ -595,7 +595,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     break;
                 }
-                yield return KillPlayer(Player(slot), me, ScoreProbe);
+                yield return KillPlayer(EntityIdOfPlayer(slot), me, OwnKills);
             }
             // This waits for the end even if both kills went through, because the end can arrive a
             // little after the last kill.

@@ -242,7 +242,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return Shot("spectator_free_camera");
             // Jump to the first player of a team, sorted by player id so the target is the
             // same on every pass.
-            var jumpTarget = simulationRunner.Roster.OrderBy(e => e.PlayerId).First(e => e.Team == Team.RedGuard);
+            var jumpTarget = simulationRunner.Roster.OrderBy(e => e.PlayerId).First(e => e.Team == Team.B);
             mode.JumpTo(jumpTarget.EntityId);
             yield return new WaitForSecondsRealtime(0.8f);
             Debug.Log($"ClosedTestUiCaptureController: spectator jumped to player {jumpTarget.PlayerId} focus={rig.FreeFocusCells}");

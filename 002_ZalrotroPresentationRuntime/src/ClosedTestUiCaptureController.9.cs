@@ -1,8 +1,6 @@
 using Zalrotro.Presentation.Runtime.Vfx;
 using Zalrotro.Simulation;
-using Zalrotro.Simulation.Abilities;
 using Zalrotro.Simulation.Commands;
-using Zalrotro.Simulation.Entities;
 using Zalrotro.Simulation.Grid;
 using UnityEngine;
 using UnityEngine.UI;
@@ -174,13 +172,13 @@ namespace Zalrotro.Presentation.Runtime
             EntitySnapshot dummy = default;
             bool hasDummy = false;
             foreach (var e in simulationRunner.AllEntities)
-                if (e.Kind == EntityKind.Enemy) { dummy = e; hasDummy = true; break; }
+                if (e.Kind == EntityKind.EnemyDummy) { dummy = e; hasDummy = true; break; }
             simulationRunner.SubmitCommand(new SetClassCommand(self, "Arcanist"));
             yield return new WaitForSecondsRealtime(1.0f);
             UnityEngine.Debug.Log($"ClosedTestUiCaptureController: shout dummy={hasDummy} at {(hasDummy ? dummy.CurrentCell.ToString() : "-")} me={OwnCell()}");
             // instant-cast skill on the dummy
             simulationRunner.SubmitCommand(new CastSkillCommand(self, "manaBurn", dummy.Id));
-            yield return WaitUntil(() => PlayerStatusOf(simulationRunner.Entity(self), Skill.StatusManaBurn) > 0, 30f, "mana burn went off");
+            yield return WaitUntil(() => PlayerStatusOf(self, "manaBurn") > 0, 30f, "mana burn went off");
             yield return new WaitForSecondsRealtime(0.25f);
             yield return Shot("shout_instant_manaburn");
             yield return new WaitForSecondsRealtime(1.5f);
@@ -189,7 +187,7 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(self, "nullGround", new Cell(wide, OwnCell().Y)));
             // The wait keys on a status of the local entity read through ItemStats.RuntimeId; the
             // shot is taken as soon as it is positive, while the cast is still running.
-            yield return WaitUntil(() => PlayerStatusOf(simulationRunner.Entity(self), ItemStats.RuntimeId) > 0, 8f, "cast half way");
+            yield return WaitUntil(() => PlayerStatusOf(self, "nullGround") > 0, 8f, "cast half way");
             yield return Shot("shout_casttime_nullground_no_shout");
             // The cast must be over before the class change below.
             yield return new WaitForSecondsRealtime(6f); // let the cast finish

@@ -4,19 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Zalrotro.Shared;
-using Zalrotro.Assets.AssetsLoader;
-using Zalrotro.Gameplay.Spawning;
-using Zalrotro.Presentation.Spectator;
 using Zalrotro.Server.Net;
 using Zalrotro.Server.Net.Match;
 using Zalrotro.Server.Net.Protocol;
-using Zalrotro.Simulation.AI;
-using Zalrotro.Simulation.Catalog;
 using Zalrotro.Simulation.Combat;
-using Zalrotro.Simulation.Effects.Visual.Skills;
 using Zalrotro.Simulation.Match;
-using Zalrotro.Simulation.Spatial;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
@@ -89,14 +81,14 @@ namespace Zalrotro.Presentation.Runtime
             // later than the first check, so the times keep rising.
             nick.TryStartCheck(1.0, out _);
             nick.Result("Lune", NicknameState.Available);
-            view.ShowNickname(nick, reject: true, busy: false, AccountFailure.None, deduct: false);
+            view.ShowNickname(nick, signup: true, submitting: false, AccountFailure.None, card: false);
             yield return new WaitForSecondsRealtime(0.3f);
             yield return FrontendShot("nickname_available");
             // The same row when the nick review bounced a name.
             nick.Edit("Admin", 2.0);
             nick.TryStartCheck(3.0, out _);
             nick.Result("Admin", NicknameState.Banned);
-            view.ShowNickname(nick, reject: false, busy: false, AccountFailure.None, deduct: false);
+            view.ShowNickname(nick, signup: false, submitting: false, AccountFailure.None, card: false);
             yield return new WaitForSecondsRealtime(0.3f);
             yield return FrontendShot("rename_banned");
 
@@ -169,7 +161,7 @@ namespace Zalrotro.Presentation.Runtime
             rename.Edit("Brynhild", 0);
             rename.TryStartCheck(1.0, out _);
             rename.Result("Brynhild", NicknameState.Available);
-            view.ShowNickname(rename, reject: false, busy: false, AccountFailure.None, deduct: true);
+            view.ShowNickname(rename, signup: false, submitting: false, AccountFailure.None, card: true);
             yield return new WaitForSecondsRealtime(0.3f);
             yield return FrontendShot("shop_rename");
 
@@ -216,8 +208,8 @@ namespace Zalrotro.Presentation.Runtime
             }
             Debug.Log($"ClosedTestUiCaptureController: frontend[map] 5v5 options='{string.Join("|", fe.Room.State.MapOptions.Select(o => o.Value))}'");
             // FFA shows Ruined Town, which 5v5 does not offer.
-            c.OwnerSetMode(RoomMode.Ffa);
-            yield return WaitUntil(() => c.Room != null && c.Room.Mode == RoomMode.Ffa, 10f, "ffa mode");
+            c.OwnerSetMode(RoomMode.FreeForAll);
+            yield return WaitUntil(() => c.Room != null && c.Room.Mode == RoomMode.FreeForAll, 10f, "ffa mode");
             c.OwnerSettings(RoomMap.RuinedTown, true, 30);
             // No null check on c.Room here, because the wait just before it already proved the
             // room exists.

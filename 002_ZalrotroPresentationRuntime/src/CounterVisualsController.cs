@@ -124,7 +124,7 @@ namespace Zalrotro.Presentation.Runtime
                         // change in the batch.
                         SetCount(change.TargetId, change.CounterId, change.Count, change.Reason,
                             bootstrap: false,
-                            shatterHoldSeconds: change.Reason == SpiritChangeReason.Consumed
+                            shatterHoldSeconds: change.Reason == SpiritChangeReason.Shattered
                                 && shatterBeatThreeTargets != null
                                 && shatterBeatThreeTargets.Contains(change.TargetId)
                                 ? 0.25f
@@ -259,9 +259,9 @@ namespace Zalrotro.Presentation.Runtime
                 }
 
                 Vector3? centre = null;
-                // Team defaults to Player when there is no snapshot, as with a render position but
+                // Team defaults to A (the player's) when there is no snapshot, as with a render position but
                 // no snapshot.
-                var unitTeam = Team.Player;
+                var unitTeam = Team.A;
                 if (source != null)
                 {
                     // Render position first, so the orbit follows a walking unit; the snapshot
@@ -452,17 +452,17 @@ namespace Zalrotro.Presentation.Runtime
             {
                 Root = root,
                 Orb = WarlockVfxLayer.Create("orb", root.transform, sort, "orb.png", WarlockVfxLayer.Blend.AlphaOnTop,
-                    billboard: false, twoSided: false, sortingOrderOffset: baseOrder),
+                    flat: false, bottomAnchored: false, sortingOrder: baseOrder),
                 Gold = WarlockVfxLayer.Create("orb_gold", root.transform, sort, "orb_gold.png", WarlockVfxLayer.Blend.AlphaOnTop,
-                    billboard: false, twoSided: false, sortingOrderOffset: baseOrder),
+                    flat: false, bottomAnchored: false, sortingOrder: baseOrder),
                 Glow = WarlockVfxLayer.Create("orb_glow", root.transform, sort, "orb_glow.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                    billboard: false, twoSided: false, sortingOrderOffset: baseOrder - 1),
+                    flat: false, bottomAnchored: false, sortingOrder: baseOrder - 1),
                 Trail = WarlockVfxLayer.Create("orb_trail", root.transform, sort, "orb_trail.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                    billboard: false, twoSided: false, sortingOrderOffset: baseOrder - 2),
+                    flat: false, bottomAnchored: false, sortingOrder: baseOrder - 2),
                 Pop = WarlockVfxLayer.Create("orb_pop", root.transform, sort, "orb_pop.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                    billboard: false, twoSided: false, sortingOrderOffset: baseOrder),
+                    flat: false, bottomAnchored: false, sortingOrder: baseOrder),
                 Streak = WarlockVfxLayer.Create("light_streak", root.transform, sort, "light_streak.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                    billboard: false, twoSided: false, sortingOrderOffset: baseOrder - 1)
+                    flat: false, bottomAnchored: false, sortingOrder: baseOrder - 1)
             };
             // One rim per base orb layer, hidden until the first sync.
             var base_ = VfxStatusArt.GetOverlayMaterial(VfxStatusArt.ArtBlendKind.Alpha);
@@ -514,7 +514,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // Marking the unit as seen makes the seeding happen once per unit until a reset.
                 _eventSeen.Add(seed.Id);
-                SetCount(seed.Id, SpiritsCounterId, seed.Count, SpiritChangeReason.Gained, bootstrap: true);
+                SetCount(seed.Id, SpiritsCounterId, seed.Count, SpiritChangeReason.None, bootstrap: true);
             }
         }
 

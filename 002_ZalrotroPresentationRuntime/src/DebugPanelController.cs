@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 using Zalrotro.Simulation;
-using Zalrotro.Simulation.Data;
 using Zalrotro.Simulation.Events;
 using UnityEngine;
 using UnityEngine.UI;

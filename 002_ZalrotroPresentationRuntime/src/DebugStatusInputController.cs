@@ -1,6 +1,5 @@
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Commands;
-using Zalrotro.Simulation.Data;
 using UnityEngine;
 namespace Zalrotro.Presentation.Runtime
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zalrotro.Presentation.Runtime.Localization;
 using Zalrotro.Presentation.Runtime.Vfx;
 using Zalrotro.Simulation.DesignData;
 using UnityEngine;
@@ -367,7 +366,7 @@ namespace Zalrotro.Presentation.Runtime
         void CancelCapture()
         {
             // userCancel is false because this cancel comes from navigation, not from the player.
-            if (KeysModel != null && KeysModel.CapturingAction != null) KeysModel.CancelCapture(userCancel: false);
+            if (KeysModel != null && KeysModel.CapturingAction != null) KeysModel.CancelCapture(reservedEsc: false);
             LocalProfile.SetInputCapture(false);
         }
 
@@ -492,7 +491,7 @@ namespace Zalrotro.Presentation.Runtime
                     // The settings-only path handles capture the same way: Escape cancels the
                     // capture first and leaves the dialog open.
                     if (KeysModel != null && KeysModel.CapturingAction != null)
-                    { KeysModel.CancelCapture(userCancel: true); LocalProfile.SetInputCapture(false); _dirty = true; return; }
+                    { KeysModel.CancelCapture(reservedEsc: true); LocalProfile.SetInputCapture(false); _dirty = true; return; }
                     // In the front end, Keybindings is reached from Settings, so Escape steps back
                     // there silently instead of closing.
                     if (Model.Screen == EscScreen.Keybindings) { Show(EscScreen.Settings, silent: true); return; }
@@ -520,7 +519,7 @@ namespace Zalrotro.Presentation.Runtime
                     // Rebinding capture is not a blocking dialog to Esc: one cancel
                     // here, the shell stays open on its keybindings view.
                     if (KeysModel != null && KeysModel.CapturingAction != null)
-                    { KeysModel.CancelCapture(userCancel: true); LocalProfile.SetInputCapture(false); _dirty = true; break; }
+                    { KeysModel.CancelCapture(reservedEsc: true); LocalProfile.SetInputCapture(false); _dirty = true; break; }
                     CloseMenu();
                     break;
                 // CancelSkillArm already ran in Resolve, ChatController already closed its own

@@ -1,6 +1,5 @@
 using Zalrotro.Server.Net.Protocol;
 using Zalrotro.Simulation.Match;
-using Zalrotro.Simulation.Units;
 using UnityEngine;
 using UnityEngine.UIElements;
 

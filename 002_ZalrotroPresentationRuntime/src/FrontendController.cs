@@ -412,7 +412,7 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             // Outside a room, or while the room waits, the shop is fully usable.
-            RoomState roomState = Room?.State;
+            RoomScreenState roomState = Room?.State;
             // No room state counts as ready, as does a room still waiting.
             bool ready = roomState == null || roomState.Waiting;
             // The shop is usable only with no pending match, and in the room only while it waits.
@@ -707,7 +707,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             foreach (ValueTuple<ServerNoticeKind, string> notice in c.ServerNotices)
             {
-                if (notice.Item1 == ServerNoticeKind.ServerUpdating)
+                if (notice.Item1 == ServerNoticeKind.Updating)
                 {
                     return true;
                 }
@@ -753,7 +753,7 @@ namespace Zalrotro.Presentation.Runtime
             // The typed name is stored first so the check and the resolved name use it.
             if (!LobbyState.CanCreate)
             {
-                LobbyState.SetMessage(LobbyMessages.Error(LobbyError.InvalidRoomName), true);
+                LobbyState.SetMessage(LobbyMessages.Error(LobbyError.InvalidName), true);
                 BindLobby();
                 return;
             }
@@ -1024,18 +1024,18 @@ namespace Zalrotro.Presentation.Runtime
                     }
                     if (_client.WasRejected)
                     {
-                        HelloRejectReason reason = _client.RejectReason ?? HelloRejectReason.InvalidHello;
-                        // Only InvalidGameToken earns a second attempt, and only with accounts on
+                        HelloRejectReason reason = _client.RejectReason ?? HelloRejectReason.MalformedHandshake;
+                        // Only TokenInvalid earns a second attempt, and only with accounts on
                         // (attempts is 2 then); every other reject, or a second token reject, ends
                         // the routine.
-                        if (reason == HelloRejectReason.InvalidGameToken && attempt + 1 < attempts)
+                        if (reason == HelloRejectReason.TokenInvalid && attempt + 1 < attempts)
                         {
                             // One retry with a fresh game token.
                             retryWithFreshChallenge = true;
                             break;
                         }
-                        if (reason == HelloRejectReason.MaintenanceActive
-                            || reason == HelloRejectReason.QuarantineActive)
+                        if (reason == HelloRejectReason.ServerUpdating
+                            || reason == HelloRejectReason.AuthStateStale)
                         {
                             // Server locked: drop the transport and show the
                             // waiting screen, which reconnects later.
@@ -1046,11 +1046,11 @@ namespace Zalrotro.Presentation.Runtime
                                 Title.Bind(TitleState);
                                 _screens.BeginWaiting(
                                     OnConnectClicked,
-                                    reason == HelloRejectReason.QuarantineActive);
+                                    reason == HelloRejectReason.AuthStateStale);
                                 yield break;
                             }
                         }
-                        if (reason == HelloRejectReason.InvalidSession && _accounts != null)
+                        if (reason == HelloRejectReason.UnknownPlayerOrBadToken && _accounts != null)
                         {
                             // Fire-and-forget local sign-out.
                             _accounts.LogoutAsync(everywhere: false);
@@ -1214,15 +1214,15 @@ namespace Zalrotro.Presentation.Runtime
                 // generic message.
                 foreach (ValueTuple<ServerNoticeKind, string> notice in c.ServerNotices)
                 {
-                    if (notice.Item1 == ServerNoticeKind.Banned)
+                    if (notice.Item1 == ServerNoticeKind.AccountBanned)
                     {
                         message = Loc.T("account.notice.banned");
                     }
-                    else if (notice.Item1 == ServerNoticeKind.Logout)
+                    else if (notice.Item1 == ServerNoticeKind.SessionEnded)
                     {
                         message = Loc.T("account.error.sessionExpired");
                     }
-                    else if (notice.Item1 == ServerNoticeKind.ReplacedSession)
+                    else if (notice.Item1 == ServerNoticeKind.LoggedInElsewhere)
                     {
                         message = Loc.T("account.notice.loggedInElsewhere");
                     }
@@ -1473,7 +1473,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             LobbyClient c = FrontendSession.Client;
             Lobby.SetConnection(c != null && !c.TransportDisconnected, FrontendSession.PingMs,
-                warmingUp: Time.realtimeSinceStartup - _connectedAt > 3f);
+                settled: Time.realtimeSinceStartup - _connectedAt > 3f);
             Lobby.SetUpdated(LobbyModel.UpdatedText(Time.realtimeSinceStartup - _listArrivedAt));
         }
 

@@ -423,7 +423,7 @@ namespace Zalrotro.Presentation.Runtime
                 var onset = FrostlockShotPhases.OnsetAt(pending.Elapsed, false);
                 // The climb is created once, on the first tick past Wait, and only while the
                 // casing onset has not happened yet.
-                if (onset != FrostlockShotPhases.Onset.Wait && !pending.OnsetDone && pending.ClimbRoot == null)
+                if (onset != FrostlockShotPhases.Onset.Waiting && !pending.OnsetDone && pending.ClimbRoot == null)
                 {
                     CreateClimb(pending);
                 }
@@ -574,8 +574,8 @@ namespace Zalrotro.Presentation.Runtime
 
             // Only these two reasons shatter. Every other reason, including the Dispelled that
             // ReconcileFrozenFlags passes in, fades out.
-            var playShatter = reason == StatusExpireReason.BreakRelease
-                || reason == StatusExpireReason.TouchedBreak;
+            var playShatter = reason == StatusExpireReason.Cured
+                || reason == StatusExpireReason.BrokenByHit;
             overlay.Lifecycle.OnStatusExpired(playShatter);
             // TickFade and TickShatter measure their elapsed time from this moment.
             overlay.StateStartTime = Time.time;
@@ -715,8 +715,8 @@ namespace Zalrotro.Presentation.Runtime
                         : Quaternion.Euler(0f, cameraRig.YawDegrees, 0f);
                 }
 
-                // With no snapshot the rim uses Team.Enemy.
-                var team = simulationRunner.TryGetEntitySnapshot(id, out var casingSnapshot) ? casingSnapshot.Team : Team.Enemy;
+                // With no snapshot the rim uses Team.B.
+                var team = simulationRunner.TryGetEntitySnapshot(id, out var casingSnapshot) ? casingSnapshot.Team : Team.B;
                 var viewer = simulationRunner.ViewerContext;
 
                 // A casing built before the target's rig had real bounds to measure (fallback size) keeps

@@ -93,7 +93,7 @@ namespace Zalrotro.Presentation.Runtime {
                 runner.State.TryGetEntity(runner.LocalEntityId, out var selfEnt)) {
                 i.HasHoveredUnit = true;
                 // Wild monsters count as enemies even when their Team matches the local entity.
-                i.HoveredIsEnemy = hEnt.Kind == EntityKind.WildMonster || hEnt.Team != selfEnt.Team;
+                i.HoveredIsEnemy = hEnt.Kind == EntityKind.EnemyDummy || hEnt.Team != selfEnt.Team;
             }
             // The ground pick runs only when nothing is armed or hovered, because those outrank
             // Blocked in the rule.

@@ -299,7 +299,7 @@ namespace Zalrotro.Presentation.Runtime
                 tint, color, bodyTexture, bodyMaterial, edgeMaterial,
                 fillHeightAboveGround, edgeHeightAboveGround, edgeThicknessCells, SurfaceTopOf,
                 buildFill: !hasMudArt && (!hasBody || visual.Body.BuildRoFill),
-                buildEdge: !hasBody || visual.Body.BuildTeamEdge);
+                buildEdges: !hasBody || visual.Body.BuildTeamEdge);
 
             if (hasBody)
             {
@@ -501,7 +501,7 @@ namespace Zalrotro.Presentation.Runtime
                     continue;
                 MudsnarePatchPhases.BubbleFrame frame = MudsnarePatchPhases.BubbleAt(mud.Slots[i], elapsed);
                 bool visible = live
-                    && frame.Phase != MudsnarePatchPhases.BubblePhase.Hidden
+                    && frame.Phase != MudsnarePatchPhases.BubblePhase.Rest
                     && frame.Alpha > 0.005f
                     && !visual.ErasedCells.Contains(mud.SlotCells[i]);
                 bubble.enabled = visible;

@@ -195,7 +195,7 @@ namespace Zalrotro.Presentation.Runtime
             bool isShieldBlock = !isParry && blocked.BlockerId != blocked.TargetId;
             TemplarReactionKind kind = isParry
                 ? TemplarReactionKind.Parry
-                : (isShieldBlock ? TemplarReactionKind.Block : TemplarReactionKind.Guard);
+                : (isShieldBlock ? TemplarReactionKind.CoveredBlock : TemplarReactionKind.ShieldBlock);
             GameObject root = new GameObject(
                 $"Templar{kind}_{blocked.TargetCell.X}_{blocked.TargetCell.Y}");
             root.transform.SetParent(transform, false);

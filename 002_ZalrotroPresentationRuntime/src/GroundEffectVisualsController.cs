@@ -1216,7 +1216,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             var role = viewer != null
                 ? VfxViewerColorResolver.Resolve(ownerTeam, viewer)
-                : VfxViewerColorResolver.Resolve(ownerTeam, false, Team.None);
+                : VfxViewerColorResolver.Resolve(ownerTeam, false, Team.A);
             return VfxTeamColorPalette.ForRole(role);
         }
 

@@ -208,7 +208,7 @@ namespace Zalrotro.Presentation.Runtime
             // The side length in cells covers the centre plus radius cells on each side: radius 0
             // gives 1, and radius 2 gives 5.
             float scale = (2 * radiusCells + 1) * 1f;
-            marker.position = GridWorldMapping.CellCenterToWorld(centerCell: centerCell,
+            marker.position = GridWorldMapping.CellCenterToWorld(cell: centerCell,
                                                                  worldY: worldY);
             // Z stays 1 because, once the quad is rotated flat, its local Z is the thin vertical
             // axis.

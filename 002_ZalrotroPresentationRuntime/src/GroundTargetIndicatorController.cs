@@ -95,7 +95,7 @@ namespace Zalrotro.Presentation.Runtime
             try
             {
                 _skills = DesignDataLoader.LoadSkills(json: json,
-                                                      file: "skills.json");
+                                                      sourceName: "skills.json");
             }
             catch (DesignDataException ex)
             {
@@ -191,7 +191,7 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             _shape = armedSkill.AreaShape;
-            if (_shape == GroundEffectShape.Pool)
+            if (_shape == GroundEffectShape.EvenSquare)
             {
                 if (_marker.gameObject.activeSelf)
                 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Zalrotro.Presentation.Runtime.Vfx;
 using Zalrotro.Simulation;
-using Zalrotro.Simulation.Data;
 using Zalrotro.Simulation.Events;
 using Zalrotro.Simulation.Grid;
 using UnityEngine;

@@ -510,7 +510,7 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>
         /// True when <paramref name="batch"/> holds a spirits counter change on
         /// <paramref name="target"/> with the <see cref="SpiritChangeReason"/>
-        /// <c>RoFormulaLossOrReset</c> reason.
+        /// <c>Shattered</c> reason.
         /// </summary>
         internal static bool AsceticBatchShattersSpirits(IReadOnlyList<ISimEvent> batch, EntityId target)
         {
@@ -523,7 +523,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 if (sim is CounterChangedEvent counterChanged
                     && counterChanged.CounterId == "spirits"
-                    && counterChanged.Reason == SpiritChangeReason.RoFormulaLossOrReset
+                    && counterChanged.Reason == SpiritChangeReason.Shattered
                     && counterChanged.TargetId.Equals(target))
                 {
                     return true;

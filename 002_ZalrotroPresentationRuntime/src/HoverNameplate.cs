@@ -157,7 +157,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             // Dummies are named before the roster is consulted, so they get a label even when the
             // roster is null.
-            if (e.Kind == Zalrotro.Simulation.EntityKind.Dummy)
+            if (e.Kind == Zalrotro.Simulation.EntityKind.EnemyDummy)
             {
                 return DummyName;
             }

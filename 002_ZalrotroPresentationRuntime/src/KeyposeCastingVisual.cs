@@ -32,7 +32,7 @@ namespace Zalrotro.Presentation.Runtime
 
             switch (kind)
             {
-                case KeyposeActionKind.PointingAction:
+                case KeyposeActionKind.Cast:
                 {
                     // A missing id keeps the cast mapping; a known id that is neither casting nor
                     // attack plays no cast pose.

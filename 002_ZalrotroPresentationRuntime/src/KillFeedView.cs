@@ -132,7 +132,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             // Both classes are toggled on every bind so a reused label drops its previous colour.
             // A relation matching neither pair gets no colour class.
-            label.EnableInClassList("rel-ally", relation == SideRelation.Teammate || relation == SideRelation.TeamA);
+            label.EnableInClassList("rel-ally", relation == SideRelation.Ally || relation == SideRelation.TeamA);
             label.EnableInClassList("rel-enemy", relation == SideRelation.Enemy || relation == SideRelation.TeamB);
         }
 

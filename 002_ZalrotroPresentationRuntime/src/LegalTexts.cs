@@ -90,9 +90,9 @@ namespace Zalrotro.Presentation.Runtime
         {
             var depth = 0;
             while (depth < line.Length && line[depth] == '#') depth++;
-            // A single # becomes the title and two or more a heading; the text after the hashes is
+            // A single # becomes a heading and two or more a subheading; the text after the hashes is
             // kept.
-            blocks.Add(new LegalBlock(depth <= 1 ? LegalBlockKind.Title : LegalBlockKind.Heading,
+            blocks.Add(new LegalBlock(depth <= 1 ? LegalBlockKind.Heading : LegalBlockKind.SubHeading,
                 Plain(line.Substring(depth).Trim())));
         }
 

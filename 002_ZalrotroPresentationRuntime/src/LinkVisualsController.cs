@@ -100,7 +100,7 @@ namespace Zalrotro.Presentation.Runtime
 	            }
 	            _links[applied.LinkId] = new CoverLinkVisual(
 	                transform, applied.LinkId, applied.OwnerId, applied.OwnerTeam,
-	                applied.TargetId, ownerIsBoss: false);
+	                applied.TargetId, startLasting: false);
 	        }
 
 	        private void EndLink(int linkId)

@@ -23,15 +23,15 @@ namespace Zalrotro.Presentation.Runtime
                 case LobbyError.NoSuchPlayer: return Loc.T("lobby.error.noSuchPlayer");
                 case LobbyError.InvalidName: return Loc.T("lobby.error.invalidName");
                 case LobbyError.InvalidSettings: return Loc.T("lobby.error.invalidSettings");
-                case LobbyError.NeedClass: return Loc.T("lobby.error.needClass");
-                case LobbyError.NeedBothTeams: return Loc.T("lobby.error.needBothTeams");
+                case LobbyError.NeedClassForEveryone: return Loc.T("lobby.error.needClass");
+                case LobbyError.NeedPlayersOnBothTeams: return Loc.T("lobby.error.needBothTeams");
                 case LobbyError.ChatRejected: return Loc.T("lobby.error.chatRejected");
                 case LobbyError.RateLimited: return Loc.T("lobby.error.rateLimited");
                 case LobbyError.CannotKickSelf: return Loc.T("lobby.error.cannotKickSelf");
                 case LobbyError.IsSpectator: return Loc.T("lobby.error.isSpectator");
                 case LobbyError.NotSpectator: return Loc.T("lobby.error.notSpectator");
                 // Shares the server-updating notice text, not a lobby error key.
-                case LobbyError.ShuttingDown: return Loc.T("notice.serverUpdating");
+                case LobbyError.ServerUpdating: return Loc.T("notice.serverUpdating");
                 case LobbyError.WrongMode: return Loc.T("lobby.error.wrongMode");
                 case LobbyError.InvalidParty: return Loc.T("lobby.error.invalidParty");
                 case LobbyError.PartyFull: return Loc.T("lobby.error.partyFull");
@@ -62,7 +62,7 @@ namespace Zalrotro.Presentation.Runtime
                 case RoomCloseReason.Kicked: return Loc.T("lobby.closed.kicked");
                 case RoomCloseReason.ServerShutdown: return Loc.T("lobby.closed.serverShutdown");
                 // A joint queue exit is news.
-                case RoomCloseReason.Cancelled: return Loc.T("mm.closed.cancelled");
+                case RoomCloseReason.MatchCancelled: return Loc.T("mm.closed.cancelled");
                 // Null means no notice; HostedMatchReturn.NoticeFor passes this null on unchanged.
                 default: return null;
             }

@@ -104,7 +104,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         public bool CanCreate => CreateNameResolved().Length <= MaxRoomNameChars;
 
-        public void SetMessage(string text, bool isError)
+        public void SetMessage(string text, bool isError = false)
         {
             Message = string.IsNullOrEmpty(text) ? null : text;
             // An error flag never comes without a message; an empty text clears both.

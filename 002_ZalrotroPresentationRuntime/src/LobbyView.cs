@@ -289,7 +289,7 @@ namespace Zalrotro.Presentation.Runtime
             row.AddToClassList("lb-row");
             AddCell(row, room.Name, "lb-c-room", "lb-room-name").AddToClassList("font-title");
             AddOwnerCell(row, room);
-            var capacity = RoomRowActions.Capacity(room), spectatorMax = 5;
+            int capacity = RoomRowActions.Capacity(room), spectatorMax = 5;
             var players = new VisualElement { pickingMode = PickingMode.Ignore };
             players.AddToClassList("lb-c-players"); players.AddToClassList("lb-count");
             var playersNum = Lbl(room.Players.ToString(), "lb-count-num"); playersNum.AddToClassList("font-title");

@@ -116,7 +116,7 @@ namespace Zalrotro.Presentation.Runtime
                             // asked to stop, otherwise only the timeout can have fired the linked
                             // source.
                             return new LoopbackResult(cancel.IsCancellationRequested
-                                ? LoopbackOutcome.Cancelled : LoopbackOutcome.Timeout, "");
+                                ? LoopbackOutcome.Cancelled : LoopbackOutcome.TimedOut, "");
                         }
 
                         // Each connection is closed after one answer, whatever its outcome, so the
@@ -132,7 +132,7 @@ namespace Zalrotro.Presentation.Runtime
                 catch (TaskCanceledException)
                 {
                     return new LoopbackResult(cancel.IsCancellationRequested
-                        ? LoopbackOutcome.Cancelled : LoopbackOutcome.Timeout, "");
+                        ? LoopbackOutcome.Cancelled : LoopbackOutcome.TimedOut, "");
                 }
                 catch (Exception e) when (e is ObjectDisposedException || e is SocketException || e is InvalidOperationException)
                 {

@@ -20,8 +20,8 @@ namespace Zalrotro.Presentation.Runtime
             switch (q.State)
             {
                 case QueueState.Searching: return Loc.T("mm.status.searching", ("found", q.HumansFound));
-                case QueueState.Filling: return Loc.T("mm.status.filling");
-                case QueueState.Full: return Loc.T("mm.status.full");
+                case QueueState.FillingWithBots: return Loc.T("mm.status.filling");
+                case QueueState.ServerFull: return Loc.T("mm.status.full");
                 default: return "";
             }
         }

@@ -103,7 +103,7 @@ namespace Zalrotro.Presentation.Runtime
             var first = ArenaSelection.Current;
             // Any arena other than CrownfallIsles pairs with CrownfallIsles, so repeat loads
             // alternate between two arenas.
-            var other = first == ArenaId.CrownfallIsles ? ArenaId.SanctumRuins : ArenaId.CrownfallIsles;
+            var other = first == ArenaId.CrownfallIsles ? ArenaId.WardensCross : ArenaId.CrownfallIsles;
             for (int i = 1; i <= loops; i++)
             {
                 // The suffix is added only when several loops run, so a single run keeps the plain
@@ -184,7 +184,7 @@ namespace Zalrotro.Presentation.Runtime
             // The client's room must be non-null as well as the screen being Room, because the
             // code is read and written right after.
             yield return Until(() => { return fe.CurrentScreen == FrontendScreen.Room && c.Room != null; }, 15f);
-            c.OwnerSetMode(RoomMode.Melee1v1);
+            c.OwnerSetMode(RoomMode.Standard);
             fe.Room.PressClass(Arg("-memDumpClass") ?? "Warlock");
             if (Arg("-memDumpSex") == "Female")
             {
@@ -205,7 +205,7 @@ namespace Zalrotro.Presentation.Runtime
             }, 180f);
             yield return new WaitForSecondsRealtime(3f);
             Dump("room-full");
-            var map = Arg("-memDumpMap") == "crownfall-isles" ? RoomMap.CrownfallIsles : RoomMap.SanctumRuins;
+            var map = Arg("-memDumpMap") == "crownfall-isles" ? RoomMap.CrownfallIsles : RoomMap.WardensCross;
             c.OwnerSettings(map, true, 30);
             yield return new WaitForSecondsRealtime(1f);
             // A map that was not applied is only logged, so the match still starts on whatever map

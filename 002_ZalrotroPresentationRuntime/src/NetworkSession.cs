@@ -72,6 +72,7 @@ namespace Zalrotro.Presentation.Runtime
             _skills = skills ?? new Dictionary<string, SkillDefinition>();
             _realTransport = realTransport;
             _transport = gate;
+            LocalPlayerId = playerId;
             _client = new HeadlessClient(_transport, playerId, "", catalogue);
             // The window is given in milliseconds but the buffer takes seconds. The default of 100
             // ms becomes 0.1 s.
@@ -495,7 +496,7 @@ namespace Zalrotro.Presentation.Runtime
                     snapshot.CenterCell,
                     snapshot.FootprintRadiusCells,
                     durationSeconds,
-                    EventVisibility.AllClients,
+                    EventVisibility.Everyone,
                     snapshot.Shape,
                     snapshot.ErasedCells),
                 ElapsedSeconds: elapsed);

@@ -490,7 +490,7 @@ namespace Zalrotro.Presentation.Runtime
                             {
                                 // For Petrifying, the flag passed is whether it ran out naturally.
                                 fossilize.EndPetrifying(
-                                    expired.Reason == StatusExpireReason.Expired,
+                                    expired.Reason == StatusExpireReason.DurationElapsed,
                                     shatterCentre,
                                     holdSeconds);
                             }
@@ -498,7 +498,7 @@ namespace Zalrotro.Presentation.Runtime
                             {
                                 // For Stone, the flag passed is whether it was cleansed.
                                 fossilize.EndStone(
-                                    expired.Reason == StatusExpireReason.Cleansed,
+                                    expired.Reason == StatusExpireReason.Cured,
                                     shatterCentre,
                                     holdSeconds);
                             }
@@ -841,8 +841,8 @@ namespace Zalrotro.Presentation.Runtime
                         {
                             // Only Cleansed or Replaced endings count as triggered for the brand;
                             // a natural expiry does not.
-                            bool triggered = expired.Reason == StatusExpireReason.Cleansed
-                                || expired.Reason == StatusExpireReason.Replaced;
+                            bool triggered = expired.Reason == StatusExpireReason.Cured
+                                || expired.Reason == StatusExpireReason.Superseded;
                             mark.BeginEnd(triggered);
                         }
                         handled = true;
@@ -1387,7 +1387,7 @@ namespace Zalrotro.Presentation.Runtime
                     // normal pipeline. Reason Expired gives the slow fade, not the pop.
                     _reconcileBatch.Clear();
                     _reconcileBatch.Add(new StatusExpiredEvent(
-                        snapshot.Id, statusId, StatusExpireReason.Expired));
+                        snapshot.Id, statusId, StatusExpireReason.DurationElapsed));
                     // This call replaces _batch with the one-element list. The StatusBreakHold
                     // search therefore sees only this synthetic event, finds no break release, and
                     // the visual ends without a hold.
@@ -1446,12 +1446,12 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // Stone starts only while the ring is idle, so a late scan does not restart a
                     // ring that an Applied event has already begun.
-                    if (v.Ring == ArcanistFossilizeUnitVisual.RingState.Idle)
+                    if (v.Ring == ArcanistFossilizeUnitVisual.RingMode.None)
                     {
                         v.BeginStone();
                     }
                 }
-                else if (v.Crust == ArcanistFossilizeUnitVisual.CrustState.Idle)
+                else if (v.Crust == ArcanistFossilizeUnitVisual.CrustMode.None)
                 {
                     // If several entries share the status id, the last one wins. If none matches,
                     // remaining stays 0 and the crust starts fully elapsed.
@@ -1488,7 +1488,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // A late provoked mark starts a quarter of the way in, and only when no mark
                 // exists or the existing one is idle.
-                TemplarAngerMarkFor(entity.Id).Begin(startProgress: 0.25f);
+                TemplarAngerMarkFor(entity.Id).Begin(sinceOn: 0.25f);
             }
         }
 
@@ -1584,7 +1584,7 @@ namespace Zalrotro.Presentation.Runtime
 
             // Every reason other than Expired (cleansed, replaced, broken) counts as an early end
             // and uses the short pop instead of the fade.
-            bool endedEarly = expired.Reason != StatusExpireReason.Expired;
+            bool endedEarly = expired.Reason != StatusExpireReason.DurationElapsed;
 
             HardCcKind kind;
             if (TryGetHardCcKind(expired.StatusId, out kind))
@@ -2255,7 +2255,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     case HardCcKind.Frozen:
                     {
-                        if (entry.FrozenLifecycle.State == FrozenCasingLifecycle.CasingState.Active)
+                        if (entry.FrozenLifecycle.State == FrozenCasingLifecycle.CasingState.Frozen)
                         {
                             // The remaining seconds are derived as fraction × total, so the block
                             // sees the same countdown that drives the melt stages.
@@ -2930,7 +2930,7 @@ namespace Zalrotro.Presentation.Runtime
                     color.g,
                     color.b,
                     RevealedCardAlpha(phase) * fade),
-                isDead: false);
+                compensateNoBody: false);
         }
 
         private void ClearAll()

@@ -293,7 +293,7 @@ namespace Zalrotro.Presentation.Runtime
             LobbyClient client = FrontendSession.Client;
             fe.PressCreate("perf room", true);
             yield return Until(() => fe.CurrentScreen == FrontendScreen.Room && client.Room != null, 15);
-            client.OwnerSetMode(Zalrotro.Server.Net.Protocol.RoomMode.Hunt);
+            client.OwnerSetMode(Zalrotro.Server.Net.Protocol.RoomMode.Standard);
             fe.Room.PressClass(Arg("-perfDumpClass") ?? "Warlock");
             yield return new WaitForSecondsRealtime(2);
 
@@ -314,7 +314,7 @@ namespace Zalrotro.Presentation.Runtime
 
             var map = Arg("-perfDumpMap") == "crownfall-isles"
                 ? Zalrotro.Server.Net.Protocol.RoomMap.CrownfallIsles
-                : Zalrotro.Server.Net.Protocol.RoomMap.TwoCorridors;
+                : Zalrotro.Server.Net.Protocol.RoomMap.WardensCross;
             // Frontend data ends after the "match" stage begins, so the load into the match is
             // also part of that file.
             client.OwnerSettings(map, true, 20);

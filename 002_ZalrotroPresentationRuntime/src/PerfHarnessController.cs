@@ -428,7 +428,7 @@ namespace Zalrotro.Presentation.Runtime
             var ids = new List<EntityId>();
             foreach (var entity in simulationRunner.State.Entities)
             {
-                if (entity.Kind == EntityKind.Dummy)
+                if (entity.Kind == EntityKind.EnemyDummy)
                 {
                     ids.Add(entity.Id);
                 }

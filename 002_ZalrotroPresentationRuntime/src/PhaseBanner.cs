@@ -112,11 +112,11 @@ namespace Zalrotro.Presentation.Runtime
             {
                 StartMatchEnd(in e, nowSeconds);
             }
-            else if (!e.MatchWinner.HasValue && e.Phase == Simulation.Match.MatchPhase.PreRound
+            else if (!e.MatchWinner.HasValue && e.Phase == Simulation.Match.MatchPhase.Prep
                      && e.RoundWinsTeamA + e.RoundWinsTeamB > previous.RoundWinsTeamA + previous.RoundWinsTeamB)
             {
                 // Only one team's total can rise per round, so if A did not rise the win is B's.
-                Team winner = e.RoundWinsTeamA > previous.RoundWinsTeamA ? Team.TeamA : Team.TeamB;
+                Team winner = e.RoundWinsTeamA > previous.RoundWinsTeamA ? Team.A : Team.B;
                 StartRoundResult(in e, winner, nowSeconds);
             }
             else if (e.Phase == Simulation.Match.MatchPhase.SuddenDeath && previous.Phase != Simulation.Match.MatchPhase.SuddenDeath)
@@ -131,7 +131,7 @@ namespace Zalrotro.Presentation.Runtime
             // Countdown follows only the simulated timer (stops with the pause timer, PAUSE-01). number 3 at the PreRound start, → 1.
             if (current.Known
                 && current.CountdownEnabled
-                && current.Phase == Simulation.Match.MatchPhase.PreRound
+                && current.Phase == Simulation.Match.MatchPhase.Prep
                 && !current.MatchWinner.HasValue
                 && current.RemainingSeconds > 0
                 && current.RemainingSeconds <= CountdownSeconds)
@@ -209,8 +209,8 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // Scores are shown from the viewer's side; a spectator gets the A–B order and a
                 // team letter instead.
-                int mine = _viewerTeam.Value == Team.TeamA ? e.RoundWinsTeamA : e.RoundWinsTeamB;
-                int theirs = _viewerTeam.Value == Team.TeamA ? e.RoundWinsTeamB : e.RoundWinsTeamA;
+                int mine = _viewerTeam.Value == Team.A ? e.RoundWinsTeamA : e.RoundWinsTeamB;
+                int theirs = _viewerTeam.Value == Team.A ? e.RoundWinsTeamB : e.RoundWinsTeamA;
                 bool won = winner == _viewerTeam.Value;
                 Start(won ? BannerKind.RoundWon : BannerKind.RoundLost,
                     Loc.T(won ? "banner.won" : "banner.lost"),
@@ -226,8 +226,8 @@ namespace Zalrotro.Presentation.Runtime
         private void StartMatchEnd(in MatchPhaseChangedEvent e, double nowSeconds)
         {
             Team winner = e.MatchWinner!.Value;
-            int winnerScore = winner == Team.TeamA ? e.RoundWinsTeamA : e.RoundWinsTeamB;
-            int loserScore = winner == Team.TeamA ? e.RoundWinsTeamB : e.RoundWinsTeamA;
+            int winnerScore = winner == Team.A ? e.RoundWinsTeamA : e.RoundWinsTeamB;
+            int loserScore = winner == Team.A ? e.RoundWinsTeamB : e.RoundWinsTeamA;
             // SR-03: the match banner under the result states the match format (РКМ-16517).
             string matchSubtitle = Loc.T("banner.match.sub", ("bo", TopBarModel.BestOf(_roundsToWin)), ("a", winnerScore), ("b", loserScore), ("team", TeamLetter(winner)));
 
@@ -242,7 +242,7 @@ namespace Zalrotro.Presentation.Runtime
 
         private static string TeamLetter(Team team)
         {
-            return team == Team.TeamA ? "A" : "B";
+            return team == Team.A ? "A" : "B";
         }
 
         private static bool SameEvent(in MatchPhaseChangedEvent a, in MatchPhaseChangedEvent b)

@@ -33,7 +33,7 @@ namespace Zalrotro.Presentation.Runtime {
             // Leaving a countdown starts a window of up to 2 s in which Live plays Go once.
             if (previous == BannerKind.Countdown) _goArmedAt = nowSeconds;
             if (_goArmedAt >= 0) {
-                if (phase == MatchPhase.Live && nowSeconds - _goArmedAt <= GoWindowSeconds) {
+                if (phase == MatchPhase.Round && nowSeconds - _goArmedAt <= GoWindowSeconds) {
                     _goArmedAt = -1;
                     return UiSoundEvent.CountdownGo;
                 }

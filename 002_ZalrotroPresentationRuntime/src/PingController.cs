@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Zalrotro.Server.Net.Protocol;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Grid;
-using Zalrotro.Simulation.RoundFlow;
 using Zalrotro.Simulation.DesignData;
 using UnityEngine;
 using UnityEngine.UIElements;

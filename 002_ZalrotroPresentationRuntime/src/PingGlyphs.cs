@@ -29,11 +29,11 @@ namespace Zalrotro.Presentation.Runtime
             // through to the default arm gets the orange tint and the danger glyph together.
             switch (kind)
             {
-                case PingKind.General:
+                case PingKind.Go:
                     return new Color(246f / 255f, 200f / 255f, 74f / 255f, 1f);
                 case PingKind.Attack:
                     return new Color(224f / 255f, 72f / 255f, 79f / 255f, 1f);
-                case PingKind.Assist:
+                case PingKind.Help:
                     return new Color(95f / 255f, 208f / 255f, 138f / 255f, 1f);
                 default:
                     return new Color(240f / 255f, 138f / 255f, 44f / 255f, 1f);
@@ -70,13 +70,13 @@ namespace Zalrotro.Presentation.Runtime
                 // Any kind not named here, including Danger, draws the exclamation glyph.
                 switch (kind)
                 {
-                    case PingKind.General:
+                    case PingKind.Go:
                         DrawGeneral(p, c, s, extra);
                         break;
                     case PingKind.Attack:
                         DrawAttack(p, c, s, extra);
                         break;
-                    case PingKind.Assist:
+                    case PingKind.Help:
                         DrawAssist(p, c, s, extra);
                         break;
                     default:
@@ -232,9 +232,9 @@ namespace Zalrotro.Presentation.Runtime
                 case PingOccupant.Enemy:
                     return PingKind.Attack;
                 case PingOccupant.Ally:
-                    return PingKind.Assist;
+                    return PingKind.Help;
                 default:
-                    return PingKind.General;
+                    return PingKind.Go;
             }
         }
 
@@ -262,7 +262,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
                 // Enemy-kind entities count as foes whatever team they belong to, and their dead
                 // flag is not checked.
-                if (snap.Kind == EntityKind.Enemy)
+                if (snap.Kind == EntityKind.EnemyDummy)
                 {
                     entity = snap.Id;
                     return PingOccupant.Enemy;
@@ -304,10 +304,10 @@ namespace Zalrotro.Presentation.Runtime
             // Attack.
             if (System.Math.Abs(dx) >= System.Math.Abs(dy))
             {
-                return dx >= 0f ? PingKind.Attack : PingKind.Danger;
+                return dx >= 0f ? PingKind.Attack : PingKind.Careful;
             }
             // Negative dy is up, in screen coordinates, which is why the test reads as north.
-            return dy < 0f ? PingKind.General : PingKind.Assist;
+            return dy < 0f ? PingKind.Go : PingKind.Help;
         }
 
         /// <summary>A kind's slot direction clockwise from east, degrees.</summary>
@@ -317,9 +317,9 @@ namespace Zalrotro.Presentation.Runtime
             {
                 case PingKind.Attack:
                     return 0f;
-                case PingKind.Assist:
+                case PingKind.Help:
                     return 90f;
-                case PingKind.Danger:
+                case PingKind.Careful:
                     return 180f;
                 default:
                     // General and every other kind fall to 270 degrees, which is north because the

@@ -4,8 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Combat;
-using Zalrotro.Simulation.Content;
-using Zalrotro.Simulation.Stats;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -635,6 +633,52 @@ namespace Zalrotro.Presentation.Runtime
             // Clear removed the trim along with the old cards, so it is added again last to keep
             // it on top of the new ones.
             UiPanelDecor.AddTrim(_strip);
+        }
+
+        /// <summary>
+        /// Fills and shows the teammate detail card: portrait, class and name, the shared build
+        /// (five stats), held item, max HP/SP and potion capacity. The close button raises
+        /// <see cref="DetailClosed"/>.
+        /// </summary>
+        public void BindDetail(PrepTeammate m, string className, string abbreviation, string heldItemName,
+            string maxHp, string maxSp, string maxPotions)
+        {
+            _detail.Clear();
+            UiPanelDecor.AddTrim(_detail);
+
+            VisualElement head = Row("prep-detail-head");
+            Label disc = Text("prep-detail-disc", abbreviation, "font-title", "prep-mate-disc");
+            if (ClassPortraits.Apply(disc, m.ClassId, m.Sex))
+            {
+                disc.text = "";
+            }
+            head.Add(disc);
+            VisualElement names = new() { pickingMode = PickingMode.Ignore };
+            names.AddToClassList("prep-grow");
+            names.Add(Text("prep-detail-name", m.Nickname, "font-title", "prep-title"));
+            names.Add(Text("prep-detail-class", className, "font-body", "prep-sub"));
+            head.Add(names);
+            head.Add(Btn("prep-detail-close", "×", () => DetailClosed?.Invoke(), "prep-btn", "prep-btn-small"));
+            _detail.Add(head);
+
+            int[] stats = { m.Build.Str, m.Build.Agi, m.Build.Vit, m.Build.IntStat, m.Build.Dex };
+            VisualElement statRow = Row("prep-detail-stats");
+            for (int i = 0; i < stats.Length; i++)
+            {
+                statRow.Add(Text("prep-detail-stat-" + i, PrepDraft.StatKeys[i] + " " + stats[i], "font-body", "prep-chip"));
+            }
+            _detail.Add(statRow);
+
+            _detail.Add(Text("prep-detail-held", heldItemName, "font-body", "prep-mate-item"));
+            VisualElement chips = Row("prep-detail-chips");
+            chips.Add(Text("prep-detail-hp", "HP " + maxHp, "font-body", "prep-chip", "prep-chip-hp"));
+            chips.Add(Text("prep-detail-sp", "SP " + maxSp, "font-body", "prep-chip", "prep-chip-sp"));
+            chips.Add(Text("prep-detail-potions", Loc.T("prep.mate.hp", ("n", m.HpPotions)), "font-body", "prep-chip", "prep-chip-hp"));
+            chips.Add(Text("prep-detail-potions-sp", Loc.T("prep.mate.sp", ("n", m.SpPotions)), "font-body", "prep-chip", "prep-chip-sp"));
+            chips.Add(Text("prep-detail-capacity", maxPotions, "font-body", "prep-chip"));
+            _detail.Add(chips);
+
+            _detail.style.display = DisplayStyle.Flex;
         }
 
         public void HideDetail() { _detail.style.display = DisplayStyle.None; }

@@ -369,7 +369,7 @@ namespace Zalrotro.Presentation.Runtime
             for (int i = 0; i < events.Count; i++)
             {
                 // The resend runs once per Active phase change that arrives in this batch.
-                if (events[i] is MatchPhaseChangedEvent phase && phase.Phase == MatchPhase.Active)
+                if (events[i] is MatchPhaseChangedEvent phase && phase.Phase == MatchPhase.Round)
                 {
                     ResendHeldItemAtRoundStart();
                 }

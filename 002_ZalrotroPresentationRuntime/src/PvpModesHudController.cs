@@ -107,7 +107,7 @@ namespace Zalrotro.Presentation.Runtime
                 : null;
             MatchScoreMessage score = net?.Score;
             MatchEndMessage end = net?.MatchEnd;
-            if (net == null || score == null || score.Mode == MatchMode.Arena)
+            if (net == null || score == null || score.Mode == MatchMode.Standard)
             {
                 Hide();
                 return;

@@ -45,7 +45,7 @@ namespace Zalrotro.Presentation.Runtime
         public static FfaTopBarState Compute(MatchScoreMessage score, int selfPlayerId, int killTarget)
         {
             // Only Last Kill Wins shows the top bar; every other mode gets Hidden.
-            if (score == null || score.Mode != MatchMode.LastKillWins)
+            if (score == null || score.Mode != MatchMode.FreeForAll)
             {
                 return FfaTopBarState.Hidden;
             }
@@ -110,7 +110,7 @@ namespace Zalrotro.Presentation.Runtime
         public static RespawnState Compute(MatchScoreMessage score, int selfPlayerId, long currentTick,
             double tickRateHz)
         {
-            if (score == null || score.Mode == MatchMode.Arena || tickRateHz <= 0)
+            if (score == null || score.Mode == MatchMode.Standard || tickRateHz <= 0)
             {
                 return RespawnState.None;
             }
@@ -221,7 +221,7 @@ namespace Zalrotro.Presentation.Runtime
             SideRelation relation,
             bool dead,
             string classId = "",
-            CharacterSex sex = CharacterSex.Unspecified,
+            CharacterSex sex = CharacterSex.Male,
             string publicId = "",
             bool isBlocked = false,
             string plainName = null)

@@ -11,15 +11,15 @@ namespace Zalrotro.Presentation.Runtime
             switch (reason)
             {
                 case HelloRejectReason.VersionMismatch: return Loc.T("reject.versionMismatch");
-                case HelloRejectReason.DesignVersionMismatch: return Loc.T("reject.designMismatch");
+                case HelloRejectReason.DesignHashMismatch: return Loc.T("reject.designMismatch");
                 case HelloRejectReason.BadTestCode: return Loc.T("reject.badTestCode");
                 case HelloRejectReason.NicknameInvalid: return Loc.T("reject.nicknameInvalid");
                 case HelloRejectReason.NicknameInUse: return Loc.T("reject.nicknameInUse");
                 case HelloRejectReason.AlreadyConnected: return Loc.T("reject.alreadyConnected");
                 // A shutting-down server is shown as updating.
-                case HelloRejectReason.ServerShuttingDown: return Loc.T("reject.serverUpdating");
+                case HelloRejectReason.ServerUpdating: return Loc.T("reject.serverUpdating");
                 case HelloRejectReason.ReconnectWindowExpired: return Loc.T("reject.reconnectExpired");
-                case HelloRejectReason.UnknownPlayer: return Loc.T("reject.unknownPlayer");
+                case HelloRejectReason.UnknownPlayerOrBadToken: return Loc.T("reject.unknownPlayer");
                 case HelloRejectReason.TokenInvalid: return Loc.T("reject.tokenInvalid");
                 case HelloRejectReason.TokenExpired: return Loc.T("reject.tokenExpired");
                 case HelloRejectReason.AccountBanned: return Loc.T("reject.accountBanned");
@@ -38,7 +38,7 @@ namespace Zalrotro.Presentation.Runtime
         /// retry.
         /// </summary>
         public static bool NeedsUpdate(HelloRejectReason reason) =>
-            reason == HelloRejectReason.VersionMismatch || reason == HelloRejectReason.DesignVersionMismatch;
+            reason == HelloRejectReason.VersionMismatch || reason == HelloRejectReason.DesignHashMismatch;
 
         // An unreachable server is its own line, not a rejection.
         public static string Unreachable() => Loc.T("reject.unreachable");

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Zalrotro.Networking;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Grid;
 using UnityEngine;

@@ -94,7 +94,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // Only the local player's own basic hits start the swing window and face the
                     // target; skill damage does not.
-                    if (damage.Source == DamageSource.Basic && damage.AttackerId == simulationRunner.LocalEntityId)
+                    if (damage.Source == DamageSource.BasicAttack && damage.AttackerId == simulationRunner.LocalEntityId)
                     {
                         _lastSwingAtTime = Time.time;
                         FaceTowardCell(damage.TargetCell);

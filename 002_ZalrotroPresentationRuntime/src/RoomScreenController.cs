@@ -375,7 +375,7 @@ namespace Zalrotro.Presentation.Runtime
                 return;
             // In free-for-all modes the team argument is ignored and the player goes to the first
             // open seat on team 0; with all seats full nothing is sent.
-            if (_room.Mode != RoomMode.Separate)
+            if (_room.Mode != RoomMode.Standard)
             {
                 int open = FirstOpen(_room, 0);
                 if (open >= 0)
@@ -403,7 +403,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         public static int CountSeated(RoomStateData room, int team)
         {
-            if (room.Mode != RoomMode.Separate)
+            if (room.Mode != RoomMode.Standard)
             {
                 int ffa = 0;
                 foreach (RoomMember m in room.FfaPlayers)
@@ -426,7 +426,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         public static int FirstOpen(RoomStateData room, int team)
         {
-            if (room.Mode != RoomMode.Separate)
+            if (room.Mode != RoomMode.Standard)
             {
                 for (int i = 0; i < 20; i++)
                     if (i >= room.FfaPlayers.Count || room.FfaPlayers[i] == null)

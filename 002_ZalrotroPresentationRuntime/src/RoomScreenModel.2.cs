@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalrotro.Networking;
 using Zalrotro.Server.Net.Protocol;
 
 namespace Zalrotro.Presentation.Runtime

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Zalrotro.Server.Net.Auth;
-using Zalrotro.Server.Net.Core;
 using Zalrotro.Server.Net.Protocol;
 using UnityEngine;
 

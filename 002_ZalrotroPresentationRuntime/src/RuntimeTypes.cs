@@ -140,14 +140,6 @@ namespace Zalrotro.Presentation.Runtime
     MatchEnd,
   }
 
-  public enum ChatLineKind
-  {
-    Team,
-    All,
-    System,
-    Ping,
-  }
-
   public enum CinderCue
   {
     Plant,
@@ -165,15 +157,6 @@ namespace Zalrotro.Presentation.Runtime
     Ray,
     Overlap,
     Invalid,
-  }
-
-  public enum CursorKind
-  {
-    Arrow,
-    Sword,
-    Blocked,
-    ReticleValid,
-    ReticleDim,
   }
 
   public enum DeleteStage
@@ -207,17 +190,6 @@ namespace Zalrotro.Presentation.Runtime
     Title,
     Lobby,
     Room,
-  }
-
-  public struct GameCursorInputs
-  {
-    public bool OverUi;
-    public bool CanIssueCommands;
-    public bool SkillArmed;
-    public bool ArmedIsGround;
-    public bool HasHoveredUnit;
-    public bool HoveredIsEnemy;
-    public bool CellUnwalkable;
   }
 
   public enum HostedMatchOutcome
@@ -400,13 +372,6 @@ namespace Zalrotro.Presentation.Runtime
     Unchanged,
   }
 
-  public enum ReconnectCardState
-  {
-    Hidden,
-    Reconnecting,
-    Failed,
-  }
-
   public enum ReturnAction
   {
     None,
@@ -585,13 +550,6 @@ namespace Zalrotro.Presentation.Runtime
     FromSummon,
   }
 
-  public enum WarlockAttackPhase
-  {
-    None,
-    Windup,
-    Strike,
-  }
-
   public static class WarlockCastingConstants
   {
     public const string CastHoldStateName = "CastHold";
@@ -626,19 +584,6 @@ namespace Zalrotro.Presentation.Runtime
     /// Fraction as written; its range is not enforced here.
     /// </summary>
     public const float UnpredictedStrikeStartFraction = 0.7f;
-  }
-
-  public enum WarlockCastingVisualState
-  {
-    None,
-    CastHold,
-    CastRelease,
-    InterruptHold,
-    Ready,
-    Hurt,
-    Dead,
-    AttackWindup,
-    AttackStrike,
   }
 
   public enum WaterFireCue

@@ -27,7 +27,7 @@ namespace Zalrotro.Presentation.Runtime
 
         public static ScoreboardState Live(MatchScoreMessage score, IReadOnlyList<MatchRosterEntry> roster, int selfPlayerId, Team? viewerTeam, System.Func<string, string> abbreviationOf, string keyName = null, BlockList blocks = null)
         {
-            if (score == null || score.Mode == MatchMode.Sandbox)
+            if (score == null)
                 return ScoreboardState.Hidden;
 
             // Live rows pass no winners and empty awards, so no row is marked as winner or award
@@ -38,7 +38,7 @@ namespace Zalrotro.Presentation.Runtime
 
         public static ScoreboardState Final(MatchEndMessage end, IReadOnlyList<MatchRosterEntry> roster, int selfPlayerId, Team? viewerTeam, System.Func<string, string> abbreviationOf, BlockList blocks = null)
         {
-            if (end == null || end.Mode == MatchMode.Sandbox)
+            if (end == null)
                 return ScoreboardState.Hidden;
 
             // Awards are mirrored into row flags here; the award text further down is built

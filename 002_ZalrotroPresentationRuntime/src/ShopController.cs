@@ -1,5 +1,4 @@
 using System;
-using Zalrotro.Simulation.Items;
 using System.Threading.Tasks;
 using System.Linq;
 using UnityEngine;
@@ -337,8 +336,8 @@ namespace Zalrotro.Presentation.Runtime
             var inv = flow?.Inventory;
             if (shop == null || inv == null || flow.Busy) return false;
             var tile = ShopWardrobe.Tiles(shop, inv, cls, slot).FirstOrDefault(t => t.ItemId == itemId);
-            // Busy and summon-only tiles cannot be acted on from here.
-            if (tile == null || tile.State == WardrobeTileState.Busy || tile.State == WardrobeTileState.FromSummon)
+            // Summon-only tiles cannot be acted on from here (a busy flow returned above).
+            if (tile == null || tile.State == WardrobeTileState.FromSummon)
                 return false;
             if (tile.State == WardrobeTileState.GetShards) return AskGet(tile);
             return AskEquip(cls, slot, tile, inv.EquippedIn(cls, slot));

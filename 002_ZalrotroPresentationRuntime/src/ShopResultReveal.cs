@@ -179,7 +179,7 @@ public sealed class ShopResultReveal
         var item = shop.Item(d.ItemId);
         var art = new VisualElement { pickingMode = PickingMode.Ignore };
         art.AddToClassList("shop-result-art");
-        ClassPortraits.Apply(art, item?.Class, CharacterSex.None);
+        ClassPortraits.Apply(art, item?.Class, CharacterSex.Male);
         front.Add(art);
         // The "new" tag marks a first copy. Duplicates show their shard payout in the note
         // instead.

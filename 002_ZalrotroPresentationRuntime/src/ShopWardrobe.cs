@@ -83,7 +83,7 @@ namespace Zalrotro.Presentation.Runtime
                     Name = item.Name.Length > 0 ? item.Name : item.Id,
                     Rarity = item.Rarity,
                     ShardCost = item.ShardCost,
-                    State = !owned ? (item.ShardCost > 0 ? WardrobeTileState.GetShards : WardrobeTileState.Summon)
+                    State = !owned ? (item.ShardCost > 0 ? WardrobeTileState.GetShards : WardrobeTileState.FromSummon)
                           : item.Id == equipped ? WardrobeTileState.Equipped
                           : WardrobeTileState.Owned,
                 });

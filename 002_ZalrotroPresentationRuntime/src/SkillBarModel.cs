@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.DesignData;
-using Zalrotro.Simulation.Runtime;
 
 namespace Zalrotro.Presentation.Runtime
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zalrotro.Networking;
 using Zalrotro.Server.Net.Protocol;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Zalrotro.Presentation.Runtime.Vfx;
 using Zalrotro.Simulation.DesignData;
-using Zalrotro.Simulation.Encumbrance;
 using Zalrotro.Simulation.Events;
 using UnityEngine;
 
@@ -157,40 +156,40 @@ namespace Zalrotro.Presentation.Runtime
             switch (reason)
             {
                 case SkillRejectReason.OutOfRange: return "Out of range";
-                case SkillRejectReason.AttackDelay: return "Skill Delay";
-                case SkillRejectReason.OnCooldown: return "On Cooldown";
-                case SkillRejectReason.InsufficientCost: return "Not enough SP";
-                case SkillRejectReason.AlreadyCasting: return "Already casting";
+                case SkillRejectReason.SkillDelay: return "Skill Delay";
+                case SkillRejectReason.Cooldown: return "On Cooldown";
+                case SkillRejectReason.InsufficientSp: return "Not enough SP";
+                case SkillRejectReason.Busy: return "Already casting";
                 // Both a missing target and a wrong-team target collapse to one message.
-                case SkillRejectReason.TargetNotFound:
-                case SkillRejectReason.TargetWrongTeam: return "Invalid target";
+                case SkillRejectReason.UnknownTarget:
+                case SkillRejectReason.InvalidTarget: return "Invalid target";
                 case SkillRejectReason.UnknownSkill: return "Unknown skill";
-                case SkillRejectReason.TargetUntargetable: return "Can't target that";
-                case SkillRejectReason.CasterFrozen: return "Frozen";
+                case SkillRejectReason.WrongTargetingType: return "Can't target that";
+                case SkillRejectReason.Frozen: return "Frozen";
                 case SkillRejectReason.Stunned: return "Stunned";
                 case SkillRejectReason.NoLineOfSight: return "No line of sight";
-                case SkillRejectReason.CasterNotStopped: return "Must walk first";
-                case SkillRejectReason.CasterCasting: return "Still in motion";
-                case SkillRejectReason.TargetIsAlly: return "Can't target an ally";
-                case SkillRejectReason.TargetOccupied: return "Can't overlap a Barrier or Windwall";
-                case SkillRejectReason.TargetInNullField: return "Blocked by Null Ground";
-                case SkillRejectReason.CasterPetrified: return "Petrified";
+                case SkillRejectReason.MustWalkAfterInterrupt: return "Must walk first";
+                case SkillRejectReason.Motion: return "Still in motion";
+                case SkillRejectReason.SameTeam: return "Can't target an ally";
+                case SkillRejectReason.OverlapsBarrier: return "Can't overlap a Barrier or Windwall";
+                case SkillRejectReason.BlockedByNullGround: return "Blocked by Null Ground";
+                case SkillRejectReason.Petrifying: return "Petrified";
                 case SkillRejectReason.WrongHeldItem: return "Wrong Held Item";
                 case SkillRejectReason.TargetIsEnemy: return "Can't target an enemy";
                 case SkillRejectReason.TargetIsSelf: return "Can't target yourself";
-                case SkillRejectReason.NotImplemented: return "Not built yet";
+                case SkillRejectReason.NotBuiltYet: return "Not built yet";
                 case SkillRejectReason.Performing: return "Performing: stop the song first";
-                case SkillRejectReason.SupportTargetInvalid: return "Target is frozen or stoned";
-                case SkillRejectReason.CoverTargetFull: return "Cover is at its limit of allies";
-                case SkillRejectReason.BerserkLocked: return "Can't use skills while Berserk";
+                case SkillRejectReason.TargetFrozenOrStoned: return "Target is frozen or stoned";
+                case SkillRejectReason.LinkCapReached: return "Cover is at its limit of allies";
+                case SkillRejectReason.Berserk: return "Can't use skills while Berserk";
                 case SkillRejectReason.TargetStoned: return "Target is stoned";
-                case SkillRejectReason.AtSeedCap: return "Spirits full";
-                case SkillRejectReason.NoSeedsMatching: return "Not enough Spirits";
+                case SkillRejectReason.SpiritsFull: return "Spirits full";
+                case SkillRejectReason.NotEnoughSpirits: return "Not enough Spirits";
                 case SkillRejectReason.PathBlocked: return "Path blocked";
-                case SkillRejectReason.FormNotAwakened: return "Not Awakened";
-                case SkillRejectReason.SeedFootprintTooBig: return "No room for seeds";
-                case SkillRejectReason.NoSeedsPlanted: return "No seeds planted";
-                case SkillRejectReason.OutOfSeedRange: return "Too far from the seeds";
+                case SkillRejectReason.NotAwakened: return "Not Awakened";
+                case SkillRejectReason.NoSeedCells: return "No room for seeds";
+                case SkillRejectReason.NoActiveSeeds: return "No seeds planted";
+                case SkillRejectReason.CrossingTooFar: return "Too far from the seeds";
                 case SkillRejectReason.SeedsNotArmed: return "Seeds not armed yet";
                 // A reason added to the enum without a case here still shows this generic text
                 // rather than nothing.
@@ -205,10 +204,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             switch (reason)
             {
-                case HeldItemSwitchRejectReason.CanNotSwitchWhileCasting: return "Can't switch while casting";
+                case HeldItemSwitchRejectReason.Casting: return "Can't switch while casting";
                 case HeldItemSwitchRejectReason.UnknownHeldItem: return "Unknown Held Item";
                 case HeldItemSwitchRejectReason.NoHeldItems: return "No Held Items";
-                case HeldItemSwitchRejectReason.CanNotSwitchWhileBerserk: return "Can't switch while Berserk";
+                case HeldItemSwitchRejectReason.Berserk: return "Can't switch while Berserk";
                 default: return "Switch failed";
             }
         }
@@ -231,9 +230,9 @@ namespace Zalrotro.Presentation.Runtime
         {
             // These three still reach HandleEvents; they are only filtered out before ShowAt, so
             // no sound or popup follows.
-            return reason == SkillRejectReason.AttackDelay
-                || reason == SkillRejectReason.OnCooldown
-                || reason == SkillRejectReason.AlreadyCasting;
+            return reason == SkillRejectReason.SkillDelay
+                || reason == SkillRejectReason.Cooldown
+                || reason == SkillRejectReason.Busy;
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Zalrotro.Presentation.Runtime.Vfx;
 using Zalrotro.Simulation.Commands;
 using Zalrotro.Simulation.DesignData;
-using Zalrotro.Simulation.Encumbrance;
 using Zalrotro.Simulation.Events;
 using UnityEngine;
 

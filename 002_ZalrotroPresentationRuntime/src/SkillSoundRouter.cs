@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Zalrotro.Simulation;
-using Zalrotro.Simulation.Components;
 using Zalrotro.Simulation.Events;
 using Zalrotro.Simulation.Grid;
 using Zalrotro.Simulation.Skills;
-using Zalrotro.Simulation.Skills.Effects;
-using Zalrotro.Simulation.Status;
 
 namespace Zalrotro.Presentation.Runtime
 {
@@ -325,13 +322,13 @@ namespace Zalrotro.Presentation.Runtime
                 case DamageSource.BasicAttack:
                     OnBasicAttack(e, now, quiet);
                     return;
-                case DamageSource.Reflection:
+                case DamageSource.Reflect:
                     if (Vis(e.TargetId))
                     {
                         Skill(MirrorShieldId, "impact", e.TargetId, e.TargetCell, now, quiet);
                     }
                     return;
-                case DamageSource.SkillDamage:
+                case DamageSource.Skill:
                     break;
                 default:
                     return;
@@ -412,7 +409,7 @@ namespace Zalrotro.Presentation.Runtime
             // Unrecognised reasons fall back to the expired moment.
             var moment = e.Reason switch
             {
-                StatusExpireReason.Broken => "broken",
+                StatusExpireReason.BrokenByHit => "broken",
                 StatusExpireReason.Consumed => "consumed",
                 StatusExpireReason.Dispelled => "dispelled",
                 // Superseded is the refresh round-trip (status.md): silent.

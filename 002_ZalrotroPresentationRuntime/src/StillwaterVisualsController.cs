@@ -484,7 +484,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         internal static Material OverUnitsMaterial(bool additive) =>
-            VfxStatusArt.GetOverlayMaterial(additive ? VfxStatusArt.ArtBlendKind.Additive : VfxStatusArt.ArtBlendKind.AlphaBlend);
+            VfxStatusArt.GetOverlayMaterial(additive ? VfxStatusArt.ArtBlendKind.Additive : VfxStatusArt.ArtBlendKind.Alpha);
 
         /// <summary>
         /// A missing sprite falls back to the soft disc drawn in the fallback colour. hideIfMissing
@@ -900,7 +900,7 @@ namespace Zalrotro.Presentation.Runtime
             foreach (var ev in batch)
             {
                 if (ev is StatusExpiredEvent se && se.StatusId == "freeze"
-                    && se.Reason == StatusExpireReason.IceBroken && se.TargetId.Value == targetId)
+                    && se.Reason == StatusExpireReason.BrokenByHit && se.TargetId.Value == targetId)
                 {
                     return true;
                 }

@@ -59,9 +59,9 @@ namespace Zalrotro.Presentation.Runtime
                         for (int dx = -1; dx <= 0; dx++)
                         {
                             var c = new Cell(x + dx, y + dy);
-                            if (arena.InBounds(c) && arena.GetKind(c) == CellKind.Walkable)
+                            if (arena.InBounds(c) && arena.GetKind(c) == CellKind.Floor)
                             {
-                                sum += arena.GetHeight(c);
+                                sum += (float)arena.GetHeight(c);
                                 count++;
                             }
                         }
@@ -98,10 +98,10 @@ namespace Zalrotro.Presentation.Runtime
                 var footCell = new Cell(cellX, cellY);
                 // Platform cells stay flat at their own height rather than blending with
                 // neighbours, so figures stand on the platform top.
-                if (_arena.GetKind(footCell) == CellKind.Walkable &&
-                    _arena.GetSurface(footCell) == Surface.Platform)
+                if (_arena.GetKind(footCell) == CellKind.Floor &&
+                    _arena.GetSurface(footCell) == Surface.Plaza)
                 {
-                    return _arena.GetHeight(footCell);
+                    return (float)_arena.GetHeight(footCell);
                 }
             }
 
@@ -132,7 +132,7 @@ namespace Zalrotro.Presentation.Runtime
             if (_skyIslands != null || _arena == null)
                 return SampleHeight(cell);
 
-            if (_arena.GetKind(cell) != CellKind.Blocked)
+            if (_arena.GetKind(cell) != CellKind.Wall)
                 return SampleHeight(cell);
 
             bool hasNeighbor = false;
@@ -148,10 +148,10 @@ namespace Zalrotro.Presentation.Runtime
 
                     var neighbor = new Cell(cell.X + dx, cell.Y + dy);
                     if (!_arena.InBounds(neighbor) ||
-                        _arena.GetKind(neighbor) != CellKind.Walkable)
+                        _arena.GetKind(neighbor) != CellKind.Floor)
                         continue;
 
-                    float h = _arena.GetHeight(neighbor);
+                    float h = (float)_arena.GetHeight(neighbor);
                     // The flag makes the first walkable neighbour win even when its height is
                     // negative.
                     if (!hasNeighbor || h > highest)

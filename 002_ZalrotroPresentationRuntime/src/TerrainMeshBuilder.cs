@@ -29,7 +29,7 @@ namespace Zalrotro.Presentation.Runtime
                 for (int x = 0; x < arena.Width; x++)
                 {
                     var cell = new Cell(x, y);
-                    if (arena.GetKind(cell) != CellKind.Walkable ||
+                    if (arena.GetKind(cell) != CellKind.Floor ||
                         arena.GetSurface(cell) != surface)
                         continue;
 
@@ -118,9 +118,9 @@ namespace Zalrotro.Presentation.Runtime
                         continue;
 
                     var kind = arena.GetKind(new Cell(vx + dx, vy + dy));
-                    // Out-of-bounds cells count as blocking, so the grid edge is shaded like a
+                    // Out-of-bounds cells read as Wall, so the grid edge is shaded like a
                     // cliff.
-                    if (kind == CellKind.Blocked || kind == CellKind.OutOfBounds)
+                    if (kind == CellKind.Wall)
                         return true;
                 }
             }

@@ -627,7 +627,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>Applies the model. <paramref name="showFieldErrors"/> gates the red messages.</summary>
-        public void Bind(TitleModel model, bool showFieldErrors)
+        public void Bind(TitleModel model, bool showFieldErrors = false)
         {
             bool connecting = model.Phase == TitlePhase.Connecting;
 

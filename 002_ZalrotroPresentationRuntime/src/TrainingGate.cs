@@ -20,9 +20,9 @@ namespace Zalrotro.Presentation.Runtime
         public static bool KeepModal(bool fromLobby, FrontendScreen screen, bool canUseTitleActions)
         {
             if (!canUseTitleActions) return false;
-            // The modal stays open only on the screen that practice was opened from: class select
-            // from the lobby, otherwise find match.
-            return screen == (fromLobby ? FrontendScreen.ClassSelect : FrontendScreen.FindMatch);
+            // The modal stays open only on the screen that practice was opened from: the lobby,
+            // otherwise the title.
+            return screen == (fromLobby ? FrontendScreen.Lobby : FrontendScreen.Title);
         }
     }
 }

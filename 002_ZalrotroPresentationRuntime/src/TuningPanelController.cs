@@ -252,15 +252,15 @@ namespace Zalrotro.Presentation.Runtime
         {
             AddStepperRow(parent, "Move Speed", " c/s", 0.5, 0.5, 20,
                 sim => sim.Config.MoveSpeedCellsPerSecond,
-                value => Submit(new SetTuningValueCommand(TuningParameter.MoveSpeed, value)));
+                value => Submit(new SetTuningValueCommand(TuningParameter.MoveSpeedCellsPerSecond, value)));
 
             AddStepperRow(parent, "ASPD (attack ms)", "", 100, 100, 5000,
                 sim => sim.PlayerAttackIntervalSeconds * 1000.0,
-                value => Submit(new SetTuningValueCommand(TuningParameter.AttackInterval, value)));
+                value => Submit(new SetTuningValueCommand(TuningParameter.PlayerAttackIntervalMs, value)));
 
             AddStepperRow(parent, "Flinch Duration", " ms", 25, 0, 1000,
                 sim => sim.Config.FlinchDurationMs,
-                value => Submit(new SetTuningValueCommand(TuningParameter.FlinchDuration, value)));
+                value => Submit(new SetTuningValueCommand(TuningParameter.FlinchDurationMs, value)));
 
             AddStepperRow(parent, "Overcharge MATK Bonus", " %", 5, 0, 200,
                 sim => sim.Config.OverchargeMatkBonusPercent,
@@ -295,11 +295,11 @@ namespace Zalrotro.Presentation.Runtime
 
                 AddStepperRow(_generalTabContent.transform, $"{skillId} Cast", " ms", 100, 0, 15000,
                     sim => ReadSkillTuning(sim, skillId).BaseCastTimeMs,
-                    value => Submit(new SetTuningValueCommand(TuningParameter.SkillBaseCastTime, value, skillId)));
+                    value => Submit(new SetTuningValueCommand(TuningParameter.SkillBaseCastTimeMs, value, skillId)));
 
                 AddStepperRow(_generalTabContent.transform, $"{skillId} Delay", " ms", 100, 0, 10000,
                     sim => ReadSkillTuning(sim, skillId).SkillDelayMs,
-                    value => Submit(new SetTuningValueCommand(TuningParameter.SkillDelay, value, skillId)));
+                    value => Submit(new SetTuningValueCommand(TuningParameter.SkillDelayMs, value, skillId)));
 
                 if (runner.Skills != null && runner.Skills.TryGetValue(skillId, out var skillDefForZone))
                 {
@@ -308,7 +308,7 @@ namespace Zalrotro.Presentation.Runtime
                     {
                         AddStepperRow(_generalTabContent.transform, $"{skillId} Duration", " ms", 1000, 0, 300000,
                             sim => ReadSkillTuning(sim, skillId).DurationMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillDuration, value, skillId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillDurationMs, value, skillId)));
                     }
 
                     // Meteor shower: shower size, hits per meteor, shadow lead and stun duration.
@@ -324,11 +324,11 @@ namespace Zalrotro.Presentation.Runtime
 
                         AddStepperRow(_generalTabContent.transform, $"{skillId} Shadow Lead", " ms", 100, 0, 5000,
                             sim => ReadSkillTuning(sim, skillId).MeteorShadowLeadMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillMeteorShadowLead, value, skillId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillMeteorShadowLeadMs, value, skillId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{skillId} Stun Duration", " ms", 500, 0, 20000,
                             sim => ReadSkillTuning(sim, skillId).StunDurationBaseMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillStunDuration, value, skillId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillStunDurationBaseMs, value, skillId)));
                     }
 
                     // The skill's own slow-move percent.
@@ -508,33 +508,33 @@ namespace Zalrotro.Presentation.Runtime
                         var plantId = skillId;
                         AddStepperRow(_generalTabContent.transform, $"{plantId} Cooldown", " ms", 500, 0, 120000,
                             sim => ReadSkillTuning(sim, plantId).CooldownMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillCooldown, value, plantId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillCooldownMs, value, plantId)));
 
                         // Seed life has a floor of 500 ms, whereas most other timers here can go
                         // to 0.
                         AddStepperRow(_generalTabContent.transform, $"{plantId} Seed Life", " ms", 500, 500, 60000,
                             sim => ReadSkillTuning(sim, plantId).SeedLifeMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillSeedLife, value, plantId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.CinderSeedLifeMs, value, plantId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{plantId} Seed Arming", " ms", 50, 0, 60000,
                             sim => ReadSkillTuning(sim, plantId).SeedArmMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillSeedArm, value, plantId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.CinderSeedArmMs, value, plantId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{plantId} Strike Delay", " ticks", 1, 0, 100,
                             sim => ReadSkillTuning(sim, plantId).StrikeDelayTicks,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillStrikeDelay, value, plantId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.CinderStrikeDelayTicks, value, plantId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{plantId} One-Ray Ratio", " %", 50, 1, 10000,
                             sim => ReadSkillTuning(sim, plantId).RatioOneRayPct,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillRatioOneRayPct, value, plantId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.CinderRatioOneRayPct, value, plantId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{plantId} Multi-Ray Ratio", " %", 100, 1, 10000,
                             sim => ReadSkillTuning(sim, plantId).RatioMultiRayPct,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillRatioMultiRayPct, value, plantId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.CinderRatioMultiRayPct, value, plantId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{plantId} Crossing Cap", " cells", 1, 1, 20,
                             sim => ReadSkillTuning(sim, plantId).CrossingMaxChebyshev,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillCrossingMaxChebyshev, value, plantId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.CinderCrossingMaxChebyshev, value, plantId)));
                     }
 
                     if (skillDefForZone.EruptDelayMs > 0)
@@ -543,27 +543,27 @@ namespace Zalrotro.Presentation.Runtime
                         // Eruption delay has a floor of 50 ms, so it can never be stepped to 0.
                         AddStepperRow(_generalTabContent.transform, $"{poolId} Eruption Delay", " ms", 50, 50, 5000,
                             sim => ReadSkillTuning(sim, poolId).EruptDelayMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillEruptDelay, value, poolId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.StillwaterEruptDelayMs, value, poolId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{poolId} Deep Ratio", " %", 25, 0, 10000,
                             sim => ReadSkillTuning(sim, poolId).DeepRatioPct,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillDeepRatioPct, value, poolId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.StillwaterDeepRatioPct, value, poolId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{poolId} Shallow Ratio", " %", 25, 0, 10000,
                             sim => ReadSkillTuning(sim, poolId).ShallowRatioPct,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillShallowRatioPct, value, poolId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.StillwaterShallowRatioPct, value, poolId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{poolId} Freeze Base", " ms", 500, 0, 30000,
                             sim => ReadSkillTuning(sim, poolId).FreezeDurationBaseMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.FreezeDurationBaseMs, value, poolId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillFreezeDurationBaseMs, value, poolId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{poolId} Slow Duration", " ms", 250, 0, 30000,
                             sim => ReadSkillTuning(sim, poolId).SlowMoveMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillSlowMoveMs, value, poolId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.StillwaterSlowMs, value, poolId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{poolId} Cooldown", " ms", 500, 0, 120000,
                             sim => ReadSkillTuning(sim, poolId).CooldownMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillCooldown, value, poolId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillCooldownMs, value, poolId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{poolId} SP", "", 5, 0, 800,
                             sim => ReadSkillTuning(sim, poolId).SpCost,
@@ -575,23 +575,23 @@ namespace Zalrotro.Presentation.Runtime
                         var ventId = skillId;
                         AddStepperRow(_generalTabContent.transform, $"{ventId} Frozen Base Ratio", " %", 25, 0, 10000,
                             sim => ReadSkillTuning(sim, ventId).FrozenBaseRatioPct,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillFrozenBaseRatioPct, value, ventId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SteamVentFrozenBasePct, value, ventId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{ventId} Freshness Ratio", " %", 25, 0, 10000,
                             sim => ReadSkillTuning(sim, ventId).FreshnessRatioPct,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillFreshnessRatioPct, value, ventId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SteamVentFreshnessPct, value, ventId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{ventId} Free Ratio", " %", 25, 0, 10000,
                             sim => ReadSkillTuning(sim, ventId).FreeRatioPct,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillFreeRatioPct, value, ventId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SteamVentFreeRatioPct, value, ventId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{ventId} Impact Delay", " ticks", 1, 1, 200,
                             sim => ReadSkillTuning(sim, ventId).ImpactDelayTicks,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillImpactDelay, value, ventId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SteamVentImpactDelayTicks, value, ventId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{ventId} Cooldown", " ms", 500, 0, 120000,
                             sim => ReadSkillTuning(sim, ventId).CooldownMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillCooldown, value, ventId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillCooldownMs, value, ventId)));
 
                         AddStepperRow(_generalTabContent.transform, $"{ventId} SP", "", 5, 0, 800,
                             sim => ReadSkillTuning(sim, ventId).SpCost,
@@ -621,11 +621,11 @@ namespace Zalrotro.Presentation.Runtime
                     {
                         // A zone skill's freeze duration is shared by all of its variants, which
                         // is why it is labelled "(shared)".
-                        var displayLabel = skillDefForZone.TargetingType == SkillTargetingType.Zone ? $"{skillId} (shared)" : skillId;
+                        var displayLabel = skillDefForZone.TargetingType == SkillTargetingType.Ground ? $"{skillId} (shared)" : skillId;
                         DebugUiKit.CreateLabel(_blizzardTabContent.transform, displayLabel, 13, FontStyle.Bold);
                         AddSliderFieldRow(_blizzardTabContent.transform, "Freeze Duration ms", 0f, 30000f,
                             sim => ReadSkillTuning(sim, skillId).FreezeDurationBaseMs,
-                            value => Submit(new SetTuningValueCommand(TuningParameter.FreezeDurationBaseMs, value, skillId)));
+                            value => Submit(new SetTuningValueCommand(TuningParameter.SkillFreezeDurationBaseMs, value, skillId)));
                     }
                 }
             }
@@ -758,7 +758,7 @@ namespace Zalrotro.Presentation.Runtime
 
             // Hits-to-freeze, radius and cast-time rows exist only for zone-targeted skills. The
             // damage-ratio row is shown for every targeting type.
-            if (targetingType == SkillTargetingType.Zone)
+            if (targetingType == SkillTargetingType.Ground)
             {
                 AddSliderFieldRow(_blizzardTabContent.transform, "Hits to Freeze", 1f, 10f,
                     sim => sim.TryGetSkillVariantTuning(representativeId, variantId, out var t) ? t.HitsRequiredToFreeze : 0,
@@ -775,7 +775,7 @@ namespace Zalrotro.Presentation.Runtime
                 sim => sim.TryGetSkillVariantTuning(representativeId, variantId, out var t) ? t.MatkRatioPercentPerHit : 0,
                 value => Apply(TuningParameter.SkillVariantMatkRatioPercentPerHit, value));
 
-            if (targetingType == SkillTargetingType.Zone)
+            if (targetingType == SkillTargetingType.Ground)
             {
                 // A missing variant reads as 1 here, not 0, so the slider falls back to a neutral
                 // multiplier. Its range is 0.1..3.

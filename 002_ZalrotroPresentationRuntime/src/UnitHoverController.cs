@@ -246,7 +246,7 @@ namespace Zalrotro.Presentation.Runtime
             return UnitPicker.Pick(input.Candidates, input.ScreenPoint, input.CursorCell,
                 id => state.TryGetEntity(id, out var c) && !c.Id.Equals(acting.Id)
                     && UnitPicker.IsPickable(acting, c)
-                    && (c.Kind == EntityKind.Enemy || c.Team != acting.Team));
+                    && (c.Kind == EntityKind.EnemyDummy || c.Team != acting.Team));
         }
 
         private void Show(EntityId? id)
@@ -266,7 +266,7 @@ namespace Zalrotro.Presentation.Runtime
                 _ring = GroundFootprintMarker.Create("UnitHoverRing", transform, EnemyColor);
                 _ring.sprite = CharacterVisualRigFactory.GetSoftTeamRingSprite();
             }
-            bool enemy = e.Kind == EntityKind.Enemy || e.Team != acting.Team;
+            bool enemy = e.Kind == EntityKind.EnemyDummy || e.Team != acting.Team;
             _ring.color = enemy ? EnemyColor : AllyColor;
             // Lifted 0.02 above the ground to avoid z-fighting; without terrain it sits at 0.02.
             float y = runner.Terrain != null ? runner.Terrain.SampleHeight(e.Position) + 0.02f : 0.02f;

@@ -6,7 +6,7 @@ using Zalrotro.Simulation.Grid;
 namespace Zalrotro.Presentation.Runtime
 {
   /// <summary>순수 계산: 마우스가 위에 있는 Unit/Obstacle 선택. UnityEngine.Camera만 사용하는 plain 함수.</summary>
-  public static class UnitPicker
+  public static partial class UnitPicker
   {
     /// <summary>픽 범위 가로 폭은 1셀 전체(±0.5셀).</summary>
     public const float PickWidthCells = 1.0f;
@@ -163,16 +163,16 @@ namespace Zalrotro.Presentation.Runtime
       // Self is never an enemy, even when its team value would say otherwise.
       bool isSelf = target.Id.Equals(acting.Id);
       // Obstacles count as enemies no matter which team they are on.
-      bool isEnemy = target.Kind == EntityKind.Obstacle
+      bool isEnemy = target.Kind == EntityKind.EnemyDummy
         || (!isSelf && target.Team != acting.Team);
       bool isAlly = !isEnemy;
       return rule switch
       {
         Zalrotro.Simulation.DesignData.SkillTargetRule.Enemy => isEnemy,
-        Zalrotro.Simulation.DesignData.SkillTargetRule.Ally => isAlly,
+        Zalrotro.Simulation.DesignData.SkillTargetRule.AllyOrSelf => isAlly,
         Zalrotro.Simulation.DesignData.SkillTargetRule.AllyNotSelf => isAlly && !isSelf,
-        Zalrotro.Simulation.DesignData.SkillTargetRule.Any => true,
-        Zalrotro.Simulation.DesignData.SkillTargetRule.Self => !isSelf,
+        Zalrotro.Simulation.DesignData.SkillTargetRule.AnyUnit => true,
+        Zalrotro.Simulation.DesignData.SkillTargetRule.AnyNotSelf => !isSelf,
         _ => true,
       };
     }
@@ -185,7 +185,7 @@ namespace Zalrotro.Presentation.Runtime
     public static bool IsPickable(EntitySnapshot acting, EntitySnapshot target)
     {
       // A dead obstacle stays pickable. Only units are excluded when dead.
-      if (target.Kind == EntityKind.Unit && target.IsDead)
+      if (target.Kind == EntityKind.Player && target.IsDead)
       {
         return false;
       }
@@ -219,7 +219,7 @@ namespace Zalrotro.Presentation.Runtime
 
       foreach (var s in entities)
       {
-        if (s.Kind != EntityKind.Unit && s.Kind != EntityKind.Obstacle)
+        if (s.Kind != EntityKind.Player && s.Kind != EntityKind.EnemyDummy)
         {
           continue;
         }

@@ -210,7 +210,7 @@ namespace Zalrotro.Presentation.Runtime
         private readonly VfxGalleryEventSource _source = new VfxGalleryEventSource();
         private List<string> _skillIds = new List<string>();
         private int _skillIndex;
-        private Team _casterTeam = Team.TeamA;
+        private Team _casterTeam = Team.A;
         private ViewerMode _viewerMode = ViewerMode.MyTeam;
         private int _nextGroundEffectId = 1;
         private int? _activeGroundEffectId;
@@ -662,7 +662,7 @@ namespace Zalrotro.Presentation.Runtime
             // Flipping the caster team also flips what "My Team" and "Enemy Team" resolve to, so
             // the viewer context is resynced.
             _casterTeam = Opposite(_casterTeam);
-            _casterTeamButtonLabel.text = _casterTeam == Team.TeamA ? "Team A" : "Team B";
+            _casterTeamButtonLabel.text = _casterTeam == Team.A ? "Team A" : "Team B";
             SyncSourceViewerContext();
         }
 
@@ -691,11 +691,11 @@ namespace Zalrotro.Presentation.Runtime
             {
                 ViewerMode.MyTeam => new StaticViewerContext(false, _casterTeam),
                 ViewerMode.EnemyTeam => new StaticViewerContext(false, Opposite(_casterTeam)),
-                _ => new StaticViewerContext(true, Team.TeamA),
+                _ => new StaticViewerContext(true, Team.A),
             };
         }
 
-        private static Team Opposite(Team team) => team == Team.TeamA ? Team.TeamB : Team.TeamA;
+        private static Team Opposite(Team team) => team == Team.A ? Team.B : Team.A;
 
         /// <summary>
         /// arena-followups 03, item 1: flips this gallery's own CameraRigController.target
@@ -795,7 +795,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // Spirit Shatter's bolt shows the target's spirit count at cast start.
                 events.Add(new CounterChangedEvent(GalleryTargetId, "spirits",
-                    _enemySpiritsCount, SpiritChangeReason.Snapshot));
+                    _enemySpiritsCount, SpiritChangeReason.None));
             }
             // Raise returns only the events the source let through for the current viewer; the log
             // lists them.
@@ -847,7 +847,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 _spiritsCount = Mathf.Min(_spiritsCount + 1, MaxSpiritsCount);
                 events.Add(new CounterChangedEvent(GalleryCasterId, "spirits",
-                    _spiritsCount, SpiritChangeReason.GainedGather));
+                    _spiritsCount, SpiritChangeReason.Gathered));
             }
             else if (entry.Id == "spiritConvergence")
             {
@@ -859,19 +859,19 @@ namespace Zalrotro.Presentation.Runtime
             {
                 _spiritsCount = 0;
                 events.Add(new CounterChangedEvent(GalleryCasterId, "spirits",
-                    0, SpiritChangeReason.ConsumedByAwakening));
+                    0, SpiritChangeReason.SpentByAwakening));
             }
             else if (entry.Id == "flash" && _spiritsCount > 0)
             {
                 _spiritsCount--;
                 events.Add(new CounterChangedEvent(GalleryCasterId, "spirits",
-                    _spiritsCount, SpiritChangeReason.ConsumedByFlash));
+                    _spiritsCount, SpiritChangeReason.SpentByFlash));
             }
             else if (entry.Id == "nirvanasJudgment" && _spiritsCount > 0)
             {
                 _spiritsCount = 0;
                 events.Add(new CounterChangedEvent(GalleryCasterId, "spirits",
-                    0, SpiritChangeReason.ConsumedByJudgment));
+                    0, SpiritChangeReason.SpentByNirvanasJudgment));
             }
             // Awakening applies its own status to the caster, driving the
             // Awakened breathing tint+trail.
@@ -982,7 +982,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 new GroundEffectSpawnedEvent(id, GalleryCasterId, _casterTeam, entry.Id, GalleryCell, radius,
                     isIceField ? GalleryBlizzardDurationSeconds : 4.5,
-                    shape: isIceField ? GroundEffectShape.Diagonal : GroundEffectShape.Square),
+                    shape: isIceField ? GroundEffectShape.Circle : GroundEffectShape.Square),
             };
             // Unweave both spawns its own effect and erases what lies under its footprint, in that
             // order within one batch.
@@ -1013,7 +1013,7 @@ namespace Zalrotro.Presentation.Runtime
             var events = new List<ISimEvent>
             {
                 new GroundEffectSpawnedEvent(id, GalleryCasterId, _casterTeam, skillId, cell, radius, durationSeconds,
-                    shape: skillId == "iceField" ? GroundEffectShape.Diagonal : GroundEffectShape.Square),
+                    shape: skillId == "iceField" ? GroundEffectShape.Circle : GroundEffectShape.Square),
             };
             if (skillId == "unweave")
             {
@@ -1293,7 +1293,7 @@ namespace Zalrotro.Presentation.Runtime
             _overlapDemoGroundEffectIds.Add(id);
             _source.Raise(new List<ISimEvent>
             {
-                new GroundEffectSpawnedEvent(id, GalleryCasterId, _casterTeam, "iceField", GalleryCell, 3, GalleryBlizzardDurationSeconds, shape: GroundEffectShape.Diagonal),
+                new GroundEffectSpawnedEvent(id, GalleryCasterId, _casterTeam, "iceField", GalleryCell, 3, GalleryBlizzardDurationSeconds, shape: GroundEffectShape.Circle),
             });
             Log("Overlap demo: Blizzard spawned at the gallery Cell.");
         }
@@ -1417,7 +1417,7 @@ namespace Zalrotro.Presentation.Runtime
                 _spiritsCount = Mathf.Min(_spiritsCount + 1, 8);
                 var gained = _source.Raise(new List<ISimEvent>
                 {
-                    new CounterChangedEvent(GalleryCasterId, entry.Id, _spiritsCount, SpiritChangeReason.GainedGather),
+                    new CounterChangedEvent(GalleryCasterId, entry.Id, _spiritsCount, SpiritChangeReason.Gathered),
                 });
                 Log($"Spirit gained: {entry.DisplayName} now at {_spiritsCount}. Events survived filter: {EventNames(gained)}.");
                 return;
@@ -1471,7 +1471,7 @@ namespace Zalrotro.Presentation.Runtime
                 _spiritsCount = Mathf.Max(_spiritsCount - 1, 0);
                 var spent = _source.Raise(new List<ISimEvent>
                 {
-                    new CounterChangedEvent(GalleryCasterId, entry.Id, _spiritsCount, SpiritChangeReason.Spent),
+                    new CounterChangedEvent(GalleryCasterId, entry.Id, _spiritsCount, SpiritChangeReason.None),
                 });
                 Log($"Spirit spent: {entry.DisplayName} now at {_spiritsCount}. Events survived filter: {EventNames(spent)}.");
                 return;
@@ -1516,7 +1516,7 @@ namespace Zalrotro.Presentation.Runtime
             var statusId = ResolveEndingStatusId(entry);
             var delivered = _source.Raise(new List<ISimEvent>
             {
-                new StatusExpiredEvent(GalleryCasterId, statusId, StatusExpireReason.Broken),
+                new StatusExpiredEvent(GalleryCasterId, statusId, StatusExpireReason.BrokenByHit),
             });
             ResetStonePhaseTracking(entry);
             Log($"Status/buff ended (break): {entry.DisplayName}. Events survived filter: {EventNames(delivered)}.");
@@ -1575,9 +1575,9 @@ namespace Zalrotro.Presentation.Runtime
             SyncSourceViewerContext();
             var events = new List<ISimEvent>
             {
-                new StatusExpiredEvent(GalleryTargetId, "divineHaste", StatusExpireReason.DecoherenceDispel),
-                new StatusExpiredEvent(GalleryTargetId, "halo", StatusExpireReason.DecoherenceDispel),
-                new StatusExpiredEvent(GalleryTargetId, "overcharge", StatusExpireReason.DecoherenceDispel),
+                new StatusExpiredEvent(GalleryTargetId, "divineHaste", StatusExpireReason.Dispelled),
+                new StatusExpiredEvent(GalleryTargetId, "halo", StatusExpireReason.Dispelled),
+                new StatusExpiredEvent(GalleryTargetId, "overcharge", StatusExpireReason.Dispelled),
                 new CastCompletedEvent(GalleryCasterId, "decoherence", GalleryTargetId, null),
             };
             var delivered = _source.Raise(events);
@@ -1644,7 +1644,7 @@ namespace Zalrotro.Presentation.Runtime
             // is cleared so the next press raises a fresh shield.
             if (designHits > 0 && _cantorShieldHitsLeft == 0)
             {
-                events.Add(new StatusExpiredEvent(GalleryTargetId, CantorShieldId, StatusExpireReason.ShieldBroken));
+                events.Add(new StatusExpiredEvent(GalleryTargetId, CantorShieldId, StatusExpireReason.HitsDepleted));
                 _cantorShieldUp = false;
             }
             var delivered = _source.Raise(events);
@@ -1749,7 +1749,7 @@ namespace Zalrotro.Presentation.Runtime
                     120,
                     880,
                     GalleryCell,
-                    DamageSource.PhysicalAttack,
+                    DamageSource.BasicAttack,
                     didKill: true),
             });
             Log($"Templar cover redirect (swing on the ally + damage on the Templar). Events survived filter: {EventNames(delivered)}.");
@@ -1798,7 +1798,7 @@ namespace Zalrotro.Presentation.Runtime
                     60,
                     940,
                     GalleryAllyCell,
-                    DamageSource.ReflectedDamage,
+                    DamageSource.Reflect,
                     didKill: true),
             });
             Log($"Templar reflect (Mirror Shield damage onto the attacker). Events survived filter: {EventNames(delivered)}.");
@@ -1811,7 +1811,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 new StatusExpiredEvent(GalleryCasterId, "berserk",
                     burnedOut
-                        ? StatusExpireReason.BerserkBurnedOut
+                        ? StatusExpireReason.BurnedOut
                         : StatusExpireReason.DurationElapsed),
             });
             Log($"Templar berserk end ({(burnedOut ? "BurnedOut" : "DurationElapsed")}). Events survived filter: {EventNames(delivered)}.");
@@ -2022,7 +2022,7 @@ namespace Zalrotro.Presentation.Runtime
             DebugUiKit.CreateSmallButton(cantorShieldRow.transform, "Shield Hit", 90)
                 .onClick.AddListener(() => StartCoroutine(FireCantorShieldHit()));
             DebugUiKit.CreateSmallButton(cantorShieldRow.transform, "Shield Break", 100)
-                .onClick.AddListener(() => FireCantorShieldEnd(StatusExpireReason.ShieldBroken));
+                .onClick.AddListener(() => FireCantorShieldEnd(StatusExpireReason.HitsDepleted));
             DebugUiKit.CreateSmallButton(cantorShieldRow.transform, "Shield Time-out", 110)
                 .onClick.AddListener(() => FireCantorShieldEnd(StatusExpireReason.DurationElapsed));
         }
@@ -2110,7 +2110,7 @@ namespace Zalrotro.Presentation.Runtime
             SyncSourceViewerContext();
             // While a Ground Spawn effect is active, the hit is sent as a ground-effect tick;
             // otherwise it is a skill hit.
-            var source = _activeGroundEffectId != null ? DamageSource.GroundEffectTick : DamageSource.Skill;
+            var source = _activeGroundEffectId != null ? DamageSource.GroundEffect : DamageSource.Skill;
             var events = new List<ISimEvent>
             {
                 new DamageDealtEvent(GalleryCasterId, GalleryTargetId, SyntheticHitAmount, SyntheticTargetHpAfter, GalleryCell, source, didKill: true),

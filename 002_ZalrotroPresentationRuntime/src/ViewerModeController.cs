@@ -232,7 +232,7 @@ namespace Zalrotro.Presentation.Runtime
             return role switch
             {
                 ViewerRole.DeadFollower => HudMode.DeadFollower,
-                ViewerRole.Spectator or ViewerRole.MissionObserver or ViewerRole.CombatSafeObserver => HudMode.Spectator,
+                ViewerRole.Spectator or ViewerRole.Observer or ViewerRole.Replay => HudMode.Spectator,
                 _ => HudMode.Player,
             };
         }
@@ -311,7 +311,7 @@ namespace Zalrotro.Presentation.Runtime
         /// precedence.
         public static bool Allowed(MatchMode mode, BannerKind banner)
         {
-            return mode == MatchMode.Competitive
+            return mode == MatchMode.Standard
                 && banner != BannerKind.RoundWon && banner != BannerKind.RoundLost
                 && banner != BannerKind.TeamWinsRound && banner != BannerKind.SuddenDeath
                 && banner != BannerKind.MatchEnd;

@@ -315,7 +315,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool castStarted;
             public bool sawAMove;
 
-            internal void TrackCastMovement(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var simEvent in events)
                 {
@@ -539,10 +539,10 @@ namespace Zalrotro.Presentation.Runtime
             public bool castStarted;
             public bool dispelledOvercharge;
 
-            internal bool IsTargetDummy(EntitySnapshot e)
+            internal bool IsDummyAtTarget(EntitySnapshot e)
             => e.Kind == EntityKind.Dummy && e.CurrentCell == this.targetCell;
 
-            internal void TrackOvercharge(IReadOnlyList<ISimEvent> events)
+            internal void OnOverchargeEvents(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var simEvent in events)
                 {
@@ -554,7 +554,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal void TrackCastStart(IReadOnlyList<ISimEvent> events)
+            internal void OnCastEvents(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var simEvent in events)
                 {
@@ -566,7 +566,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal void TrackDispel(IReadOnlyList<ISimEvent> events)
+            internal void OnDispelEvents(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var simEvent in events)
                 {

@@ -392,7 +392,7 @@ namespace Zalrotro.Presentation.Runtime
 
         private void Start()
         {
-            if (!this.TryGetOutputDirectory(out string outputDirectory))
+            if (!TryGetOutputDirectory(out string outputDirectory))
             {
                 // Without an output directory the controller disables itself and runs no captures.
                 this.enabled = false;

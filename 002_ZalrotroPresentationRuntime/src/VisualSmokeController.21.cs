@@ -20,7 +20,7 @@ namespace Zalrotro.Presentation.Runtime
             public CastCircleController circle;
             public string outputDirectory;
 
-            internal void OnEventsCommitted(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent e in events)
                 {
@@ -34,7 +34,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal IEnumerator CaptureAt(string key, float startTime, float at)
+            internal IEnumerator CaptureUnitBounds(string key, float startTime, float at)
             {
                 // Busy-waits on frame time, so the capture lands on the first frame at or after
                 // the offset, never before it; with a long frame it can overshoot by up to one
@@ -188,7 +188,7 @@ namespace Zalrotro.Presentation.Runtime
             public string combo;
             public string outputDirectory;
 
-            internal void OnEventsCommitted(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent e in events)
                 {
@@ -224,7 +224,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal IEnumerator CaptureAt(string key, float startTime, float at)
+            internal IEnumerator Shot(string key, float startTime, float at)
             {
                 while (Time.time - startTime < at)
                     yield return null;
@@ -241,12 +241,12 @@ namespace Zalrotro.Presentation.Runtime
                 SaveShot(Path.Combine(outputDirectory, key + ".png"));
             }
 
-            internal bool HasRooted()
+            internal bool IsDummyRooted()
             {
                 return rootedAt >= 0f;
             }
 
-            internal bool HasNullGround()
+            internal bool HasNullGroundLanded()
             {
                 return nullGroundAt >= 0f;
             }
@@ -256,22 +256,22 @@ namespace Zalrotro.Presentation.Runtime
                 return rootedEndAt >= 0f;
             }
 
-            internal bool HasDecoherence()
+            internal bool HasDecoherenceCompleted()
             {
                 return decoherenceAt >= 0f;
             }
 
-            internal bool HasBarrier()
+            internal bool HasBarrierLanded()
             {
                 return barrierAt >= 0f;
             }
 
-            internal bool HasTruesight()
+            internal bool HasTruesightLanded()
             {
                 return truesightAt >= 0f;
             }
 
-            internal bool HasUnearth()
+            internal bool HasUnearthLanded()
             {
                 return unearthAt >= 0f;
             }

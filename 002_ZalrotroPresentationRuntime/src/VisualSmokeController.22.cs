@@ -207,7 +207,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             public string outputDirectory;
 
-            internal IEnumerator CaptureAt(string key, float startTime, float at)
+            internal IEnumerator Shot(string key, float startTime, float at)
             {
                 while (Time.time - startTime < at)
                 {

@@ -112,7 +112,7 @@ namespace Zalrotro.Presentation.Runtime
         // focuses the camera between them before flagging the capture state as ready.
         private IEnumerator PrepareArcanistManaCapture(ArcanistManaCaptureState state, string flag, int casterDistance)
         {
-            var placement = new ArcanistManaPlacement();
+            var placement = new DummyRebind();
             placement.state = state;
             if (prepPanel == null || simulationRunner == null || simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
             {
@@ -149,7 +149,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return new WaitForSecondsRealtime(0.3f);
 
             EntityId playerId = World.PlayerEntityId;
-            yield return PlaceCasterWestOfDummy(flag, casterDistance, placement.OnCasterPlaced);
+            yield return PlaceCasterWestOfDummy(flag, casterDistance, placement.Bind);
 
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, true));
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(placement.state.DummyId, true));
@@ -170,7 +170,7 @@ namespace Zalrotro.Presentation.Runtime
         // Combo B: null ground cast over pre-spawned ice field and mudsnare, captured before and during erosion.
         private IEnumerator RunArcanistVfxComboB(string outputDirectory)
         {
-            var shots = new ArcanistComboShots();
+            var shots = new ArcanistComboContext();
             shots.outputDirectory = outputDirectory;
             if (vfxGallery == null || tuningPanel == null)
             {
@@ -218,7 +218,7 @@ namespace Zalrotro.Presentation.Runtime
         // Overcharge on the dummy, then a real decoherence cast that dispels it, captured before, mid-cast and after.
         private IEnumerator RunArcanistDecoherenceSmoke(string outputDirectory)
         {
-            var probe = new DecoherenceProbe();
+            var probe = new DecoherenceDispelContext();
             if (prepPanel == null || simulationRunner == null)
             {
                 UnityEngine.Debug.LogWarning("VisualSmokeController: -visualSmokeArcanistDecoherence requested but prepPanel/simulationRunner wasn't wired — skipping.");

@@ -4,13 +4,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using Zalrotro.Presentation.VisualEffects;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Commands;
-using Zalrotro.Simulation.Content;
 using Zalrotro.Simulation.Events;
 using Zalrotro.Simulation.Grid;
-using Zalrotro.Simulation.Status;
 
 namespace Zalrotro.Presentation.Runtime
 {
@@ -76,10 +73,10 @@ namespace Zalrotro.Presentation.Runtime
 
             var localId = World.PlayerEntityId;
             Cell targetCell = simulationRunner.Arena.DummySpawnCells[0];
-            // FirstOrDefault plus .Id means that if no "arcanist_dummy" entity exists, either a
+            // FirstOrDefault plus .Id means that if no dummy entity exists, either a
             // default Id is used or a null reference is thrown, depending on whether
             // EntitySnapshot is a struct or a class.
-            var dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault( ( EntitySnapshot e ) => e.Type.Type == "arcanist_dummy" ).Id;
+            var dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault( ( EntitySnapshot e ) => e.Kind == EntityKind.EnemyDummy ).Id;
 
             Transform previousTarget = cameraRig.target;
             // The focus object holds a fixed world point on the target cell for the camera. Its
@@ -234,7 +231,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureArcanistVfxCombo( string outputDirectory )
         {
-            ArcanistComboRun run = new ArcanistComboRun();
+            ArcanistComboScope run = new ArcanistComboScope();
             run.owner = this;
             run.outputDirectory = outputDirectory;
             run.combo = ArcanistComboArg();
@@ -246,7 +243,7 @@ namespace Zalrotro.Presentation.Runtime
             }
             if( run.combo == "b" )
             {
-                yield return CaptureArcanistComboB( run.outputDirectory );
+                yield return RunArcanistVfxComboB( run.outputDirectory );
                 yield break;
             }
 

@@ -161,7 +161,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureArcanistWalkingCastOnline(string outputDirectory)
         {
-            var watch = new WalkingCastOnlineWatch();
+            var watch = new CastMovementContext();
             if (simulationRunner == null)
             {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeArcanistWalkingCastOnline requested but simulationRunner wasn't wired — skipping.");
@@ -294,8 +294,8 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureWalkingCastMelodyInfectedVfx(string outputDirectory)
         {
-            var capture = new WalkingCastVfxCapture();
-            capture.controller = this;
+            var capture = new WalkingCastCaptureScope();
+            capture.owner = this;
             capture.outputDirectory = outputDirectory;
             ArcanistManaCaptureState state = new ArcanistManaCaptureState();
             // The preparation step reports failure through state.Ready, and in that case the
@@ -357,7 +357,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         IEnumerator CaptureAsceticVeilerReactionShots(string outputDirectory)
         {
-            var state = new AwakeningEndShots { outputDirectory = outputDirectory };
+            var state = new ShotState { outputDirectory = outputDirectory };
             if (vfxGallery == null || tuningPanel == null)
             {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeAsceticVfx --shot=awakening-end needs the VFX gallery player (cycle-ascetic.sh awakening-end gallery) - skipping.");

@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using Zalrotro.Presentation.Presentation;
-using Zalrotro.Presentation.Runtime.Visuals;
-using Zalrotro.Simulation.Abilities;
 using Zalrotro.Simulation.Grid;
-using Zalrotro.Simulation.Simulation;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -278,9 +278,9 @@ namespace Zalrotro.Presentation.Runtime
                 "VisualSmoke_RemotePlayerProof",
                 GridWorldMapping.CellCenterToWorld(remoteCell, 0.1f),
                 starMageAnimator.actionFrames,
-                skeletonAvatarRoot: null,
+                simulationRunner: simulationRunner,
                 cameraRig: cameraRig,
-                perspectiveLocalId: null);
+                watchedEntityId: null);
             var remoteAnimator = remoteGo.GetComponent<StarMageDirectionalSpriteAnimator>();
             // The camera yaw is negated to get a bearing, so the rig faces the camera whatever the
             // current yaw.
@@ -289,7 +289,7 @@ namespace Zalrotro.Presentation.Runtime
             var teamRing = CharacterVisualRigFactory.AttachTeamRing(remoteGo.transform, 1.05f, 0.05f);
             // The rig is treated as hostile, and the ring colour is resolved for the current
             // viewer, the same way a real remote enemy would be tinted.
-            var viewerRole = VfxViewerColorResolver.Resolve(Team.Hostile, simulationRunner.ViewerContext);
+            var viewerRole = VfxViewerColorResolver.Resolve(simulationRunner.ViewerTeam == Team.A ? Team.B : Team.A, simulationRunner.ViewerContext);
             teamRing.color = VfxTeamColorPalette.ForRoleAlways(viewerRole);
 
             yield return null;

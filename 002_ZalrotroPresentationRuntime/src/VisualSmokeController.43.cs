@@ -1,12 +1,8 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using Zalrotro.Content;
-using Zalrotro.DataLoading.DummyData;
-using Zalrotro.Networking;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Commands;
-using Zalrotro.Simulation.Content;
 using Zalrotro.Simulation.DesignData;
 using Zalrotro.Simulation.Events;
 using Zalrotro.Simulation.Grid;
@@ -20,7 +16,7 @@ namespace Zalrotro.Presentation.Runtime
 
         private IEnumerator CaptureCinderLoom(string outputDirectory)
         {
-            var watch = new ade();
+            var watch = new CinderObserverScope();
             var waited = 0f;
             // Only networked runs wait here, for up to 15 seconds of game time for a connection.
             // After that the capture goes ahead anyway.
@@ -51,7 +47,7 @@ namespace Zalrotro.Presentation.Runtime
             watch.telegraphSeen = false;
             watch.impactSeen = false;
             watch.fizzleSeen = false;
-            simulationRunner.EventsDrained += watch.fra;
+            simulationRunner.EventsDrained += watch.OnCfObserved;
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(caster, "cinderLoomPlant", target));
             waited = 0f;
             while (watch.plantSeen < 0f && waited < 8f)
@@ -126,13 +122,13 @@ namespace Zalrotro.Presentation.Runtime
             yield return CinderShot(Path.Combine(outputDirectory, "cinder_6_after_fizzle.png"));
             // The handler is removed only on this path. The waits above all time out rather than
             // throw, so the method always reaches this line.
-            simulationRunner.EventsDrained -= watch.fra;
+            simulationRunner.EventsDrained -= watch.OnCfObserved;
         }
 
         private IEnumerator CaptureCinderLoomClutter(string outputDirectory)
         {
-            var clutter = new adf();
-            clutter.frb = this;
+            var clutter = new CinderRepeatScope();
+            clutter.owner = this;
             if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
             {
                 Debug.LogWarning(
@@ -146,7 +142,7 @@ namespace Zalrotro.Presentation.Runtime
             // This positions the caster 4 cells west of a dummy and fills in dummyId and dummyCell
             // through the callback. Those fields are cleared first, so later steps depend on this
             // call having set them.
-            yield return PlaceCasterWestOfDummy("-visualSmokeCinderLoomClutter", 4, clutter.frc);
+            yield return PlaceCasterWestOfDummy("-visualSmokeCinderLoomClutter", 4, clutter.OnRfxSpawned);
             // Both sides get infinite SP so that the long cast sequence is not cut short by cost.
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(caster, true));
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(clutter.dummyId, true));
@@ -159,22 +155,22 @@ namespace Zalrotro.Presentation.Runtime
             yield return new WaitForSecondsRealtime(0.5f);
             clutter.spawned = 0;
             clutter.telegraphs = 0;
-            simulationRunner.EventsDrained += clutter.frd;
-            clutter.fre(caster, "mudsnare", -1, 1);
-            clutter.fre(clutter.dummyId, "iceField", 1, -1);
+            simulationRunner.EventsDrained += clutter.OnRfxEvents;
+            clutter.CastRfx(caster, "mudsnare", -1, 1);
+            clutter.CastRfx(clutter.dummyId, "iceField", 1, -1);
             // These are scaled-time waits, so the ground effects have expired or settled on the
             // game clock before the cinder seeds are planted among them.
             yield return new WaitForSeconds(3.8f);
-            clutter.fre(caster, "starfall", 0, 0);
-            clutter.fre(clutter.dummyId, "mudsnare", 1, 1);
+            clutter.CastRfx(caster, "starfall", 0, 0);
+            clutter.CastRfx(clutter.dummyId, "mudsnare", 1, 1);
             yield return new WaitForSeconds(4.5f);
-            clutter.fre(caster, "iceField", -1, -1);
-            clutter.fre(clutter.dummyId, "starfall", 0, 0);
+            clutter.CastRfx(caster, "iceField", -1, -1);
+            clutter.CastRfx(clutter.dummyId, "starfall", 0, 0);
             yield return new WaitForSeconds(4.5f);
             Debug.Log(
                 $"VisualSmokeController: {visualSmokeCinderLoomClutter} ground effects spawned so far {clutter.spawned}.");
-            clutter.fre(caster, "cinderLoomPlant", 0, 0);
-            clutter.fre(clutter.dummyId, "cinderLoomPlant", 1, 0);
+            clutter.CastRfx(caster, "cinderLoomPlant", 0, 0);
+            clutter.CastRfx(clutter.dummyId, "cinderLoomPlant", 1, 0);
             yield return new WaitForSeconds(1.2f);
             var arenaName = ArenaSelection.DisplayName(ArenaSelection.Current);
             yield return CinderShot(Path.Combine(outputDirectory,
@@ -193,8 +189,8 @@ namespace Zalrotro.Presentation.Runtime
             // The warning window is slowed here as well. The loop waits for the first telegraph
             // from either caster, up to 6 seconds real time.
             Time.timeScale = 0.3f;
-            clutter.fre(caster, "cinderLoomIgnite", 0, 0);
-            clutter.fre(clutter.dummyId, "cinderLoomIgnite", 1, 0);
+            clutter.CastRfx(caster, "cinderLoomIgnite", 0, 0);
+            clutter.CastRfx(clutter.dummyId, "cinderLoomIgnite", 1, 0);
             var waited = 0f;
             while (clutter.telegraphs == 0 && waited < 6f)
             {
@@ -218,16 +214,16 @@ namespace Zalrotro.Presentation.Runtime
             Time.timeScale = 1f;
             Debug.Log(
                 $"VisualSmokeController: {visualSmokeCinderLoomClutter} telegraphs seen {clutter.telegraphs}, ground effects {clutter.spawned}.");
-            simulationRunner.EventsDrained -= clutter.frd;
+            simulationRunner.EventsDrained -= clutter.OnRfxEvents;
         }
 
         private IEnumerator CapturePerpendicularCrossing(string outputDirectory)
         {
             // Crossing is a value type passed by ref to the helpers, so they share one set of
             // fields instead of working on copies.
-            var crossing = default(adg);
+            var crossing = default(CinderStagingScope);
             crossing.outputDirectory = outputDirectory;
-            crossing.frf = this;
+            crossing.host = this;
             crossing.ctl = FindAnyObjectByType<CinderStrikeVisualsController>();
             if (crossing.ctl == null)
             {
@@ -291,18 +287,18 @@ namespace Zalrotro.Presentation.Runtime
             {
                 new CinderRay(0, 1, new[]
                 {
-                    ekz(0, 3, ref crossing), ekz(0, 2, ref crossing), ekz(0, 1, ref crossing),
-                    ekz(0, 0, ref crossing)
+                    CinderCell(0, 3, ref crossing), CinderCell(0, 2, ref crossing), CinderCell(0, 1, ref crossing),
+                    CinderCell(0, 0, ref crossing)
                 }),
                 new CinderRay(1, 2, new[]
                 {
-                    ekz(3, -2, ref crossing), ekz(2, -1, ref crossing), ekz(1, -1, ref crossing),
-                    ekz(0, 0, ref crossing)
+                    CinderCell(3, -2, ref crossing), CinderCell(2, -1, ref crossing), CinderCell(1, -1, ref crossing),
+                    CinderCell(0, 0, ref crossing)
                 }),
                 new CinderRay(2, 3, new[]
                 {
-                    ekz(-3, -2, ref crossing), ekz(-2, -1, ref crossing), ekz(-1, -1, ref crossing),
-                    ekz(0, 0, ref crossing)
+                    CinderCell(-3, -2, ref crossing), CinderCell(-2, -1, ref crossing), CinderCell(-1, -1, ref crossing),
+                    CinderCell(0, 0, ref crossing)
                 })
             };
             // The game clock stops so that only the explicit Advance calls move the effects. Each
@@ -310,58 +306,58 @@ namespace Zalrotro.Presentation.Runtime
             Time.timeScale = 0f;
             crossing.ctl.HandleEvents(new ISimEvent[]
             {
-                ela(1, Team.A, ekz(0, 3, ref crossing), ref crossing),
-                ela(2, Team.A, ekz(3, -2, ref crossing), ref crossing),
-                ela(3, Team.A, ekz(-3, -2, ref crossing), ref crossing),
-                ela(4, Team.A, ekz(-5, 3, ref crossing), ref crossing),
-                ela(5, Team.A, ekz(5, 3, ref crossing), ref crossing)
+                CinderPlantSpawned(1, Team.A, CinderCell(0, 3, ref crossing), ref crossing),
+                CinderPlantSpawned(2, Team.A, CinderCell(3, -2, ref crossing), ref crossing),
+                CinderPlantSpawned(3, Team.A, CinderCell(-3, -2, ref crossing), ref crossing),
+                CinderPlantSpawned(4, Team.A, CinderCell(-5, 3, ref crossing), ref crossing),
+                CinderPlantSpawned(5, Team.A, CinderCell(5, 3, ref crossing), ref crossing)
             });
             // From here on, the time between shots is the sum of the Advance steps. For example,
             // rays is 0.04 after impact, tiers 0.10 and crossing-peak 0.20.
             crossing.ctl.Advance(0.5f);
-            yield return CinderShot(elc("seeds", ref crossing));
+            yield return CinderShot(CinderShotPath("seeds", ref crossing));
             crossing.ctl.HandleEvents(new ISimEvent[]
             {
-                new CinderSeedFizzleEvent(5, crossing.owner, Team.A, 4, ekz(5, 3, ref crossing))
+                new CinderSeedFizzleEvent(5, crossing.owner, Team.A, 4, CinderCell(5, 3, ref crossing))
             });
             crossing.ctl.Advance(0.25f);
-            yield return CinderShot(elc("fizzle", ref crossing));
-            eld(Team.A, ref crossing);
+            yield return CinderShot(CinderShotPath("fizzle", ref crossing));
+            HandleCinderTelegraph(Team.A, ref crossing);
             crossing.ctl.Advance(0.1f);
-            yield return CinderShot(elc("warning-early", ref crossing));
+            yield return CinderShot(CinderShotPath("warning-early", ref crossing));
             crossing.ctl.Advance(0.3f);
-            yield return CinderShot(elc("warning-late", ref crossing));
-            yield return CinderShot(elc("view-ours", ref crossing));
+            yield return CinderShot(CinderShotPath("warning-late", ref crossing));
+            yield return CinderShot(CinderShotPath("view-ours", ref crossing));
             crossing.ctl.HandleEvents(new ISimEvent[]
             {
                 new CinderStrikeImpactEvent(77, crossing.owner, Team.A, "cinderLoomIgnite",
-                    ekz(0, 0, ref crossing)),
-                elb(ekz(0, 2, ref crossing), ref crossing),
-                elb(ekz(2, -1, ref crossing), ref crossing),
-                elb(ekz(0, 0, ref crossing), ref crossing)
+                    CinderCell(0, 0, ref crossing)),
+                CinderDamageDealt(CinderCell(0, 2, ref crossing), ref crossing),
+                CinderDamageDealt(CinderCell(2, -1, ref crossing), ref crossing),
+                CinderDamageDealt(CinderCell(0, 0, ref crossing), ref crossing)
             });
             crossing.ctl.Advance(0.04f);
-            yield return CinderShot(elc("rays", ref crossing));
+            yield return CinderShot(CinderShotPath("rays", ref crossing));
             crossing.ctl.Advance(0.06f);
-            yield return CinderShot(elc("tiers", ref crossing));
+            yield return CinderShot(CinderShotPath("tiers", ref crossing));
             crossing.ctl.Advance(0.1f);
-            yield return CinderShot(elc("crossing-peak", ref crossing));
+            yield return CinderShot(CinderShotPath("crossing-peak", ref crossing));
             crossing.ctl.Advance(1.2f);
-            yield return CinderShot(elc("after", ref crossing));
+            yield return CinderShot(CinderShotPath("after", ref crossing));
             // The world is reset before the Team.B pass so that the Team.A seeds and strikes are
             // cleared and do not appear in the view-theirs shot.
             crossing.ctl.HandleEvents(new ISimEvent[] { new WorldResetEvent() });
             crossing.ctl.HandleEvents(new ISimEvent[]
             {
-                ela(1, Team.B, ekz(0, 3, ref crossing), ref crossing),
-                ela(2, Team.B, ekz(3, -2, ref crossing), ref crossing),
-                ela(3, Team.B, ekz(-3, -2, ref crossing), ref crossing),
-                ela(4, Team.B, ekz(-5, 3, ref crossing), ref crossing)
+                CinderPlantSpawned(1, Team.B, CinderCell(0, 3, ref crossing), ref crossing),
+                CinderPlantSpawned(2, Team.B, CinderCell(3, -2, ref crossing), ref crossing),
+                CinderPlantSpawned(3, Team.B, CinderCell(-3, -2, ref crossing), ref crossing),
+                CinderPlantSpawned(4, Team.B, CinderCell(-5, 3, ref crossing), ref crossing)
             });
             crossing.ctl.Advance(0.1f);
-            eld(Team.B, ref crossing);
+            HandleCinderTelegraph(Team.B, ref crossing);
             crossing.ctl.Advance(0.4f);
-            yield return CinderShot(elc("view-theirs", ref crossing));
+            yield return CinderShot(CinderShotPath("view-theirs", ref crossing));
             Time.timeScale = 1f;
         }
     }

@@ -535,7 +535,7 @@ namespace Zalrotro.Presentation.Runtime
                     }
                     // Only a targeted skill with a cast time qualifies. An instant skill (cast
                     // time 0 or less) would show no cast bar to capture.
-                    if (skill.TargetingType == SkillTargetingType.Targeted
+                    if (skill.TargetingType == SkillTargetingType.Unit
                         && skill.BaseCastTimeMs > 0)
                     {
                         // SkillIds order matters: the first qualifying skill is returned.

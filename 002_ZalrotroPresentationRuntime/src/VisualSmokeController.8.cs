@@ -1,8 +1,6 @@
 using System.Collections;
 using System.IO;
-using Zalrotro.Presentation.Runtime.Animation;
 using Zalrotro.Presentation.Runtime.Vfx;
-using Zalrotro.Simulation.Core;
 using UnityEngine;
 
 namespace Zalrotro.Presentation.Runtime
@@ -59,7 +57,7 @@ namespace Zalrotro.Presentation.Runtime
             tuningPanel.SelectVfxTab();
             // Every shot starts from the own-team view with no taint correction. Later enemy-view
             // shots switch this and always switch it back before going on.
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyView: false, applyTaintCorrection: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: false, spectator: false);
 
             // --- A: the ground zones (fixtures, bare VFX — no ambient bed yet; that's B) ---
             yield return CaptureGroundFixtureBothArtSets("nullGround", "00_nullground", outputDirectory);
@@ -172,12 +170,12 @@ namespace Zalrotro.Presentation.Runtime
             // Null Ground is spawned while the view is still own-team. The view flips only after
             // the spawn, so the rim change is caused by the viewer flip alone.
             vfxGallery.FireGroundSpawn();
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyView: true, applyTaintCorrection: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: true, spectator: false);
             yield return CaptureAfterSettling(Path.Combine(outputDirectory,
                 "smoke_groundeffects_14_nullground_enemyview_theirs_rim.png"));
             // Go back to own-team view before expiring, so the next mode inherits the default
             // viewer.
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyView: false, applyTaintCorrection: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: false, spectator: false);
 
             // Expire the disc and give the camera back to its original target before the focus
             // object is destroyed. Destroying it first would leave the rig pointing at a dead
@@ -272,7 +270,7 @@ namespace Zalrotro.Presentation.Runtime
             cameraRig.ResetToDefault();
             tuningPanel.SelectVfxTab();
             tuningPanel.SetArtSet(VfxArtSet.RoOriginal);
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyView: false, applyTaintCorrection: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: false, spectator: false);
 
             // --- Every SheenVfx-mapped buff, applied ---
             int index = 1;
@@ -324,10 +322,10 @@ namespace Zalrotro.Presentation.Runtime
 
             // Same live link, re-rendered from the enemy view with no reapply, so 09 and 10 differ
             // only by viewer.
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyView: true, applyTaintCorrection: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: true, spectator: false);
             yield return CaptureAfterSettling(Path.Combine(outputDirectory,
                 "smoke_buffs_10_cover_link_enemyview.png"));
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyView: false, applyTaintCorrection: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: false, spectator: false);
 
             vfxGallery.FireStatusEnded();
 
@@ -405,10 +403,10 @@ namespace Zalrotro.Presentation.Runtime
             vfxGallery.FireStatusApplied();
             // The viewer flips after applying, so the shield should stay on the caster's cell in
             // the enemy-view frame.
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyView: true, applyTaintCorrection: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: true, spectator: false);
             yield return CaptureAfterSettling(Path.Combine(outputDirectory,
                 "smoke_buffs_18_sanctifiedShield_enemyview.png"));
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyView: false, applyTaintCorrection: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: false, spectator: false);
             vfxGallery.FireStatusEnded();
 
             // Restore the camera target before destroying the focus object.
@@ -449,7 +447,7 @@ namespace Zalrotro.Presentation.Runtime
             cameraRig.ResetToDefault();
             tuningPanel.SelectVfxTab();
             tuningPanel.SetArtSet(VfxArtSet.RoOriginal);
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyView: false, applyTaintCorrection: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: false, spectator: false);
 
             int index = 1;
 

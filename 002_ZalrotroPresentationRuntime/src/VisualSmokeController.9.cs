@@ -69,9 +69,9 @@ namespace Zalrotro.Presentation.Runtime
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_status_frozen_rim_myteam.png"));
             // Viewer mode persists across resets, so each enemy-side capture is immediately
             // switched back to the own-team view before anything else is staged.
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyViewer: true, isBothSidesViewer: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: true, spectator: false);
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_status_frozen_rim_enemyteam.png"));
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyViewer: false, isBothSidesViewer: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: false, spectator: false);
             // Stone's two phases: the first firing shows PETRIFYING, a second one STONE.
             yield return ResetAndWait();
             vfxGallery.SelectSkill("stone");
@@ -140,9 +140,9 @@ namespace Zalrotro.Presentation.Runtime
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_status_stun_maxzoom.png"));
             cameraRig.ResetToDefault();
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_status_stun_rim_myteam.png"));
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyViewer: true, isBothSidesViewer: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: true, spectator: false);
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_status_stun_rim_enemyteam.png"));
-            vfxGallery.SetViewerModeForSmokeCapture(isEnemyViewer: false, isBothSidesViewer: false);
+            vfxGallery.SetViewerModeForSmokeCapture(enemyTeam: false, spectator: false);
             cameraRig.ResetToDefault();
             // Three stacked slows, then one expires leaving two.
             yield return ResetAndWait();
@@ -423,11 +423,11 @@ namespace Zalrotro.Presentation.Runtime
         private ISimEvent CinderPlantSpawned(int id, Team t, Cell c, ref CinderStagingScope a)
         {
             return new GroundEffectSpawnedEvent(id, a.owner, t, "cinderLoomPlant", c,
-                0, 60.0, EventVisibility.Public, GroundEffectShape.RectRegion, null);
+                0, 60.0, EventVisibility.Everyone, GroundEffectShape.Square, null);
         }
         private ISimEvent CinderDamageDealt(Cell c, ref CinderStagingScope a)
         {
-            return new DamageDealtEvent(a.owner, new EntityId(9999), 100, 900, c, DamageSource.Status, true);
+            return new DamageDealtEvent(a.owner, new EntityId(9999), 100, 900, c, DamageSource.GroundEffect, true);
         }
         private string CinderShotPath(string n, ref CinderStagingScope a) =>
             System.IO.Path.Combine(a.outputDirectory, n + ".png");

@@ -279,7 +279,7 @@ namespace Zalrotro.Presentation.Runtime
                 // Unit skills that target self or an ally are skipped, because the keypose needs a
                 // cast aimed at someone else.
                 if (definition.TargetingType == SkillTargetingType.Unit
-                    && (definition.TargetRule == SkillTargetRule.Self || definition.TargetRule == SkillTargetRule.Ally))
+                    && (definition.TargetRule == SkillTargetRule.AllyOrSelf || definition.TargetRule == SkillTargetRule.AllyNotSelf))
                     continue;
                 // The first match with a cast time of at least 500 ms wins. Otherwise the first
                 // shorter match is used, and null is returned if nothing matches.

@@ -14,7 +14,7 @@ namespace Zalrotro.Presentation.Runtime
         CastProgress,
         InterruptHold,
         CastRelease,
-        Attack,
+        AttackWindup,
         AttackStrike,
         Hurt,
         Dead,
@@ -120,7 +120,7 @@ namespace Zalrotro.Presentation.Runtime
                 // The swing override drops the interrupt latch, so a latched interrupt does not
                 // resume after the swing.
                 ladder = new Result(attackPhase == WarlockAttackPhase.Windup
-                    ? WarlockCastingVisualState.Attack
+                    ? WarlockCastingVisualState.AttackWindup
                     : WarlockCastingVisualState.AttackStrike,
                     false);
             }

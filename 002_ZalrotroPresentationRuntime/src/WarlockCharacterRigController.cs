@@ -234,7 +234,7 @@ namespace Zalrotro.Presentation.Runtime
                 if (e is DamageDealtEvent dmg)
                 {
                     // The watched entity's own melee attack turns it toward its target.
-                    if (dmg.Source == DamageSource.MeleeAttack && dmg.AttackerId == WatchedEntityId)
+                    if (dmg.Source == DamageSource.BasicAttack && dmg.AttackerId == WatchedEntityId)
                     {
                         FaceTowardCellInstantly(dmg.TargetCell);
                     }
@@ -480,8 +480,8 @@ namespace Zalrotro.Presentation.Runtime
                 LastAppliedAiState = visualState;
             }
 
-            // Only Idle uses the walk-scaled speed; every other state plays at 1.
-            float baseAnimatorSpeed = visualState == WarlockCastingVisualState.Idle ? animatorSpeed : 1f;
+            // Only None (idle) uses the walk-scaled speed; every other state plays at 1.
+            float baseAnimatorSpeed = visualState == WarlockCastingVisualState.None ? animatorSpeed : 1f;
             // The restart flag is consumed this frame for every animator, rider and mount alike.
             bool hurtRestart = _hurtRestartPending;
             _hurtRestartPending = false;
@@ -533,7 +533,7 @@ namespace Zalrotro.Presentation.Runtime
                     }
                     mountAnimator.SetBool("Idle", isIdle);
                     // Same rule as the rider: walk-scaled speed only in Idle.
-                    mountAnimator.speed = visualState == WarlockCastingVisualState.Idle
+                    mountAnimator.speed = visualState == WarlockCastingVisualState.None
                         ? mountAnimatorSpeed : 1f;
                     WarlockRigPoseAnimatorDriver.Apply(mountAnimator, visualState, isIdle, _lastAppliedCastState,
                         hurtRestart, attackTransition);

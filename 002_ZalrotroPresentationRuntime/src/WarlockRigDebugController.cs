@@ -604,7 +604,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     FaceTowardCell(gc.TargetCell);
                 }
-                else if (evt is DamageDealtEvent dmg2 && dmg2.Source == DamageSource.Melee
+                else if (evt is DamageDealtEvent dmg2 && dmg2.Source == DamageSource.BasicAttack
                          && dmg2.AttackerId == World.PlayerEntityId)
                 {
                     FaceTowardCell(dmg2.TargetCell);

@@ -87,9 +87,9 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 DesignDelayMs = skill.SkillDelayMs,
             };
             b.EffectiveDex = b.BuildDex + b.HaloDex;
-            // Only offensive melee skills with variants use a multiplier; e.g. 1500 ms × 0.8 gives
+            // Only ground skills with variants use a multiplier (as the simulation does); e.g. 1500 ms × 0.8 gives
             // a base of 1200 ms.
-            if (skill.TargetingType == SkillTargetingType.OffensiveMelee
+            if (skill.TargetingType == SkillTargetingType.Ground
                 && skill.Variants != null && skill.Variants.Count > 0)
             {
                 // Held item id first, else the first declared variant.

@@ -76,7 +76,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             // Created only after both gates, so Session is null, and Update is skipped, until the
             // runner and preloader are ready.
             Session = new SkillLabSession(runner,
-                skillShortName: id => Loc.TDyn($"skill.{id}.short"));
+                nameOf: id => Loc.TDyn($"skill.{id}.short"));
             // Subscribed before Initialize so results reported during initialization are not
             // missed.
             Session.CastFinished += OnCastFinished;

@@ -301,7 +301,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 EntityId? Result = null;
                 foreach (var Entity in _world.State.Entities)
                 {
-                    if (Entity.Kind != EntityKind.Monster) continue;
+                    if (Entity.Kind != EntityKind.EnemyDummy) continue;
                     // The lowest id wins, so the same monster is picked on every call while the
                     // entity table is unchanged.
                     if (Result == null || Entity.Id.Value < Result.Value.Value) Result = Entity.Id;
@@ -400,14 +400,14 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             // reported like any other finished cast.
             if (skillId == null || !OwnsSkill(SelectedClassId, skillId) || _world.Skills == null || !_world.Skills.TryGetValue(skillId, out SkillDef)) return Abort(Result, $"unknown skill for {SelectedClassId}");
             Zalrotro.Simulation.EntitySnapshot CasterEntity = default;
-            if (!_world.State.TryGetEntity(CasterId, ref CasterEntity)) return Abort(Result, "no caster");
+            if (!_world.State.TryGetEntity(CasterId, out CasterEntity)) return Abort(Result, "no caster");
             _pendingSkill = SkillDef;
             // a pending reset runs before this cast, then the cast is pending again
             if (_canticleStale) { _canticleStale = false; ResetLab(); _pending = Result; LastResult = Result; }
             ApplyBuild();
             // The caster is re-read after the reset and the build submit so the buff checks below
             // see the current statuses rather than the snapshot taken before them.
-            if (!_world.State.TryGetEntity(CasterId, ref CasterEntity)) return Abort(Result, "no caster");
+            if (!_world.State.TryGetEntity(CasterId, out CasterEntity)) return Abort(Result, "no caster");
             // Steps are queued in a fixed order, Halo, then Canticle, then Quickening Rite, and a
             // buff the caster already carries adds no step.
             if (_halo && !HasStatus(CasterEntity, HaloStatusId)) _steps.Add(new BuffStep { SkillId = HaloSkillId });
@@ -450,7 +450,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 // before Pump runs again.
                 if (!Step.Completed) return;
                 // A song's linger entry may not have landed by the tick its CastCompletedEvent was read — hold the step open until the effect is observable; the timeout guard above still bounds the wait.
-                if (Step.SkillId == CanticleSkillId && _world.State.TryGetEntity(CasterId, ref CasterEntity) && !HasSongEffect(CasterEntity, CanticleSkillId)) return;
+                if (Step.SkillId == CanticleSkillId && _world.State.TryGetEntity(CasterId, out CasterEntity) && !HasSongEffect(CasterEntity, CanticleSkillId)) return;
                 // Only a completed step whose effect is observable leaves the queue, and the loop
                 // then moves straight on to the next step in the same call.
                 _steps.RemoveAt(0);
@@ -461,7 +461,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
         private bool SupportReady()
         {
             Zalrotro.Simulation.EntitySnapshot SupportEntity = default;
-            if (!_world.State.TryGetEntity(SupportId, ref SupportEntity)) return false;
+            if (!_world.State.TryGetEntity(SupportId, out SupportEntity)) return false;
             return !SupportEntity.IsCasting && SupportEntity.SkillDelayRemainingSeconds <= 1e-9;
         }
 
@@ -471,7 +471,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             SkillDefinition SkillDef;
             if (_world.Skills == null || !_world.Skills.TryGetValue(step.SkillId, out SkillDef)) { AbortPrep($"no design data for {step.SkillId}"); return; }
             Zalrotro.Simulation.EntitySnapshot SupportEntity = default, CasterEntity = default;
-            if (!State.TryGetEntity(SupportId, ref SupportEntity) || !State.TryGetEntity(CasterId, ref CasterEntity)) { AbortPrep("no support"); return; }
+            if (!State.TryGetEntity(SupportId, out SupportEntity) || !State.TryGetEntity(CasterId, out CasterEntity)) { AbortPrep("no support"); return; }
             // put a held item the skill allows in the support's hand
             if (SkillDef.AllowedHeldItemIds != null && SkillDef.AllowedHeldItemIds.Count > 0 && !Contains(SkillDef.AllowedHeldItemIds, SupportEntity.CurrentHeldItemId))
                 _world.Submit(new SwitchHeldItemCommand(SupportId, SkillDef.AllowedHeldItemIds[0]));
@@ -497,7 +497,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             var Result = _pending;
             SkillDefinition SkillDef = _pendingSkill;
             Zalrotro.Simulation.EntitySnapshot CasterEntity = default;
-            if (!State.TryGetEntity(CasterId, ref CasterEntity)) { Abort(Result, "no caster"); return; }
+            if (!State.TryGetEntity(CasterId, out CasterEntity)) { Abort(Result, "no caster"); return; }
             var DesiredHand = DesiredHeldItem(SkillDef, CasterEntity);
             // The hand switch, the slow and the target statuses are all submitted before the main
             // cast so they are in place when it starts.
@@ -519,7 +519,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                     break;
                 default:   // Unit
                     Target = UnitTarget(SkillDef.TargetRule);
-                    if (Target == null || !State.TryGetEntity(Target.Value, ref TargetEntity)) { Abort(Result, "no target unit"); return; }
+                    if (Target == null || !State.TryGetEntity(Target.Value, out TargetEntity)) { Abort(Result, "no target unit"); return; }
                     Main = ClickCommandResolver.ResolveSkillCast(State, CasterId, SkillDef.Id, TargetEntity.CurrentCell, _world.Skills);
                     if (Main == null) { Abort(Result, "no target unit"); return; }
                     break;
@@ -527,7 +527,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             ApplyTargetStatuses(SkillDef, State);
             Zalrotro.Simulation.EntitySnapshot CasterForBreakdown = default;
             // The breakdown uses the caster as seen before the main command is submitted.
-            if (_world.State.TryGetEntity(CasterId, ref CasterForBreakdown)) Result.Breakdown = SkillLabBreakdown.Compute(BreakdownInput(SkillDef, CasterForBreakdown));
+            if (_world.State.TryGetEntity(CasterId, out CasterForBreakdown)) Result.Breakdown = SkillLabBreakdown.Compute(BreakdownInput(SkillDef, CasterForBreakdown));
             // _mainSubmitted is set before Submit so events raised during it are read as the main
             // cast's.
             _mainSubmitted = true;
@@ -574,7 +574,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             if (skill.IsPositionSkill) { cell = new Zalrotro.Simulation.Grid.Cell(caster.CurrentCell.X + 3, caster.CurrentCell.Y); return true; }
             EntityId? Pick = _targetAlly ? AllyId : DummyId;
             Zalrotro.Simulation.EntitySnapshot Picked = default;
-            if (Pick != null && state.TryGetEntity(Pick.Value, ref Picked)) { cell = Picked.CurrentCell; return true; }
+            if (Pick != null && state.TryGetEntity(Pick.Value, out Picked)) { cell = Picked.CurrentCell; return true; }
             return false;
         }
 
@@ -582,7 +582,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
         {
             EntityId? To = StatusTargetFor(skill);
             Zalrotro.Simulation.EntitySnapshot Entity = default;
-            if (To == null || !state.TryGetEntity(To.Value, ref Entity)) return;
+            if (To == null || !state.TryGetEntity(To.Value, out Entity)) return;
             // A previous cast may have thawed it, so Freeze is re-applied for 120 s when missing.
             if (_targetFrozen && !Entity.IsFrozen) _world.Submit(new SetFrozenCommand(To.Value, StatusSeconds));   // a previous cast may have thawed it
             foreach (var StatusId in _targetStatusIds) if (!HasStatus(Entity, StatusId)) _world.Submit(new SetStatusCommand(To.Value, StatusId, StatusSeconds));
@@ -682,7 +682,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                     if (Event is SkillRejectedEvent Declined && Declined.CasterId.Equals(SupportId) && Declined.SkillId == Step.SkillId)
                     {
                         // a support that was still busy retries the step; any other rejection aborts the cast with its reason
-                        if (Declined.Reason == Zalrotro.Simulation.Events.SkillRejectReason.OnSkillDelay || Declined.Reason == Zalrotro.Simulation.Events.SkillRejectReason.CasterCasting || Declined.Reason == Zalrotro.Simulation.Events.SkillRejectReason.CasterSpending) { Step.Begun = false; continue; }
+                        if (Declined.Reason == Zalrotro.Simulation.Events.SkillRejectReason.SkillDelay || Declined.Reason == Zalrotro.Simulation.Events.SkillRejectReason.Motion || Declined.Reason == Zalrotro.Simulation.Events.SkillRejectReason.Busy) { Step.Begun = false; continue; }
                         AbortPrep($"support {Step.SkillId} rejected: {Declined.Reason}"); return;
                     }
                 }
@@ -692,7 +692,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                     {
                         Result.Rejected = Rejected.Reason;
                         // Remembers NotBuilt so SkillsOf shows the skill disabled.
-                        if (Rejected.Reason == Zalrotro.Simulation.Events.SkillRejectReason.NotBuilt) _notBuilt.Add(Result.SkillId);
+                        if (Rejected.Reason == Zalrotro.Simulation.Events.SkillRejectReason.NotBuiltYet) _notBuilt.Add(Result.SkillId);
                         _mainSubmitted = false; Finish(Result); return;
                     }
                     if (Event is CastStartedEvent Started && Started.CasterId.Equals(CasterId) && Started.SkillId == Result.SkillId)
@@ -700,7 +700,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                         Result.Started = true;
                         Result.CastMs = Started.CastDurationSeconds * 1000.0;
                         // prefer the caster's own cast total when it is casting
-                        if (_world.State.TryGetEntity(CasterId, ref Caster) && Caster.IsCasting) Result.CastMs = Caster.CastTotalSeconds * 1000.0;
+                        if (_world.State.TryGetEntity(CasterId, out Caster) && Caster.IsCasting) Result.CastMs = Caster.CastTotalSeconds * 1000.0;
                         continue;
                     }
                     if (Event is CastInterruptedEvent Interrupted && Interrupted.CasterId.Equals(CasterId) && Interrupted.SkillId == Result.SkillId)
@@ -712,7 +712,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                     {
                         Result.Completed = true;
                         Result.Fizzled = Completed.Fizzled;
-                        if (_world.State.TryGetEntity(CasterId, ref Caster))
+                        if (_world.State.TryGetEntity(CasterId, out Caster))
                         {
                             // Delay and cooldown are read right after completion, so they show the
                             // full remaining values.
@@ -758,7 +758,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
         {
             // Friendly and Support rules always target the ally; other rules target the dummy
             // unless TargetAlly is set.
-            return !_targetAlly && rule != SkillTargetRule.Friendly && rule != SkillTargetRule.Support ? DummyId : AllyId;
+            return !_targetAlly && rule != SkillTargetRule.AllyNotSelf && rule != SkillTargetRule.AllyOrSelf ? DummyId : AllyId;
         }
 
         /// <summary>True while skills resolve against the ally instead of the dummy. Friendly and support skills always target the ally.</summary>

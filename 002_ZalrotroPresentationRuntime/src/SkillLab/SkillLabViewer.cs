@@ -18,7 +18,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
         /// flips which team the LOCAL player controls, never the A/B
         /// mirror-points (spec R3).
         /// </summary>
-        public const Team CasterTeam = Team.TeamA;
+        public const Team CasterTeam = Team.A;
 
         /// <summary>
         /// Networked: always <paramref name="resolved"/> (the real
@@ -49,7 +49,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
         {
             // Any side other than Theirs maps to TeamA, so an unknown enum value still lands on
             // the caster team.
-            return side == SkillLabViewerSide.Theirs ? Team.TeamB : Team.TeamA;
+            return side == SkillLabViewerSide.Theirs ? Team.B : Team.A;
         }
     }
 }

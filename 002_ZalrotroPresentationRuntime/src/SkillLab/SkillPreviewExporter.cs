@@ -756,7 +756,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             EntityId? dummy = _lab.Session.DummyId;
             GameObject dummies = GameObject.Find("Dummies");
             EntitySnapshot s = default;
-            if (dummy == null || dummies == null || !_runner.State.TryGetEntity(dummy.Value, ref s))
+            if (dummy == null || dummies == null || !_runner.State.TryGetEntity(dummy.Value, out s))
             {
                 return null;
             }
@@ -794,8 +794,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             float fovRad = _cam.fieldOfView * Mathf.Deg2Rad * 0.5f;
             float halfTan = Mathf.Tan(fovRad);
             bool selfField = IsSelfField(c);
-            bool party = c.Targeting == SkillTargetingType.AllUnits
-                      || selfField
+            bool party = selfField
                       || (c.Targeting == SkillTargetingType.Self && !c.Hurt && !c.TightSelf);
             Vector2 dir = ctD.sqrMagnitude < 0.0001f ? Vector2.right : ctD.normalized;
             FramingExtras(c.SkillId, out float leftExtraCells, out float topExtraCells);
@@ -1258,7 +1257,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 }
             }
             EntitySnapshot caster = default;
-            if (!_runner.State.TryGetEntity(SkillLabSession.CasterId, ref caster))
+            if (!_runner.State.TryGetEntity(SkillLabSession.CasterId, out caster))
             {
                 return false;
             }
@@ -1401,7 +1400,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                     yield break;
                 }
                 EntitySnapshot es = default;
-                bool casting = _runner.State.TryGetEntity(SkillLabSession.CasterId, ref es) && es.IsCasting;
+                bool casting = _runner.State.TryGetEntity(SkillLabSession.CasterId, out es) && es.IsCasting;
                 float progress = casting ? es.CastProgress : 0f;
                 if (_ccFrame >= 0 && land == int.MaxValue)
                 {

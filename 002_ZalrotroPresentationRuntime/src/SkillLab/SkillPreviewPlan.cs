@@ -69,7 +69,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
         {
           ClassId = ClassOrder[i],
           SkillId = HurtSkillId,
-          Targeting = SkillTargetingType.SelfCast,
+          Targeting = SkillTargetingType.Self,
           TargetKind = PreviewTargetKind.None,
           Instant = true,
           Hurt = true,
@@ -96,10 +96,10 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
     public static PreviewTargetKind TargetKindOf(SkillDefinition skill)
     {
       if (skill.TargetingType == SkillTargetingType.Ground) return PreviewTargetKind.Dummy;
-      if (skill.TargetingType == SkillTargetingType.SelfCast) return PreviewTargetKind.None;
+      if (skill.TargetingType == SkillTargetingType.Self) return PreviewTargetKind.None;
       // Only Ally and AllyOrSelf rules pick the ally; every other rule, including unknown ones,
       // falls back to the dummy.
-      return skill.TargetRule == SkillTargetRule.AllyOrSelf || skill.TargetRule == SkillTargetRule.Ally
+      return skill.TargetRule == SkillTargetRule.AllyOrSelf || skill.TargetRule == SkillTargetRule.AllyNotSelf
         ? PreviewTargetKind.Ally
         : PreviewTargetKind.Dummy;
     }
@@ -138,7 +138,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
               (ClassOrder[i] == "Ascetic" && cls.SkillIds[s] == "spiritConvergence" ? 1.5f : 0f)
               + ((ClassOrder[i] == "Arcanist" || ClassOrder[i] == "Templar")
                 && (skill.TargetingType != SkillTargetingType.Ground
-                  && skill.TargetingType != SkillTargetingType.SelfCast)
+                  && skill.TargetingType != SkillTargetingType.Self)
                 ? 2.5f : 0f),
             // Nirvana's Judgment hangs its wedge high above the caster, Flash charges low across the centre line.
             ExtraHeightCells =
@@ -150,7 +150,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 : cls.SkillIds[s] == "shieldWall" ? 2.6f
                 : ClassOrder[i] == "Templar" && skill.TargetingType == default(SkillTargetingType) ? 1.5f
                 : 0f),
-            TightSelf = ClassOrder[i] == "Templar" && skill.TargetingType == SkillTargetingType.SelfCast,
+            TightSelf = ClassOrder[i] == "Templar" && skill.TargetingType == SkillTargetingType.Self,
           });
         }
       }

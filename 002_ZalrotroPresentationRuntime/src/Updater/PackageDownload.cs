@@ -6,9 +6,6 @@ using UnityEngine.Networking;
 
 namespace Zalrotro.Presentation.Runtime.Updater
 {
-    /// <summary>転送の結果（`DownloadState`）</summary>
-    public enum DownloadState { Running, Succeeded, Failed, Cancelled }
-
     /// <summary>失敗の形</summary>
     public enum DownloadFailure { None, Network, HashMismatch, DiskFull }
 

@@ -248,28 +248,6 @@ namespace Zalrotro.Presentation.Runtime.Updater
         }
     }
 
-    [Serializable]
-    public class JournalEntry
-    {
-        public bool inOld;
-        public bool inNew;
-        public string at;
-        public string name;
-    }
-
-    [Serializable]
-    public class JournalState
-    {
-        public string journal;
-        public string nonce;
-        public string buildFrom;
-        public string buildTo;
-        public long handoffAt;
-        public int helperPid;
-        public JournalEntry[] entries;
-        public string step;
-    }
-
     // What the launcher does with a pending journal.
     public readonly struct LaunchDecision
     {

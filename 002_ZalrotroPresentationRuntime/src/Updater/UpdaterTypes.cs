@@ -2,14 +2,6 @@ using System;
 
 namespace Zalrotro.Presentation.Runtime.Updater
 {
-  public enum DownloadFailure
-  {
-    None,
-    Network,
-    DiskFull,
-    HashMismatch,
-  }
-
   public enum DownloadState
   {
     NotStarted,
@@ -17,26 +9,6 @@ namespace Zalrotro.Presentation.Runtime.Updater
     Succeeded,
     Failed,
     Cancelled,
-  }
-
-  public interface IPackageFetch : IDisposable
-  {
-    bool IsDone { get; }
-    long BytesDownloaded { get; }
-    string Error { get; }
-    bool DiskFull { get; }
-    void Abort();
-  }
-
-  public enum LaunchAction
-  {
-    Proceed,
-    WriteMarker,
-    FinishStuck,
-    RecordFailure,
-    Wait,
-    StartRecovery,
-    Block,
   }
 
   public enum ManifestKind
@@ -71,14 +43,5 @@ namespace Zalrotro.Presentation.Runtime.Updater
     ServerUpdating,
     Finishing,
     Starting,
-  }
-
-  public enum UpdateState
-  {
-    Normal,
-    UpdateRequired,
-    UpdateFailed,
-    BlockedOffline,
-    CannotSelfUpdate,
   }
 }

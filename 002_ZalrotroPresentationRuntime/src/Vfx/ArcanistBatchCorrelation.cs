@@ -148,7 +148,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 foreach (var e in batch)
                 {
                     if (e is StatusExpiredEvent exp
-                        && exp.Reason == StatusExpireReason.Provider
+                        && exp.Reason == StatusExpireReason.Dispelled
                         && exp.TargetId.Equals(target))
                     {
                         if (weightPairSeen && Array.IndexOf(WeightOfSinStrips, exp.StatusId) >= 0)

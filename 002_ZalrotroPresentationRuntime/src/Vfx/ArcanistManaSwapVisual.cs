@@ -269,8 +269,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 return;
             }
             var tinted = new Color(CardColor.r, CardColor.g, CardColor.b, cardAlpha);
-            _cardCaster.Place(source, caster, cam, tinted, mirroredOnFoe: false);
-            _cardTarget.Place(source, target, cam, tinted, mirroredOnFoe: false);
+            _cardCaster.Place(source, caster, cam, tinted, compensateNoBody: false);
+            _cardTarget.Place(source, target, cam, tinted, compensateNoBody: false);
         }
     }
 }

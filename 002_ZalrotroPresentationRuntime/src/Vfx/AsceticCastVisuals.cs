@@ -138,10 +138,10 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                     // The orb's release — gather's "reclaimed" or converge's "channeled"
                     // (Shatter never touches the counter).
                     if (cc.CounterId == "spirits" &&
-                        (cc.Reason == SpiritChangeReason.Channeled || cc.Reason == SpiritChangeReason.Reclaimed) &&
+                        (cc.Reason == SpiritChangeReason.Converged || cc.Reason == SpiritChangeReason.Gathered) &&
                         _states.TryGetValue(cc.TargetId, out var counterState) &&
                         counterState.Stage == AsceticCastStage.Casting &&
-                        (cc.Reason == SpiritChangeReason.Channeled) != (counterState.Kind == AsceticCastKind.Gather))
+                        (cc.Reason == SpiritChangeReason.Converged) != (counterState.Kind == AsceticCastKind.Gather))
                     {
                         counterState.ReleaseSeen = true;
                     }
@@ -352,18 +352,18 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             if (kind == AsceticCastKind.Gather)
             {
                 view.Ring = WarlockVfxLayer.Create("rune_circle", layerParent, AsceticVfxArt.GatherSpirit.Folder,
-                    AsceticVfxArt.GatherSpirit.RuneCircle, WarlockVfxLayer.Blend.Alpha, alphaOnly: true, overdrawnView: false, sortingOrder: -5);
+                    AsceticVfxArt.GatherSpirit.RuneCircle, WarlockVfxLayer.Blend.Alpha, flat: true, bottomAnchored: false, sortingOrder: -5);
                 view.Rim = WarlockVfxLayer.Create("rune_circle_rim", layerParent, AsceticVfxArt.GatherSpirit.Folder,
-                    AsceticVfxArt.GatherSpirit.RuneCircle, WarlockVfxLayer.Blend.Alpha, alphaOnly: true, overdrawnView: false, sortingOrder: -6);
+                    AsceticVfxArt.GatherSpirit.RuneCircle, WarlockVfxLayer.Blend.Alpha, flat: true, bottomAnchored: false, sortingOrder: -6);
                 // Orb, glow, pop and streaks use the shared spirit art, not the gather folder.
                 const string spiritFolder = AsceticVfxArt.Spirits.Folder;
                 // Order: orb and pop over the glow.
                 view.Orb = WarlockVfxLayer.Create("orb", layerParent, spiritFolder, AsceticVfxArt.Spirits.Orb,
-                    WarlockVfxLayer.Blend.AlphaOnTop, false, overdrawnView: false, sortingOrder: 5);
+                    WarlockVfxLayer.Blend.AlphaOnTop, false, bottomAnchored: false, sortingOrder: 5);
                 view.Glow = WarlockVfxLayer.Create("orb_glow", layerParent, spiritFolder, AsceticVfxArt.Spirits.OrbGlow,
-                    WarlockVfxLayer.Blend.AdditiveOnTop, false, overdrawnView: false, sortingOrder: 4);
+                    WarlockVfxLayer.Blend.AdditiveOnTop, false, bottomAnchored: false, sortingOrder: 4);
                 view.Pop = WarlockVfxLayer.Create("orb_pop", layerParent, spiritFolder, AsceticVfxArt.Spirits.OrbPop,
-                    WarlockVfxLayer.Blend.AdditiveOnTop, false, overdrawnView: false, sortingOrder: 5);
+                    WarlockVfxLayer.Blend.AdditiveOnTop, false, bottomAnchored: false, sortingOrder: 5);
                 // The orb rim starts disabled and is only enabled through SyncRim once an orb is
                 // actually drawn.
                 view.OrbRim = VfxOnUnitRim.Create(view.Orb.Renderer, VfxStatusArt.GetOverlayMaterial(VfxStatusArt.ArtBlendKind.Alpha));
@@ -371,7 +371,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 for (int i = 0; i < view.Streaks.Length; i++)
                 {
                     view.Streaks[i] = WarlockVfxLayer.Create("light_streak_" + i, layerParent, spiritFolder,
-                        AsceticVfxArt.Spirits.LightStreak, WarlockVfxLayer.Blend.AdditiveOnTop, false, overdrawnView: false, sortingOrder: 5);
+                        AsceticVfxArt.Spirits.LightStreak, WarlockVfxLayer.Blend.AdditiveOnTop, false, bottomAnchored: false, sortingOrder: 5);
                 }
             }
             else if (kind == AsceticCastKind.Nirvana)
@@ -382,38 +382,38 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 const string sigilFolder = AsceticVfxArt.NirvanasJudgment.Folder;
                 // Unlike the other kinds, the nirvana ring and its rim share sorting order -6.
                 view.Ring = WarlockVfxLayer.Create("crack_sigil", layerParent, sigilFolder,
-                    AsceticVfxArt.NirvanasJudgment.CrackSigil, WarlockVfxLayer.Blend.Alpha, alphaOnly: true,
-                    overdrawnView: false, sortingOrder: -6);
+                    AsceticVfxArt.NirvanasJudgment.CrackSigil, WarlockVfxLayer.Blend.Alpha, flat: true,
+                    bottomAnchored: false, sortingOrder: -6);
                 view.Rim = WarlockVfxLayer.Create("crack_sigil_rim", layerParent, sigilFolder,
-                    AsceticVfxArt.NirvanasJudgment.CrackSigil, WarlockVfxLayer.Blend.Alpha, alphaOnly: true,
-                    overdrawnView: false, sortingOrder: -6);
+                    AsceticVfxArt.NirvanasJudgment.CrackSigil, WarlockVfxLayer.Blend.Alpha, flat: true,
+                    bottomAnchored: false, sortingOrder: -6);
                 view.Nirvana = new NirvanaWindupLayers(layerParent);
             }
             else if (kind == AsceticCastKind.Shatter)
             {
                 const string hexFolder = AsceticVfxArt.SpiritShatter.Folder;
                 view.Ring = WarlockVfxLayer.Create("hex_circle", layerParent, hexFolder, AsceticVfxArt.SpiritShatter.HexCircle,
-                    WarlockVfxLayer.Blend.Alpha, alphaOnly: true, overdrawnView: false, sortingOrder: -5);
+                    WarlockVfxLayer.Blend.Alpha, flat: true, bottomAnchored: false, sortingOrder: -5);
                 view.Rim = WarlockVfxLayer.Create("hex_circle_rim", layerParent, hexFolder, AsceticVfxArt.SpiritShatter.HexCircle,
-                    WarlockVfxLayer.Blend.Alpha, alphaOnly: true, overdrawnView: false, sortingOrder: -6);
+                    WarlockVfxLayer.Blend.Alpha, flat: true, bottomAnchored: false, sortingOrder: -6);
                 for (int i = 0; i < view.Sparks.Length; i++)
                 {
                     view.Sparks[i] = WarlockVfxLayer.Create("shatter_spark_" + i, layerParent, hexFolder, AsceticVfxArt.SpiritShatter.ShatterSpark,
-                        WarlockVfxLayer.Blend.AdditiveOnTop, false, overdrawnView: false, sortingOrder: 5);
+                        WarlockVfxLayer.Blend.AdditiveOnTop, false, bottomAnchored: false, sortingOrder: 5);
                 }
             }
             else
             {
                 const string convergeFolder = AsceticVfxArt.SpiritConvergence.Folder;
                 view.Ring = WarlockVfxLayer.Create("gold_ring", layerParent, convergeFolder, AsceticVfxArt.SpiritConvergence.GoldRing,
-                    WarlockVfxLayer.Blend.Alpha, alphaOnly: true, overdrawnView: false, sortingOrder: -5);
+                    WarlockVfxLayer.Blend.Alpha, flat: true, bottomAnchored: false, sortingOrder: -5);
                 view.Rim = WarlockVfxLayer.Create("gold_ring_rim", layerParent, convergeFolder, AsceticVfxArt.SpiritConvergence.GoldRing,
-                    WarlockVfxLayer.Blend.Alpha, alphaOnly: true, overdrawnView: false, sortingOrder: -6);
+                    WarlockVfxLayer.Blend.Alpha, flat: true, bottomAnchored: false, sortingOrder: -6);
                 for (int i = 0; i < view.Motes.Length; i++)
                 {
                     // Motes reuse the orb-pop sprite from the shared spirit folder.
                     view.Motes[i] = WarlockVfxLayer.Create("mote_" + i, layerParent, AsceticVfxArt.Spirits.Folder, AsceticVfxArt.Spirits.OrbPop,
-                        WarlockVfxLayer.Blend.AdditiveOnTop, false, overdrawnView: false, sortingOrder: 5);
+                        WarlockVfxLayer.Blend.AdditiveOnTop, false, bottomAnchored: false, sortingOrder: 5);
                 }
             }
 

@@ -1,4 +1,3 @@
-using Zalrotro.Presentation.Runtime.Units;
 using Zalrotro.Simulation;
 using UnityEngine;
 

@@ -159,7 +159,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// Negative times are clamped to zero, so a frame requested before spawn matches the first
         /// frame.
         /// </summary>
-        public static BlizzardSpiral.Frame Evaluate(double t, double durationSeconds, double? expiredAtT)
+        public static BlizzardSpiral.Frame Evaluate(double t, double durationSeconds, double? expiredAtT = null)
         {
             if (t < 0.0)
             {

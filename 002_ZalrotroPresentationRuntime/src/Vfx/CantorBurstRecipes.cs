@@ -105,7 +105,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 // Only expiries on the given target count. Events of any other type are skipped.
                 if (!(e is StatusExpiredEvent s) || !s.TargetId.Equals(target)) continue;
                 // Only a strip counts. A slow that runs out or ends for any other reason does not.
-                if (s.Reason != StatusExpireReason.Stripped) continue;
+                if (s.Reason != StatusExpireReason.Dispelled) continue;
                 // The status ids are matched exactly and case-sensitively. Any of the three slows
                 // is enough, and the method returns at the first match.
                 if (s.StatusId == "slowMove" || s.StatusId == "slowCast"

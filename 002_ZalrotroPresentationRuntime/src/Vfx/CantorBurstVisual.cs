@@ -187,7 +187,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // Only summons get a different fallback size; every other kind keeps the 1.2 × 2.3
             // standing footprint.
             if (source.TryGetEntitySnapshot(id, out var snapshot) &&
-                snapshot.Kind == EntityKind.Summon)
+                snapshot.Kind == EntityKind.EnemyDummy)
             {
                 var size = UnitAuraCard.FallbackSizeFor(snapshot.Kind);
                 // The card size is divided by 1.15, so a 2.3 card height gives a body height of

@@ -149,6 +149,42 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
         }
 
+        /// <summary>
+        /// Rebuilds a warning's planned cells from its rays: every ray cell but the crossing and
+        /// the written gaps, in ray order, each with the number of rays aiming at it.
+        /// </summary>
+        private void Recompute(Warning warning)
+        {
+            var counts = new Dictionary<Cell, int>();
+            var order = new List<Cell>();
+            foreach (CinderRay ray in warning.Rays)
+            {
+                foreach (Cell cell in ray.Cells)
+                {
+                    if (cell.Equals(warning.Crossing) || IsGap(cell))
+                    {
+                        continue;
+                    }
+
+                    if (counts.TryGetValue(cell, out int n))
+                    {
+                        counts[cell] = n + 1;
+                    }
+                    else
+                    {
+                        counts[cell] = 1;
+                        order.Add(cell);
+                    }
+                }
+            }
+
+            warning.Cells = new List<CinderTelegraphCell>(order.Count);
+            foreach (Cell cell in order)
+            {
+                warning.Cells.Add(new CinderTelegraphCell(cell, counts[cell]));
+            }
+        }
+
         /// <summary>True when <paramref name="cell"/> is a written gap under any standing pylon.</summary>
         private bool IsGap(Cell cell)
         {

@@ -69,6 +69,21 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             return _links.Remove(ended.LinkId);
         }
 
+        /// <summary>
+        /// Appends the targets <paramref name="owner"/> currently covers, in link id order; the
+        /// list is not cleared first.
+        /// </summary>
+        public void AlliesOf(EntityId owner, List<EntityId> into)
+        {
+            foreach (Link link in _links.Values)
+            {
+                if (link.Owner.Equals(owner))
+                {
+                    into.Add(link.Target);
+                }
+            }
+        }
+
         /// <summary>New battle scene — links do not outlive a match.</summary>
         public void Reset()
         {

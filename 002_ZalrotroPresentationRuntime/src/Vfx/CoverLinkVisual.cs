@@ -84,11 +84,11 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // The rim sorts one step under the gold ring and is drawn slightly larger, so it shows
             // as a team-tinted edge around the ring.
             _rim = WarlockVfxLayer.Create("GuardRingRim", T, "templar", "guard_ring.png",
-                WarlockVfxLayer.Blend.Alpha, isStatic: true, sortingOrder: -6);
+                WarlockVfxLayer.Blend.Alpha, flat: true, sortingOrder: -6);
             _ring = WarlockVfxLayer.Create("GuardRing", T, "templar", "guard_ring.png",
-                WarlockVfxLayer.Blend.Alpha, isStatic: true, sortingOrder: -5);
+                WarlockVfxLayer.Blend.Alpha, flat: true, sortingOrder: -5);
             _phantom = WarlockVfxLayer.Create("Phantom", T, "cover", "phantom_guardian.png",
-                WarlockVfxLayer.Blend.AlphaOnTop, startHidden: true, sortingOrder: -1);
+                WarlockVfxLayer.Blend.AlphaOnTop, sortingOrder: -1);
             for (int i = 0; i < _beads.Length; i++)
                 _beads[i] = WarlockVfxLayer.Create($"Bead{i}", T, "truesight", "gold_sparkle.png",
                     WarlockVfxLayer.Blend.AdditiveOnTop, sortingOrder: 5);

@@ -33,8 +33,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             for (int i = 0; i < batch.Count; i++)
             {
                 if (!(batch[i] is DamageDealtEvent d)) continue;
-                // Projectile and true damage are never treated as redirected.
-                if (d.Source == DamageSource.Projectile || d.Source == DamageSource.True) continue;
+                // Reflected (projectile) and debug (true) damage are never treated as redirected.
+                if (d.Source == DamageSource.Reflect || d.Source == DamageSource.Debug) continue;
                 allies.Clear();
                 links.AlliesOf(d.TargetId, allies);
                 if (allies.Count == 0) continue;

@@ -79,13 +79,13 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// opaque team colour.</summary>
         public static Mesh EdgeRingMesh(float radius, Color teamColor) =>
             CastRimMesh.GetOrBuild(radius, EdgeLineWidthCells, EdgeGlowWidthCells,
-                new Color(teamColor.r, teamColor.g, teamColor.b, 1f), showCore: false);
+                new Color(teamColor.r, teamColor.g, teamColor.b, 1f), sparkles: false);
 
         /// <summary>The wave's unit ring (radius 1 world unit; scaled by
         /// <see cref="WaveScale"/> and the footprint by the caller).</summary>
         public static Mesh WaveRingMesh() => CastRimMesh.GetOrBuild(
-            radius: 1f, lineWidthCells: WaveLineWidth, glowWidthCells: WaveGlowWidth,
-            coreColor: Color.white, showCore: false);
+            radius: 1f, lineWidth: WaveLineWidth, glowWidth: WaveGlowWidth,
+            color: Color.white, sparkles: false);
 
         /// <summary>
         /// Keyed on exact float radius and Color, so radii that differ only by rounding build

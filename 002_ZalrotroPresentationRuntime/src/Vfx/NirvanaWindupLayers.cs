@@ -162,7 +162,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 // The back flames and pillars get a small lift, likely to keep them just off the
                 // ground plane without changing their sort order.
                 _flameBack[f] = WarlockVfxLayer.Create("aura_flame_back_" + f, parent, "nirvanas-judgment",
-                    backs[f], WarlockVfxLayer.Blend.AlphaOnTop, false, true, BackOrder, lift: 0.012f);
+                    backs[f], WarlockVfxLayer.Blend.AlphaOnTop, false, true, BackOrder, pivotY: 0.012f);
                 _flameFront[f] = WarlockVfxLayer.Create("aura_flame_front_" + f, parent, "nirvanas-judgment",
                     fronts[f], WarlockVfxLayer.Blend.AlphaOnTop, false, true, FrontOrder);
             }
@@ -187,9 +187,9 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
 
             _pillar = WarlockVfxLayer.Create("light_pillar", parent, "nirvanas-judgment", "light_pillar.png",
-                WarlockVfxLayer.Blend.AdditiveOnTop, false, true, BackOrder, lift: 0.012f);
+                WarlockVfxLayer.Blend.AdditiveOnTop, false, true, BackOrder, pivotY: 0.012f);
             _pillarEdge = WarlockVfxLayer.Create("light_pillar_edge", parent, "nirvanas-judgment",
-                "light_pillar_edge.png", WarlockVfxLayer.Blend.AlphaOnTop, false, true, BackOrder, lift: 0.014f);
+                "light_pillar_edge.png", WarlockVfxLayer.Blend.AlphaOnTop, false, true, BackOrder, pivotY: 0.014f);
         }
 
         /// <summary>

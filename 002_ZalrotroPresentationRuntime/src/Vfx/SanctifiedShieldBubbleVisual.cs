@@ -231,8 +231,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             {
                 return;
             }
-            // Only StatusExpireReason.End fades out; every other reason shatters.
-            End = reason == StatusExpireReason.End ? EndKind.Timeout : EndKind.Shatter;
+            // Only StatusExpireReason.DurationElapsed fades out; every other reason shatters.
+            End = reason == StatusExpireReason.DurationElapsed ? EndKind.Timeout : EndKind.Shatter;
             EndElapsed = 0f;
         }
 

@@ -336,7 +336,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             Material clear = GroundFootprintMarker.GetSharedDefaultMaterial();
             GroundEffectDecalBuilder.BuildFillAndEdges(_floorRoot.transform, live,
                 edgeColor, edgeColor, null, clear, clear, 0.0f, EdgeLift,
-                SongFloorPhases.TeamEdgeThicknessCells, _surfaceTop, fill: false, edges: true);
+                SongFloorPhases.TeamEdgeThicknessCells, _surfaceTop, buildFill: false, buildEdges: true);
             // Sort the new edge renderers over the floor in the EDGE sub-band.
             for (int childIndex = edgeFrom; childIndex < _floorRoot.transform.childCount;
                 childIndex++)

@@ -132,19 +132,19 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             if (newCount == from) { return; }
             if (newCount > from)
             {
-                float seconds = reason == SpiritChangeReason.ConvertedRising
+                float seconds = reason == SpiritChangeReason.Converged
                     ? SpiritOrbitLayout.ConvergeRespaceSeconds : SpiritOrbitLayout.RespaceSeconds;
                 for (int i = 0; i < from; i++)
                 {
                     _active[i].RespaceTo(SpiritOrbitLayout.SlotAngleDegrees(i, newCount), seconds);
                     // Existing orbs also pop when the newcomers land, with the pop timed to the
                     // end of the converge respace.
-                    if (reason == SpiritChangeReason.ConvertedRising) { _active[i].PopClock = -SpiritOrbitLayout.ConvergeRespaceSeconds; }
+                    if (reason == SpiritChangeReason.Converged) { _active[i].PopClock = -SpiritOrbitLayout.ConvergeRespaceSeconds; }
                 }
                 for (int i = from; i < newCount; i++)
                 {
                     var orb = NewOrb(SpiritOrbitLayout.SlotAngleDegrees(i, newCount));
-                    if (reason == SpiritChangeReason.SkillReturned)
+                    if (reason == SpiritChangeReason.Gathered)
                     {
                         orb.Entry = Entry.Gathered;
                         orb.EntryDur = SpiritOrbitLayout.GatherFlySeconds;
@@ -152,7 +152,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                         // lands.
                         orb.PopClock = -SpiritOrbitLayout.GatherFlySeconds;
                     }
-                    else if (reason == SpiritChangeReason.ConvertedRising)
+                    else if (reason == SpiritChangeReason.Converged)
                     {
                         orb.Entry = Entry.Converged;
                         orb.EntryDur = SpiritOrbitLayout.ConvergeSeconds;
@@ -182,7 +182,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
             // Shatters from several Apply calls within the same frame keep staggering in sequence;
             // Advance resets the counter.
-            if (reason == SpiritChangeReason.NirvanaConsumed) { _shatterSequence += order; }
+            if (reason == SpiritChangeReason.Shattered) { _shatterSequence += order; }
             for (int i = 0; i < newCount; i++)
             {
                 _active[i].RespaceTo(SpiritOrbitLayout.SlotAngleDegrees(i, newCount), SpiritOrbitLayout.RespaceSeconds);
@@ -200,19 +200,19 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             orb.Entry = Entry.None;
             switch (reason)
             {
-                case SpiritChangeReason.AwakeningConsumed:
+                case SpiritChangeReason.SpentByAwakening:
                     orb.Exit = Exit.Awakening;
                     orb.ExitDur = SpiritOrbitLayout.AwakeningSeconds;
                     break;
-                case SpiritChangeReason.RecallReclaimed:
+                case SpiritChangeReason.SpentByFlash:
                     orb.Exit = Exit.Flash;
                     orb.ExitDur = SpiritOrbitLayout.FlashSeconds;
                     break;
-                case SpiritChangeReason.DarkConsumed:
+                case SpiritChangeReason.SpentByNirvanasJudgment:
                     orb.Exit = Exit.Nirvana;
                     orb.ExitDur = SpiritOrbitLayout.NirvanaDartSeconds;
                     break;
-                case SpiritChangeReason.NirvanaConsumed:
+                case SpiritChangeReason.Shattered:
                     orb.Exit = Exit.Shatter;
                     orb.ExitDelay = (_shatterHoldOverride ?? SpiritOrbitLayout.ShatterHoldSeconds)
                                     + (order + _shatterSequence) * SpiritOrbitLayout.ShatterStaggerSeconds;

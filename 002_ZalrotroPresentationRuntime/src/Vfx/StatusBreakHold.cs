@@ -77,7 +77,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // A null batch, a zero hold length or any reason other than deliverance all mean the
             // break presents at once.
             if (DeliveranceHoldSeconds <= 0f || batch == null
-                || reason != StatusExpireReason.Deliverance) return 0f;
+                || reason != StatusExpireReason.Cured) return 0f;
             if (statusId != "freeze" && statusId != "stonePetrifying"
                 && statusId != "stone" && statusId != "stun") return 0f;
             foreach (var e in batch)

@@ -55,7 +55,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// </summary>
         public Pool OnSpawned(GroundEffectSpawnedEvent sp, float elapsedSeconds = 0f)
         {
-            if (sp.SkillId != PoolSkillId || sp.Shape != GroundEffectShape.CircleAoE
+            if (sp.SkillId != PoolSkillId || sp.Shape != GroundEffectShape.EvenSquare
                 || _pools.ContainsKey(sp.GroundEffectId) || _erupted.Contains(sp.GroundEffectId))
             {
                 return null;
@@ -209,10 +209,10 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             public float Progress => Duration > 0f ? Math.Min(1f, Math.Max(0f, Elapsed / Duration)) : 1f;
             public bool IsDry(Cell c) => Erased.Contains(c);
             /// <summary>
-            /// The circle radius is a fixed 2 around the pool's origin.
+            /// The even-square radius is a fixed 2 around the pool's origin.
             /// </summary>
             public bool IsActive(Cell c) => !Erased.Contains(c)
-                && GroundEffectShapeMath.Contains(c, Origin, 2, GroundEffectShape.CircleAoE);
+                && GroundEffectShapeMath.Contains(c, Origin, 2, GroundEffectShape.EvenSquare);
         }
 
         public sealed class Vent

@@ -552,7 +552,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             var collided = false;
             var launchFrom = default(Cell);
             var launchTo = default(Cell);
-            var blocker = KnockbackBlocker.Terrain;
+            var blocker = KnockbackBlocker.Wall;
             var splashCollided = new List<EntityId>();
             var pushedVictims = new List<EntityId>();
             var resolved = false;
@@ -607,7 +607,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
                         case DamageDealtEvent damage:
                             if (damage.AttackerId.Equals(caster)
-                                && damage.Source == DamageSource.Basic
+                                && damage.Source == DamageSource.BasicAttack
                                 && damage.TargetId.Equals(target))
                             {
                                 attackLanded = true;
@@ -618,7 +618,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                                 }
                             }
                             else if (damage.AttackerId.Equals(caster)
-                                     && damage.Source == DamageSource.Basic
+                                     && damage.Source == DamageSource.BasicAttack
                                      && damage.Amount > 0
                                      && !damage.TargetId.Equals(target)
                                      && !damage.TargetId.Equals(caster)

@@ -97,20 +97,20 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             _slash = WarlockVfxLayer.Create("Slash", layerParent, effectId,
                 "slash_crescent.png", WarlockVfxLayer.Blend.AlphaOnTop,
-                occludeOnSprites: false, occludeOnOwnSkin: false, sortingOrder: 5);
+                flat: false, bottomAnchored: false, sortingOrder: 5);
 
             var drawImpact = SweepingBlowPhases.DrawsImpact(outcome);
             if (drawImpact)
             {
                 _impact = WarlockVfxLayer.Create("Impact", layerParent, effectId,
                     "impact_star.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                    occludeOnSprites: false, occludeOnOwnSkin: false, sortingOrder: 5);
+                    flat: false, bottomAnchored: false, sortingOrder: 5);
 
                 if (outcome.Pushed)
                 {
                     _streak = WarlockVfxLayer.Create("KnockStreak", layerParent, effectId,
                         "knock_streak.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                        occludeOnSprites: false, occludeOnOwnSkin: false);
+                        flat: false, bottomAnchored: false);
                 }
 
                 if (outcome.Pushed || outcome.Collided)
@@ -119,7 +119,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                     {
                         _dust[i] = WarlockVfxLayer.Create("Dust" + i, layerParent, effectId,
                             "dust_puff.png", WarlockVfxLayer.Blend.AlphaOnTop,
-                            occludeOnSprites: false, occludeOnOwnSkin: false);
+                            flat: false, bottomAnchored: false);
                     }
                 }
 
@@ -127,16 +127,16 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 {
                     _collisionStar = WarlockVfxLayer.Create("CollisionStar", layerParent, effectId,
                         "impact_star.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                        occludeOnSprites: false, occludeOnOwnSkin: false, sortingOrder: 5);
+                        flat: false, bottomAnchored: false, sortingOrder: 5);
 
-                    var terrain = outcome.Blocker == KnockbackBlocker.Terrain;
+                    var terrain = outcome.Blocker == KnockbackBlocker.Wall;
                     if (terrain)
                     {
                         for (var i = 0; i < _rubble.Length; i++)
                         {
                             _rubble[i] = WarlockVfxLayer.Create("Rubble" + i, layerParent, effectId,
                                 i % 2 == 0 ? "rubble_0.png" : "rubble_1.png", WarlockVfxLayer.Blend.AlphaOnTop,
-                                occludeOnSprites: false, occludeOnOwnSkin: false, sortingOrder: 5);
+                                flat: false, bottomAnchored: false, sortingOrder: 5);
                         }
                     }
                     else
@@ -148,7 +148,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                         {
                             _sparkles[i] = WarlockVfxLayer.Create("Sparkle" + i, layerParent, sparkleSkill,
                                 "gold_sparkle.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                                occludeOnSprites: false, occludeOnOwnSkin: false, sortingOrder: 5);
+                                flat: false, bottomAnchored: false, sortingOrder: 5);
                         }
                     }
                 }
@@ -160,7 +160,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             {
                 _sparks[i] = WarlockVfxLayer.Create("Spark" + i, layerParent, effectId,
                     "impact_star.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                    occludeOnSprites: false, occludeOnOwnSkin: false, sortingOrder: 5);
+                    flat: false, bottomAnchored: false, sortingOrder: 5);
             }
 
             // Each splash victim that took damage gets its own collision star at its body.
@@ -172,7 +172,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 if (!outcome.SplashCollided.Contains(victimIds[i])) continue;
                 _victimStars[i] = WarlockVfxLayer.Create("VictimCollisionStar" + i, layerParent, effectId,
                     "impact_star.png", WarlockVfxLayer.Blend.AdditiveOnTop,
-                    occludeOnSprites: false, occludeOnOwnSkin: false, sortingOrder: 5);
+                    flat: false, bottomAnchored: false, sortingOrder: 5);
             }
 
             // The ring and the first pose are set up before the first Advance, so nothing appears

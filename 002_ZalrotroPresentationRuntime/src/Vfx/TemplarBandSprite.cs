@@ -4,26 +4,6 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime.Vfx
 {
     /// <summary>
-    /// Styles of the procedurally generated 64×64 band textures worn by
-    /// the Templar cylinder pieces.
-    /// </summary>
-    public enum TemplarBandStyle
-    {
-        /// <summary>Dark notched shield silhouette with a lighter edge.</summary>
-        ShieldWall,
-        /// <summary>Notched silhouette whose fill fades in toward the top.</summary>
-        Crown,
-        /// <summary>Dark notched wall with a wide lighter rim along its top.</summary>
-        WallRim,
-        /// <summary>Gold rim, brightest at mid height and fading to both ends.</summary>
-        MirrorRim,
-        /// <summary>Gold fade rising to a feathered top edge.</summary>
-        MirrorShield,
-        /// <summary>Gold band that fades away toward the top.</summary>
-        ShieldBlock,
-    }
-
-    /// <summary>
     /// Builds one texture per band style in code and caches it. The textures wrap in U for going
     /// around the cylinder and clamp in V for the band height.
     /// </summary>

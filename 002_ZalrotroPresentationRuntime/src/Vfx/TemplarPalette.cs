@@ -58,17 +58,4 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         BespokeCastCircle, // Bespoke cast circle
         OwnCastFlash,      // The own-cast moment fallback
     }
-
-    // A viewer's team-relative read of the battle: Ours is the viewer's own side,
-    // the two spectator roles use the A/B team accents.
-    public enum VfxViewerColorRole
-    {
-        /// <summary>
-        /// Ours and Theirs apply to players; spectators get the A/B roles instead.
-        /// </summary>
-        Ours,
-        Theirs,
-        SpectatorTeamA,
-        SpectatorTeamB,
-    }
 }

@@ -95,9 +95,9 @@ public sealed class TemplarReactionVisual
         if (kind is TemplarReactionKind.ShieldBlock or TemplarReactionKind.CoveredBlock)
         {
             Streaks = WarlockVfxLayer.Create("DeflectStreaks", t, "shield-block",
-                "deflect_streaks.png", WarlockVfxLayer.Blend.AdditiveOnTop, perspective: false, renderFacing: false, sortingOrder: 4);
+                "deflect_streaks.png", WarlockVfxLayer.Blend.AdditiveOnTop, flat: false, bottomAnchored: false, sortingOrder: 4);
             Emblem = WarlockVfxLayer.Create("ShieldEmblem", t, "shield-block", "shield_emblem.png",
-                WarlockVfxLayer.Blend.AlphaOnTop, perspective: false, renderFacing: false, sortingOrder: 5);
+                WarlockVfxLayer.Blend.AlphaOnTop, flat: false, bottomAnchored: false, sortingOrder: 5);
         }
         // The parry reuses the same streak art; it gets its cool tint later in ApplyStreaks.
         if (kind == TemplarReactionKind.Parry)
@@ -105,9 +105,9 @@ public sealed class TemplarReactionVisual
             // The streak burst behind a crescent that sweeps in, holds, then
             // fades in place; the parry has no emblem.
             Streaks = WarlockVfxLayer.Create("DeflectStreaks", t, "shield-block",
-                "deflect_streaks.png", WarlockVfxLayer.Blend.AdditiveOnTop, perspective: false, renderFacing: false, sortingOrder: 4);
+                "deflect_streaks.png", WarlockVfxLayer.Blend.AdditiveOnTop, flat: false, bottomAnchored: false, sortingOrder: 4);
             Crescent = WarlockVfxLayer.Create("ParryCrescent", t, "parry",
-                "parry_crescent.png", WarlockVfxLayer.Blend.AlphaOnTop, perspective: false, renderFacing: false, sortingOrder: 5);
+                "parry_crescent.png", WarlockVfxLayer.Blend.AlphaOnTop, flat: false, bottomAnchored: false, sortingOrder: 5);
         }
         // The spark burst (kind != Reflect): four overlays, placed per sample,
         // hidden outside their 0.30s flights.
@@ -120,7 +120,7 @@ public sealed class TemplarReactionVisual
                     t,
                     "truesight",
                     "gold_sparkle.png",
-                    WarlockVfxLayer.Blend.AdditiveOnTop, perspective: false, renderFacing: false, sortingOrder: 5);
+                    WarlockVfxLayer.Blend.AdditiveOnTop, flat: false, bottomAnchored: false, sortingOrder: 5);
             }
         }
 
@@ -130,7 +130,7 @@ public sealed class TemplarReactionVisual
         {
             Thread = MakeThread(t);
             Glint = WarlockVfxLayer.Create("TemplarGlint", t, "mirror-shield", "mirror_glint.png",
-                WarlockVfxLayer.Blend.AdditiveOnTop, perspective: false, renderFacing: false, sortingOrder: 5);
+                WarlockVfxLayer.Blend.AdditiveOnTop, flat: false, bottomAnchored: false, sortingOrder: 5);
         }
         if (kind == TemplarReactionKind.Reflect)
         {
@@ -140,8 +140,8 @@ public sealed class TemplarReactionVisual
                 "mirror-shield",
                 "mirror_glint.png",
                 WarlockVfxLayer.Blend.AdditiveOnTop,
-                perspective: false,
-                renderFacing: false,
+                flat: false,
+                bottomAnchored: false,
                 sortingOrder: 5);
             Beam = WarlockVfxLayer.Create(
                 "ReflectBeam",
@@ -149,8 +149,8 @@ public sealed class TemplarReactionVisual
                 "mirror-shield",
                 "reflect_beam.png",
                 WarlockVfxLayer.Blend.AdditiveOnTop,
-                perspective: false,
-                renderFacing: false,
+                flat: false,
+                bottomAnchored: false,
                 sortingOrder: 5);
             // The star reuses the glint texture.
             Star = WarlockVfxLayer.Create(
@@ -159,8 +159,8 @@ public sealed class TemplarReactionVisual
                 "mirror-shield",
                 "mirror_glint.png",
                 WarlockVfxLayer.Blend.AdditiveOnTop,
-                perspective: false,
-                renderFacing: false,
+                flat: false,
+                bottomAnchored: false,
                 sortingOrder: 5);
         }
     }

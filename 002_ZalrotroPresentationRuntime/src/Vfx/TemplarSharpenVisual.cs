@@ -45,21 +45,21 @@ public sealed class TemplarSharpenVisual
         _lightUp = WarlockVfxLayer.Create(
             "BladeLightUp", rt, "truesight",
             "gold_sparkle.png",
-            WarlockVfxLayer.Blend.AdditiveOnTop, perspective: false, renderFacing: false, sortingOrder: 5);
+            WarlockVfxLayer.Blend.AdditiveOnTop, flat: false, bottomAnchored: false, sortingOrder: 5);
         _flare = WarlockVfxLayer.Create(
             "BladeFlare", rt, "sharpen",
             "blade_flare.png",
-            WarlockVfxLayer.Blend.AdditiveOnTop, perspective: false, renderFacing: false, sortingOrder: 5);
+            WarlockVfxLayer.Blend.AdditiveOnTop, flat: false, bottomAnchored: false, sortingOrder: 5);
         _aura = WarlockVfxLayer.Create(
             "BladeAura", rt, "sharpen",
             "blade_aura.png",
-            WarlockVfxLayer.Blend.AdditiveOnTop, perspective: false, renderFacing: false, sortingOrder: 5);
+            WarlockVfxLayer.Blend.AdditiveOnTop, flat: false, bottomAnchored: false, sortingOrder: 5);
         for (var i = 0; i < _motes.Length; i++)
         {
             _motes[i] = WarlockVfxLayer.Create(
                 "BladeMote_" + i, rt, "truesight",
                 "gold_sparkle.png",
-                WarlockVfxLayer.Blend.AdditiveOnTop, perspective: false, renderFacing: false, sortingOrder: 5);
+                WarlockVfxLayer.Blend.AdditiveOnTop, flat: false, bottomAnchored: false, sortingOrder: 5);
         }
         if (startFull)
         {

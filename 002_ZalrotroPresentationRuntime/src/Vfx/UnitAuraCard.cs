@@ -92,7 +92,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// Fallback card size for a unit with no rendered body: the dummy target gets a smaller
         /// aura than the player; every other unit kind gets the standard player-sized fallback.
         /// </summary>
-        public static Vector2 FallbackSizeFor(EntityKind kind) => kind == EntityKind.Dummy
+        public static Vector2 FallbackSizeFor(EntityKind kind) => kind == EntityKind.EnemyDummy
             ? new Vector2(DummyWidthCells, DummyHeightCells)
             : new Vector2(FallbackWidthCells, FallbackHeightCells);
 

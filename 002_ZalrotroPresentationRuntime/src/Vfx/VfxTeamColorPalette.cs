@@ -79,13 +79,6 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         }
     }
 
-    public interface IVfxViewerContext
-    {
-        bool IsSpectator { get; }
-
-        Team ViewerTeam { get; }
-    }
-
     public static class VfxViewerColorResolver
     {
         /// <summary>

@@ -240,7 +240,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// The layer starts hidden.
         /// </summary>
         public static WarlockVfxLayer Create(string name, Transform parent, string folder,
-            string fileName, Blend blend, bool flat, bool bottomAnchored, int sortingOrder,
+            string fileName, Blend blend, bool flat = false, bool bottomAnchored = false, int sortingOrder = 0,
             float pivotY = 0f)
         {
             // Bottom-anchored layers put the sprite's own pivot at pivotY.

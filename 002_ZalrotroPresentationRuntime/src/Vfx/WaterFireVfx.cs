@@ -194,7 +194,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx {
         private const float DropletLift = 0.6f;
 
         /// <summary>One droplet's offset from the source point at age <paramref name="t"/> — pure.</summary>
-        public static (float radius, float angle, float lift, float alpha) DropletOffset(int i, float t) {
+        public static (float Spread, float Angle, float Lift, float Alpha) DropletOffset(int i, float t) {
             // The 0.26 rad offset turns the six droplet directions off the grid axes. The
             // directions are 60° apart.
             var angle = (float)(i * 2.0 * Math.PI / DropletCount + 0.26);
@@ -248,7 +248,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx {
                 // A droplet at rest reaches 1.4 + 0.125 = 1.525 cells, and at the end of its
                 // flight 2.4 + 0.125 = 2.525 cells. The final branch returns alpha 0, so it drops
                 // out here.
-                if (d.alpha > 0f) e = Math.Max(e, d.radius + DropletSide / 2f);
+                if (d.Alpha > 0f) e = Math.Max(e, d.Spread + DropletSide / 2f);
             }
             return e;
         }
@@ -263,7 +263,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx {
         /// from <see cref="SlowPuffSide"/> to a full cell while it fades over
         /// <see cref="SlowPuffSeconds"/>.
         /// </summary>
-        public static (bool done, float scale, float alpha) SlowPuff(float t) {
+        public static (bool Done, float Size, float Alpha) SlowPuff(float t) {
             // Over its life the puff grows from 0.6 to 1.0 cell and its alpha falls from 0.9 to 0.
             if (t >= SlowPuffSeconds) return (true, 1f, 0f);
             var k = Clamp01(t / SlowPuffSeconds);

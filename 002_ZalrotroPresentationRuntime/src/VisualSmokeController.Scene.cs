@@ -1,0 +1,404 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Zalrotro.Simulation;
+using Zalrotro.Simulation.Commands;
+using Zalrotro.Simulation.Events;
+using Zalrotro.Simulation.Grid;
+using UnityEngine;
+
+namespace Zalrotro.Presentation.Runtime
+{
+    /// <summary>
+    /// The scene-wired references, the shared constants and the shared helpers the capture
+    /// routines call.
+    /// </summary>
+    public sealed partial class VisualSmokeController : MonoBehaviour
+    {
+        [Tooltip("Assigned by the editor scene-builder script. Every capture waits for its IsReady.")]
+        public SimulationRunner simulationRunner;
+
+        [Tooltip("Assigned by the editor scene-builder script. Every capture waits for its IsReady.")]
+        public CameraRigController cameraRig;
+
+        [Tooltip("Assigned by the editor scene-builder script. Gallery player only; null elsewhere.")]
+        public VfxGalleryController vfxGallery;
+
+        [Tooltip("Assigned by the editor scene-builder script.")]
+        public TuningPanelController tuningPanel;
+
+        [Tooltip("Assigned by the editor scene-builder script.")]
+        public PrepPanelController prepPanel;
+
+        [Tooltip("Assigned by the editor scene-builder script. The local character's rig.")]
+        public WarlockCharacterRigController warlockRig;
+
+        [Tooltip("Assigned by the editor scene-builder script.")]
+        public SkillInputController skillInput;
+
+        [Tooltip("Assigned by the editor scene-builder script.")]
+        public GroundTargetIndicatorController groundTargetIndicator;
+
+        [Tooltip("Assigned by the editor scene-builder script. Switched off for the whole run.")]
+        public CharacterLookController characterLook;
+
+        [Tooltip("Assigned by the editor scene-builder script. The dummy the class-frame shots can hide.")]
+        public Transform classFramesHide;
+
+        [Tooltip("Assigned by the editor scene-builder script. The player's Star Mage look.")]
+        public StarMageDirectionalSpriteAnimator starMageAnimator;
+
+        // Files CaptureHitsCoverage writes.
+        private const int HitsShotCount = 34;
+
+        // Files CaptureStatusVisualsCoverage writes.
+        private const int StatusVisualsShotCount = 27;
+
+        // Files CaptureGroundEffectsCoverage writes.
+        private const int GroundEffectsShotCount = 22;
+
+        // Named shots CaptureWaterFireVfx writes (the gif frames are extra).
+        private const int WaterFireVfxShotCount = 12;
+
+        // Size of a batch-mode shot (SaveShot renders the main camera into a texture this size).
+        private const int BatchShotWidth = 1280;
+        private const int BatchShotHeight = 720;
+
+        // Height of a unit's body box, in cells.
+        private const float CantorVfxBodyHeightCells = 2.3f;
+
+        /// <summary>Rounds, then clamps into 0 through the shot width.</summary>
+        private static int UnitBboxX(float x, int shotWidth) => Mathf.Clamp(Mathf.RoundToInt(x), 0, shotWidth);
+
+        /// <summary>Flips screen y into an image row, then clamps into 0 through the shot height.</summary>
+        private static int UnitBboxY(float y, int shotHeight) => Mathf.Clamp(Mathf.RoundToInt(shotHeight - y), 0, shotHeight);
+
+        /// <summary>
+        /// The text after the first "<paramref name="name"/>=" argument, or null when absent.
+        /// </summary>
+        private static string GetArgValue(string name)
+        {
+            foreach (string a in Environment.GetCommandLineArgs())
+                if (a.StartsWith(name + "="))
+                    return a.Substring(name.Length + 1);
+            return null;
+        }
+
+        // The prep phase (formulas.json prepPhaseSeconds, 30 s) plus a second, so a wait of this
+        // long ends inside the round.
+        private const float RoundStartWaitSeconds = 31f;
+
+        private static string ArcanistComboArg() => GetArgValue("--combo");
+
+        private static string ArcanistCaseArg() => GetArgValue("--case");
+
+        private static IEnumerator ArcanistWaitUntil(Func<bool> condition, float timeout) => WaitUntilCondition(condition, timeout);
+
+        /// <summary>The cell of <paramref name="cells"/> nearest their average.</summary>
+        private static Cell CentralCell(IReadOnlyList<Cell> cells)
+        {
+            Cell average = AverageCell(cells);
+            return cells.OrderBy(c => CellDistance(c, average)).First();
+        }
+
+        /// <summary>
+        /// The screen box of every renderer under <paramref name="root"/>, as [left, top, right,
+        /// bottom] image pixels; false when none is drawn or there is no main camera.
+        /// </summary>
+        private bool TryGetTransformScreenBox(Transform root, out int[] box)
+        {
+            box = null;
+            Camera camera = Camera.main;
+            if (camera == null || root == null)
+                return false;
+            return TryGetRenderersScreenBox(camera, root.GetComponentsInChildren<Renderer>(), out box);
+        }
+
+        /// <summary>The screen box of the local character's visible rig; false when it draws none.</summary>
+        private bool TryGetPlayerScreenBox(out int[] box)
+        {
+            box = null;
+            Camera camera = Camera.main;
+            if (camera == null || warlockRig == null)
+                return false;
+            if (warlockRig.TryGetVisibleRig(out _, out SpriteRenderer[] renderers) && renderers != null)
+                return TryGetRenderersScreenBox(camera, renderers, out box);
+            return TryGetTransformScreenBox(warlockRig.transform, out box);
+        }
+
+        /// <summary>
+        /// The screen box of an entity: the local player's rig for a loose box of the player,
+        /// otherwise (or when <paramref name="tight"/>) the body-height quad at its render position.
+        /// </summary>
+        private bool CantorTryGetScreenBox(EntityId id, EntityId playerId, out int[] box, bool tight)
+        {
+            if (!tight && id.Equals(playerId) && TryGetPlayerScreenBox(out box))
+                return true;
+            return TryGetTemplarEntityScreenBox(id, out box);
+        }
+
+        private static bool TryGetRenderersScreenBox(Camera camera, IEnumerable<Renderer> renderers, out int[] box)
+        {
+            box = null;
+            Vector2 min = new Vector2(float.MaxValue, float.MaxValue);
+            Vector2 max = new Vector2(float.MinValue, float.MinValue);
+            bool any = false;
+            int shotWidth = Application.isBatchMode ? BatchShotWidth : Screen.width;
+            int shotHeight = Application.isBatchMode ? BatchShotHeight : Screen.height;
+            if (Application.isBatchMode)
+                camera.aspect = (float)BatchShotWidth / BatchShotHeight;
+            foreach (Renderer r in renderers)
+            {
+                if (r == null || !r.enabled || !r.gameObject.activeInHierarchy)
+                    continue;
+                Bounds b = r.bounds;
+                for (int i = 0; i < 8; i++)
+                {
+                    Vector3 corner = new Vector3(
+                        (i & 1) == 0 ? b.min.x : b.max.x,
+                        (i & 2) == 0 ? b.min.y : b.max.y,
+                        (i & 4) == 0 ? b.min.z : b.max.z);
+                    Vector3 viewport = camera.WorldToViewportPoint(corner);
+                    Vector2 screen = new Vector2(viewport.x * shotWidth, viewport.y * shotHeight);
+                    min = Vector2.Min(min, screen);
+                    max = Vector2.Max(max, screen);
+                    any = true;
+                }
+            }
+            if (Application.isBatchMode)
+                camera.ResetAspect();
+            if (!any)
+                return false;
+            box = new[] { UnitBboxX(min.x, shotWidth), UnitBboxY(max.y, shotHeight), UnitBboxX(max.x, shotWidth), UnitBboxY(min.y, shotHeight) };
+            return true;
+        }
+
+        /// <summary>
+        /// Saves the next rendered frame; waits count real time, so a frozen time scale doesn't
+        /// stall them.
+        /// </summary>
+        private IEnumerator CinderShot(string path)
+        {
+            yield return new WaitForEndOfFrame();
+            Debug.Log($"VisualSmokeController: shot {Path.GetFileName(path)} at frame {Time.frameCount}.");
+            SaveShot(path);
+            yield return null;
+        }
+
+        private static void CantorWriteBoxFile(string outputDirectory, string fileName, List<KeyValuePair<string, int[]>> boxes)
+        {
+            WriteUnitBoxes(outputDirectory, boxes, fileName);
+        }
+
+        /// <summary>The Arcanist captures' target (dummy) and caster box files.</summary>
+        private static void ArcanistWriteBoxes(string outputDirectory, List<KeyValuePair<string, int[]>> targetBoxes, List<KeyValuePair<string, int[]>> casterBoxes)
+        {
+            WriteUnitBoxes(outputDirectory, targetBoxes);
+            WriteUnitBoxes(outputDirectory, casterBoxes, "unit-bbox-caster.json");
+        }
+
+        private IEnumerator ArcanistManaCapturePrepare(string flag, ArcanistManaCaptureState state, int casterDistance) =>
+            PrepareArcanistManaCapture(state, flag, casterDistance);
+
+        /// <summary>
+        /// Undoes <see cref="PrepareArcanistManaCapture"/>: infinite SP off, the camera back on its
+        /// old target, the focus object gone and the panels shown again.
+        /// </summary>
+        private void ArcanistManaCaptureFinish(ArcanistManaCaptureState state)
+        {
+            simulationRunner.SubmitCommand(new SetInfiniteSpCommand(World.PlayerEntityId, false));
+            if (!state.DummyId.Equals(default(EntityId)))
+                simulationRunner.SubmitCommand(new SetInfiniteSpCommand(state.DummyId, false));
+            if (state.OriginalTarget != null)
+                cameraRig.target = state.OriginalTarget;
+            if (state.FocusGo != null)
+                Destroy(state.FocusGo);
+            if (tuningPanel != null && tuningPanel.PanelRoot != null)
+                tuningPanel.PanelRoot.SetActive(true);
+            if (prepPanel != null && prepPanel.PanelRoot != null)
+                prepPanel.PanelRoot.SetActive(true);
+            cameraRig.ResetToDefault();
+            state.Ready = false;
+        }
+
+        /// <summary>
+        /// Walks the local caster to <paramref name="cellsWest"/> cells west of the first dummy,
+        /// then hands the dummy's id, cell and capsule to <paramref name="onPlaced"/>. Without a
+        /// dummy it logs and leaves the callback uncalled.
+        /// </summary>
+        private IEnumerator PlaceCasterWestOfDummy(string flag, int cellsWest, Action<EntityId, Cell, Transform> onPlaced)
+        {
+            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} the arena has no dummySpawnCells; the caster stays where it is.");
+                yield break;
+            }
+            Cell spawnCell = simulationRunner.Arena.DummySpawnCells[0];
+            EntitySnapshot dummy = default;
+            bool found = false;
+            // The dummy nearest its first spawn cell; it may have been pushed off it.
+            foreach (EntitySnapshot e in simulationRunner.AllEntities)
+            {
+                if (e.Kind != EntityKind.EnemyDummy)
+                    continue;
+                if (!found || CellDistance(e.CurrentCell, spawnCell) < CellDistance(dummy.CurrentCell, spawnCell))
+                {
+                    dummy = e;
+                    found = true;
+                }
+            }
+            if (!found)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} no dummy in the world; the caster stays where it is.");
+                yield break;
+            }
+            yield return WalkPlayerTo(new Cell(dummy.CurrentCell.X - cellsWest, dummy.CurrentCell.Y), flag);
+            onPlaced?.Invoke(dummy.Id, dummy.CurrentCell, FirstDummyCapsule(FindAnyObjectByType<DummyVisualsController>()));
+        }
+
+        private static int CellDistance(Cell a, Cell b) => Math.Abs(a.X - b.X) + Math.Abs(a.Y - b.Y);
+
+        // Open-coded state of the Cinder VFX staging (CapturePerpendicularCrossing), shared by ref
+        // with its helpers.
+        private struct CinderStagingScope
+        {
+            public string outputDirectory;
+            public VisualSmokeController host;
+            public CinderStrikeVisualsController ctl;
+            public int x0;
+            public int y0;
+            public EntityId owner;
+            public CinderRay[] rays;
+        }
+
+        // The pixel size of a shot its box helpers clamp into.
+        private struct ShotBoundsScope
+        {
+            public int shotW;
+            public int shotH;
+        }
+
+        private struct ReelShotBoundsScope
+        {
+            public int shotW;
+            public int shotH;
+        }
+
+        private struct TemplarTrackScope
+        {
+            public EntityId templar;
+        }
+
+        /// <summary>When the first Blizzard (iceField) ground effect lands; null until then.</summary>
+        private sealed class BlizzardLandingWatch
+        {
+            public float? spawned;
+
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
+            {
+                foreach (ISimEvent evt in events)
+                {
+                    if (evt is GroundEffectSpawnedEvent landed && landed.SkillId == "iceField" && !spawned.HasValue)
+                        spawned = Time.time;
+                }
+            }
+        }
+
+        // The state half of the Templar aura VFX run (its steps stand in .23).
+        private sealed partial class TemplarAuraSmokeRun
+        {
+            public VisualSmokeController controller;
+            public string outputDirectory;
+            public EntityId templar;
+            public EntityId ally;
+            public BuffAuraVisualsController buffs;
+            public bool linkSeen;
+            public readonly Dictionary<string, float> appliedAt = new Dictionary<string, float>();
+            public readonly Dictionary<string, float> expiredAt = new Dictionary<string, float>();
+            public readonly List<KeyValuePair<string, int[]>> templarBoxes = new List<KeyValuePair<string, int[]>>();
+            public readonly List<KeyValuePair<string, int[]>> allyBoxes = new List<KeyValuePair<string, int[]>>();
+        }
+
+        /// <summary>Gallery shots of the Arcanist viewer cases, timed from <see cref="t0"/>.</summary>
+        private sealed class ArcanistViewerShots
+        {
+            public string outputDirectory;
+            public float t0;
+
+            internal IEnumerator CaptureShotAt(string key, float at)
+            {
+                while (Time.time - t0 < at)
+                    yield return null;
+                yield return new WaitForEndOfFrame();
+                Debug.Log($"VisualSmokeController: Arcanist viewer capture {key} at +{Time.time - t0:0.000}s.");
+                SaveShot(Path.Combine(outputDirectory, key + ".png"));
+            }
+        }
+
+        /// <summary>
+        /// Records when the caster's Decoherence completes and how many of the dummy's statuses it
+        /// dispels, and captures the dummy's box with each shot.
+        /// </summary>
+        private sealed class DecoherenceCapture
+        {
+            public VisualSmokeController owner;
+            public string outputDirectory;
+            public EntityId playerId;
+            public EntityId dummyId;
+            public Cell dummyCell;
+            public Transform dummyTransform;
+            public List<KeyValuePair<string, int[]>> boxes;
+            public float completedAt;
+            public int stripped;
+
+            internal void OnCasterPlaced(EntityId id, Cell cell, Transform tr)
+            {
+                dummyId = id;
+                dummyCell = cell;
+                dummyTransform = tr;
+            }
+
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
+            {
+                foreach (ISimEvent evt in events)
+                {
+                    if (evt is CastCompletedEvent completed && completed.SkillId == "decoherence" && completed.CasterId.Equals(playerId) && !completed.Fizzled)
+                        completedAt = Time.time;
+                    if (evt is StatusExpiredEvent expired && expired.TargetId.Equals(dummyId) && expired.Reason == StatusExpireReason.Dispelled)
+                        stripped++;
+                }
+            }
+
+            internal IEnumerator CaptureShot(string key, float startTime, float at)
+            {
+                while (Time.time - startTime < at)
+                    yield return null;
+                yield return new WaitForEndOfFrame();
+                if (dummyTransform != null && owner.TryGetTransformScreenBox(dummyTransform, out int[] box))
+                    boxes.Add(new KeyValuePair<string, int[]>(key, box));
+                Debug.Log($"VisualSmokeController: Decoherence VFX capture {key} at +{Time.time - startTime:0.000}s.");
+                SaveShot(Path.Combine(outputDirectory, key + ".png"));
+            }
+        }
+
+        /// <summary>The Star Mage's art actions, one forced shot each (see CaptureStarMageCoverage).</summary>
+        private static class StarMageSpriteLayout
+        {
+            internal readonly struct Action
+            {
+                public readonly string Name;
+
+                public Action(string name) => Name = name;
+            }
+
+            internal static readonly Action[] Actions =
+            {
+                new Action("stand"), new Action("walk"), new Action("attack1"),
+                new Action("casting"), new Action("hurt"), new Action("dead"),
+            };
+        }
+    }
+}
