@@ -196,7 +196,7 @@ namespace Zalrotro.Presentation.Runtime
         public string EquippedIn(string cls, string slot)
             => Equipped.FirstOrDefault(id => Items.FirstOrDefault(i => i.Id == id) is { } item
                 && string.Equals(item.Class, cls, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(item.Slot, slot, StringComparison.OrdinalIgnoreCase)) ?? "";
+                && string.Equals(item.Slot, slot, StringComparison.OrdinalIgnoreCase));
     }
 
     public sealed class OrderStatusView

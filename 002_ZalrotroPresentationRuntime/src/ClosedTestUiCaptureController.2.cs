@@ -62,7 +62,7 @@ namespace Zalrotro.Presentation.Runtime
             s.Append($"ClosedTestUiCaptureController: skillbar delay={m.DelaySeconds:0.00}s({m.DelayFraction:0.00}) src={m.DelaySourceSkillId} hp={m.HpPotion.CountText} sp={m.SpPotion.CountText} locked={m.HpPotion.Locked} chips=[");
             foreach (StatusChip c in _bar.Chips)
             {
-                s.Append(c.Label).Append(c.Polarity == Zalrotro.Simulation.DesignData.StatusPolarity.Buff ? "(buff) " : "(debuff) ");
+                s.Append(c.Label).Append(c.Polarity == StatusPolarity.Buff ? "(buff) " : "(debuff) ");
             }
 
             s.Append("] slots:");

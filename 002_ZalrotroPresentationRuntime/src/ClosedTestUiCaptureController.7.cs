@@ -539,7 +539,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             // All four teammates share one build. They differ in class, readiness and the trailing
             // value, where only Sigvald has 70 in place of -1.
-            var defaults = new PlayerBuild(1, 1, 12, 18, 9);
+            var defaults = new Simulation.PlayerBuild(1, 1, 12, 18, 9);
             var strip = new List<PrepTeammate>
             {
                 new PrepTeammate(2, "Brann", "Arcanist", "arcanistStaffShield",

@@ -6,7 +6,6 @@ using Zalrotro.Server.Net.Protocol;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Commands;
 using UnityEngine;
-using UnityEngine.UIElements;
 
 namespace Zalrotro.Presentation.Runtime
 {

@@ -153,6 +153,43 @@ namespace Zalrotro.Presentation.Runtime
     {
         public static string DummyName => Loc.T("hover.trainingDummy");
 
+        /// <summary>Label colours: the hover ring's hues (enemy / ally), opaque.</summary>
+        public static readonly Color EnemyColor = new Color(1f, 0.2f, 0.15f, 1f);
+        public static readonly Color AllyColor = new Color(1f, 0.95f, 0.2f, 1f);
+
+        /// <summary>
+        /// The label for the unit whose screen rectangle holds the pointer (the nearest one wins,
+        /// see <see cref="UnitPicker.Pick"/>): any pickable unit but the acting one, named as
+        /// <see cref="NameFor"/> does and anchored at the top centre of its rectangle. Null when
+        /// no unit is under the pointer or the unit has no name.
+        /// </summary>
+        public static HoverNameLabel? Resolve(IReadOnlyList<PickCandidate> candidates, Vector2 screenPoint,
+            EntitySnapshot acting, Func<EntityId, EntitySnapshot?> get, IReadOnlyList<MatchRosterEntry> roster)
+        {
+            if (candidates == null)
+            {
+                return null;
+            }
+            EntityId? id = UnitPicker.Pick(candidates, screenPoint, null,
+                c => !c.Equals(acting.Id) && get(c) is EntitySnapshot e && UnitPicker.IsPickable(acting, e));
+            if (id == null || !(get(id.Value) is EntitySnapshot target))
+            {
+                return null;
+            }
+            string text = NameFor(target, roster);
+            if (text == null)
+            {
+                return null;
+            }
+            Rect rect = default;
+            foreach (var c in candidates)
+            {
+                if (c.Id.Equals(id.Value)) { rect = c.ScreenRect; break; }
+            }
+            bool enemy = target.Kind == Zalrotro.Simulation.EntityKind.EnemyDummy || target.Team != acting.Team;
+            return new HoverNameLabel(id.Value, text, enemy ? EnemyColor : AllyColor, new Vector2(rect.center.x, rect.yMax));
+        }
+
         public static string NameFor(EntitySnapshot e, System.Collections.Generic.IReadOnlyList<Zalrotro.Server.Net.Protocol.MatchRosterEntry> roster)
         {
             // Dummies are named before the roster is consulted, so they get a label even when the

@@ -204,6 +204,67 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
+        /// Shows the board for a visible state, hides it otherwise. Player rows are added on demand
+        /// and never removed; rows past the state's count are hidden.
+        /// </summary>
+        public void Bind(ScoreboardState state)
+        {
+            Root.style.display = state.Visible ? DisplayStyle.Flex : DisplayStyle.None;
+            if (!state.Visible) return;
+            Root.EnableInClassList("sb-final", state.Final);
+            Set(Title, state.Title ?? "");
+            Set(Subtitle, state.Subtitle ?? "");
+            Set(Awards, state.AwardsText ?? "");
+            Awards.style.display = string.IsNullOrEmpty(state.AwardsText) ? DisplayStyle.None : DisplayStyle.Flex;
+
+            while (_rows.Count < state.Rows.Count)
+            {
+                _table.Add(MakeRow(false, out Row row));
+                // The buttons read the row's last bound public id, name and blocked state, so one
+                // pair of buttons serves every player the row shows.
+                row.Report = ActionButton(row.Root, "sb-report", Loc.T("room.report"), Loc.T("room.reportTip"),
+                    () => ReportClicked?.Invoke(row.PublicId, row.PlainName));
+                row.Block = ActionButton(row.Root, "sb-block", Loc.T("room.block"), Loc.T("room.blockTip"),
+                    () => BlockClicked?.Invoke(row.PublicId, row.PlainName, !row.IsBlocked));
+                _rows.Add(row);
+            }
+
+            for (int i = 0; i < _rows.Count; i++)
+            {
+                Row r = _rows[i];
+                bool used = i < state.Rows.Count;
+                r.Root.style.display = used ? DisplayStyle.Flex : DisplayStyle.None;
+                if (!used) continue;
+                ScoreRow data = state.Rows[i];
+                r.PublicId = data.PublicId;
+                r.PlainName = data.PlainName;
+                r.IsBlocked = data.IsBlocked;
+                Set(r.Rank, data.Rank.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Set(r.Name, data.Nickname ?? "");
+                Set(r.Class, data.ClassAbbreviation ?? "");
+                Set(r.Kills, data.Kills.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Set(r.Assists, data.Assists.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Set(r.Deaths, data.Deaths.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                ClassPortraits.Apply(r.Portrait, data.ClassId, data.Sex);
+                r.Root.EnableInClassList("sb-self", data.IsSelf);
+                r.Root.EnableInClassList("sb-dead", data.Dead);
+                r.Root.EnableInClassList("sb-winner", data.IsWinner);
+                r.Root.EnableInClassList("rel-ally", data.Relation == SideRelation.Ally || data.Relation == SideRelation.TeamA);
+                r.Root.EnableInClassList("rel-enemy", data.Relation == SideRelation.Enemy || data.Relation == SideRelation.TeamB);
+                r.Badge.EnableInClassList("sb-top-killer", data.TopKiller);
+                r.Badge.EnableInClassList("sb-top-support", data.TopSupport);
+
+                // Report and block are offered for other signed-in players only: never on the
+                // viewer's own row, and not for bots (no public id).
+                bool actions = ReportEnabled && !data.IsSelf && data.PublicId.Length > 0;
+                r.Report.style.display = actions ? DisplayStyle.Flex : DisplayStyle.None;
+                r.Block.style.display = actions ? DisplayStyle.Flex : DisplayStyle.None;
+                Set(r.Block, data.IsBlocked ? Loc.T("room.unblock") : Loc.T("room.block"));
+                r.Block.tooltip = data.IsBlocked ? Loc.T("room.unblockTip") : Loc.T("room.blockTip");
+            }
+        }
+
+        /// <summary>
         /// Header and player rows share one layout so columns line up; header cells get column
         /// titles, player cells start empty.
         /// </summary>

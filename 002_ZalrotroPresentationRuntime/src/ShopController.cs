@@ -168,7 +168,7 @@ namespace Zalrotro.Presentation.Runtime
             var entry = flow.History[index];
             if (entry.Kind != "summon" || entry.Results.Count == 0) return;
             View.Result.Show(ShopHistoryRows.ToPull(entry), flow.Shop,
-                true, _now(), reopenable: false);
+                true, _now(), canSummonAgain: false);
         }
 
         internal void SetFlowForCapture(ShopFlow flow) => _flow = flow;
@@ -309,7 +309,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // Uses the flow captured before the await, not _flow, so results always belong to
                 // the request that produced them.
-                View.Result.Show(flow.LastPull, flow.Shop, ReducedMotion(), _now(), reopenable: !flow.Blocked);
+                View.Result.Show(flow.LastPull, flow.Shop, ReducedMotion(), _now(), canSummonAgain: !flow.Blocked);
             }
         }
 
@@ -555,7 +555,7 @@ namespace Zalrotro.Presentation.Runtime
             // shown only if nothing is pending and this flow is still current and open.
             if (f.LastPull != null && !ReferenceEquals(f.LastPull, before)
                 && f.Pending == null && IsOpen && ReferenceEquals(_flow, f))
-                View.Result.Show(f.LastPull, f.Shop, ReducedMotion(), _now(), reopenable: !f.Blocked);
+                View.Result.Show(f.LastPull, f.Shop, ReducedMotion(), _now(), canSummonAgain: !f.Blocked);
         }
 
         public void SelectTab(ShopEntry tab)

@@ -608,6 +608,65 @@ namespace Zalrotro.Presentation.Runtime
             view.Cell.style.backgroundImage = new StyleBackground(state.Locked ? _lockedGradient : normalGradient);
         }
 
+        // One tray cell: the slot gradient (or the skill icon when one exists), the armed glow,
+        // the wrapped name, the hotkey, the SP-cost and cooldown numbers and the two sweeps.
+        // Left press fires SlotClicked; hover opens the skill's tip.
+        private SlotView MakeSlot(SkillSlotDef def, Sprite icon)
+        {
+            var view = new SlotView
+            {
+                SkillId = def.SkillId,
+                Cell = new VisualElement { name = "slot-" + def.SkillId, pickingMode = PickingMode.Position },
+                TipText = def.Name,
+                KindClass = UiSkillCatalog.KindClass(def.Kind),
+            };
+            view.Cell.AddToClassList("slot");
+            view.Cell.AddToClassList("slot-cell");
+            view.Cell.AddToClassList(view.KindClass);
+            view.Cell.style.backgroundImage = new StyleBackground(_slotGradient);
+            view.Cell.style.unityBackgroundScaleMode = ScaleMode.StretchToFill;
+            view.Glow = new VisualElement { name = "slot-glow", pickingMode = PickingMode.Ignore };
+            view.Glow.AddToClassList("slot-glow");
+            view.Glow.style.display = DisplayStyle.None;
+            view.Body = new VisualElement { name = "slot-body", pickingMode = PickingMode.Ignore };
+            view.Body.AddToClassList("slot-body");
+            view.Name = MakeLabel("slot-name", "font-body", "slot-name");
+            view.Name.text = WrapName(def.Name);
+            if (icon != null)
+            {
+                view.Cell.AddToClassList("slot-icon");
+                view.Body.style.backgroundImage = new StyleBackground(icon);
+            }
+            view.Body.Add(view.Name);
+            view.DelaySweep = new SkillSweepElement(SkillSweepElement.SweepKind.Delay);
+            view.CooldownSweep = new SkillSweepElement(SkillSweepElement.SweepKind.Cooldown);
+            view.Key = MakeLabel("slot-key", "font-body", "slot-key");
+            view.Key.text = def.HotkeyLabel ?? "";
+            // Both numbers start empty and hidden, matching ShownNumber/ShownCooldown, so
+            // BindSlots only touches them once a value shows.
+            view.Number = MakeLabel("slot-number", "font-title", "slot-number");
+            view.Number.style.display = DisplayStyle.None;
+            view.CooldownNumber = MakeLabel("slot-cooldown", "font-title", "slot-cooldown");
+            view.CooldownNumber.style.display = DisplayStyle.None;
+            view.Cell.Add(view.Glow);
+            view.Cell.Add(view.Body);
+            view.Cell.Add(view.DelaySweep);
+            view.Cell.Add(view.CooldownSweep);
+            view.Cell.Add(view.Number);
+            view.Cell.Add(view.CooldownNumber);
+            view.Cell.Add(view.Key);
+            string skillId = def.SkillId;
+            view.Cell.RegisterCallback<PointerDownEvent>(evt =>
+            {
+                if (evt.button != (int)MouseButton.LeftMouse) return;
+                SlotClicked?.Invoke(skillId);
+                evt.StopPropagation();
+            });
+            view.Cell.RegisterCallback<PointerEnterEvent>(_ => OnSlotPointerEnter(skillId));
+            view.Cell.RegisterCallback<PointerLeaveEvent>(_ => OnSlotPointerLeave(skillId));
+            return view;
+        }
+
         private PotionView MakePotion(string name, string keyLabel, string typeText, string cls, Texture2D gradient, Action clicked)
         {
             var view = new PotionView

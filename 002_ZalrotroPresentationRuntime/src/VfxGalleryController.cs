@@ -160,11 +160,11 @@ namespace Zalrotro.Presentation.Runtime
 
         /// <summary>
         /// Assigned by the editor scene-builder script. vfx-base ticket 07's own
-        /// synthetic-event DefensiveReactionVisualsController (galleryEventSource already
+        /// synthetic-event GroundBurstController (galleryEventSource already
         /// wired) — Shield Block/Parry's block/parry flash, deferred from ticket 06.
         /// </summary>
-        [Tooltip("Assigned by the editor scene-builder script. vfx-base ticket 07's own synthetic-event DefensiveReactionVisualsController (galleryEventSource already wired) — Shield Block/Parry's block/parry flash, deferred from ticket 06.")]
-        public DefensiveReactionVisualsController galleryDefensiveReaction;
+        [Tooltip("Assigned by the editor scene-builder script. vfx-base ticket 07's own synthetic-event GroundBurstController (galleryEventSource already wired) — Shield Block/Parry's block/parry flash, deferred from ticket 06.")]
+        public GroundBurstController galleryDefensiveReaction;
 
         /// <summary>
         /// Assigned by the editor scene-builder script. vfx-base ticket 07: the
@@ -884,7 +884,7 @@ namespace Zalrotro.Presentation.Runtime
             if (entry.Id == "nirvanasJudgment")
             {
                 events.Add(new DamageDealtEvent(GalleryCasterId, GalleryTargetId, SyntheticHitAmount,
-                    SyntheticTargetHpAfter, GalleryCell, DamageSource.Skill, didKill: true));
+                    SyntheticTargetHpAfter, GalleryCell, DamageSource.Skill));
             }
             // Spirit Shatter consumes one of the target's spirits at cast end.
             if (entry.Id == "spiritShatter" && _enemySpiritsCount > 0)
@@ -1050,8 +1050,8 @@ namespace Zalrotro.Presentation.Runtime
                 entry.Id,
                 _casterTeam,
                 GalleryCell,
-                hitCount: _barrierBlockedCount,
-                remainingHits: isWindwall ? 0 : 11);
+                blockedHitCount: _barrierBlockedCount,
+                blockedHitsLimit: isWindwall ? 0 : 11);
             var delivered = _source.Raise(new List<ISimEvent> { blocked });
             Log(isWindwall
                 ? $"Windwall block: a deflect swirl where the hit crossed the veil and the nearest wall segment brightens (never the Barrier crack). Events survived filter: {EventNames(delivered)}."
@@ -1370,7 +1370,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 _source.Raise(new List<ISimEvent>
                 {
-                    new GroundEffectExpiredEvent(id, "", GalleryCell, GalleryCasterId, _casterTeam),
+                    new GroundEffectExpiredEvent(id, "", GalleryCell, GalleryCasterId, _casterTeam, EventVisibility.Everyone),
                 });
             }
             _overlapDemoGroundEffectIds.Clear();
@@ -1390,7 +1390,7 @@ namespace Zalrotro.Presentation.Runtime
             var entry = CurrentEntry();
             var events = new List<ISimEvent>
             {
-                new GroundEffectExpiredEvent(_activeGroundEffectId.Value, entry?.Id ?? "", GalleryCell, GalleryCasterId, _casterTeam),
+                new GroundEffectExpiredEvent(_activeGroundEffectId.Value, entry?.Id ?? "", GalleryCell, GalleryCasterId, _casterTeam, EventVisibility.Everyone),
             };
             var delivered = _source.Raise(events);
             _activeGroundEffectId = null;
@@ -1545,7 +1545,7 @@ namespace Zalrotro.Presentation.Runtime
             var events = new List<ISimEvent>();
             if (swapped)
             {
-                events.Add(new ManaSwapCompletedEvent(GalleryCasterId, GalleryTargetId, targetSpDelta: 40, casterSpDelta: 60));
+                events.Add(new ManaSwapCompletedEvent(GalleryCasterId, GalleryTargetId, casterSpAfter: 60, targetSpAfter: 40));
             }
             events.Add(new CastCompletedEvent(GalleryCasterId, "manaSwap", GalleryTargetId, null));
             var delivered = _source.Raise(events);
@@ -1563,7 +1563,7 @@ namespace Zalrotro.Presentation.Runtime
             var events = new List<ISimEvent>();
             if (landed)
             {
-                events.Add(new ManaBurnCompletedEvent(GalleryCasterId, GalleryTargetId, spDrained: 40));
+                events.Add(new ManaBurnCompletedEvent(GalleryCasterId, GalleryTargetId, amountBurned: 40));
             }
             events.Add(new CastCompletedEvent(GalleryCasterId, "manaBurn", GalleryTargetId, null));
             var delivered = _source.Raise(events);
@@ -1749,8 +1749,7 @@ namespace Zalrotro.Presentation.Runtime
                     120,
                     880,
                     GalleryCell,
-                    DamageSource.BasicAttack,
-                    didKill: true),
+                    DamageSource.BasicAttack),
             });
             Log($"Templar cover redirect (swing on the ally + damage on the Templar). Events survived filter: {EventNames(delivered)}.");
         }
@@ -1798,8 +1797,7 @@ namespace Zalrotro.Presentation.Runtime
                     60,
                     940,
                     GalleryAllyCell,
-                    DamageSource.Reflect,
-                    didKill: true),
+                    DamageSource.Reflect),
             });
             Log($"Templar reflect (Mirror Shield damage onto the attacker). Events survived filter: {EventNames(delivered)}.");
         }
@@ -2113,7 +2111,7 @@ namespace Zalrotro.Presentation.Runtime
             var source = _activeGroundEffectId != null ? DamageSource.GroundEffect : DamageSource.Skill;
             var events = new List<ISimEvent>
             {
-                new DamageDealtEvent(GalleryCasterId, GalleryTargetId, SyntheticHitAmount, SyntheticTargetHpAfter, GalleryCell, source, didKill: true),
+                new DamageDealtEvent(GalleryCasterId, GalleryTargetId, SyntheticHitAmount, SyntheticTargetHpAfter, GalleryCell, source),
             };
             var delivered = _source.Raise(events);
             Log($"Hit: {entry.DisplayName} — {entry.HitVisual}. Events survived filter: {EventNames(delivered)}.");

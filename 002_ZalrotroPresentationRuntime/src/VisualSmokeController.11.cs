@@ -276,7 +276,7 @@ namespace Zalrotro.Presentation.Runtime
                     }
                     // Only a stone status ending by being broken sets brokenAt; any other expiry
                     // reason is ignored.
-                    if (evt is StatusExpiredEvent expired && expired.TargetId.Equals(state.DummyId) && expired.StatusId == "stone" && expired.Reason == StatusExpireReason.Broken)
+                    if (evt is StatusExpiredEvent expired && expired.TargetId.Equals(state.DummyId) && expired.StatusId == "stone" && expired.Reason == StatusExpireReason.BrokenByHit)
                         brokenAt = Time.time;
                 }
             }
@@ -316,14 +316,14 @@ namespace Zalrotro.Presentation.Runtime
                 return Path.Combine(outputDirectory, "gif", n + ".png");
             }
 
-            internal ISimEvent StillwaterSpawned(int id, Team team, Cell[] erased)
+            internal ISimEvent PoolEvent(int id, Team team, Cell[] erased)
             {
                 // The spawned ground effect always uses the stored owner and targetCell; the
                 // caller supplies the id, team and erased cells.
-                return new GroundEffectSpawnedEvent(id, owner, team, "stillwater", targetCell, 2, 0.4, EventVisibility.Public, GroundEffectShape.Custom, erased);
+                return new GroundEffectSpawnedEvent(id, owner, team, "stillwater", targetCell, 2, 0.4, EventVisibility.Everyone, GroundEffectShape.Square, erased);
             }
 
-            internal ISimEvent SteamDamage(int id, Cell c)
+            internal ISimEvent HitEvent(int id, Cell c)
             {
                 return new DamageDealtEvent(owner, new EntityId(id), 100, 900, c, DamageSource.GroundEffect, true);
             }
@@ -337,7 +337,7 @@ namespace Zalrotro.Presentation.Runtime
             /// Advances the visuals by dt by hand, then always saves a GIF frame and, when a name
             /// is given, a named shot of the same frame.
             /// </summary>
-            internal IEnumerator AdvanceAndCapture(float dt, string gif, string named = null)
+            internal IEnumerator Step(float dt, string gif, string named = null)
             {
                 ctl.Advance(dt);
                 yield return controller.CinderShot(GifFramePath(gif));
@@ -345,7 +345,7 @@ namespace Zalrotro.Presentation.Runtime
                     yield return controller.CinderShot(ShotPath(named));
             }
 
-            internal void ResetVisuals()
+            internal void Clear()
             {
                 // A default world reset clears the Stillwater visuals and the marker between
                 // stages; a null marker is skipped.
@@ -353,22 +353,22 @@ namespace Zalrotro.Presentation.Runtime
                 marker?.HandleEventsForCapture(new ISimEvent[] { default(WorldResetEvent) });
             }
 
-            internal ISimEvent SteamVentCommitted(Team tm)
+            internal ISimEvent CommitEvent(Team tm)
             {
                 return new SteamVentCommittedEvent(owner, tm, iceTarget, vent);
             }
 
-            internal ISimEvent SteamVentTelegraph(Team tm)
+            internal ISimEvent ReleaseEvent(Team tm)
             {
                 // The telegraph points 12 ticks past the current simulation tick, so the vent
                 // seems to fire 12 ticks from now.
                 return new SteamVentTelegraphEvent(3, owner, tm, vent, CurrentTick() + 12L);
             }
 
-            internal ISimEvent SteamVentImpact(bool landed)
+            internal ISimEvent JetEvent(bool landed)
             {
                 // The impact is always sent for the player team, whatever team the telegraph used.
-                return new SteamVentImpactEvent(3, owner, Team.Player, vent, landed);
+                return new SteamVentImpactEvent(3, owner, Team.A, vent, landed);
             }
         }
 
@@ -383,7 +383,7 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             internal bool IsOtherUnit(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Unit && !e.Id.Equals(playerId);
+                return e.Kind == EntityKind.Player && !e.Id.Equals(playerId);
             }
         }
     }

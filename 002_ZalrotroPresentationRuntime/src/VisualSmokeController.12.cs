@@ -10,7 +10,7 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class StoneWatch
+        private sealed partial class EnemyCaptureTargets
         {
             internal void RecordStoneApplied(IReadOnlyList<ISimEvent> events)
             {
@@ -39,7 +39,7 @@ namespace Zalrotro.Presentation.Runtime
             public List<KeyValuePair<string, int[]>> boxes;
             public string outputDirectory;
 
-            internal void RecordEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent simEvent in events)
                 {
@@ -154,7 +154,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // The dummy is identified by being an enemy standing on dummyCell, not by id. Any
                 // enemy on that cell matches.
-                return e.Kind == EntityKind.Enemy && e.CurrentCell == dummyCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
             }
 
             internal void LogAttackShot(string shot)
@@ -192,7 +192,7 @@ namespace Zalrotro.Presentation.Runtime
 
             internal bool IsDummy(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Enemy && e.CurrentCell == dummyCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
             }
 
             internal void RecordDamage(IReadOnlyList<ISimEvent> events)
@@ -321,7 +321,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool expired;
             public float expiredAt;
 
-            internal void RecordEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent simEvent in events)
                 {
@@ -346,7 +346,7 @@ namespace Zalrotro.Presentation.Runtime
                                     spawnedEvent.CenterCell,
                                     spawnedEvent.FootprintRadiusCells,
                                     spawnedEvent.DurationSeconds,
-                                    EventVisibility.Public,
+                                    EventVisibility.Everyone,
                                     spawnedEvent.Shape,
                                     null),
                                 0.6);
@@ -371,7 +371,7 @@ namespace Zalrotro.Presentation.Runtime
                                     expiredEvent.CenterCell,
                                     expiredEvent.OwnerId,
                                     expiredEvent.OwnerTeam,
-                                    EventVisibility.Public)
+                                    EventVisibility.Everyone)
                             });
                         }
                     }
@@ -441,7 +441,7 @@ namespace Zalrotro.Presentation.Runtime
 
             internal bool IsDummy(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Enemy && e.CurrentCell == dummyCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
             }
 
             internal void RecordDummyBarrierEvents(IReadOnlyList<ISimEvent> events)
@@ -570,7 +570,7 @@ namespace Zalrotro.Presentation.Runtime
 
             internal bool IsDummy(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Enemy && e.CurrentCell == dummyCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
             }
 
             internal void RecordEvents(IReadOnlyList<ISimEvent> events)

@@ -277,7 +277,7 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             internal bool IsDummyAtCell(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Monster && e.CurrentCell == dummyCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
             }
 
             internal void OnEvents(IReadOnlyList<ISimEvent> events)

@@ -13,7 +13,7 @@ namespace Zalrotro.Presentation.Runtime
 
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class FirstGroundSpawnCapture
+        private sealed partial class SpawnWatch
         {
             internal void CaptureFirstSpawn(IReadOnlyList<ISimEvent> events)
             {
@@ -47,7 +47,7 @@ namespace Zalrotro.Presentation.Runtime
             public List<KeyValuePair<string, int[]>> casterBoxes;
             public string outputDirectory;
 
-            internal void TrackManaBurnEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var simEvent in events)
                 {
@@ -116,7 +116,7 @@ namespace Zalrotro.Presentation.Runtime
             /// after a push it will no longer match.
             /// </summary>
             internal bool IsTargetDummy(EntitySnapshot e)
-            => e.Kind == EntityKind.Dummy && e.CurrentCell == this.targetCell;
+            => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == this.targetCell;
 
             internal void RecordPushes(IReadOnlyList<ISimEvent> events)
             {
@@ -187,7 +187,7 @@ namespace Zalrotro.Presentation.Runtime
                         // be checked against a damaging hit, not only a timeout.
                         this.owner.simulationRunner.SubmitCommand(
                             new SetTuningValueCommand(
-                                TuningParameter.SkillDamage,
+                                TuningParameter.SkillVariantMatkRatioPercentPerHit,
                                 999.0,
                                 "iceField"));
                         continue;
@@ -211,7 +211,7 @@ namespace Zalrotro.Presentation.Runtime
             public StatusExpireReason? endReason;
 
             internal bool IsSpawnDummy(EntitySnapshot e)
-            => e.Kind == EntityKind.Dummy && e.CurrentCell == this.dummySpawn;
+            => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == this.dummySpawn;
 
             internal void TrackFreeze(IReadOnlyList<ISimEvent> events)
             {
@@ -294,7 +294,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool landed;
 
             internal bool IsTargetDummy(EntitySnapshot e)
-            => e.Kind == EntityKind.Dummy && e.CurrentCell == this.targetCell;
+            => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == this.targetCell;
 
             internal void TrackDamage(IReadOnlyList<ISimEvent> events)
             {
@@ -364,7 +364,7 @@ namespace Zalrotro.Presentation.Runtime
             public List<KeyValuePair<string, int[]>> casterBoxes;
             public string outputDirectory;
 
-            internal void TrackNullGroundSpawn(IReadOnlyList<ISimEvent> events)
+            internal void ingest(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var simEvent in events)
                 {
@@ -378,7 +378,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal IEnumerator CaptureAt(string key, float startTime, float at)
+            internal IEnumerator dumpAfter(string key, float startTime, float at)
             {
                 while (UnityEngine.Time.time - startTime < at)
                 {
@@ -412,7 +412,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool rootedAppliedThisAttempt;
 
             internal bool IsDummyAtCell(EntitySnapshot e)
-            => e.Kind == EntityKind.Dummy && e.CurrentCell == this.dummyCell;
+            => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == this.dummyCell;
 
             internal void TrackRooted(IReadOnlyList<ISimEvent> events)
             {
@@ -540,7 +540,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool dispelledOvercharge;
 
             internal bool IsDummyAtTarget(EntitySnapshot e)
-            => e.Kind == EntityKind.Dummy && e.CurrentCell == this.targetCell;
+            => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == this.targetCell;
 
             internal void OnOverchargeEvents(IReadOnlyList<ISimEvent> events)
             {
@@ -592,7 +592,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool dummyCastInterrupted;
 
             internal bool IsTargetDummy(EntitySnapshot e)
-            => e.Kind == EntityKind.Dummy && e.CurrentCell == this.targetCell;
+            => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == this.targetCell;
 
             internal void TrackDummyCast(IReadOnlyList<ISimEvent> events)
             {
@@ -643,7 +643,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool stoneLanded;
 
             internal bool IsTargetDummy(EntitySnapshot e)
-            => e.Kind == EntityKind.Dummy && e.CurrentCell == this.targetCell;
+            => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == this.targetCell;
         }
     }
 }

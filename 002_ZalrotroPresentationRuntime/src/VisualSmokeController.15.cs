@@ -13,7 +13,7 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class StoneScenarioState
+        private sealed partial class PetrifyAttemptContext
         {
             internal void WatchPetrifying(IReadOnlyList<ISimEvent> events)
             {
@@ -58,9 +58,9 @@ namespace Zalrotro.Presentation.Runtime
             /// The dummy is identified by being an enemy on the target cell, not by id, so it no
             /// longer matches once it moves off that cell.
             /// </summary>
-            internal bool IsDummyAtTarget(EntitySnapshot e) => e.Kind == EntityKind.Enemy && e.CurrentCell == targetCell;
+            internal bool IsTargetDummy(EntitySnapshot e) => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == targetCell;
 
-            internal void WatchBurn(IReadOnlyList<ISimEvent> events)
+            internal void OnManaBurnEvents(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
                 {
@@ -87,7 +87,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal void WatchSwap(IReadOnlyList<ISimEvent> events)
+            internal void OnManaSwapEvents(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
                 {
@@ -201,7 +201,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool castStarted;
             public SkillRejectReason? rejected;
 
-            internal void WatchHeal(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
                 {
@@ -354,7 +354,7 @@ namespace Zalrotro.Presentation.Runtime
             public List<string> hits;
             public double lastHitAt;
 
-            internal bool IsDummy(EntitySnapshot e) => e.Kind == EntityKind.Enemy && e.CurrentCell == dummyCell;
+            internal bool IsDummy(EntitySnapshot e) => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
 
             internal void WatchHits(IReadOnlyList<ISimEvent> events)
             {
@@ -393,7 +393,7 @@ namespace Zalrotro.Presentation.Runtime
             public EntityId localId;
             public List<string> hits;
 
-            internal bool IsDummy(EntitySnapshot e) => e.Kind == EntityKind.Enemy && e.CurrentCell == dummyCell;
+            internal bool IsDummy(EntitySnapshot e) => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
 
             internal void WatchHits(IReadOnlyList<ISimEvent> events)
             {
@@ -429,7 +429,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool dummyCastStarted;
             public bool interrupted;
 
-            internal bool IsDummyAtTarget(EntitySnapshot e) => e.Kind == EntityKind.Enemy && e.CurrentCell == targetCell;
+            internal bool IsDummyAtTarget(EntitySnapshot e) => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == targetCell;
 
             internal void WatchDummyCast(IReadOnlyList<ISimEvent> events)
             {
@@ -462,7 +462,7 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        private sealed class AsceticVfxState
+        private sealed class AsceticSpiritsVfxState
         {
             public EntityId playerId;
             public VisualSmokeController owner;
@@ -508,15 +508,15 @@ namespace Zalrotro.Presentation.Runtime
                     // means no such event has been seen yet.
                     if (evt is CounterChangedEvent counterChanged)
                     {
-                        if (counterChanged.TargetId.Equals(playerId) && counterChanged.Reason == SpiritChangeReason.Gather)
+                        if (counterChanged.TargetId.Equals(playerId) && counterChanged.Reason == SpiritChangeReason.Gathered)
                         {
                             gatheredAt = Time.time;
                         }
-                        else if (counterChanged.TargetId.Equals(playerId) && counterChanged.Reason == SpiritChangeReason.Converge)
+                        else if (counterChanged.TargetId.Equals(playerId) && counterChanged.Reason == SpiritChangeReason.Converged)
                         {
                             convergedAt = Time.time;
                         }
-                        else if (counterChanged.TargetId.Equals(enemyAscetic) && counterChanged.Reason == SpiritChangeReason.Converge)
+                        else if (counterChanged.TargetId.Equals(enemyAscetic) && counterChanged.Reason == SpiritChangeReason.Converged)
                         {
                             enemyConvergedAt = Time.time;
                         }
@@ -556,7 +556,7 @@ namespace Zalrotro.Presentation.Runtime
                 // Falls back to 3000 ms when the runner has no skill table or the skill id is not
                 // in it.
                 float delayMs = owner.simulationRunner.Skills != null && owner.simulationRunner.Skills.TryGetValue(skillId, out SkillDefinition skill)
-                    ? skill.SkillDelayMs
+                    ? (float)skill.SkillDelayMs
                     : 3000f;
                 // Adds 0.3 seconds of margin to the skill delay. For example, a 1200 ms skill
                 // gives 1.2 + 0.3 = 1.5 seconds, and the fallback gives 3.3 seconds.
@@ -582,7 +582,7 @@ namespace Zalrotro.Presentation.Runtime
             public int collisions;
             public bool castDone;
 
-            internal bool IsDummy(EntitySnapshot e) => e.Kind == EntityKind.Enemy && e.CurrentCell == dummyCell;
+            internal bool IsDummy(EntitySnapshot e) => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
 
             internal void WatchSweep(IReadOnlyList<ISimEvent> events)
             {

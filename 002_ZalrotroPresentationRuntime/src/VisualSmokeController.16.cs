@@ -156,7 +156,7 @@ namespace Zalrotro.Presentation.Runtime
             public EntityId allyId;
             public bool frozenSeen;
             public List<StatusExpiredEvent> cured;
-            public void OnTickEvents(IReadOnlyList<ISimEvent> events)
+            public void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent e in events)
                 {
@@ -258,14 +258,14 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     if (e is CounterChangedEvent gain && gain.TargetId.Equals(playerId))
                     {
-                        if (gain.Reason == SpiritChangeReason.CastHit)
+                        if (gain.Reason == SpiritChangeReason.Gathered)
                         {
                             // This stamp uses scaled Time.time, while LocalAsceticRiteObserver
                             // uses unscaled time. Compare these values only with other Time.time
                             // readings.
                             gatheredAt = Time.time;
                         }
-                        else if (gain.Reason == SpiritChangeReason.Ultimate)
+                        else if (gain.Reason == SpiritChangeReason.Converged)
                         {
                             convergedAt = Time.time;
                         }
@@ -343,7 +343,7 @@ namespace Zalrotro.Presentation.Runtime
                 // table, falls back to 3000 ms, which gives 3.3 s.
                 return (owner.simulationRunner.Skills != null &&
                     owner.simulationRunner.Skills.TryGetValue(skillId, out SkillDefinition skill)
-                        ? skill.SkillDelayMs
+                        ? (float)skill.SkillDelayMs
                         : 3000f) / 1000f + 0.3f;
             }
 

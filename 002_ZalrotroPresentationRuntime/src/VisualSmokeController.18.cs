@@ -44,7 +44,7 @@ namespace Zalrotro.Presentation.Runtime
 
             internal bool IsEnemyAtTarget(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Enemy && e.CurrentCell == targetCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == targetCell;
             }
 
             internal void CollectEvents(IReadOnlyList<ISimEvent> events)
@@ -77,7 +77,7 @@ namespace Zalrotro.Presentation.Runtime
 
             internal bool IsEnemyAtTarget(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Enemy && e.CurrentCell == targetCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == targetCell;
             }
 
             internal void CollectEvents(IReadOnlyList<ISimEvent> events)
@@ -94,7 +94,7 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        private sealed class AsceticVfxState
+        private sealed class AsceticFlashVfxState
         {
             public EntityId playerId;
             public VisualSmokeController owner;
@@ -162,13 +162,13 @@ namespace Zalrotro.Presentation.Runtime
                         {
                             convergedAt = Time.time;
                         }
-                        else if (counter.Reason == SpiritChangeReason.Spent)
+                        else if (counter.Reason == SpiritChangeReason.SpentByFlash)
                         {
                             // Counts rather than time-stamps, so the caller can check how many
                             // flashes spent the counter.
                             spentByFlash++;
                         }
-                        else if (counter.Reason == SpiritChangeReason.Awakened)
+                        else if (counter.Reason == SpiritChangeReason.SpentByAwakening)
                         {
                             awakenedAt = Time.time;
                         }
@@ -248,7 +248,7 @@ namespace Zalrotro.Presentation.Runtime
 
             internal bool IsEnemyAtTarget(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Enemy && e.CurrentCell == targetCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == targetCell;
             }
 
             internal void CollectEvents(IReadOnlyList<ISimEvent> events)
@@ -280,7 +280,7 @@ namespace Zalrotro.Presentation.Runtime
 
             internal bool IsEnemyAtTarget(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Enemy && e.CurrentCell == targetCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == targetCell;
             }
 
             internal void CollectEvents(IReadOnlyList<ISimEvent> events)
@@ -542,7 +542,7 @@ namespace Zalrotro.Presentation.Runtime
 
             internal bool IsEnemyAtDummyCell(EntitySnapshot e)
             {
-                return e.Kind == EntityKind.Enemy && e.CurrentCell == dummyCell;
+                return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
             }
 
             /// <summary>
@@ -574,7 +574,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // Only the player's rejections for an overlapping ground effect count; other
                     // reject reasons leave the flag false.
-                    if (sim is SkillRejectedEvent rejected && rejected.CasterId == World.PlayerEntityId && rejected.Reason == SkillRejectReason.OverlappingGroundEffect)
+                    if (sim is SkillRejectedEvent rejected && rejected.CasterId == World.PlayerEntityId && rejected.Reason == SkillRejectReason.OverlapsBarrier)
                     {
                         overlapRejected = true;
                     }

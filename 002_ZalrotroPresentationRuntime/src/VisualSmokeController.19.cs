@@ -8,7 +8,6 @@ using Zalrotro.Simulation.Commands;
 using Zalrotro.Simulation.DesignData;
 using Zalrotro.Simulation.Events;
 using Zalrotro.Simulation.Grid;
-using Zalrotro.Simulation.StateMachines;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -369,7 +368,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 float latchMs = 3000f;
                 if (owner.simulationRunner.Skills != null && owner.simulationRunner.Skills.TryGetValue(skillId, out var def))
-                    latchMs = def.SkillDelayMs;
+                    latchMs = (float)def.SkillDelayMs;
                 yield return new WaitForSecondsRealtime(latchMs / 1000f + 0.3f);
             }
 

@@ -12,7 +12,7 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class adk
+        private sealed partial class CantorComboMeasureScope
         {
             internal void OnCrossClassEvents(IReadOnlyList<ISimEvent> events)
             {
@@ -32,7 +32,7 @@ namespace Zalrotro.Presentation.Runtime
                     else if (e is CounterChangedEvent cc2)
                     {
                         if (cc2.Reason == SpiritChangeReason.Converged) { convergedAt[cc2.TargetId.Value] = Time.time; }
-                        else if (cc2.Reason == SpiritChangeReason.Spent) { spentAt[cc2.TargetId.Value] = Time.time; }
+                        else if (cc2.Reason == SpiritChangeReason.SpentByAwakening) { spentAt[cc2.TargetId.Value] = Time.time; }
                     }
                     else if (e is StatusAppliedEvent sa)
                     {
@@ -79,12 +79,12 @@ namespace Zalrotro.Presentation.Runtime
                 int[] measuredBox;
                 // A box is added only when one is found, so these lists may hold fewer entries
                 // than the screenshots taken.
-                if (frn.CantorTryGetScreenBox(measuredId, playerId, out measuredBox, true))
+                if (owner.CantorTryGetScreenBox(measuredId, playerId, out measuredBox, true))
                 {
                     measuredBoxes.Add(new KeyValuePair<string, int[]>(key, measuredBox));
                 }
                 int[] otherBox;
-                if (frn.CantorTryGetScreenBox(otherId, playerId, out otherBox, true))
+                if (owner.CantorTryGetScreenBox(otherId, playerId, out otherBox, true))
                 {
                     otherBoxes.Add(new KeyValuePair<string, int[]>(key, otherBox));
                 }
@@ -97,7 +97,7 @@ namespace Zalrotro.Presentation.Runtime
                 float t;
                 // When no completion was seen, this returns the current time, so captures offset
                 // from it start from now.
-                return completedAt.TryGetValue(elm(id, skillId), out t) ? t : Time.time;
+                return completedAt.TryGetValue(SkillKey(id, skillId), out t) ? t : Time.time;
             }
             /// <summary>Waits for <paramref name="key"/> to appear in <paramref name="map"/>,
             /// bounded by <paramref name="timeout"/> so a demonstration whose action never
@@ -119,41 +119,41 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // The delay in ms becomes seconds plus a 0.3 s margin. For example, 1500 ms gives
                 // 1.8 s, and an unknown skill or missing table gives 3000 ms, so 3.3 s.
-                return (frn.simulationRunner.Skills != null && frn.simulationRunner.Skills.TryGetValue(skillId, out var def) ? (float)def.SkillDelayMs : 3000f) / 1000f + 0.3f;
+                return (owner.simulationRunner.Skills != null && owner.simulationRunner.Skills.TryGetValue(skillId, out var def) ? (float)def.SkillDelayMs : 3000f) / 1000f + 0.3f;
             }
             internal IEnumerator CastOnEntity(EntityId caster, string skillId, EntityId target, bool wait = true)
             {
                 // Clears any earlier completion for this caster and skill before submitting.
                 // Otherwise WaitFor would find the stale entry and return at once.
-                completedAt.Remove(elm(caster, skillId));
-                if (!frn.simulationRunner.TryGetEntitySnapshot(target, out var t)) { yield break; }
-                var cmd = ClickCommandResolver.ResolveSkillCast(frn.simulationRunner.State, caster, skillId, t.CurrentCell, frn.simulationRunner.Skills, null);
+                completedAt.Remove(SkillKey(caster, skillId));
+                if (!owner.simulationRunner.TryGetEntitySnapshot(target, out var t)) { yield break; }
+                var cmd = ClickCommandResolver.ResolveSkillCast(owner.simulationRunner.State, caster, skillId, t.CurrentCell, owner.simulationRunner.Skills, null);
                 if (cmd == null)
                 {
                     Debug.LogWarning(string.Format("VisualSmokeController: {0} combo {1}: could not resolve {2} on entity {3}.", "-visualSmokeCrossClassVfx", combo, skillId, target.Value));
                     yield break;
                 }
-                frn.simulationRunner.SubmitCommand(cmd);
+                owner.simulationRunner.SubmitCommand(cmd);
                 if (wait)
                 {
-                    yield return this.WaitFor(completedAt, elm(caster, skillId), 10f);
+                    yield return this.WaitFor(completedAt, SkillKey(caster, skillId), 10f);
                 }
             }
             internal IEnumerator CastSelf(EntityId id, string skillId)
             {
-                completedAt.Remove(elm(id, skillId));
-                frn.simulationRunner.SubmitCommand(new CastSelfSkillCommand(id, skillId));
-                yield return this.WaitFor(completedAt, elm(id, skillId), 10f);
+                completedAt.Remove(SkillKey(id, skillId));
+                owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(id, skillId));
+                yield return this.WaitFor(completedAt, SkillKey(id, skillId), 10f);
             }
             internal IEnumerator CastAtCell(EntityId caster, string skillId, Cell at)
             {
-                completedAt.Remove(elm(caster, skillId));
-                frn.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(caster, skillId, at));
-                yield return this.WaitFor(completedAt, elm(caster, skillId), 10f);
+                completedAt.Remove(SkillKey(caster, skillId));
+                owner.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(caster, skillId, at));
+                yield return this.WaitFor(completedAt, SkillKey(caster, skillId), 10f);
             }
             internal IEnumerator Sing(EntityId singer, string songId)
             {
-                frn.simulationRunner.SubmitCommand(new SwitchHeldItemCommand(singer, "mic"));
+                owner.simulationRunner.SubmitCommand(new SwitchHeldItemCommand(singer, "mic"));
                 // One real second lets the held-item switch take effect before the song is cast.
                 yield return new WaitForSecondsRealtime(1f);
                 yield return CastSelf(singer, songId);
@@ -166,7 +166,7 @@ namespace Zalrotro.Presentation.Runtime
                 EntitySnapshot snapshot;
                 // Waits at most 60 s. It also stops if the snapshot cannot be read, and the cast
                 // is submitted anyway in both cases.
-                while (waited < 60f && frn.simulationRunner.TryGetEntitySnapshot(id, out snapshot) && snapshot.CurrentSp < needed)
+                while (waited < 60f && owner.simulationRunner.TryGetEntitySnapshot(id, out snapshot) && snapshot.CurrentSp < needed)
                 {
                     yield return null;
                     waited += Time.deltaTime;
@@ -174,7 +174,7 @@ namespace Zalrotro.Presentation.Runtime
                 // Drops the previous event time for this entity so the following WaitFor only sees
                 // the new converge or spend.
                 map.Remove(id.Value);
-                frn.simulationRunner.SubmitCommand(new CastSelfSkillCommand(id, skillId));
+                owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(id, skillId));
                 // The 5 s bound is game time, while the delay after it is real time.
                 yield return WaitFor(map, id.Value, 5f);
                 yield return new WaitForSecondsRealtime(SkillDelaySeconds(skillId));
@@ -193,7 +193,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // Passes only when the named skill is being cast and has reached the given
                     // progress. A different skill being cast does not count.
-                    if (frn.simulationRunner.TryGetEntitySnapshot(id, out var e) && e.IsCasting && e.CastingSkillId == skillId && e.CastProgress >= progress)
+                    if (owner.simulationRunner.TryGetEntitySnapshot(id, out var e) && e.IsCasting && e.CastingSkillId == skillId && e.CastProgress >= progress)
                     {
                         yield break;
                     }
@@ -228,7 +228,6 @@ namespace Zalrotro.Presentation.Runtime
                     Debug.LogWarning(string.Format("VisualSmokeController: {0} combo {1}: Nirvana's Judgment on {2} dealt no damage (attempt {3}), retrying.", "-visualSmokeCrossClassVfx", combo, target.Value, attempt + 1));
                 }
             }
-            internal bool IsPlayer(EntitySnapshot e) => e.Id == playerId;
         }
         private sealed class CursorSmokeState
         {

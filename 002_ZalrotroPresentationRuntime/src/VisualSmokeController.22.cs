@@ -14,7 +14,7 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class LaneBVfxComboContext
+        private sealed partial class LaneBComboScope
         {
             internal void OnEvents(IReadOnlyList<ISimEvent> events)
             {
@@ -34,7 +34,7 @@ namespace Zalrotro.Presentation.Runtime
                         {
                             convergedAt[counter.TargetId.Value] = Time.time;
                         }
-                        else if (counter.Reason == SpiritChangeReason.Spent)
+                        else if (counter.Reason == SpiritChangeReason.SpentByAwakening)
                         {
                             spentAt[counter.TargetId.Value] = Time.time;
                         }
@@ -86,12 +86,12 @@ namespace Zalrotro.Presentation.Runtime
                 yield return new WaitForEndOfFrame();
                 // A box is recorded only when the entity can be resolved on screen. The two box
                 // lists can therefore differ in length for the same set of keys.
-                if (fwm.CantorTryGetScreenBox(measuredId, playerId, out int[] measuredBox, true))
+                if (owner.CantorTryGetScreenBox(measuredId, playerId, out int[] measuredBox, true))
                 {
                     measuredBoxes.Add(new KeyValuePair<string, int[]>(key, measuredBox));
                 }
 
-                if (fwm.CantorTryGetScreenBox(otherId, playerId, out int[] otherBox, true))
+                if (owner.CantorTryGetScreenBox(otherId, playerId, out int[] otherBox, true))
                 {
                     otherBoxes.Add(new KeyValuePair<string, int[]>(key, otherBox));
                 }
@@ -133,9 +133,9 @@ namespace Zalrotro.Presentation.Runtime
 
             internal float SkillDelaySeconds(string skillId)
             {
-                float delayMs = fwm.simulationRunner.Skills != null &&
-                                fwm.simulationRunner.Skills.TryGetValue(skillId, out SkillDefinition skill)
-                    ? skill.SkillDelayMs
+                float delayMs = owner.simulationRunner.Skills != null &&
+                                owner.simulationRunner.Skills.TryGetValue(skillId, out SkillDefinition skill)
+                    ? (float)skill.SkillDelayMs
                     : 3000f;
                 // Example: a skill with SkillDelayMs 1200 waits 1.2 + 0.3 = 1.5 s. A skill not
                 // found in the skill table, or a null table, falls back to 3000 ms, giving 3.3 s.
@@ -146,9 +146,9 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // The old completion is cleared before submitting. Otherwise a stale entry from an
                 // earlier cast of the same skill would end the wait at once.
-                completedAt.Remove(CastKey(caster, skillId));
+                completedAt.Remove(SkillKey(caster, skillId));
                 // If the target has no snapshot, nothing is submitted and there is no wait.
-                if (!fwm.simulationRunner.TryGetEntitySnapshot(target, out EntitySnapshot targetSnapshot))
+                if (!owner.simulationRunner.TryGetEntitySnapshot(target, out EntitySnapshot targetSnapshot))
                 {
                     yield break;
                 }
@@ -156,7 +156,7 @@ namespace Zalrotro.Presentation.Runtime
                 // The cast is resolved against the target's current cell, as a click there would
                 // be. A null result means the cast could not be built, and nothing is submitted.
                 ICommand command = ClickCommandResolver.ResolveSkillCast(
-                    fwm.simulationRunner.State, caster, skillId, targetSnapshot.CurrentCell, fwm.simulationRunner.Skills, null);
+                    owner.simulationRunner.State, caster, skillId, targetSnapshot.CurrentCell, owner.simulationRunner.Skills, null);
                 if (command == null)
                 {
                     Debug.LogWarning(string.Format("VisualSmokeController: {0} combo {1}: could not resolve {2} on entity {3}.",
@@ -164,29 +164,29 @@ namespace Zalrotro.Presentation.Runtime
                     yield break;
                 }
 
-                fwm.simulationRunner.SubmitCommand(command);
-                yield return WaitFor(completedAt, CastKey(caster, skillId), 10f);
+                owner.simulationRunner.SubmitCommand(command);
+                yield return WaitFor(completedAt, SkillKey(caster, skillId), 10f);
             }
 
             internal IEnumerator CastSelf(EntityId id, string skillId)
             {
-                completedAt.Remove(CastKey(id, skillId));
-                fwm.simulationRunner.SubmitCommand(new CastSelfSkillCommand(id, skillId));
-                yield return WaitFor(completedAt, CastKey(id, skillId), 10f);
+                completedAt.Remove(SkillKey(id, skillId));
+                owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(id, skillId));
+                yield return WaitFor(completedAt, SkillKey(id, skillId), 10f);
             }
 
             internal IEnumerator CastAtCell(EntityId caster, string skillId, Cell at)
             {
-                completedAt.Remove(CastKey(caster, skillId));
-                fwm.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(caster, skillId, at));
-                yield return WaitFor(completedAt, CastKey(caster, skillId), 10f);
+                completedAt.Remove(SkillKey(caster, skillId));
+                owner.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(caster, skillId, at));
+                yield return WaitFor(completedAt, SkillKey(caster, skillId), 10f);
             }
 
             internal IEnumerator Sing(EntityId singer, string songId)
             {
                 // The singer switches to the "mic" item first. The one-second real-time pause
                 // gives that switch time before the song is cast.
-                fwm.simulationRunner.SubmitCommand(new SwitchHeldItemCommand(singer, "mic"));
+                owner.simulationRunner.SubmitCommand(new SwitchHeldItemCommand(singer, "mic"));
                 yield return new WaitForSecondsRealtime(1f);
                 yield return CastSelf(singer, songId);
             }
@@ -197,7 +197,7 @@ namespace Zalrotro.Presentation.Runtime
                 // rather than on the cast completion. After the event, the skill's delay is waited
                 // out in real time.
                 map.Remove(id.Value);
-                fwm.simulationRunner.SubmitCommand(new CastSelfSkillCommand(id, skillId));
+                owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(id, skillId));
                 yield return WaitFor(map, id.Value, 10f);
                 yield return new WaitForSecondsRealtime(SkillDelaySeconds(skillId));
             }
@@ -416,7 +416,7 @@ namespace Zalrotro.Presentation.Runtime
                     File.Copy(shotPath, Path.Combine(outputDirectory, visKey + ".png"), true);
                 }
 
-                if (beat == TemplarBeat.Shieldwall)
+                if (beat == TemplarBeat.ShieldWall)
                 {
                     yield return owner.VfxShot(outputDirectory, "shieldwall-crown", applied, 0.45f, boxes, true, false, null, null);
                 }

@@ -15,7 +15,7 @@ namespace Zalrotro.Presentation.Runtime
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
         // Shared state of the Templar aura VFX smoke run: event tracking plus its per-status steps.
-        private sealed partial class TemplarAuraSmokeRun
+        private sealed partial class TemplarLinkContext
         {
             internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
@@ -46,10 +46,10 @@ namespace Zalrotro.Presentation.Runtime
 
             internal IEnumerator CaptureShot(string key, float t0, float at)
             {
-                yield return controller.VfxShot(outputDirectory, key, t0, at, templarBoxes, true, false, default(Cell?), default(EntityId?));
+                yield return owner.VfxShot(outputDirectory, key, t0, at, templarBoxes, true, false, default(Cell?), default(EntityId?));
                 // The ally box is added only when the ally can be found on screen, so allyBoxes
                 // can hold fewer entries than there are shots.
-                if (controller.TryGetTemplarEntityScreenBox(ally, out int[] allyBox))
+                if (owner.TryGetTemplarEntityScreenBox(ally, out int[] allyBox))
                 {
                     allyBoxes.Add(new KeyValuePair<string, int[]>(key, allyBox));
                 }
@@ -60,7 +60,7 @@ namespace Zalrotro.Presentation.Runtime
                 // Drops any earlier timestamp for this status so the wait below can only succeed
                 // on an application event raised after this cast is submitted.
                 appliedAt.Remove(statusId);
-                controller.simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, statusId));
+                owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, statusId));
                 float waited = 0f;
                 // Gives up after about 3 seconds of scaled game time. A timeout falls through to
                 // the warning below rather than stopping the run.
@@ -82,7 +82,7 @@ namespace Zalrotro.Presentation.Runtime
                 expiredAt.Remove(statusId);
                 // A duration of 0 ends the status through the simulation, so the expiry arrives as
                 // a real StatusExpiredEvent and not as a local visual reset.
-                controller.simulationRunner.SubmitCommand(new SetStatusCommand(templar, statusId, 0d));
+                owner.simulationRunner.SubmitCommand(new SetStatusCommand(templar, statusId, 0d));
                 float waited = 0f;
                 while (!expiredAt.ContainsKey(statusId) && waited < 3f)
                 {

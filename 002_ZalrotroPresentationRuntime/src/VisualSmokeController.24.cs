@@ -5,15 +5,9 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Zalrotro.Simulation;
-using Zalrotro.Simulation.Effects;
 using Zalrotro.Simulation.Events;
 using Zalrotro.Simulation.Grid;
-using Zalrotro.Simulation.Systems.Tunings;
 using Zalrotro.Simulation.Commands;
-using Zalrotro.Simulation.Catalog;
-using Zalrotro.Simulation.Rendering;
-using Zalrotro.Simulation.Gameplay;
-using Zalrotro.Simulation.Verification;
 using Zalrotro.Presentation.Runtime.Vfx;
 
 namespace Zalrotro.Presentation.Runtime
@@ -24,7 +18,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Drives the Fossilize capture in two phases against the first dummy cell, Petrifying and
         /// then Stone. It restores the panels and camera target it changed before returning.
         /// </summary>
-        IEnumerator CaptureArcanistFossilize(string outputDirectory)
+        IEnumerator CaptureArcanistFossilizeCoverage(string outputDirectory)
         {
             const int maxCycles = 8;
             const float moveTimeout = 25f;
@@ -125,7 +119,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     if (simEvent is StatusAppliedEvent applied
                         && applied.TargetId.Equals(dummyId)
-                        && applied.StatusId == "petrifying")
+                        && applied.StatusId == "stonePetrifying")
                     {
                         petrifyingLandedThisAttempt = true;
                     }
@@ -146,7 +140,7 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             // The subscription stays only for the recast loop and is removed straight after it.
-            // Later StatusApplied events for "petrifying" then no longer touch the flag.
+            // Later StatusApplied events for "stonePetrifying" then no longer touch the flag.
             simulationRunner.EventsDrained += OnPetrifyingEvents;
 
             var attempts = 0;
@@ -237,7 +231,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Captures Stone on a second player, once with it applied and once after it is set to 0 s.
         /// This needs a player other than LocalEntityId in the simulation state.
         /// </summary>
-        IEnumerator CaptureFossilizeVfxPlayer(string outputDirectory)
+        IEnumerator CaptureArcanistFossilizePlayerVfx(string outputDirectory)
         {
             if (simulationRunner == null || simulationRunner.Sim == null)
             {
@@ -359,7 +353,7 @@ namespace Zalrotro.Presentation.Runtime
         /// failed roll and the cleared scene. Screen boxes for target and caster are written
         /// alongside.
         /// </summary>
-        IEnumerator CaptureFossilizeVfx(string outputDirectory)
+        IEnumerator CaptureArcanistFossilizeVfx(string outputDirectory)
         {
             const string flag = "-visualSmokeFossilizeVfx";
             const int maxAttempts = 6;
@@ -386,7 +380,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 foreach (var simEvent in events)
                 {
-                    if (simEvent is SkillCastCompletedEvent completed
+                    if (simEvent is CastCompletedEvent completed
                         && completed.CasterId.Equals(playerId)
                         && completed.SkillId == "fossilize")
                     {
@@ -394,7 +388,7 @@ namespace Zalrotro.Presentation.Runtime
                     }
                     else if (simEvent is StatusAppliedEvent applied && applied.TargetId.Equals(state.DummyId))
                     {
-                        if (applied.StatusId == "petrifying")
+                        if (applied.StatusId == "stonePetrifying")
                         {
                             petrifyingAt = Time.time;
                             // The crust timings below scale to the duration reported by the
@@ -407,7 +401,7 @@ namespace Zalrotro.Presentation.Runtime
                             stoneAt = Time.time;
                         }
                     }
-                    else if (simEvent is StatusRemovedEvent removed
+                    else if (simEvent is StatusExpiredEvent removed
                         && removed.TargetId.Equals(state.DummyId)
                         && removed.StatusId == "stone")
                     {
@@ -577,7 +571,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Roots the first dummy with Gravity Anchor cast at its cell and takes one shot. Unlike
         /// Fossilize, it casts once with no retries.
         /// </summary>
-        IEnumerator CaptureArcanistGravityAnchorOffline(string outputDirectory)
+        IEnumerator CaptureArcanistGravityAnchorOfflineCoverage(string outputDirectory)
         {
             const int maxCycles = 8;
 

@@ -17,9 +17,9 @@ namespace Zalrotro.Presentation.Runtime
         /// Ground. Frames are captured at offsets from each observed event. Each wait gives up
         /// after a fixed limit and logs a warning instead of failing.
         /// </summary>
-        private IEnumerator GravityAnchorVfxCapture(string outputDirectory)
+        private IEnumerator CaptureArcanistGravityAnchorVfx(string outputDirectory)
         {
-            var shot = new GravityAnchorShot();
+            var shot = new GravityAnchorCapture();
             shot.owner = this;
             shot.outputDirectory = outputDirectory;
             shot.state = new ArcanistManaCaptureState();
@@ -153,12 +153,12 @@ namespace Zalrotro.Presentation.Runtime
         /// Recasts Mana Burn up to maxAttempts times, trying to catch one landed outcome and one
         /// failed outcome from the roll.
         /// </summary>
-        private IEnumerator ManaBurnVfxCapture(string outputDirectory)
+        private IEnumerator CaptureArcanistManaBurnVfx(string outputDirectory)
         {
             const string flag = "-visualSmokeManaBurnVfx";
             const int maxAttempts = 5;
 
-            var shot = new ManaBurnShot();
+            var shot = new ManaBurnCaptureContext();
             shot.owner = this;
             shot.outputDirectory = outputDirectory;
             shot.state = new ArcanistManaCaptureState();
@@ -257,14 +257,14 @@ namespace Zalrotro.Presentation.Runtime
         /// Brings the Arcanist next to the first Dummy, lands Mana Burn, then Mana Swap, and saves
         /// one settled screenshot after each. On a failure the screenshot is still taken.
         /// </summary>
-        private IEnumerator ArcanistManaSwapAndManaBurnCapture(string outputDirectory)
+        private IEnumerator CaptureArcanistManaSwapAndManaBurnCoverage(string outputDirectory)
         {
             const int maxClassCycles = 8;
             const int maxBurnAttempts = 4;
             const float moveTimeoutSeconds = 25f;
             const float swapTimeoutSeconds = 6f;
 
-            var shot = new ManaSwapAndBurnShot();
+            var shot = new ManaScenarioState();
             // shot is allocated before this guard, but on the early exits nothing has been
             // subscribed yet, so nothing needs to be undone.
             if (prepPanel == null || simulationRunner == null)

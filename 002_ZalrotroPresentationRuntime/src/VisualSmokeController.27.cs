@@ -25,7 +25,7 @@ public sealed partial class VisualSmokeController
     /// captures one screenshot once the Ground Effect has spawned (or the wait
     /// times out). The camera moves BEFORE the cast, not after. Needs no enemy.
     /// </summary>
-    public IEnumerator RunArcanistNullGroundOfflineSmokeScenario(string outputDirectory)
+    public IEnumerator CaptureArcanistNullGroundOfflineCoverage(string outputDirectory)
     {
         if (prepPanel == null)
         {
@@ -74,12 +74,12 @@ public sealed partial class VisualSmokeController
         // Max zoom-in on the cast cell.
         cameraRig.ApplyZoom(-1000f);
 
-        // A fresh ObservedState per run keeps flags from an earlier scenario from ending this wait
+        // A fresh context per run keeps flags from an earlier scenario from ending this wait
         // at once.
-        var os = new ObservedState();
+        var os = new NullGroundAttemptContext();
         // Subscribe before submitting the cast so the spawn event can't be drained before the
         // handler is attached.
-        simulationRunner.EventsDrained += os.ingest;
+        simulationRunner.EventsDrained += os.TrackNullGroundSpawn;
         simulationRunner.SubmitCommand(
             new CastSkillAtCellCommand(World.PlayerEntityId, "nullGround", playerCell));
 
@@ -94,7 +94,7 @@ public sealed partial class VisualSmokeController
         }
         // Always detached, spawned or timed out, so os doesn't keep receiving events after the
         // scenario.
-        simulationRunner.EventsDrained -= os.ingest;
+        simulationRunner.EventsDrained -= os.TrackNullGroundSpawn;
 
         if (!os.spawnedThisAttempt)
         {
@@ -118,14 +118,14 @@ public sealed partial class VisualSmokeController
 
     /// <summary>
     /// "-visualSmokeArcanistNullGround" — real-connection counterpart to
-    /// <see cref="RunArcanistNullGroundOfflineSmokeScenario"/>. Waits up to 10s
+    /// <see cref="CaptureArcanistNullGroundOfflineCoverage"/>. Waits up to 10s
     /// for the connection and up to 5s for the local player's own snapshot,
     /// moves the player 3 cells from OnlineRallyCell (left if Team.A, right
     /// otherwise), resets and zooms the camera, casts "nullGround" at that cell,
     /// waits for this client's own spawn (up to 8s) plus 6s, then logs the
     /// remote rig directions and captures arcanist_online_nullground.png.
     /// </summary>
-    public IEnumerator RunArcanistNullGroundOnlineSmokeScenario(string outputDirectory)
+    public IEnumerator CaptureArcanistNullGroundOnlineCoverage(string outputDirectory)
     {
         if (simulationRunner == null)
         {
@@ -192,11 +192,11 @@ public sealed partial class VisualSmokeController
 
         cameraRig.ResetToDefault();
         cameraRig.ApplyZoom(-1000f);
-        var os = new ObservedState();
+        var os = new OwnNullGroundContext();
         // owner is set here but not in the offline runs, so the online flags can check whose
         // entity spawned.
         os.owner = this;
-        simulationRunner.EventsDrained += os.ingest;
+        simulationRunner.EventsDrained += os.TrackOwnSpawn;
         // The handler is attached 2s before the cast, so any event drained in that gap also
         // reaches os.
         yield return new WaitForSecondsRealtime(2f);
@@ -230,7 +230,7 @@ public sealed partial class VisualSmokeController
             outputDirectory, "arcanist_online_nullground.png"));
 
         // Detached only after the capture, so events keep flowing into os through the 6s linger.
-        simulationRunner.EventsDrained -= os.ingest;
+        simulationRunner.EventsDrained -= os.TrackOwnSpawn;
 
         // ~1.5s settle before restoring the panels (smoke pattern).
         yield return new WaitForSecondsRealtime(1.5f);
@@ -250,9 +250,9 @@ public sealed partial class VisualSmokeController
     /// spawn, then captures
     /// smoke_arcanist_nullground_reverse_00_mudsnare_over_nullground.png.
     /// The camera moves BEFORE the casts, as in
-    /// <see cref="RunArcanistNullGroundOfflineSmokeScenario"/>. Needs no enemy.
+    /// <see cref="CaptureArcanistNullGroundOfflineCoverage"/>. Needs no enemy.
     /// </summary>
-    public IEnumerator RunArcanistNullGroundReverseOfflineSmokeScenario(string outputDirectory)
+    public IEnumerator CaptureArcanistNullGroundReverseOfflineCoverage(string outputDirectory)
     {
         if (prepPanel == null)
         {
@@ -291,13 +291,13 @@ public sealed partial class VisualSmokeController
         focusGameObject.transform.position = GridWorldMapping.CellCenterToWorld(nullGroundCell, 0f);
         cameraRig.target = focusGameObject.transform;
         cameraRig.ResetToDefault();
-        // Max zoom-in, same as RunArcanistNullGroundOfflineSmokeScenario.
+        // Max zoom-in, same as CaptureArcanistNullGroundOfflineCoverage.
         cameraRig.ApplyZoom(-1000f);
 
         // A separate observer for each cast, so the Null Ground flag can't be mistaken for the
         // Mudsnare one.
-        var nullGroundObserved = new ObservedState();
-        simulationRunner.EventsDrained += nullGroundObserved.ingest;
+        var nullGroundObserved = new GroundSpawnFlags();
+        simulationRunner.EventsDrained += nullGroundObserved.TrackNullGround;
         simulationRunner.SubmitCommand(
             new CastSkillAtCellCommand(World.PlayerEntityId, "nullGround", nullGroundCell));
 
@@ -308,7 +308,7 @@ public sealed partial class VisualSmokeController
             yield return null;
             nullGroundWaitElapsed += Time.deltaTime;
         }
-        simulationRunner.EventsDrained -= nullGroundObserved.ingest;
+        simulationRunner.EventsDrained -= nullGroundObserved.TrackNullGround;
 
         if (!nullGroundObserved.nullGroundSpawned)
         {
@@ -321,8 +321,8 @@ public sealed partial class VisualSmokeController
 
         // 6 cells along +Y from the Null Ground cell, e.g. (4,2) gives (4,8).
         var mudsnareCell = new Cell(nullGroundCell.X, nullGroundCell.Y + 6);
-        var secondCastObserved = new ObservedState();
-        simulationRunner.EventsDrained += secondCastObserved.ingest;
+        var secondCastObserved = new GroundSpawnFlags();
+        simulationRunner.EventsDrained += secondCastObserved.TrackMudsnare;
         simulationRunner.SubmitCommand(
             new CastSkillAtCellCommand(World.PlayerEntityId, "mudsnare", mudsnareCell));
 
@@ -333,7 +333,7 @@ public sealed partial class VisualSmokeController
             yield return null;
             secondWaitElapsed += Time.deltaTime;
         }
-        simulationRunner.EventsDrained -= secondCastObserved.ingest;
+        simulationRunner.EventsDrained -= secondCastObserved.TrackMudsnare;
 
         if (!secondCastObserved.mudsnareSpawned)
         {
@@ -360,9 +360,9 @@ public sealed partial class VisualSmokeController
     /// ~2.05s). Then samples the frame time for 2s, logs the mean, and writes
     /// the collected target/caster boxes.
     /// </summary>
-    public IEnumerator RunNullGroundVfxSmokeScenario(string outputDirectory)
+    public IEnumerator CaptureArcanistNullGroundVfx(string outputDirectory)
     {
-        var capture = new NullGroundVfxState();
+        var capture = new NullGroundCaptureContext();
         capture.owner = this;
         capture.outputDirectory = outputDirectory;
         capture.state = new ArcanistManaCaptureState();

@@ -159,7 +159,7 @@ namespace Zalrotro.Presentation.Runtime
         /// casts this client's own WalkingCast ground skill if it has one and then moves during the
         /// cast, and screenshots once a cast start and a move have been observed.
         /// </summary>
-        private IEnumerator CaptureArcanistWalkingCastOnline(string outputDirectory)
+        private IEnumerator CaptureArcanistWalkingCastOnlineCoverage(string outputDirectory)
         {
             var watch = new CastMovementContext();
             if (simulationRunner == null)
@@ -292,7 +292,7 @@ namespace Zalrotro.Presentation.Runtime
         /// boxes before and after a barrier cast, after a null-ground cast and during the following
         /// walk, then writes them to unit-bbox-caster.json.
         /// </summary>
-        private IEnumerator CaptureWalkingCastMelodyInfectedVfx(string outputDirectory)
+        private IEnumerator CaptureArcanistWalkingCastVfx(string outputDirectory)
         {
             var capture = new WalkingCastCaptureScope();
             capture.owner = this;

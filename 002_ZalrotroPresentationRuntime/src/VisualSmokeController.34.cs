@@ -196,7 +196,7 @@ namespace Zalrotro.Presentation.Runtime
             // Teams are sent to different cells so the two players stand apart, both near (31,35).
             simulationRunner.SubmitCommand(new MoveCommand(
                 localId,
-                localSnapshot.Team == Team.Player ? new Cell(31, 34) : new Cell(31, 36)));
+                localSnapshot.Team == Team.A ? new Cell(31, 34) : new Cell(31, 36)));
 
             EntityId partyMember = default;
             bool foundPartyMember = false;

@@ -14,7 +14,7 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private IEnumerator RunVisualSmokeBlizzardGround(string outputDirectory)
+        private IEnumerator CaptureBlizzardGround(string outputDirectory)
         {
             // Both scenes aim at the first dummy spawn cell, so an arena without one has nothing
             // to stage.
@@ -49,17 +49,17 @@ namespace Zalrotro.Presentation.Runtime
             {
                 foreach (ISimEvent simEvent in events)
                 {
-                    if (!castStarted && simEvent is SkillCastStartedEvent started && started.SkillId == "iceField")
+                    if (!castStarted && simEvent is CastStartedEvent started && started.SkillId == "iceField")
                     {
                         castStarted = true;
                         startedAt = Time.time;
                     }
-                    else if (!spawned && simEvent is GroundZoneSpawnedEvent)
+                    else if (!spawned && simEvent is GroundEffectSpawnedEvent)
                     {
                         spawned = true;
                         spawnedAt = Time.time;
                     }
-                    else if (!expired && simEvent is GroundZoneExpiredEvent)
+                    else if (!expired && simEvent is GroundEffectExpiredEvent)
                     {
                         expired = true;
                         expiredAt = Time.time;
@@ -143,7 +143,7 @@ namespace Zalrotro.Presentation.Runtime
             Destroy(focus);
         }
 
-        private IEnumerator RunVisualSmokeBlizzardVisibility(string outputDirectory)
+        private IEnumerator CaptureBlizzardVisibility(string outputDirectory)
         {
             if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
             {

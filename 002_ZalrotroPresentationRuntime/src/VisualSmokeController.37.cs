@@ -23,9 +23,9 @@ namespace Zalrotro.Presentation.Runtime
         /// the wrong held item, mic and bible swaps, then Heal clicks on self and on an enemy. Each
         /// moment is captured to a numbered PNG.
         /// </summary>
-        System.Collections.IEnumerator RunCantorSmoke(string outputDirectory)
+        System.Collections.IEnumerator CaptureCantorCoverage(string outputDirectory)
         {
-            var state = new CantorSmokeState();
+            var state = new HealCastState();
             // Everything below dereferences these three, so a missing reference ends the smoke
             // before any capture is written.
             if (prepPanel == null || skillInput == null || simulationRunner == null)
@@ -123,7 +123,7 @@ namespace Zalrotro.Presentation.Runtime
             state.rejected = null;
             foreach (var entity in simulationRunner.State.Entities)
             {
-                if (entity.Kind == EntityKind.Enemy)
+                if (entity.Kind == EntityKind.EnemyDummy)
                 {
                     var enemyCommand = ClickCommandResolver.ResolveSkillCast(simulationRunner.State, state.localId, "heal", entity.CurrentCell, simulationRunner.Skills);
                     Debug.Log($"VisualSmokeController: -visualSmokeCantor enemy click resolved to {enemyCommand?.GetType().Name} (never a silent drop).");
@@ -152,9 +152,9 @@ namespace Zalrotro.Presentation.Runtime
         /// labeled as the enemy. Each client captures the frozen state and the shatter under its
         /// own role tag.
         /// </summary>
-        System.Collections.IEnumerator RunCantorDeliveranceOnlineSmoke(string outputDirectory)
+        System.Collections.IEnumerator CaptureCantorDeliveranceOnlineCoverage(string outputDirectory)
         {
-            var state = new DeliveranceOnlineState();
+            var state = new StaleSmokeCleanseObserver();
             if (simulationRunner == null)
             {
                 yield break;
@@ -272,7 +272,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Offline only, since it needs Sim. Freezes the ally for 4s, captures shortly before
         /// expiry and at 0.05s and 0.3s after the break, and writes unit boxes to unit-bbox.json.
         /// </summary>
-        System.Collections.IEnumerator CaptureFrozenExpire(string outputDirectory)
+        System.Collections.IEnumerator CaptureCantorFrozenExpireNoDeliverance(string outputDirectory)
         {
             var state = new FrozenExpireState();
             state.owner = this;

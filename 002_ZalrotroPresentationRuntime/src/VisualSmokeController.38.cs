@@ -360,7 +360,7 @@ namespace Zalrotro.Presentation.Runtime
                     int characters = 0;
                     foreach (EntitySnapshot entity in gvw.simulationRunner.State.Entities)
                     {
-                        if (entity.Kind == EntityKind.Character)
+                        if (entity.Kind == EntityKind.Player)
                         {
                             characters++;
                         }
@@ -575,7 +575,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     foreach (EntitySnapshot entity in visualSmokeController.simulationRunner.State.Entities)
                     {
-                        if (entity.Kind == EntityKind.Character && !entity.Id.Equals(localId))
+                        if (entity.Kind == EntityKind.Player && !entity.Id.Equals(localId))
                         {
                             otherId = entity.Id;
                             otherFound = true;

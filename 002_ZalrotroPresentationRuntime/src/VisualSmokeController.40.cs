@@ -205,7 +205,7 @@ namespace Zalrotro.Presentation.Runtime
                 // seconds after it.
                 yield return vfxGallery.FireCantorShieldHit();
                 yield return CaptureShieldGalleryStage(outputDirectory, "enemy-hit", UnityEngine.Time.time, 0.08f);
-                vfxGallery.FireCantorShieldEnd(StatusExpireReason.Broken);
+                vfxGallery.FireCantorShieldEnd(StatusExpireReason.BrokenByHit);
                 yield return CaptureShieldGalleryStage(outputDirectory, "enemy-break", UnityEngine.Time.time, 0.15f);
             }
             else
@@ -213,7 +213,7 @@ namespace Zalrotro.Presentation.Runtime
                 yield return CaptureShieldGalleryStage(outputDirectory, "timeout-before", castAt, 1.2f);
                 // All four timeout frames are measured from this single end time, so they show one
                 // fade at increasing offsets.
-                vfxGallery.FireCantorShieldEnd(StatusExpireReason.Expired);
+                vfxGallery.FireCantorShieldEnd(StatusExpireReason.DurationElapsed);
                 var endAt = UnityEngine.Time.time;
                 yield return CaptureShieldGalleryStage(outputDirectory, "timeout-0.2", endAt, 0.2f);
                 yield return CaptureShieldGalleryStage(outputDirectory, "timeout-0.3", endAt, 0.3f);

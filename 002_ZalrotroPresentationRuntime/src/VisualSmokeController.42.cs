@@ -39,7 +39,7 @@ namespace Zalrotro.Presentation.Runtime
             var localId = simulationRunner.LocalEntityId;
             // First throws if the state has no Dummy entity. The DummySpawnCells check above only
             // looks at the arena layout, not at the live entities.
-            var dummySnapshot = simulationRunner.State.Entities.First(e => e.Kind == EntityKind.Dummy);
+            var dummySnapshot = simulationRunner.State.Entities.First(e => e.Kind == EntityKind.EnemyDummy);
             var focus = new GameObject("VisualSmoke_Focus_WeightOfSin");
             focus.transform.position = GridWorldMapping.CellCenterToWorld(dummySnapshot.CurrentCell, 0f);
             var previousTarget = cameraRig.target;

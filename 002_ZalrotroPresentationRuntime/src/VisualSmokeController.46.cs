@@ -168,7 +168,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 foreach (EntitySnapshot entity in simulationRunner.AllEntities)
                 {
-                    if (!entity.Id.Equals(simulationRunner.LocalEntityId) && entity.Kind == EntityKind.Champion && entity.Team != localSnapshot.Team)
+                    if (!entity.Id.Equals(simulationRunner.LocalEntityId) && entity.Kind == EntityKind.Player && entity.Team != localSnapshot.Team)
                     {
                         remoteTarget = entity.Id;
                         break;

@@ -234,7 +234,7 @@ namespace Zalrotro.Presentation.Runtime
                         // seen.
                         visualSmokeController.simulationRunner.RaiseEventsForSmokeCapture(new Zalrotro.Simulation.Events.ISimEvent[]
                         {
-                            new Zalrotro.Simulation.Events.GroundEffectBlockedHitEvent(this.enemyId, this.scope.playerId, this.scope.windwallEffectId, "windwall", Zalrotro.Simulation.Team.Player1, this.anchorCell, 1, 0)
+                            new Zalrotro.Simulation.Events.GroundEffectBlockedHitEvent(this.enemyId, this.scope.playerId, this.scope.windwallEffectId, "windwall", Zalrotro.Simulation.Team.A, this.anchorCell, 1, 0)
                         });
                         this.sampleOffsets = new float[] { 0.1f, 0.3f, 0.6f };
                         for (this.sampleIndex = 0; this.sampleIndex < this.sampleOffsets.Length; this.sampleIndex++)

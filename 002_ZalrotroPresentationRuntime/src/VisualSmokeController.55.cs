@@ -170,7 +170,7 @@ namespace Zalrotro.Presentation.Runtime
                 int adventurers = 0;
                 foreach (EntitySnapshot snapshot in simulationRunner.State.Entities)
                 {
-                    if (snapshot.Kind == EntityKind.Adventurer)
+                    if (snapshot.Kind == EntityKind.Player)
                     {
                         adventurers++;
                     }

@@ -17,10 +17,10 @@ namespace Zalrotro.Presentation.Runtime
     {
         private IEnumerator VisualSmokeWaterFireVfxRoutine(string outputDirectory)
         {
-            var scene = new WaterFireScene
+            var scene = new StillwaterGimmickCapture
             {
                 outputDirectory = outputDirectory,
-                host = this,
+                controller = this,
                 ctl = FindAnyObjectByType<StillwaterVisualsController>(),
                 marker = FindAnyObjectByType<GroundCastTargetMarkerController>(),
             };
@@ -73,7 +73,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return new WaitForSecondsRealtime(0.6f);
 
             scene.owner = World.PlayerEntityId;
-            scene.t = new GridCell(centerX, centerY);
+            scene.targetCell = new GridCell(centerX, centerY);
             scene.vent = new GridCell(centerX + 7, centerY + 1);
             scene.iceTarget = new EntityId(9001);
             // Time is frozen so effects move only through explicit Advance and Step calls; every
@@ -86,7 +86,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 scene.marker.HandleEventsForCapture(new ISimEvent[]
                 {
-                    new GroundCastTargetCellEvent(scene.owner, Team.Player, "stillwater", scene.t),
+                    new GroundCastTargetCellEvent(scene.owner, Team.A, "stillwater", scene.targetCell),
                 });
                 yield return CinderShot(scene.ShotPath("s1_telegraph"));
                 yield return CinderShot(scene.GifFramePath("sw_00_telegraph"));
@@ -104,7 +104,7 @@ namespace Zalrotro.Presentation.Runtime
 
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.PoolEvent(1, Team.Player, Array.Empty<GridCell>()),
+                scene.PoolEvent(1, Team.A, Array.Empty<GridCell>()),
             });
             yield return scene.Step(0.1f, "sw_01_fill", null);
             yield return scene.Step(0.1f, "sw_02_fill", "s2_pool_mid");
@@ -112,7 +112,7 @@ namespace Zalrotro.Presentation.Runtime
 
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                new StillwaterEruptEvent(1, scene.owner, Team.Player, scene.t, scene.EruptCells()),
+                new StillwaterEruptEvent(1, scene.owner, Team.A, scene.targetCell, scene.CurrentTick()),
                 scene.HitEvent(9001, new GridCell(centerX + 1, centerY + 1)),
                 new StatusAppliedEvent(new EntityId(9001), "freeze", 2.0),
                 scene.HitEvent(9002, new GridCell(centerX - 1, centerY + 2)),
@@ -134,7 +134,7 @@ namespace Zalrotro.Presentation.Runtime
             scene.Clear();
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.PoolEvent(2, Team.Player, new[]
+                scene.PoolEvent(2, Team.A, new[]
                 {
                     new GridCell(centerX - 1, centerY + 2),
                     new GridCell(centerX + 2, centerY + 2),
@@ -149,13 +149,13 @@ namespace Zalrotro.Presentation.Runtime
             scene.Clear();
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.CommitEvent(Team.Player),
+                scene.CommitEvent(Team.A),
             });
             yield return scene.Step(0.3f, "sv_00_commit", "v1_committed");
 
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.ReleaseEvent(Team.Player),
+                scene.ReleaseEvent(Team.A),
             });
             for (int frame = 1; frame <= 6; frame++)
             {
@@ -178,14 +178,14 @@ namespace Zalrotro.Presentation.Runtime
             scene.Clear();
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.CommitEvent(Team.Player),
+                scene.CommitEvent(Team.A),
             });
             // Commit, release and jet are advanced off-camera; only the final miss state is
             // captured.
             scene.ctl.Advance(0.3f);
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.ReleaseEvent(Team.Player),
+                scene.ReleaseEvent(Team.A),
             });
             scene.ctl.Advance(0.6f);
             scene.ctl.HandleEvents(new ISimEvent[]
@@ -198,12 +198,12 @@ namespace Zalrotro.Presentation.Runtime
             scene.Clear();
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.CommitEvent(Team.Player),
+                scene.CommitEvent(Team.A),
             });
             scene.ctl.Advance(0.3f);
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.ReleaseEvent(Team.Player),
+                scene.ReleaseEvent(Team.A),
             });
             scene.ctl.Advance(0.6f);
             // The freeze on the ice target is expired as Replaced in the same batch as the hit and
@@ -211,7 +211,7 @@ namespace Zalrotro.Presentation.Runtime
             scene.ctl.HandleEvents(new ISimEvent[]
             {
                 scene.HitEvent(9001, scene.vent),
-                new StatusExpiredEvent(scene.iceTarget, "freeze", StatusExpireReason.Replaced),
+                new StatusExpiredEvent(scene.iceTarget, "freeze", StatusExpireReason.Superseded),
                 scene.JetEvent(true),
             });
             yield return scene.Step(0.1f, "sv_12_shatter", null);
@@ -225,13 +225,13 @@ namespace Zalrotro.Presentation.Runtime
             // Enemy-team pool and commit show the opposing side's view of the same effects.
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.PoolEvent(5, Team.Enemy, Array.Empty<GridCell>()),
-                scene.CommitEvent(Team.Enemy),
+                scene.PoolEvent(5, Team.B, Array.Empty<GridCell>()),
+                scene.CommitEvent(Team.B),
             });
             scene.ctl.Advance(0.3f);
             scene.ctl.HandleEvents(new ISimEvent[]
             {
-                scene.ReleaseEvent(Team.Enemy),
+                scene.ReleaseEvent(Team.B),
             });
             scene.ctl.Advance(0.3f);
             yield return CinderShot(scene.ShotPath("view_theirs"));
@@ -249,21 +249,21 @@ namespace Zalrotro.Presentation.Runtime
             string outputDirectory,
             float holdAt)
         {
-            var flow = new AbilityDebugShotFlow
+            var flow = new CastHoldScope
             {
                 playerId = playerId,
                 started = false,
                 completed = false,
             };
-            simulationRunner.EventsDrained += flow.OnEventsDrained;
+            simulationRunner.EventsDrained += flow.ObserveRfxHold;
             // Snapshot of every renderer present before the cast, passed to the yaw captures.
             HashSet<Renderer> dummyRenderers = new(Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None));
             switch (skill.TargetingType)
             {
-                case SkillTargetingType.EnemyUnit:
+                case SkillTargetingType.Unit:
                     simulationRunner.SubmitCommand(new CastSkillCommand(flow.playerId, skill.Id, dummyId));
                     break;
-                case SkillTargetingType.GroundCell:
+                case SkillTargetingType.Ground:
                     // Ground-cast abilities target four cells to the side of the dummy rather than
                     // the dummy's own cell.
                     simulationRunner.SubmitCommand(new CastSkillAtCellCommand(flow.playerId, skill.Id, new GridCell(dummyCell.X + 4, dummyCell.Y)));
@@ -292,7 +292,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return ClassFramesYaws(outputDirectory, $"{p}_release", false, dummyRenderers);
             // Unsubscribed before the 1.5 s cooldown, so events from the next step are not counted
             // by this flow.
-            simulationRunner.EventsDrained -= flow.OnEventsDrained;
+            simulationRunner.EventsDrained -= flow.ObserveRfxHold;
             yield return new WaitForSecondsRealtime(1.5f);
         }
 
@@ -363,7 +363,7 @@ namespace Zalrotro.Presentation.Runtime
             string outputDirectory,
             bool withClear)
         {
-            var state = new VisibilityStormState
+            var state = new IceFieldReplay
             {
                 spawned = false,
                 expired = false,

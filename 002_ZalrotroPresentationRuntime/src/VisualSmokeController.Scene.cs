@@ -104,6 +104,80 @@ namespace Zalrotro.Presentation.Runtime
             return cells.OrderBy(c => CellDistance(c, average)).First();
         }
 
+        private IEnumerator CaptureCantorSongVfx(string outputDirectory, string flag, string songId) =>
+            CantorSongVfxRoutine(songId, flag, outputDirectory);
+
+        /// <summary>
+        /// Walks a unit to <paramref name="cell"/> and waits, up to 14 s of game time, until it
+        /// stands still there; a unit that can't get there is left where it stopped.
+        /// </summary>
+        private IEnumerator PlaceUnit(EntityId id, Cell cell)
+        {
+            simulationRunner.SubmitCommand(new MoveCommand(id, cell));
+            for (float waited = 0f; waited < 14f; waited += Time.deltaTime)
+            {
+                if (simulationRunner.TryGetEntitySnapshot(id, out EntitySnapshot snapshot)
+                    && !snapshot.IsMoving && snapshot.CurrentCell.Equals(cell))
+                    yield break;
+                yield return null;
+            }
+            Debug.LogWarning($"VisualSmokeController: unit {id.Value} didn't reach {cell.X},{cell.Y} within 14 s.");
+        }
+
+        /// <summary>
+        /// The current scene at both ends of the zoom range, <paramref name="key"/>-maxzoom and
+        /// <paramref name="key"/>-minzoom; the camera is back at its default afterwards.
+        /// </summary>
+        private IEnumerator CantorZoomShots(string outputDirectory, string key)
+        {
+            cameraRig.ApplyZoom(-1000f);
+            yield return new WaitForSecondsRealtime(0.3f);
+            yield return CinderShot(Path.Combine(outputDirectory, key + "-maxzoom.png"));
+            cameraRig.ResetToDefault();
+            cameraRig.ApplyZoom(1000f);
+            yield return new WaitForSecondsRealtime(0.3f);
+            yield return CinderShot(Path.Combine(outputDirectory, key + "-minzoom.png"));
+            cameraRig.ResetToDefault();
+            yield return new WaitForSecondsRealtime(0.3f);
+        }
+
+        /// <summary>
+        /// Waits until <paramref name="read"/> stops returning NaN (the stamp of an awaited event)
+        /// or the scaled-time timeout runs out; a timeout only logs.
+        /// </summary>
+        internal static IEnumerator WaitForStamp(Func<float> read, string what, float timeout)
+        {
+            for (float elapsed = 0f; float.IsNaN(read()) && elapsed < timeout; elapsed += Time.deltaTime)
+            {
+                yield return null;
+            }
+            if (float.IsNaN(read()))
+            {
+                Debug.LogWarning($"VisualSmokeController: -visualSmokeAsceticVfx: '{what}' never happened within {timeout} s.");
+            }
+        }
+
+        /// <summary>
+        /// Seconds into a Petrifying of <paramref name="petrifyingSeconds"/> at which the crust
+        /// shows <paramref name="fill"/> (the inverse of FossilizePhases.CrustFill).
+        /// </summary>
+        private static float ArcanistFossilizeSecondsForFill(float fill, float petrifyingSeconds) => fill * petrifyingSeconds;
+
+        private IEnumerator RunBlizzardVisibilityCase(string prefix, Cell targetCell, (float Time, string Name)[] peaks, bool withBox, bool withClear, string outputDirectory, List<KeyValuePair<string, int[]>> boxes) =>
+            CantorVisibilityRoutine(prefix, targetCell, peaks, withBox, boxes, outputDirectory, withClear);
+
+        /// <summary>The trample ripples alive on every mud patch now.</summary>
+        private int LiveMudRipples()
+        {
+            GenericGroundEffectVisualsController ground = FindAnyObjectByType<GenericGroundEffectVisualsController>();
+            if (ground == null)
+                return 0;
+            int live = 0;
+            foreach (int id in ground.DebugActiveGroundEffectIds)
+                live += ground.DebugLiveRippleCount(id);
+            return live;
+        }
+
         /// <summary>
         /// The screen box of every renderer under <paramref name="root"/>, as [left, top, right,
         /// bottom] image pixels; false when none is drawn or there is no main camera.
@@ -307,19 +381,66 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        // The state half of the Templar aura VFX run (its steps stand in .23).
-        private sealed partial class TemplarAuraSmokeRun
+        // The state half of the song VFX scope (its steps stand in .19, its routine in _CantorVfx).
+        private sealed partial class SongVfxScope
         {
-            public VisualSmokeController controller;
+            public VisualSmokeController foi;
             public string outputDirectory;
-            public EntityId templar;
-            public EntityId ally;
-            public BuffAuraVisualsController buffs;
-            public bool linkSeen;
-            public readonly Dictionary<string, float> appliedAt = new Dictionary<string, float>();
-            public readonly Dictionary<string, float> expiredAt = new Dictionary<string, float>();
-            public readonly List<KeyValuePair<string, int[]>> templarBoxes = new List<KeyValuePair<string, int[]>>();
-            public readonly List<KeyValuePair<string, int[]>> allyBoxes = new List<KeyValuePair<string, int[]>>();
+            public string flag;
+            public string songId;
+            public EntityId playerId;
+            public EntityId frontId;
+            public EntityId sideId;
+            public float completedAt;
+            public float erasedAt;
+            public List<KeyValuePair<string, int[]>> singerBoxes;
+            public List<KeyValuePair<string, int[]>> frontBoxes;
+            public List<KeyValuePair<string, int[]>> sideBoxes;
+        }
+
+        // The state half of the reflect smoke (its checks stand in .18).
+        private sealed partial class ReflectSmokeState
+        {
+            public int damageSeen;
+            public int reflectSeen;
+            public int phase;
+            public bool settled;
+
+            internal bool IsSettled() => settled;
+
+            internal int CurrentPhase() => phase;
+        }
+
+        /// <summary>
+        /// When the ally's freeze runs out, and the ally's box with each frame of the frozen
+        /// expiry capture.
+        /// </summary>
+        private sealed class FrozenExpireState
+        {
+            public VisualSmokeController owner;
+            public string outputDirectory;
+            public EntityId playerId;
+            public EntityId allyId;
+            public float endedAt;
+            public List<KeyValuePair<string, int[]>> boxes;
+
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
+            {
+                foreach (ISimEvent evt in events)
+                {
+                    if (evt is StatusExpiredEvent expired && expired.TargetId.Equals(allyId) && expired.StatusId == "freeze")
+                        endedAt = Time.time;
+                }
+            }
+
+            internal IEnumerator CaptureFrame(string key, float since)
+            {
+                yield return new WaitForEndOfFrame();
+                if (owner.CantorTryGetScreenBox(allyId, playerId, out int[] box, true))
+                    boxes.Add(new KeyValuePair<string, int[]>(key, box));
+                Debug.Log($"VisualSmokeController: -visualSmokeDeliveranceVfx capture {key} at {Time.time - since:+0.000;-0.000}s from the freeze's end.");
+                SaveShot(Path.Combine(outputDirectory, key + ".png"));
+            }
         }
 
         /// <summary>Gallery shots of the Arcanist viewer cases, timed from <see cref="t0"/>.</summary>

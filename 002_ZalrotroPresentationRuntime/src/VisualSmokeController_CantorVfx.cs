@@ -34,6 +34,7 @@ namespace Zalrotro.Presentation.Runtime
             EntityId playerId = World.PlayerEntityId;
             EntityId frontId = new EntityId(2);
             EntityId sideId = new EntityId(3);
+            var scope = new SongVfxScope { foi = this, playerId = playerId, songId = songId, flag = flag, frontId = frontId, sideId = sideId, outputDirectory = outputDirectory };
             // The footprint radius places the front unit exactly radius cells below the anchor and
             // the side unit one cell inside it; with radius 4 the side unit stands at X+3, Y+1.
             int radius = GroundEffectFootprint.RadiusCellsFor(songId);
@@ -53,37 +54,37 @@ namespace Zalrotro.Presentation.Runtime
 
             // A negative value means the event has not been seen yet; the waits below test for
             // that.
-            songCompletedAt = -1f;
-            songErasedAt = -1f;
-            simulationRunner.EventsDrained += CollectSongEvents;
-            singerBoxes = new List<KeyValuePair<string, int[]>>();
-            frontBoxes = new List<KeyValuePair<string, int[]>>();
-            sideBoxes = new List<KeyValuePair<string, int[]>>();
+            scope.completedAt = -1f;
+            scope.erasedAt = -1f;
+            simulationRunner.EventsDrained += scope.OnEvents;
+            scope.singerBoxes = new List<KeyValuePair<string, int[]>>();
+            scope.frontBoxes = new List<KeyValuePair<string, int[]>>();
+            scope.sideBoxes = new List<KeyValuePair<string, int[]>>();
             simulationRunner.SubmitCommand(new SwitchHeldItemCommand(playerId, "mic"));
             // Give the mic switch a second to take effect before the song toggle is submitted.
             yield return new WaitForSecondsRealtime(1f);
-            yield return PlaySongFrame("clear-p", Time.time, 0.3f);
+            yield return scope.CaptureShot("clear-p", Time.time, 0.3f);
 
-            ICommand singCommand = SongToggleCommand();
+            ICommand singCommand = scope.CastSong();
             if (singCommand != null)
             {
                 simulationRunner.SubmitCommand(singCommand);
             }
             float waited = 0f;
-            while (songCompletedAt < 0f && waited < 8f)
+            while (scope.completedAt < 0f && waited < 8f)
             {
                 yield return null;
                 waited += Time.deltaTime;
             }
-            if (songCompletedAt < 0f)
+            if (scope.completedAt < 0f)
             {
                 Debug.LogWarning("VisualSmokeController: " + flag + " the " + songId + " cast never completed.");
             }
             // If the cast never completed, castAt is -1 and the pulse and loop frames are timed
             // from that value.
-            float castAt = songCompletedAt;
-            yield return PlaySongFrame("pulse-0.45", castAt, 0.45f);
-            yield return PlaySongFrame("loop", castAt, 3f);
+            float castAt = scope.completedAt;
+            yield return scope.CaptureShot("pulse-0.45", castAt, 0.45f);
+            yield return scope.CaptureShot("loop", castAt, 3f);
             yield return CantorZoomShots(outputDirectory, "loop");
 
             simulationRunner.TryGetEntitySnapshot(playerId, out EntitySnapshot playerNow);
@@ -92,41 +93,41 @@ namespace Zalrotro.Presentation.Runtime
             Cell unweaveCell = new Cell(playerNow.CurrentCell.X + 2, playerNow.CurrentCell.Y);
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(frontId, "unweave", unweaveCell));
             waited = 0f;
-            while (songErasedAt < 0f && waited < 10f)
+            while (scope.erasedAt < 0f && waited < 10f)
             {
                 yield return null;
                 waited += Time.deltaTime;
             }
-            if (songErasedAt < 0f)
+            if (scope.erasedAt < 0f)
             {
                 Debug.LogWarning("VisualSmokeController: " + flag + " the Unweave never erased anything.");
             }
             else
             {
-                yield return PlaySongFrame("hole", songErasedAt, 0.8f);
+                yield return scope.CaptureShot("hole", scope.erasedAt, 0.8f);
             }
 
             // The same toggle command that started the song is used to stop it.
-            ICommand stopCommand = SongToggleCommand();
+            ICommand stopCommand = scope.CastSong();
             if (stopCommand != null)
             {
                 simulationRunner.SubmitCommand(stopCommand);
             }
             waited = 0f;
             // Waits up to 5 s for the song to stop before capturing the end frame.
-            while (SongStillActive() && waited < 5f)
+            while (scope.IsPerforming() && waited < 5f)
             {
                 yield return null;
                 waited += Time.deltaTime;
             }
-            yield return PlaySongFrame("end-0.3", Time.time, 0.3f);
+            yield return scope.CaptureShot("end-0.3", Time.time, 0.3f);
 
-            simulationRunner.EventsDrained -= CollectSongEvents;
+            simulationRunner.EventsDrained -= scope.OnEvents;
             // The singer's boxes are written by WriteUnitBoxes, while the front and side boxes use
             // the Cantor writer.
-            WriteUnitBoxes(outputDirectory, singerBoxes, "unit-bbox.json");
-            CantorWriteBoxFile(outputDirectory, "unit-bbox-front.json", frontBoxes);
-            CantorWriteBoxFile(outputDirectory, "unit-bbox-side.json", sideBoxes);
+            WriteUnitBoxes(outputDirectory, scope.singerBoxes, "unit-bbox.json");
+            CantorWriteBoxFile(outputDirectory, "unit-bbox-front.json", scope.frontBoxes);
+            CantorWriteBoxFile(outputDirectory, "unit-bbox-side.json", scope.sideBoxes);
             yield return new WaitForSecondsRealtime(0.5f);
             cameraRig.target = priorFocus;
             Destroy(centerFocus);

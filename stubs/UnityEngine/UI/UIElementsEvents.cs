@@ -6,6 +6,7 @@ namespace UnityEngine.UIElements
 {
     public enum TrickleDown { NoTrickleDown, TrickleDown }
     public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp }
+    public enum MouseButton { LeftMouse = 0, RightMouse = 1, MiddleMouse = 2 }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
     public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
@@ -126,6 +127,18 @@ namespace UnityEngine.UIElements
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
     public sealed class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
+
+    /// <summary>Sent to an element the pointer has entered (each entered ancestor gets its own); does not propagate.</summary>
+    public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent>
+    {
+        protected override void LocalInit() { base.LocalInit(); bubbles = false; tricklesDown = false; }
+    }
+
+    /// <summary>Sent to an element the pointer has left (each left ancestor gets its own); does not propagate.</summary>
+    public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent>
+    {
+        protected override void LocalInit() { base.LocalInit(); bubbles = false; tricklesDown = false; }
+    }
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
 
     public sealed class WheelEvent : PointerEventBase<WheelEvent>

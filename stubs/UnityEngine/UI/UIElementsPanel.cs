@@ -6,6 +6,7 @@ namespace UnityEngine.UIElements
     public enum LineCap { Butt, Round }
     public enum LineJoin { Miter, Bevel, Round }
     public enum ArcDirection { Clockwise, CounterClockwise }
+    public enum FillRule { NonZero, OddEven }
 
     public class StyleSheet : ScriptableObject { }
 
@@ -142,6 +143,6 @@ namespace UnityEngine.UIElements
         }
 
         public void Stroke() { }
-        public void Fill() { }
+        public void Fill(FillRule fillRule = FillRule.NonZero) { }
     }
 }

@@ -12,6 +12,7 @@ namespace UnityEngine.UIElements
         private static VisualElement s_PressTarget;
         private static int s_PressButton = -1;
         private static GameObject s_UguiPress;
+        private static VisualElement s_Hovered;
 
         // ---------------------------------------------------------------- panels
 
@@ -73,6 +74,7 @@ namespace UnityEngine.UIElements
         public static void FeedMouseMove()
         {
             Vector2 p = ScreenToPanel(Input.mousePosition);
+            UpdateHover(p, PickTop(p));
             var target = s_PressTarget ?? PickTop(p);
             if (target == null) return;
             using (var e = PointerMoveEvent.Make(p, -1, s_PressTarget != null ? 1 << s_PressButton : 0, 0, EventModifiers.None))
@@ -80,6 +82,32 @@ namespace UnityEngine.UIElements
                 e.target = target;
                 EventDispatch.Dispatch(e, target);
             }
+        }
+
+        /// <summary>The hovered element changed: a leave event to each element (or ancestor) left, an enter event to each one entered.</summary>
+        private static void UpdateHover(Vector2 p, VisualElement now)
+        {
+            if (now == s_Hovered) return;
+            var before = HoverChain(s_Hovered);
+            var after = HoverChain(now);
+            s_Hovered = now;
+            foreach (var e in before)
+            {
+                if (after.Contains(e)) continue;
+                using (var evt = PointerLeaveEvent.Make(p, -1, 0, 0, EventModifiers.None)) EventDispatch.Dispatch(evt, e);
+            }
+            for (int i = after.Count - 1; i >= 0; i--)
+            {
+                if (before.Contains(after[i])) continue;
+                using (var evt = PointerEnterEvent.Make(p, -1, 0, 0, EventModifiers.None)) EventDispatch.Dispatch(evt, after[i]);
+            }
+        }
+
+        private static List<VisualElement> HoverChain(VisualElement e)
+        {
+            var chain = new List<VisualElement>();
+            for (; e != null; e = e.hierarchy.parent) chain.Add(e);
+            return chain;
         }
 
         /// <summary>Wheel over an element: a WheelEvent (ScrollViews scroll).</summary>
