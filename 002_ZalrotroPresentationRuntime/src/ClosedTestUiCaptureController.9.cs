@@ -185,9 +185,9 @@ namespace Zalrotro.Presentation.Runtime
             // cast-time skill: the shout stays silent
             int wide = OwnCell().X + 3;
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(self, "nullGround", new Cell(wide, OwnCell().Y)));
-            // The wait keys on a status of the local entity read through ItemStats.RuntimeId; the
-            // shot is taken as soon as it is positive, while the cast is still running.
-            yield return WaitUntil(() => PlayerStatusOf(self, "nullGround") > 0, 8f, "cast half way");
+            // The shot is taken as soon as the local entity's cast of it shows progress, while the
+            // cast is still running.
+            yield return WaitUntil(() => simulationRunner.TryGetEntitySnapshot(self, out EntitySnapshot c) && c.CastingSkillId == "nullGround" && c.CastProgress > 0f, 8f, "cast half way");
             yield return Shot("shout_casttime_nullground_no_shout");
             // The cast must be over before the class change below.
             yield return new WaitForSecondsRealtime(6f); // let the cast finish

@@ -38,6 +38,11 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     StartCoroutine(RunFrontendScene(mode));
                 }
+                else if (mode.StartsWith("training", StringComparison.Ordinal))
+                {
+                    // The training panel is built only in a practice world.
+                    SimulationRunner.StartPractice = true;
+                }
             }
             else
             {
@@ -141,9 +146,11 @@ namespace Zalrotro.Presentation.Runtime
             LogRosterHud(name);
         }
 
+        /// <summary>Waits for the runner, and online for the server's HelloAck (the seat and entity).</summary>
         private IEnumerator WaitReady()
         {
-            yield return WaitUntil(() => simulationRunner.IsReady, 120f, "the match to be ready");
+            yield return WaitUntil(() => simulationRunner.IsReady && (!simulationRunner.IsNetworked || simulationRunner.Network.IsConnected),
+                120f, "the match to be ready");
         }
 
         /// <summary>Logs the skill bar after each drain that carried events.</summary>
@@ -171,23 +178,11 @@ namespace Zalrotro.Presentation.Runtime
             yield return WaitUntil(() => count() > before, 30f, "the kill of entity " + victim.Value);
         }
 
-        /// <summary>
-        /// The entity's cast progress while it casts the skill, else the cooldown left on it; 0
-        /// when neither or without a snapshot.
-        /// </summary>
+        /// <summary>The cooldown left on the entity's skill: above 0 once a cast of it has gone off.</summary>
         private double PlayerStatusOf(EntityId id, string skillId)
         {
-            if (!simulationRunner.TryGetEntitySnapshot(id, out EntitySnapshot s))
-            {
-                return 0d;
-            }
-
-            if (s.CastingSkillId == skillId)
-            {
-                return s.CastProgress;
-            }
-
-            return s.CooldownsRemainingSeconds != null && s.CooldownsRemainingSeconds.TryGetValue(skillId, out double left) ? left : 0d;
+            return simulationRunner.TryGetEntitySnapshot(id, out EntitySnapshot s) && s.CooldownsRemainingSeconds != null
+                && s.CooldownsRemainingSeconds.TryGetValue(skillId, out double left) ? left : 0d;
         }
 
         // The sex buttons of every class: an own room, each class picked, each body it allows

@@ -10,7 +10,7 @@ namespace Zalrotro.Presentation.Runtime
     /// The lobby screen, built in code: the room rows with their filter, create / join-by-code, the head counts,
     /// the matchmaking party box and search chip, the connection and ping pills, and a message "alert".
     /// </summary>
-    public sealed class LobbyView
+    public sealed partial class LobbyView
     {
         public const string RootName = "lobby-screen";
 

@@ -104,7 +104,7 @@ namespace Zalrotro.Presentation.Runtime
             public List<KeyValuePair<string, int[]>> splashBoxes;
             public string outputDirectory;
 
-            internal void OnEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
                 {
@@ -128,7 +128,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal IEnumerator CaptureAt(string key, float t0, float at, EntityId target)
+            internal IEnumerator Capture(string key, float t0, float at, EntityId target)
             {
                 while (Time.time - t0 < at) yield return null;
                 yield return new WaitForEndOfFrame();
@@ -165,14 +165,14 @@ namespace Zalrotro.Presentation.Runtime
             /// The dummy is spawned after setup, so its id, cell and transform arrive here instead
             /// of at construction.
             /// </summary>
-            internal void OnDummySpawned(EntityId id, Cell cell, Transform tr)
+            internal void OnCasterPlaced(EntityId id, Cell cell, Transform tr)
             {
                 dummyId = id;
                 dummyCell = cell;
                 dummyTransform = tr;
             }
 
-            internal void OnEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
                 {
@@ -210,7 +210,7 @@ namespace Zalrotro.Presentation.Runtime
             /// Times the shot by the Trash Talk visual's own clock instead of wall time, so the
             /// frame matches the effect even if it starts late.
             /// </summary>
-            internal IEnumerator CaptureAtVisualElapsed(string key, float at)
+            internal IEnumerator CaptureAfterCompletion(string key, float at)
             {
                 float waited = 0f;
                 // Waits at most about 2 seconds of frame time for the first Trash Talk visual;

@@ -505,7 +505,7 @@ namespace Zalrotro.Presentation.Runtime
             public float t0;
             public string outputDirectory;
 
-            internal void RecordEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent simEvent in events)
                 {
@@ -530,7 +530,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal IEnumerator CaptureWhenCasterReaches(string key, int cellX)
+            internal IEnumerator WalkShot(string key, int cellX)
             {
                 float deadline = Time.time + 20f;
                 // Waits until the caster reaches column cellX, for at most 20 seconds. The loop

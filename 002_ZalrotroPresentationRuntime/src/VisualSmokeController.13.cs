@@ -275,12 +275,12 @@ namespace Zalrotro.Presentation.Runtime
             /// Picks the target by position: a monster standing on dummyCell. Another monster on
             /// that cell would match as well.
             /// </summary>
-            internal bool IsDummyAtCell(EntitySnapshot e)
+            internal bool IsAtDummyCell(EntitySnapshot e)
             {
                 return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
             }
 
-            internal void OnEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var simEvent in events)
                 {
@@ -437,14 +437,14 @@ namespace Zalrotro.Presentation.Runtime
             public List<KeyValuePair<string, int[]>> boxes;
             public string outputDirectory;
 
-            internal void OnDummySpawned(EntityId id, Cell cell, Transform tr)
+            internal void OnCasterPlaced(EntityId id, Cell cell, Transform tr)
             {
                 dummyId = id;
                 dummyCell = cell;
                 dummyTransform = tr;
             }
 
-            internal void OnEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var simEvent in events)
                 {
@@ -454,7 +454,7 @@ namespace Zalrotro.Presentation.Runtime
                     }
 
                     // Only a "freeze" status on this run's target counts; the target id must
-                    // already have been set by OnDummySpawned.
+                    // already have been set by OnCasterPlaced.
                     if (simEvent is StatusAppliedEvent status
                         && status.StatusId == "freeze"
                         && status.TargetId.Equals(dummyId))
@@ -464,7 +464,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal IEnumerator CaptureAt(string key, float startTime, float at)
+            internal IEnumerator CaptureShot(string key, float startTime, float at)
             {
                 while (Time.time - startTime < at)
                 {

@@ -429,9 +429,9 @@ namespace Zalrotro.Presentation.Runtime
             public bool dummyCastStarted;
             public bool interrupted;
 
-            internal bool IsDummyAtTarget(EntitySnapshot e) => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == targetCell;
+            internal bool IsDummy(EntitySnapshot e) => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == targetCell;
 
-            internal void WatchDummyCast(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
                 {
@@ -584,7 +584,7 @@ namespace Zalrotro.Presentation.Runtime
 
             internal bool IsDummy(EntitySnapshot e) => e.Kind == EntityKind.EnemyDummy && e.CurrentCell == dummyCell;
 
-            internal void WatchSweep(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
                 {

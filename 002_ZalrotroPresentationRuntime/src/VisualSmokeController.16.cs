@@ -27,7 +27,7 @@ namespace Zalrotro.Presentation.Runtime
             public int pushes;
             public VisualSmokeController owner;
 
-            public void OnTickEvents(IReadOnlyList<ISimEvent> events)
+            public void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent simEvent in events)
                 {
@@ -366,7 +366,7 @@ namespace Zalrotro.Presentation.Runtime
             public int completed;
             public bool riteSeen;
             public List<StatusExpiredEvent> expired;
-            public void OnTickEvents(IReadOnlyList<ISimEvent> events)
+            public void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent e in events)
                 {
@@ -482,7 +482,7 @@ namespace Zalrotro.Presentation.Runtime
             public EntityId cantorId;
             public EntityId localId;
 
-            public string StatusesOf()
+            public string DescribeEnemy()
             {
                 // This returns a readable placeholder rather than failing when the enemy has no
                 // snapshot.
@@ -500,7 +500,7 @@ namespace Zalrotro.Presentation.Runtime
                 return $"cell={snap.CurrentCell} statuses=[{string.Join(",", names)}]";
             }
 
-            public bool CantorPerforming()
+            public bool IsPerformingSeen()
             {
                 return owner.simulationRunner.TryGetEntitySnapshot(cantorId, out EntitySnapshot snap)
                     && snap.PerformingSongId != null;

@@ -246,12 +246,12 @@ namespace Zalrotro.Presentation.Runtime
             public bool frozeThisAttempt;
             public double frozeDurationSeconds;
 
-            internal bool IsEnemyAtTarget(EntitySnapshot e)
+            internal bool IsTargetDummy(EntitySnapshot e)
             {
                 return e.Kind == EntityKind.EnemyDummy && e.CurrentCell == targetCell;
             }
 
-            internal void CollectEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var sim in events)
                 {
@@ -457,7 +457,7 @@ namespace Zalrotro.Presentation.Runtime
             public bool slowAppliedThisAttempt;
             public bool castStartedThisAttempt;
 
-            internal void CollectSpawnEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnGroundEffectEvents(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var sim in events)
                 {
@@ -473,7 +473,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
 
-            internal void CollectCastEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnCastStartEvents(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var sim in events)
                 {
@@ -519,7 +519,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             public bool spawnedThisAttempt;
 
-            internal void CollectEvents(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var sim in events)
                 {

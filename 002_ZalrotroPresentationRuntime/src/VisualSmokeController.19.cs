@@ -118,20 +118,20 @@ namespace Zalrotro.Presentation.Runtime
             public string outputDirectory;
 
             /// <summary>
-            /// IsPlayer and IsPlayerEntity apply the same test, so either can serve as a filter for
+            /// IsCastAnchor and IsWalkAnchor apply the same test, so either can serve as a filter for
             /// the player's snapshot.
             /// </summary>
-            internal bool IsPlayer(EntitySnapshot e)
+            internal bool IsCastAnchor(EntitySnapshot e)
             {
                 return e.Id == playerId;
             }
 
-            internal bool IsPlayerEntity(EntitySnapshot e)
+            internal bool IsWalkAnchor(EntitySnapshot e)
             {
                 return e.Id == playerId;
             }
 
-            internal IEnumerator WalkTo(EntityId id, Cell cell)
+            internal IEnumerator MoveEntityTo(EntityId id, Cell cell)
             {
                 owner.simulationRunner.SubmitCommand(new MoveCommand(id, cell));
                 // The allowance here is 14 s, against 12 s in the song scope.
@@ -150,7 +150,7 @@ namespace Zalrotro.Presentation.Runtime
             /// appliedAt must start below zero, or the first application is never recorded, and
             /// later applications never overwrite it.
             /// </summary>
-            internal void OnRequiemCompleted(IReadOnlyList<ISimEvent> events)
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
                 foreach (var evt in events)
                 {
@@ -178,7 +178,7 @@ namespace Zalrotro.Presentation.Runtime
             /// Same timing rule as the other captures: wait until at seconds after startTime, then
             /// end of frame. Only the enemy box is recorded here.
             /// </summary>
-            internal IEnumerator CaptureRequiemVfxShot(
+            internal IEnumerator CaptureAt(
                 string key, float startTime, float at)
             {
                 while (Time.time - startTime < at)
@@ -194,13 +194,13 @@ namespace Zalrotro.Presentation.Runtime
                 SaveShot(Path.Combine(outputDirectory, key + ".png"));
             }
 
-            internal bool IsPerformingRequiem()
+            internal bool IsPerforming()
             {
                 return owner.simulationRunner.TryGetEntitySnapshot(playerId, out var snapshot)
                     && snapshot.PerformingSongId == "requiem";
             }
 
-            internal ICommand CastRequiem()
+            internal ICommand BuildRequiemToggleCommand()
             {
                 return new CastSelfSkillCommand(playerId, "requiem");
             }

@@ -379,7 +379,7 @@ namespace Zalrotro.Presentation.Runtime
         private sealed class ShotScheduler
         {
             public string outputDirectory;
-            internal IEnumerator CaptureAt(string key, float startTime, float at)
+            internal IEnumerator CaptureShot(string key, float startTime, float at)
             {
                 while (Time.time - startTime < at)
                 {

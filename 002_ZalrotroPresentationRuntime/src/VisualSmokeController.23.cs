@@ -216,7 +216,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         // Overcharge on the dummy, then a real decoherence cast that dispels it, captured before, mid-cast and after.
-        private IEnumerator RunArcanistDecoherenceSmoke(string outputDirectory)
+        private IEnumerator CaptureArcanistDecoherenceCoverage(string outputDirectory)
         {
             var probe = new DecoherenceDispelContext();
             if (prepPanel == null || simulationRunner == null)

@@ -19,7 +19,7 @@ namespace Zalrotro.Presentation.Runtime
         /// after each step. Each wait has its own timeout and only logs a warning on failure, so
         /// all three images are always written.
         /// </summary>
-        private IEnumerator CaptureArcanistSilencingWord( string outputDirectory )
+        private IEnumerator CaptureArcanistSilencingWordCoverage( string outputDirectory )
         {
             // prepPanel is dereferenced unconditionally below. simulationRunner supplies the
             // arena, the sim state and every command, so neither can be missing.

@@ -27,7 +27,7 @@ namespace Zalrotro.Presentation.Runtime
             public int reflectSeen;
         }
 
-        private System.Collections.IEnumerator RunAsceticNirvanaOnline(string outputDirectory)
+        private System.Collections.IEnumerator CaptureAsceticNirvanaOnlineCoverage(string outputDirectory)
         {
             NirvanaOnlineRun run = new NirvanaOnlineRun { owner = this };
             if (simulationRunner == null)
@@ -61,7 +61,7 @@ namespace Zalrotro.Presentation.Runtime
             run.localId = simulationRunner.LocalEntityId;
             simulationRunner.SubmitCommand(new MoveCommand(
                 run.localId,
-                snapshot.Team == Team.Blue ? new Cell(HitsShotCount, 35) : new Cell(32, 35)));
+                snapshot.Team == Team.B ? new Cell(HitsShotCount, 35) : new Cell(32, 35)));
 
             EntityId otherId = default(EntityId);
             bool found = false;
@@ -205,7 +205,7 @@ namespace Zalrotro.Presentation.Runtime
             RestoreCaptureCovers();
         }
 
-        private System.Collections.IEnumerator RunAsceticNirvanaProtectionOnline(string outputDirectory)
+        private System.Collections.IEnumerator CaptureAsceticNirvanaProtectionOnlineCoverage(string outputDirectory)
         {
             NirvanaProtectionRun run = new NirvanaProtectionRun { owner = this };
             if (simulationRunner == null)

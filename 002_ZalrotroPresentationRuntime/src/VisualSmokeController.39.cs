@@ -7,9 +7,7 @@ using Zalrotro.Presentation.Runtime.Vfx;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Commands;
 using Zalrotro.Simulation.Events;
-using Zalrotro.Simulation.Facility;
 using Zalrotro.Simulation.Grid;
-using TowerDefense.Pathfinding;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -33,11 +31,11 @@ namespace Zalrotro.Presentation.Runtime
         // Blizzard again. Each client captures its own view and logs the
         // CastStartedEvent and StatusExpiredEvent instances it received.
         // =====================================================================
-        private IEnumerator CantorQuickeningRiteOnlineSmoke(string outputDirectory)
+        private IEnumerator CaptureCantorQuickeningRiteOnlineCoverage(string outputDirectory)
         {
             // The coroutine does nothing without a runner; it also returns before hiding covers,
             // so there is nothing to restore on that path.
-            var context = new QuickeningRiteOnlineContext();
+            var context = new StaleSmokeQuickeningObserver();
             if (simulationRunner == null)
             {
                 yield break;
@@ -224,9 +222,9 @@ namespace Zalrotro.Presentation.Runtime
             RestoreCaptureCovers();
         }
 
-        private IEnumerator CantorRequiemOnlineSmoke(string outputDirectory)
+        private IEnumerator CaptureCantorRequiemOnlineCoverage(string outputDirectory)
         {
-            var context = new RequiemOnlineContext();
+            var context = new StaleSmokeRequiemObserver();
             context.owner = this;
             if (simulationRunner == null)
             {
@@ -342,9 +340,9 @@ namespace Zalrotro.Presentation.Runtime
             RestoreCaptureCovers();
         }
 
-        private IEnumerator RequiemVfxSmoke(string outputDirectory)
+        private IEnumerator CaptureCantorRequiemVfx(string outputDirectory)
         {
-            var context = new RequiemVfxContext();
+            var context = new RequiemVfxScope();
             context.owner = this;
             context.outputDirectory = outputDirectory;
             // This routine drives entities directly through Sim, so it needs the offline

@@ -121,11 +121,11 @@ namespace Zalrotro.Presentation.Runtime
             // gallery flag is given with no matching case, nothing is queued.
             if (HasFlag("-visualSmokeCantorVfxGallery") && (GetArgValue("--case") ?? "") == "windwall-block")
             {
-                routines.Add(CaptureCantorWindwallGallery(outputDirectory, withEnemyInside: false));
+                routines.Add(CaptureCantorWindwallGallery(outputDirectory, enemy: false));
             }
             if (HasFlag("-visualSmokeCantorVfxGallery") && (GetArgValue("--case") ?? "") == "windwall-enemy")
             {
-                routines.Add(CaptureCantorWindwallGallery(outputDirectory, withEnemyInside: true));
+                routines.Add(CaptureCantorWindwallGallery(outputDirectory, enemy: true));
             }
             if (HasFlag("-visualSmokeCantorVfxGallery") && (GetArgValue("--case") ?? "") == "levelb-enemy")
             {

@@ -20,7 +20,7 @@ namespace Zalrotro.Presentation.Runtime
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
         /// <summary>Run the sanctifiedShield presentation capture: staged frames around one cast on the ally, plus the unit caption boxes.</summary>
-        private IEnumerator RunSanctifiedShieldVfxSmoke(string outputDirectory)
+        private IEnumerator CaptureCantorSanctifiedShieldAllyVfx(string outputDirectory)
         {
             // Returns without capturing anything when there is no offline simulation; everything
             // below reads Sim.State directly.
@@ -89,7 +89,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     if (castCompletedAt < 0f
                         && sim is CastCompletedEvent done
-                        && done.AbilityId == "sanctifiedShield")
+                        && done.SkillId == "sanctifiedShield")
                     {
                         castCompletedAt = UnityEngine.Time.time;
                     }
@@ -159,7 +159,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>Run the sanctifiedShield gallery capture for one shield case: either an enemy shield that is hit and broken, or one that times out.</summary>
-        private IEnumerator RunCantorShieldGallerySmoke(string outputDirectory, string shieldCase)
+        private IEnumerator CaptureCantorShieldGallery(string outputDirectory, string shieldCase)
         {
             if (vfxGallery == null || tuningPanel == null)
             {
@@ -229,7 +229,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>Run the two-client song capture: the lower-id Player sings, the other casts into and around the aura.</summary>
-        private IEnumerator RunCantorSongOnlineSmoke(string outputDirectory)
+        private IEnumerator CaptureCantorSongOnlineCoverage(string outputDirectory)
         {
             if (simulationRunner == null)
             {

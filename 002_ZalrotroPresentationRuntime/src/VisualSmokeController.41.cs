@@ -22,7 +22,7 @@ namespace Zalrotro.Presentation.Runtime
         /// fixed ages of the effect and writes the world-unit boxes of the
         /// measured unit (unit-bbox.json) and of the caster (unit-bbox-caster.json).
         /// </summary>
-        private IEnumerator CantorVfxComboRoutine(string outputDirectory)
+        private IEnumerator CaptureCantorVfxCombo(string outputDirectory)
         {
             // Any value other than a, b, c or d is rejected below before anything is staged, so an
             // unknown combo leaves the scene untouched.
@@ -50,6 +50,7 @@ namespace Zalrotro.Presentation.Runtime
             // In combo d the ally, not the caster, sits on the cast cell and is the unit whose box
             // is recorded; the caster is placed off to the side instead.
             EntityId measuredId = combo == "d" ? allyId : casterId;
+            var scope = new CantorVfxComboScope { owner = this, playerId = playerId, measuredId = measuredId, combo = combo, outputDirectory = outputDirectory };
             var player = System.Linq.Enumerable.First(simulationRunner.Sim.State.Entities, e => e.Id.Equals(playerId));
             yield return WalkPlayerTo(new Cell(player.CurrentCell.X, player.CurrentCell.Y + 3), "-visualSmokeCantorVfxCombo");
             // The anchor is re-read after the walk because the player's cell has changed; the
@@ -88,81 +89,81 @@ namespace Zalrotro.Presentation.Runtime
 
             // The timestamp maps are replaced before the handler is attached, so ages are never
             // taken from events of an earlier run.
-            completedAt = new Dictionary<string, float>();
-            spawnedAt = new Dictionary<string, float>();
-            statusAt = new Dictionary<string, float>();
-            simulationRunner.EventsDrained += CollectVisualEvents;
+            scope.completedAt = new Dictionary<string, float>();
+            scope.spawnedAt = new Dictionary<string, float>();
+            scope.statusAt = new Dictionary<string, float>();
+            simulationRunner.EventsDrained += scope.OnCantorVfxComboEvents;
 
-            measuredBoxes = new List<KeyValuePair<string, int[]>>();
-            casterBoxes = new List<KeyValuePair<string, int[]>>();
+            scope.measuredBoxes = new List<KeyValuePair<string, int[]>>();
+            scope.casterBoxes = new List<KeyValuePair<string, int[]>>();
             // Settle on an empty baseline frame before any cast, so later frames differ from it
             // only by the staged effects.
-            yield return Play("clear-p", Time.time, 0.3f);
+            yield return scope.CaptureCantorVfxComboShot("clear-p", Time.time, 0.3f);
 
             switch (combo)
             {
                 case "a":
-                    yield return Cast("sanctifiedShield", casterId);
+                    yield return scope.CantorVfxComboQuick("sanctifiedShield", casterId);
                     // Each earlier skill is drained before the next cast, so the frames show all
                     // buffs stacked, while ages are timed from the last cast only.
-                    yield return DrainSkill("sanctifiedShield");
-                    yield return Cast("divineHaste", casterId);
-                    yield return DrainSkill("divineHaste");
-                    yield return Cast("halo", casterId);
+                    yield return scope.CantorVfxComboLatch("sanctifiedShield");
+                    yield return scope.CantorVfxComboQuick("divineHaste", casterId);
+                    yield return scope.CantorVfxComboLatch("divineHaste");
+                    yield return scope.CantorVfxComboQuick("halo", casterId);
                     foreach (float age in new[] { 0.3f, 0.6f, 1.2f, 3.0f })
                     {
-                        yield return Play("combo-a-" + age.ToString("0.0#", CultureInfo.InvariantCulture),
-                            Age(completedAt, "halo"), age);
+                        yield return scope.CaptureCantorVfxComboShot("combo-a-" + age.ToString("0.0#", CultureInfo.InvariantCulture),
+                            MarkedTimeOrNow(scope.completedAt, "halo"), age);
                     }
                     break;
                 case "b":
-                    yield return Cast("doublePenance", casterId);
-                    yield return DrainSkill("doublePenance");
-                    yield return Cast("weightOfSin", casterId);
+                    yield return scope.CantorVfxComboQuick("doublePenance", casterId);
+                    yield return scope.CantorVfxComboLatch("doublePenance");
+                    yield return scope.CantorVfxComboQuick("weightOfSin", casterId);
                     foreach (float age in new[] { 0.3f, 0.6f, 3.0f })
                     {
-                        yield return Play("combo-b-" + age.ToString("0.0#", CultureInfo.InvariantCulture),
-                            Age(completedAt, "weightOfSin"), age);
+                        yield return scope.CaptureCantorVfxComboShot("combo-b-" + age.ToString("0.0#", CultureInfo.InvariantCulture),
+                            MarkedTimeOrNow(scope.completedAt, "weightOfSin"), age);
                     }
                     break;
                 case "c":
-                    yield return CastToCell(playerId, "barrier", castCell);
-                    yield return DrainSkill("barrier");
-                    yield return CastToCell(playerId, "windwall", new Cell(castCell.X - 2, castCell.Y));
-                    yield return DrainSkill("windwall");
-                    yield return Sing("canticle");
+                    yield return scope.CantorVfxComboGround(playerId, "barrier", castCell);
+                    yield return scope.CantorVfxComboLatch("barrier");
+                    yield return scope.CantorVfxComboGround(playerId, "windwall", new Cell(castCell.X - 2, castCell.Y));
+                    yield return scope.CantorVfxComboLatch("windwall");
+                    yield return scope.CantorVfxComboSong("canticle");
                     foreach (float age in new[] { 0.45f, 1.5f, 3.0f })
                     {
-                        yield return Play("combo-c-" + age.ToString("0.0#", CultureInfo.InvariantCulture),
-                            Age(completedAt, "canticle"), age);
+                        yield return scope.CaptureCantorVfxComboShot("combo-c-" + age.ToString("0.0#", CultureInfo.InvariantCulture),
+                            MarkedTimeOrNow(scope.completedAt, "canticle"), age);
                     }
                     break;
                 case "d":
-                    yield return CastToCell(casterId, "mudsnare", castCell);
+                    yield return scope.CantorVfxComboGround(casterId, "mudsnare", castCell);
                     // Give the mud snare time to run its course, then clear it from the frame
                     // before the song starts.
                     yield return new WaitForSecondsRealtime(4.5f);
-                    yield return Play("clear-mud", Time.time, 0.1f);
+                    yield return scope.CaptureCantorVfxComboShot("clear-mud", Time.time, 0.1f);
                     // Drop any stale linger timestamp so the wait below sees only the one raised
                     // by this requiem.
-                    statusAt.Remove("requiemLinger");
-                    yield return Sing("requiem");
+                    scope.statusAt.Remove("requiemLinger");
+                    yield return scope.CantorVfxComboSong("requiem");
                     // Ages in combo d are counted from the linger status, not from a skill
                     // completion, so this waits up to 8 s for that status to appear.
-                    yield return WaitForKey(statusAt, "requiemLinger", 8f);
+                    yield return scope.WaitForCompletion(scope.statusAt, "requiemLinger", 8f);
                     foreach (float age in new[] { 0.1f, 0.5f, 2.5f })
                     {
-                        yield return Play("combo-d-" + age.ToString("0.0#", CultureInfo.InvariantCulture),
-                            Age(statusAt, "requiemLinger"), age);
+                        yield return scope.CaptureCantorVfxComboShot("combo-d-" + age.ToString("0.0#", CultureInfo.InvariantCulture),
+                            MarkedTimeOrNow(scope.statusAt, "requiemLinger"), age);
                     }
                     break;
             }
 
             // Detach before writing files so no late event changes the maps while the boxes are
             // saved.
-            simulationRunner.EventsDrained -= CollectVisualEvents;
-            CantorWriteBoxFile(outputDirectory, "unit-bbox.json", measuredBoxes);
-            CantorWriteBoxFile(outputDirectory, "unit-bbox-caster.json", casterBoxes);
+            simulationRunner.EventsDrained -= scope.OnCantorVfxComboEvents;
+            CantorWriteBoxFile(outputDirectory, "unit-bbox.json", scope.measuredBoxes);
+            CantorWriteBoxFile(outputDirectory, "unit-bbox-caster.json", scope.casterBoxes);
             yield return new WaitForSecondsRealtime(0.5f);
             // Restore the earlier camera target before destroying the temporary focus object, so
             // the rig never keeps a reference to a destroyed transform.

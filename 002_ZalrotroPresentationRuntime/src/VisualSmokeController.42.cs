@@ -14,7 +14,7 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private IEnumerator RunCantorWeightOfSinCast(string outputDirectory)
+        private IEnumerator CaptureCantorWeightOfSinCoverage(string outputDirectory)
         {
             if (prepPanel == null || simulationRunner == null)
             {
@@ -55,7 +55,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 foreach (var e in events)
                 {
-                    if (e is TeleportEvent te && te.MechanicId == "weight_of_sin_cantor_swap")
+                    if (e is TeleportedEvent te && te.SkillId == "weightOfSin")
                         completed = true;
                     if (e is StatusAppliedEvent applied && applied.StatusId == "slowMove"
                         && applied.TargetId.Equals(dummySnapshot.Id))
@@ -98,7 +98,7 @@ namespace Zalrotro.Presentation.Runtime
             RestoreCaptureCovers();
         }
 
-        private IEnumerator RunCantorWindwallGallery(string outputDirectory, bool enemy)
+        private IEnumerator CaptureCantorWindwallGallery(string outputDirectory, bool enemy)
         {
             // The stage times count from a base Time.time value, so delays can overlap. Two stages
             // with the same base wait for elapsed time since the base, not time added on top of
@@ -187,7 +187,7 @@ namespace Zalrotro.Presentation.Runtime
             Destroy(focus);
         }
 
-        private IEnumerator RunCantorWindwallOnline(string outputDirectory)
+        private IEnumerator CaptureCantorWindwallOnlineCoverage(string outputDirectory)
         {
             if (simulationRunner == null)
                 yield break;
@@ -256,9 +256,9 @@ namespace Zalrotro.Presentation.Runtime
             {
                 foreach (var e in events)
                 {
-                    if (e is MechanicSpawnedEvent spawn && spawn.MechanicId == "windwall")
+                    if (e is GroundEffectSpawnedEvent spawn && spawn.SkillId == "windwall")
                         wallSpawned = true;
-                    if (e is TerrainAreaErasedEvent)
+                    if (e is GroundAreaErasedEvent)
                         areaErased = true;
                 }
             }
@@ -310,7 +310,7 @@ namespace Zalrotro.Presentation.Runtime
             RestoreCaptureCovers();
         }
 
-        private IEnumerator RunWindwall(string outputDirectory)
+        private IEnumerator CaptureCantorWindwallVfx(string outputDirectory)
         {
             IEnumerator CaptureStage(string stage, float baseTime, float delay)
             {
@@ -371,11 +371,11 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // Only the first spawn and the first expiry of a windwall are recorded. Later
                     // events do not move these times.
-                    if (spawnedAt < 0f && e is MechanicSpawnedEvent spawn
-                        && spawn.MechanicId == "windwall")
+                    if (spawnedAt < 0f && e is GroundEffectSpawnedEvent spawn
+                        && spawn.SkillId == "windwall")
                         spawnedAt = Time.time;
-                    if (expiredAt < 0f && e is MechanicExpiredEvent expire
-                        && expire.MechanicId == "windwall")
+                    if (expiredAt < 0f && e is GroundEffectExpiredEvent expire
+                        && expire.SkillId == "windwall")
                         expiredAt = Time.time;
                 }
             }

@@ -217,7 +217,7 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.EventsDrained -= clutter.OnRfxEvents;
         }
 
-        private IEnumerator CapturePerpendicularCrossing(string outputDirectory)
+        private IEnumerator CaptureCinderVfx(string outputDirectory)
         {
             // Crossing is a value type passed by ref to the helpers, so they share one set of
             // fields instead of working on copies.

@@ -24,7 +24,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Blizzard cast seen from the rig, then max zoom-out shots. Reports the shot count through
         /// onCount on every path, including 0 when the arena is wrong.
         /// </summary>
-        private IEnumerator CaptureCrownfallStills(string outputDirectory, Action<int> onCount)
+        private IEnumerator CaptureCrownfallCoverage(string outputDirectory, Action<int> onCount)
         {
             var blizzardWatch = new BlizzardLandingWatch();
             int captured = 0;
@@ -320,7 +320,7 @@ namespace Zalrotro.Presentation.Runtime
             Destroy(focus);
         }
 
-        private IEnumerator CaptureFoundationStills(string outputDirectory)
+        private IEnumerator CaptureFoundationCoverage(string outputDirectory)
         {
             cameraRig.ResetToDefault();
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_foundation_00_prep_panel.png"));
@@ -331,7 +331,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_foundation_02_potion_panel_offline_zero_capacity.png"));
         }
 
-        private IEnumerator CaptureFoundationOnlineStills(string outputDirectory)
+        private IEnumerator CaptureFoundationOnlineCoverage(string outputDirectory)
         {
             cameraRig.ResetToDefault();
             float waited = 0f;

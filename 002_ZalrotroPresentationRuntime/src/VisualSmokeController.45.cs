@@ -19,7 +19,7 @@ namespace Zalrotro.Presentation.Runtime
         /// subscription, or OnEvents keeps running and writing captured locals after the coroutine
         /// ends.
         /// </summary>
-        private IEnumerator CaptureFreezeSmoke(
+        private IEnumerator CaptureFreezeCoverage(
             string outputDirectory,
             string suffix)
         
@@ -53,18 +53,18 @@ namespace Zalrotro.Presentation.Runtime
             {foreach (ISimEvent e in events)
                 {switch (e)
                     {case StatusAppliedEvent applied
-                            when applied.StatusKind == StatusKind.Freeze &&
-                            applied.Target != World.PlayerEntityId &&
+                            when applied.StatusId == "freeze" &&
+                            applied.TargetId != World.PlayerEntityId &&
                             !frozenId.HasValue:
-                            frozenId = applied.Target;
+                            frozenId = applied.TargetId;
                             
                             totalDurationSeconds = applied.DurationSeconds;
                             
                             break;
                         case StatusExpiredEvent expired
                             when frozenId.HasValue &&
-                            expired.EntityId == frozenId.Value &&
-                            expired.StatusKind == StatusKind.Freeze:
+                            expired.TargetId == frozenId.Value &&
+                            expired.StatusId == "freeze":
                             endReason = expired.Reason;
                             
                             break;
@@ -80,14 +80,14 @@ namespace Zalrotro.Presentation.Runtime
             // breaks it.
             this.simulationRunner.SubmitCommand(
                 new SetTuningValueCommand(
-                    TuningParameter.IceFieldDurationSeconds,
-                    1.0,
+                    TuningParameter.SkillDurationMs,
+                    1000.0,
                     "iceField"));
             
             this.simulationRunner.SubmitCommand(
                 new SetTuningValueCommand(
-                    TuningParameter.IceFieldFreezeDurationSeconds,
-                    20000.0,
+                    TuningParameter.SkillFreezeDurationBaseMs,
+                    20000000.0,
                     "iceField"));
             
             this.simulationRunner.SubmitCommand(
@@ -212,8 +212,8 @@ namespace Zalrotro.Presentation.Runtime
             // field back to 1 s before its own cast.
             this.simulationRunner.SubmitCommand(
                 new SetTuningValueCommand(
-                    TuningParameter.IceFieldDurationSeconds,
-                    999.0,
+                    TuningParameter.SkillDurationMs,
+                    999000.0,
                     "iceField"));
             
             yield return new WaitForSecondsRealtime(1f);
@@ -232,10 +232,10 @@ namespace Zalrotro.Presentation.Runtime
             {foreach (ISimEvent e in events)
                 {switch (e)
                     {case StatusAppliedEvent applied
-                            when applied.StatusKind == StatusKind.Freeze &&
-                            applied.Target != World.PlayerEntityId &&
+                            when applied.StatusId == "freeze" &&
+                            applied.TargetId != World.PlayerEntityId &&
                             !refrozenId.HasValue:
-                            refrozenId = applied.Target;
+                            refrozenId = applied.TargetId;
                             
                             refreezeDurationSeconds =
                                 applied.DurationSeconds;
@@ -243,8 +243,8 @@ namespace Zalrotro.Presentation.Runtime
                             break;
                         case StatusExpiredEvent expired
                             when refrozenId.HasValue &&
-                            expired.EntityId == refrozenId.Value &&
-                            expired.StatusKind == StatusKind.Freeze:
+                            expired.TargetId == refrozenId.Value &&
+                            expired.StatusId == "freeze":
                             refreezeEndReason = expired.Reason;
                             
                             break;
@@ -276,14 +276,14 @@ namespace Zalrotro.Presentation.Runtime
             // the cast.
             this.simulationRunner.SubmitCommand(
                 new SetTuningValueCommand(
-                    TuningParameter.IceFieldFreezeDurationSeconds,
+                    TuningParameter.SkillFreezeDurationBaseMs,
                     0.0,
                     "iceField"));
             
             this.simulationRunner.SubmitCommand(
                 new SetTuningValueCommand(
-                    TuningParameter.IceFieldDurationSeconds,
-                    1.0,
+                    TuningParameter.SkillDurationMs,
+                    1000.0,
                     "iceField"));
             
             this.simulationRunner.SubmitCommand(
@@ -375,7 +375,7 @@ namespace Zalrotro.Presentation.Runtime
         /// after thaw. The UI panels are hidden so they stay out of the frames and are re-shown
         /// only at the end.
         /// </summary>
-        private IEnumerator CaptureFreezeReleaseSmoke(
+        private IEnumerator CaptureFreezeReleaseCoverage(
             string outputDirectory)
         
         {if (this.simulationRunner.Arena == null || this.
@@ -445,16 +445,16 @@ namespace Zalrotro.Presentation.Runtime
             {foreach (ISimEvent e in events)
                 {switch (e)
                     {case StatusAppliedEvent applied
-                            when applied.StatusKind == StatusKind.Freeze &&
-                            applied.Target != World.PlayerEntityId &&
+                            when applied.StatusId == "freeze" &&
+                            applied.TargetId != World.PlayerEntityId &&
                             !frozenId.HasValue:
-                            frozenId = applied.Target;
+                            frozenId = applied.TargetId;
                             
                             break;
                         case StatusExpiredEvent expired
                             when frozenId.HasValue &&
-                            expired.EntityId == frozenId.Value &&
-                            expired.StatusKind == StatusKind.Freeze:
+                            expired.TargetId == frozenId.Value &&
+                            expired.StatusId == "freeze":
                             endReason = expired.Reason;
                             
                             break;
@@ -465,15 +465,15 @@ namespace Zalrotro.Presentation.Runtime
             this.simulationRunner.EventsDrained += OnEvents;
             this.simulationRunner.SubmitCommand(
                 new SetTuningValueCommand(
-                    TuningParameter.IceFieldDurationSeconds,
-                    1.0,
+                    TuningParameter.SkillDurationMs,
+                    1000.0,
                     "iceField"));
             
             // A zero freeze duration is submitted so the later wait for DurationElapsed can finish
             // within 12 s.
             this.simulationRunner.SubmitCommand(
                 new SetTuningValueCommand(
-                    TuningParameter.IceFieldFreezeDurationSeconds,
+                    TuningParameter.SkillFreezeDurationBaseMs,
                     0.0,
                     "iceField"));
             

@@ -26,71 +26,9 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // Matches any entity's freeze, not just the remote target, so a freeze
                     // elsewhere also ends the wait.
-                    if (simEvent is Simulation.Events.StatusAppliedEvent applied && applied.Status == "freeze") frozeLanded = true;
-                    if (simEvent is Simulation.Events.StatusExpiredEvent expired && expired.Status == "freeze") thawed = true;
+                    if (simEvent is Simulation.Events.StatusAppliedEvent applied && applied.StatusId == "freeze") frozeLanded = true;
+                    if (simEvent is Simulation.Events.StatusExpiredEvent expired && expired.StatusId == "freeze") thawed = true;
                 }
-            }
-        }
-
-
-        // ---------------------------------------------------------------
-        // Isolated-showcase VFX: shot state for the real Frostlock-driven
-        // capture against the arena Dummy.
-        // ---------------------------------------------------------------
-        private sealed class FrostlockVfxCapture
-        {
-            public VisualSmokeController owner;
-            public string outputDirectory;
-            public EntityId dummyId;
-            public Cell dummyCell;
-            public Transform dummyTransform;
-            public List<KeyValuePair<string, int[]>> boxes;
-            public float completedAt;
-            public bool froze;
-            public void OnCasterPlaced(EntityId placedDummyId, Cell placedDummyCell, Transform placedDummyTransform)
-            {
-                dummyId = placedDummyId;
-                dummyCell = placedDummyCell;
-                dummyTransform = placedDummyTransform;
-            }
-            public void OnEventsDrained(IReadOnlyList<Simulation.Events.ISimEvent> events)
-            {
-                foreach (Simulation.Events.ISimEvent simEvent in events)
-                {
-                    switch (simEvent)
-                    {
-                        case Simulation.Events.SkillCastCompletedEvent completed when completed.Skill == "frostlock":
-                            // The transform is re-resolved on completion because the Dummy's view
-                            // object can change between placement and the cast landing; shots
-                            // after this use the fresh one.
-                            dummyTransform = owner.simulationRunner.ResolveEntityTransform(dummyId);
-                            completedAt = Time.time;
-                            break;
-                        // Only a freeze on the Dummy counts; a freeze on any other entity leaves
-                        // froze false.
-                        case Simulation.Events.StatusAppliedEvent applied when applied.Target.Equals(dummyId) && applied.Status == "freeze":
-                            froze = true;
-                            break;
-                    }
-                }
-            }
-            public IEnumerator CaptureShot(string shotName, float startedAt, float delay)
-            {
-                yield return owner.CaptureAssembledUnitSilhouetteAsync(dummyTransform, dummyId, dummyCell);
-                // The delay is measured from startedAt, not from when this shot began, so the
-                // silhouette capture above eats into it; if it ran past the delay the shot fires
-                // at once.
-                float remaining = delay - (Time.time - startedAt);
-                if (remaining > 0f) yield return new WaitForSecondsRealtime(remaining);
-                // The bounding box is measured before the screenshot in the same frame so the box
-                // and the PNG describe the same pose of the assembly.
-                boxes.Add(new KeyValuePair<string, int[]>(shotName,
-                    UnitShadowCapture.MeasureAssemblyTightBoundingBoxPixels(dummyTransform)));
-                // ScreenCapture writes the file asynchronously at end of frame, so the file may
-                // not exist yet when this method returns.
-                ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, shotName + ".png"));
-                yield return UnitShadowCapture.CaptureSpriteMaskShadowUnderAssemblyAsync(
-                    dummyTransform, dummyId, dummyCell, Path.Combine(outputDirectory, shotName + "_shadow.png"));
             }
         }
 
@@ -100,7 +38,7 @@ namespace Zalrotro.Presentation.Runtime
         // near the rally cell, the other client casts Frostlock at it, and
         // both the frozen and the thawed moments are captured.
         // ---------------------------------------------------------------
-        private IEnumerator CaptureFreezeReleaseOnlineAsync(string outputDirectory)
+        private IEnumerator CaptureFreezeReleaseOnlineCoverage(string outputDirectory)
         {
             FreezeWatch watch = new FreezeWatch();
             if (simulationRunner == null)
@@ -190,10 +128,10 @@ namespace Zalrotro.Presentation.Runtime
                 // Only the walker sets these values; the tuning applies to the cast the other
                 // client makes, with zero skill delay and a 100 chance on each of the four ladder
                 // steps.
-                simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillDelay, 0d, "frostlock", null, -1));
+                simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillDelayMs, 0d, "frostlock", null, -1));
                 for (int ladderStep = 0; ladderStep < 4; ladderStep++)
                 {
-                    simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.FreezeLadderChance, 100d, "frostlock", null, ladderStep));
+                    simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillEscalatingChanceLadderStep, 100d, "frostlock", null, ladderStep));
                 }
             }
             // Gives the tuning commands a second to apply before the cast is submitted.
@@ -281,9 +219,9 @@ namespace Zalrotro.Presentation.Runtime
         // Real Frostlock cast at the arena Dummy, recast up to five times
         // until Freeze lands, then one settled capture of the target cell.
         // ---------------------------------------------------------------
-        private IEnumerator CaptureFrostlockAsync(string outputDirectory)
+        private IEnumerator CaptureFrostlockCoverage(string outputDirectory)
         {
-            FrostlockAttemptWatch watch = new FrostlockAttemptWatch();
+            FreezeSmokeState watch = new FreezeSmokeState();
             if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
             {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeFrostlock requested but the arena has no dummySpawnCells — skipping.");
@@ -360,10 +298,10 @@ namespace Zalrotro.Presentation.Runtime
         // cast, flight and burst shots, recast until Freeze lands (up to
         // six attempts), then the climb and frozen shots plus unit boxes.
         // ---------------------------------------------------------------
-        private IEnumerator CaptureFrostlockHitVfxAsync(string outputDirectory)
+        private IEnumerator CaptureFrostlockVfx(string outputDirectory)
         {
             const string flag = "-visualSmokeFrostlockVfx";
-            FrostlockVfxCapture capture = new FrostlockVfxCapture();
+            FrostlockCapture capture = new FrostlockCapture();
             capture.owner = this;
             capture.outputDirectory = outputDirectory;
             if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
@@ -503,9 +441,9 @@ namespace Zalrotro.Presentation.Runtime
         // Frozen block in the VFX gallery: apply, hold and break, with the
         // redrawn art set.
         // ---------------------------------------------------------------
-        private IEnumerator CaptureFrozenBlockGalleryAsync(string outputDirectory)
+        private IEnumerator CaptureFrozenBlockGallery(string outputDirectory)
         {
-            FrozenGalleryShots shots = new FrozenGalleryShots();
+            ShotScheduler shots = new ShotScheduler();
             shots.outputDirectory = outputDirectory;
             // The variant argument is applied before the wiring check, so it runs even when the
             // gallery is skipped.

@@ -21,7 +21,7 @@ namespace Zalrotro.Presentation.Runtime
         /// frostlock is casting at the first dummy, and the bolt's arrival once the cast has
         /// completed and landed.
         /// </summary>
-        IEnumerator RunHeldItemSmoke(string outputDirectory)
+        IEnumerator CaptureHeldItemCoverage(string outputDirectory)
         {
             cameraRig.ResetToDefault();
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_helditem_00_default.png"));
@@ -69,7 +69,7 @@ namespace Zalrotro.Presentation.Runtime
                             break;
                         // Any hit counts, whichever entity it lands on or whatever skill it comes
                         // from.
-                        case HitLandedEvent _:
+                        case DamageDealtEvent _:
                             anyHitLanded = true;
                             break;
                     }
@@ -157,7 +157,7 @@ namespace Zalrotro.Presentation.Runtime
         /// the armed Spellbolt; the Overcharge aura and the Truesight pulse (each waiting up to
         /// 5 s for the real sim event); and the Tuning panel's Blizzard/General tabs.
         /// </summary>
-        IEnumerator RunHotkeysSmoke(string outputDirectory)
+        IEnumerator CaptureHotkeysCoverage(string outputDirectory)
         {
             // Every hotkey shot needs both references, so the whole hotkey sequence is skipped if
             // either is missing.
@@ -237,8 +237,8 @@ namespace Zalrotro.Presentation.Runtime
                     {
                         if (events[index] is StatusAppliedEvent statusApplied
                             && statusApplied.StatusId == "overcharge"
-                            && statusApplied.TargetEntityId == World.PlayerEntityId
-                            && statusApplied.Duration > 6)
+                            && statusApplied.TargetId == World.PlayerEntityId
+                            && statusApplied.DurationSeconds > 6)
                         {
                             overchargeApplied = true;
                         }
@@ -280,7 +280,7 @@ namespace Zalrotro.Presentation.Runtime
                         // pulse is captured while it plays.
                         if (events[index] is CastStartedEvent castStarted
                             && castStarted.SkillId == "truesight"
-                            && castStarted.EntityId == World.PlayerEntityId)
+                            && castStarted.CasterId == World.PlayerEntityId)
                         {
                             truesightCast = true;
                         }

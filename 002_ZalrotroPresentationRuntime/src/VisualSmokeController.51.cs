@@ -18,7 +18,7 @@ namespace Zalrotro.Presentation.Runtime
         /// killed while still stunned. Each wait gives up after 5 seconds, logs a warning and still
         /// captures, so a missing event never stops the run.
         /// </summary>
-        private IEnumerator RetainPlayerMergeStatesRoutine(string outputDirectory)
+        private IEnumerator CaptureMergeVerifyCoverage(string outputDirectory)
         {
             if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
             {
@@ -137,9 +137,9 @@ namespace Zalrotro.Presentation.Runtime
         // Pick the local player's own cell, frame it via a cameraRig.target focus object,
         // then fire the actual Mudsnare skill at it (real cast wind-up, real Ground Effect
         // spawn, real Slow applied to the player standing in it) and capture each stage.
-        private IEnumerator MudsnareRealCastRoutine(string outputDirectory)
+        private IEnumerator CaptureMudsnareCoverage(string outputDirectory)
         {
-            var probe = new MudsnareCastProbe();
+            var probe = new MudsnareState();
             cameraRig.ResetToDefault();
             // First() throws if the player entity is missing from the simulation state. This
             // routine also makes no null checks on the runner, unlike the merge routine above.
@@ -162,7 +162,7 @@ namespace Zalrotro.Presentation.Runtime
             // The mudsnare duration is raised to 8000 ms before casting, which keeps the patch
             // alive through the waits below: up to 3 s for the cast, 5 s for the spawn and 3 s for
             // the Slow.
-            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.DurationMs, 8000d, "mudsnare", null, -1));
+            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillDurationMs, 8000d, "mudsnare", null, -1));
 
             // Cast-start tracking gets its own handler, which is removed as soon as the wait
             // finishes. The ground-effect handler stays attached until the Slow wait is done.
@@ -229,9 +229,9 @@ namespace Zalrotro.Presentation.Runtime
         // -visualSmokeMudsnareVfx / -visualSmokeMudsnareSandboxVfx: casts Mudsnare on the
         // first dummy spawn cell and captures its VFX across spawn, walk-through, expiry and
         // (non-sandbox only) an Unweave erosion.
-        private IEnumerator MudsnareVfxRoutine(string outputDirectory, bool sandbox)
+        private IEnumerator CaptureMudsnareVfx(string outputDirectory, bool sandbox)
         {
-            var flow = new MudsnareVfxFlow();
+            var flow = new MudsnareCapture();
             flow.owner = this;
             flow.outputDirectory = outputDirectory;
             var flag = sandbox ? "-visualSmokeMudsnareSandboxVfx" : "-visualSmokeMudsnareVfx";

@@ -24,7 +24,7 @@ namespace Zalrotro.Presentation.Runtime
         /// maxAttempts casts, and captures the first real meteor shadow plus a final frame. The
         /// final stun shot is saved even when no Stun ever landed.
         /// </summary>
-        private IEnumerator RunStarfallSmoke(string outputDirectory)
+        private IEnumerator CaptureStarfallCoverage(string outputDirectory)
         {
             const int maxAttempts = 4;
 
@@ -39,12 +39,12 @@ namespace Zalrotro.Presentation.Runtime
             // FirstOrDefault on a struct-typed entity list would yield a default Id when nothing
             // stands on the cell, and the stun filter would then never match, so every attempt
             // would recast.
-            EntityId dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(e => e.Cell.Equals(targetCell)).Id;
+            EntityId dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(e => e.CurrentCell.Equals(targetCell)).Id;
 
             // Shortened cast and zero cooldown let back-to-back recasts fit inside the per-stage
             // timeouts below. These tuning values are submitted and never restored.
-            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.CastTimeMs, 300d, "starfall", null, -1));
-            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.CooldownMs, 0d, "starfall", null, -1));
+            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillBaseCastTimeMs, 300d, "starfall", null, -1));
+            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillCooldownMs, 0d, "starfall", null, -1));
 
             // The camera target is borrowed for the run and handed back at the end, so the rig
             // must not be retargeted by anything else meanwhile.
@@ -68,11 +68,11 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // Activation, not cast start, marks the cast as done, because meteors are only
                     // spawned after activation.
-                    if (simEvent is SkillActivatedEvent activated && activated.CasterId == World.PlayerEntityId)
+                    if (simEvent is CastCompletedEvent activated && activated.CasterId == World.PlayerEntityId)
                     {
                         castCompletedThisAttempt = true;
                     }
-                    else if (simEvent is BuffAppliedEvent buff && buff.TargetId == dummyId && buff.BuffId == "stun")
+                    else if (simEvent is StatusAppliedEvent buff && buff.TargetId == dummyId && buff.StatusId == "stun")
                     {
                         stunLanded = true;
                         stunDurationSeconds = buff.DurationSeconds;
@@ -174,7 +174,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Captures a single meteor's fall, with three shots timed from its shadow and one from its
         /// impact on the same cell.
         /// </summary>
-        private IEnumerator RunStarfallFallSmoke(string outputDirectory)
+        private IEnumerator CaptureStarfallFall(string outputDirectory)
         {
             if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
             {
@@ -185,8 +185,8 @@ namespace Zalrotro.Presentation.Runtime
             cameraRig.ResetToDefault();
             Cell targetCell = simulationRunner.Arena.DummySpawnCells[0];
 
-            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.CastTimeMs, 300d, "starfall", null, -1));
-            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.CooldownMs, 0d, "starfall", null, -1));
+            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillBaseCastTimeMs, 300d, "starfall", null, -1));
+            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillCooldownMs, 0d, "starfall", null, -1));
 
             Transform previousTarget = cameraRig.target;
             GameObject focusGo = new GameObject(string.Format("VisualSmoke_Focus_StarfallFall_{0}_{1}", targetCell.X, targetCell.Y));
@@ -286,7 +286,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Runs the full rain once per art set, so both sets are captured under identical timing
         /// for side-by-side comparison. It needs the tuning panel to switch art sets.
         /// </summary>
-        private IEnumerator RunStarfallFullRainSmoke(string outputDirectory)
+        private IEnumerator CaptureStarfallFullRain(string outputDirectory)
         {
             if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0 || tuningPanel == null)
             {
@@ -304,8 +304,8 @@ namespace Zalrotro.Presentation.Runtime
 
             // The 2 s cast makes the casting pose visible long enough for the mid-cast shot 0.4 s
             // after the start.
-            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.CastTimeMs, 2000d, "starfall", null, -1));
-            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.CooldownMs, 0d, "starfall", null, -1));
+            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillBaseCastTimeMs, 2000d, "starfall", null, -1));
+            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillCooldownMs, 0d, "starfall", null, -1));
             tuningPanel.SelectVfxTab();
 
             Transform previousTarget = cameraRig.target;
@@ -331,12 +331,12 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     foreach (ISimEvent simEvent in events)
                     {
-                        if (simEvent is SkillCastStartedEvent started && started.CasterId == playerId && !castStarted)
+                        if (simEvent is CastStartedEvent started && started.CasterId == playerId && !castStarted)
                         {
                             castStarted = true;
                             startedAt = Time.time;
                         }
-                        else if (simEvent is SkillActivatedEvent activated && activated.CasterId == playerId && !completed)
+                        else if (simEvent is CastCompletedEvent activated && activated.CasterId == playerId && !completed)
                         {
                             completed = true;
                             completedAt = Time.time;
@@ -398,7 +398,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Captures the stages of one impact, with four shots timed from the first impact that
         /// lands on the first shadow's cell.
         /// </summary>
-        private IEnumerator RunStarfallImpactSmoke(string outputDirectory)
+        private IEnumerator CaptureStarfallImpact(string outputDirectory)
         {
             if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
             {
@@ -409,8 +409,8 @@ namespace Zalrotro.Presentation.Runtime
             cameraRig.ResetToDefault();
             Cell targetCell = simulationRunner.Arena.DummySpawnCells[0];
 
-            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.CastTimeMs, 300d, "starfall", null, -1));
-            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.CooldownMs, 0d, "starfall", null, -1));
+            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillBaseCastTimeMs, 300d, "starfall", null, -1));
+            simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillCooldownMs, 0d, "starfall", null, -1));
 
             Transform previousTarget = cameraRig.target;
             GameObject focusGo = new GameObject(string.Format("VisualSmoke_Focus_StarfallImpact_{0}_{1}", targetCell.X, targetCell.Y));

@@ -16,7 +16,7 @@ namespace Zalrotro.Presentation.Runtime
         /// the real skill hotkeys and swaps held items, capturing the labels and
         /// wrong-item feedback along the way.
         /// </summary>
-        private IEnumerator RunTemplarSweepingWhiteFlash(string outputDirectory)
+        private IEnumerator CaptureTemplarCoverage(string outputDirectory)
         {
             if (prepPanel == null || skillInput == null || simulationRunner == null)
             {
@@ -106,9 +106,9 @@ namespace Zalrotro.Presentation.Runtime
         /// on the covered ally and a mirror shield against the sweep, then logs the
         /// events it saw.
         /// </summary>
-        private IEnumerator RunCrossLaneInterceptOnlineActorCapture(string outputDirectory)
+        private IEnumerator CaptureTemplarCrossLaneOnlineCoverage(string outputDirectory)
         {
-            CrossLaneOnlineTally tally = new CrossLaneOnlineTally();
+            StaleSmokeStatusObserver tally = new StaleSmokeStatusObserver();
             tally.owner = this;
             if (simulationRunner == null)
             {
@@ -287,7 +287,7 @@ namespace Zalrotro.Presentation.Runtime
         /// one way with it up and back with it down, and logs both walks so the slow
         /// walk can be compared with the normal one.
         /// </summary>
-        private IEnumerator RunShieldWallSkillCapture(string outputDirectory)
+        private IEnumerator CaptureTemplarShieldWall(string outputDirectory)
         {
             if (simulationRunner == null)
             {
@@ -311,7 +311,7 @@ namespace Zalrotro.Presentation.Runtime
             EntitySnapshot slowSnapshot = default(EntitySnapshot);
             // If the entity is not found, the start falls back to the default cell. The distance
             // is then measured from that default position.
-            Cell slowStart = simulationRunner.State.TryGetEntity(templar, ref slowSnapshot) ? slowSnapshot.CurrentCell : default(Cell);
+            Cell slowStart = simulationRunner.State.TryGetEntity(templar, out slowSnapshot) ? slowSnapshot.CurrentCell : default(Cell);
             // The 12-cell target is only there to keep the unit walking. The distance actually
             // measured is whatever was covered in the window before the next capture.
             simulationRunner.SubmitCommand(new MoveCommand(templar, new Cell(slowStart.X + 12, slowStart.Y)));
@@ -331,7 +331,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return new WaitForSecondsRealtime(1f);
 
             EntitySnapshot normalSnapshot = default(EntitySnapshot);
-            Cell normalStart = simulationRunner.State.TryGetEntity(templar, ref normalSnapshot) ? normalSnapshot.CurrentCell : default(Cell);
+            Cell normalStart = simulationRunner.State.TryGetEntity(templar, out normalSnapshot) ? normalSnapshot.CurrentCell : default(Cell);
             simulationRunner.SubmitCommand(new MoveCommand(templar, new Cell(normalStart.X - 12, normalStart.Y)));
             float normalStartTime = Time.unscaledTime;
             yield return new WaitForSecondsRealtime(1f);

@@ -16,9 +16,9 @@ namespace Zalrotro.Presentation.Runtime
     {
         // Puts the Templar beside the Dummy on the side facing its nearest wall and keeps casting
         // Sweeping Blow until a push ends in a collision, capturing the cast, a free push and the collision.
-        private IEnumerator RunVisualSmokeTemplarSweepingBlowRoutine(string outputDirectory)
+        private IEnumerator CaptureTemplarSweepingBlowCoverage(string outputDirectory)
         {
-            var probe = new SweepingBlowCollisionProbe();
+            var probe = new SweepingBlowState();
             probe.owner = this;
             if (prepPanel == null
                 || skillInput == null
@@ -166,9 +166,9 @@ namespace Zalrotro.Presentation.Runtime
 
         // Casts Sweeping Blow from each offline roster spot (free, character, wall) and captures its phases,
         // then stages a blocked cast and writes the target and splash boxes.
-        private IEnumerator RunVisualSmokeTemplarSweepingBlowVfxRoutine(string outputDirectory)
+        private IEnumerator CaptureTemplarSweepingBlowVfx(string outputDirectory)
         {
-            var shots = new SweepingBlowVfxShots();
+            var shots = new TemplarSweepingBlowCapture();
             shots.owner = this;
             shots.outputDirectory = outputDirectory;
             SimulationRunner.SweepingBlowSpot[] spots = SimulationRunner.SweepingBlowSpots;
@@ -244,7 +244,7 @@ namespace Zalrotro.Presentation.Runtime
                     EntitySnapshot templarSnapshot = default(EntitySnapshot);
                     // The frame wait comes before the check, so the Templar's first position is
                     // read a frame after the move command.
-                    if (simulationRunner.State.TryGetEntity(shots.templar, ref templarSnapshot)
+                    if (simulationRunner.State.TryGetEntity(shots.templar, out templarSnapshot)
                         && templarSnapshot.CurrentCell.Equals(spot.Templar))
                     {
                         break;
@@ -319,7 +319,7 @@ namespace Zalrotro.Presentation.Runtime
                 var stagedEvents = new List<ISimEvent>
                 {
                     new AttackBlockedEvent(shots.templar, blockedTarget, blockedTarget, "shieldBlock", blockedCell, blockedCell),
-                    new DamageDealtEvent(shots.templar, blockedSplash, 300, 99000, blockedCell, DamageSource.Splash, true),
+                    new DamageDealtEvent(shots.templar, blockedSplash, 300, 99000, blockedCell, DamageSource.Skill, true),
                     new CastCompletedEvent(shots.templar, "sweepingBlow", blockedTarget, null, false)
                 };
                 Debug.Log("VisualSmokeController: -visualSmokeTemplarSweepingBlowVfx blocked: injecting a staged blocked Sweeping Blow (not real events).");
@@ -342,9 +342,9 @@ namespace Zalrotro.Presentation.Runtime
 
         // Lets the Dummy start a Decoherence cast, interrupts it with Trash Talk and captures the
         // casting, interrupted, provoked and Iron Will states.
-        private IEnumerator RunVisualSmokeTemplarTrashTalkRoutine(string outputDirectory)
+        private IEnumerator CaptureTemplarTrashTalkCoverage(string outputDirectory)
         {
-            var trashTalk = new TrashTalkWatch();
+            var trashTalk = new TrashTalkState();
             if (prepPanel == null
                 || skillInput == null
                 || simulationRunner == null

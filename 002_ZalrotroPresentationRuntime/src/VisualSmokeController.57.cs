@@ -21,10 +21,10 @@ namespace Zalrotro.Presentation.Runtime
         /// idle dummy and then against one mid-cast, writing screenshots and unit boxes into
         /// outputDirectory.
         /// </summary>
-        private IEnumerator RunTemplarTrashTalkVfxSmoke(string outputDirectory)
+        private IEnumerator CaptureTemplarTrashTalkVfx(string outputDirectory)
         {
-            var state = new TemplarTrashTalkVfxState();
-            state.controller = this;
+            var state = new TemplarTrashTalkCapture();
+            state.owner = this;
             state.outputDirectory = outputDirectory;
             if (prepPanel == null || simulationRunner == null || simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
             {
@@ -190,10 +190,10 @@ namespace Zalrotro.Presentation.Runtime
             Destroy(focus);
         }
 
-        private IEnumerator RunTruesightVfxSmoke(string outputDirectory)
+        private IEnumerator CaptureTruesightVfx(string outputDirectory)
         {
-            var state = new TruesightVfxState();
-            state.controller = this;
+            var state = new TruesightCapture();
+            state.owner = this;
             state.outputDirectory = outputDirectory;
             // Unlike the Templar run, prepPanel and simulationRunner are not null-checked here.
             if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
@@ -276,9 +276,9 @@ namespace Zalrotro.Presentation.Runtime
         /// Casts Unearth three cells east of the player and captures its instant Ground Effect
         /// burst once, whether or not the spawn was seen.
         /// </summary>
-        private IEnumerator RunUnearthSmoke(string outputDirectory)
+        private IEnumerator CaptureUnearthCoverage(string outputDirectory)
         {
-            var state = new UnearthSmokeState();
+            var state = new UnearthState();
             cameraRig.ResetToDefault();
 
             // First throws if the player entity is missing from the state.

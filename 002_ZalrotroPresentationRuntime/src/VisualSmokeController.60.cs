@@ -15,7 +15,7 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private IEnumerator VisualSmokeWaterFireVfxRoutine(string outputDirectory)
+        private IEnumerator CaptureWaterFireVfx(string outputDirectory)
         {
             var scene = new StillwaterGimmickCapture
             {

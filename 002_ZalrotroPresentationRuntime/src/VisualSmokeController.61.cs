@@ -31,11 +31,11 @@ namespace Zalrotro.Presentation.Runtime
             {
                 foreach (var simEvent in events)
                 {
-                    if (simEvent is SkillCastStartedEvent castStarted && castStarted.CasterId.Equals(playerId))
+                    if (simEvent is CastStartedEvent castStarted && castStarted.CasterId.Equals(playerId))
                     {
                         started = true;
                     }
-                    else if (simEvent is SkillCastCompletedEvent castCompleted && castCompleted.CasterId.Equals(playerId))
+                    else if (simEvent is CastCompletedEvent castCompleted && castCompleted.CasterId.Equals(playerId))
                     {
                         completed = true;
                     }
@@ -52,7 +52,7 @@ namespace Zalrotro.Presentation.Runtime
                 case SkillTargetingType.Unit:
                     simulationRunner.SubmitCommand(new CastSkillCommand(playerId, skill.Id, dummyId));
                     break;
-                case SkillTargetingType.Cell:
+                case SkillTargetingType.Ground:
                     simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerId, skill.Id, dummyCell));
                     break;
                 default:

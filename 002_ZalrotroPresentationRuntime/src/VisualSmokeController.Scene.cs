@@ -104,6 +104,12 @@ namespace Zalrotro.Presentation.Runtime
             return cells.OrderBy(c => CellDistance(c, average)).First();
         }
 
+        private IEnumerator CaptureCantorHaloOnlineCoverage(string outputDirectory) =>
+            RunVisualSmokeCantorOnline("halo", "Halo", outputDirectory);
+
+        private IEnumerator CaptureCantorBlessedArmsOnlineCoverage(string outputDirectory) =>
+            RunVisualSmokeCantorOnline("blessedArms", "BlessedArms", outputDirectory);
+
         private IEnumerator CaptureCantorSongVfx(string outputDirectory, string flag, string songId) =>
             CantorSongVfxRoutine(songId, flag, outputDirectory);
 
@@ -165,6 +171,124 @@ namespace Zalrotro.Presentation.Runtime
 
         private IEnumerator RunBlizzardVisibilityCase(string prefix, Cell targetCell, (float Time, string Name)[] peaks, bool withBox, bool withClear, string outputDirectory, List<KeyValuePair<string, int[]>> boxes) =>
             CantorVisibilityRoutine(prefix, targetCell, peaks, withBox, boxes, outputDirectory, withClear);
+
+        private double CurrentCellX(EntityId templar)
+        {
+            var track = new TemplarTrackScope { templar = templar };
+            return TemplarCellX(ref track);
+        }
+
+        /// <summary>
+        /// Writes the screen corners of the square patch of <paramref name="radius"/> cells around
+        /// <paramref name="center"/> to mudsnare-quad{suffix}.json, as "nw"/"ne"/"se"/"sw": [x, y]
+        /// image pixels; nothing is written without a main camera.
+        /// </summary>
+        private void WriteMudsnareQuad(string outputDirectory, Cell center, int radius, string suffix)
+        {
+            Camera camera = Camera.main;
+            if (camera == null)
+                return;
+            float half = radius + 0.5f;
+            float height = simulationRunner.SampleSurfaceTop(center);
+            int shotWidth = Application.isBatchMode ? BatchShotWidth : Screen.width;
+            int shotHeight = Application.isBatchMode ? BatchShotHeight : Screen.height;
+            var json = new StringBuilder("{");
+            var corners = new (string key, float dx, float dy)[] { ("nw", -half, half), ("ne", half, half), ("se", half, -half), ("sw", -half, -half) };
+            for (int i = 0; i < corners.Length; i++)
+            {
+                Vector3 world = GridWorldMapping.CellPositionToWorld(new Vec2(center.X + corners[i].dx, center.Y + corners[i].dy), height);
+                Vector3 viewport = camera.WorldToViewportPoint(world);
+                json.Append(i == 0 ? "\n" : ",\n")
+                    .Append($"  \"{corners[i].key}\": [{UnitBboxX(viewport.x * shotWidth, shotWidth)}, {UnitBboxY(viewport.y * shotHeight, shotHeight)}]");
+            }
+            json.Append("\n}\n");
+            File.WriteAllText(Path.Combine(outputDirectory, "mudsnare-quad" + suffix + ".json"), json.ToString());
+        }
+
+        /// <summary>
+        /// One stage of the shielded-ally capture, taken <paramref name="at"/> seconds after
+        /// <paramref name="startTime"/>: the ally's (entity 2) box and the caster's box go to
+        /// their lists under <paramref name="key"/>.
+        /// </summary>
+        private IEnumerator CaptureShieldAllyStage(string outputDirectory, List<KeyValuePair<string, int[]>> allyBoxes, List<KeyValuePair<string, int[]>> casterBoxes, string key, float startTime, float at)
+        {
+            while (Time.time - startTime < at)
+                yield return null;
+            yield return new WaitForEndOfFrame();
+            if (CantorTryGetScreenBox(new EntityId(2), World.PlayerEntityId, out int[] allyBox, true))
+                allyBoxes.Add(new KeyValuePair<string, int[]>(key, allyBox));
+            if (TryGetPlayerScreenBox(out int[] casterBox))
+                casterBoxes.Add(new KeyValuePair<string, int[]>(key, casterBox));
+            Debug.Log($"VisualSmokeController: -visualSmokeSanctifiedShieldVfx capture {key} at +{Time.time - startTime:0.000}s.");
+            SaveShot(Path.Combine(outputDirectory, key + ".png"));
+        }
+
+        /// <summary>One stage of the shield gallery capture, taken <paramref name="at"/> seconds after <paramref name="startTime"/>.</summary>
+        private IEnumerator CaptureShieldGalleryStage(string outputDirectory, string key, float startTime, float at)
+        {
+            while (Time.time - startTime < at)
+                yield return null;
+            yield return new WaitForEndOfFrame();
+            Debug.Log($"VisualSmokeController: -visualSmokeCantorVfxGallery shield capture {key} at +{Time.time - startTime:0.000}s.");
+            SaveShot(Path.Combine(outputDirectory, key + ".png"));
+        }
+
+        /// <summary>Adds "caster:seconds" for every iceField cast start in <paramref name="events"/>.</summary>
+        private static void RecordIceFieldCastDurations(IReadOnlyList<ISimEvent> events, List<string> castDurations)
+        {
+            foreach (ISimEvent evt in events)
+            {
+                if (evt is CastStartedEvent started && started.SkillId == "iceField")
+                    castDurations.Add($"{started.CasterId.Value}:{started.CastDurationSeconds:0.000}");
+            }
+        }
+
+        /// <summary>True while the entity's public snapshot shows it performing a song.</summary>
+        private bool IsSongPerforming(EntityId id) =>
+            simulationRunner.TryGetEntitySnapshot(id, out EntitySnapshot snapshot) && snapshot.PerformingSongId != null;
+
+        /// <summary>The hole cells in the entity's song aura, from its public snapshot; 0 without one.</summary>
+        private int SongHoleCellCount(EntityId id) =>
+            simulationRunner.TryGetEntitySnapshot(id, out EntitySnapshot snapshot) && snapshot.PerformingHoleOffsets != null
+                ? snapshot.PerformingHoleOffsets.Count
+                : 0;
+
+        private static IEnumerator WaitUntilOrTimeout(Func<bool> condition, float timeout) => WaitUntilDone(condition, timeout);
+
+        private static IEnumerator WaitUntilOrTimeoutRealtime(Func<bool> condition, float timeout) => WaitUntilCondition(condition, timeout);
+
+        /// <summary>The spirits an Ascetic holds, from its public snapshot; -1 when it isn't in view.</summary>
+        private static int AsceticSpirits(VisualSmokeController owner, EntityId asceticId)
+        {
+            if (!owner.simulationRunner.TryGetEntitySnapshot(asceticId, out EntitySnapshot ascetic))
+                return -1;
+            foreach (GenericStatusSnapshot status in ascetic.GenericStatuses)
+                if (status.StatusId == "spirits")
+                    return status.Data;
+            return 0;
+        }
+
+        /// <summary>True while the Ascetic's public snapshot carries the Awakened status.</summary>
+        private static bool AsceticAwakened(VisualSmokeController owner, EntityId asceticId)
+        {
+            if (!owner.simulationRunner.TryGetEntitySnapshot(asceticId, out EntitySnapshot ascetic))
+                return false;
+            foreach (GenericStatusSnapshot status in ascetic.GenericStatuses)
+                if (status.StatusId == "awakening")
+                    return true;
+            return false;
+        }
+
+        /// <summary>True while the Ascetic's public snapshot carries the rooted status (the web holds it).</summary>
+        private bool AsceticFlashRooted(EntityId localId, EntityId asceticId)
+        {
+            if (!simulationRunner.TryGetEntitySnapshot(asceticId, out EntitySnapshot ascetic))
+                return false;
+            foreach (GenericStatusSnapshot status in ascetic.GenericStatuses)
+                if (status.StatusId == "rooted")
+                    return true;
+            return false;
+        }
 
         /// <summary>The trample ripples alive on every mud patch now.</summary>
         private int LiveMudRipples()
@@ -441,6 +565,110 @@ namespace Zalrotro.Presentation.Runtime
                 Debug.Log($"VisualSmokeController: -visualSmokeDeliveranceVfx capture {key} at {Time.time - since:+0.000;-0.000}s from the freeze's end.");
                 SaveShot(Path.Combine(outputDirectory, key + ".png"));
             }
+        }
+
+        // The steps half of the Nirvana online run (its state and routine stand in .33).
+        private sealed partial class NirvanaOnlineRun
+        {
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
+            {
+                foreach (ISimEvent evt in events)
+                {
+                    if (evt is SkillRejectedEvent rejected && rejected.CasterId.Equals(localId))
+                        Debug.Log($"VisualSmokeController: -visualSmokeAsceticNirvanaOnline rejection {rejected.SkillId} {rejected.Reason}.");
+                    if (evt is GroundEffectBlockedHitEvent)
+                        blockedSeen++;
+                    if (evt is DamageDealtEvent damage && damage.AttackerId.Equals(asceticId))
+                    {
+                        damageSeen++;
+                        damageAmount = damage.Amount;
+                    }
+                }
+            }
+
+            internal int SpiritCount() => AsceticSpirits(owner, asceticId);
+
+            internal bool Awakened() => AsceticAwakened(owner, asceticId);
+
+            /// <summary>Converge to five spirits, Awaken, then converge again while Awakened.</summary>
+            internal IEnumerator PrepareAscetic()
+            {
+                owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(localId, "spiritConvergence"));
+                yield return WaitUntilOrTimeoutRealtime(() => SpiritCount() == 5, 15f);
+                yield return new WaitForSecondsRealtime(2f);
+                owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(localId, "awakening"));
+                yield return WaitUntilOrTimeoutRealtime(Awakened, 15f);
+                yield return new WaitForSecondsRealtime(2f);
+                owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(localId, "spiritConvergence"));
+                yield return WaitUntilOrTimeoutRealtime(() => SpiritCount() == 5, 15f);
+                Debug.Log($"VisualSmokeController: -visualSmokeAsceticNirvanaOnline setup done: spirits={SpiritCount()} awakened={Awakened()}.");
+            }
+
+            // The other client acts once it sees the Ascetic Awakened at five spirits.
+            internal bool ReadyForBarrier() => Awakened() && SpiritCount() == 5;
+
+            internal bool ReadyForHit() => Awakened() && SpiritCount() == 5;
+
+            internal bool BarrierBlockSeen() => blockedSeen > 0;
+
+            internal bool HitDamageSeen() => damageSeen > 0;
+        }
+
+        // The steps half of the Nirvana protection run (its state and routine stand in .33).
+        private sealed partial class NirvanaProtectionRun
+        {
+            public bool protectionSeen;
+
+            internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
+            {
+                foreach (ISimEvent evt in events)
+                {
+                    if (evt is SkillRejectedEvent rejected && rejected.CasterId.Equals(localId))
+                        Debug.Log($"VisualSmokeController: -visualSmokeAsceticNirvanaProtectionOnline rejection {rejected.SkillId} {rejected.Reason}.");
+                    if (evt is StatusAppliedEvent applied && (applied.StatusId == "mirrorShield" || applied.StatusId == "cover"))
+                        protectionSeen = true;
+                    if (evt is DamageDealtEvent damage)
+                    {
+                        if (damage.Source == DamageSource.Reflect)
+                            reflectSeen++;
+                        else
+                            damageSeen++;
+                    }
+                }
+            }
+
+            internal bool SpiritsConverged() => AsceticSpirits(owner, asceticId) == 5;
+
+            internal bool Awakened() => AsceticAwakened(owner, asceticId);
+
+            internal bool SpiritsReconverged() => Awakened() && SpiritsConverged();
+
+            internal bool ProtectionApplied() => protectionSeen;
+
+            internal bool ReadyForJudgment() => SpiritsReconverged();
+
+            internal bool JudgmentLanded() => damageSeen > 0;
+
+            internal bool ReflectLanded() => reflectSeen > 0;
+        }
+
+        /// <summary>Whether the Halo has landed on the Cantor, for the online Halo capture.</summary>
+        private sealed class AsceticHaloOnline
+        {
+            public EntityId localId;
+            public EntityId cantorId;
+            public bool haloSeen;
+
+            internal void RecordHitBatch(IReadOnlyList<ISimEvent> events)
+            {
+                foreach (ISimEvent evt in events)
+                {
+                    if (evt is StatusAppliedEvent applied && applied.StatusId == "halo" && applied.TargetId.Equals(cantorId))
+                        haloSeen = true;
+                }
+            }
+
+            internal bool HaloIsOn() => haloSeen;
         }
 
         /// <summary>Gallery shots of the Arcanist viewer cases, timed from <see cref="t0"/>.</summary>

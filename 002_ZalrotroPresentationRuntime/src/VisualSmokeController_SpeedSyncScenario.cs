@@ -16,7 +16,7 @@ namespace Zalrotro.Presentation.Runtime
         /// EntityId is the caster and clicks Divine Haste on the other Player.
         /// Both clients then run 16 cells up and capture frames of the run.
         /// </summary>
-        private IEnumerator CantorSpeedSyncOnlineRoutine(string outputDirectory)
+        private IEnumerator CaptureCantorSpeedOnlineCoverage(string outputDirectory)
         {
             if (simulationRunner == null)
             {
@@ -84,7 +84,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 foreach (ISimEvent evt in evts)
                 {
-                    if (evt is SkillCompletedEvent completed && completed.SkillId == "divineHaste")
+                    if (evt is CastCompletedEvent completed && completed.SkillId == "divineHaste")
                     {
                         hasteCompleted = true;
                     }

@@ -1,16 +1,19 @@
 // ShopFlow, the client's shop state machine, against the stand-in account service in this
 // process. The account is signed in through the client's own AccountClient: its browser step
 // (PKCE, loopback listener) with a browser that takes the provider's page from the stand-in,
-// then sign-up. Needs the test project to reference 002.
+// then sign-up. Its texts come from the client's static string table (Loc), which the client
+// tests load, so it runs in their collection.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Zalrotro.Presentation.Runtime;
+using Zalrotro.Tests.Client;
 
 namespace Zalrotro.Tests.Account
 {
+    [Collection(ClientCollection.Name)]
     public class ShopFlowTests : IDisposable
     {
         private readonly string _profileDir = Path.Combine(Path.GetTempPath(), "zalrotro-shopflow-" + Guid.NewGuid().ToString("N"));
