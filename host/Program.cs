@@ -14,7 +14,8 @@ namespace Zalrotro.Host
     /// <c>dotnet run --project host -- [host flags] [the game's flags]</c>. Host flags:
     /// <c>-dataPath &lt;dir&gt;</c> (persistent data; default ~/.config/unity3d/Zalrotro/Zalrotro),
     /// <c>-hostScript &lt;file&gt;</c> (typed input from a file instead of standard input),
-    /// <c>-hostScene &lt;scene path&gt;</c> (start in another scene, as opening it in the editor),
+    /// <c>-hostScene &lt;scene path&gt;</c> (start in another scene, as opening it in the editor; by default the
+    /// frontend, or the tool scene of <c>-skillPreviewExport</c> / <c>-animFramesBase</c>),
     /// <c>-logFile &lt;file&gt;</c> (the player log, as Unity's flag; default the console).
     /// The game sees the whole command line.
     /// </summary>
@@ -48,7 +49,12 @@ namespace Zalrotro.Host
             string script = Arg(args, "-hostScript");
             TypedInput input = script != null ? TypedInput.FromFile(script, console) : TypedInput.FromStandardInput(console);
 
-            StandInPlayer.Boot(Arg(args, "-hostScene"));
+            // A tool build's first scene: the skill preview export runs in the Skill Lab, the
+            // frame clip test (-animFramesBase) in its own scene.
+            string firstScene = Arg(args, "-hostScene")
+                ?? (args.Contains(Presentation.Runtime.SkillLab.SkillPreviewExporter.FlagExport) ? ArenaSelection.SkillLabScenePath
+                    : args.Contains("-animFramesBase") ? SceneBuilder.FrameClipTestScenePath : null);
+            StandInPlayer.Boot(firstScene);
             while (!StandInPlayer.QuitRequested)
             {
                 StandInPlayer.RunFrames(1);

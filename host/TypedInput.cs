@@ -5,8 +5,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Zalrotro.Presentation.Runtime;
@@ -28,6 +30,7 @@ namespace Zalrotro.Host
     /// text &lt;text&gt;                    type into the focused field
     /// wait &lt;frames&gt;                  let that many frames run before the next command
     /// show                           print the UI text on screen
+    /// browser [&lt;user&gt;] [deny]        follow the last opened sign-in URL through -accountService to the client
     /// quit                           quit the game
     /// # ...                          a comment
     /// </code>
@@ -146,6 +149,9 @@ namespace Zalrotro.Host
                     _out.Write(UiStandInInput.DumpText());
                     _out.WriteLine("---");
                     break;
+                case "browser":
+                    Browse(a.Count > 1 && a[1] != "deny" ? a[1] : "tester", a.Contains("deny"));
+                    break;
                 case "quit":
                     Application.Quit();
                     break;
@@ -153,6 +159,43 @@ namespace Zalrotro.Host
                     _out.WriteLine("host: unknown command '" + a[0] + "'");
                     break;
             }
+        }
+
+        /// <summary>
+        /// The browser's part of a sign-in: the last authorize URL the game opened is asked of the
+        /// account stand-in (-accountService), which serves the providers' authorize paths, without
+        /// following redirects; its Location, the game's loopback callback, is then asked. Runs
+        /// beside the frames; the outcome is printed.
+        /// </summary>
+        private void Browse(string user, bool deny)
+        {
+            string url = StandInPlayer.OpenedUrls.FindLast(u => u.Contains("/oauth2/"));
+            string[] args = StandInPlayer.CommandLineArgs;
+            int i = Array.IndexOf(args, "-accountService");
+            if (url == null || i < 0 || i + 1 >= args.Length)
+            {
+                throw new ArgumentException("no sign-in URL opened, or no -accountService");
+            }
+            string page = args[i + 1].TrimEnd('/') + new Uri(url).PathAndQuery + "&user=" + Uri.EscapeDataString(user) + (deny ? "&deny=1" : "");
+            Task.Run(async () =>
+            {
+                try
+                {
+                    using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+                    using HttpResponseMessage answer = await browser.GetAsync(page);
+                    if (answer.Headers.Location == null)
+                    {
+                        _out.WriteLine("host: browser: " + (int)answer.StatusCode + " from " + page);
+                        return;
+                    }
+                    using HttpResponseMessage callback = await browser.GetAsync(answer.Headers.Location);
+                    _out.WriteLine("host: browser: " + (int)callback.StatusCode + " from " + answer.Headers.Location.GetLeftPart(UriPartial.Path));
+                }
+                catch (HttpRequestException e)
+                {
+                    _out.WriteLine("host: browser: " + e.Message);
+                }
+            });
         }
 
         private static KeyCode Key(List<string> a, int i)

@@ -77,6 +77,13 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>Test/tooling seam: allows the snapshot bootstrap even while a gallery event source is assigned.</summary>
         internal bool DebugAllowGalleryBootstrap;
 
+        /// <summary>
+        /// A counter id listed itself, or the spirits counter once any counter skill is listed: the
+        /// sheet lists the skills (Gather Spirit, Spirit Convergence), and every one of them builds spirits.
+        /// </summary>
+        private bool Handles(string counterId) =>
+            handledCounterIds.Contains(counterId) || (counterId == SpiritsCounterId && handledCounterIds.Count > 0);
+
         private IVfxEventSource ResolveSource() =>
             galleryEventSource != null ? galleryEventSource : (IVfxEventSource)simulationRunner;
 
@@ -109,7 +116,7 @@ namespace Zalrotro.Presentation.Runtime
                 switch (events[i])
                 {
                     case CounterChangedEvent change:
-                        if (!handledCounterIds.Contains(change.CounterId))
+                        if (!Handles(change.CounterId))
                         {
                             break;
                         }
@@ -483,7 +490,7 @@ namespace Zalrotro.Presentation.Runtime
             // Seeding only reads the spirits status. It is skipped unless that counter id is
             // handled, and skipped for gallery sources unless the debug flag is set.
             if (source == null || (galleryEventSource != null && !DebugAllowGalleryBootstrap) ||
-                !handledCounterIds.Contains(SpiritsCounterId))
+                !Handles(SpiritsCounterId))
             {
                 return;
             }

@@ -327,9 +327,9 @@ namespace Zalrotro.Presentation.Runtime
             Title.ShopBar.OpenRequested += OnShopRequested;
 
             RefreshAccountView();
-            // A restore is started only from SignedOut; any other phase is already in progress or
-            // done.
-            if (_accounts.Model.Phase == AccountPhase.SignedOut)
+            // A restore is started only from SignedOut or a model never checked (Unknown, launch);
+            // any other phase is already in progress or done.
+            if (_accounts.Model.Phase is AccountPhase.SignedOut or AccountPhase.Unknown)
             {
                 Observe(_accounts.StartupAsync());
             }

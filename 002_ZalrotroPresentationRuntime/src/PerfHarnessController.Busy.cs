@@ -8,12 +8,13 @@ namespace Zalrotro.Presentation.Runtime
     {
         /// <summary>
         /// The busy scenario: every <see cref="ActionIntervalSeconds"/> the local player casts
-        /// Frostlock at the next dummy in id order, walking into range as a player would.
+        /// Frostlock at the next dummy in id order, walking into range as a player would. It waits
+        /// while an Ice Field cast is outstanding, which a new cast would drop without a rejection.
         /// </summary>
         private void DriveBusyScenario()
         {
             _actionTimer += Time.unscaledDeltaTime;
-            if (_actionTimer < ActionIntervalSeconds)
+            if (_actionTimer < ActionIntervalSeconds || _iceFieldInFlight)
             {
                 return;
             }

@@ -69,5 +69,7 @@ namespace Zalrotro.Presentation.Runtime
         /// A null host hashes like "", consistent with Equals treating two null hosts as equal.
         /// </summary>
         public override int GetHashCode() => (Host ?? "").GetHashCode() * 31 + Port;
+        /// <summary>"host:port", the form TryParse reads back and the settings file keeps.</summary>
+        public override string ToString() => Host + ":" + Port.ToString(CultureInfo.InvariantCulture);
     }
 }

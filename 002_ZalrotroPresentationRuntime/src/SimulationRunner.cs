@@ -329,13 +329,31 @@ namespace Zalrotro.Presentation.Runtime
                         break;
                     }
                 }
-                IReadOnlyList<Cell> spawns = RosterSpawnAssignment.AssignSpawnCells(Arena, new[] { Team.A, Team.A, Team.A });
+                // The lab's fixed layout: the caster in front of the first dummy, the support behind
+                // it, the ally to its side.
+                Cell casterCell = SkillLabLayout.CasterCell(Arena);
+                IReadOnlyList<Cell> spawns = new[] { casterCell, new Cell(casterCell.X - SkillLabLayout.SupportCellsBehind, casterCell.Y),
+                    new Cell(casterCell.X, casterCell.Y + SkillLabLayout.AllyCellsToSide) };
                 var roster = new List<PlayerRosterSlot>
                 {
                     new PlayerRosterSlot(Team.A, spawns[0], PlayerStats),
                     new PlayerRosterSlot(Team.A, spawns[1], supportClassId != null ? StatsOf(supportClassId) : PlayerStats),
                     new PlayerRosterSlot(Team.A, spawns[2], PlayerStats),
                 };
+                world = World.Create(Config, Arena, roster, dummyStats: dummy, skills: Skills, freezeStatus: freeze,
+                    rngSeed: null, elementTable: elements, statusDispellability: dispellability,
+                    speedBuffStatusIds: speedBuffs, statusRules: statusRules);
+            }
+            else if (Array.IndexOf(Environment.GetCommandLineArgs(), "-visualSmokeTemplarSweepingBlowVfx") >= 0)
+            {
+                // The Sweeping Blow capture's roster: the player, then each found spot's target and
+                // splash enemies on team B, so their ids run from 2 in spot order.
+                SweepingBlowSpots = FindSweepingBlowSpots(Arena);
+                var roster = new List<PlayerRosterSlot> { new PlayerRosterSlot(Team.A, Arena.PlayerSpawnCell, PlayerStats) };
+                foreach (SweepingBlowSpot spot in SweepingBlowSpots.Where(s => s.Splash != null))
+                {
+                    roster.AddRange(spot.Splash.Prepend(spot.Target).Select(c => new PlayerRosterSlot(Team.B, c, PlayerStats)));
+                }
                 world = World.Create(Config, Arena, roster, dummyStats: dummy, skills: Skills, freezeStatus: freeze,
                     rngSeed: null, elementTable: elements, statusDispellability: dispellability,
                     speedBuffStatusIds: speedBuffs, statusRules: statusRules);
@@ -348,6 +366,59 @@ namespace Zalrotro.Presentation.Runtime
             }
             world.Classes = Classes;
             return world;
+        }
+
+        /// <summary>
+        /// One spot of the offline Sweeping Blow roster: the Templar's cell, the target east of it
+        /// and the enemies around the target (null when no open floor was found for the spot).
+        /// </summary>
+        public struct SweepingBlowSpot
+        {
+            public Cell Templar;
+            public Cell Target;
+            public Cell[] Splash;
+        }
+
+        /// <summary>
+        /// The free, character and wall spots (the target's push runs clear, into the first splash
+        /// enemy, into a wall) of the world built for -visualSmokeTemplarSweepingBlowVfx; else null.
+        /// </summary>
+        public static SweepingBlowSpot[] SweepingBlowSpots { get; private set; }
+
+        /// <summary>
+        /// The first open floor for each spot, scanning the arena row by row; the spots keep three
+        /// cells clear of each other, the spawns and the dummies.
+        /// </summary>
+        private static SweepingBlowSpot[] FindSweepingBlowSpots(ArenaLayout arena)
+        {
+            var taken = new HashSet<Cell>(arena.DummySpawnCells) { arena.PlayerSpawnCell };
+            var groups = new (int[] Splash, int OpenEast, bool WallEast)[]
+            {
+                (new[] { 0, 1, 0, -1, 1, 1 }, 2, false),
+                (new[] { 1, 0, 0, 1, 0, -1 }, 0, false),
+                (new[] { 0, 1, 0, -1, -1, 1 }, 0, true),
+            };
+            var spots = new SweepingBlowSpot[groups.Length];
+            for (int g = 0; g < groups.Length; g++)
+            {
+                for (int i = 0; i < arena.Width * arena.Height && spots[g].Splash == null; i++)
+                {
+                    var target = new Cell(i % arena.Width, i / arena.Width);
+                    int[] o = groups[g].Splash;
+                    Cell[] splash = { new Cell(target.X + o[0], target.Y + o[1]), new Cell(target.X + o[2], target.Y + o[3]), new Cell(target.X + o[4], target.Y + o[5]) };
+                    IEnumerable<Cell> open = splash.Append(target).Append(new Cell(target.X - 1, target.Y))
+                        .Concat(Enumerable.Range(1, groups[g].OpenEast).Select(d => new Cell(target.X + d, target.Y)));
+                    if (open.All(c => arena.IsWalkable(c) && !taken.Contains(c))
+                        && arena.IsBlocked(new Cell(target.X + 1, target.Y)) == groups[g].WallEast)
+                    {
+                        spots[g] = new SweepingBlowSpot { Templar = new Cell(target.X - 1, target.Y), Target = target, Splash = splash };
+                        for (int dx = -3; dx <= 3; dx++)
+                            for (int dy = -3; dy <= 3; dy++)
+                                taken.Add(new Cell(target.X + dx, target.Y + dy));
+                    }
+                }
+            }
+            return spots;
         }
 
         private ArchetypeStats StatsOf(string classId)

@@ -17,7 +17,7 @@ namespace Zalrotro.Presentation.Runtime
         // Puts the caster west of a still dummy, frames the pair, and records
         // the player's and the dummy's screen boxes through each variant
         // (player, dummy, both) into unit-bbox.json and unit-bbox-dummy.json.
-        private IEnumerator RunCaptureFrozenBlockVfx(string outputDirectory)
+        private IEnumerator CaptureFrozenBlockVfx(string outputDirectory)
         {
             // The variant argument is applied before anything is placed, so the captures below use
             // it.
@@ -63,13 +63,15 @@ namespace Zalrotro.Presentation.Runtime
             float endedAt = -1f;
             // Subscribed before the first capture so no freeze event is missed. It is removed
             // before the files are written, so the lists no longer change while they are saved.
-            simulationRunner.EventsDrained += RecordFrozenBlockEvents;
+            var state = new FrozenBlockSmokeState { controller = this, outputDirectory = outputDirectory, playerId = playerId, playerBoxes = playerBoxes, dummyBoxes = dummyBoxes, frozenAt = frozenAt, endedAt = endedAt };
+            state.SetDummy(dummyId, dummyCell, dummyTransform);
+            simulationRunner.EventsDrained += state.OnFreezeEvents;
             // The baseline boxes, with no effect playing, are taken first.
-            yield return CaptureUnitBoxes("clear-p", Time.time, 0.1f);
-            yield return CaptureFrozenBlockVariant("player", true, false);
-            yield return CaptureFrozenBlockVariant("dummy", false, true);
-            yield return CaptureFrozenBlockVariant("two", true, true);
-            simulationRunner.EventsDrained -= RecordFrozenBlockEvents;
+            yield return state.CaptureAt("clear-p", Time.time, 0.1f);
+            yield return state.RunFreeze("player", true, false);
+            yield return state.RunFreeze("dummy", false, true);
+            yield return state.RunFreeze("two", true, true);
+            simulationRunner.EventsDrained -= state.OnFreezeEvents;
             WriteBoxes(Path.Combine(outputDirectory, "unit-bbox.json"), playerBoxes);
             WriteBoxes(Path.Combine(outputDirectory, "unit-bbox-dummy.json"), dummyBoxes);
             // The previous camera target is restored before the temporary focus object is
@@ -82,7 +84,7 @@ namespace Zalrotro.Presentation.Runtime
         // Hides the capture covers and draws the cursor overlay the way it
         // looks in real play. Visits every cursor context, takes a shot per
         // state, then puts the hardware cursor and the covers back.
-        private System.Collections.IEnumerator RunCaptureCursorStates(string outputDirectory)
+        private System.Collections.IEnumerator CaptureGameCursor(string outputDirectory)
         {
             ClickInputController click = UnityEngine.Object.FindFirstObjectByType<ClickInputController>();
             GameCursorController cursor = click != null ? click.GetComponent<GameCursorController>() : null;
@@ -97,6 +99,7 @@ namespace Zalrotro.Presentation.Runtime
             }
             // The covers hide everything except this frame's own cursor
             // overlay; parking them for the run is the whole point.
+            var state = new CursorSmokeState { click = click, controller = this, cursor = cursor, hover = hover, outputDirectory = outputDirectory };
             HideCaptureCovers();
             cameraRig.ResetToDefault();
             // A large negative value drives the zoom to its zoomed-out end. Later, 1000 drives it
@@ -112,14 +115,14 @@ namespace Zalrotro.Presentation.Runtime
             EntityId playerId = simulationRunner.LocalEntityId;
             // The return value is ignored. If the lookup fails, playerSnapshot keeps its default.
             simulationRunner.TryGetEntitySnapshot(playerId, out EntitySnapshot playerSnapshot);
-            Vector2 playerPoint = ScreenPoint(
+            Vector2 playerPoint = state.ToScreen(
                 click.FootWorld(playerSnapshot) + new Vector3(-2.5f, 0f, -2.5f));
             // The first blocked cell that lands well inside the screen, if any.
             Vector2? wallPoint = null;
             foreach (Cell blocked in simulationRunner.Arena.BlockedCells)
             {
                 Vector3 world = GridWorldMapping.CellCenterToWorld(blocked, 0f);
-                Vector2 screen = ScreenPoint(world);
+                Vector2 screen = state.ToScreen(world);
                 // Only a wall at least 200 px from every screen edge is used, so the blocked
                 // cursor is not clipped. If none qualifies, shot 3 is skipped.
                 if (screen.x > 200f && screen.x < Screen.width - 200f
@@ -133,31 +136,31 @@ namespace Zalrotro.Presentation.Runtime
                 + (wallPoint.HasValue ? wallPoint.Value.ToString() : "none"));
 
             // 1) plain ground: the white arrow next to the player
-            yield return CaptureCursorFrame(
+            yield return state.ProbeCursor(
                 "1_arrow_on_ground", playerPoint, CursorKind.Arrow);
             // 2) enemy hover: the sword
-            yield return CaptureCursorFrame(
+            yield return state.ProbeCursor(
                 "2_sword_on_enemy",
-                ScreenPoint(click.FootWorld(EnemySnapshot(5))), CursorKind.Sword);
+                state.ToScreen(click.FootWorld(EnemySnapshot(5))), CursorKind.Sword);
             // 3) wall under the cursor: blocked - only where a wall is on screen
             if (wallPoint.HasValue)
             {
-                yield return CaptureCursorFrame(
+                yield return state.ProbeCursor(
                     "3_blocked_on_wall", wallPoint.Value, CursorKind.Blocked);
             }
             // 4) ally under an armed allied skill: the valid reticle
             skillInput.PressSkill("cover");
-            yield return CaptureCursorFrame(
+            yield return state.ProbeCursor(
                 "4_reticle_valid_on_ally",
-                ScreenPoint(click.FootWorld(EnemySnapshot(2))), CursorKind.ReticleValid);
+                state.ToScreen(click.FootWorld(EnemySnapshot(2))), CursorKind.ReticleValid);
             // 5) plain ground under the same armed skill: the dim reticle
-            yield return CaptureCursorFrame(
+            yield return state.ProbeCursor(
                 "5_reticle_dim_on_ground", playerPoint, CursorKind.ReticleDim);
             // 6) ground point under a forced ground-armed skill: the reticle
             //    turns valid on the ground
             skillInput.ClearArmedSkill();
             cursor.ForceGroundArmed = true;
-            yield return CaptureCursorFrame(
+            yield return state.ProbeCursor(
                 "6_reticle_ground_skill", playerPoint, CursorKind.ReticleValid);
             // The flag is reset right after its own shot, so later shots are not forced onto the
             // ground.
@@ -167,10 +170,10 @@ namespace Zalrotro.Presentation.Runtime
             // Logged because the result of arming is not checked. Shot 7 is taken even if arming
             // failed.
             Debug.Log($"VisualSmokeController: -visualSmokeCursor armed sweepingBlow={sweepArmed}");
-            yield return CaptureCursorFrame("7_aim_ring_enemy", EnemyDirectAimPoint(from: 7, elevation: 1f),
+            yield return state.ProbeCursor("7_aim_ring_enemy", EnemyDirectAimPoint(from: 7, elevation: 1f),
                 CursorKind.ReticleValid);
             // The edge variant: the aim point raised further over the unit.
-            yield return CaptureCursorFrame("7b_aim_ring_enemy_edge",
+            yield return state.ProbeCursor("7b_aim_ring_enemy_edge",
                 EnemyDirectAimPoint(from: 7, elevation: 1.8f), CursorKind.ReticleDim);
             // 7c) the walkable on-screen point around the player that lies
             //     farthest from every unit: the ring with no target in reach.
@@ -187,7 +190,7 @@ namespace Zalrotro.Presentation.Runtime
                     {
                         continue;
                     }
-                    Vector2 candidateScreen = ScreenPoint(candidate);
+                    Vector2 candidateScreen = state.ToScreen(candidate);
                     // A 150 px margin keeps the ring fully inside the frame. The wall search uses
                     // 200 px.
                     if (candidateScreen.x < 150f || candidateScreen.x > Screen.width - 150f
@@ -222,21 +225,21 @@ namespace Zalrotro.Presentation.Runtime
                 noTargetPoint.HasValue ? noTargetPoint.Value.ToString() : "none", noTargetDistance));
             if (noTargetPoint.HasValue)
             {
-                yield return CaptureCursorFrame("7c_aim_ring_no_target_too_far",
+                yield return state.ProbeCursor("7c_aim_ring_no_target_too_far",
                     noTargetPoint.Value, CursorKind.ReticleDim);
             }
             // 8) the same ring at the zoomed-IN endpoint (it must stay readable there)
             cameraRig.ApplyZoom(1000f);
             // Half a second of real time lets the zoom settle before each shot.
             yield return new WaitForSecondsRealtime(0.5f);
-            yield return CaptureCursorFrame("8_aim_ring_enemy_zoomed_in",
+            yield return state.ProbeCursor("8_aim_ring_enemy_zoomed_in",
                 EnemyDirectAimPoint(from: 7, elevation: 1f), CursorKind.ReticleValid);
             cameraRig.ApplyZoom(-1000f);
             yield return new WaitForSecondsRealtime(0.5f);
             skillInput.ClearArmedSkill();
             // 9) ally under the armed cover skill
             skillInput.PressSkill("cover");
-            yield return CaptureCursorFrame("9_aim_ring_ally",
+            yield return state.ProbeCursor("9_aim_ring_ally",
                 EnemyDirectAimPoint(from: 2, elevation: 1f), CursorKind.ReticleValid);
             skillInput.ClearArmedSkill();
             // 10) the walk marker over a free cell near the screen middle:
@@ -253,7 +256,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     if (simulationRunner.TryGetEntitySnapshot(new EntityId(id), out EntitySnapshot snap))
                     {
-                        Vector2 foot = ScreenPoint(click.FootWorld(snap));
+                        Vector2 foot = state.ToScreen(click.FootWorld(snap));
                         for (int step = 0; step < 4; step++)
                         {
                             // Each unit adds four points stacked upward, 0, 55, 110 and 165 px at
@@ -278,7 +281,7 @@ namespace Zalrotro.Presentation.Runtime
                             continue;
                         }
                         Vector3 candidate = GridWorldMapping.CellCenterToWorld(candidateCell, 0f);
-                        Vector2 candidateScreen = ScreenPoint(candidate);
+                        Vector2 candidateScreen = state.ToScreen(candidate);
                         // The box is a fixed slice of the screen, 36–46 % across and 54–60 % up.
                         // The marker then lands near the middle, whatever the resolution.
                         if (candidateScreen.y >= Screen.height * 0.54f
@@ -304,15 +307,15 @@ namespace Zalrotro.Presentation.Runtime
                         }
                     }
                 }
-                Debug.Log($"VisualSmokeController: -visualSmokeCursor walk marker cell {GridWorldMapping.WorldToCell(best)} at screen {ScreenPoint(best)} (bestPx {bestClearance}, {Screen.width}x{Screen.height}).");
+                Debug.Log($"VisualSmokeController: -visualSmokeCursor walk marker cell {GridWorldMapping.WorldToCell(best)} at screen {state.ToScreen(best)} (bestPx {bestClearance}, {Screen.width}x{Screen.height}).");
                 SpriteRenderer clickVisualMarker = click.clickMarker.ShowAtCell(GridWorldMapping.WorldToCell(best));
                 // Waits one frame so the marker renderer has drawn before its state is logged and
                 // captured.
                 yield return null;
                 Debug.Log(
-                    $"VisualSmokeController: -visualSmokeCursor marker renderer={clickVisualMarker != null} pos={(clickVisualMarker != null ? clickVisualMarker.transform.position.ToString() : "-")} visible={(clickVisualMarker != null && clickVisualMarker.isVisible)} color={(clickVisualMarker != null ? clickVisualMarker.color.ToString() : "-")} floorY={best.y} screen={(clickVisualMarker != null ? ScreenPoint(clickVisualMarker.transform.position).ToString() : "-")}");
-                yield return CaptureCursorFrame(
-                    "10_walk_marker_on_cell", ScreenPoint(best), CursorKind.Arrow);
+                    $"VisualSmokeController: -visualSmokeCursor marker renderer={clickVisualMarker != null} pos={(clickVisualMarker != null ? clickVisualMarker.transform.position.ToString() : "-")} visible={(clickVisualMarker != null && clickVisualMarker.isVisible)} color={(clickVisualMarker != null ? clickVisualMarker.color.ToString() : "-")} floorY={best.y} screen={(clickVisualMarker != null ? state.ToScreen(clickVisualMarker.transform.position).ToString() : "-")}");
+                yield return state.ProbeCursor(
+                    "10_walk_marker_on_cell", state.ToScreen(best), CursorKind.Arrow);
             }
             // 11/12) the crowd shots for the enemy and the ally skill, at the
             //        zoomed-out end and at the default zoom.
@@ -332,7 +335,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
                 yield return new WaitForSecondsRealtime(0.5f);
                 skillInput.PressSkill("trashTalk");
-                yield return CaptureCursorFrame(
+                yield return state.ProbeCursor(
                     crowdZoom < 0f ? "11_crowd_enemy_max_zoom_out" : "11b_crowd_enemy_default_zoom",
                     EnemyDirectAimPoint(from: 7, elevation: 0.5f),
                     CursorKind.ReticleValid);
@@ -340,7 +343,7 @@ namespace Zalrotro.Presentation.Runtime
                 // crowd shot.
                 skillInput.ClearArmedSkill();
                 skillInput.PressSkill("cover");
-                yield return CaptureCursorFrame(
+                yield return state.ProbeCursor(
                     crowdZoom < 0f ? "12_crowd_ally_max_zoom_out" : "12b_crowd_ally_default_zoom",
                     EnemyDirectAimPoint(from: 8, elevation: 0.5f),
                     CursorKind.ReticleValid);
@@ -357,7 +360,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 if (simulationRunner.TryGetEntitySnapshot(new EntityId(id), out EntitySnapshot snap))
                 {
-                    hoverUnits.Add(ScreenPoint(click.FootWorld(snap)));
+                    hoverUnits.Add(state.ToScreen(click.FootWorld(snap)));
                 }
             }
             Cell playerCell = GridWorldMapping.WorldToCell(click.FootWorld(playerSnapshot));
@@ -375,7 +378,7 @@ namespace Zalrotro.Presentation.Runtime
                         continue;
                     }
                     Vector3 candidate = GridWorldMapping.CellCenterToWorld(candidateCell, 0f);
-                    Vector2 candidateScreen = ScreenPoint(candidate);
+                    Vector2 candidateScreen = state.ToScreen(candidate);
                     if (candidateScreen.x < Screen.width * 0.375f || candidateScreen.x > Screen.width * 0.46f
                         || candidateScreen.y < Screen.height * 0.54f || candidateScreen.y > Screen.height * 0.6f)
                     {
@@ -405,18 +408,18 @@ namespace Zalrotro.Presentation.Runtime
                 yield return new WaitForSecondsRealtime(0.3f);
             }
             Debug.Log("VisualSmokeController: -visualSmokeCursor hover-cell test point "
-                + (hoverCandidate.HasValue ? ScreenPoint(hoverCandidate.Value).ToString() : "none"));
+                + (hoverCandidate.HasValue ? state.ToScreen(hoverCandidate.Value).ToString() : "none"));
             if (hoverCandidate.HasValue)
             {
                 Vector3 hoverPoint = hoverCandidate.Value;
-                yield return CaptureCursorFrame(
-                    "13_hover_cell_light_ground", ScreenPoint(hoverPoint),
+                yield return state.ProbeCursor(
+                    "13_hover_cell_light_ground", state.ToScreen(hoverPoint),
                     CursorKind.Arrow);
                 // 13b) with a unit under the cursor the cell highlight must
                 //      stay hidden
-                yield return CaptureCursorFrame(
+                yield return state.ProbeCursor(
                     "13b_hover_cell_hidden_on_unit",
-                    ScreenPoint(click.FootWorld(EnemySnapshot(5))),
+                    state.ToScreen(click.FootWorld(EnemySnapshot(5))),
                     CursorKind.Sword);
                 // 14) the DARK side: the ground goes dark under the cursor
                 var darkGround = GroundFootprintMarker.Create(
@@ -436,8 +439,8 @@ namespace Zalrotro.Presentation.Runtime
                 // A 60×60 quad darkens the whole area around the hover cell, not just the one
                 // cell.
                 darkGround.transform.localScale = new Vector3(60f, 60f, 1f);
-                yield return CaptureCursorFrame(
-                    "14_hover_cell_dark_ground", ScreenPoint(hoverPoint),
+                yield return state.ProbeCursor(
+                    "14_hover_cell_dark_ground", state.ToScreen(hoverPoint),
                     CursorKind.Arrow);
                 // 15) walk marker on the hover cell over the dark ground
                 if (click.clickMarker != null)
@@ -446,16 +449,16 @@ namespace Zalrotro.Presentation.Runtime
                     click.clickMarker.ShowAtCell(
                         GridWorldMapping.WorldToCell(hoverPoint));
                 }
-                yield return CaptureCursorFrame(
+                yield return state.ProbeCursor(
                     "15_walk_marker_dark_ground",
-                    ScreenPoint(hoverPoint + new Vector3(2f, 0f, 0f)),
+                    state.ToScreen(hoverPoint + new Vector3(2f, 0f, 0f)),
                     CursorKind.Arrow);
                 // 16) the armed sweep's ring centred on the hover cell over
                 //     the dark ground
                 skillInput.PressSkill("trashTalk");
-                yield return CaptureCursorFrame(
+                yield return state.ProbeCursor(
                     "16_aim_ring_dark_ground",
-                    ScreenPoint(hoverPoint),
+                    state.ToScreen(hoverPoint),
                     CursorKind.ReticleDim);
                 skillInput.ClearArmedSkill();
                 // Only the marker's object is destroyed. The marker itself keeps its 30-second
@@ -474,7 +477,7 @@ namespace Zalrotro.Presentation.Runtime
         // -------- -visualSmokeGroundEffectStraddle TEST ONLY --------
         // Walks the player to a fixed spot, casts the ice field across the
         // arena edge and shoots it from the default yaw and a turned camera.
-        private IEnumerator RunCaptureGroundEffectStraddle(string outputDirectory, Action<int> onCount)
+        private IEnumerator CaptureGroundEffectStraddle(string outputDirectory, Action<int> onCount)
         {
             Cell standCell;
             Cell castCell;

@@ -22,7 +22,7 @@ namespace Zalrotro.Presentation.Runtime
         /// and logs a click-pick probe. It then captures the stun overlay, and for Templar only the
         /// provoked overlay and the Trash Talk shout.
         /// </summary>
-        IEnumerator KeyposeOverlaysLane(string outputDirectory)
+        IEnumerator CaptureKeyposeOverlays(string outputDirectory)
         {
             // Every later step uses the rig, the runner, its simulation and the arena. If any is
             // missing, or the arena has no dummy spawn cells, the lane captures nothing.
@@ -49,7 +49,7 @@ namespace Zalrotro.Presentation.Runtime
                 simulationRunner.SubmitCommand(new MoveCommand(casterId, spawn));
                 // Every class starts from the same cell. Without this, the Templar pass would
                 // begin wherever the Warlock pass left the caster.
-                yield return WaitUntilMoving(false, maxSeconds: 8f, $"{overlayShotPrefix} return to spawn");
+                yield return WaitUntilMoving(false, timeoutSeconds: 8f, $"{overlayShotPrefix} return to spawn");
 
                 // swap the class, then give both the sim and the rig up to 4 s to show it
                 simulationRunner.SubmitCommand(new SetClassCommand(casterId, klass));
@@ -188,7 +188,7 @@ namespace Zalrotro.Presentation.Runtime
         ///   c. Cover on ally 2, then Null Ground at ally 2's cell.
         ///   d. Berserk, then a Gravity Anchor web and the Templar caught in it.
         /// Runs only when asked (<c>-visualSmokeLaneAVfxCombo</c>).</summary>
-        IEnumerator LaneAVfxCombo(string outputDirectory)
+        IEnumerator CaptureLaneAVfxCombo(string outputDirectory)
         {
             // Only a, b, c or d runs a combo. A missing argument is logged as "none".
             var combo = TemplarComboArg();
@@ -217,11 +217,12 @@ namespace Zalrotro.Presentation.Runtime
             var templarSnapshot = default(EntitySnapshot);
             // If the Templar is not found in state, the start is the default Cell. The walk then
             // targets three cells above that.
-            var templarStart = simulationRunner.State.TryGetEntity(templar, ref templarSnapshot)
+            var templarStart = simulationRunner.State.TryGetEntity(templar, out templarSnapshot)
                 ? templarSnapshot.CurrentCell : default(Cell);
             yield return WalkTemplarAuraTo(new Cell(templarStart.X, templarStart.Y + 3),
                 "-visualSmokeLaneAVfxCombo", templar);
             var boxes = new TemplarComboBoxes();
+            var scope = new TemplarComboScope { owner = this, outputDirectory = outputDirectory, combo = combo, templar = templar, ally2 = ally2, enemy = enemy, boxes = boxes };
             // The first unit tracked is written to unit-bbox.json, and the rest go through
             // WriteTemplarCoverBoxes. Changing the order here changes which unit lands in which
             // file.
@@ -230,89 +231,89 @@ namespace Zalrotro.Presentation.Runtime
             else boxes.Track("templar", templar);
             // -1 means the event has not been seen yet. OnLaneEventsDrained sets the time when it
             // sees the event, and each WaitFor polls for a value of 0 or more.
-            interruptEnemyAt = interruptAllyAt = decoherenceAt = rootedAt = shieldWallAt = mirrorAt = berserkAt = coverAt = nullGroundAt = anchorAt = -1f;
+            scope.interruptEnemyAt = scope.interruptAllyAt = scope.decoherenceAt = scope.rootedAt = scope.shieldWallAt = scope.mirrorAt = scope.berserkAt = scope.coverAt = scope.nullGroundAt = scope.anchorAt = -1f;
             // This handler is attached only for this lane. It is detached before the boxes are
             // written.
-            simulationRunner.EventsDrained += OnLaneEventsDrained;
+            simulationRunner.EventsDrained += scope.OnEventsCommitted;
 
-            yield return Stage($"clear-p-{combo}", Time.time, 0.1f);
+            yield return scope.CaptureAt($"clear-p-{combo}", Time.time, 0.1f);
 
             if (combo == "a")
             {
-                var enemyCell = TileWestOf(enemy);
+                var enemyCell = scope.CellOf(enemy);
                 simulationRunner.SubmitCommand(new CastSkillAtCellCommand(enemy, "nullGround", new Cell(enemyCell.X - 1, enemyCell.Y)));
                 var nullCastAt = Time.time;
-                yield return Stage("casting-enemy", nullCastAt, 1f);
+                yield return scope.CaptureAt("casting-enemy", nullCastAt, 1f);
                 simulationRunner.SubmitCommand(new CastSkillCommand(templar, "trashTalk", enemy));
                 // When the interrupt is seen, both Stage calls are timed from the interrupt
                 // moment, not from the cast command.
-                yield return WaitFor(() => interruptEnemyAt >= 0f, 3f);
-                if (interruptEnemyAt < 0f)
+                yield return WaitFor(() => scope.interruptEnemyAt >= 0f, 3f);
+                if (scope.interruptEnemyAt < 0f)
                     Debug.LogWarning("VisualSmokeController: -visualSmokeLaneAVfxCombo combo a: Trash Talk never interrupted the enemy's cast.");
                 else
                 {
-                    yield return Stage("trash-talk-0.12", interruptEnemyAt, 0.12f);
-                    yield return Stage("trash-talk-0.4", interruptEnemyAt, 0.4f);
+                    yield return scope.CaptureAt("trash-talk-0.12", scope.interruptEnemyAt, 0.12f);
+                    yield return scope.CaptureAt("trash-talk-0.4", scope.interruptEnemyAt, 0.4f);
                 }
 
-                var enemy0 = TileWestOf(enemy);
+                var enemy0 = scope.CellOf(enemy);
                 simulationRunner.SubmitCommand(new MoveCommand(enemy, new Cell(enemy0.X - 1, enemy0.Y)));
                 yield return new WaitForSecondsRealtime(3f);
 
-                var ally2Cell = TileWestOf(ally2);
+                var ally2Cell = scope.CellOf(ally2);
                 simulationRunner.SubmitCommand(new CastSkillAtCellCommand(ally2, "iceField", new Cell(ally2Cell.X, ally2Cell.Y + 4)));
                 var silenceCastAt = Time.time;
-                yield return Stage("casting-ally", silenceCastAt, 1f);
+                yield return scope.CaptureAt("casting-ally", silenceCastAt, 1f);
                 simulationRunner.SubmitCommand(new CastSkillCommand(enemy, "silencingWord", ally2));
-                yield return WaitFor(() => interruptAllyAt >= 0f, 4f);
-                if (interruptAllyAt < 0f)
+                yield return WaitFor(() => scope.interruptAllyAt >= 0f, 4f);
+                if (scope.interruptAllyAt < 0f)
                     Debug.LogWarning("VisualSmokeController: -visualSmokeLaneAVfxCombo combo a: Silencing Word never interrupted ally 2's cast.");
                 else
                 {
-                    yield return Stage("silencing-word-0.12", interruptAllyAt, 0.12f);
-                    yield return Stage("silencing-word-0.4", interruptAllyAt, 0.4f);
+                    yield return scope.CaptureAt("silencing-word-0.12", scope.interruptAllyAt, 0.12f);
+                    yield return scope.CaptureAt("silencing-word-0.4", scope.interruptAllyAt, 0.4f);
                 }
             }
             else if (combo == "b")
             {
                 simulationRunner.SubmitCommand(new SetStatusCommand(templar, "sharpen", 60));
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "shieldWall"));
-                yield return WaitFor(() => shieldWallAt >= 0f, 3f);
+                yield return WaitFor(() => scope.shieldWallAt >= 0f, 3f);
                 yield return new WaitForSecondsRealtime(0.9f);
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "mirrorShield"));
-                yield return WaitFor(() => mirrorAt >= 0f, 3f);
-                if (shieldWallAt < 0f || mirrorAt < 0f)
-                    Debug.LogWarning($"VisualSmokeController: -visualSmokeLaneAVfxCombo combo b: Shield Wall {shieldWallAt >= 0f} / Mirror Shield {mirrorAt >= 0f}.");
+                yield return WaitFor(() => scope.mirrorAt >= 0f, 3f);
+                if (scope.shieldWallAt < 0f || scope.mirrorAt < 0f)
+                    Debug.LogWarning($"VisualSmokeController: -visualSmokeLaneAVfxCombo combo b: Shield Wall {scope.shieldWallAt >= 0f} / Mirror Shield {scope.mirrorAt >= 0f}.");
                 // If Shield Wall was never seen, the stage falls back to the current time, so a
                 // capture still happens.
-                yield return Stage("auras", shieldWallAt >= 0f ? shieldWallAt : Time.time, 3.3f);
+                yield return scope.CaptureAt("auras", scope.shieldWallAt >= 0f ? scope.shieldWallAt : Time.time, 3.3f);
 
                 simulationRunner.SubmitCommand(new CastSkillCommand(enemy, "decoherence", templar));
-                yield return WaitFor(() => decoherenceAt >= 0f, 5f);
-                if (decoherenceAt < 0f)
+                yield return WaitFor(() => scope.decoherenceAt >= 0f, 5f);
+                if (scope.decoherenceAt < 0f)
                     Debug.LogWarning("VisualSmokeController: -visualSmokeLaneAVfxCombo combo b: Decoherence never completed.");
                 else
                 {
-                    yield return Stage("glyphs-0.3", decoherenceAt, 0.3f);
-                    yield return Stage("glyphs-0.8", decoherenceAt, 0.8f);
+                    yield return scope.CaptureAt("glyphs-0.3", scope.decoherenceAt, 0.3f);
+                    yield return scope.CaptureAt("glyphs-0.8", scope.decoherenceAt, 0.8f);
                 }
             }
             else if (combo == "c")
             {
                 simulationRunner.SubmitCommand(new CastSkillCommand(templar, "cover", ally2));
-                yield return WaitFor(() => coverAt >= 0f, 4f);
+                yield return WaitFor(() => scope.coverAt >= 0f, 4f);
                 // The stage offset comes from CoverLinkPhases.PhantomPeakAge, so this capture
                 // follows that value if it changes.
-                yield return Stage("covered", coverAt >= 0f ? coverAt : Time.time, CoverLinkPhases.PhantomPeakAge);
+                yield return scope.CaptureAt("covered", scope.coverAt >= 0f ? scope.coverAt : Time.time, CoverLinkPhases.PhantomPeakAge);
 
-                simulationRunner.SubmitCommand(new CastSkillAtCellCommand(enemy, "nullGround", TileWestOf(ally2)));
-                yield return WaitFor(() => nullGroundAt >= 0f, 5f);
-                if (nullGroundAt < 0f)
+                simulationRunner.SubmitCommand(new CastSkillAtCellCommand(enemy, "nullGround", scope.CellOf(ally2)));
+                yield return WaitFor(() => scope.nullGroundAt >= 0f, 5f);
+                if (scope.nullGroundAt < 0f)
                     Debug.LogWarning("VisualSmokeController: -visualSmokeLaneAVfxCombo combo c: Null Ground never spawned.");
                 else
                 {
-                    yield return Stage("null-ground-0.5", nullGroundAt, 0.5f);
-                    yield return Stage("null-ground-1.2", nullGroundAt, 1.2f);
+                    yield return scope.CaptureAt("null-ground-0.5", scope.nullGroundAt, 0.5f);
+                    yield return scope.CaptureAt("null-ground-1.2", scope.nullGroundAt, 1.2f);
                 }
             }
             else
@@ -320,36 +321,36 @@ namespace Zalrotro.Presentation.Runtime
                 simulationRunner.SubmitCommand(new SwitchHeldItemCommand(templar, "twoHandSword"));
                 yield return new WaitForSecondsRealtime(0.8f);
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "berserk"));
-                yield return WaitFor(() => berserkAt >= 0f, 3f);
-                if (berserkAt < 0f)
+                yield return WaitFor(() => scope.berserkAt >= 0f, 3f);
+                if (scope.berserkAt < 0f)
                     Debug.LogWarning("VisualSmokeController: -visualSmokeLaneAVfxCombo combo d: Berserk never applied.");
                 // This falls back to the current time like the other stages, so a missed Berserk
                 // still yields a capture.
-                yield return Stage("berserk", berserkAt >= 0f ? berserkAt : Time.time, 2.475f);
+                yield return scope.CaptureAt("berserk", scope.berserkAt >= 0f ? scope.berserkAt : Time.time, 2.475f);
 
                 // the anchor goes two cells south of the Templar, which then walks into the web
-                var templarCell = TileWestOf(templar);
+                var templarCell = scope.CellOf(templar);
                 var anchorCell = new Cell(templarCell.X, templarCell.Y - 2);
                 simulationRunner.SubmitCommand(new CastSkillAtCellCommand(enemy, "gravityAnchor", anchorCell));
-                yield return WaitFor(() => anchorAt >= 0f, 4f);
-                if (anchorAt < 0f)
+                yield return WaitFor(() => scope.anchorAt >= 0f, 4f);
+                if (scope.anchorAt < 0f)
                     Debug.LogWarning("VisualSmokeController: -visualSmokeLaneAVfxCombo combo d: Gravity Anchor never spawned.");
-                yield return Stage("web", anchorAt >= 0f ? anchorAt : Time.time, 0.6f);
+                yield return scope.CaptureAt("web", scope.anchorAt >= 0f ? scope.anchorAt : Time.time, 0.6f);
 
-                // The Templar is moved onto the anchor cell. rootedAt is set only if the web roots
+                // The Templar is moved onto the anchor cell. scope.rootedAt is set only if the web roots
                 // it within 6 s.
                 simulationRunner.SubmitCommand(new MoveCommand(templar, anchorCell));
-                yield return WaitFor(() => rootedAt >= 0f, 6f);
-                if (rootedAt < 0f)
+                yield return WaitFor(() => scope.rootedAt >= 0f, 6f);
+                if (scope.rootedAt < 0f)
                     Debug.LogWarning("VisualSmokeController: -visualSmokeLaneAVfxCombo combo d: the Templar never got Rooted.");
                 else
                 {
-                    yield return Stage("caught-0.2", rootedAt, 0.2f);
-                    yield return Stage("caught-1.0", rootedAt, 1f);
+                    yield return scope.CaptureAt("caught-0.2", scope.rootedAt, 0.2f);
+                    yield return scope.CaptureAt("caught-1.0", scope.rootedAt, 1f);
                 }
             }
 
-            simulationRunner.EventsDrained -= OnLaneEventsDrained;
+            simulationRunner.EventsDrained -= scope.OnEventsCommitted;
             // i == 0 is the first tracked unit, chosen by the combo above.
             for (int i = 0; i < boxes.Units.Count; i++)
             {

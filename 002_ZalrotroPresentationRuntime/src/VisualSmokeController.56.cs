@@ -186,6 +186,8 @@ namespace Zalrotro.Presentation.Runtime
             HideCaptureCovers();
             cameraRig.ResetToDefault();
             shots.templar = simulationRunner.LocalEntityId;
+            // The roster's player plays whatever class the scene started with; the capture casts as the Templar.
+            simulationRunner.SubmitCommand(new SetClassCommand(shots.templar, "Templar"));
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(shots.templar, true));
             simulationRunner.SubmitCommand(new SwitchHeldItemCommand(shots.templar, "twoHandSword"));
 

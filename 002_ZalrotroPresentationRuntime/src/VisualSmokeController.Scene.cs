@@ -290,6 +290,26 @@ namespace Zalrotro.Presentation.Runtime
             return false;
         }
 
+        private EntitySnapshot EnemySnapshot(int id)
+        {
+            simulationRunner.TryGetEntitySnapshot(new EntityId(id), out EntitySnapshot snapshot);
+            return snapshot;
+        }
+
+        /// <summary>
+        /// The screen point <paramref name="elevation"/> world units above the drawn foot of unit
+        /// <paramref name="from"/>, through the click input's camera.
+        /// </summary>
+        private Vector2 EnemyDirectAimPoint(int from, float elevation)
+        {
+            ClickInputController click = FindFirstObjectByType<ClickInputController>();
+            return (Vector2)click.targetCamera.WorldToScreenPoint(click.FootWorld(EnemySnapshot(from)) + Vector3.up * elevation);
+        }
+
+        private static IEnumerator WaitFor(Func<bool> done, float timeout) => WaitUntilDone(done, timeout);
+
+        private IEnumerator WalkTemplarAuraTo(Cell cell, string flag, EntityId templar) => TemplarFramesMove(templar, cell, flag);
+
         /// <summary>The trample ripples alive on every mud patch now.</summary>
         private int LiveMudRipples()
         {

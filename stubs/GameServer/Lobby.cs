@@ -420,15 +420,14 @@ namespace Zalrotro.GameServer
             return StartMatch(room) ? LobbyError.None : LobbyError.ServerBusy;
         }
 
-        /// <summary>Bots even the mirrored teams (one a side at least), or bring a free-for-all to two.</summary>
+        /// <summary>Bots take the empty seats of the mirrored teams, or bring a free-for-all to two.</summary>
         void FillWithBots(Room room)
         {
             if (room.Mode == RoomMode.Standard)
             {
-                int size = Math.Max(1, Math.Max(room.TeamA.Count(m => m != null), room.TeamB.Count(m => m != null)));
                 foreach (Member[] team in room.Teams)
                 {
-                    while (team.Count(m => m != null) < size) team[Array.IndexOf(team, null)] = NewBot(team);
+                    while (team.Contains(null)) team[Array.IndexOf(team, null)] = NewBot(team);
                 }
             }
             else
@@ -698,7 +697,7 @@ namespace Zalrotro.GameServer
             if (group[0].Party != null) PushParty(group[0].Party);
         }
 
-        /// <summary>Asks for a match now, against bots as many as the group.</summary>
+        /// <summary>Asks for a match now, with bots in the empty seats.</summary>
         LobbyError PlayWithBots(Session s)
         {
             Session leader = s.Party?.Leader ?? s;
@@ -742,7 +741,7 @@ namespace Zalrotro.GameServer
         {
             byte[] data = LobbyCodec.EncodeMatchFound(new MatchFoundData
             {
-                CandidateId = c.Id, Humans = c.Humans.Count, Bots = c.Bots, Rated = false,
+                CandidateId = c.Id, Humans = c.Humans.Count, Bots = 2 * MaxTeam - c.Humans.Count, Rated = false,
                 TimeoutSeconds = (int)Math.Ceiling(Math.Max(0, c.EndsAtTick - _loop.Ticks) / _loop.TickRateHz),
                 Accepted = c.Accepted.Count,
             });
@@ -813,7 +812,7 @@ namespace Zalrotro.GameServer
                     group[i].Room = room;
                 }
             }
-            for (int i = 0; i < c.Bots; i++) room.TeamB[i] = NewBot(room.TeamB);
+            FillWithBots(room);
             _rooms.Add(room);
             SetIdle(c.Leaders.SelectMany(GroupOf).ToList());
             PushQueue();

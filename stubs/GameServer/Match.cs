@@ -48,6 +48,7 @@ namespace Zalrotro.GameServer
             public Session Session;
             public Seat Seat;
             public long AckedTick = -1;
+            public long JoinTick;
             public uint LastSeq;
             public EntityId? Follow;
             public readonly Dictionary<long, View> Sent = new Dictionary<long, View>();
@@ -84,6 +85,8 @@ namespace Zalrotro.GameServer
         long _closeAtTick;
         Team? _surrendered;
         RoomResultData _result;
+        /// <summary>The phase in force, which a viewer joining later gets with its first snapshot.</summary>
+        (long Tick, ISimEvent Event) _lastPhase;
 
         public World World { get; }
         public string ArenaId { get; }
@@ -146,7 +149,7 @@ namespace Zalrotro.GameServer
 
         public void AddViewer(Session s, Seat seat)
         {
-            var v = new Viewer { Session = s, Seat = seat };
+            var v = new Viewer { Session = s, Seat = seat, JoinTick = World.State.Tick };
             _viewers.Add(v);
             s.Match = this;
             if (seat != null) seat.Viewer = v;
@@ -205,6 +208,7 @@ namespace Zalrotro.GameServer
         /// choices for the team share, the last skill cast, and kills for the feed.</summary>
         void Note(ISimEvent e, long tick, List<ISimEvent> all)
         {
+            if (e is MatchPhaseChangedEvent) _lastPhase = (tick, e);
             switch (e)
             {
                 case MatchPhaseChangedEvent phase when phase.Phase == MatchPhase.Prep:
@@ -286,19 +290,27 @@ namespace Zalrotro.GameServer
             var removedEffects = old == null ? new List<int>() : old.GroundEffects.Keys.Where(id => !view.GroundEffects.ContainsKey(id)).ToList();
 
             var groups = new List<TickEvents>();
+            // The client's HUD reads the phase from the last phase event: a viewer that joined after
+            // it left the history gets it with the events of its join tick.
+            bool latePhase = _lastPhase.Event != null && _lastPhase.Tick < _eventLog[0].Tick && v.AckedTick < v.JoinTick;
             foreach ((long t, List<ISimEvent> events) in _eventLog)
             {
                 if (t <= v.AckedTick) continue;
                 List<ISimEvent> seen = v.Seat != null
                     ? EventVisibilityFilter.FilterForViewer(events, v.Seat.Entity, v.Seat.Team)
                     : EventVisibilityFilter.FilterForSpectator(events);
+                if (latePhase && t == v.JoinTick) seen.Insert(0, _lastPhase.Event);
                 if (seen.Count > 0) groups.Add(new TickEvents(t, seen));
             }
 
             byte[] body = DownMessageCodec.EncodeBody(entities, removed, effects, removedEffects, groups, tick, _cat);
-            EntityId? followed = v.Seat == null ? v.Follow ?? _seats.FirstOrDefault()?.Entity : v.Follow;
+            // A player whose character is down until the next round watches a living teammate, its pick or the first one.
+            bool dead = v.Seat != null && Mode == MatchMode.Standard && World.State.GetEntity(v.Seat.Entity).IsDead;
+            EntityId? followed = v.Seat == null ? v.Follow ?? _seats.FirstOrDefault()?.Entity
+                : dead ? v.Follow ?? _seats.FirstOrDefault(s => s.Team == v.Seat.Team && !World.State.GetEntity(s.Entity).IsDead)?.Entity
+                : v.Follow;
             v.Session.Send(DownMessageCodec.EncodeSnapshotHeader(tick, baseline, v.LastSeq, body,
-                v.Seat != null ? ViewerRole.Player : ViewerRole.Spectator, followed, _cat), DeliveryLane.Unreliable);
+                v.Seat == null ? ViewerRole.Spectator : dead ? ViewerRole.DeadFollower : ViewerRole.Player, followed, _cat), DeliveryLane.Unreliable);
 
             v.Sent[tick] = view;
             foreach (long t in v.Sent.Keys.Where(t => t < v.AckedTick || t <= tick - HistoryTicks).ToList()) v.Sent.Remove(t);

@@ -180,7 +180,7 @@ namespace Zalrotro.GameServer
         /// <summary>A world with one player per slot, each at its class's first preset build.</summary>
         public World CreateWorld(string arenaId, MatchMode mode, IReadOnlyList<(Team Team, string ClassId)> slots, int seed)
         {
-            ArenaLayout arena = DesignDataLoader.LoadArenaLayout(Read(ArenaCatalog.DesignDataRelativePath(arenaId)), arenaId);
+            ArenaLayout arena = DesignDataLoader.LoadArenaLayout(Read(ArenaCatalog.DesignDataRelativePath(arenaId)), arenaId).WithoutDummySpawnCells();
             List<Team> teams = slots.Select(s => s.Team).ToList();
             // Team spawn cells hold only teams A and B; a free-for-all draws from the spawn pool.
             IReadOnlyList<Cell> spawns = mode == MatchMode.FreeForAll

@@ -86,6 +86,29 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         public static bool IsInstantBurstSkill(string skillId) =>
             InstantBurstSkillIdSet.Contains(skillId);
 
+        /// <summary>
+        /// Seconds after a cast completes at which its hit stands at its arrival beat: the flight
+        /// of a travelling shot (at the near-end travel clamp, the range of the gallery's caster
+        /// and target), the blow of a close-range strike, the middle of a Cantor burst; 0 for a
+        /// hit drawn at once.
+        /// </summary>
+        public static float PeakDelaySecondsFor(string skillId)
+        {
+            switch (skillId)
+            {
+                case FrostlockShotPhases.SkillId: return FrostlockShotPhases.TravelSeconds;
+                case "decoherence": return ArcanistShotPhases.MinTravelSeconds;
+                case "silencingWord": return SilencingWordPhases.MinTravelSeconds;
+                case "fossilize": return FossilizePhases.MinTravelSeconds;
+                case "manaBurn": return ManaBurnPhases.BurstStartSeconds;
+                case "trashTalk": return TrashTalkPhases.ArrivalSeconds;
+                case "spiritShatter": return SpiritShatterArc.TravelSeconds;
+                case NirvanaReleasePhases.SkillId: return NirvanaReleasePhases.HitDelay;
+                case SweepingBlowPhases.SkillId: return SweepingBlowPhases.ImpactStart;
+            }
+            return CantorBurstRecipes.TryGet(skillId, out CantorBurstRecipe recipe) ? recipe.TotalSeconds * 0.5f : 0f;
+        }
+
         /// <summary>The spellbolt hit tinted by its cast element; an unknown element draws neutral.</summary>
         public static HitVisualProfile ProfileForSpellbolt(string element)
         {

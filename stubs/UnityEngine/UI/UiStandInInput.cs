@@ -387,7 +387,7 @@ namespace UnityEngine.UIElements
                 if (!canvas.isActiveAndEnabled || canvas.rootCanvas != canvas) continue;
                 foreach (var t in canvas.GetComponentsInChildren<Text>())
                 {
-                    if (!t.isActiveAndEnabled || string.IsNullOrEmpty(t.text)) continue;
+                    if (!t.isActiveAndEnabled || string.IsNullOrEmpty(t.text) || !CanvasGroupsAllow(t.transform, g => g.alpha > 0f)) continue;
                     sb.Append("[ugui ").Append(t.transform.parent != null ? t.transform.parent.name : t.gameObject.name).Append("] ")
                       .AppendLine(TextMetrics.StripTags(t.text).Replace("\n", " / "));
                 }
@@ -458,12 +458,23 @@ namespace UnityEngine.UIElements
             GameObject byText = null;
             foreach (var sel in Object.FindObjectsByType<Selectable>(FindObjectsSortMode.None))
             {
-                if (!sel.isActiveAndEnabled) continue;
+                if (!sel.isActiveAndEnabled || !CanvasGroupsAllow(sel.transform, g => g.interactable && g.blocksRaycasts)) continue;
                 if (sel.gameObject.name == s) return sel.gameObject;
                 var label = sel.GetComponentInChildren<Text>();
                 if (byText == null && label != null && TextMetrics.StripTags(label.text).Trim() == s) byText = sel.gameObject;
             }
             return byText;
+        }
+
+        /// <summary>Whether each enabled CanvasGroup on the object or an ancestor passes the test (alpha 0 is not on screen; a non-interactable or non-blocking group takes no clicks).</summary>
+        private static bool CanvasGroupsAllow(Transform t, Func<CanvasGroup, bool> test)
+        {
+            for (; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g != null && g.enabled && !test(g)) return false;
+            }
+            return true;
         }
     }
 }

@@ -166,6 +166,56 @@ namespace Zalrotro.Tests.GameServer
         }
 
         [Fact]
+        public void LateViewer_GetsThePhaseInForce()
+        {
+            IdCatalogue catalogue = Design.Value.Catalogue;
+            HeadlessClient a = Direct(7, catalogue);
+            HeadlessClient b = Direct(8, catalogue);
+            Pump(3);
+            a.SubmitReadyToggle();
+            b.SubmitReadyToggle();
+            Pump(200);
+
+            // The round began long before the spectator came: its HUD still has to learn the phase, once.
+            HeadlessClient late = Direct(9, catalogue);
+            var phases = new List<MatchPhaseChangedEvent>();
+            late.SnapshotApplied += _ =>
+            {
+                foreach (long t in late.EventTicksInLastSnapshot) phases.AddRange(late.EventsAtTick(t).OfType<MatchPhaseChangedEvent>());
+            };
+            Pump(5);
+            Assert.Equal(MatchPhase.Round, Assert.Single(phases).Phase);
+        }
+
+        [Fact]
+        public void Queue_PlayWithBots_FillsTheSeats_AndADownedPlayerWatchesATeammate()
+        {
+            LobbyClient bob = Lobby("Bob");
+            Pump(2);
+            HeadlessClient match = null;
+            bob.MatchStarting += _ =>
+            {
+                match = new HeadlessClient(_lobbyTransports[bob], bob.PlayerId, "", Design.Value.Catalogue);
+                _clients.Add(match.SendAck);
+            };
+            bob.QueueEnter();
+            bob.QueuePlayWithBots();
+            Pump();
+            Assert.Equal(2 * RoomStateData.SlotsPerTeam - 1, bob.Found.Bots);
+            bob.AnswerMatch(accept: true);
+            Pump(220); // the class-pick countdown
+            Assert.Equal(2 * RoomStateData.SlotsPerTeam, match.Roster.Count);
+
+            World world = _loop.Matches.Single().World;
+            world.Submit(default(EndPrepCommand));
+            Pump();
+            world.Submit(new DebugHitCommand(match.AssignedEntityId.Value, 100000));
+            Pump(3);
+            Assert.Equal(ViewerRole.DeadFollower, match.Role);
+            Assert.Equal(match.Team, match.Roster.Single(r => r.EntityId == match.FollowedEntityId).Team);
+        }
+
+        [Fact]
         public void Gates_RefuseAWrongTestCodeAndOtherDesignData()
         {
             LobbyClient wrongCode = Lobby("Mallory", testCode: "guess");

@@ -1,0 +1,69 @@
+// The Skill Lab scene as SceneBuilder builds it: SkillLabController waits for the runner and the
+// redrawn-art preloader, then its session casts through the runner (ISkillLabWorld) at the dummy;
+// -skillPreviewExport (the host's first scene for that flag) exports a capture and quits.
+using System;
+using System.IO;
+using UnityEngine;
+using Zalrotro.Presentation.Runtime;
+using Zalrotro.Presentation.Runtime.SkillLab;
+using Zalrotro.Simulation;
+using Zalrotro.Tests.Client;
+using Object = UnityEngine.Object;
+
+namespace Zalrotro.Tests.Tools
+{
+    [Collection(ClientCollection.Name)]
+    public sealed class SkillLabTests
+    {
+        private readonly ClientPlayer _player;
+
+        public SkillLabTests(ClientPlayer player)
+        {
+            _player = player;
+            _player.Reset();
+        }
+
+        [Fact]
+        public void SkillLab_StandsTheCasterInFrontOfTheDummy_AndCastsAtIt()
+        {
+            _player.Load(ArenaSelection.SkillLabScenePath);
+            Assert.True(StandInPlayer.RunUntil(() => SkillLabController.Ready, 300));
+            SkillLabController lab = Object.FindAnyObjectByType<SkillLabController>();
+            WorldState state = lab.runner.State;
+            Assert.True(state.TryGetEntity(SkillLabSession.CasterId, out EntitySnapshot caster));
+            Assert.Equal(SkillLabLayout.CasterCell(lab.runner.Arena), caster.CurrentCell);
+
+            SkillLabCastResult result = null;
+            lab.CastFinished += r => result = r;
+            Assert.True(lab.Session.Cast(lab.Session.SelectedSkillId));
+            Assert.True(StandInPlayer.RunUntil(() => result != null, 600));
+            Assert.True(result.Completed, result.LabMessage);
+            Assert.Empty(_player.Errors);
+        }
+
+        [Fact]
+        public void SkillPreviewExport_WritesTheCapture_AndQuits()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "zalrotro-preview-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var tool = new ToolLaunch(SkillPreviewExporter.FlagExport, dir, SkillPreviewExporter.FlagOnly, "Warlock:hurt",
+                    SkillPreviewExporter.FlagViewers, "ours", SkillPreviewExporter.FlagNoRef))
+                {
+                    ToolLaunch.RunLoadMethods(typeof(SkillPreviewExporter), RuntimeInitializeLoadType.BeforeSceneLoad);
+                    _player.Load(ArenaSelection.SkillLabScenePath);
+                    ToolLaunch.RunLoadMethods(typeof(SkillPreviewExporter), RuntimeInitializeLoadType.AfterSceneLoad);
+                    Assert.True(tool.RunUntilQuit(1000));
+                }
+                Assert.StartsWith("Warlock/hurt ours ok", File.ReadAllText(Path.Combine(dir, "export-summary.txt")));
+                Assert.True(File.Exists(Path.Combine(dir, "Warlock", "hurt", "ours", "capture.json")));
+                Assert.Empty(_player.Errors);
+            }
+            finally
+            {
+                DesignDataService.TextTransform = null;
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+    }
+}
