@@ -6,6 +6,7 @@ using System.IO;
 using UnityEngine;
 using Zalrotro.Presentation.Runtime;
 using Zalrotro.Presentation.Runtime.SkillLab;
+using Zalrotro.Presentation.Runtime.Vfx;
 using Zalrotro.Simulation;
 using Zalrotro.Tests.Client;
 using Object = UnityEngine.Object;
@@ -13,7 +14,7 @@ using Object = UnityEngine.Object;
 namespace Zalrotro.Tests.Tools
 {
     [Collection(ClientCollection.Name)]
-    public sealed class SkillLabTests
+    public sealed class SkillLabTests : IDisposable
     {
         private readonly ClientPlayer _player;
 
@@ -22,6 +23,9 @@ namespace Zalrotro.Tests.Tools
             _player = player;
             _player.Reset();
         }
+
+        /// <summary>The lab selects the redrawn art set for the session; later tests start from the default.</summary>
+        public void Dispose() => VfxArtSetService.SelectedArtSet = VfxArtSet.RoOriginal;
 
         [Fact]
         public void SkillLab_StandsTheCasterInFrontOfTheDummy_AndCastsAtIt()
