@@ -1411,5 +1411,1060 @@ namespace Zalrotro.Presentation.Runtime
                 SaveShot(Path.Combine(outputDirectory, key + ".png"));
             }
         }
+
+        /// <summary>
+        /// Class frames: for each class of ClassFramesClasses the player switches class (with
+        /// infinite SP), stands four cells west of the first dummy and is shot idle at each yaw with
+        /// the dummy hidden, then casts each of its class skills at the dummy: the hold and the
+        /// release shot at each yaw (AbilityDebugShotRoutine).
+        /// </summary>
+        private IEnumerator CaptureClassFrames(string outputDirectory)
+        {
+            const string flag = "-visualSmokeClassFrames";
+            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null || simulationRunner.Classes == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            EntityId playerId = World.PlayerEntityId;
+            foreach (string cls in ClassFramesClasses)
+            {
+                var classScope = new ClassSwitchScope { cls = cls, owner = this };
+                var frames = new ClassFramesScope { classScope = classScope };
+                simulationRunner.SubmitCommand(new SetClassCommand(playerId, cls));
+                yield return ClassFramesWait(classScope.IsActiveClass, 4f);
+                if (!classScope.IsActiveClass())
+                    Debug.LogWarning($"VisualSmokeController: {flag} class {cls} never became active (rig {warlockRig.ActiveClassId}).");
+                simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, true));
+                yield return PlaceCasterWestOfDummy(flag, 4, frames.OnDummySpawned);
+                cameraRig.ResetToDefault();
+                yield return new WaitForSecondsRealtime(0.6f);
+                yield return ClassFramesYaws(outputDirectory, $"cf_{cls}_idle", true);
+
+                if (!simulationRunner.Classes.TryGetValue(cls, out ClassDefinition definition) || definition.SkillIds == null)
+                    continue;
+                foreach (string skillId in definition.SkillIds)
+                {
+                    if (simulationRunner.Skills.TryGetValue(skillId, out SkillDefinition skill) && skill != null)
+                        yield return AbilityDebugShotRoutine(playerId, skill, frames.dummyCell, frames.dummyId, $"cf_{cls}_{skill.Id}", outputDirectory, 0.3f);
+                }
+                simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, false));
+            }
+            classFramesHide = null;
+        }
+
+        /// <summary>
+        /// Templar frames: the player becomes the Templar (with infinite SP), stands four cells
+        /// west of the first dummy and is shot idle at each yaw, then casts each Templar skill at
+        /// the dummy: the hold and the release shot at each yaw (TemplarFramesCast).
+        /// </summary>
+        private IEnumerator CaptureTemplarFrames(string outputDirectory)
+        {
+            const string flag = "-visualSmokeTemplarFrames";
+            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null || simulationRunner.Classes == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            EntityId playerId = World.PlayerEntityId;
+            var place = new ClassFramesScope { classScope = new ClassSwitchScope { cls = "Templar", owner = this } };
+            simulationRunner.SubmitCommand(new SetClassCommand(playerId, "Templar"));
+            yield return TemplarFramesWait(place.classScope.IsActiveClass, 4f);
+            if (!place.classScope.IsActiveClass())
+                Debug.LogWarning($"VisualSmokeController: {flag} the Templar never became active (rig {warlockRig.ActiveClassId}).");
+            simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, true));
+            yield return PlaceCasterWestOfDummy(flag, 4, place.OnDummySpawned);
+            classFramesHide = null;
+            cameraRig.ResetToDefault();
+            yield return new WaitForSecondsRealtime(0.6f);
+            yield return TemplarFramesYaws(outputDirectory, "tf_idle");
+
+            if (simulationRunner.Classes.TryGetValue("Templar", out ClassDefinition definition) && definition.SkillIds != null)
+            {
+                foreach (string skillId in definition.SkillIds)
+                {
+                    if (simulationRunner.Skills.TryGetValue(skillId, out SkillDefinition skill) && skill != null)
+                        yield return TemplarFramesCast(playerId, skill, place.dummyCell, place.dummyId, $"tf_{skill.Id}", 0.3f, outputDirectory);
+                }
+            }
+            simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, false));
+        }
+
+        /// <summary>
+        /// Dead reel: for each class (--classes=a,b or DeadReelClasses) the player switches class
+        /// at full HP, is shot alive, takes a killing debug hit, is shot through the fall (timed
+        /// from entering Dead) and from eight orbit angles, then is brought back to full HP.
+        /// </summary>
+        private IEnumerator CaptureDeadReel(string outputDirectory)
+        {
+            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeDeadReel requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            EntityId playerId = World.PlayerEntityId;
+            cameraRig.ResetToDefault();
+            foreach (string cls in KeyposeClassesArg() ?? DeadReelClasses)
+            {
+                yield return T6FrostRoutine(playerId, cls, false);
+                yield return ForceHpFullRoutine(playerId);
+                yield return DeadShot(outputDirectory, $"{cls}_alive");
+                simulationRunner.TryGetEntitySnapshot(playerId, out EntitySnapshot player);
+                simulationRunner.SubmitCommand(new DebugHitCommand(playerId, player.MaxHp * 10));
+                yield return DeadFall(outputDirectory, cls, new[] { 0f, 0.15f, 0.3f, 0.5f, 0.8f, 1.2f });
+                yield return DeadOrbit(outputDirectory, cls);
+                yield return ForceHpFullRoutine(playerId);
+            }
+        }
+
+        /// <summary>
+        /// Hurt reel: for each class (--classes=a,b or HurtReelClasses) the player switches class
+        /// at full HP and takes a 1-damage debug hit per shot, each shot taken that long after
+        /// entering Hurt.
+        /// </summary>
+        private IEnumerator CaptureHurtReel(string outputDirectory)
+        {
+            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeHurtReel requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            EntityId playerId = World.PlayerEntityId;
+            cameraRig.ResetToDefault();
+            foreach (string cls in KeyposeClassesArg() ?? HurtReelClasses)
+            {
+                yield return T6FrostRoutine(playerId, cls, false);
+                yield return ForceHpFullRoutine(playerId);
+                foreach (float t in new[] { 0f, 0.1f, 0.2f, 0.35f })
+                    yield return HurtShotsRoutine(playerId, outputDirectory, cls, t);
+            }
+        }
+
+        /// <summary>
+        /// Warlock rig in the game scene: the default view, the walk from four yaws north and four
+        /// on the diagonal, the one-hand/shield and two-hand sets, frozen, the Ice Field cast
+        /// (circle, K1 hold, K2 release), the death (collapse, dead) and the revive: 18 shots.
+        /// </summary>
+        private IEnumerator CaptureWarlockRigGameCoverage(string outputDirectory) => RunSmoke(outputDirectory);
+
+        /// <summary>
+        /// Warlock rig ready: the player stands idle (fully idle: no ready pose), takes a 1-damage
+        /// debug hit and, once the hurt has passed, is shot in the Ready pose its combat memory
+        /// holds: 2 shots.
+        /// </summary>
+        private IEnumerator CaptureWarlockRigReadyCoverage(string outputDirectory)
+        {
+            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeWarlockRigReady requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            cameraRig.ResetToDefault();
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "warlockready_idle.png"));
+            simulationRunner.SubmitCommand(new DebugHitCommand(World.PlayerEntityId, 1));
+            yield return ClassFramesWait(() => warlockRig.LastVisualState == WarlockCastingVisualState.Ready, 4f);
+            if (warlockRig.LastVisualState != WarlockCastingVisualState.Ready)
+                Debug.LogWarning($"VisualSmokeController: -visualSmokeWarlockRigReady the rig never reached Ready (visual {warlockRig.LastVisualState}) — capturing anyway.");
+            yield return KeyposeShotNow(outputDirectory, "warlockready_ready");
+            yield return new WaitForSecondsRealtime(0.5f);
+        }
+
+        /// <summary>
+        /// Warlock rig attack: the player stands one cell west of the first dummy and attacks it;
+        /// each of five swings is shot at its windup and its strike: 10 shots.
+        /// </summary>
+        private IEnumerator CaptureWarlockRigAttackCoverage(string outputDirectory)
+        {
+            const string flag = "-visualSmokeWarlockRigAttack";
+            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            var dummy = new DummySpawnScope();
+            yield return PlaceCasterWestOfDummy(flag, 1, dummy.OnDummySpawned);
+            cameraRig.ResetToDefault();
+            yield return new WaitForSecondsRealtime(0.6f);
+            simulationRunner.SubmitCommand(new AttackCommand(World.PlayerEntityId, dummy.dummyId));
+            for (int swing = 1; swing <= 5; swing++)
+            {
+                yield return ClassFramesWait(IsAttackWindup, 4f);
+                yield return KeyposeShotNow(outputDirectory, $"warlockattack_{swing}_windup");
+                yield return ClassFramesWait(IsAttackStrikeReached, 4f);
+                yield return KeyposeShotNow(outputDirectory, $"warlockattack_{swing}_strike");
+                yield return ClassFramesWait(IsNotAttackStrike, 4f);
+            }
+            simulationRunner.SubmitCommand(new StopAttackCommand(World.PlayerEntityId));
+            yield return new WaitForSecondsRealtime(0.5f);
+        }
+
+        /// <summary>
+        /// Normal attack: the player stands one cell west of the first dummy, is shot before the
+        /// attack, then at the first swing's windup and strike: 3 shots.
+        /// </summary>
+        private IEnumerator CaptureNormalAttackCoverage(string outputDirectory)
+        {
+            const string flag = "-visualSmokeNormalAttack";
+            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            var dummy = new DummySpawnScope();
+            yield return PlaceCasterWestOfDummy(flag, 1, dummy.OnDummySpawned);
+            cameraRig.ResetToDefault();
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "normalattack_before.png"));
+            simulationRunner.SubmitCommand(new AttackCommand(World.PlayerEntityId, dummy.dummyId));
+            yield return ClassFramesWait(IsAttackWindup, 4f);
+            if (!IsAttackWindup())
+                Debug.LogWarning($"VisualSmokeController: {flag} no attack windup within 4 s — capturing anyway.");
+            yield return KeyposeShotNow(outputDirectory, "normalattack_windup");
+            yield return ClassFramesWait(IsAttackStrike, 4f);
+            yield return KeyposeShotNow(outputDirectory, "normalattack_strike");
+            simulationRunner.SubmitCommand(new StopAttackCommand(World.PlayerEntityId));
+            yield return new WaitForSecondsRealtime(0.5f);
+        }
+
+        /// <summary>
+        /// Stillwater: the Arcanist (infinite SP) stands four cells west of the first dummy and
+        /// casts Stillwater on the dummy's cell (marker, pool, erupt, with GIF frames of the pool
+        /// under stillwater_gif), then freezes the dummy in it and casts Steam Vent on it
+        /// (committed, telegraph, impact) and the clear-out: WaterFireVfxShotCount shots.
+        /// </summary>
+        private IEnumerator CaptureStillwater(string outputDirectory)
+        {
+            const string flag = "-visualSmokeStillwater";
+            if (simulationRunner == null || simulationRunner.Sim == null || simulationRunner.Arena == null
+                || simulationRunner.Arena.DummySpawnCells.Count == 0)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but simulationRunner/dummySpawnCells are missing — skipping.");
+                yield break;
+            }
+
+            var ctx = new StillwaterContext { owner = this, outputDirectory = outputDirectory, gifDir = Path.Combine(outputDirectory, "stillwater_gif") };
+            Directory.CreateDirectory(ctx.gifDir);
+            EntityId playerId = World.PlayerEntityId;
+            yield return T6FrostRoutine(playerId, "Arcanist", true);
+            yield return PlaceCasterWestOfDummy(flag, 4, ctx.OnDummySpawned);
+
+            Transform previousTarget = cameraRig.target;
+            var focus = new GameObject("VisualSmoke_Focus_Stillwater");
+            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(ctx.dummyCell.X - 2, ctx.dummyCell.Y), 0f);
+            cameraRig.target = focus.transform;
+            cameraRig.ResetToDefault();
+            yield return CaptureAfterSettling(ctx.ShotPath("before"));
+
+            simulationRunner.EventsDrained += ctx.OnEvents;
+            simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerId, "stillwater", ctx.dummyCell));
+            yield return ClassFramesWait(ctx.MarkerSeen, 4f);
+            yield return CinderShot(ctx.ShotPath("marker"));
+            yield return ClassFramesWait(ctx.PoolSeen, 6f);
+            if (!ctx.PoolSeen())
+                Debug.LogWarning($"VisualSmokeController: {flag} the Stillwater pool never spawned — capturing anyway.");
+            yield return CinderShot(ctx.ShotPath("pool"));
+            for (int i = 0; i < 4; i++)
+                yield return ctx.GifFrame(ctx.RememberPool);
+            yield return CinderShot(ctx.ShotPath("pool_2"));
+            yield return ClassFramesWait(ctx.EruptSeen, 8f);
+            yield return CinderShot(ctx.ShotPath("erupt"));
+
+            // Steam Vent launches from a frozen target standing in the pool.
+            simulationRunner.SubmitCommand(new SetFrozenCommand(ctx.dummyId, 4d));
+            yield return new WaitForSecondsRealtime(0.3f);
+            yield return CinderShot(ctx.ShotPath("frozen"));
+            simulationRunner.SubmitCommand(new CastSkillCommand(playerId, "steamVent", ctx.dummyId));
+            yield return ClassFramesWait(() => ctx.committed, 4f);
+            yield return CinderShot(ctx.ShotPath("committed"));
+            yield return ClassFramesWait(ctx.TelegraphSeen, 6f);
+            yield return CinderShot(ctx.ShotPath("telegraph"));
+            yield return ClassFramesWait(ctx.ImpactSeen, 6f);
+            if (!ctx.ImpactSeen())
+                Debug.LogWarning($"VisualSmokeController: {flag} the Steam Vent never landed — capturing anyway.");
+            yield return CinderShot(ctx.ShotPath("impact"));
+            yield return new WaitForSecondsRealtime(0.3f);
+            yield return CinderShot(ctx.ShotPath("impact_2"));
+
+            simulationRunner.EventsDrained -= ctx.OnEvents;
+            yield return new WaitForSecondsRealtime(5f);
+            yield return CinderShot(ctx.ShotPath("clear_a"));
+            yield return new WaitForSecondsRealtime(1f);
+            yield return CinderShot(ctx.ShotPath("clear_b"));
+            simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, false));
+            cameraRig.target = previousTarget;
+            Destroy(focus);
+        }
+
+        /// <summary>
+        /// Keypose in game: for each class (--classes=a,b or KeyposeInGameClasses) the player
+        /// switches class (infinite SP, full HP), stands four cells west of the first dummy and is
+        /// shot idle, walking, holding a cast (a casting skill of its held item), attacking, hurt,
+        /// frozen and dead, then is brought back to full HP.
+        /// </summary>
+        private IEnumerator CaptureKeyposeInGame(string outputDirectory)
+        {
+            const string flag = "-visualSmokeKeyposeInGame";
+            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            var player = new KeyposePlayerScope { playerId = World.PlayerEntityId };
+            foreach (string cls in KeyposeClassesArg() ?? KeyposeInGameClasses)
+            {
+                var status = new KeyposeStatusScope { cls = cls, playerScope = player };
+                var cast = new KeyposeCastScope { statusScope = status };
+                yield return T6FrostRoutine(player.playerId, cls, true);
+                yield return ForceHpFullRoutine(player.playerId);
+                yield return PlaceCasterWestOfDummy(flag, 4, status.OnDummySpawned);
+                cameraRig.ResetToDefault();
+                simulationRunner.EventsDrained += status.OnEventsCommitted;
+                simulationRunner.EventsDrained += cast.OnEventsCommitted;
+                yield return KeyposeSettledShot(outputDirectory, $"kp_{cls}_idle");
+
+                Cell home = new Cell(status.dummyCell.X - 4, status.dummyCell.Y);
+                simulationRunner.SubmitCommand(new MoveCommand(player.playerId, new Cell(home.X, home.Y + 6)));
+                yield return WaitUntilMoving(true, 2f, $"kp_{cls}_walk");
+                yield return KeyposeShotNow(outputDirectory, $"kp_{cls}_walk");
+                yield return WalkPlayerTo(home, flag);
+
+                simulationRunner.TryGetEntitySnapshot(player.playerId, out EntitySnapshot self);
+                SkillDefinition skill = PickKeyposeCastSkill(cls, self.CurrentHeldItemId, "casting");
+                if (skill != null)
+                {
+                    cast.started = false;
+                    cast.completed = false;
+                    if (skill.TargetingType == SkillTargetingType.Unit)
+                        simulationRunner.SubmitCommand(new CastSkillCommand(player.playerId, skill.Id, status.dummyId));
+                    else if (skill.TargetingType == SkillTargetingType.Ground)
+                        simulationRunner.SubmitCommand(new CastSkillAtCellCommand(player.playerId, skill.Id, status.dummyCell));
+                    else
+                        simulationRunner.SubmitCommand(new CastSelfSkillCommand(player.playerId, skill.Id));
+                    yield return ClassFramesWait(() => cast.started, 4f);
+                    yield return KeyposeShotNow(outputDirectory, $"kp_{cls}_cast_{skill.Id}");
+                    yield return ClassFramesWait(() => cast.completed, 8f);
+                    yield return new WaitForSecondsRealtime(0.08f);
+                    yield return KeyposeShotNow(outputDirectory, $"kp_{cls}_release_{skill.Id}");
+                }
+                else
+                    Debug.LogWarning($"VisualSmokeController: {flag} {cls} has no casting skill for held item {self.CurrentHeldItemId}.");
+
+                simulationRunner.SubmitCommand(new AttackCommand(player.playerId, status.dummyId));
+                yield return ClassFramesWait(IsAttackStrikeReached, 6f);
+                yield return KeyposeShotNow(outputDirectory, $"kp_{cls}_attack");
+                simulationRunner.SubmitCommand(new StopAttackCommand(player.playerId));
+                yield return new WaitForSecondsRealtime(1f);
+
+                simulationRunner.SubmitCommand(new DebugHitCommand(player.playerId, 1));
+                yield return ClassFramesWait(IsHurt, 2f);
+                yield return KeyposeShotNow(outputDirectory, $"kp_{cls}_hurt");
+                yield return new WaitForSecondsRealtime(0.8f);
+
+                status.freezeSeen = false;
+                simulationRunner.SubmitCommand(new SetFrozenCommand(player.playerId, 2d));
+                yield return KeyposeSettledShot(outputDirectory, $"kp_{cls}_frozen");
+                simulationRunner.SubmitCommand(new SetFrozenCommand(player.playerId, 0d));
+
+                simulationRunner.SubmitCommand(new DebugHitCommand(player.playerId, self.MaxHp * 10));
+                yield return ClassFramesWait(IsDead, 2f);
+                yield return new WaitForSecondsRealtime(1f);
+                yield return KeyposeSettledShot(outputDirectory, $"kp_{cls}_dead");
+
+                simulationRunner.EventsDrained -= status.OnEventsCommitted;
+                simulationRunner.EventsDrained -= cast.OnEventsCommitted;
+                yield return ForceHpFullRoutine(player.playerId);
+                simulationRunner.SubmitCommand(new SetInfiniteSpCommand(player.playerId, false));
+            }
+        }
+
+        /// <summary>
+        /// Templar reaction VFX: the Templar beside the dummy is struck by the nearest enemy while
+        /// it holds Shield Block (self block), Parry (parry) and Mirror Shield (reflect), then,
+        /// with Cover linked to the ally (entity 2 on its team, placed beside the dummy) and Shield
+        /// Block raised, while the ally is struck (covered); each reaction is shot twice, timed
+        /// from its event. The Templar's boxes go to unit-bbox.json, the ally's to
+        /// unit-bbox-ally.json.
+        /// </summary>
+        private IEnumerator CaptureTemplarReactionVfx(string outputDirectory)
+        {
+            const string flag = "-visualSmokeTemplarReactionVfx";
+            if (!TemplarBesideDummyReady(flag))
+                yield break;
+            if (tuningPanel != null)
+                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            yield return TemplarStepBesideDummy(flag);
+            EntityId templar = simulationRunner.LocalEntityId;
+            var capture = new TemplarReactionCapture
+            {
+                templar = templar, ally = new EntityId(2), enemy = TemplarStriker(templar),
+                selfBlockAt = -1f, coveredAt = -1f, parryAt = -1f, reflectAt = -1f,
+                owner = this, outputDirectory = outputDirectory,
+                templarBoxes = new List<KeyValuePair<string, int[]>>(),
+                allyBoxes = new List<KeyValuePair<string, int[]>>(),
+            };
+            simulationRunner.EventsDrained += capture.OnEvents;
+
+            foreach ((string skillId, string key, Func<bool> seen, Func<float> at) in new (string, string, Func<bool>, Func<float>)[]
+            {
+                ("shieldBlock", "self-block", capture.HasSelfBlocked, () => capture.selfBlockAt),
+                ("parry", "parry", capture.HasParried, () => capture.parryAt),
+                ("mirrorShield", "reflect", capture.HasReflected, () => capture.reflectAt),
+            })
+            {
+                simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, skillId));
+                yield return new WaitForSecondsRealtime(0.5f);
+                yield return StrikerBeside(capture.enemy, templar);
+                simulationRunner.SubmitCommand(new AttackCommand(capture.enemy, templar));
+                yield return ClassFramesWait(seen, 5f);
+                if (!seen())
+                    Debug.LogWarning($"VisualSmokeController: {flag} no {key} within 5 s — capturing anyway.");
+                float t0 = seen() ? at() : Time.time;
+                yield return capture.CaptureAt($"{key}-a", t0, 0.05f);
+                yield return capture.CaptureAt($"{key}-b", t0, 0.35f);
+                simulationRunner.SubmitCommand(new StopAttackCommand(capture.enemy));
+                if (skillId == "shieldBlock")
+                    simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, skillId));
+                yield return new WaitForSecondsRealtime(1f);
+            }
+
+            if (simulationRunner.TryGetEntitySnapshot(capture.ally, out EntitySnapshot allySnapshot)
+                && simulationRunner.TryGetEntitySnapshot(templar, out EntitySnapshot self) && allySnapshot.Team == self.Team)
+            {
+                Cell dummyCell = simulationRunner.Arena.DummySpawnCells[0];
+                yield return PlaceUnit(capture.ally, new Cell(dummyCell.X, dummyCell.Y + 1));
+                simulationRunner.SubmitCommand(new CastSkillCommand(templar, "cover", capture.ally));
+                yield return new WaitForSecondsRealtime(1f);
+                simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "shieldBlock"));
+                yield return StrikerBeside(capture.enemy, capture.ally);
+                simulationRunner.SubmitCommand(new AttackCommand(capture.enemy, capture.ally));
+                yield return ClassFramesWait(capture.HasCovered, 5f);
+                float t0 = capture.HasCovered() ? capture.coveredAt : Time.time;
+                yield return capture.CaptureAt("covered-a", t0, 0.05f);
+                yield return capture.CaptureAt("covered-b", t0, 0.35f);
+                simulationRunner.SubmitCommand(new StopAttackCommand(capture.enemy));
+                simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "shieldBlock"));
+            }
+            else
+                Debug.LogWarning($"VisualSmokeController: {flag} there is no ally (entity 2 on the Templar's team) to cover — no covered shots.");
+
+            simulationRunner.EventsDrained -= capture.OnEvents;
+            Debug.Log($"VisualSmokeController: {flag} enemy hits {capture.enemyHits}.");
+            WriteUnitBoxes(outputDirectory, capture.templarBoxes, "unit-bbox.json");
+            WriteUnitBoxes(outputDirectory, capture.allyBoxes, "unit-bbox-ally.json");
+            RestoreCaptureCovers();
+        }
+
+        /// <summary>
+        /// Barrier VFX viewers (gallery player): the gallery's Barrier is spawned as seen by the
+        /// caster's team, the enemy team and a spectator; each is shot standing and blocking a hit
+        /// (viewer-&lt;label&gt;-spawn/-block), then expired: 6 shots.
+        /// </summary>
+        private IEnumerator CaptureBarrierVfxViewers(string outputDirectory)
+        {
+            if (vfxGallery == null || tuningPanel == null)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeBarrierVfxViewers requested but vfxGallery/tuningPanel wasn't wired (gallery player only) — skipping.");
+                yield break;
+            }
+            yield return GalleryViewersReady("barrier");
+            foreach ((string label, bool enemyView, bool spectatorView) in new[] { ("mine", false, false), ("enemy", true, false), ("spectator", false, true) })
+            {
+                vfxGallery.SetViewerModeForSmokeCapture(enemyView, spectatorView);
+                vfxGallery.FireGroundSpawn();
+                yield return new WaitForSecondsRealtime(1.5f);
+                yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"viewer-{label}-spawn.png"));
+                vfxGallery.FireBarrierBlock();
+                yield return new WaitForSecondsRealtime(0.15f);
+                yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"viewer-{label}-block.png"));
+                vfxGallery.FireGroundExpire();
+                yield return new WaitForSecondsRealtime(2f);
+            }
+            vfxGallery.SetViewerModeForSmokeCapture(false, false);
+            GalleryViewersDone();
+        }
+
+        /// <summary>
+        /// Overcharge viewers (gallery player): the gallery's Overcharge status is applied as seen
+        /// by the caster's team, the enemy team and a spectator, each shot once it stands
+        /// (viewer-&lt;label&gt;), then ended: 3 shots.
+        /// </summary>
+        private IEnumerator CaptureOverchargeViewers(string outputDirectory)
+        {
+            if (vfxGallery == null || tuningPanel == null)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeOverchargeViewers requested but vfxGallery/tuningPanel wasn't wired (gallery player only) — skipping.");
+                yield break;
+            }
+            yield return GalleryViewersReady("overcharge");
+            foreach ((string label, bool enemyView, bool spectatorView) in new[] { ("mine", false, false), ("enemy", true, false), ("spectator", false, true) })
+            {
+                vfxGallery.SetViewerModeForSmokeCapture(enemyView, spectatorView);
+                vfxGallery.FireStatusApplied();
+                yield return new WaitForSecondsRealtime(1.5f);
+                yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"viewer-{label}.png"));
+                vfxGallery.FireStatusEnded();
+                yield return new WaitForSecondsRealtime(1f);
+            }
+            vfxGallery.SetViewerModeForSmokeCapture(false, false);
+            GalleryViewersDone();
+        }
+
+        private GameObject _galleryViewersFocus;
+        private Transform _galleryViewersPreviousTarget;
+
+        /// <summary>
+        /// The viewer captures' start (as CaptureBlizzardViewers): waits for the gallery, frames
+        /// its cell, opens the VFX tab in the redrawn art set and picks <paramref name="skillId"/>.
+        /// </summary>
+        private IEnumerator GalleryViewersReady(string skillId)
+        {
+            for (float timeoutSeconds = 5f; !vfxGallery.IsReady && timeoutSeconds > 0f; timeoutSeconds -= Time.deltaTime)
+                yield return null;
+            _galleryViewersPreviousTarget = cameraRig.target;
+            _galleryViewersFocus = new GameObject("VisualSmoke_GalleryViewersFocus");
+            _galleryViewersFocus.transform.position = GridWorldMapping.CellCenterToWorld(vfxGallery.GalleryCell, vfxGallery.realSimulationRunner != null ? vfxGallery.realSimulationRunner.SampleTerrainHeight(vfxGallery.GalleryCell) : 0f);
+            cameraRig.target = _galleryViewersFocus.transform;
+            cameraRig.ResetToDefault();
+            tuningPanel.SelectVfxTab();
+            tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            vfxGallery.SelectSkill(skillId);
+        }
+
+        private void GalleryViewersDone()
+        {
+            cameraRig.target = _galleryViewersPreviousTarget;
+            Destroy(_galleryViewersFocus);
+        }
+
+        /// <summary>
+        /// Blizzard full: for each loadout (staff and shield as "7", two-hand staff as "9") the
+        /// player casts Blizzard on the first dummy's cell: the cast (0.2 s after its start, while
+        /// the storm has not landed), rise, peak hit, twenty spin frames, peak (for "7" also in the
+        /// RO art set), frozen and weaken, timed from the landing, then two residual shots after
+        /// it expires. The held item and art set are put back at the end.
+        /// </summary>
+        private IEnumerator CaptureBlizzardFull(string outputDirectory)
+        {
+            var playerScope = new PlayerFilter();
+            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0 || tuningPanel == null)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeBlizzardFull requested but the arena has no dummySpawnCells / no tuning panel — skipping.");
+                yield break;
+            }
+            playerScope.player = World.PlayerEntityId;
+            Cell spawnCell = simulationRunner.Arena.DummySpawnCells[0];
+            string originalHeldItemId = simulationRunner.Sim.State.Entities.First(playerScope.IsPlayer).CurrentHeldItemId;
+            VfxArtSet originalArtSet = VfxArtSetService.SelectedArtSet;
+            tuningPanel.SelectVfxTab();
+            tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            Transform originalTarget = cameraRig.target;
+            var focus = new GameObject($"VisualSmoke_Focus_BlizzardFull_{spawnCell.X}_{spawnCell.Y}");
+            focus.transform.position = GridWorldMapping.CellCenterToWorld(spawnCell, 0f);
+            cameraRig.target = focus.transform;
+            cameraRig.ResetToDefault();
+
+            foreach ((string heldItemId, string shotPrefix) in new[] { ("staffAndShield", "7"), ("twoHandStaff", "9") })
+            {
+                var tracker = new IceFieldState { duration = 4.5f };
+                simulationRunner.SubmitCommand(new SwitchHeldItemCommand(playerScope.player, heldItemId));
+                yield return new WaitForSecondsRealtime(0.5f);
+                // Only the two-hand loadout waits out its switch.
+                for (float switchWait = 0f; switchWait < 6f && shotPrefix == "9"; switchWait += Time.deltaTime)
+                    yield return null;
+                simulationRunner.EventsDrained += tracker.CollectEvents;
+                simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerScope.player, "iceField", spawnCell));
+                for (float elapsed = 0f; !tracker.castStarted && elapsed < 4f; elapsed += Time.deltaTime)
+                    yield return null;
+                bool castShotTaken = false;
+                for (float elapsed = 0f; !tracker.spawned && elapsed < 12f; elapsed += Time.deltaTime)
+                {
+                    yield return null;
+                    if (tracker.castStarted && !castShotTaken && Time.time - tracker.startedAt > 0.2f)
+                    {
+                        castShotTaken = true;
+                        yield return new WaitForEndOfFrame();
+                        ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, shotPrefix + "-cast.png"));
+                    }
+                }
+                Debug.Log($"VisualSmokeController: -visualSmokeBlizzardFull {shotPrefix} castStarted={tracker.castStarted} castShot={castShotTaken} spawned={tracker.spawned} D={tracker.duration:0.00}.");
+
+                var shots = new List<(float, string)>
+                {
+                    (0.3f, shotPrefix + "-rise"), (0.48f, shotPrefix + "-peak-hit"), (2.7f, shotPrefix + "-peak"),
+                    (3.3f, shotPrefix + "-frozen"), (tracker.duration - 0.4f, shotPrefix + "-weaken"),
+                };
+                for (int spin = 0; spin < 20; spin++)
+                    shots.Add((1.2f + 0.05f * spin, $"{shotPrefix}-spin-{spin:00}"));
+                shots.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+                foreach ((float shotOffset, string shotName) in shots)
+                {
+                    while (tracker.spawned && Time.time - tracker.spawnedAt < shotOffset)
+                        yield return null;
+                    yield return new WaitForEndOfFrame();
+                    Debug.Log($"VisualSmokeController: -visualSmokeBlizzardFull capture {shotName} at spawn +{Time.time - tracker.spawnedAt:0.000}s.");
+                    ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, shotName + ".png"));
+                    if (shotName != "7-peak")
+                        continue;
+                    // The one RO comparison: the same peak in the original art set.
+                    tuningPanel.SetArtSet(VfxArtSet.RoOriginal);
+                    yield return null;
+                    yield return null;
+                    yield return new WaitForEndOfFrame();
+                    ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, "7-peak_ro.png"));
+                    yield return null;
+                    tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+                }
+
+                for (float elapsed = 0f; !tracker.expired && elapsed < 12f; elapsed += Time.deltaTime)
+                    yield return null;
+                foreach ((float shotOffset, string shotName) in new[] { (0.3f, "residual"), (0.6f, "residual2") })
+                {
+                    while (tracker.expired && Time.time - tracker.expiredAt < shotOffset)
+                        yield return null;
+                    yield return new WaitForEndOfFrame();
+                    Debug.Log($"VisualSmokeController: -visualSmokeBlizzardFull capture {shotPrefix}-{shotName} at expiry +{Time.time - tracker.expiredAt:0.000}s.");
+                    ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, shotPrefix + "-" + shotName + ".png"));
+                }
+                simulationRunner.EventsDrained -= tracker.CollectEvents;
+                yield return new WaitForSecondsRealtime(2f);
+            }
+
+            if (!string.IsNullOrEmpty(originalHeldItemId))
+                simulationRunner.SubmitCommand(new SwitchHeldItemCommand(playerScope.player, originalHeldItemId));
+            tuningPanel.SetArtSet(originalArtSet);
+            yield return new WaitForSecondsRealtime(0.3f);
+            cameraRig.target = originalTarget;
+            Destroy(focus);
+        }
+
+        /// <summary>
+        /// Warlock VFX combo (--combo=a|b|c|d|f, default a): the caster stands two cells west of
+        /// the first dummy and plays one combo on it: a) Mudsnare then Frostlock (mud bolt), b)
+        /// Mudsnare then Unearth, c) Blizzard and its clear-out, d) Mudsnare and Barrier under the
+        /// caster then Overcharge, f) Mudsnare beside the hidden dummy then Truesight. Shots are
+        /// timed from the combo's event; the dummy's boxes go to unit-bbox.json, the caster's to
+        /// unit-bbox-caster.json.
+        /// </summary>
+        private IEnumerator CaptureWarlockVfxCombo(string outputDirectory)
+        {
+            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeWarlockVfxCombo requested but the arena has no dummySpawnCells — skipping.");
+                yield break;
+            }
+            if (tuningPanel != null)
+                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+
+            var capture = new WarlockComboCapture
+            {
+                owner = this, outputDirectory = outputDirectory, playerId = World.PlayerEntityId,
+                combo = GetArgValue("--combo") ?? "a",
+                spawnAt = new Dictionary<string, float>(), expiredAt = new Dictionary<string, float>(),
+                completedAt = new Dictionary<string, float>(), startedAt = new Dictionary<string, float>(),
+                statusAt = new Dictionary<string, float>(),
+                dummyBoxes = new List<KeyValuePair<string, int[]>>(), casterBoxes = new List<KeyValuePair<string, int[]>>(),
+            };
+            yield return PlaceCasterWestOfDummy("-visualSmokeWarlockVfxCombo", 2, capture.OnDummySpawned);
+            var casterCell = new Cell(capture.dummyCell.X - 2, capture.dummyCell.Y);
+            Transform previousTarget = cameraRig.target;
+            var focus = new GameObject("VisualSmoke_Focus_WarlockVfxCombo");
+            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(capture.dummyCell.X - 1, capture.dummyCell.Y), 0f);
+            cameraRig.target = focus.transform;
+            cameraRig.ResetToDefault();
+            yield return new WaitForSecondsRealtime(0.6f);
+            simulationRunner.EventsDrained += capture.OnEvents;
+
+            string combo = capture.combo;
+            switch (combo)
+            {
+                case "a":
+                    yield return capture.CastAtCell("mudsnare", capture.dummyCell);
+                    yield return new WaitForSecondsRealtime(4.5f);
+                    yield return capture.CaptureAt($"combo_{combo}", Time.time, 0f);
+                    capture.completedAt.Remove("frostlock");
+                    simulationRunner.SubmitCommand(new CastSkillCommand(capture.playerId, "frostlock", capture.dummyId));
+                    yield return capture.WaitFor(capture.completedAt, "frostlock", 8f);
+                    float frostT0 = MarkedTimeOrNow(capture.completedAt, "frostlock");
+                    yield return capture.CaptureAt("mud-bolt-fly", frostT0, 0.3f);
+                    yield return capture.CaptureAt("mud-bolt", frostT0, 0.62f);
+                    yield return capture.CaptureAt("mud-bolt-2", frostT0, 0.7f);
+                    yield return new WaitForSecondsRealtime(1.2f);
+                    yield return capture.CaptureAt($"combo_{combo}-p", Time.time, 0f);
+                    break;
+                case "b":
+                    yield return capture.CastAtCell("mudsnare", capture.dummyCell);
+                    yield return new WaitForSecondsRealtime(4.5f);
+                    yield return capture.CaptureAt($"combo_{combo}", Time.time, 0f);
+                    yield return capture.CastAtCell("unearth", capture.dummyCell);
+                    float unearthT0 = MarkedTimeOrNow(capture.spawnAt, "unearth");
+                    yield return capture.CaptureAt("unearth-on-mud-erupt", unearthT0, 0.42f);
+                    yield return capture.CaptureAt("unearth-on-mud", unearthT0, 0.7f);
+                    yield return capture.CaptureAt("unearth-on-mud-settle", unearthT0, 1.1f);
+                    yield return capture.CaptureAt($"combo_{combo}-p", unearthT0, 2.9f);
+                    break;
+                case "c":
+                    yield return capture.CaptureAt($"combo_{combo}", Time.time, 0f);
+                    yield return capture.CastAtCell("iceField", capture.dummyCell);
+                    float iceT0 = MarkedTimeOrNow(capture.spawnAt, "iceField");
+                    yield return capture.CaptureAt("blizzard-frozen-1", iceT0, 1.5f);
+                    yield return capture.CaptureAt("blizzard-frozen", iceT0, 2.25f);
+                    yield return capture.CaptureAt("blizzard-frozen-3", iceT0, 3f);
+                    yield return capture.WaitFor(capture.expiredAt, "iceField", 10f);
+                    float clearT0 = MarkedTimeOrNow(capture.expiredAt, "iceField");
+                    yield return capture.CaptureAt("clear-c", clearT0, 0.3f);
+                    yield return capture.CaptureAt("clear-p-a", clearT0, 2.2f);
+                    yield return capture.CaptureAt("clear-p-b", clearT0, 2.5f);
+                    break;
+                case "d":
+                    yield return capture.CastAtCell("mudsnare", casterCell);
+                    yield return new WaitForSecondsRealtime(4.5f);
+                    yield return capture.CaptureAt($"combo_{combo}", Time.time, 0f);
+                    yield return capture.CastAtCell("barrier", casterCell);
+                    yield return new WaitForSecondsRealtime(4.5f);
+                    capture.statusAt.Remove("overcharge");
+                    simulationRunner.SubmitCommand(new CastSelfSkillCommand(capture.playerId, "overcharge"));
+                    yield return capture.WaitFor(capture.statusAt, "overcharge", 8f);
+                    float overchargeT0 = MarkedTimeOrNow(capture.statusAt, "overcharge");
+                    yield return capture.CaptureAt("barrier-overcharge-mud-1", overchargeT0, 0.5f);
+                    yield return capture.CaptureAt("barrier-overcharge-mud", overchargeT0, 1.2f);
+                    yield return capture.CaptureAt("barrier-overcharge-mud-3", overchargeT0, CantorVfxBodyHeightCells);
+                    break;
+                case "f":
+                    yield return capture.CastAtCell("mudsnare", new Cell(capture.dummyCell.X - 1, capture.dummyCell.Y));
+                    yield return new WaitForSecondsRealtime(4.5f);
+                    yield return capture.CaptureAt($"combo_{combo}", Time.time, 0f);
+                    simulationRunner.SubmitCommand(new SetHiddenCommand(capture.dummyId, true));
+                    yield return new WaitForSecondsRealtime(0.3f);
+                    capture.startedAt.Remove("truesight");
+                    simulationRunner.SubmitCommand(new CastSelfSkillCommand(capture.playerId, "truesight"));
+                    yield return capture.WaitFor(capture.startedAt, "truesight", 8f);
+                    float truesightT0 = MarkedTimeOrNow(capture.startedAt, "truesight");
+                    yield return capture.CaptureAt("truesight-mud-ring", truesightT0, 0.4f);
+                    yield return capture.CaptureAt("truesight-mud", truesightT0, 2f);
+                    yield return capture.CaptureAt("truesight-mud-2", truesightT0, 2.4f);
+                    simulationRunner.SubmitCommand(new SetHiddenCommand(capture.dummyId, false));
+                    break;
+                default:
+                    Debug.LogWarning($"VisualSmokeController: -visualSmokeWarlockVfxCombo unknown --combo={combo}.");
+                    break;
+            }
+
+            simulationRunner.EventsDrained -= capture.OnEvents;
+            WriteUnitBoxes(outputDirectory, capture.dummyBoxes, "unit-bbox.json");
+            WriteUnitBoxes(outputDirectory, capture.casterBoxes, "unit-bbox-caster.json");
+            yield return new WaitForSecondsRealtime(0.5f);
+            cameraRig.target = previousTarget;
+            Destroy(focus);
+        }
+
+        /// <summary>
+        /// Class picker: the prep panel is shot on its current class, then after each of two taps
+        /// on its class button once the offline class follows the pick
+        /// (classpicker_&lt;n&gt;_&lt;class&gt;); the pick is then cycled back: 3 shots.
+        /// </summary>
+        private IEnumerator CaptureClassPickerCoverage(string outputDirectory)
+        {
+            if (prepPanel == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeClassPicker requested but prepPanel/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            if (prepPanel.PanelRoot != null)
+                prepPanel.PanelRoot.SetActive(true);
+            cameraRig.ResetToDefault();
+            string original = prepPanel.CurrentClassId;
+            for (int step = 0; step < 3; step++)
+            {
+                if (step > 0)
+                {
+                    prepPanel.DebugCycleClass();
+                    yield return ClassFramesWait(() => simulationRunner.OfflineClassId == prepPanel.CurrentClassId, 4f);
+                }
+                Debug.Log($"VisualSmokeController: -visualSmokeClassPicker pick {prepPanel.CurrentClassId} offline={simulationRunner.OfflineClassId}.");
+                yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"classpicker_{step}_{prepPanel.CurrentClassId}.png"));
+            }
+            for (int cycles = 0; prepPanel.CurrentClassId != original && cycles < 8; cycles++)
+                prepPanel.DebugCycleClass();
+            yield return new WaitForSecondsRealtime(0.5f);
+        }
+
+        /// <summary>
+        /// Click target: the player stands four cells west of the first dummy; the dummy is shot,
+        /// then clicked halfway up its drawn body through the click input (the pick and the command
+        /// it gives logged) and shot once the player acts on it: 2 shots.
+        /// </summary>
+        private IEnumerator CaptureClickTargetPick(string outputDirectory)
+        {
+            const string flag = "-visualSmokeClickTarget";
+            var clickInput = FindAnyObjectByType<ClickInputController>();
+            if (clickInput == null || clickInput.targetCamera == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but the click input/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            var dummy = new DummySpawnScope();
+            yield return PlaceCasterWestOfDummy(flag, 4, dummy.OnDummySpawned);
+            cameraRig.ResetToDefault();
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "clicktarget_0_before.png"));
+
+            simulationRunner.TryGetEntitySnapshot(dummy.dummyId, out EntitySnapshot target);
+            Vector3 foot = clickInput.FootWorld(target);
+            Vector3 screen = clickInput.targetCamera.WorldToScreenPoint(foot + Vector3.up * 1.2f);
+            var clickPx = new Vector2(screen.x, screen.y);
+            UnitPickInput pick = clickInput.BuildPickInput(clickPx);
+            EntityId? picked = pick != null ? UnitPicker.Pick(pick.Candidates, clickPx, null, null) : null;
+            Debug.Log($"VisualSmokeController: {flag} click ({clickPx.x:F0},{clickPx.y:F0}) picked={(picked.HasValue ? picked.Value.Value.ToString() : "none")} dummy={dummy.dummyId.Value} hit={picked.HasValue && picked.Value.Equals(dummy.dummyId)}.");
+            bool hit = TerrainPicker.TryPickGroundPoint(clickInput.targetCamera.ScreenPointToRay(clickPx), simulationRunner.Terrain, out Vector3 groundPoint);
+            clickInput.HandleClickAtWorldPoint(hit ? groundPoint : foot, pick);
+            yield return new WaitForSecondsRealtime(1f);
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "clicktarget_1_picked.png"));
+            simulationRunner.SubmitCommand(new StopAttackCommand(World.PlayerEntityId));
+        }
+
+        /// <summary>
+        /// Templar activation VFX: the Templar beside the dummy casts each self skill whose status
+        /// plays an activation beat (Shield Wall, Mirror Shield, Shield Block, Parry, Flurry, Iron
+        /// Will); each beat is shot at its peak and 0.2 s later, timed from the status landing
+        /// (the last one also 2.3 s on, with the beats still alive logged). The Templar's boxes go
+        /// to unit-bbox.json.
+        /// </summary>
+        private IEnumerator CaptureTemplarActivationVfx(string outputDirectory)
+        {
+            const string flag = "-visualSmokeTemplarActivationVfx";
+            if (!TemplarBesideDummyReady(flag))
+                yield break;
+            if (tuningPanel != null)
+                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            yield return TemplarStepBesideDummy(flag);
+            var ctx = new TemplarActivationContext
+            {
+                owner = this, outputDirectory = outputDirectory, playerId = simulationRunner.LocalEntityId,
+                dummyCell = simulationRunner.Arena.DummySpawnCells[0],
+                appliedAt = new Dictionary<string, float>(), boxes = new List<KeyValuePair<string, int[]>>(),
+            };
+            simulationRunner.EventsDrained += ctx.OnEvents;
+            TemplarBeat[] beats = { TemplarBeat.ShieldWall, TemplarBeat.MirrorShield, TemplarBeat.ShieldBlock, TemplarBeat.Parry, TemplarBeat.Flurry, TemplarBeat.IronWill };
+            for (int i = 0; i < beats.Length; i++)
+            {
+                string statusId = TemplarActivationPhases.StatusIdFor(beats[i]);
+                yield return ctx.CaptureBeat(beats[i], statusId, null, i == beats.Length - 1);
+            }
+            simulationRunner.EventsDrained -= ctx.OnEvents;
+            WriteUnitBoxes(outputDirectory, ctx.boxes, "unit-bbox.json");
+            RestoreCaptureCovers();
+        }
+
+        /// <summary>
+        /// Templar Berserk VFX: the Templar beside the dummy goes Berserk (shot rising, at its
+        /// peak and in its loop, timed from the status landing), strikes the dummy while it burns
+        /// (strike), and the status is cleared (clear). The Templar's boxes go to unit-bbox.json.
+        /// </summary>
+        private IEnumerator CaptureTemplarBerserkVfx(string outputDirectory)
+        {
+            const string flag = "-visualSmokeTemplarBerserkVfx";
+            if (!TemplarBesideDummyReady(flag))
+                yield break;
+            if (tuningPanel != null)
+                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            yield return TemplarStepBesideDummy(flag);
+            var ctx = new TemplarActivationContext
+            {
+                owner = this, outputDirectory = outputDirectory, playerId = simulationRunner.LocalEntityId,
+                dummyCell = simulationRunner.Arena.DummySpawnCells[0],
+                appliedAt = new Dictionary<string, float>(), boxes = new List<KeyValuePair<string, int[]>>(),
+            };
+            simulationRunner.EventsDrained += ctx.OnEvents;
+            simulationRunner.SubmitCommand(new CastSelfSkillCommand(ctx.playerId, "berserk"));
+            for (float waited = 0f; !ctx.appliedAt.ContainsKey("berserk") && waited < 3f; waited += Time.deltaTime)
+                yield return null;
+            if (!ctx.appliedAt.ContainsKey("berserk"))
+                Debug.LogWarning($"VisualSmokeController: {flag} Berserk never applied — capturing anyway.");
+            float t0 = MarkedTimeOrNow(ctx.appliedAt, "berserk");
+            yield return VfxShot(outputDirectory, "berserk-rise", t0, 0.1f, ctx.boxes, true);
+            yield return VfxShot(outputDirectory, "berserk-peak", t0, 0.4f, ctx.boxes, true);
+            yield return VfxShot(outputDirectory, "berserk-loop-1", t0, 1.2f, ctx.boxes, true);
+            yield return VfxShot(outputDirectory, "berserk-loop-2", t0, 2.4f, ctx.boxes, true);
+            simulationRunner.SubmitCommand(new AttackCommand(ctx.playerId, FirstDummyAt(ctx.dummyCell)));
+            yield return ClassFramesWait(IsAttackStrikeReached, 4f);
+            yield return VfxShot(outputDirectory, "berserk-strike", Time.time, 0f, ctx.boxes, true);
+            simulationRunner.SubmitCommand(new StopAttackCommand(ctx.playerId));
+            simulationRunner.SubmitCommand(new SetStatusCommand(ctx.playerId, "berserk", 0d));
+            yield return VfxShot(outputDirectory, "berserk-clear", Time.time, 0.5f, ctx.boxes, true);
+            simulationRunner.EventsDrained -= ctx.OnEvents;
+            WriteUnitBoxes(outputDirectory, ctx.boxes, "unit-bbox.json");
+            RestoreCaptureCovers();
+        }
+
+        /// <summary>
+        /// Templar aura VFX: the Templar beside the dummy raises each lasting buff of its kit
+        /// (Shield Wall, Mirror Shield, Sharpen, Iron Will) and its aura is shot settled and a beat
+        /// later, timed from the status landing, then cleared. The Templar's boxes go to
+        /// unit-bbox.json.
+        /// </summary>
+        private IEnumerator CaptureTemplarAuraVfx(string outputDirectory)
+        {
+            const string flag = "-visualSmokeTemplarAuraVfx";
+            if (!TemplarBesideDummyReady(flag))
+                yield break;
+            if (tuningPanel != null)
+                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            yield return TemplarStepBesideDummy(flag);
+            var ctx = new TemplarActivationContext
+            {
+                owner = this, outputDirectory = outputDirectory, playerId = simulationRunner.LocalEntityId,
+                dummyCell = simulationRunner.Arena.DummySpawnCells[0],
+                appliedAt = new Dictionary<string, float>(), boxes = new List<KeyValuePair<string, int[]>>(),
+            };
+            simulationRunner.EventsDrained += ctx.OnEvents;
+            foreach (string statusId in new[] { "shieldWall", "mirrorShield", "sharpen", "ironWill" })
+            {
+                ctx.appliedAt.Remove(statusId);
+                simulationRunner.SubmitCommand(new CastSelfSkillCommand(ctx.playerId, statusId));
+                for (float waited = 0f; !ctx.appliedAt.ContainsKey(statusId) && waited < 3f; waited += Time.deltaTime)
+                    yield return null;
+                if (!ctx.appliedAt.ContainsKey(statusId))
+                    Debug.LogWarning($"VisualSmokeController: {flag} {statusId} never applied its status — capturing anyway.");
+                float t0 = MarkedTimeOrNow(ctx.appliedAt, statusId);
+                yield return VfxShot(outputDirectory, $"aura-{statusId}", t0, 1f, ctx.boxes, true);
+                yield return VfxShot(outputDirectory, $"aura-{statusId}-2", t0, 1.6f, ctx.boxes, true);
+                simulationRunner.SubmitCommand(new SetStatusCommand(ctx.playerId, statusId, 0d));
+                yield return new WaitForSecondsRealtime(1f);
+            }
+            simulationRunner.EventsDrained -= ctx.OnEvents;
+            WriteUnitBoxes(outputDirectory, ctx.boxes, "unit-bbox.json");
+            RestoreCaptureCovers();
+        }
+
+        /// <summary>
+        /// Ascetic: the player becomes the Ascetic (infinite SP), stands four cells west of the
+        /// first dummy and is shot idle, then after each of Gather Spirit (twice), Spirit Shatter
+        /// at the dummy, Flash two cells east and Awakening completes: 5 shots
+        /// (smoke_ascetic_&lt;n&gt;_&lt;step&gt;).
+        /// </summary>
+        private IEnumerator CaptureAsceticCoverage(string outputDirectory)
+        {
+            const string flag = "-visualSmokeAscetic";
+            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            EntityId playerId = World.PlayerEntityId;
+            Cell dummyCell = default;
+            var place = new DummySpawnScope();
+            yield return T6FrostRoutine(playerId, "Ascetic", true);
+            yield return PlaceCasterWestOfDummy(flag, 4, (id, cell, tr) => { place.dummyId = id; dummyCell = cell; });
+            cameraRig.ResetToDefault();
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_ascetic_00_idle.png"));
+
+            bool completed = false;
+            void OnEvents(IReadOnlyList<ISimEvent> events)
+            {
+                foreach (ISimEvent e in events)
+                {
+                    if (e is CastCompletedEvent done && done.CasterId == playerId)
+                        completed = true;
+                    if (e is SkillRejectedEvent rejected && rejected.CasterId == playerId)
+                        Debug.Log($"VisualSmokeController: {flag} rejected {rejected.SkillId} {rejected.Reason}.");
+                }
+            }
+            simulationRunner.EventsDrained += OnEvents;
+            var steps = new (string shot, ICommand command)[]
+            {
+                ("gather", new CastSelfSkillCommand(playerId, "gatherSpirit")),
+                ("gather", new CastSelfSkillCommand(playerId, "gatherSpirit")),
+                ("shatter", new CastSkillCommand(playerId, "spiritShatter", place.dummyId)),
+                ("flash", new CastSkillAtCellCommand(playerId, "flash", new Cell(dummyCell.X - 2, dummyCell.Y))),
+                ("awakening", new CastSelfSkillCommand(playerId, "awakening")),
+            };
+            int shot = 1;
+            for (int i = 0; i < steps.Length; i++)
+            {
+                // Awakening spends spirits; the shatter before it has used the gathered ones.
+                if (steps[i].shot == "awakening")
+                    simulationRunner.SubmitCommand(new DebugSetSpiritsCommand(playerId, 5));
+                completed = false;
+                simulationRunner.SubmitCommand(steps[i].command);
+                yield return ClassFramesWait(() => completed, 6f);
+                if (!completed)
+                    Debug.LogWarning($"VisualSmokeController: {flag} {steps[i].shot} never completed — capturing anyway.");
+                // The first Gather Spirit only builds the count the second one shows.
+                if (i > 0)
+                {
+                    yield return new WaitForSecondsRealtime(0.3f);
+                    yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"smoke_ascetic_{shot++:00}_{steps[i].shot}.png"));
+                }
+                // Lets the skill delay pass before the next cast.
+                yield return new WaitForSecondsRealtime(1.2f);
+            }
+            simulationRunner.EventsDrained -= OnEvents;
+            simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, false));
+        }
+
+        /// <summary>
+        /// Pick column: the player stands four cells west of the first dummy and, facing each of
+        /// the eight PickFacings in turn, a column of clicks is run up through its drawn foot
+        /// (every 4 px over three old pick-box heights): the share the unit picker gives the
+        /// player and the share inside the old fixed pick box are logged (PICKCOL), and the shot
+        /// is saved with the old box outlined (pickcolumn_&lt;n&gt;_&lt;dx&gt;_&lt;dy&gt;).
+        /// </summary>
+        private IEnumerator CapturePickColumn(string outputDirectory)
+        {
+            const string flag = "-visualSmokePickColumn";
+            var clickInput = FindAnyObjectByType<ClickInputController>();
+            if (warlockRig == null || clickInput == null || clickInput.targetCamera == null || simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/the click input/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+                yield break;
+            }
+
+            EntityId playerId = World.PlayerEntityId;
+            yield return PlaceCasterWestOfDummy(flag, 4, null);
+            cameraRig.ResetToDefault();
+            yield return new WaitForSecondsRealtime(0.6f);
+            Camera cam = clickInput.targetCamera;
+            for (int i = 0; i < PickFacings.Length; i++)
+            {
+                (int dx, int dy) = PickFacings[i];
+                simulationRunner.TryGetEntitySnapshot(playerId, out EntitySnapshot self);
+                warlockRig.FaceTowardCellInstantly(new Cell(self.CurrentCell.X + dx, self.CurrentCell.Y + dy));
+                yield return null;
+                yield return null;
+                yield return new WaitForEndOfFrame();
+
+                Vector3 foot = clickInput.FootWorld(self);
+                Rect oldRect = OldPickRect(cam, foot);
+                Vector3 footScreen = cam.WorldToScreenPoint(foot);
+                int samples = 0, newHits = 0, oldHits = 0;
+                for (float y = footScreen.y; y <= footScreen.y + 3f * oldRect.height; y += 4f)
+                {
+                    var px = new Vector2(footScreen.x, y);
+                    UnitPickInput pick = clickInput.BuildPickInput(px);
+                    EntityId? picked = pick != null ? UnitPicker.Pick(pick.Candidates, px, null, null) : null;
+                    samples++;
+                    if (picked.HasValue && picked.Value.Equals(playerId))
+                        newHits++;
+                    if (oldRect.Contains(px))
+                        oldHits++;
+                }
+                Debug.Log($"VisualSmokeController: PICKCOL facing=({dx},{dy}) dir={warlockRig.LastResolvedDirection} samples={samples} picker={Pct(newHits, samples)} oldBox={Pct(oldHits, samples)}");
+
+                Texture2D tex = ScreenCapture.CaptureScreenshotAsTexture();
+                DrawRectOutline(tex, oldRect, Color.red);
+                tex.Apply();
+                File.WriteAllBytes(Path.Combine(outputDirectory, $"pickcolumn_{i}_{dx}_{dy}.png"), tex.EncodeToPNG());
+                Destroy(tex);
+            }
+        }
     }
 }
