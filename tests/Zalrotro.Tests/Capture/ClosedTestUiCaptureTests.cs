@@ -47,7 +47,8 @@ namespace Zalrotro.Tests.Client
             {
                 capture.StartCoroutine(routine, mode);
                 // The run's waits are in real time; the frames themselves are unpaced.
-                Assert.True(StandInPlayer.RunUntil(() => quit, 5_000_000));
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                Assert.True(StandInPlayer.RunUntil(() => quit || clock.Elapsed.TotalMinutes > 3, 5_000_000) && quit);
             }
             finally
             {

@@ -30,7 +30,7 @@ namespace Zalrotro.Tests.Start
             using (Process host = Process.Start(start))
             {
                 var read = host.StandardOutput.ReadToEndAsync();
-                if (!host.WaitForExit(30000))
+                if (!host.WaitForExit(120000))
                 {
                     host.Kill(true);
                 }

@@ -41,7 +41,13 @@ namespace Zalrotro.Tests.Tools
         }
 
         /// <summary>Runs frames until the tool quits (true) or the frames run out.</summary>
-        public bool RunUntilQuit(int maxFrames) => StandInPlayer.RunUntil(() => Quits > 0, maxFrames);
+        public bool RunUntilQuit(int maxFrames)
+        {
+            // Bounded in wall-clock time too, so a stalled tool fails its test instead of hanging the run.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            StandInPlayer.RunUntil(() => Quits > 0 || clock.Elapsed.TotalMinutes > 3, maxFrames);
+            return Quits > 0;
+        }
 
         private bool OnWantsToQuit()
         {
