@@ -414,8 +414,8 @@ namespace Zalrotro.GameServer
             {
                 case UpMessageType.Command:
                     DecodedCommand cmd = msg.Command.Value;
-                    // Debug and match-flow commands are the offline build's and the server's own.
-                    if (v.Seat == null || CommandCodec.IsDebugCommand(cmd.Tag) || CommandCodec.IsServerOnlyCommand(cmd.Tag)) return;
+                    // Match-flow commands are the server's own; debug ones are taken only with --debug-commands.
+                    if (v.Seat == null || (CommandCodec.IsDebugCommand(cmd.Tag) && !_loop.TakeDebugCommands) || CommandCodec.IsServerOnlyCommand(cmd.Tag)) return;
                     World.Submit(cmd.Command);
                     if (msg.ClientSeq > v.LastSeq) v.LastSeq = msg.ClientSeq;
                     break;

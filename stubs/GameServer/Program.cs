@@ -19,7 +19,7 @@ namespace Zalrotro.GameServer
     public static class Program
     {
         const string Usage = "usage: GameServer --test-code=<code> [--port=7777] [--design-dir=<dir>] "
-            + "[--token-key=<public key PEM/DER file> [--token-kid=1]]";
+            + "[--token-key=<public key PEM/DER file> [--token-kid=1]] [--debug-commands]";
 
         public static int Main(string[] args)
         {
@@ -47,7 +47,7 @@ namespace Zalrotro.GameServer
             }
 
             using var transport = new LiteNetLibServerTransport(port, bindAddress: System.Net.IPAddress.Loopback);
-            using var loop = new ServerLoop(transport, design, testCode, tokens, Console.WriteLine);
+            using var loop = new ServerLoop(transport, design, testCode, tokens, Console.WriteLine) { TakeDebugCommands = flags.ContainsKey("debug-commands") };
             loop.Start();
             Console.WriteLine($"GameServer: listening on UDP port {port} (clients use 127.0.0.1:{port}), design {designDir} (hash {design.DesignHash}), "
                 + $"{design.Config.TickRateHz} Hz. Ctrl+C stops.");
@@ -80,7 +80,7 @@ namespace Zalrotro.GameServer
                 string name = args[i].Substring(2);
                 int eq = name.IndexOf('=');
                 if (eq >= 0) flags[name.Substring(0, eq)] = name.Substring(eq + 1);
-                else flags[name] = i + 1 < args.Length ? args[++i] : "";
+                else flags[name] = i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal) ? args[++i] : "";
             }
             return flags;
         }

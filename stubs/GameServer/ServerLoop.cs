@@ -59,6 +59,8 @@ namespace Zalrotro.GameServer
         public long Ticks { get; private set; }
         public double TickRateHz => Design.Config.TickRateHz;
         public IReadOnlyList<Match> Matches => _matches;
+        /// <summary>Closed-test servers take the debug commands (health, statuses, SP...) from clients too.</summary>
+        public bool TakeDebugCommands { get; set; }
 
         public ServerLoop(IServerTransport transport, DesignSet design, string testCode,
             GameTokenVerifier tokens = null, Action<string> log = null)
