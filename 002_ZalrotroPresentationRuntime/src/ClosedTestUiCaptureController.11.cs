@@ -159,9 +159,9 @@ namespace Zalrotro.Presentation.Runtime
             yield return Shot("after_cast_global_sweep");
             if (warlockKit)
             {
-                // A second cast during the delay is expected to be refused, which flashes its
-                // slot.
-                CastAtOffset("iceField", 5, 0);
+                // A second unweave, its cooldown still running once the short delay is over, is
+                // expected to be refused, which flashes its slot.
+                CastAtOffset("unweave", 5, 0);
                 yield return WaitUntil(() => _bar.Model.State.Any(slot => slot.Flash),
                     2f, "rejected flash");
                 yield return new WaitForSecondsRealtime(0.05f);

@@ -349,9 +349,10 @@ namespace Zalrotro.Presentation.Runtime
 
             if (caster)
             {
-                // A second cast submitted while the skill delay is active would be rejected, so
-                // the caster waits for it to reach zero.
-                yield return WaitUntil(() => simulationRunner.TryGetEntitySnapshot(me, out EntitySnapshot c) && c.SkillDelayRemainingSeconds <= 0d, 20f, "own skill delay over");
+                // A second cast submitted while the skill delay or the ice field's own cooldown is
+                // active would be rejected, so the caster waits for both to reach zero.
+                yield return WaitUntil(() => simulationRunner.TryGetEntitySnapshot(me, out EntitySnapshot c) && c.SkillDelayRemainingSeconds <= 0d
+                    && PlayerStatusOf(me, "iceField") <= 0d, 20f, "own skill delay over");
                 simulationRunner.SubmitCommand(new CastSkillAtCellCommand(me, "iceField", enemy.CurrentCell));
             }
 
@@ -375,7 +376,8 @@ namespace Zalrotro.Presentation.Runtime
             if (!caster)
             {
                 // The enemy client fires back only now, so this second round of numbers lands on
-                // the caster.
+                // the caster; a freeze from the field it stood in would refuse the cast.
+                yield return WaitUntil(() => simulationRunner.TryGetEntitySnapshot(me, out EntitySnapshot c) && !c.IsFrozen, 10f, "own freeze over");
                 simulationRunner.SubmitCommand(new CastSkillAtCellCommand(me, "iceField", enemy.CurrentCell));
             }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using Zalrotro.Server.Net.Protocol;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Commands;
+using Zalrotro.Simulation.Match;
 using UnityEngine;
 
 namespace Zalrotro.Presentation.Runtime
@@ -75,8 +76,25 @@ namespace Zalrotro.Presentation.Runtime
 
             if (mode.StartsWith("frontend-loop", StringComparison.Ordinal))
             {
-                // The match plays out; the Frontend scene after it shoots the room with the result.
+                // The match is walked to its end: every seat readies up in each prep and the
+                // owner's leg kills the other side's player each round (the server stand-in takes
+                // the kill with --debug-commands); the Frontend scene after it shoots the room
+                // with the result.
                 s_loopStage = 1;
+                StartCoroutine(LoopReadyUpEveryPrep());
+                yield return WaitReady();
+                while (mode == "frontend-loop-owner" && simulationRunner.Network.MatchEnd == null)
+                {
+                    yield return WaitUntil(() => simulationRunner.Network.MatchEnd != null || hud.CurrentView.Phase == MatchPhase.Round
+                        && simulationRunner.Roster.Any(r => r.Team != simulationRunner.ViewerTeam && r.Alive), 120f, "a round");
+                    if (simulationRunner.Network.MatchEnd == null)
+                    {
+                        MatchRosterEntry foe = simulationRunner.Roster.First(r => r.Team != simulationRunner.ViewerTeam && r.Alive);
+                        yield return KillPlayer(foe.EntityId, simulationRunner.LocalEntityId, OwnKills);
+                        yield return WaitUntil(() => simulationRunner.Network.MatchEnd != null || hud.CurrentView.Phase != MatchPhase.Round,
+                            30f, "the round end");
+                    }
+                }
                 yield break;
             }
 

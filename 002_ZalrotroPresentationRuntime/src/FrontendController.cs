@@ -1056,9 +1056,9 @@ namespace Zalrotro.Presentation.Runtime
                             _accounts.LogoutAsync(everywhere: false);
                         }
                         _screens?.EndWaiting();
-                        // The fallback is read before teardown so the reject message can still
-                        // offer the download link.
-                        string fallback = _downloadFallback;
+                        // The server's link (else the fallback) is read before teardown so the
+                        // reject message can still offer the download link.
+                        string fallback = string.IsNullOrEmpty(_client.RejectDownloadUrl) ? _downloadFallback : _client.RejectDownloadUrl;
                         TearDownConnection();
                         TitleState.OnRejected(reason, fallback);
                         UiSound.Play(UiSoundEvent.Error);

@@ -358,6 +358,23 @@ namespace Zalrotro.Presentation.Runtime
                     rngSeed: null, elementTable: elements, statusDispellability: dispellability,
                     speedBuffStatusIds: speedBuffs, statusRules: statusRules);
             }
+            else if (new[] { "-visualSmokeLaneBVfxCombo", "-visualSmokeCrossClassVfx", "-visualSmokeTemplarCoverVfx" }
+                         .Any(flag => Array.IndexOf(Environment.GetCommandLineArgs(), flag) >= 0))
+            {
+                // The combo captures' roster: the player and ally 2 (a Cantor) on team A, enemies 3
+                // and 4 (Ascetics) on team B beside the player's spawn; the dummies follow from 5.
+                Cell spawn = Arena.PlayerSpawnCell;
+                var roster = new List<PlayerRosterSlot>
+                {
+                    new PlayerRosterSlot(Team.A, spawn, PlayerStats),
+                    new PlayerRosterSlot(Team.A, new Cell(spawn.X - 2, spawn.Y), StatsOf("Cantor")),
+                    new PlayerRosterSlot(Team.B, new Cell(spawn.X, spawn.Y - 2), StatsOf("Ascetic")),
+                    new PlayerRosterSlot(Team.B, new Cell(spawn.X + 2, spawn.Y - 2), StatsOf("Ascetic")),
+                };
+                world = World.Create(Config, Arena, roster, dummyStats: dummy, skills: Skills, freezeStatus: freeze,
+                    rngSeed: null, elementTable: elements, statusDispellability: dispellability,
+                    speedBuffStatusIds: speedBuffs, statusRules: statusRules);
+            }
             else
             {
                 world = World.Create(Config, Arena, playerStats: PlayerStats, dummyStats: dummy, skills: Skills,
@@ -498,6 +515,9 @@ namespace Zalrotro.Presentation.Runtime
             EventsDrained?.Invoke(visible);
             RawEventsDrained?.Invoke(events);
         }
+
+        /// <summary>Raises <paramref name="events"/> as a drain of their own (the visual smoke's staged events).</summary>
+        public void RaiseEventsForSmokeCapture(IReadOnlyList<ISimEvent> events) => Raise(new List<ISimEvent>(events));
 
         /// <summary>
         /// A hosted match returns to the front end on its own once the lobby shows the room

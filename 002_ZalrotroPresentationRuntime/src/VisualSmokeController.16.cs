@@ -222,7 +222,7 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        private sealed class StaleSmokeEgoObserver
+        private sealed partial class StaleSmokeEgoObserver
         {
             public EntityId playerId;
             public VisualSmokeController owner;

@@ -7,7 +7,6 @@ using Zalrotro.Presentation.Runtime.Vfx;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Commands;
 using Zalrotro.Simulation.Grid;
-using Zalrotro.Networking;
 
 namespace Zalrotro.Presentation.Runtime
 {
@@ -20,7 +19,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator RunAsceticCastShot(string shot, string outputDirectory)
         {
-            AsceticCastContext context = new AsceticCastContext();
+            StaleSmokeEgoObserver context = new StaleSmokeEgoObserver();
             context.Owner = this;
             context.shot = shot;
             context.outputDirectory = outputDirectory;

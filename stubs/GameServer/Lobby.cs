@@ -856,6 +856,25 @@ namespace Zalrotro.GameServer
             }
         }
 
+        /// <summary>A player whose connection dropped during a match takes its seat again: back in
+        /// the room, then MatchStarting and the match's HelloAck, as at the start.</summary>
+        public void Resume(Session s)
+        {
+            foreach (Room room in _rooms.Where(r => r.Match != null && !r.Match.Finished))
+            {
+                Match.Seat seat = room.Match.Vacated(s.Nickname);
+                if (seat == null || !Seat(room, new Member { Session = s, ClassId = seat.ClassId, Sex = seat.Sex })) continue;
+                s.Room = room;
+                seat.PlayerId = s.PlayerId;
+                seat.Owner = s;
+                PushRoom(room);
+                s.Send(LobbyCodec.EncodeMatchStarting(room.Match.ArenaId));
+                room.Match.AddViewer(s, seat);
+                _loop.Log($"lobby: {s.Nickname} resumed into the match of room {room.Code}");
+                return;
+            }
+        }
+
         /// <summary>A lobby connection is gone: out of the queue, its party and its room.</summary>
         public void Drop(Session s)
         {

@@ -119,24 +119,32 @@ namespace Zalrotro.GameServer
             if (!direct) World.Submit(default(StartMatchCommand));
         }
 
-        /// <summary>The direct-connect match: one seat a side on the default arena, its clock
-        /// started once both seats are taken.</summary>
+        /// <summary>The direct-connect match on the default arena: one seat per class of
+        /// <see cref="ServerLoop.DirectClasses"/> (by default one a side), the first half team A
+        /// (a free-for-all: a team each), the last <see cref="ServerLoop.DirectBots"/> seats bots
+        /// with player ids by seat; its clock started once every other seat is taken.</summary>
         public static Match Direct(ServerLoop loop)
         {
-            IReadOnlyList<string> classes = loop.Design.ClassIds;
-            var seats = new List<Seat>
+            IReadOnlyList<string> classes = loop.DirectClasses ?? new[] { loop.Design.ClassIds[0], loop.Design.ClassIds[1 % loop.Design.ClassIds.Count] };
+            var seats = new List<Seat>();
+            for (int i = 0; i < classes.Count; i++)
             {
-                new Seat { Team = Team.A, ClassId = classes[0], Sex = ClassSexRules.DefaultOf(classes[0]) },
-                new Seat { Team = Team.B, ClassId = classes[1 % classes.Count], Sex = ClassSexRules.DefaultOf(classes[1 % classes.Count]) },
-            };
-            return new Match(loop, Simulation.DesignData.ArenaCatalog.DefaultArenaId, MatchMode.Standard, seats,
+                bool bot = i >= classes.Count - loop.DirectBots;
+                seats.Add(new Seat
+                {
+                    Team = loop.DirectMode == MatchMode.FreeForAll ? (Team)i : i < (classes.Count + 1) / 2 ? Team.A : Team.B,
+                    ClassId = classes[i], Sex = ClassSexRules.DefaultOf(classes[i]), IsBot = bot,
+                    PlayerId = bot ? i + 1 : 0, Nickname = bot ? "Bot " + (i + 1) : "",
+                });
+            }
+            return new Match(loop, Simulation.DesignData.ArenaCatalog.DefaultArenaId, loop.DirectMode, seats,
                 (int)loop.Design.Config.PrepPhaseSeconds, null, direct: true);
         }
 
         /// <summary>A direct player takes back its own seat, else a free one, else watches.</summary>
         public void JoinDirect(Session s)
         {
-            Seat seat = _seats.FirstOrDefault(x => x.PlayerId == s.PlayerId && x.Viewer == null)
+            Seat seat = _seats.FirstOrDefault(x => x.PlayerId == s.PlayerId && x.Viewer == null && !x.IsBot)
                 ?? _seats.FirstOrDefault(x => x.PlayerId == 0);
             if (seat != null)
             {
@@ -144,8 +152,12 @@ namespace Zalrotro.GameServer
                 seat.Nickname = s.Nickname;
             }
             AddViewer(s, seat);
-            if (!World.MatchClockStarted && _seats.All(x => x.Viewer != null)) World.Submit(default(StartMatchCommand));
+            if (!World.MatchClockStarted && _seats.All(x => x.IsBot || x.Viewer != null)) World.Submit(default(StartMatchCommand));
         }
+
+        /// <summary>A human seat whose player's connection is gone, by nickname.</summary>
+        public Seat Vacated(string nickname) =>
+            _seats.FirstOrDefault(x => !x.IsBot && x.Viewer == null && NicknameRules.Key(x.Nickname) == NicknameRules.Key(nickname));
 
         public void AddViewer(Session s, Seat seat)
         {

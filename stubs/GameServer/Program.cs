@@ -19,7 +19,8 @@ namespace Zalrotro.GameServer
     public static class Program
     {
         const string Usage = "usage: GameServer --test-code=<code> [--port=7777] [--design-dir=<dir>] "
-            + "[--token-key=<public key PEM/DER file> [--token-kid=1]] [--debug-commands]";
+            + "[--token-key=<public key PEM/DER file> [--token-kid=1]] [--debug-commands] "
+            + "[--direct-classes=<class>,<class>,... [--direct-bots=<n>] [--direct-mode=Standard|PartyPlay|FreeForAll]]";
 
         public static int Main(string[] args)
         {
@@ -47,7 +48,13 @@ namespace Zalrotro.GameServer
             }
 
             using var transport = new LiteNetLibServerTransport(port, bindAddress: System.Net.IPAddress.Loopback);
-            using var loop = new ServerLoop(transport, design, testCode, tokens, Console.WriteLine) { TakeDebugCommands = flags.ContainsKey("debug-commands") };
+            using var loop = new ServerLoop(transport, design, testCode, tokens, Console.WriteLine)
+            {
+                TakeDebugCommands = flags.ContainsKey("debug-commands"),
+                DirectClasses = flags.TryGetValue("direct-classes", out string dc) ? dc.Split(',') : null,
+                DirectBots = flags.TryGetValue("direct-bots", out string db) ? int.Parse(db) : 0,
+                DirectMode = flags.TryGetValue("direct-mode", out string dm) ? Enum.Parse<MatchMode>(dm, true) : MatchMode.Standard,
+            };
             loop.Start();
             Console.WriteLine($"GameServer: listening on UDP port {port} (clients use 127.0.0.1:{port}), design {designDir} (hash {design.DesignHash}), "
                 + $"{design.Config.TickRateHz} Hz. Ctrl+C stops.");

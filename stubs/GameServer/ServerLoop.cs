@@ -61,6 +61,11 @@ namespace Zalrotro.GameServer
         public IReadOnlyList<Match> Matches => _matches;
         /// <summary>Closed-test servers take the debug commands (health, statuses, SP...) from clients too.</summary>
         public bool TakeDebugCommands { get; set; }
+        /// <summary>The direct match's seats, one per class listed; null: the first two classes, one a side.</summary>
+        public IReadOnlyList<string> DirectClasses { get; set; }
+        /// <summary>How many of the direct match's last seats are bots.</summary>
+        public int DirectBots { get; set; }
+        public Zalrotro.Simulation.Match.MatchMode DirectMode { get; set; }
 
         public ServerLoop(IServerTransport transport, DesignSet design, string testCode,
             GameTokenVerifier tokens = null, Action<string> log = null)
@@ -167,6 +172,7 @@ namespace Zalrotro.GameServer
             _sessions[s.Connection] = s;
             s.Send(LobbyCodec.EncodeWelcome(s.PlayerId, s.Nickname));
             Log($"lobby: {s.Nickname} is player {s.PlayerId}");
+            Lobby.Resume(s);
         }
 
         /// <summary>The direct game handshake (--connect=): version, player id, the test code as token, design hash.</summary>

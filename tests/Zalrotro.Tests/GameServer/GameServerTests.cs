@@ -166,6 +166,18 @@ namespace Zalrotro.Tests.GameServer
         }
 
         [Fact]
+        public void DirectMatch_WithBotSeats_StartsOnItsOneHuman()
+        {
+            _loop.DirectClasses = new[] { "Cantor", "Arcanist", "Warlock" };
+            _loop.DirectBots = 2;
+            HeadlessClient a = Direct(1, Design.Value.Catalogue);
+            Pump(3);
+            Assert.Equal("Cantor", a.AssignedClassId);
+            Assert.True(_loop.Matches.Single().World.MatchClockStarted);
+            Assert.Equal(new[] { (1, Team.A, false), (2, Team.A, true), (3, Team.B, true) }, a.Roster.Select(r => (r.PlayerId, r.Team, r.IsBot)));
+        }
+
+        [Fact]
         public void LateViewer_GetsThePhaseInForce()
         {
             IdCatalogue catalogue = Design.Value.Catalogue;
