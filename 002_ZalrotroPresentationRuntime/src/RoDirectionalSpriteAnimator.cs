@@ -23,7 +23,7 @@ namespace Zalrotro.Presentation.Runtime
     /// - Hurt: "hurt" for its 3 frames after a DamageDealtEvent that plays a hurt.<br />
     /// - Walk: the 8-frame walk cycle at the configured move speed; otherwise "stand".
     /// </summary>
-    public sealed class RoDirectionalSpriteAnimator : MonoBehaviour
+    public class RoDirectionalSpriteAnimator : MonoBehaviour
     {
         [Tooltip("Assigned by the editor scene-builder script.")]
         public SimulationRunner simulationRunner;
@@ -53,7 +53,10 @@ namespace Zalrotro.Presentation.Runtime
         private string _lastAction = "stand";
         private float _lastCastCompletedAtTime = float.NegativeInfinity;
 
-        private void Awake()
+        /// <summary>The entity whose body this animator draws: the local player.</summary>
+        protected virtual EntityId WatchedId => simulationRunner.LocalEntityId;
+
+        protected void Awake()
         {
             _framesByActionDirection = new Dictionary<(string, int), Sprite[]>();
             if (actionFrames == null)
@@ -68,7 +71,7 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        private void Start()
+        protected virtual void Start()
         {
             if (simulationRunner != null)
             {
@@ -94,18 +97,18 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // Only the local player's own basic hits start the swing window and face the
                     // target; skill damage does not.
-                    if (damage.Source == DamageSource.BasicAttack && damage.AttackerId == simulationRunner.LocalEntityId)
+                    if (damage.Source == DamageSource.BasicAttack && damage.AttackerId == WatchedId)
                     {
                         _lastSwingAtTime = Time.time;
                         FaceTowardCell(damage.TargetCell);
                     }
 
-                    if (damage.TargetId == simulationRunner.LocalEntityId && DamageNumbersController.ShouldPlayHurt(damage))
+                    if (damage.TargetId == WatchedId && DamageNumbersController.ShouldPlayHurt(damage))
                     {
                         _lastHurtAtTime = Time.time;
                     }
                 }
-                else if (evt is CastStartedEvent castStarted && castStarted.CasterId == simulationRunner.LocalEntityId)
+                else if (evt is CastStartedEvent castStarted && castStarted.CasterId == WatchedId)
                 {
                     // The local simulationRunner null check comes after simulationRunner was
                     // already dereferenced in this branch's condition, so it never guards that
@@ -117,11 +120,11 @@ namespace Zalrotro.Presentation.Runtime
                         FaceTowardCell(target.CurrentCell);
                     }
                 }
-                else if (evt is GroundCastTargetCellEvent groundCast && groundCast.CasterId == simulationRunner.LocalEntityId)
+                else if (evt is GroundCastTargetCellEvent groundCast && groundCast.CasterId == WatchedId)
                 {
                     FaceTowardCell(groundCast.TargetCell);
                 }
-                else if (evt is CastCompletedEvent castCompleted && castCompleted.CasterId == simulationRunner.LocalEntityId)
+                else if (evt is CastCompletedEvent castCompleted && castCompleted.CasterId == WatchedId)
                 {
                     _lastCastCompletedAtTime = Time.time;
                     _lastCastCompletedSkillId = castCompleted.SkillId;
@@ -137,7 +140,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         public void FaceTowardCell(Cell targetCell)
         {
-            if (simulationRunner == null || !simulationRunner.TryGetEntitySnapshot(simulationRunner.LocalEntityId, out var self))
+            if (simulationRunner == null || !simulationRunner.TryGetEntitySnapshot(WatchedId, out var self))
             {
                 return;
             }
@@ -154,7 +157,7 @@ namespace Zalrotro.Presentation.Runtime
             _lastWorldBearingDegrees = Mathf.Atan2(dx, dy) * Mathf.Rad2Deg;
         }
 
-        private void LateUpdate()
+        protected virtual void LateUpdate()
         {
             if (simulationRunner == null || cameraRig == null || spriteRenderer == null || _framesByActionDirection == null)
             {
@@ -167,7 +170,7 @@ namespace Zalrotro.Presentation.Runtime
                 return;
             }
 
-            if (!simulationRunner.TryGetEntitySnapshot(simulationRunner.LocalEntityId, out var snapshot))
+            if (!simulationRunner.TryGetEntitySnapshot(WatchedId, out var snapshot))
             {
                 return;
             }
@@ -253,7 +256,7 @@ namespace Zalrotro.Presentation.Runtime
             ApplyFrame(action, directionIndex, frameIndex);
         }
 
-        private void ApplyFrame(string action, int direction, int frameIndex)
+        protected void ApplyFrame(string action, int direction, int frameIndex)
         {
             // Missing or empty frame sets leave the current sprite unchanged instead of blanking
             // the renderer.

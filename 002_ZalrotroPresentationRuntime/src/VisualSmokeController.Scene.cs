@@ -711,24 +711,11 @@ namespace Zalrotro.Presentation.Runtime
         /// Records when the caster's Decoherence completes and how many of the dummy's statuses it
         /// dispels, and captures the dummy's box with each shot.
         /// </summary>
-        private sealed class DecoherenceCapture
+        private sealed class DecoherenceCapture : DummyShotCapture
         {
-            public VisualSmokeController owner;
-            public string outputDirectory;
-            public EntityId playerId;
-            public EntityId dummyId;
-            public Cell dummyCell;
-            public Transform dummyTransform;
-            public List<KeyValuePair<string, int[]>> boxes;
-            public float completedAt;
             public int stripped;
 
-            internal void OnCasterPlaced(EntityId id, Cell cell, Transform tr)
-            {
-                dummyId = id;
-                dummyCell = cell;
-                dummyTransform = tr;
-            }
+            public DecoherenceCapture() : base("Decoherence VFX") { }
 
             internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
@@ -739,17 +726,6 @@ namespace Zalrotro.Presentation.Runtime
                     if (evt is StatusExpiredEvent expired && expired.TargetId.Equals(dummyId) && expired.Reason == StatusExpireReason.Dispelled)
                         stripped++;
                 }
-            }
-
-            internal IEnumerator CaptureShot(string key, float startTime, float at)
-            {
-                while (Time.time - startTime < at)
-                    yield return null;
-                yield return new WaitForEndOfFrame();
-                if (dummyTransform != null && owner.TryGetTransformScreenBox(dummyTransform, out int[] box))
-                    boxes.Add(new KeyValuePair<string, int[]>(key, box));
-                Debug.Log($"VisualSmokeController: Decoherence VFX capture {key} at +{Time.time - startTime:0.000}s.");
-                SaveShot(Path.Combine(outputDirectory, key + ".png"));
             }
         }
 

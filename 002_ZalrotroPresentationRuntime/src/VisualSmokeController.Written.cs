@@ -30,11 +30,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureOverchargeVfx(string outputDirectory)
         {
             var watch = new OverchargeCapture();
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
-            {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeOverchargeVfx requested but the arena has no dummySpawnCells — skipping.");
+            if (!ArenaHasDummy("-visualSmokeOverchargeVfx"))
                 yield break;
-            }
 
             if (tuningPanel != null)
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
@@ -42,10 +39,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return PlaceCasterWestOfDummy("-visualSmokeOverchargeVfx", 4, watch.OnDummySpawned);
 
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_OverchargeVfx");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(watch.dummyCell.X - 3, watch.dummyCell.Y), 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_OverchargeVfx", new Cell(watch.dummyCell.X - 3, watch.dummyCell.Y));
             yield return new WaitForSecondsRealtime(0.6f);
 
             watch.appliedAt = -1f;
@@ -95,11 +89,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureSpellboltVfx(string outputDirectory)
         {
             var capture = new SpellboltCapture { owner = this, outputDirectory = outputDirectory };
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
-            {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeSpellboltVfx requested but the arena has no dummySpawnCells — skipping.");
+            if (!ArenaHasDummy("-visualSmokeSpellboltVfx"))
                 yield break;
-            }
 
             if (tuningPanel != null)
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
@@ -107,10 +98,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return PlaceCasterWestOfDummy("-visualSmokeSpellboltVfx", 5, capture.OnDummySpawned);
 
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_SpellboltVfx");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(capture.dummyCell.X - 2, capture.dummyCell.Y), 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_SpellboltVfx", new Cell(capture.dummyCell.X - 2, capture.dummyCell.Y));
             yield return new WaitForSecondsRealtime(0.6f);
 
             capture.completedAt = -1f;
@@ -131,9 +119,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureSpiralKnockbackCoverage(string outputDirectory, Action<int> onPushesCaptured)
         {
             var watch = new PushTrackingContext();
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
+            if (!ArenaHasDummy("-visualSmokeSpiralKnockback"))
             {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeSpiralKnockback requested but the arena has no dummySpawnCells — skipping.");
                 onPushesCaptured(0);
                 yield break;
             }
@@ -142,10 +129,7 @@ namespace Zalrotro.Presentation.Runtime
             watch.targetCell = spawns.Count > 1 ? spawns[1] : spawns[0];
             watch.dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(watch.IsTargetDummy).Id;
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_SpiralKnockback_Focus");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(watch.targetCell, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_SpiralKnockback_Focus", watch.targetCell);
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_spiralknockback_00_before.png"));
 
             watch.pushes = new List<Cell>();
@@ -191,15 +175,8 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             if (tuningPanel != null)
-            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-                if (tuningPanel.PanelRoot != null)
-                    tuningPanel.PanelRoot.SetActive(false);
-                if (tuningPanel.gridOverlay != null)
-                    tuningPanel.gridOverlay.SetActive(false);
-            }
-            if (prepPanel.PanelRoot != null)
-                prepPanel.PanelRoot.SetActive(false);
+            HideCaptureCovers();
             cameraRig.ResetToDefault();
             for (int i = 0; prepPanel.CurrentClassId != "Arcanist" && i < 8; i++)
                 prepPanel.DebugCycleClass();
@@ -213,10 +190,7 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(capture.playerId, true));
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(capture.dummyId, true));
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_SilencingWordVfx");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(capture.dummyCell.X - 1, capture.dummyCell.Y), 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_SilencingWordVfx", new Cell(capture.dummyCell.X - 1, capture.dummyCell.Y));
             yield return new WaitForSecondsRealtime(0.6f);
 
             capture.boxes = new List<KeyValuePair<string, int[]>>();
@@ -369,15 +343,7 @@ namespace Zalrotro.Presentation.Runtime
 
             HideCaptureCovers();
             if (tuningPanel != null)
-            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-                if (tuningPanel.PanelRoot != null)
-                    tuningPanel.PanelRoot.SetActive(false);
-                if (tuningPanel.gridOverlay != null)
-                    tuningPanel.gridOverlay.SetActive(false);
-            }
-            if (prepPanel != null && prepPanel.PanelRoot != null)
-                prepPanel.PanelRoot.SetActive(false);
 
             watch.idA = World.PlayerEntityId;
             EntityId idB = simulationRunner.Sim.State.Entities.FirstOrDefault(watch.IsOtherPlayer).Id;
@@ -433,11 +399,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureUnearthVfx(string outputDirectory)
         {
             var capture = new UnearthCapture { owner = this, outputDirectory = outputDirectory };
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
-            {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeUnearthVfx requested but the arena has no dummySpawnCells — skipping.");
+            if (!ArenaHasDummy("-visualSmokeUnearthVfx"))
                 yield break;
-            }
 
             if (tuningPanel != null)
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
@@ -446,10 +409,7 @@ namespace Zalrotro.Presentation.Runtime
             EntityId dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(capture.IsDummy).Id;
             capture.dummyTransform = FirstDummyCapsule(FindAnyObjectByType<DummyVisualsController>());
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_UnearthVfx");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(capture.dummyCell, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_UnearthVfx", capture.dummyCell);
             var approach = new Cell(capture.dummyCell.X + 2, capture.dummyCell.Y);
             simulationRunner.SubmitCommand(new MoveCommand(playerId, approach));
             yield return WaitForArrival(approach);
@@ -519,10 +479,7 @@ namespace Zalrotro.Presentation.Runtime
             cameraRig.ResetToDefault();
             Cell playerCell = simulationRunner.Sim.State.Entities.First(e => e.Id == World.PlayerEntityId).CurrentCell;
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject($"VisualSmoke_Focus_Unweave_{playerCell.X}_{playerCell.Y}");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(playerCell, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn($"VisualSmoke_Focus_Unweave_{playerCell.X}_{playerCell.Y}", playerCell);
             watch.blizzardSpawnedThisAttempt = false;
             watch.erasedThisAttempt = false;
             simulationRunner.EventsDrained += watch.CollectEvents;
@@ -570,21 +527,15 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureUnweaveVfx(string outputDirectory)
         {
             var watch = new MudsnareWatch();
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
-            {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeUnweaveVfx requested but the arena has no dummySpawnCells — skipping.");
+            if (!ArenaHasDummy("-visualSmokeUnweaveVfx"))
                 yield break;
-            }
 
             if (tuningPanel != null)
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
             EntityId playerId = World.PlayerEntityId;
             Cell dummyCell = simulationRunner.Arena.DummySpawnCells[0];
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_UnweaveVfx");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(dummyCell, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_UnweaveVfx", dummyCell);
             watch.mudSpawned = false;
             watch.unweaveSpawnedAt = -1f;
             simulationRunner.EventsDrained += watch.RecordEvents;
@@ -761,11 +712,8 @@ namespace Zalrotro.Presentation.Runtime
                 yield return WalkPlayerTo(new Cell(target.CurrentCell.X - 3, target.CurrentCell.Y), flag);
 
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_" + skillId + "Vfx");
             simulationRunner.TryGetEntitySnapshot(targetId, out target);
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(target.CurrentCell.X - 1, target.CurrentCell.Y), 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_" + skillId + "Vfx", new Cell(target.CurrentCell.X - 1, target.CurrentCell.Y));
             DamageNumbersController numbers = FindAnyObjectByType<DamageNumbersController>();
             bool numbersWereOn = numbers != null && numbers.enabled;
             if (numbers != null && !includeCombatText)
@@ -850,9 +798,14 @@ namespace Zalrotro.Presentation.Runtime
             return true;
         }
 
-        /// <summary>Walks the Templar to the cell west of the first dummy and hides the prep panel.</summary>
-        private IEnumerator TemplarStepBesideDummy(string flag)
+        /// <summary>
+        /// Walks the Templar to the cell west of the first dummy and hides the prep panel (the VFX
+        /// captures first set the redrawn art set, <paramref name="redrawnArt"/>).
+        /// </summary>
+        private IEnumerator TemplarStepBesideDummy(string flag, bool redrawnArt = false)
         {
+            if (redrawnArt && tuningPanel != null)
+                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
             yield return new WaitForSecondsRealtime(0.5f);
             if (prepPanel.PanelRoot != null)
                 prepPanel.PanelRoot.SetActive(false);
@@ -883,6 +836,52 @@ namespace Zalrotro.Presentation.Runtime
             if (simulationRunner.TryGetEntitySnapshot(striker, out EntitySnapshot unit) && unit.Kind == EntityKind.Player
                 && simulationRunner.TryGetEntitySnapshot(target, out EntitySnapshot victim))
                 yield return PlaceUnit(striker, new Cell(victim.CurrentCell.X, victim.CurrentCell.Y - 1));
+        }
+
+        /// <summary>
+        /// The Templar raises <paramref name="skillId"/> (shot <paramref name="raisedShot"/>), then
+        /// <paramref name="enemy"/> steps beside it and strikes it for 2 s (shot <paramref name="struckShot"/>).
+        /// </summary>
+        private IEnumerator TemplarRaisedAndStruck(string outputDirectory, EntityId templar, EntityId enemy, string skillId, string raisedShot, string struckShot)
+        {
+            simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, skillId));
+            yield return new WaitForSecondsRealtime(0.5f);
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, raisedShot + ".png"));
+            yield return StrikerBeside(enemy, templar);
+            simulationRunner.SubmitCommand(new AttackCommand(enemy, templar));
+            yield return new WaitForSecondsRealtime(2f);
+            simulationRunner.SubmitCommand(new StopAttackCommand(enemy));
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, struckShot + ".png"));
+        }
+
+        /// <summary>The Templar VFX captures' context: the local Templar beside the first dummy, no status timed yet, no boxes.</summary>
+        private TemplarActivationContext NewTemplarActivationContext(string outputDirectory) => new TemplarActivationContext
+        {
+            owner = this, outputDirectory = outputDirectory, playerId = simulationRunner.LocalEntityId,
+            dummyCell = simulationRunner.Arena.DummySpawnCells[0],
+            appliedAt = new Dictionary<string, float>(), boxes = new List<KeyValuePair<string, int[]>>(),
+        };
+
+        /// <summary>
+        /// Points the camera at a new focus object named <paramref name="name"/> on
+        /// <paramref name="cell"/> and resets its view; the caller puts the old target back and
+        /// destroys the focus.
+        /// </summary>
+        private GameObject FocusCameraOn(string name, Cell cell)
+        {
+            var focus = new GameObject(name);
+            focus.transform.position = GridWorldMapping.CellCenterToWorld(cell, 0f);
+            cameraRig.target = focus.transform;
+            cameraRig.ResetToDefault();
+            return focus;
+        }
+
+        /// <summary>Ends a Templar VFX capture: its events unhooked, the Templar's boxes to unit-bbox.json, the covers back.</summary>
+        private void TemplarActivationDone(TemplarActivationContext ctx)
+        {
+            simulationRunner.EventsDrained -= ctx.OnEvents;
+            WriteUnitBoxes(ctx.outputDirectory, ctx.boxes, "unit-bbox.json");
+            RestoreCaptureCovers();
         }
 
         private EntityId FirstDummyAt(Cell cell) =>
@@ -973,14 +972,7 @@ namespace Zalrotro.Presentation.Runtime
             EntityId templar = simulationRunner.LocalEntityId;
             var watch = new BlockState { enemy = TemplarStriker(templar) };
             simulationRunner.EventsDrained += watch.WatchBlocks;
-            simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "shieldBlock"));
-            yield return new WaitForSecondsRealtime(0.5f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_templar_block_00_raised.png"));
-            yield return StrikerBeside(watch.enemy, templar);
-            simulationRunner.SubmitCommand(new AttackCommand(watch.enemy, templar));
-            yield return new WaitForSecondsRealtime(2f);
-            simulationRunner.SubmitCommand(new StopAttackCommand(watch.enemy));
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_templar_block_01_blocked.png"));
+            yield return TemplarRaisedAndStruck(outputDirectory, templar, watch.enemy, "shieldBlock", "smoke_templar_block_00_raised", "smoke_templar_block_01_blocked");
             Debug.Log($"VisualSmokeController: {flag} blocked by {watch.lastBlockSkill ?? "nothing"}, enemy hits {watch.hits}.");
             simulationRunner.EventsDrained -= watch.WatchBlocks;
             simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "shieldBlock"));
@@ -1000,14 +992,7 @@ namespace Zalrotro.Presentation.Runtime
             EntityId templar = simulationRunner.LocalEntityId;
             var watch = new MirrorState { enemy = TemplarStriker(templar) };
             simulationRunner.EventsDrained += watch.WatchReflects;
-            simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "mirrorShield"));
-            yield return new WaitForSecondsRealtime(0.5f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_templar_mirror_00_raised.png"));
-            yield return StrikerBeside(watch.enemy, templar);
-            simulationRunner.SubmitCommand(new AttackCommand(watch.enemy, templar));
-            yield return new WaitForSecondsRealtime(2f);
-            simulationRunner.SubmitCommand(new StopAttackCommand(watch.enemy));
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_templar_mirror_01_reflected.png"));
+            yield return TemplarRaisedAndStruck(outputDirectory, templar, watch.enemy, "mirrorShield", "smoke_templar_mirror_00_raised", "smoke_templar_mirror_01_reflected");
             Debug.Log($"VisualSmokeController: {flag} reflects {watch.reflects}, enemy hits {watch.hits}.");
             simulationRunner.EventsDrained -= watch.WatchReflects;
             RestoreCaptureCovers();
@@ -1069,11 +1054,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureStormGust(string outputDirectory, bool twoHand)
         {
             string flag = twoHand ? "-visualSmokeStormGustTwoHand" : "-visualSmokeStormGust";
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but the arena has no dummySpawnCells — skipping.");
+            if (!ArenaHasDummy(flag))
                 yield break;
-            }
             if (twoHand)
             {
                 simulationRunner.SubmitCommand(new SwitchHeldItemCommand(World.PlayerEntityId, "twoHandStaff"));
@@ -1082,10 +1064,7 @@ namespace Zalrotro.Presentation.Runtime
 
             Cell targetCell = simulationRunner.Arena.DummySpawnCells[0];
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_StormGust");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(targetCell, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_StormGust", targetCell);
             if (tuningPanel != null)
                 tuningPanel.SelectBlizzardTab();
             var watch = new BlizzardLandingWatch();
@@ -1111,19 +1090,13 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureStormPerCellCoverage(string outputDirectory)
         {
             const string flag = "-visualSmokeStormPerCell";
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but the arena has no dummySpawnCells — skipping.");
+            if (!ArenaHasDummy(flag))
                 yield break;
-            }
 
             Cell targetCell = simulationRunner.Arena.DummySpawnCells[0];
             EntityId dummyId = FirstDummyAt(targetCell);
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_StormPerCell");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(targetCell, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_StormPerCell", targetCell);
             if (tuningPanel != null)
                 tuningPanel.SelectBlizzardTab();
             var watch = new BlizzardLandingWatch();
@@ -1175,10 +1148,7 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new SetClassCommand(playerId, "Cantor"));
             Cell playerCell = simulationRunner.Sim.State.Entities.First(e => e.Id.Equals(playerId)).CurrentCell;
             Transform priorTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_ShieldSelf");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(playerCell, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_ShieldSelf", playerCell);
             yield return new WaitForSecondsRealtime(0.6f);
 
             float castCompletedAt = -1f;
@@ -1220,21 +1190,15 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureBarrierCoverage(string outputDirectory)
         {
             const string flag = "-visualSmokeBarrier";
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but the arena has no dummySpawnCells — skipping.");
+            if (!ArenaHasDummy(flag))
                 yield break;
-            }
 
             var watch = new BarrierState { dummyCell = simulationRunner.Arena.DummySpawnCells[0] };
             watch.dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(watch.IsEnemyAtDummyCell).Id;
             EntityId playerId = World.PlayerEntityId;
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, true));
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_Barrier");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(watch.dummyCell, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_Barrier", watch.dummyCell);
             simulationRunner.EventsDrained += watch.CollectHitEvents;
             simulationRunner.EventsDrained += watch.CollectRejectEvents;
 
@@ -1278,11 +1242,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureBarrierVfx(string outputDirectory)
         {
             const string flag = "-visualSmokeBarrierVfx";
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but the arena has no dummySpawnCells — skipping.");
+            if (!ArenaHasDummy(flag))
                 yield break;
-            }
 
             if (tuningPanel != null)
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
@@ -1358,25 +1319,12 @@ namespace Zalrotro.Presentation.Runtime
         /// Records the caster's Silencing Word completions and whether the dummy's own cast started
         /// and was interrupted, and captures the dummy's box with each shot.
         /// </summary>
-        private sealed class SilencingWordVfxCapture
+        private sealed class SilencingWordVfxCapture : DummyShotCapture
         {
-            public VisualSmokeController owner;
-            public string outputDirectory;
-            public EntityId playerId;
-            public EntityId dummyId;
-            public Cell dummyCell;
-            public Transform dummyTransform;
-            public List<KeyValuePair<string, int[]>> boxes;
-            public float completedAt;
             public bool dummyCastStarted;
             public bool interrupted;
 
-            internal void OnCasterPlaced(EntityId id, Cell cell, Transform tr)
-            {
-                dummyId = id;
-                dummyCell = cell;
-                dummyTransform = tr;
-            }
+            public SilencingWordVfxCapture() : base("Silencing Word VFX") { }
 
             internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
             {
@@ -1399,6 +1347,32 @@ namespace Zalrotro.Presentation.Runtime
                     ? hits.ArcanistSilencingWordTravel(0)
                     : 0.2f;
             }
+        }
+
+        /// <summary>
+        /// A caster's capture against the first dummy: the dummy's id, cell and capsule arrive
+        /// from PlaceCasterWestOfDummy, and each shot captures the dummy's box.
+        /// </summary>
+        private abstract class DummyShotCapture
+        {
+            public VisualSmokeController owner;
+            public string outputDirectory;
+            public EntityId playerId;
+            public EntityId dummyId;
+            public Cell dummyCell;
+            public Transform dummyTransform;
+            public List<KeyValuePair<string, int[]>> boxes;
+            public float completedAt;
+            private readonly string label;
+
+            protected DummyShotCapture(string label) => this.label = label;
+
+            internal void OnCasterPlaced(EntityId id, Cell cell, Transform tr)
+            {
+                dummyId = id;
+                dummyCell = cell;
+                dummyTransform = tr;
+            }
 
             internal IEnumerator CaptureShot(string key, float startTime, float at)
             {
@@ -1407,7 +1381,7 @@ namespace Zalrotro.Presentation.Runtime
                 yield return new WaitForEndOfFrame();
                 if (dummyTransform != null && owner.TryGetTransformScreenBox(dummyTransform, out int[] box))
                     boxes.Add(new KeyValuePair<string, int[]>(key, box));
-                Debug.Log($"VisualSmokeController: Silencing Word VFX capture {key} at +{Time.time - startTime:0.000}s.");
+                Debug.Log($"VisualSmokeController: {label} capture {key} at +{Time.time - startTime:0.000}s.");
                 SaveShot(Path.Combine(outputDirectory, key + ".png"));
             }
         }
@@ -1499,11 +1473,8 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureDeadReel(string outputDirectory)
         {
-            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
-            {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeDeadReel requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+            if (!WarlockRigWired("-visualSmokeDeadReel"))
                 yield break;
-            }
 
             EntityId playerId = World.PlayerEntityId;
             cameraRig.ResetToDefault();
@@ -1527,11 +1498,8 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureHurtReel(string outputDirectory)
         {
-            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
-            {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeHurtReel requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+            if (!WarlockRigWired("-visualSmokeHurtReel"))
                 yield break;
-            }
 
             EntityId playerId = World.PlayerEntityId;
             cameraRig.ResetToDefault();
@@ -1551,6 +1519,24 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureWarlockRigGameCoverage(string outputDirectory) => RunSmoke(outputDirectory);
 
+        /// <summary>Whether the arena has a dummy spawn cell; logs the skip for <paramref name="flag"/> if not.</summary>
+        private bool ArenaHasDummy(string flag)
+        {
+            if (simulationRunner.Arena != null && simulationRunner.Arena.DummySpawnCells.Count > 0)
+                return true;
+            Debug.LogWarning($"VisualSmokeController: {flag} requested but the arena has no dummySpawnCells — skipping.");
+            return false;
+        }
+
+        /// <summary>Whether the Warlock rig and the simulation are wired; logs the skip for <paramref name="flag"/> if not.</summary>
+        private bool WarlockRigWired(string flag)
+        {
+            if (warlockRig != null && simulationRunner != null && simulationRunner.Sim != null)
+                return true;
+            Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+            return false;
+        }
+
         /// <summary>
         /// Warlock rig ready: the player stands idle (fully idle: no ready pose), takes a 1-damage
         /// debug hit and, once the hurt has passed, is shot in the Ready pose its combat memory
@@ -1558,11 +1544,8 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureWarlockRigReadyCoverage(string outputDirectory)
         {
-            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
-            {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeWarlockRigReady requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+            if (!WarlockRigWired("-visualSmokeWarlockRigReady"))
                 yield break;
-            }
 
             cameraRig.ResetToDefault();
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "warlockready_idle.png"));
@@ -1581,11 +1564,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureWarlockRigAttackCoverage(string outputDirectory)
         {
             const string flag = "-visualSmokeWarlockRigAttack";
-            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+            if (!WarlockRigWired(flag))
                 yield break;
-            }
 
             var dummy = new DummySpawnScope();
             yield return PlaceCasterWestOfDummy(flag, 1, dummy.OnDummySpawned);
@@ -1611,11 +1591,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureNormalAttackCoverage(string outputDirectory)
         {
             const string flag = "-visualSmokeNormalAttack";
-            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+            if (!WarlockRigWired(flag))
                 yield break;
-            }
 
             var dummy = new DummySpawnScope();
             yield return PlaceCasterWestOfDummy(flag, 1, dummy.OnDummySpawned);
@@ -1655,10 +1632,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return PlaceCasterWestOfDummy(flag, 4, ctx.OnDummySpawned);
 
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_Stillwater");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(ctx.dummyCell.X - 2, ctx.dummyCell.Y), 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_Stillwater", new Cell(ctx.dummyCell.X - 2, ctx.dummyCell.Y));
             yield return CaptureAfterSettling(ctx.ShotPath("before"));
 
             simulationRunner.EventsDrained += ctx.OnEvents;
@@ -1710,11 +1684,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureKeyposeInGame(string outputDirectory)
         {
             const string flag = "-visualSmokeKeyposeInGame";
-            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+            if (!WarlockRigWired(flag))
                 yield break;
-            }
 
             var player = new KeyposePlayerScope { playerId = World.PlayerEntityId };
             foreach (string cls in KeyposeClassesArg() ?? KeyposeInGameClasses)
@@ -1797,9 +1768,7 @@ namespace Zalrotro.Presentation.Runtime
             const string flag = "-visualSmokeTemplarReactionVfx";
             if (!TemplarBesideDummyReady(flag))
                 yield break;
-            if (tuningPanel != null)
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-            yield return TemplarStepBesideDummy(flag);
+            yield return TemplarStepBesideDummy(flag, redrawnArt: true);
             EntityId templar = simulationRunner.LocalEntityId;
             var capture = new TemplarReactionCapture
             {
@@ -1868,15 +1837,10 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureBarrierVfxViewers(string outputDirectory)
         {
-            if (vfxGallery == null || tuningPanel == null)
+            return CaptureGalleryViewers("-visualSmokeBarrierVfxViewers", "barrier", ShootViewer);
+
+            IEnumerator ShootViewer(string label)
             {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeBarrierVfxViewers requested but vfxGallery/tuningPanel wasn't wired (gallery player only) — skipping.");
-                yield break;
-            }
-            yield return GalleryViewersReady("barrier");
-            foreach ((string label, bool enemyView, bool spectatorView) in new[] { ("mine", false, false), ("enemy", true, false), ("spectator", false, true) })
-            {
-                vfxGallery.SetViewerModeForSmokeCapture(enemyView, spectatorView);
                 vfxGallery.FireGroundSpawn();
                 yield return new WaitForSecondsRealtime(1.5f);
                 yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"viewer-{label}-spawn.png"));
@@ -1886,8 +1850,6 @@ namespace Zalrotro.Presentation.Runtime
                 vfxGallery.FireGroundExpire();
                 yield return new WaitForSecondsRealtime(2f);
             }
-            vfxGallery.SetViewerModeForSmokeCapture(false, false);
-            GalleryViewersDone();
         }
 
         /// <summary>
@@ -1897,24 +1859,44 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureOverchargeViewers(string outputDirectory)
         {
-            if (vfxGallery == null || tuningPanel == null)
+            return CaptureGalleryViewers("-visualSmokeOverchargeViewers", "overcharge", ShootViewer);
+
+            IEnumerator ShootViewer(string label)
             {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeOverchargeViewers requested but vfxGallery/tuningPanel wasn't wired (gallery player only) — skipping.");
-                yield break;
-            }
-            yield return GalleryViewersReady("overcharge");
-            foreach ((string label, bool enemyView, bool spectatorView) in new[] { ("mine", false, false), ("enemy", true, false), ("spectator", false, true) })
-            {
-                vfxGallery.SetViewerModeForSmokeCapture(enemyView, spectatorView);
                 vfxGallery.FireStatusApplied();
                 yield return new WaitForSecondsRealtime(1.5f);
                 yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"viewer-{label}.png"));
                 vfxGallery.FireStatusEnded();
                 yield return new WaitForSecondsRealtime(1f);
             }
+        }
+
+        /// <summary>
+        /// The viewer captures' frame (gallery player only): GalleryViewersReady on
+        /// <paramref name="skillId"/>, then for each of GalleryViewerModes the gallery's viewer
+        /// mode is set and <paramref name="shootViewer"/> runs with its label; the viewer mode and
+        /// the camera are put back after.
+        /// </summary>
+        private IEnumerator CaptureGalleryViewers(string flag, string skillId, Func<string, IEnumerator> shootViewer)
+        {
+            if (vfxGallery == null || tuningPanel == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but vfxGallery/tuningPanel wasn't wired (gallery player only) — skipping.");
+                yield break;
+            }
+            yield return GalleryViewersReady(skillId);
+            foreach ((string label, bool enemyView, bool spectatorView) in GalleryViewerModes)
+            {
+                vfxGallery.SetViewerModeForSmokeCapture(enemyView, spectatorView);
+                yield return shootViewer(label);
+            }
             vfxGallery.SetViewerModeForSmokeCapture(false, false);
             GalleryViewersDone();
         }
+
+        /// <summary>The viewers the viewer captures shoot: the caster's team, the enemy team, a spectator.</summary>
+        private static readonly (string label, bool enemyView, bool spectatorView)[] GalleryViewerModes =
+            { ("mine", false, false), ("enemy", true, false), ("spectator", false, true) };
 
         private GameObject _galleryViewersFocus;
         private Transform _galleryViewersPreviousTarget;
@@ -1965,10 +1947,7 @@ namespace Zalrotro.Presentation.Runtime
             tuningPanel.SelectVfxTab();
             tuningPanel.SetArtSet(VfxArtSet.Redrawn);
             Transform originalTarget = cameraRig.target;
-            var focus = new GameObject($"VisualSmoke_Focus_BlizzardFull_{spawnCell.X}_{spawnCell.Y}");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(spawnCell, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn($"VisualSmoke_Focus_BlizzardFull_{spawnCell.X}_{spawnCell.Y}", spawnCell);
 
             foreach ((string heldItemId, string shotPrefix) in new[] { ("staffAndShield", "7"), ("twoHandStaff", "9") })
             {
@@ -2054,11 +2033,8 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureWarlockVfxCombo(string outputDirectory)
         {
-            if (simulationRunner.Arena == null || simulationRunner.Arena.DummySpawnCells.Count == 0)
-            {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeWarlockVfxCombo requested but the arena has no dummySpawnCells — skipping.");
+            if (!ArenaHasDummy("-visualSmokeWarlockVfxCombo"))
                 yield break;
-            }
             if (tuningPanel != null)
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
 
@@ -2074,10 +2050,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return PlaceCasterWestOfDummy("-visualSmokeWarlockVfxCombo", 2, capture.OnDummySpawned);
             var casterCell = new Cell(capture.dummyCell.X - 2, capture.dummyCell.Y);
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_WarlockVfxCombo");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(capture.dummyCell.X - 1, capture.dummyCell.Y), 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_WarlockVfxCombo", new Cell(capture.dummyCell.X - 1, capture.dummyCell.Y));
             yield return new WaitForSecondsRealtime(0.6f);
             simulationRunner.EventsDrained += capture.OnEvents;
 
@@ -2085,9 +2058,7 @@ namespace Zalrotro.Presentation.Runtime
             switch (combo)
             {
                 case "a":
-                    yield return capture.CastAtCell("mudsnare", capture.dummyCell);
-                    yield return new WaitForSecondsRealtime(4.5f);
-                    yield return capture.CaptureAt($"combo_{combo}", Time.time, 0f);
+                    yield return WarlockComboMudsnare(capture, capture.dummyCell);
                     capture.completedAt.Remove("frostlock");
                     simulationRunner.SubmitCommand(new CastSkillCommand(capture.playerId, "frostlock", capture.dummyId));
                     yield return capture.WaitFor(capture.completedAt, "frostlock", 8f);
@@ -2099,9 +2070,7 @@ namespace Zalrotro.Presentation.Runtime
                     yield return capture.CaptureAt($"combo_{combo}-p", Time.time, 0f);
                     break;
                 case "b":
-                    yield return capture.CastAtCell("mudsnare", capture.dummyCell);
-                    yield return new WaitForSecondsRealtime(4.5f);
-                    yield return capture.CaptureAt($"combo_{combo}", Time.time, 0f);
+                    yield return WarlockComboMudsnare(capture, capture.dummyCell);
                     yield return capture.CastAtCell("unearth", capture.dummyCell);
                     float unearthT0 = MarkedTimeOrNow(capture.spawnAt, "unearth");
                     yield return capture.CaptureAt("unearth-on-mud-erupt", unearthT0, 0.42f);
@@ -2123,9 +2092,7 @@ namespace Zalrotro.Presentation.Runtime
                     yield return capture.CaptureAt("clear-p-b", clearT0, 2.5f);
                     break;
                 case "d":
-                    yield return capture.CastAtCell("mudsnare", casterCell);
-                    yield return new WaitForSecondsRealtime(4.5f);
-                    yield return capture.CaptureAt($"combo_{combo}", Time.time, 0f);
+                    yield return WarlockComboMudsnare(capture, casterCell);
                     yield return capture.CastAtCell("barrier", casterCell);
                     yield return new WaitForSecondsRealtime(4.5f);
                     capture.statusAt.Remove("overcharge");
@@ -2137,9 +2104,7 @@ namespace Zalrotro.Presentation.Runtime
                     yield return capture.CaptureAt("barrier-overcharge-mud-3", overchargeT0, CantorVfxBodyHeightCells);
                     break;
                 case "f":
-                    yield return capture.CastAtCell("mudsnare", new Cell(capture.dummyCell.X - 1, capture.dummyCell.Y));
-                    yield return new WaitForSecondsRealtime(4.5f);
-                    yield return capture.CaptureAt($"combo_{combo}", Time.time, 0f);
+                    yield return WarlockComboMudsnare(capture, new Cell(capture.dummyCell.X - 1, capture.dummyCell.Y));
                     simulationRunner.SubmitCommand(new SetHiddenCommand(capture.dummyId, true));
                     yield return new WaitForSecondsRealtime(0.3f);
                     capture.startedAt.Remove("truesight");
@@ -2162,6 +2127,14 @@ namespace Zalrotro.Presentation.Runtime
             yield return new WaitForSecondsRealtime(0.5f);
             cameraRig.target = previousTarget;
             Destroy(focus);
+        }
+
+        /// <summary>Lays Mudsnare on <paramref name="cell"/> and, once it has settled, shoots the combo's opening shot (combo_&lt;x&gt;).</summary>
+        private static IEnumerator WarlockComboMudsnare(WarlockComboCapture capture, Cell cell)
+        {
+            yield return capture.CastAtCell("mudsnare", cell);
+            yield return new WaitForSecondsRealtime(4.5f);
+            yield return capture.CaptureAt($"combo_{capture.combo}", Time.time, 0f);
         }
 
         /// <summary>
@@ -2242,15 +2215,8 @@ namespace Zalrotro.Presentation.Runtime
             const string flag = "-visualSmokeTemplarActivationVfx";
             if (!TemplarBesideDummyReady(flag))
                 yield break;
-            if (tuningPanel != null)
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-            yield return TemplarStepBesideDummy(flag);
-            var ctx = new TemplarActivationContext
-            {
-                owner = this, outputDirectory = outputDirectory, playerId = simulationRunner.LocalEntityId,
-                dummyCell = simulationRunner.Arena.DummySpawnCells[0],
-                appliedAt = new Dictionary<string, float>(), boxes = new List<KeyValuePair<string, int[]>>(),
-            };
+            yield return TemplarStepBesideDummy(flag, redrawnArt: true);
+            TemplarActivationContext ctx = NewTemplarActivationContext(outputDirectory);
             simulationRunner.EventsDrained += ctx.OnEvents;
             TemplarBeat[] beats = { TemplarBeat.ShieldWall, TemplarBeat.MirrorShield, TemplarBeat.ShieldBlock, TemplarBeat.Parry, TemplarBeat.Flurry, TemplarBeat.IronWill };
             for (int i = 0; i < beats.Length; i++)
@@ -2258,9 +2224,7 @@ namespace Zalrotro.Presentation.Runtime
                 string statusId = TemplarActivationPhases.StatusIdFor(beats[i]);
                 yield return ctx.CaptureBeat(beats[i], statusId, null, i == beats.Length - 1);
             }
-            simulationRunner.EventsDrained -= ctx.OnEvents;
-            WriteUnitBoxes(outputDirectory, ctx.boxes, "unit-bbox.json");
-            RestoreCaptureCovers();
+            TemplarActivationDone(ctx);
         }
 
         /// <summary>
@@ -2273,15 +2237,8 @@ namespace Zalrotro.Presentation.Runtime
             const string flag = "-visualSmokeTemplarBerserkVfx";
             if (!TemplarBesideDummyReady(flag))
                 yield break;
-            if (tuningPanel != null)
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-            yield return TemplarStepBesideDummy(flag);
-            var ctx = new TemplarActivationContext
-            {
-                owner = this, outputDirectory = outputDirectory, playerId = simulationRunner.LocalEntityId,
-                dummyCell = simulationRunner.Arena.DummySpawnCells[0],
-                appliedAt = new Dictionary<string, float>(), boxes = new List<KeyValuePair<string, int[]>>(),
-            };
+            yield return TemplarStepBesideDummy(flag, redrawnArt: true);
+            TemplarActivationContext ctx = NewTemplarActivationContext(outputDirectory);
             simulationRunner.EventsDrained += ctx.OnEvents;
             simulationRunner.SubmitCommand(new CastSelfSkillCommand(ctx.playerId, "berserk"));
             for (float waited = 0f; !ctx.appliedAt.ContainsKey("berserk") && waited < 3f; waited += Time.deltaTime)
@@ -2299,9 +2256,7 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new StopAttackCommand(ctx.playerId));
             simulationRunner.SubmitCommand(new SetStatusCommand(ctx.playerId, "berserk", 0d));
             yield return VfxShot(outputDirectory, "berserk-clear", Time.time, 0.5f, ctx.boxes, true);
-            simulationRunner.EventsDrained -= ctx.OnEvents;
-            WriteUnitBoxes(outputDirectory, ctx.boxes, "unit-bbox.json");
-            RestoreCaptureCovers();
+            TemplarActivationDone(ctx);
         }
 
         /// <summary>
@@ -2315,15 +2270,8 @@ namespace Zalrotro.Presentation.Runtime
             const string flag = "-visualSmokeTemplarAuraVfx";
             if (!TemplarBesideDummyReady(flag))
                 yield break;
-            if (tuningPanel != null)
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-            yield return TemplarStepBesideDummy(flag);
-            var ctx = new TemplarActivationContext
-            {
-                owner = this, outputDirectory = outputDirectory, playerId = simulationRunner.LocalEntityId,
-                dummyCell = simulationRunner.Arena.DummySpawnCells[0],
-                appliedAt = new Dictionary<string, float>(), boxes = new List<KeyValuePair<string, int[]>>(),
-            };
+            yield return TemplarStepBesideDummy(flag, redrawnArt: true);
+            TemplarActivationContext ctx = NewTemplarActivationContext(outputDirectory);
             simulationRunner.EventsDrained += ctx.OnEvents;
             foreach (string statusId in new[] { "shieldWall", "mirrorShield", "sharpen", "ironWill" })
             {
@@ -2339,9 +2287,7 @@ namespace Zalrotro.Presentation.Runtime
                 simulationRunner.SubmitCommand(new SetStatusCommand(ctx.playerId, statusId, 0d));
                 yield return new WaitForSecondsRealtime(1f);
             }
-            simulationRunner.EventsDrained -= ctx.OnEvents;
-            WriteUnitBoxes(outputDirectory, ctx.boxes, "unit-bbox.json");
-            RestoreCaptureCovers();
+            TemplarActivationDone(ctx);
         }
 
         /// <summary>
@@ -2353,11 +2299,8 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureAsceticCoverage(string outputDirectory)
         {
             const string flag = "-visualSmokeAscetic";
-            if (warlockRig == null || simulationRunner == null || simulationRunner.Sim == null)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
+            if (!WarlockRigWired(flag))
                 yield break;
-            }
 
             EntityId playerId = World.PlayerEntityId;
             Cell dummyCell = default;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Zalrotro.Simulation;
 using Zalrotro.Simulation.Commands;
 using Zalrotro.Simulation.Events;
@@ -26,21 +27,7 @@ namespace Zalrotro.Presentation.Runtime
                 yield break;
             }
 
-            HideCaptureCovers();
-
-            float waited = 0f;
-            while (simulationRunner.IsNetworked && (simulationRunner.Network == null || !simulationRunner.Network.IsConnected) && waited < 20f)
-            {
-                yield return null;
-                waited += Time.unscaledDeltaTime;
-            }
-
-            waited = 0f;
-            while (!simulationRunner.TryGetEntitySnapshot(simulationRunner.LocalEntityId, out _) && waited < 10f)
-            {
-                yield return null;
-                waited += Time.unscaledDeltaTime;
-            }
+            yield return CantorOnlineReady(WaitUntilCondition, 20f, 10f);
 
             EntityId localId = simulationRunner.LocalEntityId;
             state.enemyId = new EntityId(3);
@@ -52,52 +39,17 @@ namespace Zalrotro.Presentation.Runtime
             state.hits = new List<DamageDealtEvent>();
             state.expired = new List<StatusExpiredEvent>();
             simulationRunner.EventsDrained += state.OnTickEvents;
-            cameraRig.ResetToDefault();
-            cameraRig.ApplyZoom(-1000f);
-
-            if (isCaster)
-            {
-                for (float playerWait = 0f; playerWait < 40f; playerWait += Time.unscaledDeltaTime)
-                {
-                    int players = 0;
-                    foreach (EntitySnapshot entity in simulationRunner.State.Entities)
-                    {
-                        if (entity.Kind == EntityKind.Player)
-                        {
-                            players++;
-                        }
-                    }
-                    if (players >= 3)
-                    {
-                        break;
-                    }
-                    yield return null;
-                }
-                yield return new WaitForSecondsRealtime(6f);
-            }
+            yield return CantorOnlineAwaitPlayers(isCaster);
 
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, shotPrefix + "_0_before.png"));
 
             // The click on the enemy's cell walks the Cantor into range before the cast.
             if (isCaster && simulationRunner.TryGetEntitySnapshot(state.enemyId, out EntitySnapshot enemy))
             {
-                ICommand command = ClickCommandResolver.ResolveSkillCast(simulationRunner.State, localId, "doublePenance", enemy.CurrentCell, simulationRunner.Skills, null);
-                Debug.Log($"VisualSmokeController: -visualSmokeCantorDoublePenanceOnline enemy click resolved to {command?.GetType().Name} target {(command as CastSkillCommand?)?.TargetId.Value} - submitting.");
-                if (command != null)
-                {
-                    simulationRunner.SubmitCommand(command);
-                }
+                SubmitCantorOnlineClick("-visualSmokeCantorDoublePenanceOnline", "enemy click", localId, "doublePenance", enemy.CurrentCell);
             }
 
-            float statusWait = 0f;
-            while (!state.markSeen && statusWait < 90f)
-            {
-                yield return null;
-                statusWait += Time.unscaledDeltaTime;
-            }
-
-            yield return new WaitForSecondsRealtime(0.12f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, shotPrefix + "_1_mark.png"));
+            yield return CaptureCantorOnlineShot(() => state.markSeen, 90f, 0.12f, outputDirectory, shotPrefix + "_1_mark.png");
 
             // The Cantor's own strike is the hit the mark doubles; the mark is consumed by it.
             if (isCaster)
@@ -105,15 +57,7 @@ namespace Zalrotro.Presentation.Runtime
                 simulationRunner.SubmitCommand(new AttackCommand(localId, state.enemyId));
             }
 
-            statusWait = 0f;
-            while (state.expired.Count == 0 && statusWait < 30f)
-            {
-                yield return null;
-                statusWait += Time.unscaledDeltaTime;
-            }
-
-            yield return new WaitForSecondsRealtime(0.3f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, shotPrefix + "_2_hit.png"));
+            yield return CaptureCantorOnlineShot(() => state.expired.Count > 0, 30f, 0.3f, outputDirectory, shotPrefix + "_2_hit.png");
             if (isCaster)
             {
                 simulationRunner.SubmitCommand(new StopAttackCommand(localId));
@@ -146,21 +90,7 @@ namespace Zalrotro.Presentation.Runtime
                 yield break;
             }
 
-            HideCaptureCovers();
-
-            float waited = 0f;
-            while (simulationRunner.IsNetworked && (simulationRunner.Network == null || !simulationRunner.Network.IsConnected) && waited < 20f)
-            {
-                yield return null;
-                waited += Time.unscaledDeltaTime;
-            }
-
-            waited = 0f;
-            while (!simulationRunner.TryGetEntitySnapshot(simulationRunner.LocalEntityId, out _) && waited < 10f)
-            {
-                yield return null;
-                waited += Time.unscaledDeltaTime;
-            }
+            yield return CantorOnlineReady(WaitUntilCondition, 20f, 10f);
 
             EntityId localId = simulationRunner.LocalEntityId;
             EntityId allyId = new EntityId(2);
@@ -169,51 +99,20 @@ namespace Zalrotro.Presentation.Runtime
             Debug.Log($"VisualSmokeController: -visualSmokeCantorHealOnline this client is the {role}, localId={localId.Value}.");
             state.heals = new List<HealedEvent>();
             simulationRunner.EventsDrained += state.OnTickEvents;
-            cameraRig.ResetToDefault();
-            cameraRig.ApplyZoom(-1000f);
-
+            yield return CantorOnlineAwaitPlayers(isCaster);
             if (isCaster)
             {
-                for (float spawnWait = 0f; spawnWait < 40f; spawnWait += Time.unscaledDeltaTime)
-                {
-                    int characters = 0;
-                    foreach (EntitySnapshot entity in simulationRunner.State.Entities)
-                    {
-                        if (entity.Kind == EntityKind.Player)
-                        {
-                            characters++;
-                        }
-                    }
-                    if (characters >= 3)
-                    {
-                        break;
-                    }
-                    yield return null;
-                }
-                yield return new WaitForSecondsRealtime(6f);
-
                 // The ally's HP is set to 700 before the cast so that the heal has a visible
                 // effect.
                 simulationRunner.SubmitCommand(new SetHealthCommand(allyId, 700));
                 yield return new WaitForSecondsRealtime(1f);
                 if (simulationRunner.TryGetEntitySnapshot(allyId, out EntitySnapshot ally))
                 {
-                    ICommand command = ClickCommandResolver.ResolveSkillCast(simulationRunner.State, localId, "heal", ally.CurrentCell, simulationRunner.Skills, null);
-                    Debug.Log($"VisualSmokeController: -visualSmokeCantorHealOnline ally click resolved to {command?.GetType().Name} target {(command as CastSkillCommand?)?.TargetId.Value} - submitting.");
-                    if (command != null)
-                    {
-                        simulationRunner.SubmitCommand(command);
-                    }
+                    SubmitCantorOnlineClick("-visualSmokeCantorHealOnline", "ally click", localId, "heal", ally.CurrentCell);
                 }
             }
 
-            for (float healWait = 0f; state.heals.Count == 0 && healWait < 90f; healWait += Time.unscaledDeltaTime)
-            {
-                yield return null;
-            }
-
-            yield return new WaitForSecondsRealtime(0.1f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_cantor_heal_online_" + role.ToLowerInvariant() + ".png"));
+            yield return CaptureCantorOnlineShot(() => state.heals.Count > 0, 90f, 0.1f, outputDirectory, "smoke_cantor_heal_online_" + role.ToLowerInvariant() + ".png");
             // The extra 1.5 s lets late events from other clients arrive before the handler is
             // detached.
             yield return new WaitForSecondsRealtime(1.5f);
@@ -240,41 +139,12 @@ namespace Zalrotro.Presentation.Runtime
                 yield break;
             }
 
-            HideCaptureCovers();
-
-            float waited = 0f;
-            while (simulationRunner.IsNetworked && (simulationRunner.Network == null || !simulationRunner.Network.IsConnected) && waited < 10f)
-            {
-                yield return null;
-                waited += Time.deltaTime;
-            }
-
-            waited = 0f;
-            while (!simulationRunner.TryGetEntitySnapshot(simulationRunner.LocalEntityId, out _) && waited < 5f)
-            {
-                yield return null;
-                waited += Time.deltaTime;
-            }
+            yield return CantorOnlineReady(WaitUntilDone, 10f, 5f);
 
             EntityId localId = simulationRunner.LocalEntityId;
             EntityId otherId = default;
             bool otherFound = false;
-            for (waited = 0f; !otherFound && waited < 10f; waited += Time.unscaledDeltaTime)
-            {
-                foreach (EntitySnapshot entity in simulationRunner.State.Entities)
-                {
-                    if (entity.Kind == EntityKind.Player && !entity.Id.Equals(localId))
-                    {
-                        otherId = entity.Id;
-                        otherFound = true;
-                        break;
-                    }
-                }
-                if (!otherFound)
-                {
-                    yield return null;
-                }
-            }
+            yield return WaitUntilCondition(() => otherFound = TryFindOtherPlayer(localId, out otherId), 10f);
 
             // Exactly one of two clients has the lower id, so only one of them casts.
             bool isCaster = otherFound && localId.Value < otherId.Value;
@@ -306,22 +176,12 @@ namespace Zalrotro.Presentation.Runtime
                     {
                         cell = selfSnapshot.CurrentCell;
                     }
-                    ICommand command = ClickCommandResolver.ResolveSkillCast(simulationRunner.State, localId, "heal", cell, simulationRunner.Skills, null);
-                    Debug.Log($"VisualSmokeController: -visualSmokeCantorOnline {(castIndex == 0 ? "ally" : "self")} click on {cell} resolved to {command?.GetType().Name} target {(command as CastSkillCommand?)?.TargetId.Value} - submitting.");
-                    if (command != null)
-                    {
-                        simulationRunner.SubmitCommand(command);
-                    }
+                    SubmitCantorOnlineClick("-visualSmokeCantorOnline", $"{(castIndex == 0 ? "ally" : "self")} click on {cell}", localId, "heal", cell);
                 }
 
                 // A capture happens once the handler has counted more heal casts than castIndex,
                 // or after 12 s without one; observers only wait, so both clients' shots line up.
-                for (float captureWait = 0f; state.capturePending <= castIndex && captureWait < 12f; captureWait += Time.unscaledDeltaTime)
-                {
-                    yield return null;
-                }
-                yield return new WaitForSecondsRealtime(0.5f);
-                yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"smoke_cantor_online_{castIndex:00}_{(castIndex == 0 ? "ally_click_cast" : "self_click_cast")}.png"));
+                yield return CaptureCantorOnlineShot(() => state.capturePending > castIndex, 12f, 0.5f, outputDirectory, $"smoke_cantor_online_{castIndex:00}_{(castIndex == 0 ? "ally_click_cast" : "self_click_cast")}.png");
                 yield return new WaitForSecondsRealtime(4.5f);
             }
 
@@ -348,21 +208,7 @@ namespace Zalrotro.Presentation.Runtime
                 yield break;
             }
 
-            HideCaptureCovers();
-
-            float waited = 0f;
-            while (simulationRunner.IsNetworked && (simulationRunner.Network == null || !simulationRunner.Network.IsConnected) && waited < 20f)
-            {
-                yield return null;
-                waited += Time.unscaledDeltaTime;
-            }
-
-            waited = 0f;
-            while (!simulationRunner.TryGetEntitySnapshot(simulationRunner.LocalEntityId, out _) && waited < 10f)
-            {
-                yield return null;
-                waited += Time.unscaledDeltaTime;
-            }
+            yield return CantorOnlineReady(WaitUntilCondition, 20f, 10f);
 
             EntityId localId = simulationRunner.LocalEntityId;
             state.allyId = new EntityId(2);
@@ -374,62 +220,19 @@ namespace Zalrotro.Presentation.Runtime
             state.absorbed = new List<ShieldAbsorbedEvent>();
             state.expired = new List<StatusExpiredEvent>();
             simulationRunner.EventsDrained += state.OnTickEvents;
-            cameraRig.ResetToDefault();
-            cameraRig.ApplyZoom(-1000f);
-
-            if (isCaster)
-            {
-                for (float playerWait = 0f; playerWait < 40f; playerWait += Time.unscaledDeltaTime)
-                {
-                    int players = 0;
-                    foreach (EntitySnapshot entity in simulationRunner.State.Entities)
-                    {
-                        if (entity.Kind == EntityKind.Player)
-                        {
-                            players++;
-                        }
-                    }
-                    if (players >= 3)
-                    {
-                        break;
-                    }
-                    yield return null;
-                }
-                yield return new WaitForSecondsRealtime(6f);
-            }
+            yield return CantorOnlineAwaitPlayers(isCaster);
 
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, shotPrefix + "_0_before.png"));
 
             if (isCaster && simulationRunner.TryGetEntitySnapshot(state.allyId, out EntitySnapshot ally))
             {
-                ICommand command = ClickCommandResolver.ResolveSkillCast(simulationRunner.State, localId, "sanctifiedShield", ally.CurrentCell, simulationRunner.Skills, null);
-                Debug.Log($"VisualSmokeController: -visualSmokeCantorSanctifiedShieldOnline ally click resolved to {command?.GetType().Name} target {(command as CastSkillCommand?)?.TargetId.Value} - submitting.");
-                if (command != null)
-                {
-                    simulationRunner.SubmitCommand(command);
-                }
+                SubmitCantorOnlineClick("-visualSmokeCantorSanctifiedShieldOnline", "ally click", localId, "sanctifiedShield", ally.CurrentCell);
             }
 
-            float statusWait = 0f;
-            while (!state.shieldSeen && statusWait < 90f)
-            {
-                yield return null;
-                statusWait += Time.unscaledDeltaTime;
-            }
-
-            yield return new WaitForSecondsRealtime(0.12f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, shotPrefix + "_1_shield.png"));
+            yield return CaptureCantorOnlineShot(() => state.shieldSeen, 90f, 0.12f, outputDirectory, shotPrefix + "_1_shield.png");
 
             // The shield ends when its hits are spent or its duration runs out.
-            statusWait = 0f;
-            while (state.expired.Count == 0 && statusWait < 30f)
-            {
-                yield return null;
-                statusWait += Time.unscaledDeltaTime;
-            }
-
-            yield return new WaitForSecondsRealtime(0.3f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, shotPrefix + "_2_end.png"));
+            yield return CaptureCantorOnlineShot(() => state.expired.Count > 0, 30f, 0.3f, outputDirectory, shotPrefix + "_2_end.png");
             yield return new WaitForSecondsRealtime(1f);
 
             simulationRunner.EventsDrained -= state.OnTickEvents;
@@ -443,6 +246,53 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             RestoreCaptureCovers();
+        }
+
+        /// <summary>
+        /// The Cantor online routines' opening: hides the capture covers, then waits (with
+        /// <paramref name="wait"/>'s clock) up to <paramref name="connectTimeout"/> for a networked
+        /// runner's connection and up to <paramref name="snapshotTimeout"/> for the local entity's
+        /// snapshot; a timeout carries on.
+        /// </summary>
+        private IEnumerator CantorOnlineReady(Func<Func<bool>, float, IEnumerator> wait, float connectTimeout, float snapshotTimeout)
+        {
+            HideCaptureCovers();
+            yield return wait(() => !simulationRunner.IsNetworked || (simulationRunner.Network != null && simulationRunner.Network.IsConnected), connectTimeout);
+            yield return wait(() => simulationRunner.TryGetEntitySnapshot(simulationRunner.LocalEntityId, out _), snapshotTimeout);
+        }
+
+        /// <summary>Resets the camera; the caster then waits up to 40 s for three Player entities, and 6 s more.</summary>
+        private IEnumerator CantorOnlineAwaitPlayers(bool isCaster)
+        {
+            cameraRig.ResetToDefault();
+            cameraRig.ApplyZoom(-1000f);
+            if (isCaster)
+            {
+                yield return WaitUntilCondition(() => simulationRunner.State.Entities.Count(entity => entity.Kind == EntityKind.Player) >= 3, 40f);
+                yield return new WaitForSecondsRealtime(6f);
+            }
+        }
+
+        /// <summary>
+        /// Waits up to <paramref name="timeout"/> for <paramref name="until"/>, lets the view settle
+        /// for <paramref name="settle"/> s and captures <paramref name="fileName"/>.
+        /// </summary>
+        private IEnumerator CaptureCantorOnlineShot(Func<bool> until, float timeout, float settle, string outputDirectory, string fileName)
+        {
+            yield return WaitUntilCondition(until, timeout);
+            yield return new WaitForSecondsRealtime(settle);
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, fileName));
+        }
+
+        /// <summary>Resolves the caster's click with <paramref name="skillId"/> on <paramref name="cell"/>, logs it and submits it.</summary>
+        private void SubmitCantorOnlineClick(string flag, string what, EntityId localId, string skillId, Cell cell)
+        {
+            ICommand command = ClickCommandResolver.ResolveSkillCast(simulationRunner.State, localId, skillId, cell, simulationRunner.Skills, null);
+            Debug.Log($"VisualSmokeController: {flag} {what} resolved to {command?.GetType().Name} target {(command as CastSkillCommand?)?.TargetId.Value} - submitting.");
+            if (command != null)
+            {
+                simulationRunner.SubmitCommand(command);
+            }
         }
     }
 }

@@ -93,9 +93,25 @@ namespace Zalrotro.Presentation.Runtime
         /// Ascetic and converges to five spirits (five-before shot), then casts Awakening
         /// (activation shot on the status landing, tint shot 2 s later): 3 shots on each client.
         /// </summary>
-        private IEnumerator CaptureAsceticAwakeningOnlineCoverage(string outputDirectory)
+        private IEnumerator CaptureAsceticAwakeningOnlineCoverage(string outputDirectory) => CaptureAsceticOnlinePair(outputDirectory, shatter: false);
+
+        /// <summary>
+        /// Ascetic Shatter online: both clients stand two cells apart; the higher entity id is the
+        /// victim and converges to five spirits (five-before shot), then the lower one casts Spirit
+        /// Shatter on it (shatter shot on the Shattered spirits reaching 0, after shot 1.5 s later):
+        /// 3 shots on each client.
+        /// </summary>
+        private IEnumerator CaptureAsceticShatterOnlineCoverage(string outputDirectory) => CaptureAsceticOnlinePair(outputDirectory, shatter: true);
+
+        /// <summary>
+        /// The two Ascetic online routines (Awakening, or Shatter when <paramref name="shatter"/>):
+        /// the lower entity id acts, the spirits are the caster's in Awakening and the victim's in
+        /// Shatter.
+        /// </summary>
+        private IEnumerator CaptureAsceticOnlinePair(string outputDirectory, bool shatter)
         {
-            const string flag = "-visualSmokeAsceticAwakeningOnline";
+            string flag = shatter ? "-visualSmokeAsceticShatterOnline" : "-visualSmokeAsceticAwakeningOnline";
+            string stem = Path.Combine(outputDirectory, shatter ? "smoke_ascetic_shatter_" : "smoke_ascetic_awakening_");
             if (simulationRunner == null)
             {
                 yield break;
@@ -115,126 +131,66 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             yield return new WaitForSecondsRealtime(8f);
-            bool isCaster = localId.Value < enemyId.Value;
-            EntityId casterId = isCaster ? localId : enemyId;
-            Debug.Log($"VisualSmokeController: {flag} this client is the {(isCaster ? "CASTER of Awakening" : "ENEMY viewer")} localId={localId.Value}.");
-            bool appliedSeen = false;
-            void WatchAwakening(IReadOnlyList<ISimEvent> events)
+            bool acts = localId.Value < enemyId.Value;
+            EntityId holderId = acts != shatter ? localId : enemyId;
+            string role = shatter ? (acts ? "SHATTERER" : "VICTIM (holds the spirits)") : (acts ? "CASTER of Awakening" : "ENEMY viewer");
+            Debug.Log($"VisualSmokeController: {flag} this client is the {role} localId={localId.Value}.");
+            bool landedSeen = false;
+            void WatchLanding(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent simEvent in events)
                 {
-                    if (simEvent is StatusAppliedEvent applied && applied.StatusId == "awakening" && applied.TargetId.Equals(casterId))
-                    {
-                        appliedSeen = true;
-                    }
-                }
-            }
-
-            simulationRunner.EventsDrained += WatchAwakening;
-            yield return new WaitForSecondsRealtime(2f);
-            cameraRig.ResetToDefault();
-            cameraRig.ApplyZoom(3f);
-            // Infinite SP is set on both clients; only the caster casts.
-            simulationRunner.SubmitCommand(new SetInfiniteSpCommand(localId, true));
-            if (isCaster)
-            {
-                simulationRunner.SubmitCommand(new CastSelfSkillCommand(localId, "spiritConvergence"));
-            }
-            yield return WaitUntilCondition(() => AsceticSpirits(this, casterId) == 5, 15f);
-            Debug.Log($"VisualSmokeController: {flag} snapshot Spirits count={AsceticSpirits(this, casterId)} (wanted 5).");
-            yield return new WaitForSecondsRealtime(1f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_ascetic_awakening_01_five_before.png"));
-
-            if (isCaster)
-            {
-                simulationRunner.SubmitCommand(new CastSelfSkillCommand(localId, "awakening"));
-            }
-            yield return WaitUntilCondition(() => appliedSeen, 15f);
-            yield return null;
-            // Taken directly, not through CaptureAfterSettling, to catch the activation frame.
-            ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, "smoke_ascetic_awakening_02_activation.png"));
-            yield return new WaitForSecondsRealtime(2f);
-            Debug.Log($"VisualSmokeController: {flag} snapshot Spirits count={AsceticSpirits(this, casterId)} awakenedInSnapshot={AsceticAwakened(this, casterId)}.");
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_ascetic_awakening_03_tint.png"));
-            yield return new WaitForSecondsRealtime(0.5f);
-            simulationRunner.EventsDrained -= WatchAwakening;
-            SetClosedTestUiDisplayed(displayed: true);
-            RestoreCaptureCovers();
-        }
-
-        /// <summary>
-        /// Ascetic Shatter online: both clients stand two cells apart; the higher entity id is the
-        /// victim and converges to five spirits (five-before shot), then the lower one casts Spirit
-        /// Shatter on it (shatter shot on the Shattered spirits reaching 0, after shot 1.5 s later):
-        /// 3 shots on each client.
-        /// </summary>
-        private IEnumerator CaptureAsceticShatterOnlineCoverage(string outputDirectory)
-        {
-            const string flag = "-visualSmokeAsceticShatterOnline";
-            if (simulationRunner == null)
-            {
-                yield break;
-            }
-
-            HideCaptureCovers();
-            SetClosedTestUiDisplayed(displayed: false);
-            EntityId localId = default, enemyId = default;
-            bool found = false;
-            yield return FindOnlinePair(flag, new Cell(30, 35), new Cell(32, 35), (l, e, f) => { localId = l; enemyId = e; found = f; });
-            if (!found)
-            {
-                SetClosedTestUiDisplayed(displayed: true);
-                RestoreCaptureCovers();
-                yield break;
-            }
-
-            yield return new WaitForSecondsRealtime(8f);
-            bool isShatterer = localId.Value < enemyId.Value;
-            EntityId victimId = isShatterer ? enemyId : localId;
-            Debug.Log($"VisualSmokeController: {flag} this client is the {(isShatterer ? "SHATTERER" : "VICTIM (holds the spirits)")} localId={localId.Value}.");
-            bool shatteredSeen = false;
-            void WatchShatter(IReadOnlyList<ISimEvent> events)
-            {
-                foreach (ISimEvent simEvent in events)
-                {
-                    if (simEvent is SkillRejectedEvent rejected && rejected.CasterId.Equals(localId))
+                    if (shatter && simEvent is SkillRejectedEvent rejected && rejected.CasterId.Equals(localId))
                     {
                         Debug.Log($"VisualSmokeController: {flag} rejection {rejected.SkillId} {rejected.Reason}.");
                     }
 
-                    if (simEvent is CounterChangedEvent counter && counter.TargetId.Equals(victimId) && counter.Reason == SpiritChangeReason.Shattered)
+                    if (!shatter && simEvent is StatusAppliedEvent applied && applied.StatusId == "awakening" && applied.TargetId.Equals(holderId))
                     {
-                        shatteredSeen = true;
+                        landedSeen = true;
+                    }
+
+                    if (shatter && simEvent is CounterChangedEvent counter && counter.TargetId.Equals(holderId) && counter.Reason == SpiritChangeReason.Shattered)
+                    {
+                        landedSeen = true;
                     }
                 }
             }
 
-            simulationRunner.EventsDrained += WatchShatter;
+            simulationRunner.EventsDrained += WatchLanding;
             yield return new WaitForSecondsRealtime(2f);
             cameraRig.ResetToDefault();
             cameraRig.ApplyZoom(3f);
+            // Infinite SP is set on both clients; only the spirit holder converges.
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(localId, true));
-            if (!isShatterer)
+            if (localId.Equals(holderId))
             {
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(localId, "spiritConvergence"));
             }
-            yield return WaitUntilCondition(() => AsceticSpirits(this, victimId) == 5, 15f);
-            Debug.Log($"VisualSmokeController: {flag} spirits on the victim: {AsceticSpirits(this, victimId)} (wanted 5).");
+            yield return WaitUntilCondition(() => AsceticSpirits(this, holderId) == 5, 15f);
+            Debug.Log($"VisualSmokeController: {flag} snapshot Spirits count={AsceticSpirits(this, holderId)} (wanted 5).");
             yield return new WaitForSecondsRealtime(1f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_ascetic_shatter_01_five_before.png"));
+            yield return CaptureAfterSettling(stem + "01_five_before.png");
 
-            if (isShatterer)
+            if (acts)
             {
-                simulationRunner.SubmitCommand(new CastSkillCommand(localId, "spiritShatter", victimId));
+                simulationRunner.SubmitCommand(shatter ? new CastSkillCommand(localId, "spiritShatter", holderId) : (ICommand)new CastSelfSkillCommand(localId, "awakening"));
             }
-            // Both are needed: the event alone could be another target's, 0 alone an absent status.
-            yield return WaitUntilCondition(() => shatteredSeen && AsceticSpirits(this, victimId) == 0, 15f);
+            // Shatter needs both: the event alone could be another target's, 0 alone an absent status.
+            yield return WaitUntilCondition(() => landedSeen && (!shatter || AsceticSpirits(this, holderId) == 0), 15f);
             yield return null;
-            ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, "smoke_ascetic_shatter_02_shattered.png"));
-            yield return new WaitForSecondsRealtime(1.5f);
-            Debug.Log($"VisualSmokeController: {flag} shattered={shatteredSeen} victimSpirits={AsceticSpirits(this, victimId)}.");
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_ascetic_shatter_03_after.png"));
-            simulationRunner.EventsDrained -= WatchShatter;
+            // Taken directly, not through CaptureAfterSettling, to catch the landing frame.
+            ScreenCapture.CaptureScreenshot(stem + (shatter ? "02_shattered.png" : "02_activation.png"));
+            yield return new WaitForSecondsRealtime(shatter ? 1.5f : 2f);
+            Debug.Log(shatter
+                ? $"VisualSmokeController: {flag} shattered={landedSeen} victimSpirits={AsceticSpirits(this, holderId)}."
+                : $"VisualSmokeController: {flag} snapshot Spirits count={AsceticSpirits(this, holderId)} awakenedInSnapshot={AsceticAwakened(this, holderId)}.");
+            yield return CaptureAfterSettling(stem + (shatter ? "03_after.png" : "03_tint.png"));
+            if (!shatter)
+            {
+                yield return new WaitForSecondsRealtime(0.5f);
+            }
+            simulationRunner.EventsDrained -= WatchLanding;
             SetClosedTestUiDisplayed(displayed: true);
             RestoreCaptureCovers();
         }

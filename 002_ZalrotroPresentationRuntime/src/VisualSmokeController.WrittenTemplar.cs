@@ -29,20 +29,8 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeCrossClassVfx";
             var scope = new CantorComboMeasureScope { owner = this, outputDirectory = outputDirectory, combo = GetArgValue("--combo") ?? "a" };
-            if (simulationRunner == null || simulationRunner.Sim == null)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but there is no offline simulation - skipping.");
+            if (!AsceticComboReady(flag, scope.combo))
                 yield break;
-            }
-            if (scope.combo != "a" && scope.combo != "b" && scope.combo != "c" && scope.combo != "d")
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} unknown --combo={scope.combo}.");
-                yield break;
-            }
-            if (tuningPanel != null)
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-            for (int cycles = 0; prepPanel != null && prepPanel.CurrentClassId != "Ascetic" && cycles < 8; cycles++)
-                prepPanel.DebugCycleClass();
             scope.playerId = World.PlayerEntityId;
             var allyId = new EntityId(2);
             var enemyId = new EntityId(3);
@@ -93,13 +81,7 @@ namespace Zalrotro.Presentation.Runtime
                     yield return scope.CastSelf(scope.playerId, "gatherSpirit");
                     yield return new WaitForSecondsRealtime(scope.SkillDelaySeconds("gatherSpirit"));
                     scope.teleAt = float.NaN;
-                    simulationRunner.SubmitCommand(new CastSkillAtCellCommand(scope.playerId, "flash", new Cell(anchor.X + 4, anchor.Y)));
-                    for (float waited = 0f; float.IsNaN(scope.teleAt) && waited < 5f; waited += Time.deltaTime)
-                        yield return null;
-                    if (float.IsNaN(scope.teleAt))
-                        Debug.LogWarning($"VisualSmokeController: {flag} combo b: the player's Flash never teleported.");
-                    foreach (float at in new[] { 0.05f, 0.3f, 1f })
-                        yield return scope.CaptureAt("flash-" + at.ToString("0.0#", CultureInfo.InvariantCulture), float.IsNaN(scope.teleAt) ? Time.time : scope.teleAt, at);
+                    yield return FlashShots(flag, "combo b: the player's Flash", scope.playerId, new Cell(anchor.X + 4, anchor.Y), () => scope.teleAt, scope.CaptureAt);
                     break;
                 case "c":
                     // The enemy's cast is not waited on, so the wind-up is shot before the player's
@@ -129,12 +111,7 @@ namespace Zalrotro.Presentation.Runtime
                     yield return scope.CaptureAt("judgment-" + at.ToString("0.0#", CultureInfo.InvariantCulture), MarkedTimeOrNow(scope.hitAt, hitKey), at);
             }
 
-            simulationRunner.EventsDrained -= scope.OnCrossClassEvents;
-            CantorWriteBoxFile(outputDirectory, "unit-bbox.json", scope.measuredBoxes);
-            CantorWriteBoxFile(outputDirectory, "unit-bbox-other.json", scope.otherBoxes);
-            yield return new WaitForSecondsRealtime(0.5f);
-            cameraRig.target = previousTarget;
-            Destroy(focus);
+            yield return EndAsceticCombo(outputDirectory, scope.OnCrossClassEvents, scope.measuredBoxes, scope.otherBoxes, previousTarget, focus);
         }
 
         /// <summary>
@@ -150,21 +127,8 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeLaneBVfxCombo";
             var scope = new LaneBComboScope { owner = this, outputDirectory = outputDirectory, combo = GetArgValue("--combo") ?? "a" };
-            if (simulationRunner == null || simulationRunner.Sim == null)
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} requested but there is no offline simulation - skipping.");
+            if (!AsceticComboReady(flag, scope.combo))
                 yield break;
-            }
-            if (scope.combo != "a" && scope.combo != "b" && scope.combo != "c" && scope.combo != "d")
-            {
-                Debug.LogWarning($"VisualSmokeController: {flag} unknown --combo={scope.combo}.");
-                yield break;
-            }
-            if (tuningPanel != null)
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-            // The player plays the Ascetic (its Spirit skills, Nirvana's Judgment).
-            for (int cycles = 0; prepPanel != null && prepPanel.CurrentClassId != "Ascetic" && cycles < 8; cycles++)
-                prepPanel.DebugCycleClass();
             scope.playerId = World.PlayerEntityId;
             var allyId = new EntityId(2);
             var enemyId = new EntityId(3);
@@ -288,22 +252,11 @@ namespace Zalrotro.Presentation.Runtime
                             flashDistance = step;
                     }
                     Debug.Log($"VisualSmokeController: {flag} combo d: the enemy Flashes {flashDistance} Cells east.");
-                    simulationRunner.SubmitCommand(new CastSkillAtCellCommand(scope.enemyAsceticId, "flash", new Cell(flashOriginX + flashDistance, anchor.Y)));
-                    for (float waited = 0f; float.IsNaN(scope.teleAt) && waited < 5f; waited += Time.deltaTime)
-                        yield return null;
-                    if (float.IsNaN(scope.teleAt))
-                        Debug.LogWarning($"VisualSmokeController: {flag} combo d: the enemy Flash never teleported.");
-                    foreach (float at in new[] { 0.05f, 0.3f, 1f })
-                        yield return scope.CaptureAt("flash-" + at.ToString("0.0#", CultureInfo.InvariantCulture), float.IsNaN(scope.teleAt) ? Time.time : scope.teleAt, at);
+                    yield return FlashShots(flag, "combo d: the enemy Flash", scope.enemyAsceticId, new Cell(flashOriginX + flashDistance, anchor.Y), () => scope.teleAt, scope.CaptureAt);
                     break;
             }
 
-            simulationRunner.EventsDrained -= scope.OnEvents;
-            CantorWriteBoxFile(outputDirectory, "unit-bbox.json", scope.measuredBoxes);
-            CantorWriteBoxFile(outputDirectory, "unit-bbox-other.json", scope.otherBoxes);
-            yield return new WaitForSecondsRealtime(0.5f);
-            cameraRig.target = previousTarget;
-            Destroy(focus);
+            yield return EndAsceticCombo(outputDirectory, scope.OnEvents, scope.measuredBoxes, scope.otherBoxes, previousTarget, focus);
         }
 
         /// <summary>
@@ -318,9 +271,7 @@ namespace Zalrotro.Presentation.Runtime
             const string flag = "-visualSmokeTemplarCoverVfx";
             if (!TemplarBesideDummyReady(flag))
                 yield break;
-            if (tuningPanel != null)
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-            yield return TemplarStepBesideDummy(flag);
+            yield return TemplarStepBesideDummy(flag, redrawnArt: true);
             var ctx = new TemplarLinkContext
             {
                 owner = this, outputDirectory = outputDirectory, templar = simulationRunner.LocalEntityId, ally = new EntityId(2),
@@ -384,15 +335,8 @@ namespace Zalrotro.Presentation.Runtime
             }
             if (!TemplarBesideDummyReady(flag))
                 yield break;
-            if (tuningPanel != null)
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-            yield return TemplarStepBesideDummy(flag);
-            var ctx = new TemplarActivationContext
-            {
-                owner = this, outputDirectory = outputDirectory, playerId = simulationRunner.LocalEntityId,
-                dummyCell = simulationRunner.Arena.DummySpawnCells[0],
-                appliedAt = new Dictionary<string, float>(), boxes = new List<KeyValuePair<string, int[]>>(),
-            };
+            yield return TemplarStepBesideDummy(flag, redrawnArt: true);
+            TemplarActivationContext ctx = NewTemplarActivationContext(outputDirectory);
             string[] pair = combo == "a" ? new[] { "shieldWall", "mirrorShield" }
                 : combo == "b" ? new[] { "shieldBlock", "ironWill" }
                 : combo == "c" ? new[] { "parry", "sharpen" }
@@ -427,6 +371,62 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.EventsDrained -= ctx.OnEvents;
             WriteUnitBoxes(outputDirectory, ctx.boxes, "unit-bbox.json");
             RestoreCaptureCovers();
+        }
+
+        /// <summary>
+        /// The Ascetic combos' start: false, logged, without an offline simulation or for a
+        /// <paramref name="combo"/> other than a|b|c|d; else the redrawn art set, and the player
+        /// plays the Ascetic (its Spirit skills, Nirvana's Judgment).
+        /// </summary>
+        private bool AsceticComboReady(string flag, string combo)
+        {
+            if (simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} requested but there is no offline simulation - skipping.");
+                return false;
+            }
+            if (combo != "a" && combo != "b" && combo != "c" && combo != "d")
+            {
+                Debug.LogWarning($"VisualSmokeController: {flag} unknown --combo={combo}.");
+                return false;
+            }
+            if (tuningPanel != null)
+                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            for (int cycles = 0; prepPanel != null && prepPanel.CurrentClassId != "Ascetic" && cycles < 8; cycles++)
+                prepPanel.DebugCycleClass();
+            return true;
+        }
+
+        /// <summary>
+        /// The Ascetic combos' Flash: <paramref name="casterId"/> Flashes to <paramref name="target"/>;
+        /// up to 5 s for the teleport stamp <paramref name="teleAt"/> reads (logged when
+        /// <paramref name="what"/> never teleports), then flash-0.05/0.3/1 are shot from it, or from now.
+        /// </summary>
+        private IEnumerator FlashShots(string flag, string what, EntityId casterId, Cell target, Func<float> teleAt, Func<string, float, float, IEnumerator> captureAt)
+        {
+            simulationRunner.SubmitCommand(new CastSkillAtCellCommand(casterId, "flash", target));
+            for (float waited = 0f; float.IsNaN(teleAt()) && waited < 5f; waited += Time.deltaTime)
+                yield return null;
+            if (float.IsNaN(teleAt()))
+                Debug.LogWarning($"VisualSmokeController: {flag} {what} never teleported.");
+            foreach (float at in new[] { 0.05f, 0.3f, 1f })
+                yield return captureAt("flash-" + at.ToString("0.0#", CultureInfo.InvariantCulture), float.IsNaN(teleAt()) ? Time.time : teleAt(), at);
+        }
+
+        /// <summary>
+        /// The Ascetic combos' end: <paramref name="onEvents"/> detached, the measured unit's boxes
+        /// written to unit-bbox.json and the other unit's to unit-bbox-other.json; 0.5 s later the
+        /// camera gets its earlier target back and the focus is dropped.
+        /// </summary>
+        private IEnumerator EndAsceticCombo(string outputDirectory, Action<IReadOnlyList<ISimEvent>> onEvents, List<KeyValuePair<string, int[]>> measuredBoxes,
+            List<KeyValuePair<string, int[]>> otherBoxes, Transform previousTarget, GameObject focus)
+        {
+            simulationRunner.EventsDrained -= onEvents;
+            CantorWriteBoxFile(outputDirectory, "unit-bbox.json", measuredBoxes);
+            CantorWriteBoxFile(outputDirectory, "unit-bbox-other.json", otherBoxes);
+            yield return new WaitForSecondsRealtime(0.5f);
+            cameraRig.target = previousTarget;
+            Destroy(focus);
         }
     }
 }

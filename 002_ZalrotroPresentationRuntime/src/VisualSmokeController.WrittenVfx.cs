@@ -94,14 +94,9 @@ namespace Zalrotro.Presentation.Runtime
                 Debug.LogWarning("VisualSmokeController: -visualSmokeAsceticVfx unknown --shot=" + shot + ".");
                 yield break;
             }
-            if (simulationRunner == null || simulationRunner.Sim == null)
+            if (!AsceticVfxReady())
             {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeAsceticVfx requested but there is no offline simulation - skipping.");
                 yield break;
-            }
-            if (tuningPanel != null)
-            {
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
             }
             state.playerId = World.PlayerEntityId;
             state.enemyAscetic = new EntityId(2);
@@ -132,14 +127,7 @@ namespace Zalrotro.Presentation.Runtime
             state.gatheredAt = float.NaN;
             simulationRunner.SubmitCommand(new CastSelfSkillCommand(state.playerId, "gatherSpirit"));
             yield return WaitForSpiritsShot(state.GetGatheredAt, "gatherSpirit #1", 8f);
-            yield return WaitSpiritsElapsed(state.gatheredAt, 0.1f);
-            yield return state.CaptureShot("gathered-0.1");
-            yield return WaitSpiritsElapsed(state.gatheredAt, 1f);
-            yield return state.CaptureShot("spirits-1-a");
-            yield return WaitSpiritsElapsed(state.gatheredAt, 1.1f);
-            yield return state.CaptureShot("spirits-1-a2");
-            yield return WaitSpiritsElapsed(state.gatheredAt, 2.5f);
-            yield return state.CaptureShot("spirits-1-b");
+            yield return ShotsAfter(state.GetGatheredAt, state.CaptureShot, (0.1f, "gathered-0.1"), (1f, "spirits-1-a"), (1.1f, "spirits-1-a2"), (2.5f, "spirits-1-b"));
             // Gathers #2 and #3, each after the gather's delay.
             for (var gather = 2; gather <= 3; gather++)
             {
@@ -148,27 +136,18 @@ namespace Zalrotro.Presentation.Runtime
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(state.playerId, "gatherSpirit"));
                 yield return WaitForSpiritsShot(state.GetGatheredAtAgain, $"gatherSpirit #{gather}", 8f);
             }
-            yield return WaitSpiritsElapsed(state.gatheredAt, 1f);
-            yield return state.CaptureShot("spirits-3-a");
-            yield return WaitSpiritsElapsed(state.gatheredAt, 2.5f);
-            yield return state.CaptureShot("spirits-3-b");
+            yield return ShotsAfter(state.GetGatheredAt, state.CaptureShot, (1f, "spirits-3-a"), (2.5f, "spirits-3-b"));
             yield return new WaitForSecondsRealtime(state.SkillDelaySeconds("gatherSpirit"));
 
             state.convergedAt = float.NaN;
             simulationRunner.SubmitCommand(new CastSelfSkillCommand(state.playerId, "spiritConvergence"));
             yield return WaitForSpiritsShot(state.GetConvergedAt, "spiritConvergence", 10f);
-            yield return WaitSpiritsElapsed(state.convergedAt, 0.1f);
-            yield return state.CaptureShot("converged-0.1");
-            yield return WaitSpiritsElapsed(state.convergedAt, 1f);
-            yield return state.CaptureShot("spirits-5-a");
-            yield return WaitSpiritsElapsed(state.convergedAt, 2.5f);
-            yield return state.CaptureShot("spirits-5-b");
+            yield return ShotsAfter(state.GetConvergedAt, state.CaptureShot, (0.1f, "converged-0.1"), (1f, "spirits-5-a"), (2.5f, "spirits-5-b"));
 
             state.enemyConvergedAt = float.NaN;
             simulationRunner.SubmitCommand(new CastSelfSkillCommand(state.enemyAscetic, "spiritConvergence"));
             yield return WaitForSpiritsShot(state.GetEnemyConvergedAt, "enemy spiritConvergence", 10f);
-            yield return WaitSpiritsElapsed(state.enemyConvergedAt, 1f);
-            yield return state.CaptureShot("enemy-5");
+            yield return ShotsAfter(state.GetEnemyConvergedAt, state.CaptureShot, (1f, "enemy-5"));
 
             simulationRunner.EventsDrained -= state.WatchSpirits;
             WriteUnitBoxes(outputDirectory, state.boxes, "unit-bbox.json");
@@ -185,14 +164,9 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureAsceticFlashVfx(string outputDirectory)
         {
-            if (simulationRunner == null || simulationRunner.Sim == null)
+            if (!AsceticVfxReady())
             {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeAsceticVfx requested but there is no offline simulation - skipping.");
                 yield break;
-            }
-            if (tuningPanel != null)
-            {
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
             }
             var context = new AsceticFlashVfxState { owner = this, outputDirectory = outputDirectory, playerId = World.PlayerEntityId, enemyWarlock = new EntityId(3) };
             Cell start = simulationRunner.Sim.State.Entities.First(context.IsPlayer).CurrentCell;
@@ -255,19 +229,12 @@ namespace Zalrotro.Presentation.Runtime
             yield return WaitFlashElapsed(context.convergedAt, 1.2f);
             Time.captureFramerate = 60;
             yield return context.FlashAlong(longFlash);
-            foreach ((float at, string key) in new[] { (0.03f, "depart"), (0.05f, "ghosts-0.05"), (0.1f, "hook-0.10"), (0.14f, "hook-0.14"), (0.17f, "hook-0.17"), (0.12f, "arrive"), (0.2f, "ghosts-0.2"), (1f, "after") })
-            {
-                yield return WaitFlashElapsed(context.teleAt, at);
-                yield return context.CaptureShot(key);
-            }
+            yield return ShotsAfter(() => context.teleAt, context.CaptureShot, (0.03f, "depart"), (0.05f, "ghosts-0.05"), (0.1f, "hook-0.10"), (0.14f, "hook-0.14"), (0.17f, "hook-0.17"), (0.12f, "arrive"), (0.2f, "ghosts-0.2"), (1f, "after"));
             context.PlaceFocus(longFlash - 1f);
             yield return new WaitForSecondsRealtime(0.8f);
 
             yield return context.FlashAlong(longFlash - 2);
-            yield return WaitFlashElapsed(context.teleAt, 0.05f);
-            yield return context.CaptureShot("short-0.05");
-            yield return WaitFlashElapsed(context.teleAt, 1f);
-            yield return context.CaptureShot("short-after");
+            yield return ShotsAfter(() => context.teleAt, context.CaptureShot, (0.05f, "short-0.05"), (1f, "short-after"));
             yield return new WaitForSecondsRealtime(context.SkillWaitSeconds("flash"));
             // The refill waits out the first convergence's cooldown.
             if (simulationRunner.Skills != null && simulationRunner.Skills.TryGetValue("spiritConvergence", out var convergence))
@@ -288,10 +255,7 @@ namespace Zalrotro.Presentation.Runtime
 
             context.spentByFlash = 0;
             yield return context.FlashAlong(longFlash - 4);
-            yield return WaitFlashElapsed(context.teleAt, 0.05f);
-            yield return context.CaptureShot("awakened-0.05");
-            yield return WaitFlashElapsed(context.teleAt, 1f);
-            yield return context.CaptureShot("awakened-after");
+            yield return ShotsAfter(() => context.teleAt, context.CaptureShot, (0.05f, "awakened-0.05"), (1f, "awakened-after"));
             Debug.Log($"VisualSmokeController: -visualSmokeAsceticVfx --shot=flash SpentByFlash events while Awakened = {context.spentByFlash} (must be 0).");
             yield return new WaitForSecondsRealtime(0.4f);
 
@@ -309,24 +273,19 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureAsceticAwakeningVfx(string outputDirectory)
         {
-            var context = new AsceticAwakeningVfxState { owner = this, outputDirectory = outputDirectory };
-            if (simulationRunner == null || simulationRunner.Sim == null)
+            var context = new SpiritSmokeState { owner = this, outputDirectory = outputDirectory };
+            if (!AsceticVfxReady())
             {
-                Debug.LogWarning("VisualSmokeController: -visualSmokeAsceticVfx requested but there is no offline simulation - skipping.");
                 yield break;
             }
-            if (tuningPanel != null)
-            {
-                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-            }
             context.playerId = World.PlayerEntityId;
-            var start = simulationRunner.Sim.State.Entities.First(e => e.Id == context.playerId).CurrentCell;
+            var start = simulationRunner.Sim.State.Entities.First(context.IsPlayer).CurrentCell;
             yield return WalkPlayerTo(new Cell(start.X, start.Y + 3), "-visualSmokeAsceticVfx");
-            var center = simulationRunner.Sim.State.Entities.First(e => e.Id == context.playerId).CurrentCell;
-            yield return context.MoveAndSettle(new EntityId(2), new Cell(center.X + 4, center.Y - 1));
-            yield return context.MoveAndSettle(new EntityId(3), new Cell(center.X + 5, center.Y + 1));
-            yield return context.MoveAndSettle(new EntityId(4), new Cell(center.X - 5, center.Y - 2));
-            yield return context.MoveAndSettle(new EntityId(5), new Cell(center.X - 4, center.Y));
+            var center = simulationRunner.Sim.State.Entities.First(context.IsPlayerAgain).CurrentCell;
+            yield return context.MoveAndWait(new EntityId(2), new Cell(center.X + 4, center.Y - 1));
+            yield return context.MoveAndWait(new EntityId(3), new Cell(center.X + 5, center.Y + 1));
+            yield return context.MoveAndWait(new EntityId(4), new Cell(center.X - 5, center.Y - 2));
+            yield return context.MoveAndWait(new EntityId(5), new Cell(center.X - 4, center.Y));
             var previousTarget = cameraRig.target;
             var focus = new GameObject("VisualSmoke_Focus_AsceticAwakening");
             focus.transform.position = GridWorldMapping.CellCenterToWorld(center, 0f);
@@ -378,33 +337,28 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
+        /// False, with a warning, when there is no offline simulation; else the redrawn art set is on.
+        /// </summary>
+        private bool AsceticVfxReady()
+        {
+            if (simulationRunner == null || simulationRunner.Sim == null)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeAsceticVfx requested but there is no offline simulation - skipping.");
+                return false;
+            }
+            if (tuningPanel != null)
+            {
+                tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+            return true;
+        }
+
+        /// <summary>
         /// The awakening shot's state: the player's convergence and awakening-spend stamps and the
         /// awakening status stamp (NaN until seen), and the player's box per shot.
         /// </summary>
-        private sealed class AsceticAwakeningVfxState
+        private sealed partial class SpiritSmokeState
         {
-            public EntityId playerId;
-            public VisualSmokeController owner;
-            public float convergedAt;
-            public float spentAt;
-            public float appliedAt;
-            public List<KeyValuePair<string, int[]>> boxes;
-            public string outputDirectory;
-
-            internal IEnumerator MoveAndSettle(EntityId id, Cell cell)
-            {
-                owner.simulationRunner.SubmitCommand(new MoveCommand(id, cell));
-                for (float waited = 0f; waited < 14f; waited += Time.deltaTime)
-                {
-                    if (owner.simulationRunner.TryGetEntitySnapshot(id, out EntitySnapshot snapshot)
-                        && !snapshot.IsMoving && snapshot.CurrentCell.Equals(cell))
-                    {
-                        break;
-                    }
-                    yield return null;
-                }
-            }
-
             internal void OnEvents(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
@@ -446,6 +400,19 @@ namespace Zalrotro.Presentation.Runtime
         private static IEnumerator WaitSince(float since, float seconds) => WaitSpiritsElapsed(since, seconds);
 
         private static IEnumerator WaitSinceStamp(float since, float seconds) => WaitSpiritsElapsedAgain(since, seconds);
+
+        /// <summary>
+        /// One shot per (at, key) pair, each once <c>at</c> seconds of scaled time have passed since
+        /// the stamp <paramref name="read"/> gives (read again before each wait).
+        /// </summary>
+        private static IEnumerator ShotsAfter(Func<float> read, Func<string, IEnumerator> capture, params (float at, string key)[] shots)
+        {
+            foreach ((float at, string key) in shots)
+            {
+                yield return WaitSince(read(), at);
+                yield return capture(key);
+            }
+        }
 
         /// <summary>
         /// RunAsceticCastShot's names for the gather/converge observer's members.
