@@ -46,10 +46,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return PlaceUnit(enemyId, scope.combo == "b" ? new Cell(anchor.X + 12, anchor.Y + 6) : new Cell(anchor.X + 2, anchor.Y));
 
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_CrossClassCombo" + scope.combo);
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(anchor.X + (scope.combo == "b" ? 2 : 1), anchor.Y), 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_CrossClassCombo" + scope.combo, new Cell(anchor.X + (scope.combo == "b" ? 2 : 1), anchor.Y));
             yield return new WaitForSecondsRealtime(0.6f);
 
             scope.completedAt = new Dictionary<string, float>();
@@ -165,11 +162,8 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             Transform previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_LaneBCombo" + scope.combo);
             // Combo d looks three cells east, so the Flash path stays in view.
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(anchor.X + (scope.combo == "d" ? 3 : 1), anchor.Y), 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_LaneBCombo" + scope.combo, new Cell(anchor.X + (scope.combo == "d" ? 3 : 1), anchor.Y));
             yield return new WaitForSecondsRealtime(0.6f);
 
             scope.completedAt = new Dictionary<string, float>();
@@ -368,9 +362,7 @@ namespace Zalrotro.Presentation.Runtime
             foreach (string statusId in pair)
                 simulationRunner.SubmitCommand(new SetStatusCommand(ctx.playerId, statusId, 0d));
             yield return VfxShot(outputDirectory, $"combo-{combo}-cleared", Time.time, 0.5f, ctx.boxes, true);
-            simulationRunner.EventsDrained -= ctx.OnEvents;
-            WriteUnitBoxes(outputDirectory, ctx.boxes, "unit-bbox.json");
-            RestoreCaptureCovers();
+            TemplarActivationDone(ctx);
         }
 
         /// <summary>

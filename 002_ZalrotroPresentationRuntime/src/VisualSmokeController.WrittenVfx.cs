@@ -110,10 +110,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return state.MoveAndSettle(new EntityId(5), new Cell(anchor.X - 3, anchor.Y));
 
             var previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_AsceticSpirits");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell(anchor.X + 1, anchor.Y), 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_AsceticSpirits", new Cell(anchor.X + 1, anchor.Y));
             yield return new WaitForSecondsRealtime(0.6f);
 
             state.gatheredAt = float.NaN;
@@ -287,10 +284,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return context.MoveAndWait(new EntityId(4), new Cell(center.X - 5, center.Y - 2));
             yield return context.MoveAndWait(new EntityId(5), new Cell(center.X - 4, center.Y));
             var previousTarget = cameraRig.target;
-            var focus = new GameObject("VisualSmoke_Focus_AsceticAwakening");
-            focus.transform.position = GridWorldMapping.CellCenterToWorld(center, 0f);
-            cameraRig.target = focus.transform;
-            cameraRig.ResetToDefault();
+            var focus = FocusCameraOn("VisualSmoke_Focus_AsceticAwakening", center);
             yield return new WaitForSecondsRealtime(0.6f);
 
             context.convergedAt = float.NaN;
