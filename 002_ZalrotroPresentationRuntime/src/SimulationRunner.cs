@@ -358,10 +358,11 @@ namespace Zalrotro.Presentation.Runtime
                     rngSeed: null, elementTable: elements, statusDispellability: dispellability,
                     speedBuffStatusIds: speedBuffs, statusRules: statusRules);
             }
-            else if (new[] { "-visualSmokeLaneBVfxCombo", "-visualSmokeCrossClassVfx", "-visualSmokeTemplarCoverVfx" }
+            else if (new[] { "-visualSmokeLaneBVfxCombo", "-visualSmokeCrossClassVfx", "-visualSmokeTemplarCoverVfx", "-visualSmokeTemplarBlock", "-visualSmokeTemplarMirror",
+                         "-visualSmokeTemplarCover", "-visualSmokeTemplarReactionVfx" }
                          .Any(flag => Array.IndexOf(Environment.GetCommandLineArgs(), flag) >= 0))
             {
-                // The combo captures' roster: the player and ally 2 (a Cantor) on team A, enemies 3
+                // The combo and Templar captures' roster: the player and ally 2 (a Cantor) on team A, enemies 3
                 // and 4 (Ascetics) on team B beside the player's spawn; the dummies follow from 5.
                 Cell spawn = Arena.PlayerSpawnCell;
                 var roster = new List<PlayerRosterSlot>

@@ -1787,6 +1787,9 @@ namespace Zalrotro.Presentation.Runtime
                 ("mirrorShield", "reflect", capture.HasReflected, () => capture.reflectAt),
             })
             {
+                // Parry is the two-hand sword's; the blocks are the sword and shield's.
+                simulationRunner.SubmitCommand(new SwitchHeldItemCommand(templar, skillId == "parry" ? "twoHandSword" : "oneHandSwordShield"));
+                yield return new WaitForSecondsRealtime(0.5f);
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, skillId));
                 yield return new WaitForSecondsRealtime(0.5f);
                 yield return StrikerBeside(capture.enemy, templar);
