@@ -301,9 +301,10 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private World CreateWorld(IReadOnlyDictionary<string, string> files)
         {
+            (string comboClassId, (string ClassId, Team Team)[] comboUnits) = ComboRosterFor(Environment.GetCommandLineArgs());
             string classId = skillLabMode
                 ? SkillLabSession.DefaultCasterClassId
-                : (!string.IsNullOrEmpty(PracticeClassId) ? PracticeClassId : KeyposeClassResolver.FallbackClassId);
+                : comboClassId ?? (!string.IsNullOrEmpty(PracticeClassId) ? PracticeClassId : KeyposeClassResolver.FallbackClassId);
             OfflineClassId = Classes.ContainsKey(classId) ? classId : null;
             PlayerStats = OfflineClassId != null ? StatsOf(OfflineClassId) : ArchetypeStats.Fallback;
 
@@ -358,20 +359,14 @@ namespace Zalrotro.Presentation.Runtime
                     rngSeed: null, elementTable: elements, statusDispellability: dispellability,
                     speedBuffStatusIds: speedBuffs, statusRules: statusRules);
             }
-            else if (new[] { "-visualSmokeLaneBVfxCombo", "-visualSmokeCrossClassVfx", "-visualSmokeTemplarCoverVfx", "-visualSmokeTemplarBlock", "-visualSmokeTemplarMirror",
-                         "-visualSmokeTemplarCover", "-visualSmokeTemplarReactionVfx" }
-                         .Any(flag => Array.IndexOf(Environment.GetCommandLineArgs(), flag) >= 0))
+            else if (comboUnits != null)
             {
-                // The combo and Templar captures' roster: the player and ally 2 (a Cantor) on team A, enemies 3
-                // and 4 (Ascetics) on team B beside the player's spawn; the dummies follow from 5.
+                // The combo and Templar captures' roster: the player on team A, then the flag's units
+                // from id 2 beside the player's spawn; the dummies follow.
                 Cell spawn = Arena.PlayerSpawnCell;
-                var roster = new List<PlayerRosterSlot>
-                {
-                    new PlayerRosterSlot(Team.A, spawn, PlayerStats),
-                    new PlayerRosterSlot(Team.A, new Cell(spawn.X - 2, spawn.Y), StatsOf("Cantor")),
-                    new PlayerRosterSlot(Team.B, new Cell(spawn.X, spawn.Y - 2), StatsOf("Ascetic")),
-                    new PlayerRosterSlot(Team.B, new Cell(spawn.X + 2, spawn.Y - 2), StatsOf("Ascetic")),
-                };
+                var cells = new[] { new Cell(spawn.X - 2, spawn.Y), new Cell(spawn.X, spawn.Y - 2), new Cell(spawn.X + 2, spawn.Y - 2), new Cell(spawn.X - 2, spawn.Y - 2) };
+                var roster = new List<PlayerRosterSlot> { new PlayerRosterSlot(Team.A, spawn, PlayerStats) };
+                roster.AddRange(comboUnits.Select((u, i) => new PlayerRosterSlot(u.Team, cells[i], StatsOf(u.ClassId))));
                 world = World.Create(Config, Arena, roster, dummyStats: dummy, skills: Skills, freezeStatus: freeze,
                     rngSeed: null, elementTable: elements, statusDispellability: dispellability,
                     speedBuffStatusIds: speedBuffs, statusRules: statusRules);
@@ -384,6 +379,31 @@ namespace Zalrotro.Presentation.Runtime
             }
             world.Classes = Classes;
             return world;
+        }
+
+        /// <summary>
+        /// The combo and Templar captures' rosters by flag: the player's class (null keeps the chosen
+        /// one), then the class and team of each unit from id 2; (null, null) for any other run.
+        /// </summary>
+        private static (string, (string ClassId, Team Team)[]) ComboRosterFor(string[] args)
+        {
+            string combo = args.FirstOrDefault(a => a.StartsWith("--combo="))?.Substring("--combo=".Length) ?? "a";
+            if (args.Contains("-visualSmokeCantorVfxCombo"))
+            {
+                // The player casts: 2 takes its buffs (a, c) or curses (b), or casts the mud snare (d) on
+                // 3, whom the requiem slows; 4 is the enemy beside ally 3.
+                return ("Cantor", new[] { ("Warlock", combo == "b" ? Team.B : Team.A), ("Cantor", combo == "d" ? Team.B : Team.A), ("Ascetic", Team.B) });
+            }
+            if (args.Contains("-visualSmokeLaneAVfxCombo"))
+            {
+                // The Templar player, ally 2 (Ice Field) and enemy 5 (the Arcanist's skills).
+                return ("Templar", new[] { ("Warlock", Team.A), ("Ascetic", Team.B), ("Ascetic", Team.B), ("Arcanist", Team.B) });
+            }
+            // The rest: ally 2 (a Cantor) on team A, enemies 3 and 4 (Ascetics) on team B.
+            return new[] { "-visualSmokeLaneBVfxCombo", "-visualSmokeCrossClassVfx", "-visualSmokeTemplarCoverVfx", "-visualSmokeTemplarBlock", "-visualSmokeTemplarMirror",
+                         "-visualSmokeTemplarCover", "-visualSmokeTemplarReactionVfx" }.Any(args.Contains)
+                ? (null, new[] { ("Cantor", Team.A), ("Ascetic", Team.B), ("Ascetic", Team.B) })
+                : (null, null);
         }
 
         /// <summary>
