@@ -387,7 +387,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private static (string, (string ClassId, Team Team)[]) ComboRosterFor(string[] args)
         {
-            string combo = args.FirstOrDefault(a => a.StartsWith("--combo="))?.Substring("--combo=".Length) ?? "a";
+            string combo = VisualSmokeController.GetArgValue("--combo") ?? "a";
             if (args.Contains("-visualSmokeCantorVfxCombo"))
             {
                 // The player casts: 2 takes its buffs (a, c) or curses (b), or casts the mud snare (d) on

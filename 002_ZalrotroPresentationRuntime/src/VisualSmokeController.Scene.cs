@@ -79,7 +79,7 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>
         /// The text after the first "<paramref name="name"/>=" argument, or null when absent.
         /// </summary>
-        private static string GetArgValue(string name)
+        internal static string GetArgValue(string name)
         {
             foreach (string a in Environment.GetCommandLineArgs())
                 if (a.StartsWith(name + "="))
