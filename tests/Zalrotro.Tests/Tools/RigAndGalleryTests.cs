@@ -26,7 +26,7 @@ namespace Zalrotro.Tests.Tools
         }
 
         [Fact]
-        public void Keypose_RigDebugHostStepsThePlayersRig_AndF6LeavesSideBySide()
+        public void Keypose_RigDebugHostStepsThePlayersRig_AndF6LeavesSideBySide_F5F7StepTheArt()
         {
             SceneBuilder.UseWarlockRigDebug = true;
             try
@@ -57,6 +57,14 @@ namespace Zalrotro.Tests.Tools
                 Assert.True(runner.State.TryGetEntity(World.PlayerEntityId, out EntitySnapshot me));
                 runner.SubmitCommand(new CastSkillAtCellCommand(World.PlayerEntityId, "iceField", new Cell(me.CurrentCell.X + 2, me.CurrentCell.Y)));
                 Assert.True(StandInPlayer.RunUntil(() => rig.LastVisualState != WarlockCastingVisualState.None, 120));
+
+                // F5 steps the art to CUT-AI, F7 the cast art to AI-06b: each draws its own set's rig.
+                StandInPlayer.KeyPress(KeyCode.F5);
+                StandInPlayer.RunFrames(2);
+                Assert.Contains(rig.cutAiRigs, Drawn);
+                StandInPlayer.KeyPress(KeyCode.F7);
+                StandInPlayer.RunFrames(2);
+                Assert.Contains(rig.castAiRigs, Drawn);
                 Assert.Empty(_player.Errors);
             }
             finally
@@ -67,7 +75,9 @@ namespace Zalrotro.Tests.Tools
 
         private static WarlockRigHandle Shown(WarlockRigDebugController rig) =>
             new[] { rig.rigs, rig.oneHandShieldRigs, rig.twoHandRigs }.SelectMany(set => set)
-                .Single(h => h.root.gameObject.activeInHierarchy && h.renderers.All(r => r.enabled));
+                .Single(Drawn);
+
+        private static bool Drawn(WarlockRigHandle h) => h.root.gameObject.activeInHierarchy && h.renderers.All(r => r.enabled);
 
         [Fact]
         public void AnimFramesBase_FrameClipLoopPlaysTheBaseRigs_AndCyclesDirections()
