@@ -399,6 +399,11 @@ namespace Zalrotro.Presentation.Runtime
                 // The Templar player, ally 2 (Ice Field) and enemy 5 (the Arcanist's skills).
                 return ("Templar", new[] { ("Warlock", Team.A), ("Ascetic", Team.B), ("Ascetic", Team.B), ("Arcanist", Team.B) });
             }
+            if (args.Contains("-visualSmokeAsceticVfx"))
+            {
+                // The enemy Ascetic 2 and the enemy Warlock 3 the shots cast with and frame.
+                return (null, new[] { ("Ascetic", Team.B), ("Warlock", Team.B) });
+            }
             // The rest: ally 2 (a Cantor) on team A, enemies 3 and 4 (Ascetics) on team B.
             return new[] { "-visualSmokeLaneBVfxCombo", "-visualSmokeCrossClassVfx", "-visualSmokeTemplarCoverVfx", "-visualSmokeTemplarBlock", "-visualSmokeTemplarMirror",
                          "-visualSmokeTemplarCover", "-visualSmokeTemplarReactionVfx" }.Any(args.Contains)
