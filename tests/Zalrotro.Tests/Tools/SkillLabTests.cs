@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Zalrotro.Presentation.Runtime;
 using Zalrotro.Presentation.Runtime.SkillLab;
 using Zalrotro.Presentation.Runtime.Vfx;
@@ -42,6 +43,22 @@ namespace Zalrotro.Tests.Tools
             Assert.True(lab.Session.Cast(lab.Session.SelectedSkillId));
             Assert.True(StandInPlayer.RunUntil(() => result != null, 600));
             Assert.True(result.Completed, result.LabMessage);
+            Assert.Empty(_player.Errors);
+        }
+
+        [Fact]
+        public void SkillLabPanel_CastsThePickedSkill_AndShowsItsReadout()
+        {
+            _player.Load(ArenaSelection.SkillLabScenePath);
+            Assert.True(StandInPlayer.RunUntil(() => UiStandInInput.FindByNameOrText("skilllab-cast") != null, 300));
+            Assert.True(UiStandInInput.ClickByNameOrText("skilllab-class-Cantor"));
+            Assert.True(UiStandInInput.ClickByNameOrText("skilllab-skill-heal"));
+            Assert.True(UiStandInInput.ClickByNameOrText("skilllab-cast"));
+            VisualElement readout = UiStandInInput.FindByNameOrText("skilllab-readout");
+            Assert.True(StandInPlayer.RunUntil(() => UiStandInInput.DumpText(readout).Contains("cooldown"), 600));
+            // skills.json: heal casts in 500 ms less the Cantor preset's DEX 7 (15%), with no cooldown.
+            Assert.Contains("cast  425 ms", UiStandInInput.DumpText(readout));
+            Assert.Contains("cooldown  0 ms", UiStandInInput.DumpText(readout));
             Assert.Empty(_player.Errors);
         }
 
