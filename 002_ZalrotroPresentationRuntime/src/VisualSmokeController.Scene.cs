@@ -82,8 +82,13 @@ namespace Zalrotro.Presentation.Runtime
         internal static string GetArgValue(string name)
         {
             foreach (string a in Environment.GetCommandLineArgs())
+            {
                 if (a.StartsWith(name + "="))
+                {
                     return a.Substring(name.Length + 1);
+                }
+            }
+
             return null;
         }
 
@@ -124,7 +129,10 @@ namespace Zalrotro.Presentation.Runtime
             {
                 if (simulationRunner.TryGetEntitySnapshot(id, out EntitySnapshot snapshot)
                     && !snapshot.IsMoving && snapshot.CurrentCell.Equals(cell))
+                {
                     yield break;
+                }
+
                 yield return null;
             }
             Debug.LogWarning($"VisualSmokeController: unit {id.Value} didn't reach {cell.X},{cell.Y} within 14 s.");
@@ -187,7 +195,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             Camera camera = Camera.main;
             if (camera == null)
+            {
                 return;
+            }
+
             float half = radius + 0.5f;
             float height = simulationRunner.SampleSurfaceTop(center);
             int shotWidth = Application.isBatchMode ? BatchShotWidth : Screen.width;
@@ -213,12 +224,21 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureShieldAllyStage(string outputDirectory, List<KeyValuePair<string, int[]>> allyBoxes, List<KeyValuePair<string, int[]>> casterBoxes, string key, float startTime, float at)
         {
             while (Time.time - startTime < at)
+            {
                 yield return null;
+            }
+
             yield return new WaitForEndOfFrame();
             if (CantorTryGetScreenBox(new EntityId(2), World.PlayerEntityId, out int[] allyBox, true))
+            {
                 allyBoxes.Add(new KeyValuePair<string, int[]>(key, allyBox));
+            }
+
             if (TryGetPlayerScreenBox(out int[] casterBox))
+            {
                 casterBoxes.Add(new KeyValuePair<string, int[]>(key, casterBox));
+            }
+
             Debug.Log($"VisualSmokeController: -visualSmokeSanctifiedShieldVfx capture {key} at +{Time.time - startTime:0.000}s.");
             SaveShot(Path.Combine(outputDirectory, key + ".png"));
         }
@@ -227,7 +247,10 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureShieldGalleryStage(string outputDirectory, string key, float startTime, float at)
         {
             while (Time.time - startTime < at)
+            {
                 yield return null;
+            }
+
             yield return new WaitForEndOfFrame();
             Debug.Log($"VisualSmokeController: -visualSmokeCantorVfxGallery shield capture {key} at +{Time.time - startTime:0.000}s.");
             SaveShot(Path.Combine(outputDirectory, key + ".png"));
@@ -239,7 +262,9 @@ namespace Zalrotro.Presentation.Runtime
             foreach (ISimEvent evt in events)
             {
                 if (evt is CastStartedEvent started && started.SkillId == "iceField")
+                {
                     castDurations.Add($"{started.CasterId.Value}:{started.CastDurationSeconds:0.000}");
+                }
             }
         }
 
@@ -261,10 +286,18 @@ namespace Zalrotro.Presentation.Runtime
         private static int AsceticSpirits(VisualSmokeController owner, EntityId asceticId)
         {
             if (!owner.simulationRunner.TryGetEntitySnapshot(asceticId, out EntitySnapshot ascetic))
+            {
                 return -1;
+            }
+
             foreach (GenericStatusSnapshot status in ascetic.GenericStatuses)
+            {
                 if (status.StatusId == "spirits")
+                {
                     return status.Data;
+                }
+            }
+
             return 0;
         }
 
@@ -272,10 +305,18 @@ namespace Zalrotro.Presentation.Runtime
         private static bool AsceticAwakened(VisualSmokeController owner, EntityId asceticId)
         {
             if (!owner.simulationRunner.TryGetEntitySnapshot(asceticId, out EntitySnapshot ascetic))
+            {
                 return false;
+            }
+
             foreach (GenericStatusSnapshot status in ascetic.GenericStatuses)
+            {
                 if (status.StatusId == "awakening")
+                {
                     return true;
+                }
+            }
+
             return false;
         }
 
@@ -283,10 +324,18 @@ namespace Zalrotro.Presentation.Runtime
         private bool AsceticFlashRooted(EntityId localId, EntityId asceticId)
         {
             if (!simulationRunner.TryGetEntitySnapshot(asceticId, out EntitySnapshot ascetic))
+            {
                 return false;
+            }
+
             foreach (GenericStatusSnapshot status in ascetic.GenericStatuses)
+            {
                 if (status.StatusId == "rooted")
+                {
                     return true;
+                }
+            }
+
             return false;
         }
 
@@ -315,10 +364,16 @@ namespace Zalrotro.Presentation.Runtime
         {
             GenericGroundEffectVisualsController ground = FindAnyObjectByType<GenericGroundEffectVisualsController>();
             if (ground == null)
+            {
                 return 0;
+            }
+
             int live = 0;
             foreach (int id in ground.DebugActiveGroundEffectIds)
+            {
                 live += ground.DebugLiveRippleCount(id);
+            }
+
             return live;
         }
 
@@ -331,7 +386,10 @@ namespace Zalrotro.Presentation.Runtime
             box = null;
             Camera camera = Camera.main;
             if (camera == null || root == null)
+            {
                 return false;
+            }
+
             return TryGetRenderersScreenBox(camera, root.GetComponentsInChildren<Renderer>(), out box);
         }
 
@@ -341,9 +399,15 @@ namespace Zalrotro.Presentation.Runtime
             box = null;
             Camera camera = Camera.main;
             if (camera == null || warlockRig == null)
+            {
                 return false;
+            }
+
             if (warlockRig.TryGetVisibleRig(out _, out SpriteRenderer[] renderers) && renderers != null)
+            {
                 return TryGetRenderersScreenBox(camera, renderers, out box);
+            }
+
             return TryGetTransformScreenBox(warlockRig.transform, out box);
         }
 
@@ -354,7 +418,10 @@ namespace Zalrotro.Presentation.Runtime
         private bool CantorTryGetScreenBox(EntityId id, EntityId playerId, out int[] box, bool tight)
         {
             if (!tight && id.Equals(playerId) && TryGetPlayerScreenBox(out box))
+            {
                 return true;
+            }
+
             return TryGetTemplarEntityScreenBox(id, out box);
         }
 
@@ -367,11 +434,17 @@ namespace Zalrotro.Presentation.Runtime
             int shotWidth = Application.isBatchMode ? BatchShotWidth : Screen.width;
             int shotHeight = Application.isBatchMode ? BatchShotHeight : Screen.height;
             if (Application.isBatchMode)
+            {
                 camera.aspect = (float)BatchShotWidth / BatchShotHeight;
+            }
+
             foreach (Renderer r in renderers)
             {
                 if (r == null || !r.enabled || !r.gameObject.activeInHierarchy)
+                {
                     continue;
+                }
+
                 Bounds b = r.bounds;
                 for (int i = 0; i < 8; i++)
                 {
@@ -387,9 +460,15 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
             if (Application.isBatchMode)
+            {
                 camera.ResetAspect();
+            }
+
             if (!any)
+            {
                 return false;
+            }
+
             box = new[] { UnitBboxX(min.x, shotWidth), UnitBboxY(max.y, shotHeight), UnitBboxX(max.x, shotWidth), UnitBboxY(min.y, shotHeight) };
             return true;
         }
@@ -429,15 +508,30 @@ namespace Zalrotro.Presentation.Runtime
         {
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(World.PlayerEntityId, false));
             if (!state.DummyId.Equals(default(EntityId)))
+            {
                 simulationRunner.SubmitCommand(new SetInfiniteSpCommand(state.DummyId, false));
+            }
+
             if (state.OriginalTarget != null)
+            {
                 cameraRig.target = state.OriginalTarget;
+            }
+
             if (state.FocusGo != null)
+            {
                 Destroy(state.FocusGo);
+            }
+
             if (tuningPanel != null && tuningPanel.PanelRoot != null)
+            {
                 tuningPanel.PanelRoot.SetActive(true);
+            }
+
             if (prepPanel != null && prepPanel.PanelRoot != null)
+            {
                 prepPanel.PanelRoot.SetActive(true);
+            }
+
             cameraRig.ResetToDefault();
             state.Ready = false;
         }
@@ -461,7 +555,10 @@ namespace Zalrotro.Presentation.Runtime
             foreach (EntitySnapshot e in simulationRunner.AllEntities)
             {
                 if (e.Kind != EntityKind.EnemyDummy)
+                {
                     continue;
+                }
+
                 if (!found || CellDistance(e.CurrentCell, spawnCell) < CellDistance(dummy.CurrentCell, spawnCell))
                 {
                     dummy = e;
@@ -520,7 +617,9 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (ISimEvent evt in events)
                 {
                     if (evt is GroundEffectSpawnedEvent landed && landed.SkillId == "iceField" && !spawned.HasValue)
+                    {
                         spawned = Time.time;
+                    }
                 }
             }
         }
@@ -573,7 +672,9 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (ISimEvent evt in events)
                 {
                     if (evt is StatusExpiredEvent expired && expired.TargetId.Equals(allyId) && expired.StatusId == "freeze")
+                    {
                         endedAt = Time.time;
+                    }
                 }
             }
 
@@ -581,7 +682,10 @@ namespace Zalrotro.Presentation.Runtime
             {
                 yield return new WaitForEndOfFrame();
                 if (owner.CantorTryGetScreenBox(allyId, playerId, out int[] box, true))
+                {
                     boxes.Add(new KeyValuePair<string, int[]>(key, box));
+                }
+
                 Debug.Log($"VisualSmokeController: -visualSmokeDeliveranceVfx capture {key} at {Time.time - since:+0.000;-0.000}s from the freeze's end.");
                 SaveShot(Path.Combine(outputDirectory, key + ".png"));
             }
@@ -595,9 +699,15 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (ISimEvent evt in events)
                 {
                     if (evt is SkillRejectedEvent rejected && rejected.CasterId.Equals(localId))
+                    {
                         Debug.Log($"VisualSmokeController: -visualSmokeAsceticNirvanaOnline rejection {rejected.SkillId} {rejected.Reason}.");
+                    }
+
                     if (evt is GroundEffectBlockedHitEvent)
+                    {
                         blockedSeen++;
+                    }
+
                     if (evt is DamageDealtEvent damage && damage.AttackerId.Equals(asceticId))
                     {
                         damageSeen++;
@@ -644,15 +754,25 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (ISimEvent evt in events)
                 {
                     if (evt is SkillRejectedEvent rejected && rejected.CasterId.Equals(localId))
+                    {
                         Debug.Log($"VisualSmokeController: -visualSmokeAsceticNirvanaProtectionOnline rejection {rejected.SkillId} {rejected.Reason}.");
+                    }
+
                     if (evt is StatusAppliedEvent applied && (applied.StatusId == "mirrorShield" || applied.StatusId == "cover"))
+                    {
                         protectionSeen = true;
+                    }
+
                     if (evt is DamageDealtEvent damage)
                     {
                         if (damage.Source == DamageSource.Reflect)
+                        {
                             reflectSeen++;
+                        }
                         else
+                        {
                             damageSeen++;
+                        }
                     }
                 }
             }
@@ -684,7 +804,9 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (ISimEvent evt in events)
                 {
                     if (evt is StatusAppliedEvent applied && applied.StatusId == "halo" && applied.TargetId.Equals(cantorId))
+                    {
                         haloSeen = true;
+                    }
                 }
             }
 
@@ -700,7 +822,10 @@ namespace Zalrotro.Presentation.Runtime
             internal IEnumerator CaptureShotAt(string key, float at)
             {
                 while (Time.time - t0 < at)
+                {
                     yield return null;
+                }
+
                 yield return new WaitForEndOfFrame();
                 Debug.Log($"VisualSmokeController: Arcanist viewer capture {key} at +{Time.time - t0:0.000}s.");
                 SaveShot(Path.Combine(outputDirectory, key + ".png"));
@@ -722,9 +847,14 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (ISimEvent evt in events)
                 {
                     if (evt is CastCompletedEvent completed && completed.SkillId == "decoherence" && completed.CasterId.Equals(playerId) && !completed.Fizzled)
+                    {
                         completedAt = Time.time;
+                    }
+
                     if (evt is StatusExpiredEvent expired && expired.TargetId.Equals(dummyId) && expired.Reason == StatusExpireReason.Dispelled)
+                    {
                         stripped++;
+                    }
                 }
             }
         }

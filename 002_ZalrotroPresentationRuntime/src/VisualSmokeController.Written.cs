@@ -31,10 +31,15 @@ namespace Zalrotro.Presentation.Runtime
         {
             var watch = new OverchargeCapture();
             if (!ArenaHasDummy("-visualSmokeOverchargeVfx"))
+            {
                 yield break;
+            }
 
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             watch.playerId = World.PlayerEntityId;
             yield return PlaceCasterWestOfDummy("-visualSmokeOverchargeVfx", 4, watch.OnDummySpawned);
 
@@ -50,9 +55,14 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new CastSelfSkillCommand(watch.playerId, "overcharge"));
             yield return VfxShot(outputDirectory, "cast", t0, 0.08f, boxes, true);
             for (float waited = 0f; watch.appliedAt < 0f && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (watch.appliedAt < 0f)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeOverchargeVfx Overcharge never applied.");
+            }
 
             // The phase shots are timed from the moment Overcharge applied.
             t0 = watch.appliedAt;
@@ -64,9 +74,15 @@ namespace Zalrotro.Presentation.Runtime
 
             simulationRunner.SubmitCommand(new CastSkillCommand(watch.playerId, "frostlock", watch.dummyId));
             for (float waited = 0f; watch.expiredAt < 0f && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (watch.expiredAt < 0f)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeOverchargeVfx Overcharge was never consumed.");
+            }
+
             yield return VfxShot(outputDirectory, "consumed", watch.expiredAt, 0.2f, boxes, true);
 
             yield return new WaitForSecondsRealtime(7f);
@@ -90,10 +106,15 @@ namespace Zalrotro.Presentation.Runtime
         {
             var capture = new SpellboltCapture { owner = this, outputDirectory = outputDirectory };
             if (!ArenaHasDummy("-visualSmokeSpellboltVfx"))
+            {
                 yield break;
+            }
 
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             capture.playerId = World.PlayerEntityId;
             yield return PlaceCasterWestOfDummy("-visualSmokeSpellboltVfx", 5, capture.OnDummySpawned);
 
@@ -104,7 +125,9 @@ namespace Zalrotro.Presentation.Runtime
             capture.completedAt = -1f;
             simulationRunner.EventsDrained += capture.OnEvents;
             foreach (string element in new[] { "fire", "water", "wind", "earth" })
+            {
                 yield return capture.CaptureElement(element, element == "fire");
+            }
 
             simulationRunner.EventsDrained -= capture.OnEvents;
             cameraRig.target = previousTarget;
@@ -151,7 +174,10 @@ namespace Zalrotro.Presentation.Runtime
 
             simulationRunner.EventsDrained -= watch.RecordPushes;
             if (captured < 4)
+            {
                 Debug.LogWarning($"VisualSmokeController: -visualSmokeSpiralKnockback requested but only {captured} of 4 pushes landed within the timeout.");
+            }
+
             cameraRig.target = previousTarget;
             Destroy(focus);
             onPushesCaptured(captured);
@@ -175,13 +201,22 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             HideCaptureCovers();
             cameraRig.ResetToDefault();
             for (int i = 0; prepPanel.CurrentClassId != "Arcanist" && i < 8; i++)
+            {
                 prepPanel.DebugCycleClass();
+            }
+
             if (prepPanel.CurrentClassId != "Arcanist")
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} never reached Arcanist (ended on {prepPanel.CurrentClassId}).");
+            }
+
             yield return new WaitForSecondsRealtime(0.3f);
 
             capture.playerId = World.PlayerEntityId;
@@ -198,14 +233,23 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.EventsDrained += capture.OnEventsDrained;
             simulationRunner.SubmitCommand(new CastSkillCommand(capture.dummyId, "decoherence", capture.playerId));
             for (float waited = 0f; !capture.dummyCastStarted && waited < 5f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (!capture.dummyCastStarted)
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} the Dummy never started its cast.");
+            }
+
             yield return new WaitForSecondsRealtime(0.5f);
 
             simulationRunner.SubmitCommand(new CastSkillCommand(capture.playerId, "silencingWord", capture.dummyId));
             for (float waited = 0f; capture.completedAt < 0f && waited < 8f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (capture.completedAt < 0f)
             {
                 Debug.LogWarning($"VisualSmokeController: {flag} Silencing Word never completed.");
@@ -227,7 +271,10 @@ namespace Zalrotro.Presentation.Runtime
             capture.completedAt = -1f;
             simulationRunner.SubmitCommand(new CastSkillCommand(capture.playerId, "silencingWord", capture.dummyId));
             for (float waited = 0f; capture.completedAt < 0f && waited < 8f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (capture.completedAt >= 0f)
             {
                 float castAt = capture.completedAt;
@@ -257,7 +304,9 @@ namespace Zalrotro.Presentation.Runtime
             var capture = new ManaSwapCapture { owner = this, outputDirectory = outputDirectory, state = new ArcanistManaCaptureState() };
             yield return ArcanistManaCapturePrepare(flag, capture.state, 4);
             if (!capture.state.Ready)
+            {
                 yield break;
+            }
 
             capture.playerId = World.PlayerEntityId;
             capture.targetBoxes = new List<KeyValuePair<string, int[]>>();
@@ -267,7 +316,10 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.EventsDrained += capture.OnEvents;
             simulationRunner.SubmitCommand(new CastSkillCommand(capture.playerId, "manaSwap", capture.state.DummyId));
             for (float waited = 0f; capture.completedAt < 0f && waited < 8f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (capture.completedAt < 0f)
             {
                 Debug.LogWarning($"VisualSmokeController: {flag} Mana Swap never completed.");
@@ -339,11 +391,15 @@ namespace Zalrotro.Presentation.Runtime
         {
             var watch = new NullGroundState { owner = this };
             if (simulationRunner == null || simulationRunner.Sim == null)
+            {
                 yield break;
+            }
 
             HideCaptureCovers();
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
 
             watch.idA = World.PlayerEntityId;
             EntityId idB = simulationRunner.Sim.State.Entities.FirstOrDefault(watch.IsOtherPlayer).Id;
@@ -380,7 +436,9 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (GroundEffectSnapshot field in simulationRunner.Sim.State.GroundEffects)
                 {
                     if (field.SkillId == "nullGround")
+                    {
                         Debug.Log($"VisualSmokeController: {name} field owner {field.OwnerId.Value} centre {field.CenterCell.X},{field.CenterCell.Y} erased {field.ErasedCells.Count}.");
+                    }
                 }
             }
 
@@ -400,10 +458,15 @@ namespace Zalrotro.Presentation.Runtime
         {
             var capture = new UnearthCapture { owner = this, outputDirectory = outputDirectory };
             if (!ArenaHasDummy("-visualSmokeUnearthVfx"))
+            {
                 yield break;
+            }
 
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             EntityId playerId = World.PlayerEntityId;
             capture.dummyCell = simulationRunner.Arena.DummySpawnCells[0];
             EntityId dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(capture.IsDummy).Id;
@@ -424,9 +487,15 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerId, "unearth", capture.dummyCell));
             yield return capture.CaptureAt("cast", castAt, 0.1f);
             for (float waited = 0f; capture.spawnedAt < 0f && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (capture.spawnedAt < 0f)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeUnearthVfx Unearth never spawned.");
+            }
+
             float spawnedAt = capture.spawnedAt;
             // The phase shots follow the burst's own clock, so they need the burst.
             bool burst = spawnedAt >= 0f;
@@ -444,11 +513,17 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new SetHiddenCommand(dummyId, true));
             yield return new WaitForSecondsRealtime(0.3f);
             while (Time.time - spawnedAt < (float)simulationRunner.Skills["unearth"].CooldownMs / 1000f + 0.1f)
+            {
                 yield return null;
+            }
+
             capture.spawnedAt = -1f;
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerId, "unearth", capture.dummyCell));
             for (float waited = 0f; capture.spawnedAt < 0f && waited < 8f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (capture.spawnedAt < 0f)
             {
                 // Without a burst the burst clock never runs: the revealed shots are left out.
@@ -487,15 +562,24 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillDurationMs, 15000.0, "iceField"));
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(World.PlayerEntityId, "iceField", playerCell));
             for (float waited = 0f; !watch.blizzardSpawnedThisAttempt && waited < 5f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (!watch.blizzardSpawnedThisAttempt)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeUnweave requested but Blizzard's own Ground Effect never spawned within the timeout — capturing whatever is on screen anyway.");
+            }
+
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_unweave_00_real_blizzard_spawned.png"));
             yield return new WaitForSecondsRealtime(5.5f);
 
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(World.PlayerEntityId, "unweave", playerCell));
             for (float waited = 0f; !watch.erasedThisAttempt && waited < 5f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             simulationRunner.EventsDrained -= watch.CollectEvents;
             GroundEffectSnapshot? storm = null;
             foreach (GroundEffectSnapshot field in simulationRunner.Sim.State.GroundEffects)
@@ -507,13 +591,22 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
             if (!watch.erasedThisAttempt)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeUnweave requested but GroundAreaErasedEvent never arrived within the timeout — capturing whatever is on screen anyway.");
+            }
             else if (!storm.HasValue)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeUnweave's own Unweave cast completed, but the Blizzard Ground Effect is already gone (expired or never found) — the capture below cannot show a real hole in it.");
+            }
             else if (storm.Value.ErasedCells.Count == 0)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeUnweave's own Unweave cast completed, but the Blizzard's own GroundEffectSnapshot.ErasedCells is still empty — the erasure never actually landed on the real, overlapping storm.");
+            }
             else
+            {
                 Debug.Log("VisualSmokeController: a real Unweave cast erased the overlapping Cells of the real Blizzard standing under it — capturing.");
+            }
+
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_unweave_01_real_hole_punched.png"));
             cameraRig.target = previousTarget;
             Destroy(focus);
@@ -528,10 +621,15 @@ namespace Zalrotro.Presentation.Runtime
         {
             var watch = new MudsnareWatch();
             if (!ArenaHasDummy("-visualSmokeUnweaveVfx"))
+            {
                 yield break;
+            }
 
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             EntityId playerId = World.PlayerEntityId;
             Cell dummyCell = simulationRunner.Arena.DummySpawnCells[0];
             Transform previousTarget = cameraRig.target;
@@ -541,9 +639,15 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.EventsDrained += watch.RecordEvents;
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerId, "mudsnare", dummyCell));
             for (float waited = 0f; !watch.mudSpawned && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (!watch.mudSpawned)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeUnweaveVfx Mudsnare never spawned.");
+            }
+
             yield return new WaitForSecondsRealtime(0.5f);
 
             // The player casts from beside the mud, not on it.
@@ -557,9 +661,15 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerId, "unweave", castCell));
             yield return VfxShot(outputDirectory, "cast", castAt, 0.07f, boxes, true);
             for (float waited = 0f; watch.unweaveSpawnedAt < 0f && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (watch.unweaveSpawnedAt < 0f)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeUnweaveVfx Unweave never spawned.");
+            }
+
             float spawnedAt = watch.unweaveSpawnedAt;
             yield return VfxShot(outputDirectory, "sigil", spawnedAt, 0.15f, boxes, true);
             yield return VfxShot(outputDirectory, "sigil-hold", spawnedAt, 0.28f, boxes, true);
@@ -604,15 +714,24 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitMoveTo(blizzardCell);
             yield return WaitForArrival(blizzardCell);
             if (tuningPanel != null)
+            {
                 tuningPanel.SelectBlizzardTab();
+            }
+
             var watch = new BlizzardLandingWatch();
             simulationRunner.EventsDrained += watch.OnEventsDrained;
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(World.PlayerEntityId, "iceField", blizzardCell));
             for (float waited = 0f; !watch.spawned.HasValue && waited < 10f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             simulationRunner.EventsDrained -= watch.OnEventsDrained;
             if (!watch.spawned.HasValue)
+            {
                 Debug.LogWarning("VisualSmokeController: -visualSmokeWardensCross's Blizzard cast never landed within the timeout — capturing whatever is on screen anyway.");
+            }
+
             cameraRig.ResetToDefault();
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_wardenscross_blizzard_on_plaza.png"));
             cameraRig.ApplyZoom(-1000f);
@@ -637,10 +756,15 @@ namespace Zalrotro.Presentation.Runtime
             HideCaptureCovers();
             cameraRig.ResetToDefault();
             for (int i = 0; prepPanel.CurrentClassId != "Cantor" && i < 8; i++)
+            {
                 prepPanel.DebugCycleClass();
+            }
+
             yield return new WaitForSecondsRealtime(1f);
             if (prepPanel.PanelRoot != null)
+            {
                 prepPanel.PanelRoot.SetActive(false);
+            }
 
             watch.localId = simulationRunner.LocalEntityId;
             simulationRunner.TryGetEntitySnapshot(watch.localId, out EntitySnapshot before);
@@ -657,10 +781,15 @@ namespace Zalrotro.Presentation.Runtime
                 // A click on the caster's own cell is a self-heal.
                 ICommand command = ClickCommandResolver.ResolveSkillCast(simulationRunner.State, watch.localId, "heal", self.CurrentCell, simulationRunner.Skills, null);
                 if (command != null)
+                {
                     simulationRunner.SubmitCommand(command);
+                }
             }
             for (float waited = 0f; !watch.healed.HasValue && waited < 6f; waited += Time.unscaledDeltaTime)
+            {
                 yield return null;
+            }
+
             yield return new WaitForSecondsRealtime(0.1f);
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_cantor_heal_01_burst_and_green_number.png"));
 
@@ -693,7 +822,10 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             EntityId playerId = World.PlayerEntityId;
             simulationRunner.SubmitCommand(new SetClassCommand(playerId, "Cantor"));
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, true));
@@ -709,7 +841,9 @@ namespace Zalrotro.Presentation.Runtime
                 yield break;
             }
             if (!targetId.Equals(playerId))
+            {
                 yield return WalkPlayerTo(new Cell(target.CurrentCell.X - 3, target.CurrentCell.Y), flag);
+            }
 
             Transform previousTarget = cameraRig.target;
             simulationRunner.TryGetEntitySnapshot(targetId, out target);
@@ -717,7 +851,10 @@ namespace Zalrotro.Presentation.Runtime
             DamageNumbersController numbers = FindAnyObjectByType<DamageNumbersController>();
             bool numbersWereOn = numbers != null && numbers.enabled;
             if (numbers != null && !includeCombatText)
+            {
                 numbers.enabled = false;
+            }
+
             yield return new WaitForSecondsRealtime(0.6f);
 
             float completedAt = -1f;
@@ -727,17 +864,27 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (ISimEvent evt in events)
                 {
                     if (evt is CastCompletedEvent completed && completed.SkillId == skillId && completed.CasterId.Equals(playerId) && !completed.Fizzled)
+                    {
                         completedAt = Time.time;
+                    }
+
                     if (evt is StatusAppliedEvent applied && applied.TargetId.Equals(targetId) && applied.StatusId != expireStatus)
                     {
                         statusLanded = true;
                         if (includeSimFxDiagnostics)
+                        {
                             Debug.Log($"VisualSmokeController: {flag} status {applied.StatusId} on {applied.TargetId.Value}.");
+                        }
                     }
                     if (includeSimFxDiagnostics && evt is HealedEvent healed && healed.CasterId.Equals(playerId))
+                    {
                         Debug.Log($"VisualSmokeController: {flag} healed {healed.TargetId.Value} hasAmount={healed.HasAmount} amount={healed.Amount}.");
+                    }
+
                     if (evt is SkillRejectedEvent rejected && rejected.CasterId.Equals(playerId))
+                    {
                         Debug.Log($"VisualSmokeController: {flag} rejected {rejected.SkillId} {rejected.Reason}.");
+                    }
                 }
             }
             simulationRunner.EventsDrained += OnEvents;
@@ -745,18 +892,29 @@ namespace Zalrotro.Presentation.Runtime
             var casterBoxes = new List<KeyValuePair<string, int[]>>();
             yield return VfxShot(outputDirectory, prefix + "-clear", Time.time, 0.1f, targetBoxes, true, true, null, targetId);
             if (expireStatus == "freeze")
+            {
                 simulationRunner.SubmitCommand(new SetFrozenCommand(targetId, 4d));
+            }
             else if (expireStatus != null)
+            {
                 simulationRunner.SubmitCommand(new SetStatusCommand(targetId, expireStatus, 4d));
+            }
 
             ICommand cast = ClickCommandResolver.ResolveSkillCast(simulationRunner.State, playerId, skillId, target.CurrentCell, simulationRunner.Skills, null);
             simulationRunner.SubmitCommand(cast ?? new CastSkillCommand(playerId, skillId, targetId));
             for (float waited = 0f; (completedAt < 0f || (requireBothHalves && !statusLanded)) && waited < 8f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (completedAt < 0f)
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} the {skillId} cast never completed.");
+            }
             else if (requireBothHalves && !statusLanded)
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} the {skillId} cast completed but its status never landed.");
+            }
 
             float castAt = completedAt;
             foreach (float at in shotTimes)
@@ -764,14 +922,19 @@ namespace Zalrotro.Presentation.Runtime
                 string key = $"{prefix}-{at:0.##}";
                 yield return VfxShot(outputDirectory, key, castAt, at, targetBoxes, true, true, null, targetId);
                 if (TryGetPlayerScreenBox(out int[] casterBox))
+                {
                     casterBoxes.Add(new KeyValuePair<string, int[]>(key, casterBox));
+                }
             }
 
             simulationRunner.EventsDrained -= OnEvents;
             WriteUnitBoxes(outputDirectory, targetBoxes, "unit-bbox-" + prefix + ".json");
             WriteUnitBoxes(outputDirectory, casterBoxes, "unit-bbox-" + prefix + "-caster.json");
             if (numbers != null)
+            {
                 numbers.enabled = numbersWereOn;
+            }
+
             yield return new WaitForSecondsRealtime(0.5f);
             cameraRig.target = previousTarget;
             Destroy(focus);
@@ -793,7 +956,10 @@ namespace Zalrotro.Presentation.Runtime
             HideCaptureCovers();
             cameraRig.ResetToDefault();
             for (int cycles = 0; prepPanel.CurrentClassId != "Templar" && cycles < 8; cycles++)
+            {
                 prepPanel.DebugCycleClass();
+            }
+
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(simulationRunner.LocalEntityId, true));
             return true;
         }
@@ -805,10 +971,16 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator TemplarStepBesideDummy(string flag, bool redrawnArt = false)
         {
             if (redrawnArt && tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             yield return new WaitForSecondsRealtime(0.5f);
             if (prepPanel.PanelRoot != null)
+            {
                 prepPanel.PanelRoot.SetActive(false);
+            }
+
             Cell dummyCell = simulationRunner.Arena.DummySpawnCells[0];
             yield return WalkPlayerTo(new Cell(dummyCell.X - 1, dummyCell.Y), flag);
             yield return new WaitForSecondsRealtime(0.5f);
@@ -825,7 +997,10 @@ namespace Zalrotro.Presentation.Runtime
                 .Where(e => e.Kind == EntityKind.Player && e.Team != self.Team && !e.IsDead)
                 .OrderBy(e => e.CurrentCell.ChebyshevDistanceTo(self.CurrentCell)).FirstOrDefault();
             if (!striker.Id.Equals(default(EntityId)))
+            {
                 return striker.Id;
+            }
+
             Debug.LogWarning("VisualSmokeController: no enemy player to strike the Templar; the dummy stands in and lands no blow.");
             return FirstDummyAt(simulationRunner.Arena.DummySpawnCells[0]);
         }
@@ -835,7 +1010,9 @@ namespace Zalrotro.Presentation.Runtime
         {
             if (simulationRunner.TryGetEntitySnapshot(striker, out EntitySnapshot unit) && unit.Kind == EntityKind.Player
                 && simulationRunner.TryGetEntitySnapshot(target, out EntitySnapshot victim))
+            {
                 yield return PlaceUnit(striker, new Cell(victim.CurrentCell.X, victim.CurrentCell.Y - 1));
+            }
         }
 
         /// <summary>
@@ -895,7 +1072,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarSharpenFlurry";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag);
             var watch = new SharpenFlurryState { localId = simulationRunner.LocalEntityId, dummyCell = simulationRunner.Arena.DummySpawnCells[0], hits = new List<string>(), lastHitAt = -1d };
             EntityId dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(watch.IsDummy).Id;
@@ -931,7 +1111,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarBerserk";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag);
             var watch = new BerserkState { localId = simulationRunner.LocalEntityId, dummyCell = simulationRunner.Arena.DummySpawnCells[0], hits = new List<string>() };
             EntityId dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(watch.IsDummy).Id;
@@ -953,7 +1136,10 @@ namespace Zalrotro.Presentation.Runtime
             // The stance lasts the skill's duration; the last shot is taken just after it ends.
             float duration = (float)simulationRunner.Skills["berserk"].DurationMs / 1000f;
             while (Time.time - castAt < duration + 0.5f)
+            {
                 yield return null;
+            }
+
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_templar_berserk_04_ended.png"));
             simulationRunner.EventsDrained -= watch.WatchHits;
             RestoreCaptureCovers();
@@ -967,7 +1153,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarBlock";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag);
             EntityId templar = simulationRunner.LocalEntityId;
             var watch = new BlockState { enemy = TemplarStriker(templar) };
@@ -987,7 +1176,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarMirror";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag);
             EntityId templar = simulationRunner.LocalEntityId;
             var watch = new MirrorState { enemy = TemplarStriker(templar) };
@@ -1007,7 +1199,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarCover";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             EntityId templar = simulationRunner.LocalEntityId;
             var ally = new EntityId(2);
             if (!simulationRunner.TryGetEntitySnapshot(ally, out EntitySnapshot allySnapshot)
@@ -1026,7 +1221,10 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.EventsDrained += redirect.WatchRedirects;
             simulationRunner.SubmitCommand(new CastSkillCommand(templar, "cover", ally));
             for (float waited = 0f; !cast.castStarted && waited < 5f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             yield return new WaitForSecondsRealtime(0.5f);
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_templar_cover_00_linked.png"));
             yield return StrikerBeside(redirect.enemy, ally);
@@ -1055,7 +1253,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             string flag = twoHand ? "-visualSmokeStormGustTwoHand" : "-visualSmokeStormGust";
             if (!ArenaHasDummy(flag))
+            {
                 yield break;
+            }
+
             if (twoHand)
             {
                 simulationRunner.SubmitCommand(new SwitchHeldItemCommand(World.PlayerEntityId, "twoHandStaff"));
@@ -1066,15 +1267,24 @@ namespace Zalrotro.Presentation.Runtime
             Transform previousTarget = cameraRig.target;
             var focus = FocusCameraOn("VisualSmoke_Focus_StormGust", targetCell);
             if (tuningPanel != null)
+            {
                 tuningPanel.SelectBlizzardTab();
+            }
+
             var watch = new BlizzardLandingWatch();
             simulationRunner.EventsDrained += watch.OnEventsDrained;
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(World.PlayerEntityId, "iceField", targetCell));
             for (float waited = 0f; !watch.spawned.HasValue && waited < 10f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             simulationRunner.EventsDrained -= watch.OnEventsDrained;
             if (!watch.spawned.HasValue)
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} requested but the storm never landed within the timeout — capturing whatever is on screen anyway.");
+            }
+
             yield return new WaitForSecondsRealtime(1f);
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, twoHand
                 ? "smoke_stormgust_twohand_00_real_storm_landed.png"
@@ -1091,34 +1301,52 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeStormPerCell";
             if (!ArenaHasDummy(flag))
+            {
                 yield break;
+            }
 
             Cell targetCell = simulationRunner.Arena.DummySpawnCells[0];
             EntityId dummyId = FirstDummyAt(targetCell);
             Transform previousTarget = cameraRig.target;
             var focus = FocusCameraOn("VisualSmoke_Focus_StormPerCell", targetCell);
             if (tuningPanel != null)
+            {
                 tuningPanel.SelectBlizzardTab();
+            }
+
             var watch = new BlizzardLandingWatch();
             int hits = 0;
             void OnHits(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
+                {
                     if (evt is DamageDealtEvent damage && damage.TargetId.Equals(dummyId))
+                    {
                         hits++;
+                    }
+                }
             }
             simulationRunner.EventsDrained += watch.OnEventsDrained;
             simulationRunner.EventsDrained += OnHits;
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(World.PlayerEntityId, "iceField", targetCell));
             for (float waited = 0f; !watch.spawned.HasValue && waited < 10f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (!watch.spawned.HasValue)
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} requested but the storm never landed within the timeout — capturing whatever is on screen anyway.");
+            }
+
             float spawnedAt = watch.spawned ?? Time.time;
             for (int i = 0; i < 5; i++)
             {
                 while (Time.time - spawnedAt < i + 0.5f)
+                {
                     yield return null;
+                }
+
                 Debug.Log($"VisualSmokeController: {flag} capture {i} at spawn +{Time.time - spawnedAt:0.000}s, dummy hits so far {hits}.");
                 yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"smoke_stormpercell_{i:00}_t{i}s.png"));
             }
@@ -1143,7 +1371,10 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             EntityId playerId = World.PlayerEntityId;
             simulationRunner.SubmitCommand(new SetClassCommand(playerId, "Cantor"));
             Cell playerCell = simulationRunner.Sim.State.Entities.First(e => e.Id.Equals(playerId)).CurrentCell;
@@ -1155,8 +1386,12 @@ namespace Zalrotro.Presentation.Runtime
             void On(IReadOnlyList<ISimEvent> events)
             {
                 foreach (ISimEvent evt in events)
+                {
                     if (castCompletedAt < 0f && evt is CastCompletedEvent done && done.SkillId == "sanctifiedShield")
+                    {
                         castCompletedAt = Time.time;
+                    }
+                }
             }
             simulationRunner.EventsDrained += On;
             var boxes = new List<KeyValuePair<string, int[]>>();
@@ -1167,9 +1402,15 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(cast ?? new CastSkillCommand(playerId, "sanctifiedShield", playerId));
             yield return CaptureShieldAllyStage(outputDirectory, unused, boxes, "cast-0.5", castStart, 0.5f);
             for (float waited = 0f; castCompletedAt < 0f && waited < 8f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (castCompletedAt < 0f)
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} the sanctifiedShield cast never completed.");
+            }
+
             yield return CaptureShieldAllyStage(outputDirectory, unused, boxes, "link-0.15", castCompletedAt, 0.15f);
             yield return CaptureShieldAllyStage(outputDirectory, unused, boxes, "pillar-0.4", castCompletedAt, 0.4f);
             yield return CaptureShieldAllyStage(outputDirectory, unused, boxes, "form-0.6", castCompletedAt, 0.6f);
@@ -1191,7 +1432,9 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeBarrier";
             if (!ArenaHasDummy(flag))
+            {
                 yield break;
+            }
 
             var watch = new BarrierState { dummyCell = simulationRunner.Arena.DummySpawnCells[0] };
             watch.dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(watch.IsEnemyAtDummyCell).Id;
@@ -1207,13 +1450,19 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.SkillCooldownMs, 0.0, "barrier"));
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerId, "barrier", watch.dummyCell));
             for (float waited = 0f; !watch.spawnedThisAttempt && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             Debug.Log($"VisualSmokeController: {flag} barrier spawned={watch.spawnedThisAttempt}.");
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_barrier_00_on_dummy.png"));
 
             simulationRunner.SubmitCommand(new AttackCommand(playerId, watch.dummyId));
             for (float waited = 0f; !watch.blockedThisAttempt && !watch.landedThisAttempt && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             simulationRunner.SubmitCommand(new StopAttackCommand(playerId));
             Debug.Log($"VisualSmokeController: {flag} hit on the dummy blocked={watch.blockedThisAttempt} landed={watch.landedThisAttempt}.");
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_barrier_01_hit_blocked.png"));
@@ -1222,7 +1471,10 @@ namespace Zalrotro.Presentation.Runtime
             yield return new WaitForSecondsRealtime(1f);
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerId, "barrier", watch.dummyCell));
             for (float waited = 0f; !watch.overlapRejected && waited < 3f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             Debug.Log($"VisualSmokeController: {flag} overlapping barrier rejected={watch.overlapRejected}.");
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_barrier_02_overlap_rejected.png"));
 
@@ -1243,10 +1495,15 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeBarrierVfx";
             if (!ArenaHasDummy(flag))
+            {
                 yield break;
+            }
 
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             var capture = new BarrierCapture { owner = this, playerId = World.PlayerEntityId, dummyCell = simulationRunner.Arena.DummySpawnCells[0] };
             EntityId dummyId = simulationRunner.Sim.State.Entities.FirstOrDefault(capture.IsDummy).Id;
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(capture.playerId, true));
@@ -1268,9 +1525,15 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(capture.playerId, "barrier", castCell));
             yield return VfxShot(outputDirectory, "cast", castAt, 0.5f, boxes, true);
             for (float waited = 0f; capture.spawnedAt < 0f && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (capture.spawnedAt < 0f)
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} the player's Barrier never spawned.");
+            }
+
             yield return VfxShot(outputDirectory, "rise-0.1", capture.spawnedAt, 0.1f, boxes, true);
             yield return VfxShot(outputDirectory, "rise-0.3", capture.spawnedAt, 0.3f, boxes, true);
             yield return VfxShot(outputDirectory, "stand-1.0", capture.spawnedAt, 1f, boxes, true);
@@ -1282,7 +1545,10 @@ namespace Zalrotro.Presentation.Runtime
             capture.lastSpawnId = null;
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(dummyId, "barrier", capture.dummyCell));
             for (float waited = 0f; capture.spawnedAt < 0f && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             capture.dummyBarrierId = capture.lastSpawnId;
             capture.hitsSeen = 0;
             capture.expiredAt = -1f;
@@ -1291,13 +1557,22 @@ namespace Zalrotro.Presentation.Runtime
             yield return VfxShot(outputDirectory, "dummy-barrier", capture.spawnedAt, 0.6f, boxes, true);
             simulationRunner.SubmitCommand(new AttackCommand(capture.playerId, dummyId));
             for (float waited = 0f; capture.blockedAt < 0f && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (capture.blockedAt < 0f)
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} no hit on the dummy's Barrier was blocked.");
+            }
+
             yield return VfxShot(outputDirectory, "block-0.05", capture.blockedAt, 0.05f, boxes, true);
             yield return VfxShot(outputDirectory, "block-0.2", capture.blockedAt, 0.2f, boxes, true);
             for (float waited = 0f; capture.expiredAt < 0f && waited < 12f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             simulationRunner.SubmitCommand(new StopAttackCommand(capture.playerId));
             Debug.Log($"VisualSmokeController: {flag} dummy barrier hits {capture.hitsSeen}/{capture.hitsLimit}, broken={capture.expiredAt >= 0f}.");
             yield return VfxShot(outputDirectory, "break-0.1", capture.expiredAt, 0.1f, boxes, true);
@@ -1331,11 +1606,19 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (ISimEvent evt in events)
                 {
                     if (evt is CastCompletedEvent completed && completed.SkillId == "silencingWord" && completed.CasterId.Equals(playerId))
+                    {
                         completedAt = Time.time;
+                    }
+
                     if (evt is CastStartedEvent started && started.CasterId.Equals(dummyId))
+                    {
                         dummyCastStarted = true;
+                    }
+
                     if (evt is CastInterruptedEvent cancelled && cancelled.CasterId.Equals(dummyId))
+                    {
                         interrupted = true;
+                    }
                 }
             }
 
@@ -1377,10 +1660,16 @@ namespace Zalrotro.Presentation.Runtime
             internal IEnumerator CaptureShot(string key, float startTime, float at)
             {
                 while (Time.time - startTime < at)
+                {
                     yield return null;
+                }
+
                 yield return new WaitForEndOfFrame();
                 if (dummyTransform != null && owner.TryGetTransformScreenBox(dummyTransform, out int[] box))
+                {
                     boxes.Add(new KeyValuePair<string, int[]>(key, box));
+                }
+
                 Debug.Log($"VisualSmokeController: {label} capture {key} at +{Time.time - startTime:0.000}s.");
                 SaveShot(Path.Combine(outputDirectory, key + ".png"));
             }
@@ -1409,7 +1698,10 @@ namespace Zalrotro.Presentation.Runtime
                 simulationRunner.SubmitCommand(new SetClassCommand(playerId, cls));
                 yield return ClassFramesWait(classScope.IsActiveClass, 4f);
                 if (!classScope.IsActiveClass())
+                {
                     Debug.LogWarning($"VisualSmokeController: {flag} class {cls} never became active (rig {warlockRig.ActiveClassId}).");
+                }
+
                 simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, true));
                 yield return PlaceCasterWestOfDummy(flag, 4, frames.OnDummySpawned);
                 cameraRig.ResetToDefault();
@@ -1417,11 +1709,16 @@ namespace Zalrotro.Presentation.Runtime
                 yield return ClassFramesYaws(outputDirectory, $"cf_{cls}_idle", true);
 
                 if (!simulationRunner.Classes.TryGetValue(cls, out ClassDefinition definition) || definition.SkillIds == null)
+                {
                     continue;
+                }
+
                 foreach (string skillId in definition.SkillIds)
                 {
                     if (simulationRunner.Skills.TryGetValue(skillId, out SkillDefinition skill) && skill != null)
+                    {
                         yield return AbilityDebugShotRoutine(playerId, skill, frames.dummyCell, frames.dummyId, $"cf_{cls}_{skill.Id}", outputDirectory, 0.3f);
+                    }
                 }
                 simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, false));
             }
@@ -1447,7 +1744,10 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new SetClassCommand(playerId, "Templar"));
             yield return TemplarFramesWait(place.classScope.IsActiveClass, 4f);
             if (!place.classScope.IsActiveClass())
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} the Templar never became active (rig {warlockRig.ActiveClassId}).");
+            }
+
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, true));
             yield return PlaceCasterWestOfDummy(flag, 4, place.OnDummySpawned);
             classFramesHide = null;
@@ -1460,7 +1760,9 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (string skillId in definition.SkillIds)
                 {
                     if (simulationRunner.Skills.TryGetValue(skillId, out SkillDefinition skill) && skill != null)
+                    {
                         yield return TemplarFramesCast(playerId, skill, place.dummyCell, place.dummyId, $"tf_{skill.Id}", 0.3f, outputDirectory);
+                    }
                 }
             }
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(playerId, false));
@@ -1474,7 +1776,9 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureDeadReel(string outputDirectory)
         {
             if (!WarlockRigWired("-visualSmokeDeadReel"))
+            {
                 yield break;
+            }
 
             EntityId playerId = World.PlayerEntityId;
             cameraRig.ResetToDefault();
@@ -1499,7 +1803,9 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureHurtReel(string outputDirectory)
         {
             if (!WarlockRigWired("-visualSmokeHurtReel"))
+            {
                 yield break;
+            }
 
             EntityId playerId = World.PlayerEntityId;
             cameraRig.ResetToDefault();
@@ -1508,7 +1814,9 @@ namespace Zalrotro.Presentation.Runtime
                 yield return T6FrostRoutine(playerId, cls, false);
                 yield return ForceHpFullRoutine(playerId);
                 foreach (float t in new[] { 0f, 0.1f, 0.2f, 0.35f })
+                {
                     yield return HurtShotsRoutine(playerId, outputDirectory, cls, t);
+                }
             }
         }
 
@@ -1523,7 +1831,10 @@ namespace Zalrotro.Presentation.Runtime
         private bool ArenaHasDummy(string flag)
         {
             if (simulationRunner.Arena != null && simulationRunner.Arena.DummySpawnCells.Count > 0)
+            {
                 return true;
+            }
+
             Debug.LogWarning($"VisualSmokeController: {flag} requested but the arena has no dummySpawnCells — skipping.");
             return false;
         }
@@ -1532,7 +1843,10 @@ namespace Zalrotro.Presentation.Runtime
         private bool WarlockRigWired(string flag)
         {
             if (warlockRig != null && simulationRunner != null && simulationRunner.Sim != null)
+            {
                 return true;
+            }
+
             Debug.LogWarning($"VisualSmokeController: {flag} requested but warlockRig/simulationRunner wasn't wired (not the real game scene?) — skipping.");
             return false;
         }
@@ -1545,14 +1859,19 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureWarlockRigReadyCoverage(string outputDirectory)
         {
             if (!WarlockRigWired("-visualSmokeWarlockRigReady"))
+            {
                 yield break;
+            }
 
             cameraRig.ResetToDefault();
             yield return CaptureAfterSettling(Path.Combine(outputDirectory, "warlockready_idle.png"));
             simulationRunner.SubmitCommand(new DebugHitCommand(World.PlayerEntityId, 1));
             yield return ClassFramesWait(() => warlockRig.LastVisualState == WarlockCastingVisualState.Ready, 4f);
             if (warlockRig.LastVisualState != WarlockCastingVisualState.Ready)
+            {
                 Debug.LogWarning($"VisualSmokeController: -visualSmokeWarlockRigReady the rig never reached Ready (visual {warlockRig.LastVisualState}) — capturing anyway.");
+            }
+
             yield return KeyposeShotNow(outputDirectory, "warlockready_ready");
             yield return new WaitForSecondsRealtime(0.5f);
         }
@@ -1565,7 +1884,9 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeWarlockRigAttack";
             if (!WarlockRigWired(flag))
+            {
                 yield break;
+            }
 
             var dummy = new DummySpawnScope();
             yield return PlaceCasterWestOfDummy(flag, 1, dummy.OnDummySpawned);
@@ -1592,7 +1913,9 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeNormalAttack";
             if (!WarlockRigWired(flag))
+            {
                 yield break;
+            }
 
             var dummy = new DummySpawnScope();
             yield return PlaceCasterWestOfDummy(flag, 1, dummy.OnDummySpawned);
@@ -1601,7 +1924,10 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new AttackCommand(World.PlayerEntityId, dummy.dummyId));
             yield return ClassFramesWait(IsAttackWindup, 4f);
             if (!IsAttackWindup())
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} no attack windup within 4 s — capturing anyway.");
+            }
+
             yield return KeyposeShotNow(outputDirectory, "normalattack_windup");
             yield return ClassFramesWait(IsAttackStrike, 4f);
             yield return KeyposeShotNow(outputDirectory, "normalattack_strike");
@@ -1641,10 +1967,16 @@ namespace Zalrotro.Presentation.Runtime
             yield return CinderShot(ctx.ShotPath("marker"));
             yield return ClassFramesWait(ctx.PoolSeen, 6f);
             if (!ctx.PoolSeen())
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} the Stillwater pool never spawned — capturing anyway.");
+            }
+
             yield return CinderShot(ctx.ShotPath("pool"));
             for (int i = 0; i < 4; i++)
+            {
                 yield return ctx.GifFrame(ctx.RememberPool);
+            }
+
             yield return CinderShot(ctx.ShotPath("pool_2"));
             yield return ClassFramesWait(ctx.EruptSeen, 8f);
             yield return CinderShot(ctx.ShotPath("erupt"));
@@ -1660,7 +1992,10 @@ namespace Zalrotro.Presentation.Runtime
             yield return CinderShot(ctx.ShotPath("telegraph"));
             yield return ClassFramesWait(ctx.ImpactSeen, 6f);
             if (!ctx.ImpactSeen())
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} the Steam Vent never landed — capturing anyway.");
+            }
+
             yield return CinderShot(ctx.ShotPath("impact"));
             yield return new WaitForSecondsRealtime(0.3f);
             yield return CinderShot(ctx.ShotPath("impact_2"));
@@ -1685,7 +2020,9 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeKeyposeInGame";
             if (!WarlockRigWired(flag))
+            {
                 yield break;
+            }
 
             var player = new KeyposePlayerScope { playerId = World.PlayerEntityId };
             foreach (string cls in KeyposeClassesArg() ?? KeyposeInGameClasses)
@@ -1713,11 +2050,18 @@ namespace Zalrotro.Presentation.Runtime
                     cast.started = false;
                     cast.completed = false;
                     if (skill.TargetingType == SkillTargetingType.Unit)
+                    {
                         simulationRunner.SubmitCommand(new CastSkillCommand(player.playerId, skill.Id, status.dummyId));
+                    }
                     else if (skill.TargetingType == SkillTargetingType.Ground)
+                    {
                         simulationRunner.SubmitCommand(new CastSkillAtCellCommand(player.playerId, skill.Id, status.dummyCell));
+                    }
                     else
+                    {
                         simulationRunner.SubmitCommand(new CastSelfSkillCommand(player.playerId, skill.Id));
+                    }
+
                     yield return ClassFramesWait(() => cast.started, 4f);
                     yield return KeyposeShotNow(outputDirectory, $"kp_{cls}_cast_{skill.Id}");
                     yield return ClassFramesWait(() => cast.completed, 8f);
@@ -1725,7 +2069,9 @@ namespace Zalrotro.Presentation.Runtime
                     yield return KeyposeShotNow(outputDirectory, $"kp_{cls}_release_{skill.Id}");
                 }
                 else
+                {
                     Debug.LogWarning($"VisualSmokeController: {flag} {cls} has no casting skill for held item {self.CurrentHeldItemId}.");
+                }
 
                 simulationRunner.SubmitCommand(new AttackCommand(player.playerId, status.dummyId));
                 yield return ClassFramesWait(IsAttackStrikeReached, 6f);
@@ -1767,7 +2113,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarReactionVfx";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag, redrawnArt: true);
             EntityId templar = simulationRunner.LocalEntityId;
             var capture = new TemplarReactionCapture
@@ -1796,13 +2145,19 @@ namespace Zalrotro.Presentation.Runtime
                 simulationRunner.SubmitCommand(new AttackCommand(capture.enemy, templar));
                 yield return ClassFramesWait(seen, 5f);
                 if (!seen())
+                {
                     Debug.LogWarning($"VisualSmokeController: {flag} no {key} within 5 s — capturing anyway.");
+                }
+
                 float t0 = seen() ? at() : Time.time;
                 yield return capture.CaptureAt($"{key}-a", t0, 0.05f);
                 yield return capture.CaptureAt($"{key}-b", t0, 0.35f);
                 simulationRunner.SubmitCommand(new StopAttackCommand(capture.enemy));
                 if (skillId == "shieldBlock")
+                {
                     simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, skillId));
+                }
+
                 yield return new WaitForSecondsRealtime(1f);
             }
 
@@ -1824,7 +2179,9 @@ namespace Zalrotro.Presentation.Runtime
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "shieldBlock"));
             }
             else
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} there is no ally (entity 2 on the Templar's team) to cover — no covered shots.");
+            }
 
             simulationRunner.EventsDrained -= capture.OnEvents;
             Debug.Log($"VisualSmokeController: {flag} enemy hits {capture.enemyHits}.");
@@ -1911,7 +2268,10 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator GalleryViewersReady(string skillId)
         {
             for (float timeoutSeconds = 5f; !vfxGallery.IsReady && timeoutSeconds > 0f; timeoutSeconds -= Time.deltaTime)
+            {
                 yield return null;
+            }
+
             _galleryViewersPreviousTarget = cameraRig.target;
             _galleryViewersFocus = new GameObject("VisualSmoke_GalleryViewersFocus");
             _galleryViewersFocus.transform.position = GridWorldMapping.CellCenterToWorld(vfxGallery.GalleryCell, vfxGallery.realSimulationRunner != null ? vfxGallery.realSimulationRunner.SampleTerrainHeight(vfxGallery.GalleryCell) : 0f);
@@ -1959,11 +2319,17 @@ namespace Zalrotro.Presentation.Runtime
                 yield return new WaitForSecondsRealtime(0.5f);
                 // Only the two-hand loadout waits out its switch.
                 for (float switchWait = 0f; switchWait < 6f && shotPrefix == "9"; switchWait += Time.deltaTime)
+                {
                     yield return null;
+                }
+
                 simulationRunner.EventsDrained += tracker.CollectEvents;
                 simulationRunner.SubmitCommand(new CastSkillAtCellCommand(playerScope.player, "iceField", spawnCell));
                 for (float elapsed = 0f; !tracker.castStarted && elapsed < 4f; elapsed += Time.deltaTime)
+                {
                     yield return null;
+                }
+
                 bool castShotTaken = false;
                 for (float elapsed = 0f; !tracker.spawned && elapsed < 12f; elapsed += Time.deltaTime)
                 {
@@ -1983,17 +2349,25 @@ namespace Zalrotro.Presentation.Runtime
                     (3.3f, shotPrefix + "-frozen"), (tracker.duration - 0.4f, shotPrefix + "-weaken"),
                 };
                 for (int spin = 0; spin < 20; spin++)
+                {
                     shots.Add((1.2f + 0.05f * spin, $"{shotPrefix}-spin-{spin:00}"));
+                }
+
                 shots.Sort((a, b) => a.Item1.CompareTo(b.Item1));
                 foreach ((float shotOffset, string shotName) in shots)
                 {
                     while (tracker.spawned && Time.time - tracker.spawnedAt < shotOffset)
+                    {
                         yield return null;
+                    }
+
                     yield return new WaitForEndOfFrame();
                     Debug.Log($"VisualSmokeController: -visualSmokeBlizzardFull capture {shotName} at spawn +{Time.time - tracker.spawnedAt:0.000}s.");
                     ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, shotName + ".png"));
                     if (shotName != "7-peak")
+                    {
                         continue;
+                    }
                     // The one RO comparison: the same peak in the original art set.
                     tuningPanel.SetArtSet(VfxArtSet.RoOriginal);
                     yield return null;
@@ -2005,11 +2379,17 @@ namespace Zalrotro.Presentation.Runtime
                 }
 
                 for (float elapsed = 0f; !tracker.expired && elapsed < 12f; elapsed += Time.deltaTime)
+                {
                     yield return null;
+                }
+
                 foreach ((float shotOffset, string shotName) in new[] { (0.3f, "residual"), (0.6f, "residual2") })
                 {
                     while (tracker.expired && Time.time - tracker.expiredAt < shotOffset)
+                    {
                         yield return null;
+                    }
+
                     yield return new WaitForEndOfFrame();
                     Debug.Log($"VisualSmokeController: -visualSmokeBlizzardFull capture {shotPrefix}-{shotName} at expiry +{Time.time - tracker.expiredAt:0.000}s.");
                     ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, shotPrefix + "-" + shotName + ".png"));
@@ -2019,7 +2399,10 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             if (!string.IsNullOrEmpty(originalHeldItemId))
+            {
                 simulationRunner.SubmitCommand(new SwitchHeldItemCommand(playerScope.player, originalHeldItemId));
+            }
+
             tuningPanel.SetArtSet(originalArtSet);
             yield return new WaitForSecondsRealtime(0.3f);
             cameraRig.target = originalTarget;
@@ -2037,9 +2420,14 @@ namespace Zalrotro.Presentation.Runtime
         private IEnumerator CaptureWarlockVfxCombo(string outputDirectory)
         {
             if (!ArenaHasDummy("-visualSmokeWarlockVfxCombo"))
+            {
                 yield break;
+            }
+
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
 
             var capture = new WarlockComboCapture
             {
@@ -2154,7 +2542,10 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             if (prepPanel.PanelRoot != null)
+            {
                 prepPanel.PanelRoot.SetActive(true);
+            }
+
             cameraRig.ResetToDefault();
             string original = prepPanel.CurrentClassId;
             for (int step = 0; step < 3; step++)
@@ -2168,7 +2559,10 @@ namespace Zalrotro.Presentation.Runtime
                 yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"classpicker_{step}_{prepPanel.CurrentClassId}.png"));
             }
             for (int cycles = 0; prepPanel.CurrentClassId != original && cycles < 8; cycles++)
+            {
                 prepPanel.DebugCycleClass();
+            }
+
             yield return new WaitForSecondsRealtime(0.5f);
         }
 
@@ -2217,7 +2611,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarActivationVfx";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag, redrawnArt: true);
             TemplarActivationContext ctx = NewTemplarActivationContext(outputDirectory);
             simulationRunner.EventsDrained += ctx.OnEvents;
@@ -2239,15 +2636,24 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarBerserkVfx";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag, redrawnArt: true);
             TemplarActivationContext ctx = NewTemplarActivationContext(outputDirectory);
             simulationRunner.EventsDrained += ctx.OnEvents;
             simulationRunner.SubmitCommand(new CastSelfSkillCommand(ctx.playerId, "berserk"));
             for (float waited = 0f; !ctx.appliedAt.ContainsKey("berserk") && waited < 3f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (!ctx.appliedAt.ContainsKey("berserk"))
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} Berserk never applied — capturing anyway.");
+            }
+
             float t0 = MarkedTimeOrNow(ctx.appliedAt, "berserk");
             yield return VfxShot(outputDirectory, "berserk-rise", t0, 0.1f, ctx.boxes, true);
             yield return VfxShot(outputDirectory, "berserk-peak", t0, 0.4f, ctx.boxes, true);
@@ -2272,7 +2678,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarAuraVfx";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag, redrawnArt: true);
             TemplarActivationContext ctx = NewTemplarActivationContext(outputDirectory);
             simulationRunner.EventsDrained += ctx.OnEvents;
@@ -2281,9 +2690,15 @@ namespace Zalrotro.Presentation.Runtime
                 ctx.appliedAt.Remove(statusId);
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(ctx.playerId, statusId));
                 for (float waited = 0f; !ctx.appliedAt.ContainsKey(statusId) && waited < 3f; waited += Time.deltaTime)
+                {
                     yield return null;
+                }
+
                 if (!ctx.appliedAt.ContainsKey(statusId))
+                {
                     Debug.LogWarning($"VisualSmokeController: {flag} {statusId} never applied its status — capturing anyway.");
+                }
+
                 float t0 = MarkedTimeOrNow(ctx.appliedAt, statusId);
                 yield return VfxShot(outputDirectory, $"aura-{statusId}", t0, 1f, ctx.boxes, true);
                 yield return VfxShot(outputDirectory, $"aura-{statusId}-2", t0, 1.6f, ctx.boxes, true);
@@ -2303,7 +2718,9 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeAscetic";
             if (!WarlockRigWired(flag))
+            {
                 yield break;
+            }
 
             EntityId playerId = World.PlayerEntityId;
             Cell dummyCell = default;
@@ -2319,9 +2736,14 @@ namespace Zalrotro.Presentation.Runtime
                 foreach (ISimEvent e in events)
                 {
                     if (e is CastCompletedEvent done && done.CasterId == playerId)
+                    {
                         completed = true;
+                    }
+
                     if (e is SkillRejectedEvent rejected && rejected.CasterId == playerId)
+                    {
                         Debug.Log($"VisualSmokeController: {flag} rejected {rejected.SkillId} {rejected.Reason}.");
+                    }
                 }
             }
             simulationRunner.EventsDrained += OnEvents;
@@ -2338,12 +2760,17 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // Awakening spends spirits; the shatter before it has used the gathered ones.
                 if (steps[i].shot == "awakening")
+                {
                     simulationRunner.SubmitCommand(new DebugSetSpiritsCommand(playerId, 5));
+                }
+
                 completed = false;
                 simulationRunner.SubmitCommand(steps[i].command);
                 yield return ClassFramesWait(() => completed, 6f);
                 if (!completed)
+                {
                     Debug.LogWarning($"VisualSmokeController: {flag} {steps[i].shot} never completed — capturing anyway.");
+                }
                 // The first Gather Spirit only builds the count the second one shows.
                 if (i > 0)
                 {
@@ -2399,9 +2826,14 @@ namespace Zalrotro.Presentation.Runtime
                     EntityId? picked = pick != null ? UnitPicker.Pick(pick.Candidates, px, null, null) : null;
                     samples++;
                     if (picked.HasValue && picked.Value.Equals(playerId))
+                    {
                         newHits++;
+                    }
+
                     if (oldRect.Contains(px))
+                    {
                         oldHits++;
+                    }
                 }
                 Debug.Log($"VisualSmokeController: PICKCOL facing=({dx},{dy}) dir={warlockRig.LastResolvedDirection} samples={samples} picker={Pct(newHits, samples)} oldBox={Pct(oldHits, samples)}");
 

@@ -30,7 +30,10 @@ namespace Zalrotro.Presentation.Runtime
             const string flag = "-visualSmokeCrossClassVfx";
             var scope = new CantorComboMeasureScope { owner = this, outputDirectory = outputDirectory, combo = GetArgValue("--combo") ?? "a" };
             if (!AsceticComboReady(flag, scope.combo))
+            {
                 yield break;
+            }
+
             scope.playerId = World.PlayerEntityId;
             var allyId = new EntityId(2);
             var enemyId = new EntityId(3);
@@ -91,7 +94,10 @@ namespace Zalrotro.Presentation.Runtime
                     simulationRunner.SubmitCommand(new StopAttackCommand(scope.playerId));
                     float cutAt = scope.interruptedAt.TryGetValue(enemyId.Value, out float cut) ? cut : Time.time;
                     foreach (float at in new[] { 0.12f, 0.4f })
+                    {
                         yield return scope.CaptureAt("interrupted-" + at.ToString("0.0#", CultureInfo.InvariantCulture), cutAt, at);
+                    }
+
                     break;
                 default:
                     yield return scope.CastOnEntity(allyId, "sanctifiedShield", scope.playerId);
@@ -105,7 +111,9 @@ namespace Zalrotro.Presentation.Runtime
             if (hitKey != null)
             {
                 foreach (float at in new[] { 0.1f, 0.4f, 1f })
+                {
                     yield return scope.CaptureAt("judgment-" + at.ToString("0.0#", CultureInfo.InvariantCulture), MarkedTimeOrNow(scope.hitAt, hitKey), at);
+                }
             }
 
             yield return EndAsceticCombo(outputDirectory, scope.OnCrossClassEvents, scope.measuredBoxes, scope.otherBoxes, previousTarget, focus);
@@ -125,7 +133,10 @@ namespace Zalrotro.Presentation.Runtime
             const string flag = "-visualSmokeLaneBVfxCombo";
             var scope = new LaneBComboScope { owner = this, outputDirectory = outputDirectory, combo = GetArgValue("--combo") ?? "a" };
             if (!AsceticComboReady(flag, scope.combo))
+            {
                 yield break;
+            }
+
             scope.playerId = World.PlayerEntityId;
             var allyId = new EntityId(2);
             var enemyId = new EntityId(3);
@@ -187,7 +198,10 @@ namespace Zalrotro.Presentation.Runtime
                     yield return scope.CaptureAt("clear-awakened", Time.time, 0.2f);
                     yield return scope.CastAtEntity(allyId, "sanctifiedShield", scope.playerId);
                     foreach (float at in new[] { 0.3f, 1f, 3f })
+                    {
                         yield return scope.CaptureAt("shield-" + at.ToString("0.0#", CultureInfo.InvariantCulture), scope.CompletedAtOrNow(SkillKey(allyId, "sanctifiedShield")), at);
+                    }
+
                     break;
                 case "b":
                     yield return scope.CastSelfAndWait(scope.playerId, "spiritConvergence", scope.convergedAt);
@@ -205,7 +219,10 @@ namespace Zalrotro.Presentation.Runtime
                         {
                             if (simulationRunner.TryGetEntitySnapshot(scope.playerId, out EntitySnapshot snapshot) && snapshot.IsCasting
                                 && snapshot.CastingSkillId == "nirvanasJudgment" && snapshot.CastProgress >= mark)
+                            {
                                 break;
+                            }
+
                             yield return null;
                         }
                         yield return scope.CaptureAt("wind-" + mark.ToString("0.0#", CultureInfo.InvariantCulture), Time.time, 0f);
@@ -225,7 +242,10 @@ namespace Zalrotro.Presentation.Runtime
                         new GroundEffectBlockedHitEvent(enemyId, scope.playerId, scope.windwallEffectId, "windwall", Team.A, anchor, 1, 0),
                     });
                     foreach (float at in new[] { 0.1f, 0.3f, 0.6f })
+                    {
                         yield return scope.CaptureAt("block-" + at.ToString("0.0#", CultureInfo.InvariantCulture), blockedAt, at);
+                    }
+
                     break;
                 default:
                     yield return scope.CastSelfAndWait(scope.enemyAsceticId, "spiritConvergence", scope.convergedAt);
@@ -241,9 +261,14 @@ namespace Zalrotro.Presentation.Runtime
                     for (int step = 1; step <= flashRange; step++)
                     {
                         if (simulationRunner.Arena != null && !simulationRunner.Arena.IsWalkable(new Cell(flashOriginX + step, anchor.Y)))
+                        {
                             break;
+                        }
+
                         if (step >= 3)
+                        {
                             flashDistance = step;
+                        }
                     }
                     Debug.Log($"VisualSmokeController: {flag} combo d: the enemy Flashes {flashDistance} Cells east.");
                     yield return FlashShots(flag, "combo d: the enemy Flash", scope.enemyAsceticId, new Cell(flashOriginX + flashDistance, anchor.Y), () => scope.teleAt, scope.CaptureAt);
@@ -264,7 +289,10 @@ namespace Zalrotro.Presentation.Runtime
         {
             const string flag = "-visualSmokeTemplarCoverVfx";
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag, redrawnArt: true);
             var ctx = new TemplarLinkContext
             {
@@ -281,9 +309,15 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new CastSkillCommand(ctx.templar, "cover", ctx.ally));
             // Bounds the wait for the link; the shots are taken anyway after the warning.
             for (float waited = 0f; !ctx.linkSeen && waited < 6f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (!ctx.linkSeen)
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} the Cover link never arrived.");
+            }
+
             float linkAt = Time.time;
             yield return ctx.CaptureShot("cover-snap", linkAt, CoverLinkPhases.SnapSeconds);
             yield return ctx.CaptureShot("cover-breach", linkAt, CoverLinkPhases.PhantomInEnd);
@@ -328,7 +362,10 @@ namespace Zalrotro.Presentation.Runtime
                 yield break;
             }
             if (!TemplarBesideDummyReady(flag))
+            {
                 yield break;
+            }
+
             yield return TemplarStepBesideDummy(flag, redrawnArt: true);
             TemplarActivationContext ctx = NewTemplarActivationContext(outputDirectory);
             string[] pair = combo == "a" ? new[] { "shieldWall", "mirrorShield" }
@@ -347,20 +384,33 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // The first effect settles before the second is cast on top of it.
                 if (statusId == pair[1])
+                {
                     yield return new WaitForSecondsRealtime(0.9f);
+                }
+
                 ctx.appliedAt.Remove(statusId);
                 simulationRunner.SubmitCommand(new CastSelfSkillCommand(ctx.playerId, statusId));
                 for (float waited = 0f; !ctx.appliedAt.ContainsKey(statusId) && waited < 3f; waited += Time.deltaTime)
+                {
                     yield return null;
+                }
+
                 if (!ctx.appliedAt.ContainsKey(statusId))
+                {
                     Debug.LogWarning($"VisualSmokeController: {flag} combo {combo}: {statusId} never applied its status — capturing anyway.");
+                }
             }
             float t0 = MarkedTimeOrNow(ctx.appliedAt, pair[1]);
             foreach (float age in new[] { 0.3f, 1.2f, 2.5f })
+            {
                 yield return VfxShot(outputDirectory, $"combo-{combo}-" + age.ToString("0.0#", CultureInfo.InvariantCulture), t0, age, ctx.boxes, true);
+            }
 
             foreach (string statusId in pair)
+            {
                 simulationRunner.SubmitCommand(new SetStatusCommand(ctx.playerId, statusId, 0d));
+            }
+
             yield return VfxShot(outputDirectory, $"combo-{combo}-cleared", Time.time, 0.5f, ctx.boxes, true);
             TemplarActivationDone(ctx);
         }
@@ -383,9 +433,15 @@ namespace Zalrotro.Presentation.Runtime
                 return false;
             }
             if (tuningPanel != null)
+            {
                 tuningPanel.SetArtSet(VfxArtSet.Redrawn);
+            }
+
             for (int cycles = 0; prepPanel != null && prepPanel.CurrentClassId != "Ascetic" && cycles < 8; cycles++)
+            {
                 prepPanel.DebugCycleClass();
+            }
+
             return true;
         }
 
@@ -398,11 +454,19 @@ namespace Zalrotro.Presentation.Runtime
         {
             simulationRunner.SubmitCommand(new CastSkillAtCellCommand(casterId, "flash", target));
             for (float waited = 0f; float.IsNaN(teleAt()) && waited < 5f; waited += Time.deltaTime)
+            {
                 yield return null;
+            }
+
             if (float.IsNaN(teleAt()))
+            {
                 Debug.LogWarning($"VisualSmokeController: {flag} {what} never teleported.");
+            }
+
             foreach (float at in new[] { 0.05f, 0.3f, 1f })
+            {
                 yield return captureAt("flash-" + at.ToString("0.0#", CultureInfo.InvariantCulture), float.IsNaN(teleAt()) ? Time.time : teleAt(), at);
+            }
         }
 
         /// <summary>
