@@ -112,21 +112,7 @@ namespace Zalrotro.Presentation.Runtime
 
         private void LateUpdate()
         {
-            IVfxEventSource resolved = ResolveSource();
-            if (!ReferenceEquals(resolved, _subscribedSource))
-            {
-                if (_subscribedSource != null)
-                {
-                    _subscribedSource.EventsDrained -= HandleEvents;
-                }
-
-                _subscribedSource = resolved;
-                if (_subscribedSource != null)
-                {
-                    _subscribedSource.EventsDrained += HandleEvents;
-                }
-            }
-
+            HitVisualsController.Resubscribe(ref _subscribedSource, ResolveSource(), HandleEvents);
             Advance(Time.deltaTime);
         }
 
@@ -545,21 +531,6 @@ namespace Zalrotro.Presentation.Runtime
                 : WarlockVfxLayer.Create(name, parent, CinderArt.Folder, file, blend, flat, false, sorting);
         }
 
-        private static void DestroyRoot(GameObject root)
-        {
-            if (root == null)
-            {
-                return;
-            }
-
-            if (Application.isPlaying)
-            {
-                Object.Destroy(root);
-            }
-            else
-            {
-                Object.DestroyImmediate(root);
-            }
-        }
+        private static void DestroyRoot(GameObject root) => GenericGroundEffectVisualsController.DestroyRoot(root);
     }
 }

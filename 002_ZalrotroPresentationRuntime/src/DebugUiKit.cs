@@ -40,25 +40,16 @@ namespace Zalrotro.Presentation.Runtime
         public static GameObject CreatePanel(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax,
             Vector2 anchoredPosition, float width)
         {
-            var panel = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup), typeof(ContentSizeFitter));
-            panel.transform.SetParent(parent, false);
+            GameObject panel = TuningPanelController.CreateTabContent(parent);
+            panel.name = name;
+            panel.AddComponent<Image>().color = PanelColor;
             var rect = (RectTransform)panel.transform;
             rect.anchorMin = anchorMin;
             rect.anchorMax = anchorMax;
             rect.pivot = anchorMin;
             rect.anchoredPosition = anchoredPosition;
             rect.sizeDelta = new Vector2(width, 0f);
-            panel.GetComponent<Image>().color = PanelColor;
-
-            var layout = panel.GetComponent<VerticalLayoutGroup>();
-            layout.padding = new RectOffset(8, 8, 8, 8);
-            layout.spacing = 4f;
-            layout.childAlignment = TextAnchor.UpperLeft;
-            layout.childControlWidth = true;
-            layout.childForceExpandWidth = true;
-            layout.childControlHeight = true;
-            layout.childForceExpandHeight = false;
-            panel.GetComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+            panel.GetComponent<VerticalLayoutGroup>().padding = new RectOffset(8, 8, 8, 8);
             return panel;
         }
 

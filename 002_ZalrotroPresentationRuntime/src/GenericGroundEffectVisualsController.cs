@@ -737,7 +737,7 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>
         /// DestroyImmediate is used outside play mode, where Destroy is not allowed.
         /// </summary>
-        private static void DestroyRoot(GameObject root)
+        internal static void DestroyRoot(GameObject root)
         {
             if (root == null)
                 return;

@@ -1155,6 +1155,28 @@ namespace Zalrotro.Presentation.Runtime
             return simulationRunner;
         }
 
+        /// <summary>
+        /// Moves <paramref name="handleEvents"/> from <paramref name="subscribed"/> to <paramref name="resolved"/>
+        /// when they differ. The old subscription is removed before the new one is added, so the
+        /// handler is never attached to two sources.
+        /// </summary>
+        internal static void Resubscribe(ref IVfxEventSource subscribed, IVfxEventSource resolved, System.Action<IReadOnlyList<ISimEvent>> handleEvents)
+        {
+            if (!ReferenceEquals(resolved, subscribed))
+            {
+                if (subscribed != null)
+                {
+                    subscribed.EventsDrained -= handleEvents;
+                }
+
+                subscribed = resolved;
+                if (subscribed != null)
+                {
+                    subscribed.EventsDrained += handleEvents;
+                }
+            }
+        }
+
         public static void NoteClassPresent(string classId)
         {
             if (!string.IsNullOrEmpty(classId))
@@ -1490,23 +1512,9 @@ namespace Zalrotro.Presentation.Runtime
 
         private void LateUpdate()
         {
-            IVfxEventSource resolved = ResolveSource();
             // The source is resolved every frame because galleryEventSource and simulationRunner
-            // can be assigned or swapped at runtime. The old subscription is removed before the
-            // new one is added, so HandleEvents is never attached to two sources.
-            if (!ReferenceEquals(resolved, _subscribedSource))
-            {
-                if (_subscribedSource != null)
-                {
-                    _subscribedSource.EventsDrained -= HandleEvents;
-                }
-
-                _subscribedSource = resolved;
-                if (_subscribedSource != null)
-                {
-                    _subscribedSource.EventsDrained += HandleEvents;
-                }
-            }
+            // can be assigned or swapped at runtime.
+            Resubscribe(ref _subscribedSource, ResolveSource(), HandleEvents);
 
             // Comparing counts is a cheap "anything new?" check. Each pass prewarms at most one
             // new class, so N newly present classes take N frames.

@@ -18,34 +18,15 @@ namespace Zalrotro.Presentation.Runtime
 
         private readonly ArenaLayout _arena;
         private readonly IReadOnlyList<ArenaBridgePath> _bridges;
-        private readonly float[] _vertexHeights;
+        private readonly TerrainHeightField _corners;
 
         public SkyIslandSurface(ArenaLayout arena, ArenaPresentationHints hints)
         {
             _arena = arena;
             _bridges = (hints ?? ArenaPresentationHints.Empty).Bridges;
-            _vertexHeights = new float[(arena.Width + 1) * (arena.Height + 1)];
-            for (int y = 0; y <= arena.Height; y++)
-            {
-                for (int x = 0; x <= arena.Width; x++)
-                {
-                    float sum = 0f;
-                    int count = 0;
-                    for (int dy = -1; dy <= 0; dy++)
-                    {
-                        for (int dx = -1; dx <= 0; dx++)
-                        {
-                            var c = new Cell(x + dx, y + dy);
-                            if (arena.InBounds(c) && arena.GetKind(c) == CellKind.Floor)
-                            {
-                                sum += (float)arena.GetHeight(c);
-                                count++;
-                            }
-                        }
-                    }
-                    _vertexHeights[y * (arena.Width + 1) + x] = count > 0 ? sum / count : VoidHeight;
-                }
-            }
+            // Only a floor cell's corners are read, and each touches that floor cell, so the
+            // grid's corner averages serve.
+            _corners = new TerrainHeightField(arena);
         }
 
         /// <summary>The surface height at grid position (x, y): a bridge deck, an island floor, or the sky.</summary>
@@ -66,14 +47,12 @@ namespace Zalrotro.Presentation.Runtime
 
             float tx = Mathf.Clamp01(x - cellX);
             float ty = Mathf.Clamp01(y - cellY);
-            float h00 = Vertex(cellX, cellY);
-            float h10 = Vertex(cellX + 1, cellY);
-            float h01 = Vertex(cellX, cellY + 1);
-            float h11 = Vertex(cellX + 1, cellY + 1);
+            float h00 = _corners.VertexHeight(cellX, cellY);
+            float h10 = _corners.VertexHeight(cellX + 1, cellY);
+            float h01 = _corners.VertexHeight(cellX, cellY + 1);
+            float h11 = _corners.VertexHeight(cellX + 1, cellY + 1);
             return Mathf.Lerp(Mathf.Lerp(h00, h10, tx), Mathf.Lerp(h01, h11, tx), ty);
         }
-
-        private float Vertex(int x, int y) => _vertexHeights[y * (_arena.Width + 1) + x];
 
         /// <summary>The deck height where (x, y) lies within half a bridge's width of its path.</summary>
         private bool TrySampleBridge(float x, float y, out float height)

@@ -208,7 +208,7 @@ namespace Zalrotro.Presentation.Runtime
             // A full scene reload (not just a swap).
         }
 
-        static GameObject CreateTabContent(Transform parent)
+        internal static GameObject CreateTabContent(Transform parent)
         {
             // The size fitter sizes the content to its rows' preferred height, so hiding a tab
             // collapses its space in the panel layout.

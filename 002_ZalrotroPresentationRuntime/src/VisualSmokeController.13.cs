@@ -436,6 +436,7 @@ namespace Zalrotro.Presentation.Runtime
             public VisualSmokeController owner;
             public List<KeyValuePair<string, int[]>> boxes;
             public string outputDirectory;
+            public string label = "Warlock VFX";
 
             internal void OnCasterPlaced(EntityId id, Cell cell, Transform tr)
             {
@@ -479,8 +480,8 @@ namespace Zalrotro.Presentation.Runtime
                 }
 
                 Debug.Log(string.Format(
-                    "VisualSmokeController: Warlock VFX capture {0} at +{1:0.000}s.",
-                    key, Time.time - startTime));
+                    "VisualSmokeController: {0} capture {1} at +{2:0.000}s.",
+                    label, key, Time.time - startTime));
                 SaveShot(Path.Combine(outputDirectory, key + ".png"));
             }
         }

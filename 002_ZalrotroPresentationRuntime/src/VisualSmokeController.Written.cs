@@ -1016,19 +1016,41 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// The Templar raises <paramref name="skillId"/> (shot <paramref name="raisedShot"/>), then
-        /// <paramref name="enemy"/> steps beside it and strikes it for 2 s (shot <paramref name="struckShot"/>).
+        /// Shield Block / Mirror Shield: the Templar beside the dummy raises <paramref name="skillId"/>
+        /// (shot smoke_templar_<paramref name="shot"/>_00_raised), then the nearest enemy, handed to
+        /// <paramref name="setEnemy"/>, steps beside it and strikes it for 2 s (shot
+        /// smoke_templar_<paramref name="shot"/>_01_<paramref name="struck"/>) while <paramref name="watch"/>
+        /// counts; <paramref name="result"/> is logged and, with <paramref name="lower"/>, the skill cast again.
         /// </summary>
-        private IEnumerator TemplarRaisedAndStruck(string outputDirectory, EntityId templar, EntityId enemy, string skillId, string raisedShot, string struckShot)
+        private IEnumerator TemplarRaisedAndStruck(string outputDirectory, string flag, string skillId, string shot, string struck,
+            Action<EntityId> setEnemy, Action<IReadOnlyList<ISimEvent>> watch, Func<string> result, bool lower)
         {
+            if (!TemplarBesideDummyReady(flag))
+            {
+                yield break;
+            }
+
+            yield return TemplarStepBesideDummy(flag);
+            EntityId templar = simulationRunner.LocalEntityId;
+            EntityId enemy = TemplarStriker(templar);
+            setEnemy(enemy);
+            simulationRunner.EventsDrained += watch;
             simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, skillId));
             yield return new WaitForSecondsRealtime(0.5f);
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, raisedShot + ".png"));
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"smoke_templar_{shot}_00_raised.png"));
             yield return StrikerBeside(enemy, templar);
             simulationRunner.SubmitCommand(new AttackCommand(enemy, templar));
             yield return new WaitForSecondsRealtime(2f);
             simulationRunner.SubmitCommand(new StopAttackCommand(enemy));
-            yield return CaptureAfterSettling(Path.Combine(outputDirectory, struckShot + ".png"));
+            yield return CaptureAfterSettling(Path.Combine(outputDirectory, $"smoke_templar_{shot}_01_{struck}.png"));
+            Debug.Log($"VisualSmokeController: {flag} {result()}.");
+            simulationRunner.EventsDrained -= watch;
+            if (lower)
+            {
+                simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, skillId));
+            }
+
+            RestoreCaptureCovers();
         }
 
         /// <summary>The Templar VFX captures' context: the local Templar beside the first dummy, no status timed yet, no boxes.</summary>
@@ -1151,21 +1173,9 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureTemplarBlocks(string outputDirectory)
         {
-            const string flag = "-visualSmokeTemplarBlock";
-            if (!TemplarBesideDummyReady(flag))
-            {
-                yield break;
-            }
-
-            yield return TemplarStepBesideDummy(flag);
-            EntityId templar = simulationRunner.LocalEntityId;
-            var watch = new BlockState { enemy = TemplarStriker(templar) };
-            simulationRunner.EventsDrained += watch.WatchBlocks;
-            yield return TemplarRaisedAndStruck(outputDirectory, templar, watch.enemy, "shieldBlock", "smoke_templar_block_00_raised", "smoke_templar_block_01_blocked");
-            Debug.Log($"VisualSmokeController: {flag} blocked by {watch.lastBlockSkill ?? "nothing"}, enemy hits {watch.hits}.");
-            simulationRunner.EventsDrained -= watch.WatchBlocks;
-            simulationRunner.SubmitCommand(new CastSelfSkillCommand(templar, "shieldBlock"));
-            RestoreCaptureCovers();
+            var watch = new BlockState();
+            return TemplarRaisedAndStruck(outputDirectory, "-visualSmokeTemplarBlock", "shieldBlock", "block", "blocked", enemy => watch.enemy = enemy,
+                watch.WatchBlocks, () => $"blocked by {watch.lastBlockSkill ?? "nothing"}, enemy hits {watch.hits}", true);
         }
 
         /// <summary>
@@ -1174,20 +1184,9 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private IEnumerator CaptureTemplarMirror(string outputDirectory)
         {
-            const string flag = "-visualSmokeTemplarMirror";
-            if (!TemplarBesideDummyReady(flag))
-            {
-                yield break;
-            }
-
-            yield return TemplarStepBesideDummy(flag);
-            EntityId templar = simulationRunner.LocalEntityId;
-            var watch = new MirrorState { enemy = TemplarStriker(templar) };
-            simulationRunner.EventsDrained += watch.WatchReflects;
-            yield return TemplarRaisedAndStruck(outputDirectory, templar, watch.enemy, "mirrorShield", "smoke_templar_mirror_00_raised", "smoke_templar_mirror_01_reflected");
-            Debug.Log($"VisualSmokeController: {flag} reflects {watch.reflects}, enemy hits {watch.hits}.");
-            simulationRunner.EventsDrained -= watch.WatchReflects;
-            RestoreCaptureCovers();
+            var watch = new MirrorState();
+            return TemplarRaisedAndStruck(outputDirectory, "-visualSmokeTemplarMirror", "mirrorShield", "mirror", "reflected", enemy => watch.enemy = enemy,
+                watch.WatchReflects, () => $"reflects {watch.reflects}, enemy hits {watch.hits}", false);
         }
 
         /// <summary>
@@ -1657,22 +1656,10 @@ namespace Zalrotro.Presentation.Runtime
                 dummyTransform = tr;
             }
 
-            internal IEnumerator CaptureShot(string key, float startTime, float at)
+            internal IEnumerator CaptureShot(string key, float startTime, float at) => new FrostlockCapture
             {
-                while (Time.time - startTime < at)
-                {
-                    yield return null;
-                }
-
-                yield return new WaitForEndOfFrame();
-                if (dummyTransform != null && owner.TryGetTransformScreenBox(dummyTransform, out int[] box))
-                {
-                    boxes.Add(new KeyValuePair<string, int[]>(key, box));
-                }
-
-                Debug.Log($"VisualSmokeController: {label} capture {key} at +{Time.time - startTime:0.000}s.");
-                SaveShot(Path.Combine(outputDirectory, key + ".png"));
-            }
+                owner = owner, outputDirectory = outputDirectory, dummyTransform = dummyTransform, boxes = boxes, label = label,
+            }.CaptureShot(key, startTime, at);
         }
 
         /// <summary>
