@@ -79,6 +79,7 @@ namespace Zalrotro.Tests.Account
                     (await http.GetAsync(back)).EnsureSuccessStatusCode();
                 });
                 Assert.True(FramesUntil(() => AccountRuntime.Client.Model.Phase == AccountPhase.SignupRequired));
+                Assert.True(FramesUntil(() => UiStandInInput.Roots().Exists(r => r.Q("account-terms-scroll")?.Q<Label>()?.text == "ข้อกำหนดการให้บริการ")));
                 browser.GetAwaiter().GetResult();
                 Assert.Empty(_player.Errors);
             }
