@@ -683,28 +683,6 @@ namespace Zalrotro.AccountService
             });
         });
 
-        /// <summary>
-        /// Marks an open order paid and grants its gems. No endpoint reaches this: only a test's
-        /// own in-process call can, since the stand-in never collects money.
-        /// </summary>
-        public bool MarkOrderPaid(string orderId)
-        {
-            lock (_gate)
-            {
-                if (!_orders.TryGetValue(orderId, out var o) || StatusOf(o) != "open") return false;
-                o.Status = "paid";
-                var a = _accounts[o.AccountId];
-                a.Gems += o.Pack.Gems;
-                a.History.Insert(0, new JsonObject
-                {
-                    ["kind"] = "purchase", ["at"] = Iso(Now), ["ref"] = o.Ref, ["orderId"] = o.Id, ["sku"] = o.Pack.Sku,
-                    ["gems"] = o.Pack.Gems, ["priceSatang"] = o.Pack.PriceSatang, ["currency"] = Catalogue.Currency,
-                    ["environment"] = Catalogue.PaymentsMode, ["status"] = "paid", ["refund"] = null,
-                });
-                return true;
-            }
-        }
-
         /// <summary>GET /v1/me/history: newest first; the cursor is the offset of the next page.</summary>
         public Reply History(string authorization, string limitText, string cursor) => With(authorization, a =>
         {
