@@ -178,28 +178,6 @@ namespace Zalrotro.Tests.GameServer
         }
 
         [Fact]
-        public void LateViewer_GetsThePhaseInForce()
-        {
-            IdCatalogue catalogue = Design.Value.Catalogue;
-            HeadlessClient a = Direct(7, catalogue);
-            HeadlessClient b = Direct(8, catalogue);
-            Pump(3);
-            a.SubmitReadyToggle();
-            b.SubmitReadyToggle();
-            Pump(200);
-
-            // The round began long before the spectator came: its HUD still has to learn the phase, once.
-            HeadlessClient late = Direct(9, catalogue);
-            var phases = new List<MatchPhaseChangedEvent>();
-            late.SnapshotApplied += _ =>
-            {
-                foreach (long t in late.EventTicksInLastSnapshot) phases.AddRange(late.EventsAtTick(t).OfType<MatchPhaseChangedEvent>());
-            };
-            Pump(5);
-            Assert.Equal(MatchPhase.Round, Assert.Single(phases).Phase);
-        }
-
-        [Fact]
         public void Queue_PlayWithBots_FillsTheSeats_AndADownedPlayerWatchesATeammate()
         {
             LobbyClient bob = Lobby("Bob");

@@ -105,15 +105,6 @@ namespace Zalrotro.Tests.Net
         }
 
         [Fact]
-        public void LobbyAndHeadlessClients_HandshakeAndReceive_OverSimulatedNetwork()
-        {
-            var network = new SimulatedNetwork();
-            RunLobbyAndMatchHandshakes(network.CreateServerTransport(),
-                () => network.CreateClientTransport(new LinkConditions(latencyMs: 40, jitterMs: 5)),
-                () => network.Clock.Advance(10));
-        }
-
-        [Fact]
         public void LobbyAndHeadlessClients_HandshakeAndReceive_OverLiteNetLibLoopback()
         {
             int port;
