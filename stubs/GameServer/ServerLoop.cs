@@ -47,6 +47,7 @@ namespace Zalrotro.GameServer
         readonly IServerTransport _transport;
         readonly Dictionary<IServerConnection, Session> _sessions = new Dictionary<IServerConnection, Session>();
         readonly List<Match> _matches = new List<Match>();
+        readonly Queue<(IServerConnection Connection, long At)> _refused = new Queue<(IServerConnection, long)>();
         readonly string _testCode;
         readonly GameTokenVerifier _tokens;
         int _nextPlayerId = 1;
@@ -95,6 +96,7 @@ namespace Zalrotro.GameServer
                 if (match.Closed) _matches.Remove(match);
             }
             if (_direct != null && _direct.Finished) _direct = null;
+            while (_refused.Count > 0 && _refused.Peek().At <= Ticks) _refused.Dequeue().Connection.Disconnect("rejected");
         }
 
         public IEnumerable<Session> Sessions => _sessions.Values;
@@ -229,14 +231,15 @@ namespace Zalrotro.GameServer
 
         void Refuse(Session s, HelloRejectReason reason, string why) => Refuse(s, HelloAckCodec.EncodeReject(reason), reason + " (" + why + ")");
 
-        /// <summary>An accepted connection that hears its HelloReject and is then closed: a transport
-        /// reject would reach the client only as a connect failure.</summary>
+        /// <summary>An accepted connection that hears its HelloReject and is closed five seconds later
+        /// (if the client has not left): a transport reject would reach the client only as a connect
+        /// failure, and a disconnect drops a reliable send not yet acknowledged.</summary>
         void Refuse(Session s, byte[] reject, string why)
         {
             Log("refused: " + why);
             s.Send(reject);
             s.Closed = true;
-            s.Connection.Disconnect("rejected");
+            _refused.Enqueue((s.Connection, Ticks + 5 * (long)TickRateHz));
         }
 
         void OnData(IServerConnection connection, byte[] data)
