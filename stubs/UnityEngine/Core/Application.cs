@@ -5,8 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17 }
-    public enum SystemLanguage { English = 10, Unknown = 43 }
-    public enum ApplicationInstallMode { Unknown, Store, DeveloperBuild, Adhoc, Enterprise, Editor }
 
     public static class Application
     {
@@ -15,7 +13,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
-        public static event Action<bool> focusChanged;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
@@ -28,28 +25,15 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static bool isBatchMode => StandInPlayer.BatchMode;
         public static bool isFocused => StandInPlayer.Focused;
-        public static bool isMobilePlatform => false;
-        public static bool isConsolePlatform => false;
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static string version => StandInPlayer.Version;
-        public static string productName => StandInPlayer.ProductName;
-        public static string companyName => StandInPlayer.CompanyName;
-        public static string identifier => StandInPlayer.CompanyName + "." + StandInPlayer.ProductName;
-        public static string unityVersion => "6000.0.0f1";
         public static string persistentDataPath => StandInPlayer.PersistentDataPath;
         public static string streamingAssetsPath => StandInPlayer.StreamingAssetsPath;
         public static string dataPath => StandInPlayer.DataPath;
-        public static string temporaryCachePath => StandInPlayer.TemporaryCachePath;
-        public static string consoleLogPath => "";
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static ApplicationInstallMode installMode => ApplicationInstallMode.DeveloperBuild;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static string[] GetCommandLineArgs() => StandInPlayer.GetCommandLineArgsWithExe();
 
         static readonly Dictionary<LogType, StackTraceLogType> s_stackTrace = new Dictionary<LogType, StackTraceLogType>();
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) => s_stackTrace[logType] = stackTraceType;
-        public static StackTraceLogType GetStackTraceLogType(LogType logType) => s_stackTrace.TryGetValue(logType, out var t) ? t : StackTraceLogType.ScriptOnly;
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
@@ -59,7 +43,6 @@ namespace UnityEngine
             StandInPlayer.RequestQuit(exitCode);
         }
         internal static void RaiseQuitting() { try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); } }
-        internal static void RaiseFocusChanged(bool f) { try { focusChanged?.Invoke(f); } catch (Exception e) { Debug.LogException(e); } }
 
         public static void OpenURL(string url)
         {
@@ -84,11 +67,8 @@ namespace UnityEngine
     {
         public static int width => StandInPlayer.ScreenWidth;
         public static int height => StandInPlayer.ScreenHeight;
-        public static float dpi => 96f;
         public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static Rect safeArea => new Rect(0, 0, width, height);
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
         public static Resolution[] resolutions => new[]
         {
             new Resolution { width = 1280, height = 720, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
@@ -96,17 +76,13 @@ namespace UnityEngine
             new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
         };
         public static void SetResolution(int w, int h, FullScreenMode mode) { StandInPlayer.ScreenWidth = w; StandInPlayer.ScreenHeight = h; fullScreenMode = mode; }
-        public static void SetResolution(int w, int h, bool full) => SetResolution(w, h, full ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-        public static int sleepTimeout { get; set; }
     }
 
     public enum CursorMode { Auto, ForceSoftware }
-    public enum CursorLockMode { None, Locked, Confined }
 
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
         internal static Texture2D s_texture;
         internal static Vector2 s_hotspot;
         public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { s_texture = texture; s_hotspot = hotspot; }

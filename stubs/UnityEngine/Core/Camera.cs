@@ -1,11 +1,9 @@
 // Stand-in for the Unity engine (it can't be had here): Camera projection (draws nothing), holding only what the client calls.
 using System;
-using System.Linq;
 
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
     public class Camera : Behaviour
     {
@@ -19,17 +17,10 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public int targetDisplay { get; set; }
 
-        public Rect rect { get => m_rect; set => m_rect = value; }
         public int pixelWidth => (int)(FullWidth * m_rect.width);
         public int pixelHeight => (int)(FullHeight * m_rect.height);
         public Rect pixelRect => new Rect(FullWidth * m_rect.x, FullHeight * m_rect.y, pixelWidth, pixelHeight);
@@ -52,7 +43,6 @@ namespace UnityEngine
         }
         public void ResetProjectionMatrix() { m_projection = null; }
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
@@ -69,7 +59,6 @@ namespace UnityEngine
             return new Vector3(pr.x + v.x * pr.width, pr.y + v.y * pr.height, v.z);
         }
         public Vector3 ScreenToViewportPoint(Vector3 p) { var pr = pixelRect; return new Vector3((p.x - pr.x) / pr.width, (p.y - pr.y) / pr.height, p.z); }
-        public Vector3 ViewportToScreenPoint(Vector3 p) { var pr = pixelRect; return new Vector3(pr.x + p.x * pr.width, pr.y + p.y * pr.height, p.z); }
 
         // Near- and far-plane points in world space under a viewport point.
         void Unproject(Vector2 viewport, out Vector3 nearP, out Vector3 farP)
@@ -86,29 +75,14 @@ namespace UnityEngine
         }
         public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
         public Ray ScreenPointToRay(Vector2 p) => ScreenPointToRay((Vector3)p);
-        public Vector3 ViewportToWorldPoint(Vector3 p)
-        {
-            Unproject(p, out var n, out var f);
-            float t = (p.z - nearClipPlane) / (farClipPlane - nearClipPlane);
-            return n + (f - n) * t;
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(ScreenToViewportPoint(p));
 
         public void Render()
         {
             // Draws nothing: a render into a texture leaves only the clear colour.
             if (targetTexture != null && (clearFlags == CameraClearFlags.SolidColor || clearFlags == CameraClearFlags.Skybox)) targetTexture.Clear(backgroundColor);
         }
-        public void CopyFrom(Camera other)
-        {
-            fieldOfView = other.fieldOfView; orthographic = other.orthographic; orthographicSize = other.orthographicSize;
-            nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; depth = other.depth; cullingMask = other.cullingMask;
-            clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; m_rect = other.m_rect; m_aspect = other.m_aspect; m_projection = other.m_projection;
-            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
-        }
 
         internal static readonly System.Collections.Generic.List<Camera> s_cameras = new System.Collections.Generic.List<Camera>();
-        static Camera[] Live() => s_cameras.Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth).ToArray();
         public static Camera main
         {
             get
@@ -119,8 +93,5 @@ namespace UnityEngine
                 return best;
             }
         }
-        public static Camera current => null;
-        public static Camera[] allCameras => Live();
-        public static int allCamerasCount => Live().Length;
     }
 }

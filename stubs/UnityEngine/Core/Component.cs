@@ -11,23 +11,13 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string t) => m_gameObject.CompareTag(t);
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_gameObject.GetComponentsInChildren(results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_gameObject.SendMessage(methodName, value, options);
 
         internal override void DestroyNow()
         {
@@ -59,7 +49,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -71,7 +60,6 @@ namespace UnityEngine
             }
             return CoroutineRunner.Start(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
         public Coroutine StartCoroutine(string methodName, object value)
         {
             var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
@@ -79,31 +67,7 @@ namespace UnityEngine
             return StartCoroutine(e);
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) CoroutineRunner.Stop(routine); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in m_coroutines.ToArray()) if (c.m_root == routine) CoroutineRunner.Stop(c);
-        }
         public void StopAllCoroutines() { foreach (var c in m_coroutines.ToArray()) CoroutineRunner.Stop(c); }
-
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeRoutine(methodName, time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(InvokeRoutine(methodName, time, repeatRate));
-        public void CancelInvoke() { foreach (var c in m_coroutines.ToArray()) if (c.m_invokeName != null) CoroutineRunner.Stop(c); }
-        public void CancelInvoke(string methodName) { foreach (var c in m_coroutines.ToArray()) if (c.m_invokeName == methodName) CoroutineRunner.Stop(c); }
-        public bool IsInvoking(string methodName) { foreach (var c in m_coroutines) if (c.m_invokeName == methodName && !c.m_done) return true; return false; }
-        IEnumerator InvokeRoutine(string methodName, float time, float repeat)
-        {
-            CoroutineRunner.Current.m_invokeName = methodName;
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (time > 0f) yield return new WaitForSeconds(time); else yield return null;
-            do
-            {
-                m?.Invoke(this, null);
-                if (repeat < 0f) yield break;
-                yield return new WaitForSeconds(repeat);
-            } while (true);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

@@ -6,22 +6,13 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
-    public abstract class UnityEventBase
-    {
-        public abstract void RemoveAllListeners();
-        public abstract int GetPersistentEventCount();
-    }
+    public abstract class UnityEventBase { }
 
     public class UnityEvent : UnityEventBase
     {
         readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
-        public override void RemoveAllListeners() => m_calls.Clear();
-        public override int GetPersistentEventCount() => 0;
         public void Invoke() { foreach (var c in m_calls.ToArray()) { try { c(); } catch (Exception e) { Debug.LogException(e); } } }
     }
 
@@ -29,19 +20,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
-        public override void RemoveAllListeners() => m_calls.Clear();
-        public override int GetPersistentEventCount() => 0;
         public void Invoke(T0 arg0) { foreach (var c in m_calls.ToArray()) { try { c(arg0); } catch (Exception e) { Debug.LogException(e); } } }
-    }
-
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        readonly List<UnityAction<T0, T1>> m_calls = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => m_calls.Remove(call);
-        public override void RemoveAllListeners() => m_calls.Clear();
-        public override int GetPersistentEventCount() => 0;
-        public void Invoke(T0 arg0, T1 arg1) { foreach (var c in m_calls.ToArray()) { try { c(arg0, arg1); } catch (Exception e) { Debug.LogException(e); } } }
     }
 }

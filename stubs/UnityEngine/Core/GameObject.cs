@@ -27,11 +27,9 @@ namespace UnityEngine
             foreach (var t in components) AddComponent(t);
         }
 
-        public GameObject gameObject => this;
         public Transform transform => (Transform)m_components[0];
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public Scene scene => transform.root.gameObject.m_scene;
         internal void SetScene(Scene s) { m_scene = s; foreach (Transform c in transform) c.gameObject.SetScene(s); }
         public bool CompareTag(string t) => tag == t;
@@ -69,9 +67,6 @@ namespace UnityEngine
             }
             return s_all.ToArray().FirstOrDefault(g => IsAlive(g) && g.name == name && g.activeInHierarchy);
         }
-        public static GameObject FindWithTag(string tag) => s_all.ToArray().FirstOrDefault(g => IsAlive(g) && g.tag == tag && g.activeInHierarchy);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => s_all.ToArray().Where(g => IsAlive(g) && g.tag == tag && g.activeInHierarchy).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -114,12 +109,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in m_components) if (IsAlive(c) && c is T t) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in m_components) if (IsAlive(c) && type.IsInstanceOfType(c)) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in m_components) if (IsAlive(c) && c.GetType().Name == type) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => m_components.Where(IsAlive).OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => m_components.Where(c => IsAlive(c) && type.IsInstanceOfType(c)).ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
         internal IEnumerable<GameObject> SelfAndDescendants()
         {
@@ -133,37 +123,12 @@ namespace UnityEngine
             foreach (var g in SelfAndDescendants()) { if (!includeInactive && !g.activeInHierarchy) continue; var c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            foreach (var g in SelfAndDescendants()) { if (!includeInactive && !g.activeInHierarchy) continue; var c = g.GetComponent(type); if (c != null) return c; }
-            return null;
-        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => SelfAndDescendants().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = transform; t != null; t = t.m_parent) { if (!includeInactive && !t.gameObject.activeInHierarchy) continue; var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var r = new List<T>();
-            for (var t = transform; t != null; t = t.m_parent) if (includeInactive || t.gameObject.activeInHierarchy) r.AddRange(t.gameObject.GetComponents<T>());
-            return r.ToArray();
-        }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in m_components.ToArray())
-            {
-                if (c is not MonoBehaviour) continue;
-                var m = c.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (m == null) continue;
-                m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value });
-            }
         }
 
         internal override void DestroyNow()
@@ -284,6 +249,4 @@ namespace UnityEngine
             return copy;
         }
     }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 }

@@ -41,13 +41,6 @@ namespace UnityEngine
         public static Vector2 mouseScrollDelta { get; private set; }
         public static bool mousePresent => true;
         public static string inputString { get; private set; } = "";
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static string compositionString => "";
-        public static IMECompositionMode imeCompositionMode { get; set; }
-        public static bool touchSupported => false;
-        public static int touchCount => 0;
-        public static bool multiTouchEnabled { get; set; }
 
         internal static void Enqueue(Event e) => s_queue.Enqueue(e);
 
@@ -88,24 +81,8 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetKey(string name) => TryParseKey(name, out var k) && GetKey(k);
-        public static bool GetKeyDown(string name) => TryParseKey(name, out var k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => TryParseKey(name, out var k) && GetKeyUp(k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool GetButton(string name) => false;
-        public static bool GetButtonDown(string name) => false;
-        public static bool GetButtonUp(string name) => false;
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-        public static float GetAxisRaw(string axisName) => axisName switch
-        {
-            "Mouse ScrollWheel" => mouseScrollDelta.y * 0.1f,
-            "Horizontal" => (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f),
-            "Vertical" => (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f),
-            _ => 0f,
-        };
-        public static void ResetInputAxes() { s_held.Clear(); s_down.Clear(); s_up.Clear(); }
 
         internal static bool TryParseKey(string name, out KeyCode key)
         {
@@ -130,6 +107,4 @@ namespace UnityEngine
             return Enum.TryParse(name, true, out key);
         }
     }
-
-    public enum IMECompositionMode { Auto, On, Off }
 }

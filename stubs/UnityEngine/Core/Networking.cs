@@ -36,7 +36,6 @@ namespace UnityEngine.Networking
         FileStream m_fs;
         public bool removeFileOnAbort { get; set; }
         public DownloadHandlerFile(string path) { m_path = path; }
-        public DownloadHandlerFile(string path, bool append) { m_path = path; m_append = append; }
         readonly bool m_append;
         internal override void Begin()
         {
@@ -60,10 +59,6 @@ namespace UnityEngine.Networking
         public string contentType { get; set; }
         public void Dispose() { }
     }
-    public sealed class UploadHandlerRaw : UploadHandler
-    {
-        public UploadHandlerRaw(byte[] data) { this.data = data; }
-    }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
@@ -73,11 +68,10 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE", kHttpVerbHEAD = "HEAD";
+        public const string kHttpVerbGET = "GET";
 
         static readonly HttpClient s_client = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = true }) { Timeout = Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> m_headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        Dictionary<string, string> m_responseHeaders;
         readonly CancellationTokenSource m_cts = new CancellationTokenSource();
         long m_downloaded;
         volatile bool m_finished;
@@ -85,39 +79,25 @@ namespace UnityEngine.Networking
         bool m_aborted;
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.ToString(); }
         public string method { get; set; } = kHttpVerbGET;
         public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
-        public int redirectLimit { get; set; } = 32;
         public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone => m_finished && (m_op == null || m_op.isDone);
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref m_downloaded);
         public float downloadProgress { get; private set; }
         public ulong uploadedBytes { get; private set; }
-        public float uploadProgress => m_finished ? 1f : 0f;
 
         public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-        public static UnityWebRequest Put(string uri, string bodyData) => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(bodyData ?? "")));
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-            => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
 
-        public void SetRequestHeader(string name, string value) => m_headers[name] = value;
         public string GetRequestHeader(string name) => m_headers.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => m_responseHeaders != null && m_responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => m_responseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -152,10 +132,6 @@ namespace UnityEngine.Networking
                     using var resp = await s_client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token).ConfigureAwait(false);
                     uploadedBytes = (ulong)(uploadHandler?.data?.Length ?? 0);
                     responseCode = (long)resp.StatusCode;
-                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var h in resp.Headers) headers[h.Key] = string.Join(", ", h.Value);
-                    foreach (var h in resp.Content.Headers) headers[h.Key] = string.Join(", ", h.Value);
-                    m_responseHeaders = headers;
                     long? total = resp.Content.Headers.ContentLength;
                     downloadHandler?.Begin();
                     using (var s = await resp.Content.ReadAsStreamAsync(timeoutCts.Token).ConfigureAwait(false))

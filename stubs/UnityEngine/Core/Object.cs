@@ -62,10 +62,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)InstantiateCore(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)InstantiateCore(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)InstantiateCore(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)InstantiateCore(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)InstantiateCore(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => InstantiateCore(original, null, false, null, null);
 
         static Object InstantiateCore(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
@@ -109,18 +105,10 @@ namespace UnityEngine
             if (sortMode == FindObjectsSortMode.InstanceID) list = list.OrderBy(o => o.GetInstanceID());
             return list.ToArray();
         }
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
         public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
             => AllObjects(findObjectsInactive == FindObjectsInactive.Include).Where(type.IsInstanceOfType).ToArray();
         public static T FindAnyObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => AllObjects(findObjectsInactive == FindObjectsInactive.Include).OfType<T>().FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindAnyObjectByType<T>(findObjectsInactive);
-        public static Object FindAnyObjectByType(Type type) => AllObjects(false).FirstOrDefault(type.IsInstanceOfType);
-        public static Object FindFirstObjectByType(Type type) => FindAnyObjectByType(type);
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAnyObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
     }
 }

@@ -11,8 +11,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component
@@ -27,11 +25,9 @@ namespace UnityEngine
         {
             hit = default;
             if (!bounds.IntersectRay(ray, out float d) || d > maxDistance) return false;
-            hit = new RaycastHit { point = ray.GetPoint(d), normal = -ray.direction, distance = d, collider = this };
+            hit = new RaycastHit { point = ray.GetPoint(d), normal = -ray.direction, distance = d };
             return true;
         }
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => RaycastWorld(ray, maxDistance, out hitInfo);
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
         // Local-space box test shared by box-shaped colliders.
         internal bool RaycastLocalBox(Ray ray, float maxDistance, Vector3 center, Vector3 size, out RaycastHit hit)
@@ -46,7 +42,7 @@ namespace UnityEngine
             var p = m.MultiplyPoint3x4(local.GetPoint(dl));
             float d = Vector3.Distance(ray.origin, p);
             if (d > maxDistance) return false;
-            hit = new RaycastHit { point = p, normal = -ray.direction, distance = d, collider = this };
+            hit = new RaycastHit { point = p, normal = -ray.direction, distance = d };
             return true;
         }
     }
@@ -74,7 +70,7 @@ namespace UnityEngine
             float s = Mathf.Sqrt(disc), t = -b - s; if (t < 0f) t = -b + s;
             if (t < 0f || t > maxDistance) return false;
             var p = ray.GetPoint(t);
-            hit = new RaycastHit { point = p, normal = (p - c).normalized, distance = t, collider = this };
+            hit = new RaycastHit { point = p, normal = (p - c).normalized, distance = t };
             return true;
         }
     }
@@ -93,7 +89,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         public override Bounds bounds
         {
             get
@@ -128,7 +123,7 @@ namespace UnityEngine
                 if (t >= 0f && t < best) { best = t; bestN = Vector3.Cross(e1, e2).normalized; }
             }
             if (best > maxDistance) return false;
-            hit = new RaycastHit { point = ray.GetPoint(best), normal = bestN, distance = best, collider = this };
+            hit = new RaycastHit { point = ray.GetPoint(best), normal = bestN, distance = best };
             return true;
         }
     }
@@ -136,8 +131,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
         static IEnumerable<RaycastHit> AllHits(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q)
@@ -156,8 +149,5 @@ namespace UnityEngine
                 if (!any || h.distance < hitInfo.distance) { hitInfo = h; any = true; }
             return any;
         }
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(ray, out _, maxDistance, layerMask);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => new List<RaycastHit>(AllHits(ray, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal)).ToArray();
     }
 }

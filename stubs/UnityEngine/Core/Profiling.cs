@@ -9,17 +9,12 @@ namespace UnityEngine.Profiling
         public static bool enabled { get; set; }
         public static bool enableBinaryLog { get; set; }
         public static string logFile { get; set; }
-        public static bool supported => false;
         public static long GetRuntimeMemorySizeLong(Object o) => 0;
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => Process.GetCurrentProcess().WorkingSet64;
-        public static long GetTotalUnusedReservedMemoryLong() => Math.Max(0, GetTotalReservedMemoryLong() - GetTotalAllocatedMemoryLong());
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
         public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
         public static long GetAllocatedMemoryForGraphicsDriver() => 0;
-        public static void BeginSample(string name) { }
-        public static void BeginSample(string name, Object targetObject) { }
-        public static void EndSample() { }
     }
 }
 
@@ -29,11 +24,8 @@ namespace Unity.Profiling
     {
         readonly string m_name;
         public ProfilerCategory(string name) { m_name = name; }
-        public string Name => m_name;
         public static ProfilerCategory Render => new ProfilerCategory("Render");
-        public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
         public static ProfilerCategory Memory => new ProfilerCategory("Memory");
-        public static ProfilerCategory Internal => new ProfilerCategory("Internal");
         public override string ToString() => m_name;
     }
 
@@ -56,25 +48,10 @@ namespace Unity.Profiling
             _ => null,
         };
         public bool Valid => m_valid;
-        public bool IsRunning => m_valid;
         public long CurrentValue => Read(m_stat ?? "") ?? 0;
-        public double CurrentValueAsDouble => CurrentValue;
         public long LastValue => CurrentValue;
-        public double LastValueAsDouble => CurrentValue;
-        public int Count => m_valid ? 1 : 0;
         public void Start() { }
-        public void Stop() { }
         public void Reset() { }
         public void Dispose() { m_valid = false; }
-    }
-
-    public readonly struct ProfilerMarker
-    {
-        public ProfilerMarker(string name) { }
-        public ProfilerMarker(ProfilerCategory category, string name) { }
-        public void Begin() { }
-        public void End() { }
-        public AutoScope Auto() => default;
-        public readonly struct AutoScope : IDisposable { public void Dispose() { } }
     }
 }

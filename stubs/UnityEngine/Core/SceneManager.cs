@@ -7,29 +7,20 @@ using System.Linq;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
 
     public struct Scene : IEquatable<Scene>
     {
         internal int m_handle;
         internal Scene(int handle) { m_handle = handle; }
         internal SceneManager.SceneData Data => SceneManager.Get(m_handle);
-        public int handle => m_handle;
         public string name => Data?.name;
         public string path => Data?.path;
-        public int buildIndex => Data == null ? -1 : StandInPlayer.BuildScenes.IndexOf(Data.path);
-        public bool isLoaded => Data != null && Data.loaded;
-        public bool isDirty => false;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => Data != null;
         public GameObject[] GetRootGameObjects()
         {
             int h = m_handle;
             return GameObject.s_all.Where(g => Object.IsAlive(g) && g.transform.m_parent == null && g.m_scene.m_handle == h).ToArray();
         }
-        public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
-        public static bool operator ==(Scene a, Scene b) => a.m_handle == b.m_handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_handle != b.m_handle;
         public bool Equals(Scene o) => m_handle == o.m_handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => m_handle;
@@ -37,7 +28,7 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal sealed class SceneData { public string name, path; public bool loaded; }
+        internal sealed class SceneData { public string name, path; }
         static readonly Dictionary<int, SceneData> s_scenes = new Dictionary<int, SceneData>();
         static readonly List<int> s_loadedOrder = new List<int>();
         static int s_nextHandle = 1, s_active, s_ddol, s_loadingInto;
@@ -52,7 +43,7 @@ namespace UnityEngine.SceneManagement
         static Scene Create(string path)
         {
             int h = s_nextHandle++;
-            s_scenes[h] = new SceneData { name = Path.GetFileNameWithoutExtension(path), path = path, loaded = true };
+            s_scenes[h] = new SceneData { name = Path.GetFileNameWithoutExtension(path), path = path };
             s_loadedOrder.Add(h);
             return new Scene(h);
         }
@@ -61,7 +52,7 @@ namespace UnityEngine.SceneManagement
         {
             get
             {
-                if (s_ddol == 0) { s_ddol = s_nextHandle++; s_scenes[s_ddol] = new SceneData { name = "DontDestroyOnLoad", path = "", loaded = true }; }
+                if (s_ddol == 0) { s_ddol = s_nextHandle++; s_scenes[s_ddol] = new SceneData { name = "DontDestroyOnLoad", path = "" }; }
                 return new Scene(s_ddol);
             }
         }
@@ -74,20 +65,8 @@ namespace UnityEngine.SceneManagement
             if (s_active == 0) s_active = Create("").m_handle;
             return new Scene(s_active);
         }
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            var old = GetActiveScene();
-            s_active = scene.m_handle;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
         public static int sceneCount => s_loadedOrder.Count;
-        public static int loadedSceneCount => s_loadedOrder.Count;
-        public static int sceneCountInBuildSettings => StandInPlayer.BuildScenes.Count;
         public static Scene GetSceneAt(int index) => new Scene(s_loadedOrder[index]);
-        public static Scene GetSceneByName(string name) => new Scene(s_loadedOrder.FirstOrDefault(h => s_scenes[h].name == name || s_scenes[h].path == name));
-        public static Scene GetSceneByPath(string path) => new Scene(s_loadedOrder.FirstOrDefault(h => s_scenes[h].path == path));
 
         static string Resolve(string nameOrPath)
         {
@@ -97,24 +76,6 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => s_pending.Add((Resolve(sceneName), mode, null));
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(StandInPlayer.BuildScenes[sceneBuildIndex], LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(StandInPlayer.BuildScenes[sceneBuildIndex], mode);
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-        {
-            var op = new AsyncOperation();
-            s_pending.Add((Resolve(sceneName), mode, op));
-            return op;
-        }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(StandInPlayer.BuildScenes[sceneBuildIndex], mode);
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            var op = new AsyncOperation();
-            Unload(scene);
-            op.Complete();
-            return op;
-        }
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
 
         static void Unload(Scene scene)
         {
@@ -122,7 +83,6 @@ namespace UnityEngine.SceneManagement
             int h = scene.m_handle;
             PlayerLoopCore.DestroyAllInScenes(s => s.m_handle == h);
             s_loadedOrder.Remove(h);
-            s_scenes[h].loaded = false;
             try { sceneUnloaded?.Invoke(scene); } catch (Exception e) { Debug.LogException(e); }
             s_scenes.Remove(h);
             if (s_active == h) s_active = s_loadedOrder.Count > 0 ? s_loadedOrder[0] : 0;
@@ -158,7 +118,6 @@ namespace UnityEngine.SceneManagement
             catch (Exception e) { Debug.LogException(e); ok = true; }
             finally { s_loadingInto = 0; }
             if (!ok) Debug.LogError($"Scene '{path}' couldn't be loaded because it has not been added to the build settings or the scene builder does not know it.");
-            Time.MarkLevelLoaded();
             if (oldActive != s_active && oldActive != 0) activeSceneChanged?.Invoke(new Scene(oldActive), scene);
             try { sceneLoaded?.Invoke(scene, mode); } catch (Exception e) { Debug.LogException(e); }
         }

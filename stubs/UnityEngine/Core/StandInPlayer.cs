@@ -22,15 +22,10 @@ namespace UnityEngine
         public static string PersistentDataPath = Path.Combine(Path.GetTempPath(), "zalrotro-standin", "persistent");
         public static string StreamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string DataPath = AppContext.BaseDirectory;
-        public static string TemporaryCachePath = Path.Combine(Path.GetTempPath(), "zalrotro-standin", "cache");
         /// <summary>Folder Resources.Load reads from (a path "a/b" loads "a/b.*" under it).</summary>
         public static string ResourcesRoot = Path.Combine(AppContext.BaseDirectory, "Resources");
-        /// <summary>PlayerPrefs file; defaults to prefs.json under PersistentDataPath.</summary>
-        public static string PlayerPrefsFile;
         /// <summary>Command line as the game sees it (without the executable).</summary>
         public static string[] CommandLineArgs = Environment.GetCommandLineArgs().Skip(1).ToArray();
-        public static string ExecutablePath = "Zalrotro";
-        public static string Version = "0.0.0";
         public static string ProductName = "Zalrotro";
         public static string CompanyName = "Zalrotro";
 
@@ -51,8 +46,6 @@ namespace UnityEngine
         public static int ExitCode { get; private set; }
         public static bool Booted { get; private set; }
         public static int FramesRun { get; private set; }
-
-        internal static string[] GetCommandLineArgsWithExe() => new[] { ExecutablePath }.Concat(CommandLineArgs ?? Array.Empty<string>()).ToArray();
 
         static bool s_shutDown;
         // Quit takes effect once the running frame has finished (as Unity's does).
@@ -162,14 +155,6 @@ namespace UnityEngine
             for (int i = 0; i < n && !QuitRequested; i++) RunOneFrame();
         }
 
-        /// <summary>Runs frames until Application.Quit or maxFrames; returns the exit code.</summary>
-        public static int RunUntilQuit(int maxFrames = int.MaxValue)
-        {
-            Boot();
-            for (int i = 0; i < maxFrames && !QuitRequested; i++) RunOneFrame();
-            return ExitCode;
-        }
-
         /// <summary>Runs frames until the condition holds, Quit, or maxFrames; returns whether it held.</summary>
         public static bool RunUntil(Func<bool> condition, int maxFrames)
         {
@@ -211,13 +196,5 @@ namespace UnityEngine
         public static void Scroll(float delta) => Input.Enqueue(new Input.Event(Input.Kind.Scroll, KeyCode.None, new Vector2(0f, delta), null));
         public static void Text(string text) => Input.Enqueue(new Input.Event(Input.Kind.Text, KeyCode.None, default, text));
         public static bool TryParseKey(string name, out KeyCode key) => Input.TryParseKey(name, out key);
-
-        public static void SetFocus(bool focused)
-        {
-            if (Focused == focused) return;
-            Focused = focused;
-            PlayerLoopCore.Broadcast("OnApplicationFocus", focused);
-            Application.RaiseFocusChanged(focused);
-        }
     }
 }

@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         static readonly Stopwatch s_clock = Stopwatch.StartNew();
         static double s_lastReal;
-        static double s_time, s_unscaledTime, s_levelLoadTime;
+        static double s_time, s_unscaledTime;
         static float s_delta, s_unscaledDelta;
 
         public static float time => (float)s_time;
@@ -17,21 +17,12 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_unscaledTime;
         public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDelta;
-        public static float smoothDeltaTime => s_delta;
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => (float)(s_time - s_levelLoadTime);
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedTime => (float)s_time;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get => captureFramerate > 0 ? 1f / captureFramerate : 0f; set => captureFramerate = value > 0 ? (int)Math.Round(1f / value) : 0; }
-        public static bool inFixedTimeStep => false;
-
-        internal static void MarkLevelLoaded() { s_levelLoadTime = s_time; }
 
         internal static void BeginFrame()
         {

@@ -19,12 +19,6 @@ namespace UnityEngine
 
         public AnimationClip[] animationClips => _clips.ToArray();
 
-        public void AddState(string stateName, AnimationClip clip)
-        {
-            _states.Add(stateName);
-            if (clip != null && !_clips.Contains(clip)) _clips.Add(clip);
-        }
-
         internal bool HasState(int stateHash)
         {
             foreach (string s in _states) if (Animator.StringToHash(s) == stateHash) return true;
@@ -84,8 +78,6 @@ namespace UnityEngine
         }
 
         public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => _bools[id] = value;
-        public void SetFloat(string name, float value) => _floats[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => _floats[id] = value;
 
         // Back to the controller's defaults: no parameters set, no state entered.

@@ -86,7 +86,6 @@ namespace UnityEngine
             _mainEnd = Now + Duration(clip);
         }
 
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null || !isActiveAndEnabled) return;

@@ -26,11 +26,8 @@ namespace UnityEngine
             return id;
         }
 
-        public static void SetGlobalFloat(string name, float value) => Globals.Floats[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => Globals.Floats[nameID] = value;
         public static void SetGlobalVectorArray(int nameID, Vector4[] values) => Globals.VectorArrays[nameID] = (Vector4[])values.Clone();
-        public static void SetGlobalVectorArray(int nameID, List<Vector4> values) => Globals.VectorArrays[nameID] = values.ToArray();
-        public static void SetGlobalVectorArray(string name, Vector4[] values) => SetGlobalVectorArray(PropertyToID(name), values);
     }
 
     // The property values kept by a material, a property block or the global shader state.
@@ -97,7 +94,6 @@ namespace UnityEngine
         // -1 (unset) reads as the shader's queue, Geometry.
         public int renderQueue { get => _renderQueue < 0 ? (int)RenderQueue.Geometry : _renderQueue; set => _renderQueue = value; }
 
-        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
         public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
@@ -110,29 +106,15 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
-        public bool SetPass(int pass) => true;
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => Props.Floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => Props.Floats.TryGetValue(nameID, out var v) ? v : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Props.Colors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => Props.Colors.TryGetValue(nameID, out var v) ? v : (nameID == ColorId ? Color.white : new Color(0, 0, 0, 0));
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => Props.Vectors[nameID] = value;
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => Props.Matrices[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Props.Textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Props.Textures.TryGetValue(nameID, out var v) ? v : null;
-        public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
-        public void SetVectorArray(int nameID, Vector4[] values) => Props.VectorArrays[nameID] = (Vector4[])values.Clone();
-        public void SetVectorArray(int nameID, List<Vector4> values) => Props.VectorArrays[nameID] = values.ToArray();
     }
 
     public sealed class MaterialPropertyBlock
@@ -142,26 +124,14 @@ namespace UnityEngine
         internal bool isEmpty => Props.IsEmpty;
         public void Clear() => Props.Clear();
 
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => Props.Floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => Props.Floats.TryGetValue(nameID, out var v) ? v : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Props.Colors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => Props.Colors.TryGetValue(nameID, out var v) ? v : new Color(0, 0, 0, 0);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => Props.Vectors[nameID] = value;
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
         public void SetMatrix(int nameID, Matrix4x4 value) => Props.Matrices[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Props.Textures[nameID] = value;
-        public Texture GetTexture(int nameID) => Props.Textures.TryGetValue(nameID, out var v) ? v : null;
-        public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
         public void SetVectorArray(int nameID, Vector4[] values) => Props.VectorArrays[nameID] = (Vector4[])values.Clone();
-        public void SetVectorArray(int nameID, List<Vector4> values) => Props.VectorArrays[nameID] = values.ToArray();
     }
 
     public sealed class ShaderVariantCollection : Object

@@ -41,11 +41,6 @@ namespace UnityEngine
             _colors = new Color[inColors.Count];
             for (int i = 0; i < _colors.Length; i++) _colors[i] = inColors[i];
         }
-        public void SetColors(Color32[] inColors)
-        {
-            _colors = new Color[inColors.Length];
-            for (int i = 0; i < _colors.Length; i++) _colors[i] = inColors[i];
-        }
 
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
         public void SetTriangles(int[] triangles, int submesh)

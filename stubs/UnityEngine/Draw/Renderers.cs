@@ -132,22 +132,6 @@ namespace UnityEngine
     {
         private Mesh _mesh;
         public Mesh sharedMesh { get => _mesh; set => _mesh = value; }
-
-        // Reading .mesh gives this filter its own copy of a shared mesh, once.
-        private Mesh _instanced;
-        public Mesh mesh
-        {
-            get
-            {
-                if (_mesh == null) return _mesh = _instanced = new Mesh();
-                if (!ReferenceEquals(_mesh, _instanced)) _mesh = _instanced = Object.Instantiate(_mesh);
-                return _mesh;
-            }
-            set { _mesh = value; _instanced = value; }
-        }
-
-        // A clone shares the original's mesh; its first .mesh read makes its own copy.
-        internal override void AfterStandInClone() => _instanced = null;
     }
 
     public sealed class MeshRenderer : Renderer

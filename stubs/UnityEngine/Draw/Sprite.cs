@@ -14,7 +14,6 @@ namespace UnityEngine
         public Vector4 border { get; private set; }
         private SpriteMeshType _meshType;
         private Vector2[] _vertices;
-        public bool packed => false;
 
         // Local-space box of the sprite quad: the rect in units, placed so the pivot sits at the origin.
         public Bounds bounds
@@ -59,12 +58,8 @@ namespace UnityEngine
 
         private Sprite() { }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude)
-            => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
             => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
 

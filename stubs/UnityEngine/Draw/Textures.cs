@@ -224,7 +224,6 @@ namespace UnityEngine
         public GraphicsFormat depthStencilFormat => depth >= 24 ? GraphicsFormat.D24_UNorm_S8_UInt : depth > 0 ? GraphicsFormat.D16_UNorm : GraphicsFormat.None;
         public void Release() { }
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -275,8 +274,6 @@ namespace UnityEngine
             if (source is Texture2D t2) dest.CopyFrom(t2.RawPixels, t2.width, t2.height);
             else if (source is RenderTexture rt) dest.CopyFrom(rt.RawPixels, rt.width, rt.height);
         }
-
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
     }
 }
 

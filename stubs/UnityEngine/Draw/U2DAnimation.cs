@@ -7,12 +7,6 @@ namespace UnityEngine.U2D.Animation
     {
         private readonly List<(string category, string label, Sprite sprite)> _entries = new List<(string, string, Sprite)>();
 
-        public void AddCategoryLabel(Sprite sprite, string category, string label)
-        {
-            _entries.RemoveAll(e => e.category == category && e.label == label);
-            _entries.Add((category, label, sprite));
-        }
-
         public IEnumerable<string> GetCategoryLabelNames(string category)
         {
             var names = new List<string>();

@@ -140,7 +140,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
-        public Camera worldCamera { get; set; }
 
         public Canvas rootCanvas
         {
@@ -235,13 +234,7 @@ namespace UnityEngine.UI
 {
     public class GraphicRaycaster : UIBehaviour { }
 
-    public class CanvasScaler : UIBehaviour
-    {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public ScaleMode uiScaleMode { get; set; }
-        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
-        public float matchWidthOrHeight { get; set; }
-    }
+    public class CanvasScaler : UIBehaviour { }
 
     [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour

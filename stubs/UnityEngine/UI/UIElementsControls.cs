@@ -39,7 +39,6 @@ namespace UnityEngine.UIElements
     {
         public Texture image { get; set; }
         public Sprite sprite { get; set; }
-        public Color tintColor { get; set; } = Color.white;
 
         internal override Vector2 MeasureOwnContent()
         {
@@ -143,12 +142,6 @@ namespace UnityEngine.UIElements
             focusable = true;
             m_Clicked = clickEvent;
             RegisterCallback<ClickEvent>(_ => m_Clicked?.Invoke());
-        }
-
-        public event Action clicked
-        {
-            add => m_Clicked += value;
-            remove => m_Clicked -= value;
         }
     }
 
@@ -285,12 +278,6 @@ namespace UnityEngine.UIElements
             m_High = end;
         }
 
-        public TValueType highValue
-        {
-            get => m_High;
-            set { m_High = value; SetValueWithoutNotify(m_Value); }
-        }
-
         public bool showInputField { get; set; }
 
         /// <summary>Values are clamped to the range.</summary>
@@ -318,8 +305,6 @@ namespace UnityEngine.UIElements
     {
         public DropdownField() : base(null) { }
     }
-
-    public class Box : VisualElement { }
 
     public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
     public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }

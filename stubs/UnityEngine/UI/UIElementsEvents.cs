@@ -9,13 +9,8 @@ namespace UnityEngine.UIElements
     public enum MouseButton { LeftMouse = 0, RightMouse = 1, MiddleMouse = 2 }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
 
-    public interface IEventHandler
-    {
-        void SendEvent(EventBase e);
-        void HandleEvent(EventBase evt);
-    }
+    public interface IEventHandler { }
 
     public abstract class EventBase : IDisposable
     {
@@ -35,7 +30,6 @@ namespace UnityEngine.UIElements
         internal virtual bool isInputEvent => false;
 
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
         public void PreventDefault() => isDefaultPrevented = true;
 
         protected virtual void Init()

@@ -17,7 +17,6 @@ namespace UnityEngine.UIElements
         private static readonly Dictionary<PanelSettings, Panel> s_Panels = new Dictionary<PanelSettings, Panel>();
 
         public float match { get; set; }
-        public RenderTexture targetTexture { get; set; }
         public float sortingOrder { get; set; }
 
         internal Panel panel

@@ -10,8 +10,6 @@ namespace UnityEngine.UIElements
         private readonly string m_Name;
         private readonly string[] m_Classes;
 
-        public UQueryBuilder(VisualElement root) : this(root, null, null) { }
-
         internal UQueryBuilder(VisualElement root, string name, string[] classes)
         {
             m_Root = root; m_Name = name; m_Classes = classes;
@@ -44,16 +42,12 @@ namespace UnityEngine.UIElements
             return true;
         }
 
-        public UQueryBuilder<T> Build() => this;
-
         public List<T> ToList()
         {
             var l = new List<T>();
             Collect(l, false);
             return l;
         }
-
-        public void ToList(List<T> results) => Collect(results, false);
 
         public void ForEach(Action<T> funcCall)
         {
@@ -73,50 +67,18 @@ namespace UnityEngine.UIElements
             Collect(l, true);
             return l.Count > 0 ? l[0] : null;
         }
-
-        public T Last()
-        {
-            var l = ToList();
-            return l.Count > 0 ? l[l.Count - 1] : null;
-        }
-
-        public T AtIndex(int index)
-        {
-            var l = ToList();
-            return index >= 0 && index < l.Count ? l[index] : null;
-        }
-
-        public UQueryBuilder<T> Name(string name) => new UQueryBuilder<T>(m_Root, name, m_Classes);
-
-        public UQueryBuilder<T> Class(string className)
-        {
-            var list = new List<string>(m_Classes ?? Array.Empty<string>()) { className };
-            return new UQueryBuilder<T>(m_Root, m_Name, list.ToArray());
-        }
     }
 
     public static class UQueryExtensions
     {
-        public static T Q<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement
-            => new UQueryBuilder<T>(e, name, classes).First();
-
         public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
             => new UQueryBuilder<T>(e, name, className == null ? null : new[] { className }).First();
-
-        public static VisualElement Q(this VisualElement e, string name = null, params string[] classes)
-            => new UQueryBuilder<VisualElement>(e, name, classes).First();
 
         public static VisualElement Q(this VisualElement e, string name = null, string className = null)
             => new UQueryBuilder<VisualElement>(e, name, className == null ? null : new[] { className }).First();
 
-        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement
-            => new UQueryBuilder<T>(e, name, classes);
-
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
             => new UQueryBuilder<T>(e, name, className == null ? null : new[] { className });
-
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, params string[] classes)
-            => new UQueryBuilder<VisualElement>(e, name, classes);
 
         public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null)
             => new UQueryBuilder<VisualElement>(e, name, className == null ? null : new[] { className });

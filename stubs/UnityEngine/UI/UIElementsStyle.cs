@@ -84,7 +84,6 @@ namespace UnityEngine.UIElements
     /// <summary>A style value: a value, or a keyword (Null = not set inline).</summary>
     public interface IStyleValue<T>
     {
-        T value { get; set; }
         StyleKeyword keyword { get; set; }
     }
 
@@ -101,8 +100,6 @@ namespace UnityEngine.UIElements
         public bool Equals(StyleLength o) => value == o.value && keyword == o.keyword;
         public override bool Equals(object obj) => obj is StyleLength s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleLength a, StyleLength b) => a.Equals(b);
-        public static bool operator !=(StyleLength a, StyleLength b) => !a.Equals(b);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
@@ -117,8 +114,6 @@ namespace UnityEngine.UIElements
         public bool Equals(StyleFloat o) => value == o.value && keyword == o.keyword;
         public override bool Equals(object obj) => obj is StyleFloat s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleFloat a, StyleFloat b) => a.Equals(b);
-        public static bool operator !=(StyleFloat a, StyleFloat b) => !a.Equals(b);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
@@ -133,8 +128,6 @@ namespace UnityEngine.UIElements
         public bool Equals(StyleInt o) => value == o.value && keyword == o.keyword;
         public override bool Equals(object obj) => obj is StyleInt s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleInt a, StyleInt b) => a.Equals(b);
-        public static bool operator !=(StyleInt a, StyleInt b) => !a.Equals(b);
     }
 
     public struct StyleColor : IStyleValue<Color>, IEquatable<StyleColor>
@@ -148,8 +141,6 @@ namespace UnityEngine.UIElements
         public bool Equals(StyleColor o) => value == o.value && keyword == o.keyword;
         public override bool Equals(object obj) => obj is StyleColor s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleColor a, StyleColor b) => a.Equals(b);
-        public static bool operator !=(StyleColor a, StyleColor b) => !a.Equals(b);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
@@ -177,14 +168,10 @@ namespace UnityEngine.UIElements
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
         public Background value { get; set; }
         public StyleKeyword keyword { get; set; }
-        public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
-        public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
         public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
         public bool Equals(StyleBackground o) => value == o.value && keyword == o.keyword;
         public override bool Equals(object obj) => obj is StyleBackground s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleBackground a, StyleBackground b) => a.Equals(b);
-        public static bool operator !=(StyleBackground a, StyleBackground b) => !a.Equals(b);
     }
 
     public struct StyleRotate : IStyleValue<Rotate>
@@ -200,12 +187,10 @@ namespace UnityEngine.UIElements
     public struct StyleScale : IStyleValue<Scale>
     {
         public StyleScale(Scale v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleScale(Vector2 v) : this(new Scale(v)) { }
         public StyleScale(StyleKeyword k) { value = default; keyword = k; }
         public Scale value { get; set; }
         public StyleKeyword keyword { get; set; }
         public static implicit operator StyleScale(Scale v) => new StyleScale(v);
-        public static implicit operator StyleScale(Vector2 v) => new StyleScale(v);
         public static implicit operator StyleScale(StyleKeyword k) => new StyleScale(k);
     }
 

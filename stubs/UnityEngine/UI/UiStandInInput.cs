@@ -266,17 +266,6 @@ namespace UnityEngine.UIElements
             return null;
         }
 
-        /// <summary>The same search under one root.</summary>
-        public static VisualElement FindByNameOrText(VisualElement root, string s)
-        {
-            for (int pass = 0; pass < 3; pass++)
-            {
-                var hit = Find(root, s, pass);
-                if (hit != null) return hit;
-            }
-            return null;
-        }
-
         private static VisualElement Find(VisualElement root, string s, int pass)
         {
             VisualElement best = null;

@@ -7,7 +7,6 @@ namespace UnityEngine.UIElements
     public abstract class Focusable : CallbackEventHandler
     {
         public virtual bool focusable { get; set; }
-        public int tabIndex { get; set; }
         public abstract FocusController focusController { get; }
         public virtual bool canGrabFocus => focusable;
 
@@ -115,12 +114,6 @@ namespace UnityEngine.UIElements
             if (!value) m_Panel?.focusController.ReleaseIfInside(this);
         }
 
-        public bool visible
-        {
-            get => resolvedStyle.visibility == Visibility.Visible;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
-        }
-
         public override bool canGrabFocus
         {
             get
@@ -182,15 +175,11 @@ namespace UnityEngine.UIElements
             element.m_LogicalParent = this;
         }
 
-        public void Remove(VisualElement element) => ResolveContent()?.hierarchy.Remove(element);
-        public void RemoveAt(int index) => ResolveContent()?.hierarchy.RemoveAt(index);
         public void Clear() => ResolveContent()?.hierarchy.Clear();
         public int childCount => ResolveContent()?.hierarchy.childCount ?? 0;
         public VisualElement ElementAt(int index) => ResolveContent().hierarchy.ElementAt(index);
         public VisualElement this[int key] => ElementAt(key);
-        public int IndexOf(VisualElement element) => ResolveContent()?.hierarchy.IndexOf(element) ?? -1;
         public IEnumerable<VisualElement> Children() => ResolveContent()?.hierarchy.Children() ?? s_Empty;
-        public void Sort(Comparison<VisualElement> comp) => ResolveContent()?.hierarchy.Sort(comp);
 
         public void RemoveFromHierarchy() => m_Parent?.hierarchy.Remove(this);
 
@@ -223,7 +212,6 @@ namespace UnityEngine.UIElements
 
             public VisualElement parent => m_Owner.m_Parent;
             public int childCount => m_Owner.m_Children?.Count ?? 0;
-            public VisualElement this[int key] => ElementAt(key);
 
             public void Add(VisualElement child) => Insert(childCount, child);
 
@@ -280,7 +268,6 @@ namespace UnityEngine.UIElements
 
             public int IndexOf(VisualElement element) => m_Owner.m_Children?.IndexOf(element) ?? -1;
             public IEnumerable<VisualElement> Children() => (m_Owner.m_Children ?? s_Empty).ToArray();
-            public void Sort(Comparison<VisualElement> comp) => m_Owner.m_Children?.Sort(comp);
         }
 
         internal void SetPanel(Panel p)

@@ -30,7 +30,6 @@ namespace Zalrotro.Tests.Client
             StandInPlayer.StreamingAssetsPath = Path.Combine(client, "StreamingAssets");
             StandInPlayer.ResourcesRoot = Path.Combine(client, "Resources");
             StandInPlayer.CommandLineArgs = Array.Empty<string>();
-            StandInPlayer.TemporaryCachePath = Path.Combine(_root, "cache");
             StandInPlayer.Paced = false;
             StandInPlayer.FixedFrameDelta = 1f / 60f;
             StandInPlayer.SceneBuilder = path => path == EmptyScene || SceneBuilder.Build(path);
@@ -45,13 +44,12 @@ namespace Zalrotro.Tests.Client
         /// <summary>Errors and exceptions the client logged since the last <see cref="Reset"/>.</summary>
         public List<string> Errors { get; } = new List<string>();
 
-        /// <summary>Points Application.persistentDataPath (and PlayerPrefs) at a fresh folder.</summary>
+        /// <summary>Points Application.persistentDataPath at a fresh folder.</summary>
         public void NewProfileFolder()
         {
             string dir = Path.Combine(_root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             StandInPlayer.PersistentDataPath = dir;
-            StandInPlayer.PlayerPrefsFile = Path.Combine(dir, "prefs.json");
         }
 
         /// <summary>Between tests: the empty scene (old objects destroyed) and a fresh profile folder.</summary>
