@@ -401,8 +401,9 @@ namespace Zalrotro.Presentation.Runtime
             }
             if (args.Contains("-visualSmokeAsceticVfx"))
             {
-                // The enemy Ascetic 2 and the enemy Warlock 3 the shots cast with and frame.
-                return (null, new[] { ("Ascetic", Team.B), ("Warlock", Team.B) });
+                // The enemy Ascetic 2 and the enemy Warlock 3 the shots cast with and frame, enemy 4, and
+                // ally 5 (combo e's halo and haste).
+                return (null, new[] { ("Ascetic", Team.B), ("Warlock", Team.B), ("Ascetic", Team.B), ("Ascetic", Team.A) });
             }
             // The rest: ally 2 (a Cantor) on team A, enemies 3 and 4 (Ascetics) on team B.
             return new[] { "-visualSmokeLaneBVfxCombo", "-visualSmokeCrossClassVfx", "-visualSmokeTemplarCoverVfx", "-visualSmokeTemplarBlock", "-visualSmokeTemplarMirror",
