@@ -1,6 +1,7 @@
 // -visualSmoke from the arena scene: the controller SceneBuilder puts in the harness waits for the
 // runner and the camera rig, takes the default pass (default view, 8 max-zoom and 4 min-zoom yaws),
-// runs the offline Frostlock scenario against the first dummy, logs its shot count and quits.
+// runs the offline Frostlock scenario against the first dummy, logs its shot count and quits; the
+// Ascetic combo e shot switches the player's class and rig, then casts halo and haste on the ally.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -44,6 +45,26 @@ namespace Zalrotro.Tests.Smoke
             Assert.Contains("smoke_frostlock_00_real_freeze_landed.png", shots);
             Assert.Contains(log, l => l.StartsWith("VisualSmokeController: Frostlock landed Freeze"));
             Assert.Contains($"VisualSmokeController: wrote 14 screenshot(s) to '{dir}' — quitting.", log);
+            Assert.Empty(_player.Errors);
+        }
+
+        [Fact]
+        public void AsceticComboE_PlaysTheAscetic_AndItsHaloLandsOnTheAlly()
+        {
+            string dir = Path.Combine(Application.persistentDataPath, "smoke-e");
+            var log = new List<string>();
+            void OnLog(string text, string stack, LogType type) => log.Add(text);
+            Application.logMessageReceived += OnLog;
+            try
+            {
+                using var tool = new ToolLaunch("-visualSmoke", "-visualSmokeOutput", dir, "-visualSmokeSkipDefault", "-visualSmokeAsceticVfx", "--shot=combo-e");
+                _player.Load(ArenaSelection.WardensCrossScenePath);
+                Assert.True(tool.RunUntilQuit(5_000_000));
+            }
+            finally { Application.logMessageReceived -= OnLog; }
+
+            Assert.True(File.Exists(Path.Combine(dir, "haste-1.2.png")));
+            Assert.DoesNotContain(log, l => l.Contains("never") || l.Contains("rejected"));
             Assert.Empty(_player.Errors);
         }
     }
