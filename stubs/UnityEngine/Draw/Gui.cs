@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (it can't be had here): immediate-mode GUI (OnGUI), fonts and text enums; keeps state, draws nothing; holds only what the client calls.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -34,6 +35,7 @@ namespace UnityEngine
             var mouse = new Vector2(m.x, Screen.height - m.y);
             try
             {
+                GUI.Labels.Clear();
                 current = new Event { type = EventType.Layout, mousePosition = mouse };
                 runOnGui();
                 current = new Event { type = EventType.Repaint, mousePosition = mouse };
@@ -77,7 +79,14 @@ namespace UnityEngine
         private static GUISkin s_skin;
         public static GUISkin skin => s_skin ??= new GUISkin { name = "GameSkin" };
         public static Color color { get; set; } = Color.white;
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        // The text of this frame's labels (a label drawn again at once, as its shadow, once), for the host's `show`.
+        internal static readonly List<string> Labels = new List<string>();
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+            if (Event.current.type == EventType.Repaint && (Labels.Count == 0 || Labels[Labels.Count - 1] != text)) Labels.Add(text);
+        }
+
         public static void DrawTexture(Rect position, Texture image) { }
     }
 

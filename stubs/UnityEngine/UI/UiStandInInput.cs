@@ -381,6 +381,7 @@ namespace UnityEngine.UIElements
                       .AppendLine(TextMetrics.StripTags(t.text).Replace("\n", " / "));
                 }
             }
+            foreach (string label in GUI.Labels) sb.Append("[gui] ").AppendLine(label.Replace("\n", " / "));
             return sb.ToString();
         }
 
