@@ -1062,6 +1062,26 @@ namespace Zalrotro.Presentation.Runtime
         };
 
         /// <summary>
+        /// Casts the self skill that shares <paramref name="statusId"/> on the context's player and
+        /// waits up to 3 s of scaled time for a fresh application; without one it warns (after
+        /// <paramref name="what"/>) and the caller captures anyway.
+        /// </summary>
+        private IEnumerator CastUntilStatusApplied(TemplarActivationContext ctx, string statusId, string what)
+        {
+            ctx.appliedAt.Remove(statusId);
+            simulationRunner.SubmitCommand(new CastSelfSkillCommand(ctx.playerId, statusId));
+            for (float waited = 0f; !ctx.appliedAt.ContainsKey(statusId) && waited < 3f; waited += Time.deltaTime)
+            {
+                yield return null;
+            }
+
+            if (!ctx.appliedAt.ContainsKey(statusId))
+            {
+                Debug.LogWarning($"VisualSmokeController: {what}{statusId} never applied its status — capturing anyway.");
+            }
+        }
+
+        /// <summary>
         /// Points the camera at a new focus object named <paramref name="name"/> on
         /// <paramref name="cell"/> and resets its view; the caller puts the old target back and
         /// destroys the focus.
@@ -2674,17 +2694,7 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.EventsDrained += ctx.OnEvents;
             foreach (string statusId in new[] { "shieldWall", "mirrorShield", "sharpen", "ironWill" })
             {
-                ctx.appliedAt.Remove(statusId);
-                simulationRunner.SubmitCommand(new CastSelfSkillCommand(ctx.playerId, statusId));
-                for (float waited = 0f; !ctx.appliedAt.ContainsKey(statusId) && waited < 3f; waited += Time.deltaTime)
-                {
-                    yield return null;
-                }
-
-                if (!ctx.appliedAt.ContainsKey(statusId))
-                {
-                    Debug.LogWarning($"VisualSmokeController: {flag} {statusId} never applied its status — capturing anyway.");
-                }
+                yield return CastUntilStatusApplied(ctx, statusId, flag + " ");
 
                 float t0 = MarkedTimeOrNow(ctx.appliedAt, statusId);
                 yield return VfxShot(outputDirectory, $"aura-{statusId}", t0, 1f, ctx.boxes, true);

@@ -388,17 +388,7 @@ namespace Zalrotro.Presentation.Runtime
                     yield return new WaitForSecondsRealtime(0.9f);
                 }
 
-                ctx.appliedAt.Remove(statusId);
-                simulationRunner.SubmitCommand(new CastSelfSkillCommand(ctx.playerId, statusId));
-                for (float waited = 0f; !ctx.appliedAt.ContainsKey(statusId) && waited < 3f; waited += Time.deltaTime)
-                {
-                    yield return null;
-                }
-
-                if (!ctx.appliedAt.ContainsKey(statusId))
-                {
-                    Debug.LogWarning($"VisualSmokeController: {flag} combo {combo}: {statusId} never applied its status — capturing anyway.");
-                }
+                yield return CastUntilStatusApplied(ctx, statusId, $"{flag} combo {combo}: ");
             }
             float t0 = MarkedTimeOrNow(ctx.appliedAt, pair[1]);
             foreach (float age in new[] { 0.3f, 1.2f, 2.5f })
