@@ -27,17 +27,7 @@ namespace Zalrotro.Tests.Smoke
         public void DefaultPassAndFrostlock_WriteTheirShots_LogTheCount_AndQuit()
         {
             string dir = Path.Combine(Application.persistentDataPath, "smoke");
-            var log = new List<string>();
-            void OnLog(string text, string stack, LogType type) => log.Add(text);
-            Application.logMessageReceived += OnLog;
-            try
-            {
-                using var tool = new ToolLaunch("-visualSmoke", "-visualSmokeOutput", dir, "-visualSmokeFrostlock");
-                _player.Load(ArenaSelection.WardensCrossScenePath);
-                // The captures wait in real time; the frames themselves are unpaced.
-                Assert.True(tool.RunUntilQuit(5_000_000));
-            }
-            finally { Application.logMessageReceived -= OnLog; }
+            List<string> log = RunSmoke(dir, "-visualSmokeFrostlock");
 
             string[] shots = Directory.GetFiles(dir).Select(Path.GetFileName).ToArray();
             Assert.Equal(14, shots.Length);
@@ -52,20 +42,28 @@ namespace Zalrotro.Tests.Smoke
         public void AsceticComboE_PlaysTheAscetic_AndItsHaloLandsOnTheAlly()
         {
             string dir = Path.Combine(Application.persistentDataPath, "smoke-e");
+            List<string> log = RunSmoke(dir, "-visualSmokeSkipDefault", "-visualSmokeAsceticVfx", "--shot=combo-e");
+
+            Assert.True(File.Exists(Path.Combine(dir, "haste-1.2.png")));
+            Assert.DoesNotContain(log, l => l.Contains("never") || l.Contains("rejected"));
+            Assert.Empty(_player.Errors);
+        }
+
+        /// <summary>Runs -visualSmoke into <paramref name="dir"/> with the flags from the arena scene until it quits; returns the log.</summary>
+        private List<string> RunSmoke(string dir, params string[] flags)
+        {
             var log = new List<string>();
             void OnLog(string text, string stack, LogType type) => log.Add(text);
             Application.logMessageReceived += OnLog;
             try
             {
-                using var tool = new ToolLaunch("-visualSmoke", "-visualSmokeOutput", dir, "-visualSmokeSkipDefault", "-visualSmokeAsceticVfx", "--shot=combo-e");
+                using var tool = new ToolLaunch(new[] { "-visualSmoke", "-visualSmokeOutput", dir }.Concat(flags).ToArray());
                 _player.Load(ArenaSelection.WardensCrossScenePath);
+                // The captures wait in real time; the frames themselves are unpaced.
                 Assert.True(tool.RunUntilQuit(5_000_000));
             }
             finally { Application.logMessageReceived -= OnLog; }
-
-            Assert.True(File.Exists(Path.Combine(dir, "haste-1.2.png")));
-            Assert.DoesNotContain(log, l => l.Contains("never") || l.Contains("rejected"));
-            Assert.Empty(_player.Errors);
+            return log;
         }
     }
 }
