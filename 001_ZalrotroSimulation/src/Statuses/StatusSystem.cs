@@ -716,6 +716,7 @@ namespace Zalrotro.Simulation.Statuses
                     {
                         _pendingEvents.Add(new LinkEndedEvent(entity.Id.Value, CoverSkillId));
                     }
+                    ClearTimedSlowSources(entity, command.StatusId, StatusExpireReason.DurationElapsed);
                 }
             }
             else

@@ -73,12 +73,12 @@ namespace Zalrotro.Tests.Simulation
             DesignDataLoader.LoadSimulationConfig(Formulas, "formulas.json", modeRules);
 
         /// <summary>Player 1 in the sandbox with its training dummy (entity 2).</summary>
-        internal static World SandboxWorld(int seed = 7) => World.Create(
+        internal static World SandboxWorld(int seed = 7, string skills = Skills) => World.Create(
             Config(),
             DesignDataLoader.LoadArenaLayout(Sandbox),
             DesignDataLoader.LoadWizardLikeArchetype(Archetypes),
             DesignDataLoader.LoadEnemyDummyStats(Dummy),
-            DesignDataLoader.LoadSkills(Skills),
+            DesignDataLoader.LoadSkills(skills),
             rngSeed: seed);
 
         /// <summary>A 1v1 match world: player 1 on team A at (1,1), player 2 on team B at (8,1).</summary>

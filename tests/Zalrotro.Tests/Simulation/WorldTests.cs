@@ -82,6 +82,25 @@ namespace Zalrotro.Tests.Simulation
         }
 
         [Fact]
+        public void SetStatus_WithZeroDuration_EndsATimedSlowCarrierWithItsSlow()
+        {
+            string skills = SimDesignSet.Skills.Replace(@"""note"": ""test set"",", @"""note"": ""test set"",
+  ""weightOfSin"": {""targetingType"": {""value"": ""unit""}, ""rangeCells"": {""value"": 9},
+    ""baseCastTimeMs"": {""value"": 500}, ""minCastTimeMs"": {""value"": 0}, ""skillDelayMs"": {""value"": 0},
+    ""cooldownMs"": {""value"": 0}, ""afterCastWalkDelayMs"": {""value"": 0}, ""spCost"": {""value"": 10},
+    ""kind"": {""value"": ""weightOfSin""}, ""hitCount"": {""value"": 1}, ""matkRatioPercentPerHit"": {""value"": 0},
+    ""durationMs"": {""value"": 6000}, ""slowMovePercent"": {""value"": 30}},");
+            World world = SimDesignSet.SandboxWorld(skills: skills);
+            world.Submit(new CastSkillCommand(SimDesignSet.Player, "weightOfSin", SimDesignSet.Second));
+            SimDesignSet.StepCollect(world, 20);
+            Assert.Contains(world.State.GetEntity(SimDesignSet.Second).GenericStatuses, s => s.StatusId == "slowMove");
+
+            world.Submit(new SetStatusCommand(SimDesignSet.Second, "weightOfSin", 0));
+            world.Step();
+            Assert.DoesNotContain(world.State.GetEntity(SimDesignSet.Second).GenericStatuses, s => s.StatusId == "slowMove");
+        }
+
+        [Fact]
         public void Events_AreFilteredPerViewer()
         {
             World world = SimDesignSet.MatchWorld();
