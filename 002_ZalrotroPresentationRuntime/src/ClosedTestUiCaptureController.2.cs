@@ -30,6 +30,7 @@ namespace Zalrotro.Presentation.Runtime
             while (_bar == null || _bar.Model == null || _bar.View == null)
             {
                 yield return null;
+                _bar = Object.FindFirstObjectByType<SkillBarController>();
             }
 
             // Twenty extra frames let the UI Toolkit layout resolve. Without them, worldBound and
