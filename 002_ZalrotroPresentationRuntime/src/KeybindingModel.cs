@@ -167,9 +167,9 @@ namespace Zalrotro.Presentation.Runtime
         {
             string keyA = Effective(classId, actionId), keyB = Effective(classId, otherActionId);
             var scope = new List<string> { actionId, otherActionId };
-            // With either key unbound there is nothing to exchange, so only the two named actions
+            // With both keys unbound there is nothing to exchange, so only the two named actions
             // are returned.
-            if (keyA == null || keyB == null) return scope;
+            if (keyA == null && keyB == null) return scope;
 
             if (sets != null)
             {
@@ -205,7 +205,7 @@ namespace Zalrotro.Presentation.Runtime
             IReadOnlyList<IReadOnlyList<string>> sets)
         {
             string keyA = Effective(classId, actionId), keyB = Effective(classId, otherActionId);
-            if (keyA == null || keyB == null) return;
+            if (keyA == null && keyB == null) return;
 
             List<string> scope = SwapScope(classId, actionId, otherActionId, sets);
             var assign = new List<KeyValuePair<string, string>>();

@@ -45,6 +45,19 @@ namespace Zalrotro.Tests.Client
         }
 
         [Fact]
+        public void ConfirmedSwap_GivesAnUnboundActionTheTakenKey()
+        {
+            var bindings = new KeybindingModel(null);
+            var screen = new KeybindingScreenModel(bindings, null, "Warlock");
+            screen.BeginCapture(KeybindingModel.HeldItemSwitch);
+            screen.OnKeyPressed(KeybindingModel.DefaultScoreboardKey);
+            screen.ConfirmSwap();
+
+            Assert.Equal(KeybindingModel.DefaultScoreboardKey, bindings.Effective("Warlock", KeybindingModel.HeldItemSwitch));
+            Assert.Null(bindings.Effective("Warlock", KeybindingModel.Scoreboard));
+        }
+
+        [Fact]
         public void TitleView_ShowsEnJsonTextForItsKeys()
         {
             string json = Resources.Load<TextAsset>("Localization/en").text;
