@@ -112,7 +112,7 @@ namespace Zalrotro.Presentation.Runtime
             joinRow.AddToClassList("mm-party-row");
             // With isDelayed off, the change callback runs on every keystroke or paste, not just
             // on commit. That lets a pasted link be cut down to the code right away.
-            PartyCodeField = new TextField { name = "play-join-code", maxLength = 6, isDelayed = false };
+            PartyCodeField = new TextField { name = "play-join-code", maxLength = -1, isDelayed = false };
             PartyCodeField.AddToClassList("lb-field");
             PartyCodeField.AddToClassList("mm-party-code");
             PartyCodeField.RegisterValueChangedCallback(e =>
@@ -279,8 +279,8 @@ namespace Zalrotro.Presentation.Runtime
             // every member while searching.
             CancelButton.SetEnabled(s.Connected && s.IsLeader);
             PlayNowButton.style.display = s.PlayNowVisible ? DisplayStyle.Flex : DisplayStyle.None;
-            // Without a party, six dashes fill the code label, matching the join field's
-            // six-character limit.
+            // Without a party, six dashes fill the code label, matching the
+            // six-character party code.
             _codeVal.text = s.HasParty ? s.PartyCode : "------";
             // Any bind restores the default invite hint, so the "copied" confirmation lasts only
             // until the next state update.
