@@ -701,10 +701,10 @@ namespace Zalrotro.Presentation.Runtime
     /// <summary>Pure-logic edge of the show/hide rule, tested without a panel.</summary>
     public static class PrepShowRule
     {
-        /// <summary>Players and spectators get the prep panel.</summary>
+        /// <summary>Only players get the prep panel.</summary>
         public static bool RoleGetsPanel(ViewerRole role)
         {
-            return role == ViewerRole.Player || role == ViewerRole.Spectator;
+            return role == ViewerRole.Player;
         }
     }
 }
