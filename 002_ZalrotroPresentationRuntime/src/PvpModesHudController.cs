@@ -256,6 +256,7 @@ namespace Zalrotro.Presentation.Runtime
                 Bar.Bind(BarState);
                 Respawn.Bind(RespawnStateNow);
                 Board.Bind(BoardState);
+                FloatingDamageNumber.Hidden = false;
             }
             _protected.Clear();
             UpdateShimmer();
