@@ -24,7 +24,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>Speed multiplier for the looping walk clip at the given movement speed:
-        /// the RO walk cycle's duration divided by the clip length.
+        /// the clip length divided by the RO walk cycle's duration.
         /// clipLengthSeconds &lt;= 0 falls back to a multiplier of 1.</summary>
         public static float WalkSpeedMultiplier(double cellsPerSecond, float clipLengthSeconds)
         {
@@ -35,8 +35,8 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             // Example: 1000/150 cells per second gives 0.1 s per frame, an 0.8 s cycle; for a 1.6
-            // s clip the speed is 0.5.
-            return (float)(RoAnimationTiming.WalkCycleSeconds(cellsPerSecond) / clipLengthSeconds);
+            // s clip the speed is 2.
+            return (float)(clipLengthSeconds / RoAnimationTiming.WalkCycleSeconds(cellsPerSecond));
         }
 
         /// <summary>Plays the direction's walk cycle.</summary>
