@@ -107,9 +107,10 @@ namespace Zalrotro.Presentation.Runtime
             // Rebuilt from each snapshot, so a player moved off the spectator row stops being
             // tagged as a spectator on their next chat line.
             _spectators.Clear();
-            foreach (RoomMember m in room.Spectators)
-                if (m != null)
-                    _spectators.Add(m.PlayerId);
+            if (room.Spectators != null)
+                foreach (RoomMember m in room.Spectators)
+                    if (m != null)
+                        _spectators.Add(m.PlayerId);
 
             // Matched rooms get a generic created line; hosted rooms name the owner and show the
             // code.
