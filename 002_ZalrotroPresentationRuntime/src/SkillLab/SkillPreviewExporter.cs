@@ -829,12 +829,15 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                         : (party ? GroundHeightCells : UnitHeightCells) + c.ExtraHeightCells) + topExtraCells;
             float distHeight = vert / (2f * halfTan);
             _distance = Mathf.Max(distWidth, distHeight);
-            _rig.SetYawDegrees(_yaw);
+            if (_rig != null)
+            {
+                _rig.SetYawDegrees(_yaw);
+            }
             PlaceCamera();
             _cam.targetTexture = _rtBig;
             if (_dump)
             {
-                Debug.Log($"SkillPreviewExporter: camera yaw={_yaw} focus={_focus} dist={_distance} fov={_cam.fieldOfView} pitch={_rig.PitchDegrees} caster={casterW} target={targetW}");
+                Debug.Log($"SkillPreviewExporter: camera yaw={_yaw} focus={_focus} dist={_distance} fov={_cam.fieldOfView} pitch={(_rig != null ? _rig.PitchDegrees : _cam.transform.eulerAngles.x)} caster={casterW} target={targetW}");
             }
             _casterFootStage = StagePoint(casterW);
             _targetFootStage = StagePoint(targetW);
@@ -843,8 +846,12 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
         /// <summary>Exact CameraRigController orbit transform for the current framing (one source of truth).</summary>
         private void PlaceCamera()
         {
-            _rig.SetYawDegrees(_yaw);
-            CameraRigController.ComputeTransform(_focus, _rig.PitchDegrees, _yaw, _distance,
+            if (_rig != null)
+            {
+                _rig.SetYawDegrees(_yaw);
+            }
+            float pitch = _rig != null ? _rig.PitchDegrees : _cam.transform.eulerAngles.x;
+            CameraRigController.ComputeTransform(_focus, pitch, _yaw, _distance,
                 out Vector3 pos, out Quaternion rot);
             _cam.transform.SetPositionAndRotation(pos, rot);
         }
@@ -1442,7 +1449,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             shots.Append(shotInfo);
             File.WriteAllText(Path.Combine(refDir, c.ClassId + ".json"),
                 "{\"classId\":\"" + c.ClassId + "\",\"skillId\":\"" + c.SkillId + "\",\"midProgress\":" + F(midProgress)
-                + ",\"midMsSinceCastStart\":" + F(midMsSinceCastStart) + "," + shots + ",\"landMsAfterRelease\":400}\n");
+                + ",\"midMsSinceCastStart\":" + F(midMsSinceCastStart) + (shots.Length > 0 ? "," + shots : "") + ",\"landMsAfterRelease\":400}\n");
             report("ok " + shots);
         }
 

@@ -3,6 +3,7 @@
 // -skillPreviewExport (the host's first scene for that flag) exports a capture and quits.
 using System;
 using System.IO;
+using System.Text.Json;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Zalrotro.Presentation.Runtime;
@@ -78,6 +79,33 @@ namespace Zalrotro.Tests.Tools
                 }
                 Assert.StartsWith("Warlock/hurt ours ok", File.ReadAllText(Path.Combine(dir, "export-summary.txt")));
                 Assert.True(File.Exists(Path.Combine(dir, "Warlock", "hurt", "ours", "capture.json")));
+                Assert.Empty(_player.Errors);
+            }
+            finally
+            {
+                DesignDataService.TextTransform = null;
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void SkillPreviewExport_ReferenceOfAnInstantCast_IsValidJson()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "zalrotro-preview-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                // Templar cover is instant: no cast bar is measured, so the reference shot adds no fields.
+                using (var tool = new ToolLaunch(SkillPreviewExporter.FlagExport, dir, SkillPreviewExporter.FlagOnly, "Templar:cover",
+                    SkillPreviewExporter.FlagViewers, "ours"))
+                {
+                    ToolLaunch.RunLoadMethods(typeof(SkillPreviewExporter), RuntimeInitializeLoadType.BeforeSceneLoad);
+                    _player.Load(ArenaSelection.SkillLabScenePath);
+                    ToolLaunch.RunLoadMethods(typeof(SkillPreviewExporter), RuntimeInitializeLoadType.AfterSceneLoad);
+                    Assert.True(tool.RunUntilQuit(2000));
+                }
+                Assert.Contains("Templar/cover ref ok", File.ReadAllText(Path.Combine(dir, "export-summary.txt")));
+                using JsonDocument reference = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "ref", "Templar.json")));
+                Assert.Equal(400, reference.RootElement.GetProperty("landMsAfterRelease").GetInt32());
                 Assert.Empty(_player.Errors);
             }
             finally
