@@ -1017,9 +1017,9 @@ namespace Zalrotro.Presentation.Runtime
             if (sfx != null)
             {
                 var shared = SharedCueId(cue);
-                // Cues without a shared id return here whenever a sound player exists. They fall
-                // through to a local clip only when there is no player.
-                if (shared == null || sfx.Play(shared, world, ownCaster))
+                // Cues without a shared id fall through to a local clip, as do shared cues the
+                // player does not play.
+                if (shared != null && sfx.Play(shared, world, ownCaster))
                 {
                     return;
                 }

@@ -6,6 +6,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using Zalrotro.Presentation.Runtime;
 using Zalrotro.Simulation.Commands;
 using Zalrotro.Simulation.Grid;
 using Zalrotro.Tests.Client;
@@ -58,6 +59,19 @@ namespace Zalrotro.Tests.Vfx
             Assert.Contains(seen, n => n.StartsWith("CinderWarning_"));
             Assert.Contains(seen, n => n.StartsWith("CinderStrike_"));
             Assert.Equal(0, cinder.childCount);
+            Assert.Empty(_player.Errors);
+        }
+
+        [Fact]
+        public void StillwaterPool_PlaysItsFillSound_WithTheSkillSoundPlayerPresent()
+        {
+            using PracticeMatch match = PracticeMatch.Start(_player, "Arcanist");
+            Transform stillwater = PracticeMatch.Controller("StillwaterVisuals");
+            match.Runner.SubmitCommand(new CastSkillAtCellCommand(match.Me, "stillwater", match.DummyCell));
+            PracticeMatch.Run(80, _ => stillwater.childCount > 0, stillwater);
+            Assert.NotNull(SkillSoundPlayer.Current);
+            AudioSource fill = stillwater.GetComponent<AudioSource>();
+            Assert.True(fill != null && fill.isPlaying);
             Assert.Empty(_player.Errors);
         }
     }
