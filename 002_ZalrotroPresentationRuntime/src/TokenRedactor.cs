@@ -9,7 +9,7 @@ namespace Zalrotro.Presentation.Runtime {
         /// treated as a token. This means long hashes or ids in the text get masked too.
         /// </summary>
         static readonly Regex TokenShaped = new Regex(@"[A-Za-z0-9_\-+/]{32,}={0,2}", RegexOptions.Compiled);
-        static readonly Regex AuthHeader = new Regex(@"(Bearer|Signup)\s+\S+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        static readonly Regex AuthHeader = new Regex(@"(Bearer|Signup|Basic)\s+\S+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         public static string Mask(string text) {
             if (string.IsNullOrEmpty(text)) return text;
             // Runs before the shape mask so the scheme word stays readable, for example "Bearer
