@@ -198,7 +198,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             float d = Mathf.Abs(fy - ThreadCentre(fx));
             // The core is solid up to a distance of 0.055 and gone at 0.1, which is
             // ThreadCoreHalf.
-            float core = 1f - Mathf.SmoothStep(0.55f, 1f, d / ThreadCoreHalf);
+            float core = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((d / ThreadCoreHalf - 0.55f) / 0.45f));
             float glow = 0.3f * Mathf.Exp(-(d * d) / 0.044f);
             // The thread fades in over the first 4% of its length and out over the last 4%.
             float fade = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(fx / 0.04f)) *
