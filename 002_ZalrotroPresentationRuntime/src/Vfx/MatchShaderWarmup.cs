@@ -43,8 +43,16 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 Shader shader = Shader.Find(shaderName);
                 // Add returns false for a variant that is already in the collection or is not
                 // valid. That case is logged and not counted.
-                if (shader != null
-                    && bundle.Add(new ShaderVariantCollection.ShaderVariant(shader, PassType.Normal, keywords)))
+                bool accepted = false;
+                try
+                {
+                    accepted = shader != null
+                        && bundle.Add(new ShaderVariantCollection.ShaderVariant(shader, PassType.Normal, keywords));
+                }
+                catch (System.ArgumentException)
+                {
+                }
+                if (accepted)
                 {
                     declared++;
                     continue;
