@@ -435,7 +435,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // The order is set before any early return, so a procedural bead still sorts front or
             // back correctly.
             layer.Renderer.sortingOrder = order;
-            if (layer.Procedural)
+            if (layer.Procedural || layer.Renderer.sprite == null)
             {
                 // Procedural art has no crop, so half the full height is drawn to stand in for one
                 // half.
