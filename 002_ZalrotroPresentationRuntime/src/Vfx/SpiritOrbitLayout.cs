@@ -149,7 +149,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         {
             float a = angleDegrees * Mathf.Deg2Rad;
             // The −90° makes a sprite authored pointing up align with the radial direction.
-            return Mathf.Atan2(Mathf.Sin(a) * 0.6f, Mathf.Cos(a)) * Mathf.Rad2Deg - 90f;
+            return Mathf.Atan2(-Mathf.Sin(a) * 0.6f, Mathf.Cos(a)) * Mathf.Rad2Deg - 90f;
         }
 
         /// Where a gathered orb starts its flight back onto the ring.
