@@ -302,7 +302,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                         pose.Alpha = 1f - u * u; pose.TrailAlpha *= (1f - u);
                         break;
                     case Exit.Shatter:
-                        angle = orb.ExitAngle0 + 60f * localAge;
+                        angle = orb.ExitAngle0 + 60f * orb.Age;
                         pose.Scale = scale * Mathf.Lerp(1f, SpiritOrbitLayout.ShatterPopScale, u);
                         pose.Alpha = 1f - u; pose.PopAlpha = 1f - u;
                         pose.PopScale = Mathf.Lerp(0.6f, 1f, u);
