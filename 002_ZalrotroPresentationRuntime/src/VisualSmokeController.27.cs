@@ -394,9 +394,9 @@ public sealed partial class VisualSmokeController
         float castTime = Time.time;
         simulationRunner.SubmitCommand(
             new CastSkillAtCellCommand(capture.playerId, "nullGround", castCell));
-        // The dump 1.2s after the cast runs before the spawn wait, so the spawn wait starts about
-        // 1.2s late.
-        yield return capture.dumpAfter("cast", castTime, 1.2f);
+        // The dump 1.2s after the cast runs alongside the spawn wait, so the spawn wait starts
+        // right after the submit.
+        StartCoroutine(capture.dumpAfter("cast", castTime, 1.2f));
 
         float spawnWaitElapsed = 0f;
         // The spawn time is set by the handler on the real spawn event, so these dumps are timed
