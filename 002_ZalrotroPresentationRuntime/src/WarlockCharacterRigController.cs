@@ -893,6 +893,11 @@ namespace Zalrotro.Presentation.Runtime
             for (int i = _rigParent.childCount - 1; i >= 0; i--)
             {
                 var child = _rigParent.GetChild(i).gameObject;
+                // The missing-skin marker is kept across rebuilds; SetPlaceholder shows or hides it.
+                if (child == _placeholder)
+                {
+                    continue;
+                }
                 // Deactivated before Destroy, because at runtime Destroy takes effect at the end
                 // of the frame and the old rig would otherwise draw once more.
                 child.SetActive(false);
