@@ -186,6 +186,7 @@ public sealed class SimulatedServerTransport : IServerTransport
             request.Conditions, _network);
 
         _connections.Add(connection);
+        connection.Client = request.Client;
         request.Client.NotifyAccepted(connection);
         return connection;
     }
@@ -256,6 +257,7 @@ public sealed class SimulatedServerConnection : IServerConnection, IConnectionRt
     public static Action<string, byte[]>? SendObserver;
 
     internal SimulatedLink Inbound { get; }
+    internal SimulatedClientTransport? Client { get; set; }
     public string RemoteId { get; }
 
     /// <summary>Simulated round trip: twice the one-way latency plus a
@@ -302,7 +304,11 @@ public sealed class SimulatedServerConnection : IServerConnection, IConnectionRt
             bypassLoss: lane == DeliveryLane.ReliableOrdered);
     }
 
-    public void Disconnect(string reason) => _transport.RemoveConnection(this, reason);
+    public void Disconnect(string reason)
+    {
+        _transport.RemoveConnection(this, reason);
+        Client?.NotifyServerDisconnected(this, reason);
+    }
 }
 
 public sealed class SimulatedClientTransport : IClientTransport
@@ -319,6 +325,7 @@ public sealed class SimulatedClientTransport : IClientTransport
     private SimulatedLink? _inbound;    // server->client, created on Connect
     private bool _pendingConnected;
     private string? _pendingRejectReason;
+    private string? _pendingDisconnectReason;
     private SimulatedServerConnection? _serverConnection;
 
     internal SimulatedClientTransport(SimulatedNetwork network, LinkConditions conditions)
@@ -345,6 +352,13 @@ public sealed class SimulatedClientTransport : IClientTransport
 
     internal void NotifyRejected(string reason) => _pendingRejectReason = reason;
 
+    internal void NotifyServerDisconnected(SimulatedServerConnection connection, string reason)
+    {
+        if (_serverConnection != connection) return;
+        _serverConnection = null;
+        _pendingDisconnectReason = reason;
+    }
+
     public void PollEvents()
     {
         if (_pendingConnected)
@@ -369,6 +383,13 @@ public sealed class SimulatedClientTransport : IClientTransport
         if (ready is not null)
             foreach (var data in ready)
                 DataReceived?.Invoke(data);
+
+        if (_pendingDisconnectReason is not null)
+        {
+            var disconnectReason = _pendingDisconnectReason;
+            _pendingDisconnectReason = null;
+            Disconnected?.Invoke(disconnectReason);
+        }
     }
 
     public void Send(byte[] data, DeliveryLane lane)
@@ -381,16 +402,18 @@ public sealed class SimulatedClientTransport : IClientTransport
     /// server sees the departure immediately and is never force-timed-out.</summary>
     public void LeaveMatch()
     {
-        _serverConnection?.Disconnect(LeaveMatchSignal.Reason);
+        var connection = _serverConnection;
         _serverConnection = null;
+        connection?.Disconnect(LeaveMatchSignal.Reason);
     }
 
     public void Disconnect()
     {
         // The server raises its Disconnected event straight away; this client raises none of its
         // own.
-        _serverConnection?.Disconnect("client disconnected");
+        var connection = _serverConnection;
         _serverConnection = null;
+        connection?.Disconnect("client disconnected");
     }
 
     // No socket to close; an intentional no-op.
