@@ -41,14 +41,14 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         public static Sprite Ripple => _ripple ? _ripple : _ripple = BuildRipple();
 
         /// <summary>Far fill: faint and even, softened at the edge.</summary>
-        public static float BackAlphaAt(float r) => r >= 1f ? 0f : 0.22f * (1f - Mathf.SmoothStep(0.94f, 1f, r));
+        public static float BackAlphaAt(float r) => r >= 1f ? 0f : 0.22f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((r - 0.94f) / 0.06f)));
 
         /// <summary>Near shell: clear in the middle, thicker toward the silhouette.</summary>
         public static float FrontAlphaAt(float r)
         {
             if (r >= 1f) return 0f;
             float r4 = r * r * r * r;
-            return (0.06f + 0.42f * r4) * (1f - Mathf.SmoothStep(0.96f, 1f, r));
+            return (0.06f + 0.42f * r4) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((r - 0.96f) / 0.04f)));
         }
 
         /// <summary>Glow band centred just inside the silhouette.</summary>
