@@ -18,7 +18,7 @@ namespace Zalrotro.Simulation.DesignData
         /// Indexed as y * Width + x; for Width 10 the cell (3, 2) sits at slot 23. Only in-bounds
         /// cells are ever read from it.
         /// </summary>
-        private readonly CellKind[] _kindGrid;   // dense_wall3d / 07: contiguous CellKind cache, y*Width + x
+        private readonly CellKind[] _kindGrid;   // contiguous CellKind cache, y*Width + x
         private readonly Dictionary<Cell, double> _heights;
         private readonly Dictionary<Cell, Surface> _surfaces;
         private readonly Dictionary<Cell, WallProp> _wallProps;
@@ -101,7 +101,7 @@ namespace Zalrotro.Simulation.DesignData
             AllowBodyOverlap = allowBodyOverlap;
             // A null kind map becomes empty, so every in-bounds cell then reads as Floor.
             _kinds = kinds ?? new Dictionary<Cell, CellKind>();
-            // dense_wall3d Phase 7: densify the CellKind map into a flat array for
+            // Densify the CellKind map into a flat array for
             // hot-query reads (GetKind / IsBlocked / IsWalkable). Default (missing) cells
             // remain Floor.
             _kindGrid = new CellKind[Width * Height];
@@ -182,7 +182,7 @@ namespace Zalrotro.Simulation.DesignData
             // Anything off the grid counts as Wall, so it is blocked, not walkable, has height 0
             // and surface None.
             if (!InBounds(cell)) return CellKind.Wall; // unknown = block everything (safe default)
-            // dense_wall3d Phase 7: O(1) contiguous read instead of Dictionary<Cell,CellKind>.
+            // O(1) contiguous read instead of Dictionary<Cell,CellKind>.
             return _kindGrid[cell.Y * Width + cell.X];
         }
 
