@@ -41,7 +41,7 @@ namespace Zalrotro.Server.Net.Protocol
             var cooldowns = snapshot.CooldownsRemainingSeconds;
             // The count goes out as a single byte, so more than 255 cooldowns cannot be encoded
             // and the budget check rejects them before the cast truncates.
-            WireReader.RequireWithinBudget(cooldowns.Count, 255, "cooldown count");
+            WireReader.RequireWithinBudget(cooldowns.Count, byte.MaxValue, "cooldown count");
             writer.WriteByte((byte)cooldowns.Count);
 
             // Wire format stays a sequence sorted by ordinal skill id.
@@ -239,7 +239,7 @@ namespace Zalrotro.Server.Net.Protocol
             // An empty cooldown list leaves cds null instead of allocating a dictionary, so
             // EntitySnapshot receives null for "no cooldowns".
             byte cdCount = reader.ReadByte();
-            WireReader.RequireWithinBudget(cdCount, 255, "cooldown count");
+            WireReader.RequireWithinBudget(cdCount, byte.MaxValue, "cooldown count");
             Dictionary<string, double> cds = null;
             for (int i = 0; i < cdCount; i++)
             {

@@ -585,7 +585,7 @@ namespace Zalrotro.Server.Net.Protocol
             // At most 1024 entries, well inside the ushort count. Each hit count must fit in a
             // short, or the checked cast throws OverflowException.
             WireReader.RequireWithinBudget(
-                values.Count, 1024, "ground effect hit count count");
+                values.Count, GroundEffectSnapshotCodec.MaxHitCountsPerGroundEffect, "ground effect hit count count");
             writer.WriteUInt16(checked((ushort)values.Count));
             for (int i = 0; i < values.Count; ++i)
             {
@@ -601,7 +601,7 @@ namespace Zalrotro.Server.Net.Protocol
             // The budget is checked before allocation, so a count read off the wire cannot size an
             // array beyond 1024.
             WireReader.RequireWithinBudget(
-                count, 1024, "ground effect hit count count");
+                count, GroundEffectSnapshotCodec.MaxHitCountsPerGroundEffect, "ground effect hit count count");
             GroundEffectHitCount[] result = new GroundEffectHitCount[count];
             for (int i = 0; i < count; ++i)
                 result[i] = new GroundEffectHitCount(
@@ -615,7 +615,7 @@ namespace Zalrotro.Server.Net.Protocol
         {
             // Same 1024 cap as hit counts, and the reader enforces it again.
             WireReader.RequireWithinBudget(
-                values.Count, 1024, "ground effect erased cell count");
+                values.Count, GroundEffectSnapshotCodec.MaxErasedCellsPerGroundEffect, "ground effect erased cell count");
             writer.WriteUInt16(checked((ushort)values.Count));
             for (int i = 0; i < values.Count; ++i)
                 writer.WriteCell(values[i]);
@@ -625,7 +625,7 @@ namespace Zalrotro.Server.Net.Protocol
         {
             ushort count = reader.ReadUInt16();
             WireReader.RequireWithinBudget(
-                count, 1024, "ground effect erased cell count");
+                count, GroundEffectSnapshotCodec.MaxErasedCellsPerGroundEffect, "ground effect erased cell count");
             Cell[] result = new Cell[count];
             for (int i = 0; i < count; ++i) result[i] = reader.ReadCell();
             return result;

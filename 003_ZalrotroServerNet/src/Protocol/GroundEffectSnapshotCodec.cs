@@ -11,12 +11,12 @@ namespace Zalrotro.Server.Net.Protocol
     {
         // Caps that let ReadFull reserve small, bounded capacities. These stay well
         // below the 65,535-entry ushort ceiling.
-        private const int MaxErasedCellsPerGroundEffect = 1024;
+        internal const int MaxErasedCellsPerGroundEffect = 1024;
         /// <summary>
         /// Both caps are checked in ReadFull before any list is allocated, so a hostile count
         /// cannot force a large reservation.
         /// </summary>
-        private const int MaxHitCountsPerGroundEffect = 1024;
+        internal const int MaxHitCountsPerGroundEffect = 1024;
 
         // seedIndex on the wire: 0 = none, otherwise seedIndex + 1. A byte > 3 is malformed.
         public static byte EncodeSeedIndex(int? seedIndex)

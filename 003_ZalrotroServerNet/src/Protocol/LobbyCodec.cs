@@ -787,7 +787,7 @@ namespace Zalrotro.Server.Net.Protocol
             string publicId = reader.ReadShortString(); // always present (maybe empty)
             byte skinCount = reader.ReadByte();
             // The skin count is checked before the array is allocated.
-            WireReader.RequireWithinBudget(skinCount, 10, "RoomState member skins");
+            WireReader.RequireWithinBudget(skinCount, GamePayload.MaxSkins, "RoomState member skins");
             var skins = new ushort[skinCount];
             for (int k = 0; k < skins.Length; k++)
                 skins[k] = reader.ReadUInt16();

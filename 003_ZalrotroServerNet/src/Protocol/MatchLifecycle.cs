@@ -141,7 +141,7 @@ namespace Zalrotro.Server.Net.Protocol
                 bool isBot = reader.ReadBool();
                 string publicId = reader.ReadShortString();
                 byte rawSkinCount = reader.ReadByte();
-                WireReader.RequireWithinBudget(rawSkinCount, 10, "MatchRoster skins");
+                WireReader.RequireWithinBudget(rawSkinCount, GamePayload.MaxSkins, "MatchRoster skins");
                 ushort[] skins = new ushort[rawSkinCount];
                 for (int s = 0; s < skins.Length; s++)
                 {
