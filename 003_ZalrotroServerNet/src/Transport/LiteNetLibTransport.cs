@@ -111,7 +111,7 @@ public sealed class LiteNetLibServerTransport : IServerTransport, INetEventListe
     /// Gap between a disconnect request and the actual peer disconnect; converted into Stopwatch
     /// ticks in ScheduleDisconnect.
     /// </summary>
-    private const long DisconnectDelayMs = 150;                     // ADR-0005-clone-024
+    private const long DisconnectDelayMs = 150;
 
     private readonly System.Net.IPAddress _bindAddress;
 
@@ -132,7 +132,7 @@ public sealed class LiteNetLibServerTransport : IServerTransport, INetEventListe
             // PacketsSent/PacketsReceived so "Logic wedged while the socket
             // keeps running" is observable, not inferred.
             EnableStatistics = true,
-            IPv6Enabled = false,                                   // ADR-0005-clone-024
+            IPv6Enabled = false,
             // LiteNetLib 2.1.5 has one fragment cap for both directions and no
             // pending-event, byte, poll, outgoing-queue, peer or backlog limits;
             // the peer cap is the door check in OnConnectionRequest. A zero
@@ -168,7 +168,7 @@ public sealed class LiteNetLibServerTransport : IServerTransport, INetEventListe
     /// Can be called from any thread; the peer is only recorded here under the lock and
     /// disconnected later by PollEvents.
     /// </summary>
-    internal void ScheduleDisconnect(NetPeer peer)                 // ADR-0005-clone-024 ownership
+    internal void ScheduleDisconnect(NetPeer peer)
     {
         // Milliseconds to ticks: at a frequency of 10,000,000 ticks per second, 150 ms is
         // 1,500,000 ticks past now.
