@@ -77,7 +77,7 @@ namespace Zalrotro.Simulation.DesignData
 
         /// <summary>
         /// Preferred v2 constructor — now with explicit <paramref name="visuals"/> and
-        /// <paramref name="extraSpawnCells"/> so v3 YAML cell-visuals and serpent spawns
+        /// <paramref name="extraSpawnCells"/> so v3 JSON cell-visuals and serpent spawns
         /// flow through. The simpler v1 form (above) passes <c>null</c> for both.
         /// </summary>
         public ArenaLayout(
@@ -328,7 +328,7 @@ namespace Zalrotro.Simulation.DesignData
     }
 
     /// <summary>
-    /// Map-only presentation metadata parsed from optional YAML keys. Lives on
+    /// Map-only presentation metadata parsed from optional arena.json keys. Lives on
     /// <see cref="MapDefinition"/>, NEVER on ArenaLayout, so the engine/fingerprints stay
     /// untouched. Empty (no bridges, no zones) when absent — v1 maps unaffected.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace Zalrotro.Simulation.DesignData
 {
     /// <summary>
-    /// World camera constants from <c>quest_world.yaml → camera:</c> (see PRD_GAME_REBOOT.md — no client hardcodes).
+    /// World camera constants from <c>camera.json</c>, so the client hardcodes none.
     /// </summary>
     public sealed class CameraConfig
     {

@@ -2,7 +2,7 @@ using System;
 
 namespace Zalrotro.Simulation.DesignData
 {
-    /// <summary>Thrown when a design-data package fails validation (bad YAML, unknown ids, missing refs).</summary>
+    /// <summary>Thrown when a design-data package fails validation (bad JSON, unknown ids, missing refs).</summary>
     public sealed class DesignDataException : Exception
     {
         /// <summary>
