@@ -769,13 +769,13 @@ namespace Zalrotro.GameServer
         }
 
         /// <summary>The offer ends: the groups named go idle, the others search again.</summary>
-        void Dissolve(Candidate c, List<Session> out1)
+        void Dissolve(Candidate c, List<Session> goingIdle)
         {
             _candidates.Remove(c);
             foreach (Session leader in c.Leaders)
             {
                 List<Session> group = GroupOf(leader);
-                if (group.Any(out1.Contains) || c.Bots > 0) SetIdle(group);
+                if (group.Any(goingIdle.Contains) || c.Bots > 0) SetIdle(group);
                 else
                 {
                     foreach (Session m in group) m.Candidate = null;

@@ -301,17 +301,17 @@ namespace Zalrotro.Simulation.Casting
                 return;
             }
 
-            SkillRejectReason? heldItemConstraintReject2 = SkillModuleResolver.CheckHeldItem(caster, skill);
-            SkillRejectReason? rejectReason2 = heldItemConstraintReject2
+            SkillRejectReason? unitHeldItemReject = SkillModuleResolver.CheckHeldItem(caster, skill);
+            SkillRejectReason? unitRejectReason = unitHeldItemReject
                 ?? SkillModuleResolver.CheckSpiritGate(caster, skill, elapsedSeconds)
                 ?? SkillModuleResolver.CheckTargetRule(caster, skill, target)
                 ?? ResolveModule(skill).ValidateTargeting(caster, skill, target, null, elapsedSeconds, _ctx.Services);
-            if (rejectReason2 != null)
+            if (unitRejectReason != null)
             {
                 caster.PendingCastSkillId = null;
                 caster.PendingCastTargetId = null;
                 caster.PendingCastTargetPlannedForCell = null;
-                _pendingEvents.Add(new SkillRejectedEvent(caster.Id, caster.Team, skill.Id, rejectReason2.Value));
+                _pendingEvents.Add(new SkillRejectedEvent(caster.Id, caster.Team, skill.Id, unitRejectReason.Value));
                 return;
             }
 

@@ -178,8 +178,8 @@ namespace Zalrotro.Simulation.Combat
             // credit later kills within the window.
             _receivedBySupport.Remove(victim.Id);
             var assistIds = new EntityId[assistSet.Count];
-            int i2 = 0;
-            foreach (int id in assistSet) assistIds[i2++] = new EntityId(id);
+            int assistIndex = 0;
+            foreach (int id in assistSet) assistIds[assistIndex++] = new EntityId(id);
             Bump(victim.Id, deaths: 1);
             if (executioner.HasValue) Bump(executioner.Value, kills: 1);
             foreach (EntityId v in assistIds) Bump(v, assists: 1);

@@ -383,9 +383,9 @@ internal sealed class WorldTuning
 				break;
 
 			case TuningParameter.SkillDurationMs:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? volcanic2607))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? durationSkill))
 				{
-					volcanic2607.DurationMs = Clamp(command.Value, 0, MaxSkillDurationMs);
+					durationSkill.DurationMs = Clamp(command.Value, 0, MaxSkillDurationMs);
 				}
 				break;
 
@@ -394,80 +394,80 @@ internal sealed class WorldTuning
 				break;
 
 			case TuningParameter.SkillMeteorCount:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? em2700))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? meteorCountSkill))
 				{
-					em2700.MeteorCount = (int)System.Math.Round(Clamp(command.Value, MinSkillMeteorCount, MaxSkillMeteorCount), System.MidpointRounding.AwayFromZero);
+					meteorCountSkill.MeteorCount = (int)System.Math.Round(Clamp(command.Value, MinSkillMeteorCount, MaxSkillMeteorCount), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
 			case TuningParameter.SkillHitsPerMeteor:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? em2701))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? hitsPerMeteorSkill))
 				{
-					em2701.HitsPerMeteor = (int)System.Math.Round(Clamp(command.Value, MinSkillHitsPerMeteor, MaxSkillHitsPerMeteor), System.MidpointRounding.AwayFromZero);
+					hitsPerMeteorSkill.HitsPerMeteor = (int)System.Math.Round(Clamp(command.Value, MinSkillHitsPerMeteor, MaxSkillHitsPerMeteor), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
 			case TuningParameter.SkillMeteorShadowLeadMs:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? em2702))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? shadowLeadSkill))
 				{
-					em2702.MeteorShadowLeadMs = Clamp(command.Value, 0, MaxSkillMeteorShadowLeadMs);
+					shadowLeadSkill.MeteorShadowLeadMs = Clamp(command.Value, 0, MaxSkillMeteorShadowLeadMs);
 				}
 				break;
 
 			case TuningParameter.SkillStunDurationBaseMs:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? stun2800))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? stunSkill))
 				{
-					stun2800.StunDurationBaseMs = Clamp(command.Value, 0, MaxSkillStunDurationBaseMs);
+					stunSkill.StunDurationBaseMs = Clamp(command.Value, 0, MaxSkillStunDurationBaseMs);
 				}
 				break;
 
 			case TuningParameter.SkillSlowMovePercent:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? slowMove2801))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? slowMoveSkill))
 				{
-					slowMove2801.SlowMovePercent = (int)System.Math.Round(Clamp(command.Value, 0, MaxSkillSlowPercent), System.MidpointRounding.AwayFromZero);
+					slowMoveSkill.SlowMovePercent = (int)System.Math.Round(Clamp(command.Value, 0, MaxSkillSlowPercent), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
 			case TuningParameter.SkillSlowCastTimePercent:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? slowCast2802))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? slowCastSkill))
 				{
-					slowCast2802.SlowCastTimePercent = (int)System.Math.Round(Clamp(command.Value, 0, MaxSkillSlowPercent), System.MidpointRounding.AwayFromZero);
+					slowCastSkill.SlowCastTimePercent = (int)System.Math.Round(Clamp(command.Value, 0, MaxSkillSlowPercent), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
 			case TuningParameter.SkillSlowAttackIntervalPercent:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? slowInterval2802))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? slowIntervalSkill))
 				{
-					slowInterval2802.SlowAttackIntervalPercent = (int)System.Math.Round(Clamp(command.Value, 0, MaxSkillSlowPercent), System.MidpointRounding.AwayFromZero);
+					slowIntervalSkill.SlowAttackIntervalPercent = (int)System.Math.Round(Clamp(command.Value, 0, MaxSkillSlowPercent), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
 			case TuningParameter.SkillSpeedBuffMovePercent:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? speedBoost2803))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? speedMoveSkill))
 				{
-					speedBoost2803.SpeedBuffMovePercent = (int)System.Math.Round(Clamp(command.Value, 0, MaxOverchargeMatkBonusPercent), System.MidpointRounding.AwayFromZero);
+					speedMoveSkill.SpeedBuffMovePercent = (int)System.Math.Round(Clamp(command.Value, 0, MaxOverchargeMatkBonusPercent), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
 			case TuningParameter.SkillSpeedBuffAttackIntervalReductionPercent:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? speedBoost2804))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? speedIntervalSkill))
 				{
 					// 90% ceiling: the reduction stops short of removing the attack interval outright.
-					speedBoost2804.SpeedBuffAttackIntervalReductionPercent = (int)System.Math.Round(Clamp(command.Value, 0, 90), System.MidpointRounding.AwayFromZero);
+					speedIntervalSkill.SpeedBuffAttackIntervalReductionPercent = (int)System.Math.Round(Clamp(command.Value, 0, 90), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
 			case TuningParameter.SkillBlockedHitsLimit:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? manaShield2805))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? blockedHitsSkill))
 				{
-					manaShield2805.BlockedHitsLimit = (int)System.Math.Round(Clamp(command.Value, MinSkillBlockedHitsLimit, MaxSkillBlockedHitsLimit), System.MidpointRounding.AwayFromZero);
+					blockedHitsSkill.BlockedHitsLimit = (int)System.Math.Round(Clamp(command.Value, MinSkillBlockedHitsLimit, MaxSkillBlockedHitsLimit), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
 			case TuningParameter.SkillBlocksRangedPhysicalAttacksFromCells:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? manaShield2806))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? rangedBlockSkill))
 				{
-					manaShield2806.BlocksRangedPhysicalAttacksFromCells = (int)System.Math.Round(Clamp(command.Value, MinSkillBlocksRangedFromCells, MaxSkillBlocksRangedFromCells), System.MidpointRounding.AwayFromZero);
+					rangedBlockSkill.BlocksRangedPhysicalAttacksFromCells = (int)System.Math.Round(Clamp(command.Value, MinSkillBlocksRangedFromCells, MaxSkillBlocksRangedFromCells), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
@@ -537,23 +537,23 @@ internal sealed class WorldTuning
 			case TuningParameter.SkillEscalatingChanceLadderStep:
 				// An out-of-range ladder index, or a skill without a ladder, leaves the ladder
 				// unchanged.
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? escalating335) && escalating335.EscalatingChanceLadderPercent != null && command.LadderStepIndex >= 0 && command.LadderStepIndex < escalating335.EscalatingChanceLadderPercent.Length)
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? ladderSkill) && ladderSkill.EscalatingChanceLadderPercent != null && command.LadderStepIndex >= 0 && command.LadderStepIndex < ladderSkill.EscalatingChanceLadderPercent.Length)
 				{
-					escalating335.EscalatingChanceLadderPercent[command.LadderStepIndex] = Clamp(command.Value, 0, 100);
+					ladderSkill.EscalatingChanceLadderPercent[command.LadderStepIndex] = Clamp(command.Value, 0, 100);
 				}
 				break;
 
 			case TuningParameter.SkillEscalatingChanceDecayGapSeconds:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? escalatingDecay336))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? ladderDecaySkill))
 				{
-					escalatingDecay336.EscalatingChanceDecayGapSeconds = Clamp(command.Value, 0, MaxSkillEscalatingChanceDecayGapSeconds);
+					ladderDecaySkill.EscalatingChanceDecayGapSeconds = Clamp(command.Value, 0, MaxSkillEscalatingChanceDecayGapSeconds);
 				}
 				break;
 
 			case TuningParameter.SkillMeteorSplashRadiusCells:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? eruptionSplash3300))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? splashSkill))
 				{
-					eruptionSplash3300.MeteorSplashRadiusCells = (int)System.Math.Round(Clamp(command.Value, 1, 10), System.MidpointRounding.AwayFromZero);
+					splashSkill.MeteorSplashRadiusCells = (int)System.Math.Round(Clamp(command.Value, 1, 10), System.MidpointRounding.AwayFromZero);
 				}
 				break;
 
