@@ -316,19 +316,18 @@ namespace Zalrotro.Simulation.Casting
             }
 
             bool rite = ConsumeQuickeningRiteIfActive(caster, elapsedSeconds);
-            // Despite its name, this value holds seconds.
-            double ticks = ComputeCastSeconds(caster, skill.BaseCastTimeMs, skill.MinCastTimeMs, elapsedSeconds, false, rite);
+            double unitCastSeconds = ComputeCastSeconds(caster, skill.BaseCastTimeMs, skill.MinCastTimeMs, elapsedSeconds, false, rite);
 
             caster.CastIsOvercharged = ConsumeOverchargeIfActive(caster, elapsedSeconds);
             caster.CastingSkillId = skill.Id;
             caster.CastTargetId = target.Id;
             caster.CastStartedAtSeconds = elapsedSeconds;
-            caster.CastEndsAtSeconds = elapsedSeconds + ticks;
+            caster.CastEndsAtSeconds = elapsedSeconds + unitCastSeconds;
             caster.PendingCastSkillId = null;
             caster.PendingCastTargetId = null;
             caster.PendingCastTargetPlannedForCell = null;
 
-            _pendingEvents.Add(new CastStartedEvent(caster.Id, skill.Id, target.Id, ticks));
+            _pendingEvents.Add(new CastStartedEvent(caster.Id, skill.Id, target.Id, unitCastSeconds));
             ResolveModule(skill).OnUnitCastStarted(caster, skill, target, elapsedSeconds, _ctx.Services);
         }
 
