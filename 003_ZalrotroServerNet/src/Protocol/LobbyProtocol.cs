@@ -46,7 +46,7 @@ namespace Zalrotro.Server.Net.Protocol
         /// Decoding rejects a byte that is not a defined RoomStatusKind.
         /// </summary>
         public RoomStatusKind Status { get; init; }
-        /// <summary>1-based current round while <see cref="RoomStatusKind.Running"/>, else 0.</summary>
+        /// <summary>1-based current round while <see cref="RoomStatusKind.InMatch"/>, else 0.</summary>
         public int Round { get; init; }
         /// <summary>
         /// Travels as one byte, so only 0..255 survive the round trip; a larger value keeps only
@@ -116,7 +116,7 @@ namespace Zalrotro.Server.Net.Protocol
         /// Checked against RoomStatusKind on decode.
         /// </summary>
         public RoomStatusKind Status { get; init; }
-        /// <summary>1-based current round while <see cref="RoomStatusKind.Running"/>, else 0.</summary>
+        /// <summary>1-based current round while <see cref="RoomStatusKind.InMatch"/>, else 0.</summary>
         public int Round { get; init; }
         /// <summary>
         /// One byte on the wire, 0..255.
