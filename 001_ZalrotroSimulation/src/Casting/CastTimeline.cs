@@ -301,34 +301,33 @@ namespace Zalrotro.Simulation.Casting
                 return;
             }
 
-            SkillRejectReason? heldItemConstraintReject2 = SkillModuleResolver.CheckHeldItem(caster, skill);
-            SkillRejectReason? rejectReason2 = heldItemConstraintReject2
+            SkillRejectReason? unitHeldItemReject = SkillModuleResolver.CheckHeldItem(caster, skill);
+            SkillRejectReason? unitRejectReason = unitHeldItemReject
                 ?? SkillModuleResolver.CheckSpiritGate(caster, skill, elapsedSeconds)
                 ?? SkillModuleResolver.CheckTargetRule(caster, skill, target)
                 ?? ResolveModule(skill).ValidateTargeting(caster, skill, target, null, elapsedSeconds, _ctx.Services);
-            if (rejectReason2 != null)
+            if (unitRejectReason != null)
             {
                 caster.PendingCastSkillId = null;
                 caster.PendingCastTargetId = null;
                 caster.PendingCastTargetPlannedForCell = null;
-                _pendingEvents.Add(new SkillRejectedEvent(caster.Id, caster.Team, skill.Id, rejectReason2.Value));
+                _pendingEvents.Add(new SkillRejectedEvent(caster.Id, caster.Team, skill.Id, unitRejectReason.Value));
                 return;
             }
 
             bool rite = ConsumeQuickeningRiteIfActive(caster, elapsedSeconds);
-            // Despite its name, this value holds seconds.
-            double ticks = ComputeCastSeconds(caster, skill.BaseCastTimeMs, skill.MinCastTimeMs, elapsedSeconds, false, rite);
+            double unitCastSeconds = ComputeCastSeconds(caster, skill.BaseCastTimeMs, skill.MinCastTimeMs, elapsedSeconds, false, rite);
 
             caster.CastIsOvercharged = ConsumeOverchargeIfActive(caster, elapsedSeconds);
             caster.CastingSkillId = skill.Id;
             caster.CastTargetId = target.Id;
             caster.CastStartedAtSeconds = elapsedSeconds;
-            caster.CastEndsAtSeconds = elapsedSeconds + ticks;
+            caster.CastEndsAtSeconds = elapsedSeconds + unitCastSeconds;
             caster.PendingCastSkillId = null;
             caster.PendingCastTargetId = null;
             caster.PendingCastTargetPlannedForCell = null;
 
-            _pendingEvents.Add(new CastStartedEvent(caster.Id, skill.Id, target.Id, ticks));
+            _pendingEvents.Add(new CastStartedEvent(caster.Id, skill.Id, target.Id, unitCastSeconds));
             ResolveModule(skill).OnUnitCastStarted(caster, skill, target, elapsedSeconds, _ctx.Services);
         }
 
