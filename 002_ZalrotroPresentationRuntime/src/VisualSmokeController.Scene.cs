@@ -624,7 +624,7 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        // The state half of the song VFX scope (its steps stand in .19, its routine in _CantorVfx).
+        // The state half of the song VFX scope (its steps stand in .CantorAndCinderScopes, its routine in _CantorVfx).
         private sealed partial class SongVfxScope
         {
             public VisualSmokeController foi;
@@ -641,7 +641,7 @@ namespace Zalrotro.Presentation.Runtime
             public List<KeyValuePair<string, int[]>> sideBoxes;
         }
 
-        // The state half of the reflect smoke (its checks stand in .18).
+        // The state half of the reflect smoke (its checks stand in .SmokeStates).
         private sealed partial class ReflectSmokeState
         {
             public int damageSeen;
@@ -691,7 +691,7 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        // The steps half of the Nirvana online run (its state and routine stand in .33).
+        // The steps half of the Nirvana online run (its state and routine stand in .AsceticNirvanaOnline).
         private sealed partial class NirvanaOnlineRun
         {
             internal void OnEventsDrained(IReadOnlyList<ISimEvent> events)
@@ -744,7 +744,7 @@ namespace Zalrotro.Presentation.Runtime
             internal bool HitDamageSeen() => damageSeen > 0;
         }
 
-        // The steps half of the Nirvana protection run (its state and routine stand in .33).
+        // The steps half of the Nirvana protection run (its state and routine stand in .AsceticNirvanaOnline).
         private sealed partial class NirvanaProtectionRun
         {
             public bool protectionSeen;

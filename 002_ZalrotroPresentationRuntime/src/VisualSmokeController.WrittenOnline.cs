@@ -12,9 +12,10 @@ namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
     /// The online capture routines (two clients in one match, each running the same flag) whose
-    /// only body stood in a left-out piece: .26's and .50's iterators and .30's (followed here as
-    /// plain coroutines over the nested state classes that hold their fields), .6.OtherVersion's /
-    /// .17's Shatter (mapped onto this code base's commands and events), or nowhere (the Warlock
+    /// only body stood in a left-out piece: .ManaSwapAndNullGroundIterators' and .LaneBComboIterators'
+    /// iterators and .AsceticAwakeningIterators' (followed here as plain coroutines over the nested
+    /// state classes that hold their fields), .OtherVersion.OnlineCoverage's / .OtherVersion.OnlineSmokes'
+    /// Shatter (mapped onto this code base's commands and events), or nowhere (the Warlock
     /// rig, written from its flag and the sibling rig and online routines).
     /// </summary>
     public sealed partial class VisualSmokeController : MonoBehaviour

@@ -120,8 +120,8 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Lane B VFX combo (--combo=a|b|c|d, default a), the steps of the decompiled .50 iterator:
-        /// stages one scripted combo between the player, ally 2, enemy 3 and the enemy Ascetic 4
+        /// Lane B VFX combo (--combo=a|b|c|d, default a), the steps of the decompiled iterator in
+        /// .LaneBComboIterators: stages one scripted combo between the player, ally 2, enemy 3 and the enemy Ascetic 4
         /// (a: converge/awaken, then the ally's Sanctified Shield; b: the ally's Canticle floor, then
         /// the player's Nirvana's Judgment winding up; c: the ally's Windwall, Divine Haste and a hit
         /// it blocks; d: the enemy Ascetic's orbs, the ally's Requiem and the enemy's Flash out of it)
