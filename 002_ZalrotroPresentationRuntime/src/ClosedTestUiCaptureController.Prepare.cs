@@ -10,7 +10,7 @@ using Zalrotro.Simulation.Match;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// A.4b review tool, not shipping code: renders the online skill bar over a REAL
+    /// Review tool, not shipping code: renders the online skill bar over a REAL
     /// simulation (Closed Test content) so the state tracks flow exactly the way they
     /// do in a match, then saves screenshots from a known sequence.
     ///

@@ -300,7 +300,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Ticket 13 — caster-side Mudsnare fixture for the late-join capture:
+        /// Caster-side Mudsnare fixture for the late-join capture:
         /// waits for the connection, walks to LateGroundEffectsMudsnareCell,
         /// casts Mudsnare there, then recasts it six more times, 18s apart.
         /// </summary>
@@ -374,7 +374,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Ticket 13 — late-join viewer: waits for the connection, walks to a
+        /// Late-join viewer: waits for the connection, walks to a
         /// cell near the caster's Barrier/Mudsnare fixtures, waits for them to
         /// arrive, logs the ground-effect ids
         /// GenericGroundEffectVisualsController.DebugActiveGroundEffectIds

@@ -100,8 +100,7 @@ namespace Zalrotro.Presentation.Runtime
             // skill's frame.
             yield return ResetAndWait();
 
-            // --- A: truesight's one-shot route (a timed pulse — its bed is ticket B's fourth
-            //     thread, not this capture) ---
+            // --- A: truesight's one-shot route (a timed pulse — its bed is not this capture) ---
             vfxGallery.SelectSkill("truesight");
             // Truesight goes through the cast-start route and not FireGroundSpawn. Its pulse is
             // timed from the cast itself.
@@ -131,7 +130,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return CaptureAfterSettling(Path.Combine(outputDirectory,
                 "smoke_groundeffects_10_overlap_blizzard.png"));
 
-            // the caster's own Null Ground (vfx-base ticket 05) lands in the same cell —
+            // the caster's own Null Ground lands in the same cell —
             // Blizzard's art visibly erodes away in the overlap.
             vfxGallery.FireOverlapDemoNullGroundMine();
             // Each overlap shot adds to the previous ones without clearing, so 11 shows Blizzard
@@ -139,7 +138,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return CaptureAfterSettling(Path.Combine(outputDirectory,
                 "smoke_groundeffects_11_overlap_nullground_erodes_blizzard.png"));
 
-            // an enemy's Null Ground instead — vfx-base pinned theirs renders at half strength
+            // an enemy's Null Ground instead — theirs is pinned to render at half strength
             // (see vfxSpec.groundEffects[nullGround].opponentStrengthFactor in sim-combat.md).
             vfxGallery.FireOverlapDemoNullGroundEnemy();
             // Frame 12 builds on 11's state and adds the enemy Null Ground on top.
@@ -212,9 +211,9 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         // Song's own StatusApplied/StatusEnded harness (see CaptureBothArtSets's own doc for
-        // the same SetSettleTime-driven hold rationale) — A's
+        // the same SetSettleTime-driven hold rationale) —
         // CaptureGroundEffectsCoverage captures their baseline presentation alone; the Song
-        // interaction/Truesight grammar this ticket adds is ticket B.
+        // interaction/Truesight grammar is what this adds.
         private IEnumerator CaptureSongAuraBothArtSets(
             string statusId, string shotSuffix, string outputDirectory)
         {
@@ -310,7 +309,7 @@ namespace Zalrotro.Presentation.Runtime
             yield return CaptureAfterSettling(Path.Combine(outputDirectory,
                 "smoke_buffs_08_berserk_applied.png"));
 
-            // --- Cover both-ends link (vfx-base ticket 04), viewer-flip check ---
+            // --- Cover both-ends link, viewer-flip check ---
             yield return ResetAndWait();
             vfxGallery.SelectSkill("cover");
             // CoverLinkAnchorPosition anchors this end at the placeholder self's cell — see
@@ -329,7 +328,7 @@ namespace Zalrotro.Presentation.Runtime
 
             vfxGallery.FireStatusEnded();
 
-            // --- Spirits stack counter (vfx-base ticket 04) ---
+            // --- Spirits stack counter ---
             yield return ResetAndWait();
             vfxGallery.SelectSkill("spirits");
             vfxGallery.FireStatusApplied();
@@ -360,8 +359,8 @@ namespace Zalrotro.Presentation.Runtime
             vfxGallery.FireStatusEnded();
             vfxGallery.FireStatusEnded();
 
-            // --- Buff bar (vfx-base ticket 04): selecting the caster shows the active-buff bar,
-            //     with bar column 0 mirroring #15's Sheen card (same sprite/frame). ---
+            // --- Buff bar: selecting the caster shows the active-buff bar,
+            //     with bar column 0 mirroring the Sheen card (same sprite/frame). ---
             // Deselect first so this begins from a known unselected baseline rather than
             // inheriting whatever selection state an earlier coverage mode left behind.
             yield return ResetAndWait();
@@ -382,7 +381,7 @@ namespace Zalrotro.Presentation.Runtime
 
             vfxGallery.FireStatusEnded();
 
-            // --- Buff bar column stacking (vfx-base ticket 08): distinct buffs accumulate up
+            // --- Buff bar column stacking: distinct buffs accumulate up
             //     to the 5-column cap WITHOUT evicting the existing column-0 Sheen card (see
             //     VfxGalleryController.FireBuffBarStackDemo and presentation-vfx.json's
             //     seOverrides[effectstate_sheen]). ---
@@ -451,7 +450,7 @@ namespace Zalrotro.Presentation.Runtime
 
             int index = 1;
 
-            // --- ticket 12's already-verified authored stand-ins, re-rendered through the same
+            // --- The already-verified authored stand-ins, re-rendered through the same
             //     timed cast-circle + impact-arrival lifecycle. ---
             // Sample each skill's FX at its own authored arrival beat
             // (VfxHitVisibility.PeakDelaySecondsFor), not the bare apply/cast anchor — Flash and
@@ -498,7 +497,7 @@ namespace Zalrotro.Presentation.Runtime
             tuningPanel.SetArtSet(VfxArtSet.RoOriginal);
             index++;
 
-            // --- #189's Nirvana's Judgment-vs-Heal confusion check (vfx-base ticket 02's own
+            // --- Nirvana's Judgment-vs-Heal confusion check (the
             //     "distinct enough to not be mistaken for healing" verification): two units casting
             //     both spells on opposite cells lets a single capture show LoS-legibility too —
             //     Heal's effect on one unit and Nirvana's burst+strip on the other must be
@@ -518,7 +517,7 @@ namespace Zalrotro.Presentation.Runtime
                 $"smoke_hits_{index:00}_nirvanasJudgment_vs_heal_peak.png"));
             index++;
 
-            // --- ticket 15's beat grammars: c22 arrival/dissolve (Frostlock/Decoherence)
+            // --- Beat grammars: c22 arrival/dissolve (Frostlock/Decoherence)
             //     vs c23 broken-lock+removal-burst (Silencing Word). For the two arrival/dissolve
             //     beats, deliberately samples at the BASS inflection (spinCycles apex — half of
             //     bundle.vfxSpec.groundspawn.lifetimeSeconds, i.e. the first descent's own
@@ -527,7 +526,7 @@ namespace Zalrotro.Presentation.Runtime
             //     mid-descent by design (c22's own dropHeightMeters) and is only at its apex near
             //     touchdown, so this format's own 0 anchors — or even Godot's own new end-of-
             //     lifetime dissolve, measured alone — both left a motionless parked prop rather
-            //     than the spinning drop-and-land this ticket actually requires. ---
+            //     than the spinning drop-and-land that is actually required. ---
             float halfTravel = 0.2f;  // IceFieldRuntimeVfxFormat's default (0.4s) / 2
             // The first pass over these skills samples at a fixed 0.2 s after the cast ends, in
             // the middle of the flight.
@@ -574,7 +573,7 @@ namespace Zalrotro.Presentation.Runtime
                 index++;
             }
 
-            // --- ticket 15's new feedback-status effects (not in ticket 12's redrawable
+            // --- New feedback-status effects (not in the redrawable
             //     ability set): Weight of Sin waits out its authored peak delay, Mana Swap is
             //     captured straight off the cast. ---
             yield return ResetAndWait();
@@ -596,8 +595,8 @@ namespace Zalrotro.Presentation.Runtime
                 $"smoke_hits_{index:00}_manaSwap.png"));
             index++;
 
-            // --- ticket 15's new interrupt feedback (the spell-lost text already ships here,
-            //     pre-687a5a6 — no Godot-format interrupt card existed before this ticket to
+            // --- New interrupt feedback (the spell-lost text already ships here —
+            //     no Godot-format interrupt card existed before to
             //     iterate) ---
             yield return ResetAndWait();
             vfxGallery.SelectSkill("flash");
@@ -607,7 +606,7 @@ namespace Zalrotro.Presentation.Runtime
                 $"smoke_hits_{index:00}_flash.png"));
             index++;
 
-            // --- ticket 18's stacking-aura-count grammar: Spirits' own 3-stage mirror lights
+            // --- Stacking-aura-count grammar: Spirits' own 3-stage mirror lights
             //     two new orbiter positions per gained stack (2 → 4 → 6 → 8), not the generic
             //     1:1 aura-per-stack a count-aware cast (e.g. Hallelujah's between-count
             //     grammar) uses. geff_star_07:offset[1-5]'s own per-stage starmine BASE
@@ -629,10 +628,10 @@ namespace Zalrotro.Presentation.Runtime
                 $"smoke_hits_{index:00}_gatherSpirit_count3.png"));
             index++;
 
-            // --- ticket 18's Seed of Life/Spirit Convergence seed-then-mass grammar — the
+            // --- Seed of Life/Spirit Convergence seed-then-mass grammar — the
             //     authored +4-per-cast ceiling's own full +20 arrival fits the count=5
             //     cosmeticCasterAuraLoop ceiling exactly. count is reused as the live
-            //     accumulated-base counter between casts (#193), so this coverage owns it
+            //     accumulated-base counter between casts, so this coverage owns it
             //     exclusively (resets to 0 at entry). ---
             yield return ResetAndWait();
             vfxGallery.SelectSkill("spiritConvergence");
@@ -642,7 +641,7 @@ namespace Zalrotro.Presentation.Runtime
                 $"smoke_hits_{index:00}_spiritConvergence_count5.png"));
             index++;
 
-            // --- #193's Spirit Shatter: one skill, two directly-observable count outcomes on
+            // --- Spirit Shatter: one skill, two directly-observable count outcomes on
             //     the same cast-then-impact beat — three feed values reach each demonstrated
             //     outcome: count=2 holds both seeds through the cast beat and drops both back
             //     toward (but never below — presentation-vfx.json's casterAuraArchetype) their
@@ -650,7 +649,7 @@ namespace Zalrotro.Presentation.Runtime
             //     — lock-spirit-cf's own single-seed frame is built to hold exactly this);
             //     count=10 bursts a full 6-particle ring on the same impact beat. Fewer than
             //     both feed values is the "shatter reliably capped" guard this coverage
-            //     asserts against. Count reuse #193's own accumulated-base contract again —
+            //     asserts against. Count reuses the same accumulated-base contract again —
             //     this coverage owns count exclusively from here on (resets to 0 at entry,
             //     matching spiritConvergence's own reset above). ---
             yield return ResetAndWait();
@@ -667,8 +666,8 @@ namespace Zalrotro.Presentation.Runtime
                 $"smoke_hits_{index:00}_spiritShatter.png"));
             index++;
 
-            // --- ticket 15's third ceiling sub-case (#186) — handled transient-integrity this
-            //     ticket (above) rather than deferred to the final doc/PR-description ticket:
+            // --- Third ceiling sub-case — handled transient-integrity here
+            //     (above) rather than deferred:
             //     two swaps propagate into the coverage's own sample sets. ---
             yield return ResetAndWait();
             // Two swaps are fired with no reset between them, so the second frame shows the state
@@ -683,11 +682,11 @@ namespace Zalrotro.Presentation.Runtime
                 $"smoke_hits_{index:00}_heldItemSwap_2.png"));
             index++;
 
-            // --- ticket 14's defensive-tell flash-panels, in isolation —
+            // --- Defensive-tell flash-panels, in isolation —
             //     ActionReaction (damage/missed) isn't paired with these two
             //     enemy-attack-origin actions in this coverage at all, so only the new
             //     channel's own clip is visible (no double-hit expansion/underflash panel
-            //     stacking ticket 12's own skillId-keyed sub-flash would have folded in). ---
+            //     stacking the skillId-keyed sub-flash would have folded in). ---
             yield return ResetAndWait();
             vfxGallery.SelectSkill("shieldBlock");
             // The defensive reaction is fired alone, without a cast. The 0.2 s wait puts the frame
@@ -739,7 +738,7 @@ namespace Zalrotro.Presentation.Runtime
             tuningPanel.SetArtSet(VfxArtSet.RoOriginal);
         }
 
-        // vfx-freeze-redrawn ticket (sub-issue 5's own second-review audit/cleanup): the gallery-
+        // The gallery-
         // driven twin of CaptureFreezeCoverage's own TestFacingFreezeController-driven path —
         // drives a real recurring-blizzard footprint plus
         // a real frostlock cast, then a real targeted Frozen (StatusApplied/StatusEnded replay,
@@ -815,8 +814,8 @@ namespace Zalrotro.Presentation.Runtime
                 // Just landed - the real frozen-state-cf spinning-ice land beat
                 // (vfxSpec.statusEffects[].overlays.onApply, one-shot, duration-gated against
                 // whatever applied.durationSeconds the gallery's Frozen test header applies
-                // this tick rather than reading a footprint length directly - sub-issue 5's
-                // own git-blame trap, resolved via the shared gate in VfxGalleryController).
+                // this tick rather than reading a footprint length directly - a
+                // trap resolved via the shared gate in VfxGalleryController).
                 yield return CaptureAfterSettling(Path.Combine(outputDirectory,
                     $"smoke_frozenmerge_{label}_02_frostlock_frozen_applied.png"));
 
@@ -832,7 +831,7 @@ namespace Zalrotro.Presentation.Runtime
                 // wait lets it begin before sampling.
                 vfxGallery.FireStatusEndedBroken();
                 yield return new WaitForSecondsRealtime(0.12f);
-                // LockBreak grammar (ticket 05) - settled well past the one-shot lock
+                // LockBreak grammar - settled well past the one-shot lock
                 // break if any until the next set's own ResetGalleryVisuals().
                 yield return CaptureAfterSettling(Path.Combine(outputDirectory,
                     $"smoke_frozenmerge_{label}_04_frostlock_frozen_break.png"));
