@@ -352,8 +352,8 @@ namespace Zalrotro.Presentation.Runtime
             // negative angles from Atan2 into the range 0 to 360. For example, -100 degrees
             // becomes 282.5, which is slice 6, "south".
             int slice = (int)System.Math.Floor(((angle + 22.5) % 360d + 360d) % 360d / 45d);
-            // The order follows Atan2's direction with y pointing down, so index 2, "north", is
-            // the slice where y is negative.
+            // The order follows Atan2's direction with cell y growing north, so index 2, "north",
+            // is the slice where y is positive.
             string[] names = { "east", "northeast", "north", "northwest", "west", "southwest", "south", "southeast" };
             return names[slice];
         }
