@@ -171,26 +171,26 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // passed it reports finished.
             if (expiredAtT.HasValue && t >= expiredAtT.Value)
             {
-                double value = expiredAtT.Value;
-                float seconds = (float)(t - value);
-                if (seconds >= 0.9f)
+                double expiredAt = expiredAtT.Value;
+                float seconds = (float)(t - expiredAt);
+                if (seconds >= ResidualSeconds)
                 {
                     return BlizzardSpiral.Finished();
                 }
 
-                BlizzardSpiral.Frame frame = BlizzardSpiral.Active(value, durationSeconds);
-                float num = Mathf.Clamp01(1f - seconds / 0.4f);
-                float num2 = Mathf.Clamp01(1f - seconds / 0.7f);
-                float num3 = Mathf.Clamp01(seconds / 0.4f);
+                BlizzardSpiral.Frame frame = BlizzardSpiral.Active(expiredAt, durationSeconds);
+                float ringFade = Mathf.Clamp01(1f - seconds / RingFadeSeconds);
+                float armsFade = Mathf.Clamp01(1f - seconds / ArmsFadeSeconds);
+                float glintFly = Mathf.Clamp01(seconds / GlintFlySeconds);
                 // Frost fades over 0.9 s, telegraph, rim and eye over 0.4 s, arms over 0.7 s while
                 // the UV scale shrinks from 1 to 0.8; glint travel grows from 0 to 0.6 cells as
                 // the glint fades, e.g. at 0.2 s alpha 0.5 and travel 0.3.
-                return new BlizzardSpiral.Frame(frame.Frost * Mathf.Clamp01(1f - seconds / 0.9f), frame.Telegraph * num, frame.TeamRim * num, frame.Arms * num2, frame.Glint * Mathf.Clamp01(1f - num3), frame.EyeBase * num, Mathf.Lerp(1f, 0.8f, Mathf.Clamp01(seconds / 0.7f)), 0.6f * num3, residual: true, finished: false);
+                return new BlizzardSpiral.Frame(frame.Frost * Mathf.Clamp01(1f - seconds / ResidualSeconds), frame.Telegraph * ringFade, frame.TeamRim * ringFade, frame.Arms * armsFade, frame.Glint * Mathf.Clamp01(1f - glintFly), frame.EyeBase * ringFade, Mathf.Lerp(1f, ArmsResidualUvScale, Mathf.Clamp01(seconds / ArmsFadeSeconds)), GlintFlyCells * glintFly, residual: true, finished: false);
             }
 
             // Without an expiry signal the effect still finishes SafetyCapSeconds (3) after its
             // nominal duration, so a missed expiry cannot leave it on screen forever.
-            if (!expiredAtT.HasValue && t >= durationSeconds + 3.0)
+            if (!expiredAtT.HasValue && t >= durationSeconds + SafetyCapSeconds)
             {
                 return BlizzardSpiral.Finished();
             }
@@ -200,7 +200,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         private static BlizzardSpiral.Frame Finished()
         {
-            return new BlizzardSpiral.Frame(0f, 0f, 0f, 0f, 0f, 0f, 0.8f, 0.6f, residual: true, finished: true);
+            return new BlizzardSpiral.Frame(0f, 0f, 0f, 0f, 0f, 0f, ArmsResidualUvScale, GlintFlyCells, residual: true, finished: true);
         }
 
         /// <summary>
@@ -210,21 +210,21 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// </summary>
         private static BlizzardSpiral.Frame Active(double t, double durationSeconds)
         {
-            float num = (float)t;
-            float num2 = Mathf.Clamp01(num / 0.15f);
-            float frost = 0.2f * BlizzardSpiral.Smooth01((num - 0.05f) / 0.45f);
+            float seconds = (float)t;
+            float snap = Mathf.Clamp01(seconds / RingSnapSeconds);
+            float frost = FrostPeakAlpha * BlizzardSpiral.Smooth01((seconds - 0.05f) / 0.45f);
             float arms = 1f;
-            float glint = 0.9f * Mathf.Clamp01((num - 0.40000004f) / 0.2f);
-            float num3 = (float)durationSeconds - 0.8f;
-            if (num > num3)
+            float glint = GlintPeakAlpha * Mathf.Clamp01((seconds - 0.40000004f) / 0.2f);
+            float weakenStart = (float)durationSeconds - WeakenSeconds;
+            if (seconds > weakenStart)
             {
-                float num4 = Mathf.Clamp01((num - num3) / 0.8f);
-                arms = Mathf.Lerp(1f, 0.6f, num4);
-                glint = Mathf.Min(glint, Mathf.Lerp(0.9f, 0.6f, num4));
+                float weaken = Mathf.Clamp01((seconds - weakenStart) / WeakenSeconds);
+                arms = Mathf.Lerp(1f, ArmsWeakenAlpha, weaken);
+                glint = Mathf.Min(glint, Mathf.Lerp(GlintPeakAlpha, GlintWeakenAlpha, weaken));
             }
 
-            float eyeBase = 0.3f * Mathf.Clamp01((num - 0.4f) / 0.2f);
-            return new BlizzardSpiral.Frame(frost, 0.7f * num2, 0.55f * num2, arms, glint, eyeBase, 1f, 0f, residual: false, finished: false);
+            float eyeBase = EyeBaseAlpha * Mathf.Clamp01((seconds - 0.4f) / 0.2f);
+            return new BlizzardSpiral.Frame(frost, TelegraphAlpha * snap, TeamRimAlpha * snap, arms, glint, eyeBase, 1f, 0f, residual: false, finished: false);
         }
 
         /// <summary>
@@ -254,7 +254,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
 
             // 80 degrees per second is one turn every 4.5 s, matching SpinDegreesPerSecond.
-            return BlizzardSpiral.Phase0(groundEffectId) + 80f * speedFactor * (float)t;
+            return BlizzardSpiral.Phase0(groundEffectId) + SpinDegreesPerSecond * speedFactor * (float)t;
         }
 
         public static bool IsWisp(int i)
@@ -268,30 +268,30 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// </summary>
         public static float SparkSizeCells(int i)
         {
-            return ((!BlizzardSpiral.IsWisp(i)) ? 0.7f : 0.85f) * (0.7f + 0.6f * ((float)i * 0.618034f % 1f));
+            return ((!BlizzardSpiral.IsWisp(i)) ? SparkScaleCells : WispScaleCells) * (0.7f + 0.6f * ((float)i * 0.618034f % 1f));
         }
 
         public static Vector3 SparkOffset(int i, double t, float R, float armAngleDeg, out float alphaK)
         {
             // Each spark loops over a 3 s life with a per-index phase; the wrap below keeps the
             // phase in 0..1 when t is negative.
-            float num = (float)((t / 3.0 + (double)((float)i / 44f) + (double)((float)i * 0.381966f)) % 1.0);
-            if (num < 0f)
+            float phase = (float)((t / SparkLifeSeconds + (double)((float)i / SparkCount) + (double)((float)i * 0.381966f)) % 1.0);
+            if (phase < 0f)
             {
-                num += 1f;
+                phase += 1f;
             }
 
             // The radius is capped so half the sprite size still fits inside R.
             float radius = Mathf.Min((0.25f + 0.7f * ((float)i * 0.618034f % 1f)) * R, R - 0.5f * BlizzardSpiral.SparkSizeCells(i));
-            float angleDeg = armAngleDeg + (float)i * 137.5f + num * 70f;
+            float angleDeg = armAngleDeg + (float)i * 137.5f + phase * 70f;
             // Alpha follows sin(pi * phase), zero at birth and death and peaking mid-rise.
-            alphaK = Mathf.Sin(MathF.PI * num);
-            return BlizzardVortexLayout.OffsetAt(radius, 0.1f + 3f * (0.6f + 0.4f * ((float)i * 0.754878f % 1f)) * num, angleDeg);
+            alphaK = Mathf.Sin(MathF.PI * phase);
+            return BlizzardVortexLayout.OffsetAt(radius, 0.1f + SparkRiseCells * (0.6f + 0.4f * ((float)i * 0.754878f % 1f)) * phase, angleDeg);
         }
 
         public static Vector3 ShardOffset(int i, double t, float R, float armAngleDeg)
         {
-            float height = 0.5f + 2f * ((float)i * 0.618034f % 1f);
+            float height = ShardMinHeight + 2f * ((float)i * 0.618034f % 1f);
             height += 0.12f * Mathf.Sin((float)t * 1.7f + (float)i * 2.1f);
             // The radius is capped at R minus half ShardSizeCells (0.275) so shards stay inside
             // the disc.
@@ -300,9 +300,9 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         public static void ShardTumble(int i, double t, out float rollDeg, out float widthK)
         {
-            float num = 60f + 40f * ((float)i * 0.381966f % 1f);
+            float rollSpeed = 60f + 40f * ((float)i * 0.381966f % 1f);
             // Odd shards roll the opposite way to even ones, at 60 to 100 degrees per second.
-            rollDeg = (float)t * num * ((i % 2 != 0) ? (-1f) : 1f) + (float)i * 47f;
+            rollDeg = (float)t * rollSpeed * ((i % 2 != 0) ? (-1f) : 1f) + (float)i * 47f;
             widthK = 0.35f + 0.65f * Mathf.Abs(Mathf.Cos((float)t * 1.9f + (float)i));
         }
 
@@ -315,48 +315,48 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             // Phase within the 0.45 s hit cadence: a 0.5 pulse every step, decaying with a 0.15 s
             // time constant.
-            double num = t - Math.Floor(t / 0.44999998807907104) * 0.44999998807907104;
-            float num2 = 0.5f * Mathf.Exp((float)(0.0 - num) / 0.15f);
+            double sinceStep = t - Math.Floor(t / HitStepSeconds) * HitStepSeconds;
+            float pulse = CadencePulseAmplitude * Mathf.Exp((float)(0.0 - sinceStep) / PulseDecaySeconds);
             if (lastHitAt.HasValue && t >= lastHitAt.Value)
             {
                 // A registered hit adds a full-strength pulse; the larger of the two is kept
                 // rather than their sum.
-                num2 = Mathf.Max(num2, 1f * Mathf.Exp((float)(0.0 - (t - lastHitAt.Value)) / 0.15f));
+                pulse = Mathf.Max(pulse, HitPulseAmplitude * Mathf.Exp((float)(0.0 - (t - lastHitAt.Value)) / PulseDecaySeconds));
             }
 
-            return num2;
+            return pulse;
         }
 
         public static bool ShouldRegisterHit(double? lastHitAt, double now)
         {
             // Hits less than 0.1 s after the last one are merged into it.
-            return !lastHitAt.HasValue || now - lastHitAt.Value >= 0.10000000149011612;
+            return !lastHitAt.HasValue || now - lastHitAt.Value >= HitCoalesceSeconds;
         }
 
         public static float EyeAlpha(float eyeBase, float pulse)
         {
             // Divides by EyeBaseAlpha so a fully faded-in eye reads 0.3 at zero pulse and reaches
             // 1 at pulse 1.
-            return Mathf.Clamp01(eyeBase / 0.3f * (0.3f + 0.7f * pulse));
+            return Mathf.Clamp01(eyeBase / EyeBaseAlpha * (EyeBaseAlpha + PulseAlphaGain * pulse));
         }
 
         public static float EyeScale(float pulse)
         {
-            return 1f + 0.12f * pulse;
+            return 1f + PulseScaleGain * pulse;
         }
 
         public static float Reveal(float d, float R, float t)
         {
-            float value = Mathf.Clamp01(t / 0.6f);
+            float progress = Mathf.Clamp01(t / RiseSeconds);
             // The reveal front moves from the rim inward over 0.6 s with a 1-cell soft edge; the
             // 1.2 overshoot carries it past the centre so the middle fully opens.
-            return Mathf.Clamp01((d - R * (1f - 1.2f * value)) / 1f);
+            return Mathf.Clamp01((d - R * (1f - RevealOvershoot * progress)) / RevealSoftCells);
         }
 
         public static float OuterFade(float d, float R)
         {
             // Smoothstep fade over the outer 0.9 cells, reaching 0 exactly at R.
-            float value = Mathf.Clamp01((d - (R - 0.9f)) / 0.9f);
+            float value = Mathf.Clamp01((d - (R - OuterFadeCells)) / OuterFadeCells);
             return 1f - value * value * (3f - 2f * value);
         }
 
@@ -367,30 +367,30 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         public static Vector2 ArmUv(float dx, float dz, float R, float angleDeg, float uvScale)
         {
-            float num = angleDeg * (MathF.PI / 180f);
-            float num2 = Mathf.Cos(num);
-            float num3 = Mathf.Sin(num);
-            float num4 = dx * num2 - dz * num3;
-            float num5 = dx * num3 + dz * num2;
+            float radians = angleDeg * (MathF.PI / 180f);
+            float cos = Mathf.Cos(radians);
+            float sin = Mathf.Sin(radians);
+            float u = dx * cos - dz * sin;
+            float v = dx * sin + dz * cos;
             // Scales UVs so R maps onto 0.47 of the texture from its centre; a uvScale below 1
             // widens the span and zooms the texture out.
-            float num6 = R / 0.47f / uvScale;
-            return new Vector2(0.5f + num4 / num6, 0.5f + num5 / num6);
+            float span = R / ArmsContentFraction / uvScale;
+            return new Vector2(0.5f + u / span, 0.5f + v / span);
         }
 
         public static float GlintAngle(int index, float armAngleDeg)
         {
-            return 8.2f + 120f * (float)index + armAngleDeg;
+            return ArmTipThetaDeg + 120f * (float)index + armAngleDeg;
         }
 
         public static Vector3 GlintOffset(int index, float R, float armAngleDeg, float travelCells)
         {
             float angleDeg = BlizzardSpiral.GlintAngle(index, armAngleDeg);
-            Vector3 vector = BlizzardVortexLayout.OffsetAt(ArmTipRho * R, 0.12f, angleDeg);
-            float num = angleDeg * (MathF.PI / 180f);
+            Vector3 tip = BlizzardVortexLayout.OffsetAt(ArmTipRho * R, GlintHeightCells, angleDeg);
+            float radians = angleDeg * (MathF.PI / 180f);
             // Travel follows the tip's tangent direction, (cos, -sin), given OffsetAt's sin-x /
             // cos-z layout.
-            return vector + new Vector3(Mathf.Cos(num), 0f, 0f - Mathf.Sin(num)) * travelCells;
+            return tip + new Vector3(Mathf.Cos(radians), 0f, 0f - Mathf.Sin(radians)) * travelCells;
         }
 
         public readonly struct Frame
