@@ -30,11 +30,11 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 return 0f;
             }
 
-            float num = t / seconds;
-            float num2 = (1f - num) * (1f - num);
+            float u = t / seconds;
+            float decay = (1f - u) * (1f - u);
             // Quadratic decay times sin(5*pi*u) gives 2.5 full swings over the duration, ending at
             // zero.
-            return amplitudeCells * num2 * Mathf.Sin(MathF.PI * 5f * num);
+            return amplitudeCells * decay * Mathf.Sin(MathF.PI * 5f * u);
         }
 
         public void Add(float amplitudeCells, float seconds, float now)
@@ -64,29 +64,29 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 return 0f;
             }
 
-            float num = 0f;
-            float num2 = 0f;
+            float sum = 0f;
+            float maxAmplitude = 0f;
             // Iterates backwards so RemoveAt does not skip entries.
-            for (int num3 = _entries.Count - 1; num3 >= 0; num3--)
+            for (int i = _entries.Count - 1; i >= 0; i--)
             {
-                Entry entry = _entries[num3];
-                float num4 = now - entry.Start;
-                if (num4 >= entry.Seconds)
+                Entry entry = _entries[i];
+                float age = now - entry.Start;
+                if (age >= entry.Seconds)
                 {
-                    _entries.RemoveAt(num3);
+                    _entries.RemoveAt(i);
                     continue;
                 }
 
-                num += CameraImpulse.Offset(entry.Amplitude, entry.Seconds, num4);
-                if (entry.Amplitude > num2)
+                sum += CameraImpulse.Offset(entry.Amplitude, entry.Seconds, age);
+                if (entry.Amplitude > maxAmplitude)
                 {
-                    num2 = entry.Amplitude;
+                    maxAmplitude = entry.Amplitude;
                 }
             }
 
             // The summed shake is clamped to the largest active amplitude, so stacked impulses
             // cannot exceed it.
-            return Mathf.Clamp(num, 0f - num2, num2);
+            return Mathf.Clamp(sum, 0f - maxAmplitude, maxAmplitude);
         }
 
         public static bool IsOnScreen(Vector3 viewportPoint)
