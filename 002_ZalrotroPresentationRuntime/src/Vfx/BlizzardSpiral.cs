@@ -316,12 +316,12 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // Phase within the 0.45 s hit cadence: a 0.5 pulse every step, decaying with a 0.15 s
             // time constant.
             double sinceStep = t - Math.Floor(t / HitStepSeconds) * HitStepSeconds;
-            float pulse = CadencePulseAmplitude * Mathf.Exp((float)(0.0 - sinceStep) / PulseDecaySeconds);
+            float pulse = CadencePulseAmplitude * Mathf.Exp((float)(-sinceStep) / PulseDecaySeconds);
             if (lastHitAt.HasValue && t >= lastHitAt.Value)
             {
                 // A registered hit adds a full-strength pulse; the larger of the two is kept
                 // rather than their sum.
-                pulse = Mathf.Max(pulse, HitPulseAmplitude * Mathf.Exp((float)(0.0 - (t - lastHitAt.Value)) / PulseDecaySeconds));
+                pulse = Mathf.Max(pulse, HitPulseAmplitude * Mathf.Exp((float)(-(t - lastHitAt.Value)) / PulseDecaySeconds));
             }
 
             return pulse;
@@ -390,7 +390,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             float radians = angleDeg * (MathF.PI / 180f);
             // Travel follows the tip's tangent direction, (cos, -sin), given OffsetAt's sin-x /
             // cos-z layout.
-            return tip + new Vector3(Mathf.Cos(radians), 0f, 0f - Mathf.Sin(radians)) * travelCells;
+            return tip + new Vector3(Mathf.Cos(radians), 0f, -Mathf.Sin(radians)) * travelCells;
         }
 
         public readonly struct Frame

@@ -86,7 +86,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             // The summed shake is clamped to the largest active amplitude, so stacked impulses
             // cannot exceed it.
-            return Mathf.Clamp(sum, 0f - maxAmplitude, maxAmplitude);
+            return Mathf.Clamp(sum, -maxAmplitude, maxAmplitude);
         }
 
         public static bool IsOnScreen(Vector3 viewportPoint)
