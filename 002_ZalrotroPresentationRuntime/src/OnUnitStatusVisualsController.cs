@@ -1177,12 +1177,12 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             private static SimpleStatusOverlayLifecycle[] CreateMoteLifecycles()
             {
-                var array = new SimpleStatusOverlayLifecycle[SlowKindOrder.Length];
-                for (int i = 0; i < array.Length; i++)
+                var lifecycles = new SimpleStatusOverlayLifecycle[SlowKindOrder.Length];
+                for (int i = 0; i < lifecycles.Length; i++)
                 {
-                    array[i] = new SimpleStatusOverlayLifecycle();
+                    lifecycles[i] = new SimpleStatusOverlayLifecycle();
                 }
-                return array;
+                return lifecycles;
             }
 
             public readonly SlowStackVisualState Stack = new SlowStackVisualState();

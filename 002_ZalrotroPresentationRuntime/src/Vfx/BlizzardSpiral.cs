@@ -367,7 +367,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         public static Vector2 ArmUv(float dx, float dz, float R, float angleDeg, float uvScale)
         {
-            float radians = angleDeg * (MathF.PI / 180f);
+            float radians = angleDeg * Mathf.Deg2Rad;
             float cos = Mathf.Cos(radians);
             float sin = Mathf.Sin(radians);
             float u = dx * cos - dz * sin;
@@ -387,7 +387,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         {
             float angleDeg = BlizzardSpiral.GlintAngle(index, armAngleDeg);
             Vector3 tip = BlizzardVortexLayout.OffsetAt(ArmTipRho * R, GlintHeightCells, angleDeg);
-            float radians = angleDeg * (MathF.PI / 180f);
+            float radians = angleDeg * Mathf.Deg2Rad;
             // Travel follows the tip's tangent direction, (cos, -sin), given OffsetAt's sin-x /
             // cos-z layout.
             return tip + new Vector3(Mathf.Cos(radians), 0f, -Mathf.Sin(radians)) * travelCells;

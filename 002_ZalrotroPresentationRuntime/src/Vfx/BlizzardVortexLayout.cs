@@ -10,8 +10,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// </summary>
         public static Vector3 OffsetAt(float radius, float height, float angleDeg)
         {
-            float num = angleDeg * (MathF.PI / 180f);
-            return new Vector3(Mathf.Sin(num) * radius, height, Mathf.Cos(num) * radius);
+            float radians = angleDeg * Mathf.Deg2Rad;
+            return new Vector3(Mathf.Sin(radians) * radius, height, Mathf.Cos(radians) * radius);
         }
 
         public static bool IsNearSide(Vector3 offset, Vector3 camForwardFlat)
@@ -23,14 +23,14 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         public static float ScreenRollDegrees(Vector2 screenNow, Vector2 screenNext)
         {
-            Vector2 vector = screenNext - screenNow;
+            Vector2 motion = screenNext - screenNow;
             // Near-zero screen motion returns 0 instead of an arbitrary atan2 angle.
-            if (vector.sqrMagnitude < 1E-08f)
+            if (motion.sqrMagnitude < 1E-08f)
             {
                 return 0f;
             }
 
-            return Mathf.Atan2(vector.y, vector.x) * 57.29578f;
+            return Mathf.Atan2(motion.y, motion.x) * 57.29578f;
         }
 
         public static Vector3 FlattenForward(Vector3 forward)

@@ -28,15 +28,15 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         private static float NudgeAwayFrom(float hue, float reservedHue)
         {
-            if (BuffBarColor.HueDistance(hue, reservedHue) >= 0.08f)
+            if (BuffBarColor.HueDistance(hue, reservedHue) >= MinHueDistanceFromReservedHues)
             {
                 return hue;
             }
 
             // Pushes the hue to 0.08 on whichever side of the reserved hue it was already on,
             // taking the short way around the wheel.
-            float num = ((!(Mathf.Repeat(hue - reservedHue + 0.5f, 1f) - 0.5f < 0f)) ? 1f : (-1f));
-            return Mathf.Repeat(reservedHue + num * 0.08f, 1f);
+            float side = ((!(Mathf.Repeat(hue - reservedHue + 0.5f, 1f) - 0.5f < 0f)) ? 1f : (-1f));
+            return Mathf.Repeat(reservedHue + side * MinHueDistanceFromReservedHues, 1f);
         }
 
         private static float HueOf(Color color)
@@ -47,8 +47,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         private static float HueDistance(float a, float b)
         {
-            float num = Mathf.Abs(a - b);
-            return Mathf.Min(num, 1f - num);
+            float distance = Mathf.Abs(a - b);
+            return Mathf.Min(distance, 1f - distance);
         }
     }
 }

@@ -20,18 +20,18 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         {
             get
             {
-                float num = 0f;
+                float total = 0f;
                 foreach (CantorLayerSpec layer in Layers)
                 {
                     // A layer with Count of zero or less is still timed as one copy, and the
                     // latest stagger-shifted end wins. An empty recipe gives 0.
                     for (int i = 0; i < Mathf.Max(1, layer.Count); i++)
                     {
-                        num = Mathf.Max(num, layer.LayerEnd(i));
+                        total = Mathf.Max(total, layer.LayerEnd(i));
                     }
                 }
 
-                return num;
+                return total;
             }
         }
     }
