@@ -8,7 +8,7 @@ using UnityEngine.UIElements;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Ticket 402. The in-match overlay: one ESC key, no pause, all client-local (spec section 18.13).
+    /// The in-match overlay: one ESC key, no pause, all client-local (spec section 18.13).
     /// Self-assembles into the existing fallback UIDocument like the other ClosedTest overlays.
     /// </summary>
     public sealed class EscMenuController : MonoBehaviour
@@ -48,7 +48,7 @@ namespace Zalrotro.Presentation.Runtime
         List<(int w, int h)> _resolutions = new List<(int, int)>();
         bool _dirty = true;
         bool _quitIntent;
-        /// <summary>Train Alone leave path (ticket 23 item 12). TrainingSession.Leave on runtime, the test seam swaps it.</summary>
+        /// <summary>Train Alone leave path. TrainingSession.Leave on runtime, the test seam swaps it.</summary>
         internal Action LeaveTraining = TrainingSession.Leave;
 
         void Start()
@@ -65,7 +65,7 @@ namespace Zalrotro.Presentation.Runtime
             // they exist. A fresh profile keeps the window Unity opened with.
             if (LocalProfile.HadStoredSettings && !Application.isEditor) LocalProfile.ApplyDisplay();
             Build(uiRoot.MenuRoot);
-            // Ticket 23 item 9.3: no runner class map means the main menu, where the shared kit setting
+            // No runner class map means the main menu, where the shared kit setting
             // comes from out-of-match design data instead.
             if (settingsOnly && (simulationRunner == null || simulationRunner.Classes == null))
                 StartCoroutine(LoadOutOfMatchDesignData());
@@ -113,7 +113,7 @@ namespace Zalrotro.Presentation.Runtime
             View.ResolutionStepped += StepResolution;
             View.ZoomStepped += StepZoom;
             View.VolumeChanged += SetVolume;
-            // UI sounds setting (ticket 04): immediate, no Confirm.
+            // UI sounds setting: immediate, no Confirm.
             View.MuteInBackgroundChosen += choice =>
             {
                 LocalProfile.Settings.muteInBackground = choice;
@@ -129,7 +129,7 @@ namespace Zalrotro.Presentation.Runtime
             View.SwapCancelled += () => { KeysModel?.CancelSwap(); _dirty = true; };
             View.ResetClicked += () => { KeysModel?.ResetClass(); LocalProfile.SetInputCapture(false); _dirty = true; };
             View.ShowScreen(EscScreen.Closed);
-            // Ticket 24: training room detection tracks the practice world's lifetime (Start fires
+            // Training room detection tracks the practice world's lifetime (Start fires
             // once at scene load, but the match scene waits for its context, so a rematch into a
             // fresh room would otherwise miss it). Unsubscribed in OnDestroy.
             if (simulationRunner != null)
@@ -160,11 +160,11 @@ namespace Zalrotro.Presentation.Runtime
 
         /// <summary>True while the settings or keybinds dialog is open: the scroll-zoom gate and any
         /// shared input guard read this to see the mouse wheel is being handled by a dialog. The
-        /// scoreboard is deliberately not a blocker (ticket 058): it is read-only and holdable in
+        /// scoreboard is deliberately not a blocker: it is read-only and holdable in
         /// the strategy phase.</summary>
         public static bool BlockingDialogOpen { get; private set; }
 
-        /// <summary>Test seam, ticket 076.</summary>
+        /// <summary>Test seam.</summary>
         public static void ResetBlockingForTests() => BlockingDialogOpen = false;
 
         void SyncBlocking()
@@ -181,8 +181,8 @@ namespace Zalrotro.Presentation.Runtime
             if (simulationRunner != null) simulationRunner.PracticeWorldReady -= BindTraining;
             // Capture state lives in LocalProfile, not in this object, so it is cleared here or it
             // would outlive the menu.
-            LocalProfile.SetInputCapture(false); // never leak while unfocused (ticket 05)
-            BlockingDialogOpen = false;          // ticket 076: a destroyed dialog must not keep the wheel routed away
+            LocalProfile.SetInputCapture(false); // never leak while unfocused
+            BlockingDialogOpen = false;          // a destroyed dialog must not keep the wheel routed away
         }
 
         public void OpenMenu() => OpenMenu(false);
@@ -206,7 +206,7 @@ namespace Zalrotro.Presentation.Runtime
             View?.ShowScreen(EscScreen.Closed);
         }
 
-        /// <summary>Back forward-steps are the overlay's own motion, no sound (ticket 051);
+        /// <summary>Back forward-steps are the overlay's own motion, no sound;
         /// only open and close sound.</summary>
         void Show(EscScreen screen, bool silent = false)
         {
@@ -225,8 +225,8 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>Team-colour filter toggle, routed through the KitVisualDescriptor.FindRim seam's
-        /// VfxTeamColorPalette consumer (ticket 44). Effect rims only, class-kit colours are never
-        /// swapped (ticket 45).</summary>
+        /// VfxTeamColorPalette consumer. Effect rims only, class-kit colours are never
+        /// swapped.</summary>
         public void SetTeamRims(bool on)
         {
             LocalProfile.Settings.teamColourRims = on;
@@ -271,7 +271,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Ticket 23 item 9.3: out of match the shared kit skill keys come from design data, not a
+        /// Out of match the shared kit skill keys come from design data, not a
         /// running match (the same defaults HostSession.ApplyConfig uses for keymap.json skillKeysById).
         /// </summary>
         System.Collections.IEnumerator LoadOutOfMatchDesignData()
@@ -287,7 +287,7 @@ namespace Zalrotro.Presentation.Runtime
             { Debug.LogWarning("EscMenuController: out-of-match design data failed: " + e.Message); }
         }
 
-        /// <summary>Test seam (ticket 23 item 9.3): the out-of-match gather path without any Resources I/O.</summary>
+        /// <summary>Test seam: the out-of-match gather path without any Resources I/O.</summary>
         public void LoadOutOfMatchDesignData(string keymapJson, string classesJson, string skillsJson = null)
         {
             KeymapConfig keymap = DesignDataLoader.LoadKeymapConfig(keymapJson, "keymap.json");
@@ -312,7 +312,7 @@ namespace Zalrotro.Presentation.Runtime
             if (Model.IsOpen && Model.Screen == EscScreen.Keybindings) { CancelCapture(); RebuildKeysModel(); _dirty = true; }
         }
         Dictionary<string, IReadOnlyList<string>> _offlineKits;
-        /// <summary>Ticket 401: class cards live here now, the title footer has no controller left.</summary>
+        /// <summary>Class cards live here now, the title footer has no controller left.</summary>
         IReadOnlyDictionary<string, ClassDefinition> _offlineClasses;
         IReadOnlyDictionary<string, ClassDefinition> KitClasses => simulationRunner != null && simulationRunner.Classes != null
             ? simulationRunner.Classes : _offlineClasses;
@@ -320,7 +320,7 @@ namespace Zalrotro.Presentation.Runtime
         IReadOnlyDictionary<string, SkillDefinition> KitSkills => simulationRunner != null && simulationRunner.Skills != null
             ? simulationRunner.Skills : _offlineSkills;
 
-        /// <summary>Battlefield slot face: icon + full name, null for the fixed row (ticket 401).</summary>
+        /// <summary>Battlefield slot face: icon + full name, null for the fixed row.</summary>
         public (Sprite Icon, string Name) SlotSkill(string actionId)
         {
             if (KeysModel == null || SkillKeyLayout.IsGeneral(actionId))
@@ -332,7 +332,7 @@ namespace Zalrotro.Presentation.Runtime
         IReadOnlyList<string> KitSkillsOf(string classId)
         {
             if (simulationRunner != null && simulationRunner.Classes != null && simulationRunner.Classes.TryGetValue(classId, out ClassDefinition def))
-                // ticket 12 stage contract: stage-2 ids stay off the key screen.
+                // Stage contract: stage-2 ids stay off the key screen.
                 return SkillStages.LogicalKit(def.SkillIds, simulationRunner.Skills);
             return _offlineKits != null && _offlineKits.TryGetValue(classId, out var list) ? list : Array.Empty<string>();
         }
@@ -382,7 +382,7 @@ namespace Zalrotro.Presentation.Runtime
         private void LeaveMatch()
         {
             LeaveConfirmedByPlayer = true;
-            // Ticket 08: a hosted match leaves as a real disconnect, then the session is gone.
+            // A hosted match leaves as a real disconnect, then the session is gone.
             if (FrontendSession.InHostedMatch)
             {
                 FrontendSession.Transport?.LeaveMatch();
@@ -396,7 +396,7 @@ namespace Zalrotro.Presentation.Runtime
             // Quitting runs after the hosted disconnect above, so a hosted player still leaves the
             // match before the application exits.
             if (_quitIntent) { AppQuit.Now(); return; }
-            // Ticket 10, scene split: leaving a match is not an exit, the player returns to the
+            // Scene split: leaving a match is not an exit, the player returns to the
             // Frontend.
             LaunchRouting.ReturnedToFrontend = true;
             UnityEngine.SceneManagement.SceneManager.LoadScene("Assets/Scenes/Frontend.unity");
@@ -410,7 +410,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// The applied choice is what gets saved (ticket 06): the settings are written right after
+        /// The applied choice is what gets saved: the settings are written right after
         /// LocalProfile.ApplyDisplay has applied them.
         /// </summary>
         public void ApplyDisplayChoice(bool fullscreen, int width, int height)
@@ -451,7 +451,7 @@ namespace Zalrotro.Presentation.Runtime
                 case AudioBus.Ui: default: s.volumeUi = volume; break;
             }
             LocalProfile.SaveSettings();
-            // Audible feedback on Master and UI volume changes, throttled (ticket 04 item 8).
+            // Audible feedback on Master and UI volume changes, throttled.
             if (bus != AudioBus.Sfx && Time.unscaledTime - _lastVolumeTick > 0.15f)
             {
                 _lastVolumeTick = Time.unscaledTime;
@@ -477,7 +477,7 @@ namespace Zalrotro.Presentation.Runtime
             if (_dirty) Redraw();
         }
 
-        /// <summary>Test seam (ticket 23 item 11): Update's gate decisions for one Escape press.</summary>
+        /// <summary>Test seam: Update's gate decisions for one Escape press.</summary>
         public void HandleEsc()
         {
             // The match report modal also uses Escape. The frame check also swallows the press
@@ -499,8 +499,8 @@ namespace Zalrotro.Presentation.Runtime
                 }
                 return;
             }
-            // The purchase modal owns ESC while open, the cancel card stays visible behind it
-            // (ticket 083): neither opens the pause menu on top of it.
+            // The purchase modal owns ESC while open, the cancel card stays visible behind it:
+            // neither opens the pause menu on top of it.
             if (PrepUiController.EscCaptured) { return; }
             // Each "this frame" flag catches an Escape that the other controller already used
             // earlier in the same frame. Without it, that press would fall through to OpenMenu.
@@ -523,8 +523,8 @@ namespace Zalrotro.Presentation.Runtime
                     CloseMenu();
                     break;
                 // CancelSkillArm already ran in Resolve, ChatController already closed its own
-                // input; PingController runs after this controller in execution order
-                // (ticket 20 item 11), so it decides for itself whether Escape still has a
+                // input; PingController runs after this controller in execution order,
+                // so it decides for itself whether Escape still has a
                 // gesture to end. Nothing further here.
                 case EscAction.None:
                     break;
@@ -552,7 +552,7 @@ namespace Zalrotro.Presentation.Runtime
             _dirty = true;
         }
 
-        /// <summary>Test seam (ticket 023): the capture path mirrored off the Input class.</summary>
+        /// <summary>Test seam: the capture path mirrored off the Input class.</summary>
         public void ApplyCapturedKey(string keyName)
         {
             if (KeysModel == null) return;
@@ -586,8 +586,8 @@ namespace Zalrotro.Presentation.Runtime
             if (KeysModel != null) View.BindKeys(KeysModel, ClassIds(), ActionLabel, SlotSkill);
         }
 
-        /// <summary>Ticket 023: stable semantic names. A battlefield cast shows the abilities'
-        /// short in-world names (ticket 401).</summary>
+        /// <summary>Stable semantic names. A battlefield cast shows the abilities'
+        /// short in-world names.</summary>
         public static string ActionLabel(string actionId) => actionId switch
         {
             "potion.hp" => Loc.T("keys.action.potion.hp"),
