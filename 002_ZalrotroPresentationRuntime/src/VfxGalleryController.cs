@@ -45,7 +45,7 @@ namespace Zalrotro.Presentation.Runtime
         public CastCircleController galleryCastCircle;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 04's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event CastFlashController (galleryEventSource already wired) — plays
         /// the one-shot cast flash for whichever picked entry has no castCircle template.
         /// </summary>
@@ -53,7 +53,7 @@ namespace Zalrotro.Presentation.Runtime
         public CastFlashController galleryCastFlash;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 04 review round 2's
+        /// Assigned by the editor scene-builder script. The gallery's
         /// own synthetic-event GroundCastTargetMarkerController (galleryEventSource already
         /// wired) — draws the landing telegraph (every viewer since 2026-10-05; rim colour
         /// is viewer-relative) for whichever picked entry's FireCastStart raises
@@ -63,7 +63,7 @@ namespace Zalrotro.Presentation.Runtime
         public GroundCastTargetMarkerController galleryGroundCastTargetMarker;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 03's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event OnUnitStatusVisualsController (galleryEventSource already wired)
         /// — plays Stone/Stun/Rooted/Slow/the Double Penance mark/Provoked/Revealed/the
         /// 'frozen' demo look on the gallery's own caster dummy.
@@ -72,8 +72,8 @@ namespace Zalrotro.Presentation.Runtime
         public OnUnitStatusVisualsController galleryOnUnitStatusVisuals;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 03 review round 1
-        /// must-fix: the real body renderer of the Dummy capsule SceneBuilder spawns at
+        /// Assigned by the editor scene-builder script.
+        /// The real body renderer of the Dummy capsule SceneBuilder spawns at
         /// GalleryCell for GalleryCasterId — registered with the gallery's own synthetic
         /// source so Stone can tint it in place instead of drawing a separate overlay
         /// quad.
@@ -82,8 +82,8 @@ namespace Zalrotro.Presentation.Runtime
         public Renderer galleryCasterBodyRenderer;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 06 review round 1
-        /// must-fix ('Cover's tether runs from the caster to empty air'): the real body
+        /// Assigned by the editor scene-builder script.
+        /// The real body
         /// renderer of the Dummy capsule SceneBuilder now spawns at GalleryAllyCell for
         /// GalleryTargetId — registered the same way galleryCasterBodyRenderer is, so
         /// LinkVisualsController's own tether has a real body to end on, not empty air.
@@ -92,7 +92,7 @@ namespace Zalrotro.Presentation.Runtime
         public Renderer galleryAllyBodyRenderer;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 05's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event GenericGroundEffectVisualsController (galleryEventSource
         /// already wired) — Barrier/Windwall/Mudsnare/Null Ground's persistent fixtures.
         /// </summary>
@@ -100,7 +100,7 @@ namespace Zalrotro.Presentation.Runtime
         public GenericGroundEffectVisualsController galleryGenericGroundEffectVisuals;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 05's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event SongAuraVisualsController (galleryEventSource already wired)
         /// — Canticle/Requiem's caster-following song areas.
         /// </summary>
@@ -108,7 +108,7 @@ namespace Zalrotro.Presentation.Runtime
         public SongAuraVisualsController gallerySongAuraVisuals;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 05's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event GroundBurstController (galleryEventSource already wired) —
         /// Unearth/Starfall/Unweave's one-shot bursts, plus Truesight's reveal pulse.
         /// </summary>
@@ -116,7 +116,7 @@ namespace Zalrotro.Presentation.Runtime
         public GroundBurstController galleryGroundBurst;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 06's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event BuffAuraVisualsController (galleryEventSource already wired)
         /// — Sanctified Shield/Overcharge/Shield Wall/Mirror Shield/Sharpen's sheens plus
         /// Awakened/Berserk's body tint+trail.
@@ -125,7 +125,7 @@ namespace Zalrotro.Presentation.Runtime
         public BuffAuraVisualsController galleryBuffAuraVisuals;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 06's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event LinkVisualsController (galleryEventSource already wired) —
         /// Cover's tether line to its linked ally.
         /// </summary>
@@ -133,7 +133,7 @@ namespace Zalrotro.Presentation.Runtime
         public LinkVisualsController galleryLinkVisuals;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 06's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event CounterVisualsController (galleryEventSource already wired)
         /// — Spirits' orbiting spheres.
         /// </summary>
@@ -141,7 +141,7 @@ namespace Zalrotro.Presentation.Runtime
         public CounterVisualsController galleryCounterVisuals;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 06's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event BuffBarController (galleryEventSource already wired) —
         /// the level-C buff bar on whichever unit is currently selected.
         /// </summary>
@@ -149,7 +149,7 @@ namespace Zalrotro.Presentation.Runtime
         public BuffBarController galleryBuffBar;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 07's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event HitVisualsController (galleryEventSource already wired) —
         /// Heal/Deliverance/Spellbolt/Frostlock/Nirvana's Judgment/Sweeping Blow/Trash
         /// Talk/Decoherence/Silencing Word/Mana Burn/Mana Swap/Fossilize/Flash/Spirit
@@ -159,15 +159,15 @@ namespace Zalrotro.Presentation.Runtime
         public HitVisualsController galleryHitVisuals;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 07's own
+        /// Assigned by the editor scene-builder script. The gallery's own
         /// synthetic-event GroundBurstController (galleryEventSource already
-        /// wired) — Shield Block/Parry's block/parry flash, deferred from ticket 06.
+        /// wired) — Shield Block/Parry's block/parry flash.
         /// </summary>
         [Tooltip("Assigned by the editor scene-builder script. vfx-base ticket 07's own synthetic-event GroundBurstController (galleryEventSource already wired) — Shield Block/Parry's block/parry flash, deferred from ticket 06.")]
         public GroundBurstController galleryDefensiveReaction;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script. vfx-base ticket 07: the
+        /// Assigned by the editor scene-builder script. The
         /// gallery's own synthetic-event HeldItemMarkerController (galleryEventSource +
         /// watchedEntityId=GalleryCasterId already wired) — the sheet's new 'heldItemSwap'
         /// shared visual.
@@ -505,7 +505,7 @@ namespace Zalrotro.Presentation.Runtime
                     VfxBuffVisibility.BuffBarSkillIds(_sheet);
             }
 
-            // Ticket 08: every skill entry + every non-skill sharedVisuals entry, in one
+            // Every skill entry + every non-skill sharedVisuals entry, in one
             // flat list ("skill vs non-skill is display metadata only, never a separate
             // code path" — the panel treats both kinds identically).
             _skillIds = _sheet.Skills.Keys.Concat(_sheet.SharedVisuals.Keys)
@@ -575,7 +575,7 @@ namespace Zalrotro.Presentation.Runtime
                 $"hit: {entry.HitVisual}\n" +
                 $"status: {entry.StatusVisual}";
 
-            // vfx-base ticket 04: this gallery spawns its own single CastCircleController
+            // This gallery spawns its own single CastCircleController
             // instance, so enabling a timed entry's circle just means registering exactly
             // this skill id as castCircleSkillIds' one entry. Instant entries register an
             // empty list — the cast-flash instance below covers those instead, filtered by
@@ -603,7 +603,7 @@ namespace Zalrotro.Presentation.Runtime
                 : new List<SkillElementEntry>();
             galleryCastCircle.castElementEntries = elementEntries;
 
-            // vfx-base ticket 04: this gallery's single cast-flash instance plays the
+            // This gallery's single cast-flash instance plays the
             // one-shot for the currently-picked sheet skill whenever its effective cast kind
             // is not "timed" and the skill has no cast flash of its own.
             if (galleryCastFlash != null)
@@ -898,7 +898,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// vfx-base ticket 07 manual smoke: cycles the gallery's own synthetic caster's
+        /// Manual smoke: cycles the gallery's own synthetic caster's
         /// HeldItem snapshot through 'staffAndShield' &lt;-&gt; 'twoHandStaff', relaying
         /// HeldItemChangedEvent through the real source.Raise path — this gallery's own
         /// watchedEntityId is already GalleryCasterId (wired in Awake).
@@ -917,7 +917,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// vfx-base ticket 07 manual smoke: fires one simulated AttackBlockedEvent for
+        /// Manual smoke: fires one simulated AttackBlockedEvent for
         /// whichever of 'shieldBlock'/'parry' the current selection is, against the
         /// gallery's own synthetic caster dummy — routed through the real source.Raise
         /// path (a block flash on the gallery dummy, visible to every viewer role).
@@ -999,7 +999,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// vfx-base ticket 05 manual smoke/demo seam: spawns one ground effect at
+        /// Manual smoke/demo seam: spawns one ground effect at
         /// GalleryCell (or an explicit cell offset from it) for an explicitly-named skill
         /// id — the gallery's own 'Ground Spawn' button is hardcoded to whichever entry
         /// is currently cycled in the panel, so smoke cases call this directly instead.
@@ -1025,7 +1025,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// vfx-base ticket 05 manual smoke seam: simulates one blocked hit on the
+        /// Manual smoke seam: simulates one blocked hit on the
         /// currently-active ground effect (a Barrier/Windwall dome/veil) for whichever of
         /// the two entries is currently picked in the panel.
         /// </summary>
