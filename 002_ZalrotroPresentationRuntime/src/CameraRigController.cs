@@ -15,7 +15,7 @@ namespace Zalrotro.Presentation.Runtime
     /// followed entity) over the SimulationRunner's render position
     /// (SimulationRunner.TryGetRenderPosition).
     ///
-    /// Viewer-mode handoff (closed-test UI ticket 07): when this viewer is a debug
+    /// Viewer-mode handoff: when this viewer is a debug
     /// Spectator, the rig centers on a free focus panned with WASD/edge-pan; otherwise
     /// it follows the followed entity as usual. Without a ready SimulationRunner the rig
     /// follows the assigned target transform.
@@ -41,7 +41,7 @@ namespace Zalrotro.Presentation.Runtime
         public float PitchDegrees { get; private set; }
         public float DistanceCells { get; private set; }
 
-        // Spectator-only freefly pan (closed-test UI ticket 07): used only when this
+        // Spectator-only freefly pan: used only when this
         // viewer is a debug Spectator. FreeFocusPlaced is false until the first update
         // after entering Spectator; then the pan focus is seeded from the arena center,
         // since SpectatorCameraModel's pan is a relative velocity input, not an absolute seed.
@@ -66,13 +66,13 @@ namespace Zalrotro.Presentation.Runtime
         private float _rightMouseDownTime;
         private Vector3 _rightMouseDownPosition;
 
-        // Closed-test UI ticket 13 - jab follow-through: queued camera impulses, evaluated
+        // Jab follow-through: queued camera impulses, evaluated
         // each LateUpdate. _appliedShiftNdc is the projection shift last applied, so the
         // projection is only rewritten when ScreenShiftNdc changes.
         private readonly CameraImpulse _impulses = new CameraImpulse();
         private float _appliedShiftNdc;
 
-        /// <summary>Closed-test UI ticket 13: whether the Spectator free camera pans when the mouse touches the screen edge.</summary>
+        /// <summary>Whether the Spectator free camera pans when the mouse touches the screen edge.</summary>
         public bool EdgePanEnabled { get; set; } = true;
 
         private float _lastRightMouseUpTime = float.NegativeInfinity;
@@ -84,7 +84,7 @@ namespace Zalrotro.Presentation.Runtime
         public static float ScreenShiftNdc { get; set; }
 
         /// <summary>
-        /// Closed-test UI ticket 13 - jab follow-through: queues a camera impulse (recoil
+        /// Jab follow-through: queues a camera impulse (recoil
         /// kick + dip) when impulses are enabled and the world point is on screen; LateUpdate
         /// adds its decaying offset on top of the base pose.
         /// </summary>
@@ -159,7 +159,7 @@ namespace Zalrotro.Presentation.Runtime
                 if (simulationRunner.TryGetFollowedEntity(out var followedId)
                     && simulationRunner.TryGetRenderPosition(followedId, out var cellPosition))
                 {
-                    // Terrain-conforming focus point (VFX-1): the follow point rides the
+                    // Terrain-conforming focus point: the follow point rides the
                     // terrain's surface under the player instead of staying glued to the
                     // cell plane, so the camera rises and falls with the ridges/pits.
                     ComputeTransform(
@@ -340,7 +340,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Spectator freefly field drive (closed-test UI ticket 07): polls the keyboard/
+        /// Spectator freefly field drive: polls the keyboard/
         /// edge-pan input only while this viewer's selection is a debug Spectator, hands it
         /// to SpectatorCameraModel.Move, then clamps the driven focus to the arena's cell
         /// extent with a small fixed margin. FocusOnCell reuses the same clamp. Skipped
@@ -349,7 +349,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private void UpdateSpectatorFreeCamera()
         {
-            // Closed-test UI ticket 07: a viewer can be wired after this rig, so the runner
+            // A viewer can be wired after this rig, so the runner
             // is looked up when none is assigned.
             if (simulationRunner == null)
             {
@@ -414,7 +414,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Points the pan at a specific cell (close-up ticket 06's teammate hotkeys, and the
+        /// Points the pan at a specific cell (the close-up teammate hotkeys, and the
         /// first-frame arena-center seed) — clamped to the same footprint as every other
         /// pan path so a hotkey can never strand the focus off the arena edge.
         /// </summary>

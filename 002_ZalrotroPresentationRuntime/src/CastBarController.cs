@@ -8,8 +8,8 @@ using UnityEngine.UI;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Storm Gust ticket 06: a world-space cast-progress bar + the skill's own name above every
-    /// living caster that is casting (keypose-ingame 05: the mounted Templar's is raised above its
+    /// A world-space cast-progress bar + the skill's own name above every
+    /// living caster that is casting (the mounted Templar's is raised above its
     /// head). LateUpdate-driven.
     ///
     /// <para>Keyed on <c>EntitySnapshot.IsCasting</c>. Bars are pooled per tracker slot and only

@@ -10,7 +10,7 @@ using UnityEngine.Rendering;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Storm Gust ticket 08: the 3D runtime half of the cast-circle visual — a PERSISTENT,
+    /// The 3D runtime half of the cast-circle visual — a PERSISTENT,
     /// per-caster world object that exists for the entire cast and follows its own caster's
     /// moving position mid-cast. Polled every LateUpdate from
     /// <see cref="IVfxEventSource.AllEntities"/>.

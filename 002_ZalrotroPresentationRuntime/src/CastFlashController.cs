@@ -34,7 +34,7 @@ namespace Zalrotro.Presentation.Runtime
         public SimulationRunner simulationRunner;
 
         /// <summary>
-        /// Ticket-gallery only (step 6.7): injected instead of <see cref="simulationRunner"/>
+        /// VFX Gallery only: injected instead of <see cref="simulationRunner"/>
         /// when this pipeline runs over the gallery's own looping scenario instead of a live
         /// <see cref="SimulationRunner"/> — takes precedence when set.
         /// </summary>
@@ -70,7 +70,7 @@ namespace Zalrotro.Presentation.Runtime
         public List<string> castFlashSkillIds = new List<string>();
 
         /// <summary>
-        /// Step 6.7: the <c>(skillId, element)</c> pairs the flash's element lookup is built
+        /// The <c>(skillId, element)</c> pairs the flash's element lookup is built
         /// from (see <see cref="ResolveCastElement"/>) — the element picks the casting-circle
         /// art and its tint.
         /// </summary>
@@ -250,7 +250,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Step 6.7: resolves a cast's own element from <see cref="castElementEntries"/>;
+        /// Resolves a cast's own element from <see cref="castElementEntries"/>;
         /// <c>"neutral"</c> when the skill has no entry.
         /// </summary>
         private string ResolveCastElement(string skillId)

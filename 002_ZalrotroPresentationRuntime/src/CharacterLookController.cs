@@ -142,7 +142,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Ticket-gallery's path for setting a specific look without the normal key-press
+        /// The VFX Gallery's path for setting a specific look without the normal key-press
         /// cycle: applies <paramref name="lookName"/>'s animator set immediately (no announce
         /// popup). Does nothing before <c>Start</c>; logs a warning for a look this build
         /// doesn't have.

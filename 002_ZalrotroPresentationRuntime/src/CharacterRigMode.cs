@@ -3,7 +3,7 @@ using System;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Ticket 20 — composite Warlock rig rollout. One switchable path at a time:
+    /// Composite Warlock rig rollout. One switchable path at a time:
     /// <list type="bullet">
     /// <item>Default: composite parts + keypose/walk runtime.</item>
     /// <item>Rollback: `-legacyRig` → CharacterVisualRigFactory legacy directional sheets.</item>

@@ -38,7 +38,7 @@ namespace Zalrotro.Presentation.Runtime
                 return _sharedCharacterMaterial;
             }
 
-            // ticket 20 — default composite rig uses the depth-corrected shader so the
+            // Default composite rig uses the depth-corrected shader so the
             // billboard quad corners project to one camera-plane depth (whole-quad
             // depth correctness).
             Shader shader = Shader.Find("Zalrotro/CharacterSpriteBillboardDepthCorrected");
@@ -105,7 +105,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Pure presentation host for the warlock character. Keypose/action composition starts in
         /// slice 2-3; this may be a bare child of the player rig when no clips are assigned yet.
         /// </summary>
-        // Ticket 20 — editor-asset composite rig + keypose/walk runtime (skills/items bound externally).
+        // Editor-asset composite rig + keypose/walk runtime (skills/items bound externally).
         public static GameObject CreateWarlockCharacterHost(
             string name,
             Vector3 spawnWorldPosition,
@@ -138,7 +138,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Ticket 20 — Unity primitive Plane blob shadow parented to the owner transform,
+        /// Unity primitive Plane blob shadow parented to the owner transform,
         /// scaled to <paramref name="diameterCells"/> and sitting just below it.
         /// </summary>
         public static void AttachBlobShadow(
@@ -171,7 +171,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Ticket 20 — flat neutral team cue on the ground plane: a soft white ring sprite
+        /// Flat neutral team cue on the ground plane: a soft white ring sprite
         /// just above the owner's feet.
         /// </summary>
         public static SpriteRenderer AttachTeamRing(
@@ -275,7 +275,7 @@ namespace Zalrotro.Presentation.Runtime
                 throw new InvalidOperationException("CharacterVisualRigFactory: no URP Unlit shader found — is com.unity.render-pipelines.universal installed?");
             }
 
-            // ticket 20 — procedural radial falloff canvas baked ONCE (64px, premultiplication
+            // Procedural radial falloff canvas baked ONCE (64px, premultiplication
             // not needed at 0-255 gamma-space alpha for a pure-black RGB)
             _sharedBlobShadowMaterial = new Material(shader)
             {

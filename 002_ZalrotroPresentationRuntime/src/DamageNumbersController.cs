@@ -9,12 +9,12 @@ using UnityEngine.UI;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Arcade damage numbers + miss/block pop-ups (ticket 24).
+    /// Arcade damage numbers + miss/block pop-ups.
     /// Converts this-frame sim events (heal, blocked attack, shield absorb, damage
     /// dealt, ground-effect blocked hit) into floating digits/pop-ups above the struck
     /// entity's head, billboarded toward the camera.
     ///
-    /// Ticket 70: the reject popup (AttackBlockedEvent) reads "Blocked", and healing
+    /// The reject popup (AttackBlockedEvent) reads "Blocked", and healing
     /// shows as a "+Y" number.
     /// </summary>
     /// <remarks>
@@ -84,7 +84,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private void Awake()
         {
-            // Ticket 28: the numeral font is picked at spawn time (ChooseFont), so it must
+            // The numeral font is picked at spawn time (ChooseFont), so it must
             // be published before the first Spawn - not left to ApplyFonts().
             FloatingDamageNumber.NumberFont = numberFont;
             FloatingDamageNumber.TextFont = textFont;
@@ -227,7 +227,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Pure, headless-testable policy predicate (ticket 70): only a heal that carries
+        /// Pure, headless-testable policy predicate: only a heal that carries
         /// an amount and ACTUALLY restored HP (amount above zero) gets a number.
         /// </summary>
         internal static bool ShouldShowHealNumber(HealedEvent heal)
@@ -266,7 +266,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Pure, ticket-70 headless-testable policy predicate: the rejected-damage pop-up
+        /// Pure, headless-testable policy predicate: the rejected-damage pop-up
         /// label for a blocked attack, so the skillId -> spec label mapping is testable
         /// without touching Unity.
         /// </summary>

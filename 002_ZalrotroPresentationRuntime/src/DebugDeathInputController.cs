@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// One-key DEBUG kill (ticket 69): press
+    /// One-key DEBUG kill: press
     /// <see cref="DieKey"/> (default K) to zero the local player's HP via the EXISTING
     /// SetHealthCommand(0), so the death path is exercised end-to-end with no other
     /// player needed.

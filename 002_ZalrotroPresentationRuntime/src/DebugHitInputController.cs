@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Local-dev-only manual hit button (Tab-panel ticket item 1): press
+    /// Local-dev-only manual hit button: press
     /// <see cref="HitKey"/> (default H) to deal a minimal <see cref="DebugHitDamage"/>
     /// hit to the local player's own controlled entity via
     /// <see cref="DebugHitCommand"/> — no class kit/skill/cooldown needed.

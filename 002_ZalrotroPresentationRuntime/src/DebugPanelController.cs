@@ -7,7 +7,7 @@ using UnityEngine.UI;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Presentation-only debug stats overlay (ticket 25 F13, Tab-panel ticket item 5): DPS
+    /// Presentation-only debug stats overlay: DPS
     /// (5s rolling window), Hits/sec (same 5s window), Cast Time (current cast progress
     /// as elapsed/total seconds), Skill Delay (the local entity's
     /// <see cref="EntitySnapshot.SkillDelayRemainingSeconds"/>), per-skill cooldown
@@ -32,7 +32,7 @@ namespace Zalrotro.Presentation.Runtime
         public Transform uiRoot;
 
         /// <summary>
-        /// Ticket 01 review should_fix 1: assigned by the editor
+        /// Assigned by the editor
         /// scene-builder script. Drives the "Armed:" line below (skillInput.ArmedSkillId
         /// — null-safe, so a scene that never wires this simply omits the line).
         /// </summary>
@@ -182,7 +182,7 @@ namespace Zalrotro.Presentation.Runtime
 
             _builder.Append("SP: ").Append(here.CurrentSp).Append(" / ").Append(here.MaxSp);
 
-            // Ticket 01 review should_fix 1: single-line append at the END so the
+            // Single-line append at the END so the
             // player can see which skill the armed-cast mode is about to commit.
             if (skillInput != null)
             {

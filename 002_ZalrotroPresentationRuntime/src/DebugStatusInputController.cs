@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Debug-only status toggles (ticket 69): press <see cref="FrozenKey"/>
+    /// Debug-only status toggles: press <see cref="FrozenKey"/>
     /// (default J) to toggle frozen on the local player via SetFrozenCommand and
     /// <see cref="StoneKey"/> (default L) to toggle stone via the GENERIC
     /// SetStatusCommand. Presentation code stays read-only apart from these
@@ -30,7 +30,7 @@ namespace Zalrotro.Presentation.Runtime
         public const double HoldSeconds = 8.0;
 
         /// <summary>
-        /// Ticket 69: the GENERIC "SetStatus" op's skill-independent id for the stone
+        /// The GENERIC "SetStatus" op's skill-independent id for the stone
         /// effect. This id is wire-visible.
         /// </summary>
         public const string StoneStatusId = "stone";

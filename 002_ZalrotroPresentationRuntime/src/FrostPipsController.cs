@@ -9,7 +9,7 @@ using UnityEngine.UI;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Storm Gust ticket 08 — a row of ice pips floating above a unit's head, one per Frost Trail /
+    /// A row of ice pips floating above a unit's head, one per Frost Trail /
     /// Storm hit the unit has taken so far ("carry the damage earned" progress, not a countdown).
     /// Driven by the <see cref="GroundEffectHitEvent"/>/<see cref="StatusAppliedEvent"/>/
     /// <see cref="GroundEffectExpiredEvent"/> events the runner drains each tick, plus the runner's

@@ -161,7 +161,7 @@ namespace Zalrotro.Presentation.Runtime
         readonly List<SongCastPulseVisual> _cantorSongPulses = new List<SongCastPulseVisual>();
         readonly List<TemplarReactionVisual> _templarReactions = new List<TemplarReactionVisual>();
 
-        /// <summary>Cantor ticket 10: live song-cast-flash visual count, exposed READ-ONLY for tests.</summary>
+        /// <summary>Live song-cast-flash visual count, exposed READ-ONLY for tests.</summary>
         internal int CantorSongPulseCount => _cantorSongPulses.Count;
 
         /// <summary>The live song-cast-flash visuals themselves, exposed READ-ONLY for tests.</summary>

@@ -19,7 +19,7 @@ namespace Zalrotro.Presentation.Runtime
     /// Deliberately does NOT replace Frost Pips / Cast Bar / hairline (the
     /// Spot's own instruction); the flash lives here rather than reusing
     /// <c>HeldItemMarkerController</c>'s own colour swap so this fix never
-    /// collides with the later <c>held-item-anchor-icons</c> ticket's own
+    /// collides with a later
     /// rework of that marker.
     /// </summary>
     public sealed class HeldItemLabelController : MonoBehaviour

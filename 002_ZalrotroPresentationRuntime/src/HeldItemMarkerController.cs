@@ -8,27 +8,27 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Star Mage Slice 4 slice-content.md §4.4 (Option B): the LOCAL
+    /// The LOCAL
     /// Character's Held Item, rendered as a small flat marker placed above
     /// the existing shadow blob and below the hairline status indicator,
-    /// so the Star Mage still reads after Slice 5's trade. Reads
-    /// <c>SimulationRunner.EntitySnapshot.CurrentHeldItemId</c> (slice-3D's
+    /// so the Star Mage still reads. Reads
+    /// <c>SimulationRunner.EntitySnapshot.CurrentHeldItemId</c> (its
     /// own forced-command across two ticks) — <see cref="
     /// HeldItemChangedEvent"/> drives a brief color flash on every switch.
     ///
-    /// Phase 5A, slice-content.md §5.5: generalized from a hardcoded
+    /// Generalized from a hardcoded
     /// <c>simulationRunner.LocalEntityId</c> subscribe/early-out to
     /// <see cref="IVfxEventSource"/> + an optional watched-entity override,
-    /// so the VFX Gallery (Trail Runner, ticket 07) can drive its own
+    /// so the VFX Gallery (Trail Runner) can drive its own
     /// Caster's Held Item marker from the Gallery's own synthetic clock and
     /// use a separate Held Item loadout instead of the Character Select
     /// player's. Same priority and same default (null → LocalEntityId) as
     /// <see cref="CharacterLookController"/>/<see cref="UnitRigLookup"/>.
     ///
-    /// Storm Gust ticket 08: a third marker shape — the 1-hand staff + shield
+    /// A third marker shape — the 1-hand staff + shield
     /// combo (a vertical staff bar plus a small shield square beside it),
     /// distinct from the one-handed staff bar — driven by the
-    /// <c>"staffAndShield"</c> Held Item id, same ticket also wired (via
+    /// <c>"staffAndShield"</c> Held Item id, also wired (via
     /// the scene metadata's own <c>heldItemSprites</c> map) to a Codex
     /// placeholder icon (see Assets/Art/StormGust/GENERATION_NOTES.md) that
     /// <see cref="SpriteForHeldItem"/> uses when present, falling back to the
@@ -66,8 +66,8 @@ namespace Zalrotro.Presentation.Runtime
         private static readonly Dictionary<string, Color> ColorByHeldItemId = new Dictionary<string, Color>
         {
             // A shield-blue/staff-gold palette mirroring the Star Mage's own
-            // accent (slice-content.md §4.4's "the marker colors the shield
-            // (blue) and staff (gold)") — reads both Held Items at a glance
+            // accent (the marker colors the shield
+            // (blue) and staff (gold)) — reads both Held Items at a glance
             // and stays distinguishable from Frost Pips' blue-white pale
             // tint (see FrostPipsController.PipColor).
             { "staffAndShield", new Color(0.85f, 0.68f, 0.3f) },
@@ -249,8 +249,8 @@ namespace Zalrotro.Presentation.Runtime
             // Only this exact id gets the shield. Every other id, including unknown ones, draws
             // just the bar in its palette colour or in grey.
             var isStaffAndShield = heldItemId == "staffAndShield";
-            // slice-content.md §4.4: the 2-Hand Staff as the fallback — the
-            // only other Held Item this Slice ships; any future Held Item
+            // The 2-Hand Staff as the fallback — the
+            // only other Held Item there is; any future Held Item
             // beyond these two falls back to the plain staff bar until this
             // marker grows a per-Held Item shape too.
             _shieldRenderer.gameObject.SetActive(isStaffAndShield);
@@ -265,7 +265,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             // Mirrors the contract's own heldItemSprites map — see
             // Assets/Art/StormGust/GENERATION_NOTES.md's own rationale for
-            // why this ticket's only shipped Held Item art is the Codex
+            // why the only shipped Held Item art is the Codex
             // placeholder icon, not per-Held Item cell-overlay frames.
             switch (heldItemId)
             {

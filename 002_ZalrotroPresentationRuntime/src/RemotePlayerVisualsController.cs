@@ -262,7 +262,7 @@ namespace Zalrotro.Presentation.Runtime
             }
             else
             {
-                // Ticket 'Use the Warlock rig in the real game': HP/SP display
+                // HP/SP display
                 // bars over the built Warlock rig, watching this remote
                 // entity.
                 var remoteHp = go.AddComponent<HpBarController>();

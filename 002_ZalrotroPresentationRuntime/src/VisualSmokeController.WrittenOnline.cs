@@ -197,7 +197,7 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Ticket 13 caster side: walks to LateGroundEffectsBarrierCell and casts Barrier, walks to
+        /// Late-join caster side: walks to LateGroundEffectsBarrierCell and casts Barrier, walks to
         /// LateGroundEffectsNullGroundCell and casts Null Ground over it, takes the zoomed-out
         /// reference view (1 shot), then recasts Barrier twice, 35 s apart, so a late viewer still
         /// finds live effects.

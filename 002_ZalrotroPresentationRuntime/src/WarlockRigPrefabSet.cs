@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Ticket 20 — the editor-assigned prefab/skin vocabulary handed to
+    /// The editor-assigned prefab/skin vocabulary handed to
     /// <see cref="CharacterVisualRigFactory.CreateWarlockCharacterHost"/>.
     /// </summary>
     [Serializable]
