@@ -145,7 +145,7 @@ namespace Zalrotro.Presentation.Runtime {
         private void OnDisable() {
             // Clearing _current makes re-enable apply the cursor again, and turning off the big
             // reticle restores visibility.
-            Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto); // teardown (#1345b): scene edges use Auto
+            Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto); // teardown: scene edges use Auto
             _current = null;
             SetBigReticle(false);
         }

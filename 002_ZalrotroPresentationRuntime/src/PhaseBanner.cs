@@ -80,7 +80,7 @@ namespace Zalrotro.Presentation.Runtime
         public Team? ViewerTeam { get => _viewerTeam; set => _viewerTeam = value; }
         public int RoundsToWin { get => _roundsToWin; set => _roundsToWin = value; }
 
-        /// <summary>The post-match restart (replay / rematch) sets this: the restarted match's events (model reset) raise no banners (GF-1 V-2).</summary>
+        /// <summary>The post-match restart (replay / rematch) sets this: the restarted match's events (model reset) raise no banners.</summary>
         public bool NewModeSuppressed { get; set; }
 
         /// <summary>Feeds one phase event from the match's ordered event flush. Must be called with the simulation's OWN simulated-second count,
@@ -128,7 +128,7 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>The banner to draw now: the simulated countdown wins, else the last result banner until it times out.</summary>
         public BannerState Evaluate(double nowSeconds, in MatchView current)
         {
-            // Countdown follows only the simulated timer (stops with the pause timer, PAUSE-01). number 3 at the PreRound start, → 1.
+            // Countdown follows only the simulated timer (stops with the pause timer). number 3 at the PreRound start, → 1.
             if (current.Known
                 && current.CountdownEnabled
                 && current.Phase == Simulation.Match.MatchPhase.Prep
@@ -185,7 +185,7 @@ namespace Zalrotro.Presentation.Runtime
             return new BannerState(_activeKind, _activeTitle, _activeSubtitle, Math.Max(0f, Math.Min(1f, alpha)), offsetY, 1f, _activeHint);
         }
 
-        /// <summary>Fresh match (rematch, GF-1 V-2): the model resets, and the new match's events raise no banners while <see cref="NewModeSuppressed"/>.</summary>
+        /// <summary>Fresh match (rematch): the model resets, and the new match's events raise no banners while <see cref="NewModeSuppressed"/>.</summary>
         public void Reset()
         {
             // The countdown fields are kept; the countdown banner comes from Evaluate's view, not
@@ -228,7 +228,7 @@ namespace Zalrotro.Presentation.Runtime
             Team winner = e.MatchWinner!.Value;
             int winnerScore = winner == Team.A ? e.RoundWinsTeamA : e.RoundWinsTeamB;
             int loserScore = winner == Team.A ? e.RoundWinsTeamB : e.RoundWinsTeamA;
-            // SR-03: the match banner under the result states the match format (РКМ-16517).
+            // The match banner under the result states the match format.
             string matchSubtitle = Loc.T("banner.match.sub", ("bo", TopBarModel.BestOf(_roundsToWin)), ("a", winnerScore), ("b", loserScore), ("team", TeamLetter(winner)));
 
             // EXTENSIONS §13.4: the match-end result carries the restart hint (replay / rematch).

@@ -71,7 +71,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         // Ambient embers while the buff runs: every 0.6s two or three glows
         // rise from scattered points around the feet, each floating up and
-        // fading over its second (#191).
+        // fading over its second.
         public const float EmberIntervalSeconds = 0.6f;
         public const float EmberLifeSeconds = 1.0f;
         public const float EmberRiseCells = 0.8f;
@@ -80,14 +80,14 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         public const float EmberContent = 0.531f;
         public const int MaxEmbers = 6;
 
-        // Red after-images while moving, capped at MaxGhosts alive (#192).
+        // Red after-images while moving, capped at MaxGhosts alive.
         public const float GhostIntervalSeconds = 0.12f;
         public const float GhostFadeSeconds = 0.35f;
         public const float GhostAlpha = 0.35f;
         public const int MaxGhosts = 3;
 
         // Feet swoosh: a flat red swirl under the feet on the same 0.12s
-        // tick, oriented along the travel direction (#192).
+        // tick, oriented along the travel direction.
         public const float SwooshCells = 1.4f;
         public const float SwooshAlpha = 0.6f;
         public const float SwooshFadeSeconds = 0.3f;
@@ -252,7 +252,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         }
 
         // Each burst spawns 2-3 embers, alternating 2/3/2/3, so at most six are
-        // alive at once (#191 review).
+        // alive at once.
         public static int EmberBurstCount(int burstIndex)
         {
             // Burst 0 spawns 2, burst 1 spawns 3, and so on. Bursts come every 0.6s and each ember
@@ -317,7 +317,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             return Color.Lerp(Tint, Color.white, u);
         }
 
-        // Movement-gated clock (#192): runs on sampled motion, not on the
+        // Movement-gated clock: runs on sampled motion, not on the
         // renderer's movement flag.
         public sealed class MoveClock
         {

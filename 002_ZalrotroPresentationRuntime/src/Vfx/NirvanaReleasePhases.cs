@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime.Vfx
 {
     /// <summary>
-    /// ADR-0108 PR3 — pure phase & geometry math for the Warlock's
+    /// Pure phase & geometry math for the Warlock's
     /// <c>nirvanasJudgment</c> release (<c>art/vfx/skills/nirvanas-judgment.md</c>,
     /// the flagship exception in ADR-0091). The fist strikes the target
     /// at 0.12 s (additive star, dash streak, column, shockwave ring,

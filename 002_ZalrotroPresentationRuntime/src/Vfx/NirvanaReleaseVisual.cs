@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime.Vfx
 {
     /// <summary>
-    /// ADR-0108 PR3 — the Warlock's flagship-exception release visual
+    /// The Warlock's flagship-exception release visual
     /// (`art/vfx/skills/nirvanas-judgment.md`): a light fist flies from the
     /// caster's chest to the target's chest and strikes at 0.12 s (additive
     /// star + dash streak + explosion column + shockwave ring + debris +
