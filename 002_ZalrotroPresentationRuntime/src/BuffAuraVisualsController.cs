@@ -11,7 +11,7 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Runtime-side reactor for service-layer buff visibility (Roadmap.md §4.5/§4.6.2): subscribes to
+    /// Runtime-side reactor for service-layer buff visibility: subscribes to
     /// the simulation's own status/cast events and drives an <see cref="OverchargeAuraVisual"/> per
     /// currently-carried sheen-overlay status. Event-driven, not per-frame-polling — the only per-frame
     /// work is advancing already-running visuals, same as every other <c>*AuraController</c> here.
@@ -75,12 +75,12 @@ namespace Zalrotro.Presentation.Runtime
         internal bool TryGetCantorShield(EntityId id, out SanctifiedShieldBubbleVisual visual) => _cantorShields.TryGetValue(id, out visual);
         internal KyrieCastGlowVisual CantorCastGlow => _cantorCastGlow ??= new KyrieCastGlowVisual(transform);
 
-        // ---- Templar activation beats (Roadmap §4.6.2) ----
+        // ---- Templar activation beats ----
 
         private readonly List<TemplarActivationVisual> _templarBeats = new List<TemplarActivationVisual>();
         private readonly List<EntityId> _templarBeatTargets = new List<EntityId>();
 
-        // ---- Templar duty auras (Roadmap §4.6.2) ----
+        // ---- Templar duty auras ----
 
         private readonly CoverLinkMap _templarLinks = new CoverLinkMap();
         private readonly Dictionary<EntityId, bool> _templarWallOwners = new Dictionary<EntityId, bool>();
@@ -784,7 +784,7 @@ namespace Zalrotro.Presentation.Runtime
 
         // ---- Cantor Sanctified Shield ----
 
-        /// <summary>The shield's crack threshold comes from design data (Roadmap §5.2.1), read once and off-frame.</summary>
+        /// <summary>The shield's crack threshold comes from design data, read once and off-frame.</summary>
         internal int CantorShieldHits =>
             CantorShieldHitsOverride
             ?? (simulationRunner != null && simulationRunner.Skills != null
@@ -903,7 +903,7 @@ namespace Zalrotro.Presentation.Runtime
                 var visual = kvp.Value;
                 // The hit count is pushed to each bubble every frame, so a value that loads late
                 // still reaches bubbles created earlier with 0.
-                visual.SetShieldHits(shieldHits); // design is data (Roadmap §5.2.1)
+                visual.SetShieldHits(shieldHits); // design is data
                 visual.Advance(dt);
                 if (visual.Finished) { _cantorShieldDone.Add(kvp.Key); continue; }
                 // Unlike the other families, this check has no Ending guard, so BeginEnd can be

@@ -359,7 +359,7 @@ namespace Zalrotro.Presentation.Runtime
             return ids;
         }
 
-        // One canonical order (boss review item 6, shared with KeybindingScreen).
+        // One canonical order (shared with KeybindingScreen).
         static readonly string[] CanonicalClassOrder = { "Warlock", "Arcanist", "Cantor", "Templar", "Ascetic" };
 
         /// <summary>Close and the HUD button never leak capture (mirrors KeyCaptureOverlay's unfocus hygiene).</summary>
@@ -613,7 +613,7 @@ namespace Zalrotro.Presentation.Runtime
         public void Close() => Screen = EscScreen.Closed;
 
         /// <summary>Used by the nested sub-screens. Closed only comes from Close, so the ESC menu
-        /// stays uninteractable while a screen between the two is showing (boss review item 3).</summary>
+        /// stays uninteractable while a screen between the two is showing.</summary>
         public void Show(EscScreen screen) { if (Screen != EscScreen.Closed) Screen = screen; }
 
         /// <summary>

@@ -9,7 +9,7 @@ using UnityEngine.UI;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Star Mage pre-validation fix round 1, Spot: "Held Item identity has
+    /// Spot: "Held Item identity has
     /// no UI" — a billboarded World Space text caption of the Local
     /// Character's current Held Item (<c>bible</c> → "Night Order: Bible",
     /// <c>mic</c> → "Open Mic", <c>knuckle</c> → "Brawler's Stance",

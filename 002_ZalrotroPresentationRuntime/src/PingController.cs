@@ -8,7 +8,7 @@ using UnityEngine.UIElements;
 
 namespace Zalrotro.Presentation.Runtime
 {
-    /// <summary>KT-P-036: the pointer→wire read of the quick ping gesture — Alt+LMB = one quick ping, Alt+drag/hold/release = the
+    /// <summary>The pointer→wire read of the quick ping gesture — Alt+LMB = one quick ping, Alt+drag/hold/release = the
     /// wheel. The pure decisions (gesture resolution, who-the-cell-is-over) live in Zalrotro.Simulation.RoundFlow.QuickPing; this class
     /// only reads the screen and the terrain.</summary>
     public sealed class PingController : MonoBehaviour
@@ -29,7 +29,7 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>Live ping markers.</summary>
         public PingMarkerModel Markers { get; } = new PingMarkerModel();
 
-        /// <summary>KT-P-048: the ping key is a PER-CLASS binding — the class of the local player's entity is looked up in <see cref="LocalProfile"/>'s keymap.</summary>
+        /// <summary>The ping key is a PER-CLASS binding — the class of the local player's entity is looked up in <see cref="LocalProfile"/>'s keymap.</summary>
         public static KeyCode PingKey => LocalProfile.KeyFor(LocalProfile.CurrentClassId, "ping", KeyCode.LeftAlt);
 
         public PingWheelView Wheel { get; private set; }
@@ -42,7 +42,7 @@ namespace Zalrotro.Presentation.Runtime
 
         /// <summary>True only on the frame the in-progress ping gesture was cancelled by the kill-switch escape, AFTER the ping
         /// controller's Update has run — so the escape can be "owned" by the ping layer and Esc then does not top up the pause pool
-        /// (GH-9; the escape poller reads this because play-mode / HUD-hidden Esc otherwise feeds the pool). Self-invalidating: a frame
+        /// (the escape poller reads this because play-mode / HUD-hidden Esc otherwise feeds the pool). Self-invalidating: a frame
         /// EARLIER than the current one can never answer true.</summary>
         public bool EscEndedGestureThisFrame => _escFrame == Time.frameCount;
 
@@ -96,7 +96,7 @@ namespace Zalrotro.Presentation.Runtime
             };
         }
 
-        /// <summary>KT-P-051: a live ping badge for a player (the scoreboard's, PRD §3.2) — true with the соклановец's live badge word.</summary>
+        /// <summary>A live ping badge for a player (the scoreboard's, PRD §3.2) — true with the соклановец's live badge word.</summary>
         public bool TryGetBadge(int playerId, out string badge)
         {
             badge = "";
@@ -107,7 +107,7 @@ namespace Zalrotro.Presentation.Runtime
             return true;
         }
 
-        /// <summary>KT-TMP-057: the LIVE ping KIND of a player, for the HUD's targeting screen-space mark (a help ping over a соклановец
+        /// <summary>The LIVE ping KIND of a player, for the HUD's targeting screen-space mark (a help ping over a соклановец
         /// shows ❣, PRD §5/§8.3). Same liveness window as <see cref="TryGetBadge"/>.</summary>
         public bool TryGetBadgeKind(int playerId, out PingKind kind)
         {
@@ -218,7 +218,7 @@ namespace Zalrotro.Presentation.Runtime
             // sends nothing.
             if (Input.GetKeyDown(KeyCode.Escape))
             {
-                // KT-P-038: a kill-switch escape CANCELS the ping — no quick ping, no wheel (PRD §5.4).
+                // A kill-switch escape CANCELS the ping — no quick ping, no wheel (PRD §5.4).
                 _escFrame = Time.frameCount;
                 EndGesture();
                 return;

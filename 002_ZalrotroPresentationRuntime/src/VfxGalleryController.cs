@@ -184,7 +184,7 @@ namespace Zalrotro.Presentation.Runtime
         public SimulationRunner realSimulationRunner;
 
         /// <summary>
-        /// Assigned by the editor scene-builder script (arena-followups 03, item 1).
+        /// Assigned by the editor scene-builder script.
         /// The same CameraRigController the real Player follows — this class only ever
         /// swaps its public 'target' Transform (the plain follow-point
         /// CameraRigController.LateUpdate already reads every frame), never its own
@@ -288,7 +288,7 @@ namespace Zalrotro.Presentation.Runtime
         public Cell GalleryAllyCell => AllyCellFor(GalleryCell);
 
         /// <summary>
-        /// VFX-sheet item 05: three cells along Y from the gallery caster — where the
+        /// Three cells along Y from the gallery caster — where the
         /// one-shot Flash demo's end-teleport lands (the "destination" half of the
         /// two-part reference).
         /// </summary>
@@ -698,7 +698,7 @@ namespace Zalrotro.Presentation.Runtime
         private static Team Opposite(Team team) => team == Team.A ? Team.B : Team.A;
 
         /// <summary>
-        /// arena-followups 03, item 1: flips this gallery's own CameraRigController.target
+        /// Flips this gallery's own CameraRigController.target
         /// between its original follow-the-Player anchor and a dedicated synthetic anchor
         /// sitting exactly on the Gallery Cell's own terrain center. This only ever
         /// reassigns the one public Transform CameraRigController.LateUpdate already reads
@@ -836,7 +836,7 @@ namespace Zalrotro.Presentation.Runtime
             };
             if (VfxHitVisibility.IsFlash(entry.Id))
             {
-                // VFX-sheet item 05: the second half of the one-shot Flash demo — a
+                // The second half of the one-shot Flash demo — a
                 // synthetic TeleportedEvent from GalleryCell to the landing cell.
                 events.Add(new TeleportedEvent(GalleryCasterId, entry.Id, GalleryCell, GalleryFlashDestinationCell));
             }

@@ -5,7 +5,7 @@ using Zalrotro.Simulation.DesignData;
 namespace Zalrotro.Presentation.Runtime.Vfx
 {
     /// <summary>
-    /// §7.12 Slice G — distinguish persistent ground fixtures, tick bursts, and sound auras.
+    /// Distinguishes persistent ground fixtures, tick bursts, and sound auras.
     /// </summary>
     public static class VfxGroundEffectVisibility
     {
