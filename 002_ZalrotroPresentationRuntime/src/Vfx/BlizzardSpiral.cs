@@ -243,7 +243,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// </summary>
         public static float Phase0(int groundEffectId)
         {
-            return (float)groundEffectId * 137.5f % 120f;
+            return groundEffectId * 137.5f % 120f;
         }
 
         public static float SpinAngle(double t, int groundEffectId, float speedFactor = 1f)
@@ -268,42 +268,42 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// </summary>
         public static float SparkSizeCells(int i)
         {
-            return ((!BlizzardSpiral.IsWisp(i)) ? SparkScaleCells : WispScaleCells) * (0.7f + 0.6f * ((float)i * 0.618034f % 1f));
+            return ((!BlizzardSpiral.IsWisp(i)) ? SparkScaleCells : WispScaleCells) * (0.7f + 0.6f * (i * 0.618034f % 1f));
         }
 
         public static Vector3 SparkOffset(int i, double t, float R, float armAngleDeg, out float alphaK)
         {
             // Each spark loops over a 3 s life with a per-index phase; the wrap below keeps the
             // phase in 0..1 when t is negative.
-            float phase = (float)((t / SparkLifeSeconds + (double)((float)i / SparkCount) + (double)((float)i * 0.381966f)) % 1.0);
+            float phase = (float)((t / SparkLifeSeconds + (float)i / SparkCount + i * 0.381966f) % 1.0);
             if (phase < 0f)
             {
                 phase += 1f;
             }
 
             // The radius is capped so half the sprite size still fits inside R.
-            float radius = Mathf.Min((0.25f + 0.7f * ((float)i * 0.618034f % 1f)) * R, R - 0.5f * BlizzardSpiral.SparkSizeCells(i));
-            float angleDeg = armAngleDeg + (float)i * 137.5f + phase * 70f;
+            float radius = Mathf.Min((0.25f + 0.7f * (i * 0.618034f % 1f)) * R, R - 0.5f * BlizzardSpiral.SparkSizeCells(i));
+            float angleDeg = armAngleDeg + i * 137.5f + phase * 70f;
             // Alpha follows sin(pi * phase), zero at birth and death and peaking mid-rise.
             alphaK = Mathf.Sin(MathF.PI * phase);
-            return BlizzardVortexLayout.OffsetAt(radius, 0.1f + SparkRiseCells * (0.6f + 0.4f * ((float)i * 0.754878f % 1f)) * phase, angleDeg);
+            return BlizzardVortexLayout.OffsetAt(radius, 0.1f + SparkRiseCells * (0.6f + 0.4f * (i * 0.754878f % 1f)) * phase, angleDeg);
         }
 
         public static Vector3 ShardOffset(int i, double t, float R, float armAngleDeg)
         {
-            float height = ShardMinHeight + 2f * ((float)i * 0.618034f % 1f);
-            height += 0.12f * Mathf.Sin((float)t * 1.7f + (float)i * 2.1f);
+            float height = ShardMinHeight + 2f * (i * 0.618034f % 1f);
+            height += 0.12f * Mathf.Sin((float)t * 1.7f + i * 2.1f);
             // The radius is capped at R minus half ShardSizeCells (0.275) so shards stay inside
             // the disc.
-            return BlizzardVortexLayout.OffsetAt(Mathf.Min((0.3f + 0.55f * ((float)i * 0.754878f % 1f)) * R, R - 0.275f), height, armAngleDeg + (float)i * StepDegrees);
+            return BlizzardVortexLayout.OffsetAt(Mathf.Min((0.3f + 0.55f * (i * 0.754878f % 1f)) * R, R - 0.275f), height, armAngleDeg + i * StepDegrees);
         }
 
         public static void ShardTumble(int i, double t, out float rollDeg, out float widthK)
         {
-            float rollSpeed = 60f + 40f * ((float)i * 0.381966f % 1f);
+            float rollSpeed = 60f + 40f * (i * 0.381966f % 1f);
             // Odd shards roll the opposite way to even ones, at 60 to 100 degrees per second.
-            rollDeg = (float)t * rollSpeed * ((i % 2 != 0) ? (-1f) : 1f) + (float)i * 47f;
-            widthK = 0.35f + 0.65f * Mathf.Abs(Mathf.Cos((float)t * 1.9f + (float)i));
+            rollDeg = (float)t * rollSpeed * ((i % 2 != 0) ? (-1f) : 1f) + i * 47f;
+            widthK = 0.35f + 0.65f * Mathf.Abs(Mathf.Cos((float)t * 1.9f + i));
         }
 
         public static float Pulse(double t, double? lastHitAt)
@@ -316,7 +316,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // Phase within the 0.45 s hit cadence: a 0.5 pulse every step, decaying with a 0.15 s
             // time constant.
             double sinceStep = t - Math.Floor(t / HitStepSeconds) * HitStepSeconds;
-            float pulse = CadencePulseAmplitude * Mathf.Exp((float)(-sinceStep) / PulseDecaySeconds);
+            float pulse = CadencePulseAmplitude * Mathf.Exp((float)-sinceStep / PulseDecaySeconds);
             if (lastHitAt.HasValue && t >= lastHitAt.Value)
             {
                 // A registered hit adds a full-strength pulse; the larger of the two is kept
@@ -380,7 +380,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         public static float GlintAngle(int index, float armAngleDeg)
         {
-            return ArmTipThetaDeg + 120f * (float)index + armAngleDeg;
+            return ArmTipThetaDeg + 120f * index + armAngleDeg;
         }
 
         public static Vector3 GlintOffset(int index, float R, float armAngleDeg, float travelCells)
