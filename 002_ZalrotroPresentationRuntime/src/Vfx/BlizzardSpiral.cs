@@ -159,7 +159,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// Negative times are clamped to zero, so a frame requested before spawn matches the first
         /// frame.
         /// </summary>
-        public static BlizzardSpiral.Frame Evaluate(double t, double durationSeconds, double? expiredAtT = null)
+        public static Frame Evaluate(double t, double durationSeconds, double? expiredAtT = null)
         {
             if (t < 0.0)
             {
@@ -175,32 +175,32 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 float seconds = (float)(t - expiredAt);
                 if (seconds >= ResidualSeconds)
                 {
-                    return BlizzardSpiral.Finished();
+                    return Finished();
                 }
 
-                BlizzardSpiral.Frame frame = BlizzardSpiral.Active(expiredAt, durationSeconds);
+                Frame frame = Active(expiredAt, durationSeconds);
                 float ringFade = Mathf.Clamp01(1f - seconds / RingFadeSeconds);
                 float armsFade = Mathf.Clamp01(1f - seconds / ArmsFadeSeconds);
                 float glintFly = Mathf.Clamp01(seconds / GlintFlySeconds);
                 // Frost fades over 0.9 s, telegraph, rim and eye over 0.4 s, arms over 0.7 s while
                 // the UV scale shrinks from 1 to 0.8; glint travel grows from 0 to 0.6 cells as
                 // the glint fades, e.g. at 0.2 s alpha 0.5 and travel 0.3.
-                return new BlizzardSpiral.Frame(frame.Frost * Mathf.Clamp01(1f - seconds / ResidualSeconds), frame.Telegraph * ringFade, frame.TeamRim * ringFade, frame.Arms * armsFade, frame.Glint * Mathf.Clamp01(1f - glintFly), frame.EyeBase * ringFade, Mathf.Lerp(1f, ArmsResidualUvScale, Mathf.Clamp01(seconds / ArmsFadeSeconds)), GlintFlyCells * glintFly, residual: true, finished: false);
+                return new Frame(frame.Frost * Mathf.Clamp01(1f - seconds / ResidualSeconds), frame.Telegraph * ringFade, frame.TeamRim * ringFade, frame.Arms * armsFade, frame.Glint * Mathf.Clamp01(1f - glintFly), frame.EyeBase * ringFade, Mathf.Lerp(1f, ArmsResidualUvScale, Mathf.Clamp01(seconds / ArmsFadeSeconds)), GlintFlyCells * glintFly, residual: true, finished: false);
             }
 
             // Without an expiry signal the effect still finishes SafetyCapSeconds (3) after its
             // nominal duration, so a missed expiry cannot leave it on screen forever.
             if (!expiredAtT.HasValue && t >= durationSeconds + SafetyCapSeconds)
             {
-                return BlizzardSpiral.Finished();
+                return Finished();
             }
 
-            return BlizzardSpiral.Active(t, durationSeconds);
+            return Active(t, durationSeconds);
         }
 
-        private static BlizzardSpiral.Frame Finished()
+        private static Frame Finished()
         {
-            return new BlizzardSpiral.Frame(0f, 0f, 0f, 0f, 0f, 0f, ArmsResidualUvScale, GlintFlyCells, residual: true, finished: true);
+            return new Frame(0f, 0f, 0f, 0f, 0f, 0f, ArmsResidualUvScale, GlintFlyCells, residual: true, finished: true);
         }
 
         /// <summary>
@@ -208,11 +208,11 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// and eye appear between 0.4 s and 0.6 s. In the last 0.8 s of the duration, arms dim from
         /// 1 to 0.6 and glint is capped by the same ramp.
         /// </summary>
-        private static BlizzardSpiral.Frame Active(double t, double durationSeconds)
+        private static Frame Active(double t, double durationSeconds)
         {
             float seconds = (float)t;
             float snap = Mathf.Clamp01(seconds / RingSnapSeconds);
-            float frost = FrostPeakAlpha * BlizzardSpiral.Smooth01((seconds - 0.05f) / 0.45f);
+            float frost = FrostPeakAlpha * Smooth01((seconds - 0.05f) / 0.45f);
             float arms = 1f;
             float glint = GlintPeakAlpha * Mathf.Clamp01((seconds - 0.40000004f) / 0.2f);
             float weakenStart = (float)durationSeconds - WeakenSeconds;
@@ -224,7 +224,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
 
             float eyeBase = EyeBaseAlpha * Mathf.Clamp01((seconds - 0.4f) / 0.2f);
-            return new BlizzardSpiral.Frame(frost, TelegraphAlpha * snap, TeamRimAlpha * snap, arms, glint, eyeBase, 1f, 0f, residual: false, finished: false);
+            return new Frame(frost, TelegraphAlpha * snap, TeamRimAlpha * snap, arms, glint, eyeBase, 1f, 0f, residual: false, finished: false);
         }
 
         /// <summary>
@@ -254,7 +254,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
 
             // 80 degrees per second is one turn every 4.5 s, matching SpinDegreesPerSecond.
-            return BlizzardSpiral.Phase0(groundEffectId) + SpinDegreesPerSecond * speedFactor * (float)t;
+            return Phase0(groundEffectId) + SpinDegreesPerSecond * speedFactor * (float)t;
         }
 
         public static bool IsWisp(int i)
@@ -268,7 +268,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// </summary>
         public static float SparkSizeCells(int i)
         {
-            return ((!BlizzardSpiral.IsWisp(i)) ? SparkScaleCells : WispScaleCells) * (0.7f + 0.6f * (i * 0.618034f % 1f));
+            return ((!IsWisp(i)) ? SparkScaleCells : WispScaleCells) * (0.7f + 0.6f * (i * 0.618034f % 1f));
         }
 
         public static Vector3 SparkOffset(int i, double t, float R, float armAngleDeg, out float alphaK)
@@ -282,7 +282,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
 
             // The radius is capped so half the sprite size still fits inside R.
-            float radius = Mathf.Min((0.25f + 0.7f * (i * 0.618034f % 1f)) * R, R - 0.5f * BlizzardSpiral.SparkSizeCells(i));
+            float radius = Mathf.Min((0.25f + 0.7f * (i * 0.618034f % 1f)) * R, R - 0.5f * SparkSizeCells(i));
             float angleDeg = armAngleDeg + i * 137.5f + phase * 70f;
             // Alpha follows sin(pi * phase), zero at birth and death and peaking mid-rise.
             alphaK = Mathf.Sin(MathF.PI * phase);
@@ -362,7 +362,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         public static float ArmVertexAlpha(float d, float R, float t, float phaseAlpha)
         {
-            return BlizzardSpiral.Reveal(d, R, t) * BlizzardSpiral.OuterFade(d, R) * phaseAlpha;
+            return Reveal(d, R, t) * OuterFade(d, R) * phaseAlpha;
         }
 
         public static Vector2 ArmUv(float dx, float dz, float R, float angleDeg, float uvScale)
@@ -385,7 +385,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         public static Vector3 GlintOffset(int index, float R, float armAngleDeg, float travelCells)
         {
-            float angleDeg = BlizzardSpiral.GlintAngle(index, armAngleDeg);
+            float angleDeg = GlintAngle(index, armAngleDeg);
             Vector3 tip = BlizzardVortexLayout.OffsetAt(ArmTipRho * R, GlintHeightCells, angleDeg);
             float radians = angleDeg * Mathf.Deg2Rad;
             // Travel follows the tip's tangent direction, (cos, -sin), given OffsetAt's sin-x /

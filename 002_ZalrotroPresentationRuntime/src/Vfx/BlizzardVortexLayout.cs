@@ -18,7 +18,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         {
             // Only XZ is used; points level with or behind the centre relative to the camera count
             // as near side.
-            return BlizzardVortexLayout.Dot(offset, camForwardFlat) <= 0f;
+            return Dot(offset, camForwardFlat) <= 0f;
         }
 
         public static float ScreenRollDegrees(Vector2 screenNow, Vector2 screenNext)

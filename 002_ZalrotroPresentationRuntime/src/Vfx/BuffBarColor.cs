@@ -13,7 +13,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         public static Color ForIndex(int index)
         {
             // Golden-ratio hue steps keep successive bar colours apart, starting at hue 0.25.
-            return Color.HSVToRGB(BuffBarColor.NudgeAwayFromReservedHues(((float)index * 0.618034f + 0.25f) % 1f), 0.65f, 1f);
+            return Color.HSVToRGB(NudgeAwayFromReservedHues(((float)index * 0.618034f + 0.25f) % 1f), 0.65f, 1f);
         }
 
         internal static float NudgeAwayFromReservedHues(float hue)
@@ -21,14 +21,14 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             hue = Mathf.Repeat(hue, 1f);
             // The theirs hue is nudged first and then ours, so when the two lie close together the
             // second nudge can move a hue back toward the first.
-            hue = BuffBarColor.NudgeAwayFrom(hue, BuffBarColor.HueOf(VfxTeamColorPalette.Theirs));
-            hue = BuffBarColor.NudgeAwayFrom(hue, BuffBarColor.HueOf(VfxTeamColorPalette.Ours));
+            hue = NudgeAwayFrom(hue, HueOf(VfxTeamColorPalette.Theirs));
+            hue = NudgeAwayFrom(hue, HueOf(VfxTeamColorPalette.Ours));
             return hue;
         }
 
         private static float NudgeAwayFrom(float hue, float reservedHue)
         {
-            if (BuffBarColor.HueDistance(hue, reservedHue) >= MinHueDistanceFromReservedHues)
+            if (HueDistance(hue, reservedHue) >= MinHueDistanceFromReservedHues)
             {
                 return hue;
             }

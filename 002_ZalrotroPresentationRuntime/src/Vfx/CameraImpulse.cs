@@ -19,7 +19,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         public static bool Enabled = true;
 
-        private readonly List<CameraImpulse.Entry> _entries = new List<CameraImpulse.Entry>();
+        private readonly List<Entry> _entries = new List<Entry>();
 
         public int ActiveCount => _entries.Count;
 
@@ -77,7 +77,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                     continue;
                 }
 
-                sum += CameraImpulse.Offset(entry.Amplitude, entry.Seconds, age);
+                sum += Offset(entry.Amplitude, entry.Seconds, age);
                 if (entry.Amplitude > maxAmplitude)
                 {
                     maxAmplitude = entry.Amplitude;
