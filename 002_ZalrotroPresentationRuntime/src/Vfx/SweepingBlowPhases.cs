@@ -478,7 +478,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             // Rubble pieces fan out evenly from 20° to 160°; with 5 pieces they sit 35° apart. The
             // 20° start comes from SlashEndRoll, so changing the slash roll also moves the fan.
-            var angle = 0.017453292f * Mathf.Lerp(SlashEndRoll, 160f, i / (float)(RubbleCount - 1));
+            var angle = Mathf.Deg2Rad * Mathf.Lerp(SlashEndRoll, 160f, i / (float)(RubbleCount - 1));
             var flight = Mathf.Clamp01(age / RubbleFlySeconds);
             // Rubble eases outward 0.8 cells over 0.18s, then drops as 0.5·3·s², where s is the
             // time since the flight ended.
@@ -521,7 +521,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             // Sparkles go out on diagonals at 45°, 135°, 225° and 315°, each starting 0.02s after
             // the previous one.
-            var angle = 0.017453292f * (45f + i * 360f / SparkleCount);
+            var angle = Mathf.Deg2Rad * (45f + i * 360f / SparkleCount);
             var radius = SparkleTravelCells * Mathf.Clamp01(life / SparkleLifeSeconds);
             return new Vector2(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius);
         }
