@@ -326,9 +326,9 @@ namespace Zalrotro.Presentation.Runtime
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             foreach (char c in raw ?? "")
             {
-                // The same 500-character cap as ReportDraft.MaxTextChars, counted after control
+                // The same cap as ReportDraft.MaxTextChars, counted after control
                 // characters are dropped.
-                if (sb.Length >= 500)
+                if (sb.Length >= ReportDraft.MaxTextChars)
                     break;
                 if (!char.IsControl(c) || c == '\n')
                     sb.Append(c);

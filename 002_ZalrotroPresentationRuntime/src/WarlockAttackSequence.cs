@@ -27,9 +27,8 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>The nominal ladder, unscaled.</summary>
         public static WarlockAttackTransition Nominal
         {
-            // Matches WindupBlendSeconds, StrikeBlendSeconds and RecoverBlendSeconds; holds are
-            // not part of this ladder.
-            get { return new WarlockAttackTransition(0.16f, 0.08f, 0.16f); }
+            // Holds are not part of this ladder.
+            get { return new WarlockAttackTransition(WarlockAttackTiming.WindupBlendSeconds, WarlockAttackTiming.StrikeBlendSeconds, WarlockAttackTiming.RecoverBlendSeconds); }
         }
     }
 

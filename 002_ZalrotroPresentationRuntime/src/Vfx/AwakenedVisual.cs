@@ -352,9 +352,9 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 // pause can fire at once.
                 if (_cooldown > 0f) _cooldown -= dt;
                 if (!_moving || _cooldown > 0f) return false;
-                // The same 0.12s as GhostIntervalSeconds; this sets the spacing of both
+                // GhostIntervalSeconds sets the spacing of both
                 // after-images and swooshes.
-                _cooldown = 0.12f;
+                _cooldown = GhostIntervalSeconds;
                 return true;
             }
         }

@@ -295,7 +295,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             height += 0.12f * Mathf.Sin((float)t * 1.7f + i * 2.1f);
             // The radius is capped at R minus half ShardSizeCells (0.275) so shards stay inside
             // the disc.
-            return BlizzardVortexLayout.OffsetAt(Mathf.Min((0.3f + 0.55f * (i * 0.754878f % 1f)) * R, R - 0.275f), height, armAngleDeg + i * StepDegrees);
+            return BlizzardVortexLayout.OffsetAt(Mathf.Min((0.3f + 0.55f * (i * 0.754878f % 1f)) * R, R - 0.5f * ShardSizeCells), height, armAngleDeg + i * StepDegrees);
         }
 
         public static void ShardTumble(int i, double t, out float rollDeg, out float widthK)

@@ -107,9 +107,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         public static float IdlePhase
         {
             // Solves Mid + Amp × sin(phase) = 0.45, so the idle starts exactly at the breach
-            // alpha. (0.45 − 0.43) / 0.05 = 0.4 gives asin ≈ 0.41 rad. The 0.45 must track
-            // PhantomInAlpha.
-            get { return Mathf.Asin(Mathf.Clamp((0.45f - IdleAlphaMid) / IdleAlphaAmp, -1f, 1f)); }
+            // alpha. (0.45 − 0.43) / 0.05 = 0.4 gives asin ≈ 0.41 rad.
+            get { return Mathf.Asin(Mathf.Clamp((PhantomInAlpha - IdleAlphaMid) / IdleAlphaAmp, -1f, 1f)); }
         }
 
         /// <summary>

@@ -216,8 +216,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         public static float FlareAlpha(float introAge)
         {
             // Flare spans intro ages 0.3 to 0.5 s: it rises until 0.38 and falls from 0.42, and
-            // peaks at 0.85, which matches FlarePeakAlpha.
-            return 0.85f * TemplarActivationPhases.Pulse(introAge, SharpenFlareStart, SharpenFlareStart + 0.08f, 0.42f, SharpenFlareEnd);
+            // peaks at FlarePeakAlpha.
+            return FlarePeakAlpha * TemplarActivationPhases.Pulse(introAge, SharpenFlareStart, SharpenFlareStart + 0.08f, 0.42f, SharpenFlareEnd);
         }
 
         public static float FlareScale(float introAge)

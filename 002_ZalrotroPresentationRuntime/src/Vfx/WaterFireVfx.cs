@@ -345,11 +345,10 @@ namespace Zalrotro.Presentation.Runtime.Vfx {
         /// </summary>
         public static (float rise, float alpha) Wisp(int i, float k) {
             // Wisp 0 starts at once. Every other index starts at progress 0.4 and finishes at 1.0.
-            // The 0.3 here duplicates WispRise.
             var lag = i == 0 ? 0f : 0.4f;
             if (k < lag) return (0f, 0f);
             var j = Clamp01((k - lag) / 0.6f);
-            return (0.3f * j, 0.6f * (1f - j));
+            return (WispRise * j, 0.6f * (1f - j));
         }
 
         /// <summary>

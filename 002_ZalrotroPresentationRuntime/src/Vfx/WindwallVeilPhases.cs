@@ -293,8 +293,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// <summary>リングの消え（1 → 0、0.35 秒）。</summary>
         public static float RingEndFade(float sinceExpiry)
         {
-            // The 0.35 here matches RingEndSeconds.
-            return 1f - Clamp01(sinceExpiry / 0.35f);
+            return 1f - Clamp01(sinceExpiry / RingEndSeconds);
         }
 
         // ── 宙を漂う星の数式 ──
