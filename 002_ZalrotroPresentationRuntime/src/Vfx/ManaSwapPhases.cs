@@ -201,9 +201,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         public static float MoteRise(int index, float progress)
         {
             // (index·5) % 8 gives each index a different step from 0 to 7, so neighbouring motes
-            // rise to different heights. Index 1 gives 0.5 × (0.6 + 0.4·5/7) ≈ 0.443 cells. The
-            // 0.5 written here is the same value as MoteRiseCells.
-            float rise = 0.5f * (0.6f + 0.4f * ((index * 5) % MoteCount) / (MoteCount - 1f));
+            // rise to different heights. Index 1 gives 0.5 × (0.6 + 0.4·5/7) ≈ 0.443 cells.
+            float rise = MoteRiseCells * (0.6f + 0.4f * ((index * 5) % MoteCount) / (MoteCount - 1f));
             return rise * progress;
         }
 
