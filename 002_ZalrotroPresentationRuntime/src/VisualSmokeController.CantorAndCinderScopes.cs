@@ -25,12 +25,12 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             internal IEnumerator WalkTo(EntityId id, Cell cell)
             {
-                foi.simulationRunner.SubmitCommand(new MoveCommand(id, cell));
+                owner.simulationRunner.SubmitCommand(new MoveCommand(id, cell));
                 // The timeout accumulates Time.deltaTime, so it follows scaled game time. A time
                 // scale of zero would keep this loop from timing out.
                 for (float waited = 0f; waited < 12f; waited += Time.deltaTime)
                 {
-                    if (foi.simulationRunner.TryGetEntitySnapshot(id, out var snapshot)
+                    if (owner.simulationRunner.TryGetEntitySnapshot(id, out var snapshot)
                         && !snapshot.IsMoving && snapshot.CurrentCell.Equals(cell))
                         break;
 
@@ -79,11 +79,11 @@ namespace Zalrotro.Presentation.Runtime
                 int[] box;
                 // Each box is recorded only when the lookup succeeds, so the box lists can be
                 // shorter than the number of shots, and the key pairs each box with its image.
-                if (foi.CantorTryGetScreenBox(playerId, playerId, out box, false))
+                if (owner.CantorTryGetScreenBox(playerId, playerId, out box, false))
                     singerBoxes.Add(new KeyValuePair<string, int[]>(key, box));
-                if (foi.CantorTryGetScreenBox(frontId, playerId, out box, false))
+                if (owner.CantorTryGetScreenBox(frontId, playerId, out box, false))
                     frontBoxes.Add(new KeyValuePair<string, int[]>(key, box));
-                if (foi.CantorTryGetScreenBox(sideId, playerId, out box, false))
+                if (owner.CantorTryGetScreenBox(sideId, playerId, out box, false))
                     sideBoxes.Add(new KeyValuePair<string, int[]>(key, box));
 
                 UnityEngine.Debug.Log(
@@ -97,7 +97,7 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             internal bool IsPerforming()
             {
-                return foi.simulationRunner.TryGetEntitySnapshot(playerId, out var snapshot)
+                return owner.simulationRunner.TryGetEntitySnapshot(playerId, out var snapshot)
                     && snapshot.PerformingSongId == songId;
             }
 

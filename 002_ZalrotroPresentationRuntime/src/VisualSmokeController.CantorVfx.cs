@@ -34,7 +34,7 @@ namespace Zalrotro.Presentation.Runtime
             EntityId playerId = World.PlayerEntityId;
             EntityId frontId = new EntityId(2);
             EntityId sideId = new EntityId(3);
-            var scope = new SongVfxScope { foi = this, playerId = playerId, songId = songId, flag = flag, frontId = frontId, sideId = sideId, outputDirectory = outputDirectory };
+            var scope = new SongVfxScope { owner = this, playerId = playerId, songId = songId, flag = flag, frontId = frontId, sideId = sideId, outputDirectory = outputDirectory };
             // The footprint radius places the front unit exactly radius cells below the anchor and
             // the side unit one cell inside it; with radius 4 the side unit stands at X+3, Y+1.
             int radius = GroundEffectFootprint.RadiusCellsFor(songId);

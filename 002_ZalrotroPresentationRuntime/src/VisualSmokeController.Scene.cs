@@ -627,7 +627,7 @@ namespace Zalrotro.Presentation.Runtime
         // The state half of the song VFX scope (its steps stand in .CantorAndCinderScopes, its routine in _CantorVfx).
         private sealed partial class SongVfxScope
         {
-            public VisualSmokeController foi;
+            public VisualSmokeController owner;
             public string outputDirectory;
             public string flag;
             public string songId;
