@@ -268,7 +268,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// </summary>
         public static float SparkSizeCells(int i)
         {
-            return ((!IsWisp(i)) ? SparkScaleCells : WispScaleCells) * (0.7f + 0.6f * (i * 0.618034f % 1f));
+            return (IsWisp(i) ? WispScaleCells : SparkScaleCells) * (0.7f + 0.6f * (i * 0.618034f % 1f));
         }
 
         public static Vector3 SparkOffset(int i, double t, float R, float armAngleDeg, out float alphaK)

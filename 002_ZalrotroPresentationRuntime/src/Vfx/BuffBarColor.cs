@@ -35,7 +35,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             // Pushes the hue to 0.08 on whichever side of the reserved hue it was already on,
             // taking the short way around the wheel.
-            float side = ((!(Mathf.Repeat(hue - reservedHue + 0.5f, 1f) - 0.5f < 0f)) ? 1f : (-1f));
+            float side = Mathf.Repeat(hue - reservedHue + 0.5f, 1f) - 0.5f < 0f ? -1f : 1f;
             return Mathf.Repeat(reservedHue + side * MinHueDistanceFromReservedHues, 1f);
         }
 
