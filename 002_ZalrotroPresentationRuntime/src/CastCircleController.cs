@@ -308,7 +308,7 @@ namespace Zalrotro.Presentation.Runtime
             bodyGo.transform.SetParent(parent, false);
             bodyRoot = bodyGo.transform;
 
-            // vfx-base merge: a per-skill glyph DECAL replaces the body only under the
+            // A per-skill glyph DECAL replaces the body only under the
             // REDRAWN art set; every other case keeps the shared element-ring body.
             if (glyphSprite != null && skillId == glyphSkillId
                 && VfxArtSetService.ResolveEffectiveArtSet(VfxArtSetService.SelectedArtSet) == VfxArtSet.Redrawn)

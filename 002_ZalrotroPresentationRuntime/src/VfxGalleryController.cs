@@ -194,7 +194,7 @@ namespace Zalrotro.Presentation.Runtime
         public CameraRigController cameraRig;
 
         /// <summary>
-        /// Map + vfx-base merge: which arena this Gallery scene was built on (one Gallery
+        /// Which arena this Gallery scene was built on (one Gallery
         /// scene per arena) — picks GalleryCell.
         /// </summary>
         [Tooltip("Assigned by the editor scene-builder script. Map + vfx-base merge: which arena this Gallery scene was built on (one Gallery scene per arena) — picks GalleryCell.")]
