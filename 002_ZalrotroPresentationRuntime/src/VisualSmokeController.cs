@@ -19,7 +19,7 @@ namespace Zalrotro.Presentation.Runtime
     {
         Routine CaptureCinderLoomInput(string outputDirectory)
         {
-            // Ticket 08's AC render: the cinder-loom Plant hotkey (G), with no
+            // The cinder-loom Plant hotkey (G), with no
             // seeds, then with live seeds, plus one ground-marker screenshot
             // whose cursor is past the cast's cap.
             if (skillInput == null || groundTargetIndicator == null || !skillInput.TryGetKeyCodeForSkill("cinderLoomPlant", out KeyCode plantKey))
@@ -148,7 +148,7 @@ namespace Zalrotro.Presentation.Runtime
                 FrozenBlockArt.Variant = variant;
         }
 
-        // ---- ticket-hit-knockback-vfx: death-reel scene (smoke-only) ----
+        // ---- hit knockback vfx: death-reel scene (smoke-only) ----
 
         static void WriteBoxes(string path, List<KeyValuePair<string, int[]>> boxes)
         {
