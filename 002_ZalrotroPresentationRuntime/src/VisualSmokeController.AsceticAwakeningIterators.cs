@@ -20,20 +20,20 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class agu : IEnumerator<object>, IDisposable, IEnumerator
+        private sealed partial class CaptureAsceticAwakeningOnlineCoverageIterator : IEnumerator<object>, IDisposable, IEnumerator
         {
             bool IEnumerator.MoveNext()
             {
-                int num = gjy;
-                VisualSmokeController visualSmokeController = gka;
-                switch (num)
+                int currentState = state;
+                VisualSmokeController visualSmokeController = owner;
+                switch (currentState)
                 {
                 default:
                     return false;
                 case 0:
-                    gjy = -1;
-                    gkb = new zu();
-                    gkb.fek = gka;
+                    state = -1;
+                    context = new AsceticAwakeningOnlineState();
+                    context.owner = owner;
                     if (visualSmokeController.simulationRunner == null)
                     {
                         return false;
@@ -42,116 +42,116 @@ namespace Zalrotro.Presentation.Runtime
                     // The closed-test UI is hidden for the whole run. Every exit after this point
                     // shows it again.
                     SetClosedTestUiDisplayed(displayed: false);
-                    gkc = 0f;
+                    waited = 0f;
                     return WaitForConnection(visualSmokeController);
                 case 1:
-                    gjy = -1;
-                    gkc += Time.deltaTime;
+                    state = -1;
+                    waited += Time.deltaTime;
                     return WaitForConnection(visualSmokeController);
                 case 2:
-                    gjy = -1;
-                    gkc += Time.deltaTime;
+                    state = -1;
+                    waited += Time.deltaTime;
                     return WaitForLocalEntity(visualSmokeController);
                 case 3:
-                    gjy = -1;
-                    gkc += Time.unscaledDeltaTime;
+                    state = -1;
+                    waited += Time.unscaledDeltaTime;
                     return WaitForEnemy(visualSmokeController);
                 case 4:
-                    gjy = -1;
+                    state = -1;
                     // Both clients run this same comparison, so the lower EntityId value becomes
                     // the caster and the other client becomes the viewer. Each side picks its role
                     // from the shared ids alone, with no extra handshake.
-                    gkf = gkb.localId.Value < gkd.Value;
-                    gkb.casterId = ((!gkf) ? gkd : gkb.localId);
-                    Debug.Log($"VisualSmokeController: -visualSmokeAsceticAwakeningOnline this client is the {(gkf ? "CASTER of Awakening" : "ENEMY viewer")} localId={gkb.localId.Value}.");
-                    gkb.appliedSeen = false;
+                    isCaster = context.localId.Value < enemyId.Value;
+                    context.casterId = ((!isCaster) ? enemyId : context.localId);
+                    Debug.Log($"VisualSmokeController: -visualSmokeAsceticAwakeningOnline this client is the {(isCaster ? "CASTER of Awakening" : "ENEMY viewer")} localId={context.localId.Value}.");
+                    context.appliedSeen = false;
                     // The subscription is made only after a second player has been found. The "no
                     // second Player" exit in WaitForEnemy therefore has no handler to remove.
-                    visualSmokeController.simulationRunner.EventsDrained += gkb.fel;
-                    gjz = new WaitForSecondsRealtime(2f);
-                    gjy = 5;
+                    visualSmokeController.simulationRunner.EventsDrained += context.OnEventsDrained;
+                    current = new WaitForSecondsRealtime(2f);
+                    state = 5;
                     return true;
                 case 5:
-                    gjy = -1;
+                    state = -1;
                     visualSmokeController.cameraRig.ResetToDefault();
                     visualSmokeController.cameraRig.ApplyZoom(3f);
                     // Infinite SP is set on both clients. Only the caster issues the skill casts.
-                    visualSmokeController.simulationRunner.SubmitCommand(new SetInfiniteSpCommand(gkb.localId, true));
-                    if (gkf)
+                    visualSmokeController.simulationRunner.SubmitCommand(new SetInfiniteSpCommand(context.localId, true));
+                    if (isCaster)
                     {
-                        visualSmokeController.simulationRunner.SubmitCommand(new CastSelfSkillCommand(gkb.localId, "spiritConvergence"));
+                        visualSmokeController.simulationRunner.SubmitCommand(new CastSelfSkillCommand(context.localId, "spiritConvergence"));
                     }
-                    gkc = 0f;
+                    waited = 0f;
                     return WaitForSpirits(visualSmokeController);
                 case 6:
-                    gjy = -1;
-                    gkc += Time.unscaledDeltaTime;
+                    state = -1;
+                    waited += Time.unscaledDeltaTime;
                     return WaitForSpirits(visualSmokeController);
                 case 7:
-                    gjy = -1;
+                    state = -1;
                     // The "before" shot is taken once the Spirits wait has ended, after a further
                     // 1 second real-time pause.
-                    gjz = CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_ascetic_awakening_01_five_before.png"));
-                    gjy = 8;
+                    current = CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_ascetic_awakening_01_five_before.png"));
+                    state = 8;
                     return true;
                 case 8:
-                    gjy = -1;
-                    if (gkf)
+                    state = -1;
+                    if (isCaster)
                     {
-                        visualSmokeController.simulationRunner.SubmitCommand(new CastSelfSkillCommand(gkb.localId, "awakening"));
+                        visualSmokeController.simulationRunner.SubmitCommand(new CastSelfSkillCommand(context.localId, "awakening"));
                     }
-                    gkc = 0f;
+                    waited = 0f;
                     return WaitForAwakening();
                 case 9:
-                    gjy = -1;
-                    gkc += Time.unscaledDeltaTime;
+                    state = -1;
+                    waited += Time.unscaledDeltaTime;
                     return WaitForAwakening();
                 case 10:
                     // Yielding null here skips one frame before the activation screenshot is
                     // taken.
-                    gjy = -1;
-                    gjz = null;
-                    gjy = 11;
+                    state = -1;
+                    current = null;
+                    state = 11;
                     return true;
                 case 11:
-                    gjy = -1;
+                    state = -1;
                     // Unlike the other shots, this one is captured directly instead of through
                     // CaptureAfterSettling, to catch the activation frame.
                     ScreenCapture.CaptureScreenshot(Path.Combine(outputDirectory, "smoke_ascetic_awakening_02_activation.png"));
-                    gjz = new WaitForSecondsRealtime(2f);
-                    gjy = 12;
+                    current = new WaitForSecondsRealtime(2f);
+                    state = 12;
                     return true;
                 case 12:
                 {
-                    gjy = -1;
-                    bool flag = false;
+                    state = -1;
+                    bool awakenedInSnapshot = false;
                     // The awakened check reads the caster's snapshot, which is not necessarily the
                     // local entity. Its result is only logged.
-                    if (visualSmokeController.simulationRunner.TryGetEntitySnapshot(gkb.casterId, out var snapshot2))
+                    if (visualSmokeController.simulationRunner.TryGetEntitySnapshot(context.casterId, out var casterSnapshot))
                     {
-                        foreach (GenericStatusSnapshot genericStatus in snapshot2.GenericStatuses)
+                        foreach (GenericStatusSnapshot genericStatus in casterSnapshot.GenericStatuses)
                         {
                             if (genericStatus.StatusId == "awakening")
                             {
-                                flag = true;
+                                awakenedInSnapshot = true;
                             }
                         }
                     }
-                    Debug.Log($"VisualSmokeController: -visualSmokeAsceticAwakeningOnline snapshot Spirits count={gkb.fem()} awakenedInSnapshot={flag}.");
-                    gjz = CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_ascetic_awakening_03_tint.png"));
-                    gjy = 13;
+                    Debug.Log($"VisualSmokeController: -visualSmokeAsceticAwakeningOnline snapshot Spirits count={context.SpiritCount()} awakenedInSnapshot={awakenedInSnapshot}.");
+                    current = CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_ascetic_awakening_03_tint.png"));
+                    state = 13;
                     return true;
                 }
                 case 13:
-                    gjy = -1;
-                    gjz = new WaitForSecondsRealtime(0.5f);
-                    gjy = 14;
+                    state = -1;
+                    current = new WaitForSecondsRealtime(0.5f);
+                    state = 14;
                     return true;
                 case 14:
-                    gjy = -1;
+                    state = -1;
                     // This drops the handler subscribed in state 4 before the UI and covers come
                     // back. It is only reached on the full path.
-                    visualSmokeController.simulationRunner.EventsDrained -= gkb.fel;
+                    visualSmokeController.simulationRunner.EventsDrained -= context.OnEventsDrained;
                     SetClosedTestUiDisplayed(displayed: true);
                     visualSmokeController.RestoreCaptureCovers();
                     return false;
@@ -163,13 +163,13 @@ namespace Zalrotro.Presentation.Runtime
                 // The wait for a connection applies only to networked runners and gives up after
                 // 10 seconds. After that it carries on to the entity wait, whether or not it is
                 // connected.
-                if (visualSmokeController.simulationRunner.IsNetworked && (visualSmokeController.simulationRunner.Network == null || !visualSmokeController.simulationRunner.Network.IsConnected) && gkc < 10f)
+                if (visualSmokeController.simulationRunner.IsNetworked && (visualSmokeController.simulationRunner.Network == null || !visualSmokeController.simulationRunner.Network.IsConnected) && waited < 10f)
                 {
-                    gjz = null;
-                    gjy = 1;
+                    current = null;
+                    state = 1;
                     return true;
                 }
-                gkc = 0f;
+                waited = 0f;
                 return WaitForLocalEntity(visualSmokeController);
             }
 
@@ -177,19 +177,19 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // This retries each frame for up to 5 seconds while the local snapshot is missing.
                 // After that it continues with whatever snapshot value the call left.
-                if (!visualSmokeController.simulationRunner.TryGetEntitySnapshot(visualSmokeController.simulationRunner.LocalEntityId, out var snapshot) && gkc < 5f)
+                if (!visualSmokeController.simulationRunner.TryGetEntitySnapshot(visualSmokeController.simulationRunner.LocalEntityId, out var snapshot) && waited < 5f)
                 {
-                    gjz = null;
-                    gjy = 2;
+                    current = null;
+                    state = 2;
                     return true;
                 }
-                gkb.localId = visualSmokeController.simulationRunner.LocalEntityId;
+                context.localId = visualSmokeController.simulationRunner.LocalEntityId;
                 // Team A goes to cell (30,35) and any other team goes to (32,35). This puts the
                 // two players two cells apart on the same row.
-                visualSmokeController.simulationRunner.SubmitCommand(new MoveCommand(gkb.localId, snapshot.Team == Team.A ? new Cell(30, 35) : new Cell(32, 35)));
-                gkd = default(EntityId);
-                gke = false;
-                gkc = 0f;
+                visualSmokeController.simulationRunner.SubmitCommand(new MoveCommand(context.localId, snapshot.Team == Team.A ? new Cell(30, 35) : new Cell(32, 35)));
+                enemyId = default(EntityId);
+                enemyFound = false;
+                waited = 0f;
                 return WaitForEnemy(visualSmokeController);
             }
 
@@ -197,28 +197,28 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // This scans all entities each frame for up to 60 seconds. It takes the first
                 // Player whose id differs from the local one.
-                if (!gke && gkc < 60f)
+                if (!enemyFound && waited < 60f)
                 {
                     foreach (EntitySnapshot entity in visualSmokeController.simulationRunner.State.Entities)
                     {
                         EntitySnapshot entitySnapshot = entity;
-                        if (entitySnapshot.Kind == EntityKind.Player && !entitySnapshot.Id.Equals(gkb.localId))
+                        if (entitySnapshot.Kind == EntityKind.Player && !entitySnapshot.Id.Equals(context.localId))
                         {
-                            gkd = entitySnapshot.Id;
-                            gke = true;
+                            enemyId = entitySnapshot.Id;
+                            enemyFound = true;
                             break;
                         }
                     }
-                    if (!gke)
+                    if (!enemyFound)
                     {
-                        gjz = null;
-                        gjy = 3;
+                        current = null;
+                        state = 3;
                         return true;
                     }
                 }
                 // On timeout the routine ends here. It restores the test UI and capture covers
                 // itself, because the closing state is never reached.
-                if (!gke)
+                if (!enemyFound)
                 {
                     Debug.LogWarning("VisualSmokeController: -visualSmokeAsceticAwakeningOnline found no second Player.");
                     SetClosedTestUiDisplayed(displayed: true);
@@ -227,8 +227,8 @@ namespace Zalrotro.Presentation.Runtime
                 }
                 // The 8 second real-time pause comes before roles are decided and commands are
                 // sent.
-                gjz = new WaitForSecondsRealtime(8f);
-                gjy = 4;
+                current = new WaitForSecondsRealtime(8f);
+                state = 4;
                 return true;
             }
 
@@ -237,15 +237,15 @@ namespace Zalrotro.Presentation.Runtime
                 // This waits until exactly 5 Spirits are counted, or until 15 seconds pass. The
                 // count is logged either way, so a shortfall shows up in the log rather than
                 // stopping the run.
-                if (gkb.fem() != 5 && gkc < 15f)
+                if (context.SpiritCount() != 5 && waited < 15f)
                 {
-                    gjz = null;
-                    gjy = 6;
+                    current = null;
+                    state = 6;
                     return true;
                 }
-                Debug.Log($"VisualSmokeController: -visualSmokeAsceticAwakeningOnline snapshot Spirits count={gkb.fem()} (wanted 5).");
-                gjz = new WaitForSecondsRealtime(1f);
-                gjy = 7;
+                Debug.Log($"VisualSmokeController: -visualSmokeAsceticAwakeningOnline snapshot Spirits count={context.SpiritCount()} (wanted 5).");
+                current = new WaitForSecondsRealtime(1f);
+                state = 7;
                 return true;
             }
 
@@ -253,14 +253,14 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // This waits up to 15 seconds for the flag, then falls through to the screenshot
                 // anyway.
-                if (!gkb.appliedSeen && gkc < 15f)
+                if (!context.appliedSeen && waited < 15f)
                 {
-                    gjz = null;
-                    gjy = 9;
+                    current = null;
+                    state = 9;
                     return true;
                 }
-                gjz = null;
-                gjy = 10;
+                current = null;
+                state = 10;
                 return true;
             }
 
@@ -269,7 +269,7 @@ namespace Zalrotro.Presentation.Runtime
                 [DebuggerHidden]
                 get
                 {
-                    return gjz;
+                    return current;
                 }
             }
 
@@ -285,22 +285,22 @@ namespace Zalrotro.Presentation.Runtime
                 [DebuggerHidden]
                 get
                 {
-                    return gjz;
+                    return current;
                 }
             }
         }
-        private sealed class agv : IEnumerator<object>, IDisposable, IEnumerator
+        private sealed class CaptureAsceticAwakeningVfxIterator : IEnumerator<object>, IDisposable, IEnumerator
         {
             private int state;
             private object current;
-            public VisualSmokeController gki;
+            public VisualSmokeController owner;
             public string outputDirectory;
-            private aaw context;
+            private SpiritSmokeState context;
             private Cell center;
             private Transform previousTarget;
             private GameObject focus;
             [DebuggerHidden]
-            public agv(int state)
+            public CaptureAsceticAwakeningVfxIterator(int state)
             {
                 this.state = state;
             }
@@ -312,17 +312,17 @@ namespace Zalrotro.Presentation.Runtime
 
             bool IEnumerator.MoveNext()
             {
-                int num = state;
-                VisualSmokeController visualSmokeController = gki;
-                switch (num)
+                int currentState = state;
+                VisualSmokeController visualSmokeController = owner;
+                switch (currentState)
                 {
                 default:
                     return false;
                 case 0:
                 {
                     state = -1;
-                    context = new aaw();
-                    context.fhr = gki;
+                    context = new SpiritSmokeState();
+                    context.owner = owner;
                     context.outputDirectory = outputDirectory;
                     // This path needs the offline Sim, because it reads Sim.State directly.
                     // Networked runners leave here with a warning.
@@ -338,32 +338,32 @@ namespace Zalrotro.Presentation.Runtime
                     context.playerId = World.PlayerEntityId;
                     // The player is walked 3 cells along +Y from where it stands. The cell it
                     // reaches is then used as the centre for placement and the camera.
-                    Cell start = visualSmokeController.simulationRunner.Sim.State.Entities.First(context.fhs).CurrentCell;
+                    Cell start = visualSmokeController.simulationRunner.Sim.State.Entities.First(context.IsPlayer).CurrentCell;
                     current = visualSmokeController.WalkPlayerTo(new Cell(start.X, start.Y + 3), "-visualSmokeAsceticVfx");
                     state = 1;
                     return true;
                 }
                 case 1:
                     state = -1;
-                    center = visualSmokeController.simulationRunner.Sim.State.Entities.First(context.fht).CurrentCell;
+                    center = visualSmokeController.simulationRunner.Sim.State.Entities.First(context.IsPlayerAgain).CurrentCell;
                     // Entities 2 to 5 are placed around the centre at offsets (+4,-1), (+5,+1),
                     // (-5,-2) and (-4,0).
-                    current = context.fhu(new EntityId(2), new Cell(center.X + 4, center.Y - 1));
+                    current = context.MoveAndWait(new EntityId(2), new Cell(center.X + 4, center.Y - 1));
                     state = 2;
                     return true;
                 case 2:
                     state = -1;
-                    current = context.fhu(new EntityId(3), new Cell(center.X + 5, center.Y + 1));
+                    current = context.MoveAndWait(new EntityId(3), new Cell(center.X + 5, center.Y + 1));
                     state = 3;
                     return true;
                 case 3:
                     state = -1;
-                    current = context.fhu(new EntityId(4), new Cell(center.X - 5, center.Y - 2));
+                    current = context.MoveAndWait(new EntityId(4), new Cell(center.X - 5, center.Y - 2));
                     state = 4;
                     return true;
                 case 4:
                     state = -1;
-                    current = context.fhu(new EntityId(5), new Cell(center.X - 4, center.Y));
+                    current = context.MoveAndWait(new EntityId(5), new Cell(center.X - 4, center.Y));
                     state = 5;
                     return true;
                 case 5:
@@ -384,64 +384,64 @@ namespace Zalrotro.Presentation.Runtime
                     context.convergedAt = float.NaN;
                     context.spentAt = float.NaN;
                     context.appliedAt = float.NaN;
-                    visualSmokeController.simulationRunner.EventsDrained += context.fhv;
+                    visualSmokeController.simulationRunner.EventsDrained += context.OnEvents;
                     // Bounding boxes from every shot build up in this list. They are written to
                     // unit-bbox.json only at the end.
                     context.boxes = new List<KeyValuePair<string, int[]>>();
-                    current = context.fhw("clear-p");
+                    current = context.CaptureShot("clear-p");
                     state = 7;
                     return true;
                 case 7:
                     state = -1;
                     visualSmokeController.simulationRunner.SubmitCommand(new CastSelfSkillCommand(context.playerId, "spiritConvergence"));
                     // This waits at most 10 seconds for the convergence event.
-                    current = eks(context.fhx, "spiritConvergence", 10f);
+                    current = WaitForAwakeningShot(context.GetConvergedAt, "spiritConvergence", 10f);
                     state = 8;
                     return true;
                 case 8:
                     state = -1;
                     // This is timed from the convergence event, not from the cast command.
-                    current = ekt(context.convergedAt, 1.2f);
+                    current = WaitAwakeningElapsed(context.convergedAt, 1.2f);
                     state = 9;
                     return true;
                 case 9:
                     state = -1;
-                    current = context.fhw("before");
+                    current = context.CaptureShot("before");
                     state = 10;
                     return true;
                 case 10:
                 {
                     state = -1;
                     // The skill delay falls back to 3000 ms when no skill table or entry is found.
-                    float result = ((visualSmokeController.simulationRunner.Skills != null && visualSmokeController.simulationRunner.Skills.TryGetValue("spiritConvergence", out var value)) ? ((float)value.SkillDelayMs) : 3000f);
+                    float convergenceDelay = ((visualSmokeController.simulationRunner.Skills != null && visualSmokeController.simulationRunner.Skills.TryGetValue("spiritConvergence", out var convergence)) ? ((float)convergence.SkillDelayMs) : 3000f);
                     // The wait runs until 0.3 seconds after the skill delay, minus the 1.2 seconds
                     // already spent in state 8. For 3000 ms that is 3 + 0.3 - 1.2 = 2.1 seconds.
                     // The clamp keeps a short delay from producing a negative wait.
-                    current = new WaitForSecondsRealtime(Mathf.Max(0f, result / 1000f + 0.3f - 1.2f));
+                    current = new WaitForSecondsRealtime(Mathf.Max(0f, convergenceDelay / 1000f + 0.3f - 1.2f));
                     state = 11;
                     return true;
                 }
                 case 11:
                     state = -1;
                     visualSmokeController.simulationRunner.SubmitCommand(new CastSelfSkillCommand(context.playerId, "awakening"));
-                    current = eks(context.fhy, "awakening (SpentByAwakening)", 10f);
+                    current = WaitForAwakeningShot(context.GetSpentAt, "awakening (SpentByAwakening)", 10f);
                     state = 12;
                     return true;
                 case 12:
                     state = -1;
                     // The "absorb" shot lands 0.12 seconds after the Spirits spent event.
-                    current = ekt(context.spentAt, 0.12f);
+                    current = WaitAwakeningElapsed(context.spentAt, 0.12f);
                     state = 13;
                     return true;
                 case 13:
                     state = -1;
-                    current = context.fhw("absorb-0.12");
+                    current = context.CaptureShot("absorb-0.12");
                     state = 14;
                     return true;
                 case 14:
                     state = -1;
                     // This waits at most 4 seconds for the awakening status.
-                    current = eks(context.fhz, "awakening status", 4f);
+                    current = WaitForAwakeningShot(context.GetAppliedAt, "awakening status", 4f);
                     state = 15;
                     return true;
                 case 15:
@@ -451,62 +451,62 @@ namespace Zalrotro.Presentation.Runtime
                     UnityEngine.Debug.Log($"VisualSmokeController: -visualSmokeAsceticVfx --shot=awakening status applied {context.appliedAt - context.spentAt:0.000} s after the Spirits event.");
                     // The shots from here on are timed from appliedAt at 0.3, 0.42, 0.6, 1.2, 2.4
                     // and 3.2 seconds. Each offset must be larger than the one before it.
-                    current = ekt(context.appliedAt, 0.3f);
+                    current = WaitAwakeningElapsed(context.appliedAt, 0.3f);
                     state = 16;
                     return true;
                 case 16:
                     state = -1;
-                    current = context.fhw("cylinder-peak");
+                    current = context.CaptureShot("cylinder-peak");
                     state = 17;
                     return true;
                 case 17:
                     state = -1;
-                    current = ekt(context.appliedAt, 0.42f);
+                    current = WaitAwakeningElapsed(context.appliedAt, 0.42f);
                     state = 18;
                     return true;
                 case 18:
                     state = -1;
-                    current = context.fhw("ring");
+                    current = context.CaptureShot("ring");
                     state = 19;
                     return true;
                 case 19:
                     state = -1;
-                    current = ekt(context.appliedAt, 0.6f);
+                    current = WaitAwakeningElapsed(context.appliedAt, 0.6f);
                     state = 20;
                     return true;
                 case 20:
                     state = -1;
-                    current = context.fhw("shards");
+                    current = context.CaptureShot("shards");
                     state = 21;
                     return true;
                 case 21:
                     state = -1;
-                    current = ekt(context.appliedAt, 1.2f);
+                    current = WaitAwakeningElapsed(context.appliedAt, 1.2f);
                     state = 22;
                     return true;
                 case 22:
                     state = -1;
-                    current = context.fhw("activation-over");
+                    current = context.CaptureShot("activation-over");
                     state = 23;
                     return true;
                 case 23:
                     state = -1;
-                    current = ekt(context.appliedAt, 2.4f);
+                    current = WaitAwakeningElapsed(context.appliedAt, 2.4f);
                     state = 24;
                     return true;
                 case 24:
                     state = -1;
-                    current = context.fhw("idle");
+                    current = context.CaptureShot("idle");
                     state = 25;
                     return true;
                 case 25:
                     state = -1;
-                    current = ekt(context.appliedAt, 3.2f);
+                    current = WaitAwakeningElapsed(context.appliedAt, 3.2f);
                     state = 26;
                     return true;
                 case 26:
                     state = -1;
-                    current = context.fhw("idle-b");
+                    current = context.CaptureShot("idle-b");
                     state = 27;
                     return true;
                 case 27:
@@ -523,7 +523,7 @@ namespace Zalrotro.Presentation.Runtime
                     return true;
                 case 28:
                     state = -1;
-                    current = context.fhw("walking-a");
+                    current = context.CaptureShot("walking-a");
                     state = 29;
                     return true;
                 case 29:
@@ -533,7 +533,7 @@ namespace Zalrotro.Presentation.Runtime
                     return true;
                 case 30:
                     state = -1;
-                    current = context.fhw("walking-b");
+                    current = context.CaptureShot("walking-b");
                     state = 31;
                     return true;
                 case 31:
@@ -551,7 +551,7 @@ namespace Zalrotro.Presentation.Runtime
                     state = -1;
                     // The handler is removed before the boxes are written, so no later event can
                     // add to the list while it is being serialised.
-                    visualSmokeController.simulationRunner.EventsDrained -= context.fhv;
+                    visualSmokeController.simulationRunner.EventsDrained -= context.OnEvents;
                     WriteUnitBoxes(context.outputDirectory, context.boxes, "unit-bbox.json");
                     UnityEngine.Object.Destroy(focus);
                     return false;
@@ -582,22 +582,22 @@ namespace Zalrotro.Presentation.Runtime
                 }
             }
         }
-        private sealed partial class agw : IEnumerator<object>, IDisposable, IEnumerator
+        private sealed partial class RunAsceticCastShotIterator : IEnumerator<object>, IDisposable, IEnumerator
         {
-            private int gkn;
-            private object gko;
-            public VisualSmokeController gkp;
+            private int state;
+            private object current;
+            public VisualSmokeController owner;
             public string shot;
             public string outputDirectory;
-            private yz gkq;
-            private Cell gkr;
-            private Transform gks;
-            private GameObject gkt;
-            private int gku;
+            private StaleSmokeEgoObserver context;
+            private Cell origin;
+            private Transform previousTarget;
+            private GameObject focus;
+            private int gatherIndex;
             [DebuggerHidden]
-            public agw(int A_0)
+            public RunAsceticCastShotIterator(int initialState)
             {
-                this.gkn = A_0;
+                this.state = initialState;
             }
 
             [DebuggerHidden]
