@@ -15,12 +15,12 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class ahj : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed partial class CaptureAsceticVfxIterator : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             bool System.Collections.IEnumerator.MoveNext()
             {
-                int state = this.gpc;
-                VisualSmokeController owner = this.gpe;
+                int state = this.state;
+                VisualSmokeController owner = this.owner;
                 string shot;
                 Zalrotro.Simulation.Grid.Cell cell;
                 System.Text.StringBuilder json;
@@ -30,53 +30,53 @@ namespace Zalrotro.Presentation.Runtime
                     default:
                     return false;
                     case 0:
-                    this.gpc = -1;
-                    this.gpf = new VisualSmokeController.yo();
-                    this.gpf.fae = this.gpe;
-                    this.gpf.outputDirectory = this.outputDirectory;
+                    this.state = -1;
+                    this.context = new VisualSmokeController.AsceticSpiritsVfxState();
+                    this.context.owner = this.owner;
+                    this.context.outputDirectory = this.outputDirectory;
                     // Without a --shot argument the spirits sequence runs. Any value starting with
                     // "combo-" is passed through whole to the combo capture.
                     shot = VisualSmokeController.GetArgValue("--shot") ?? "spirits";
                     if (shot.StartsWith("combo-", StringComparison.Ordinal))
                     {
-                        this.gpd = owner.CaptureAsceticComboVfx(this.gpf.outputDirectory, shot);
-                        this.gpc = 1;
+                        this.current = owner.CaptureAsceticComboVfx(this.context.outputDirectory, shot);
+                        this.state = 1;
                         return true;
                     }
                     if (shot == "gather" || shot == "converge")
                     {
-                        this.gpd = owner.CaptureAsceticCastVfx(this.gpf.outputDirectory, shot);
-                        this.gpc = 2;
+                        this.current = owner.CaptureAsceticCastVfx(this.context.outputDirectory, shot);
+                        this.state = 2;
                         return true;
                     }
                     if (shot == "shatter")
                     {
-                        this.gpd = owner.CaptureAsceticShatterVfx(this.gpf.outputDirectory);
-                        this.gpc = 3;
+                        this.current = owner.CaptureAsceticShatterVfx(this.context.outputDirectory);
+                        this.state = 3;
                         return true;
                     }
                     if (shot == "flash")
                     {
-                        this.gpd = owner.CaptureAsceticFlashVfx(this.gpf.outputDirectory);
-                        this.gpc = 4;
+                        this.current = owner.CaptureAsceticFlashVfx(this.context.outputDirectory);
+                        this.state = 4;
                         return true;
                     }
                     if (shot == "awakening")
                     {
-                        this.gpd = owner.CaptureAsceticAwakeningVfx(this.gpf.outputDirectory);
-                        this.gpc = 5;
+                        this.current = owner.CaptureAsceticAwakeningVfx(this.context.outputDirectory);
+                        this.state = 5;
                         return true;
                     }
                     if (shot == "awakening-end")
                     {
-                        this.gpd = owner.CaptureAsceticAwakeningEndVfx(this.gpf.outputDirectory);
-                        this.gpc = 6;
+                        this.current = owner.CaptureAsceticAwakeningEndVfx(this.context.outputDirectory);
+                        this.state = 6;
                         return true;
                     }
                     if (shot == "nj" || shot == "njinterrupt" || shot == "njblock")
                     {
-                        this.gpd = owner.CaptureAsceticNirvanaVfx(this.gpf.outputDirectory, shot);
-                        this.gpc = 7;
+                        this.current = owner.CaptureAsceticNirvanaVfx(this.context.outputDirectory, shot);
+                        this.state = 7;
                         return true;
                     }
                     // An unknown shot only logs and ends the routine. Nothing has been changed at
@@ -97,274 +97,274 @@ namespace Zalrotro.Presentation.Runtime
                     {
                         owner.tuningPanel.SetArtSet(Zalrotro.Presentation.Runtime.Vfx.VfxArtSet.Redrawn);
                     }
-                    this.gpf.playerId = Zalrotro.Simulation.World.PlayerEntityId;
-                    this.gpf.enemyAscetic = new Zalrotro.Simulation.EntityId(2);
+                    this.context.playerId = Zalrotro.Simulation.World.PlayerEntityId;
+                    this.context.enemyAscetic = new Zalrotro.Simulation.EntityId(2);
                     // First throws if no entity matches. The walk target is 3 cells further along
                     // Y from this cell.
-                    cell = Enumerable.First<Zalrotro.Simulation.EntitySnapshot>(owner.simulationRunner.Sim.State.Entities, new Func<Zalrotro.Simulation.EntitySnapshot, bool>(this.gpf.fag)).CurrentCell;
-                    this.gpd = owner.WalkPlayerTo(new Zalrotro.Simulation.Grid.Cell(cell.X, cell.Y + 3), "-visualSmokeAsceticVfx");
-                    this.gpc = 8;
+                    cell = Enumerable.First<Zalrotro.Simulation.EntitySnapshot>(owner.simulationRunner.Sim.State.Entities, new Func<Zalrotro.Simulation.EntitySnapshot, bool>(this.context.IsPlayer)).CurrentCell;
+                    this.current = owner.WalkPlayerTo(new Zalrotro.Simulation.Grid.Cell(cell.X, cell.Y + 3), "-visualSmokeAsceticVfx");
+                    this.state = 8;
                     return true;
                     // States 1 to 7 finish as soon as the delegated capture routine they yielded
                     // has run.
                     case 1:
-                    this.gpc = -1;
+                    this.state = -1;
                     return false;
                     case 2:
-                    this.gpc = -1;
+                    this.state = -1;
                     return false;
                     case 3:
-                    this.gpc = -1;
+                    this.state = -1;
                     return false;
                     case 4:
-                    this.gpc = -1;
+                    this.state = -1;
                     return false;
                     case 5:
-                    this.gpc = -1;
+                    this.state = -1;
                     return false;
                     case 6:
-                    this.gpc = -1;
+                    this.state = -1;
                     return false;
                     case 7:
-                    this.gpc = -1;
+                    this.state = -1;
                     return false;
                     case 8:
-                    this.gpc = -1;
-                    cell = Enumerable.First<Zalrotro.Simulation.EntitySnapshot>(owner.simulationRunner.Sim.State.Entities, new Func<Zalrotro.Simulation.EntitySnapshot, bool>(this.gpf.fah)).CurrentCell;
+                    this.state = -1;
+                    cell = Enumerable.First<Zalrotro.Simulation.EntitySnapshot>(owner.simulationRunner.Sim.State.Entities, new Func<Zalrotro.Simulation.EntitySnapshot, bool>(this.context.MatchesPlayer)).CurrentCell;
                     // The cell kept here is the anchor for every later placement. With an anchor
                     // of (10,4), entity 2 goes to (12,4), entity 3 to (13,5), entity 4 to (15,7)
                     // and entity 5 to (7,4).
-                    this.gpg = cell;
-                    this.gpd = this.gpf.fai(this.gpf.enemyAscetic, new Zalrotro.Simulation.Grid.Cell(cell.X + 2, cell.Y));
-                    this.gpc = 9;
+                    this.anchorCell = cell;
+                    this.current = this.context.MoveAndSettle(this.context.enemyAscetic, new Zalrotro.Simulation.Grid.Cell(cell.X + 2, cell.Y));
+                    this.state = 9;
                     return true;
                     case 9:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fai(new Zalrotro.Simulation.EntityId(3), new Zalrotro.Simulation.Grid.Cell(this.gpg.X + 3, this.gpg.Y + 1));
-                    this.gpc = 10;
+                    this.state = -1;
+                    this.current = this.context.MoveAndSettle(new Zalrotro.Simulation.EntityId(3), new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X + 3, this.anchorCell.Y + 1));
+                    this.state = 10;
                     return true;
                     case 10:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fai(new Zalrotro.Simulation.EntityId(4), new Zalrotro.Simulation.Grid.Cell(this.gpg.X + 5, this.gpg.Y + 3));
-                    this.gpc = 11;
+                    this.state = -1;
+                    this.current = this.context.MoveAndSettle(new Zalrotro.Simulation.EntityId(4), new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X + 5, this.anchorCell.Y + 3));
+                    this.state = 11;
                     return true;
                     case 11:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fai(new Zalrotro.Simulation.EntityId(5), new Zalrotro.Simulation.Grid.Cell(this.gpg.X - 3, this.gpg.Y));
-                    this.gpc = 12;
+                    this.state = -1;
+                    this.current = this.context.MoveAndSettle(new Zalrotro.Simulation.EntityId(5), new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X - 3, this.anchorCell.Y));
+                    this.state = 12;
                     return true;
                     case 12:
-                    this.gpc = -1;
+                    this.state = -1;
                     {
                         UnityEngine.Transform previousTarget = owner.cameraRig.target;
-                        this.gph = previousTarget;
-                        Zalrotro.Simulation.Grid.Cell anchor = this.gpg;
+                        this.previousCameraTarget = previousTarget;
+                        Zalrotro.Simulation.Grid.Cell anchor = this.anchorCell;
                         UnityEngine.GameObject focus = new UnityEngine.GameObject("VisualSmoke_Focus_AsceticSpirits");
                         // The camera focus sits one cell to the right of the anchor, between the
                         // player and the nearest placed entity.
                         focus.transform.position = GridWorldMapping.CellCenterToWorld(new Zalrotro.Simulation.Grid.Cell(anchor.X + 1, anchor.Y), 0f);
-                        this.gpi = focus;
+                        this.focusObject = focus;
                         // The previous target is kept so the last step can give the camera back.
                         // Any early end after this line leaves the focus object alive.
-                        owner.cameraRig.target = this.gpi.transform;
+                        owner.cameraRig.target = this.focusObject.transform;
                         owner.cameraRig.ResetToDefault();
-                        this.gpd = new UnityEngine.WaitForSecondsRealtime(0.6f);
-                        this.gpc = 13;
+                        this.current = new UnityEngine.WaitForSecondsRealtime(0.6f);
+                        this.state = 13;
                     }
                     return true;
                     case 13:
-                    this.gpc = -1;
+                    this.state = -1;
                     {
                         // NaN marks a cast time as not yet seen. Each time is set back to NaN
                         // again just before its own cast, so a value from an earlier cast is never
                         // reused.
-                        this.gpf.gatheredAt = float.NaN;
-                        this.gpf.convergedAt = float.NaN;
-                        this.gpf.enemyConvergedAt = float.NaN;
+                        this.context.gatheredAt = float.NaN;
+                        this.context.convergedAt = float.NaN;
+                        this.context.enemyConvergedAt = float.NaN;
                         // The handler is removed in state 40 with a delegate over the same target
                         // and method, which compares equal, so the removal takes effect.
-                        owner.simulationRunner.EventsDrained += new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.gpf.faj);
-                        this.gpf.boxes = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int[]>>();
-                        this.gpf.enemyBoxes = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int[]>>();
-                        this.gpd = this.gpf.fak("clear-p");
-                        this.gpc = 14;
+                        owner.simulationRunner.EventsDrained += new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.context.WatchSpirits);
+                        this.context.boxes = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int[]>>();
+                        this.context.enemyBoxes = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int[]>>();
+                        this.current = this.context.CaptureShot("clear-p");
+                        this.state = 14;
                     }
                     return true;
                     case 14:
-                    this.gpc = -1;
+                    this.state = -1;
                     // Cleared before each gather so the wait reads only the time from this cast.
-                    this.gpf.gatheredAt = float.NaN;
-                    owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(this.gpf.playerId, "gatherSpirit"));
-                    this.gpd = VisualSmokeController.ekl(new Func<float>(this.gpf.fam), "gatherSpirit #1", 8f);
-                    this.gpc = 15;
+                    this.context.gatheredAt = float.NaN;
+                    owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(this.context.playerId, "gatherSpirit"));
+                    this.current = VisualSmokeController.WaitForSpiritsShot(new Func<float>(this.context.GetGatheredAt), "gatherSpirit #1", 8f);
+                    this.state = 15;
                     return true;
                     case 15:
-                    this.gpc = -1;
-                    this.gpd = VisualSmokeController.ekm(this.gpf.gatheredAt, 0.1f);
-                    this.gpc = 16;
+                    this.state = -1;
+                    this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.gatheredAt, 0.1f);
+                    this.state = 16;
                     return true;
                     case 16:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("gathered-0.1");
-                    this.gpc = 17;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("gathered-0.1");
+                    this.state = 17;
                     return true;
                     case 17:
-                    this.gpc = -1;
-                    this.gpd = VisualSmokeController.ekm(this.gpf.gatheredAt, 1f);
-                    this.gpc = 18;
+                    this.state = -1;
+                    this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.gatheredAt, 1f);
+                    this.state = 18;
                     return true;
                     case 18:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("spirits-1-a");
-                    this.gpc = 19;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("spirits-1-a");
+                    this.state = 19;
                     return true;
                     case 19:
-                    this.gpc = -1;
-                    this.gpd = VisualSmokeController.ekm(this.gpf.gatheredAt, 1.1f);
-                    this.gpc = 20;
+                    this.state = -1;
+                    this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.gatheredAt, 1.1f);
+                    this.state = 20;
                     return true;
                     case 20:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("spirits-1-a2");
-                    this.gpc = 21;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("spirits-1-a2");
+                    this.state = 21;
                     return true;
                     case 21:
-                    this.gpc = -1;
-                    this.gpd = VisualSmokeController.ekm(this.gpf.gatheredAt, 2.5f);
-                    this.gpc = 22;
+                    this.state = -1;
+                    this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.gatheredAt, 2.5f);
+                    this.state = 22;
                     return true;
                     case 22:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("spirits-1-b");
-                    this.gpc = 23;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("spirits-1-b");
+                    this.state = 23;
                     return true;
                     case 23:
-                    this.gpc = -1;
+                    this.state = -1;
                     // The first gather has already run, so the counter starts at 2. StepGatherLoop
                     // repeats the cast while the counter is at most 3, giving three gathers in
                     // all.
-                    this.gpj = 2;
+                    this.gather = 2;
                     return this.StepGatherLoop();
                     case 24:
-                    this.gpc = -1;
-                    this.gpf.gatheredAt = float.NaN;
-                    owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(this.gpf.playerId, "gatherSpirit"));
+                    this.state = -1;
+                    this.context.gatheredAt = float.NaN;
+                    owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(this.context.playerId, "gatherSpirit"));
                     {
                         // The reader delegate is created once and reused for every loop pass.
-                        Func<float> gatheredAtReader = this.gpf.faf;
+                        Func<float> gatheredAtReader = this.context.cachedGatheredAtReader;
                         if (gatheredAtReader == null)
                         {
-                            gatheredAtReader = this.gpf.faf = new Func<float>(this.gpf.fan);
+                            gatheredAtReader = this.context.cachedGatheredAtReader = new Func<float>(this.context.GetGatheredAtAgain);
                         }
                         // Log labels run "gatherSpirit #2" and "gatherSpirit #3", following "#1"
                         // above.
-                        this.gpd = VisualSmokeController.ekl(gatheredAtReader, string.Format("gatherSpirit #{0}", this.gpj), 8f);
-                        this.gpc = 25;
+                        this.current = VisualSmokeController.WaitForSpiritsShot(gatheredAtReader, string.Format("gatherSpirit #{0}", this.gather), 8f);
+                        this.state = 25;
                         return true;
                     }
                     case 25:
-                    this.gpc = -1;
+                    this.state = -1;
                     // The counter is incremented after each gather completes, and only then is the
                     // loop condition checked again.
-                    this.gpj++;
+                    this.gather++;
                     return this.StepGatherLoop();
                     case 26:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("spirits-3-a");
-                    this.gpc = 27;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("spirits-3-a");
+                    this.state = 27;
                     return true;
                     case 27:
-                    this.gpc = -1;
-                    this.gpd = VisualSmokeController.ekm(this.gpf.gatheredAt, 2.5f);
-                    this.gpc = 28;
+                    this.state = -1;
+                    this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.gatheredAt, 2.5f);
+                    this.state = 28;
                     return true;
                     case 28:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("spirits-3-b");
-                    this.gpc = 29;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("spirits-3-b");
+                    this.state = 29;
                     return true;
                     case 29:
-                    this.gpc = -1;
+                    this.state = -1;
                     // The wait between the last gather and the convergence cast comes from the
                     // same "gatherSpirit" lookup used between gathers.
-                    this.gpd = new UnityEngine.WaitForSecondsRealtime(this.gpf.fal("gatherSpirit"));
-                    this.gpc = 30;
+                    this.current = new UnityEngine.WaitForSecondsRealtime(this.context.SkillDelaySeconds("gatherSpirit"));
+                    this.state = 30;
                     return true;
                     case 30:
-                    this.gpc = -1;
-                    this.gpf.convergedAt = float.NaN;
-                    owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(this.gpf.playerId, "spiritConvergence"));
-                    this.gpd = VisualSmokeController.ekl(new Func<float>(this.gpf.fao), "spiritConvergence", 10f);
-                    this.gpc = 31;
+                    this.state = -1;
+                    this.context.convergedAt = float.NaN;
+                    owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(this.context.playerId, "spiritConvergence"));
+                    this.current = VisualSmokeController.WaitForSpiritsShot(new Func<float>(this.context.GetConvergedAt), "spiritConvergence", 10f);
+                    this.state = 31;
                     return true;
                     case 31:
-                    this.gpc = -1;
-                    this.gpd = VisualSmokeController.ekm(this.gpf.convergedAt, 0.1f);
-                    this.gpc = 32;
+                    this.state = -1;
+                    this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.convergedAt, 0.1f);
+                    this.state = 32;
                     return true;
                     case 32:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("converged-0.1");
-                    this.gpc = 33;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("converged-0.1");
+                    this.state = 33;
                     return true;
                     case 33:
-                    this.gpc = -1;
-                    this.gpd = VisualSmokeController.ekm(this.gpf.convergedAt, 1f);
-                    this.gpc = 34;
+                    this.state = -1;
+                    this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.convergedAt, 1f);
+                    this.state = 34;
                     return true;
                     case 34:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("spirits-5-a");
-                    this.gpc = 35;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("spirits-5-a");
+                    this.state = 35;
                     return true;
                     case 35:
-                    this.gpc = -1;
-                    this.gpd = VisualSmokeController.ekm(this.gpf.convergedAt, 2.5f);
-                    this.gpc = 36;
+                    this.state = -1;
+                    this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.convergedAt, 2.5f);
+                    this.state = 36;
                     return true;
                     case 36:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("spirits-5-b");
-                    this.gpc = 37;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("spirits-5-b");
+                    this.state = 37;
                     return true;
                     case 37:
-                    this.gpc = -1;
+                    this.state = -1;
                     // The enemy cast uses its own time field, so the player's convergence time is
                     // left unchanged for the checks above.
-                    this.gpf.enemyConvergedAt = float.NaN;
-                    owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(this.gpf.enemyAscetic, "spiritConvergence"));
-                    this.gpd = VisualSmokeController.ekl(new Func<float>(this.gpf.fap), "enemy spiritConvergence", 10f);
-                    this.gpc = 38;
+                    this.context.enemyConvergedAt = float.NaN;
+                    owner.simulationRunner.SubmitCommand(new CastSelfSkillCommand(this.context.enemyAscetic, "spiritConvergence"));
+                    this.current = VisualSmokeController.WaitForSpiritsShot(new Func<float>(this.context.GetEnemyConvergedAt), "enemy spiritConvergence", 10f);
+                    this.state = 38;
                     return true;
                     case 38:
-                    this.gpc = -1;
-                    this.gpd = VisualSmokeController.ekm(this.gpf.enemyConvergedAt, 1f);
-                    this.gpc = 39;
+                    this.state = -1;
+                    this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.enemyConvergedAt, 1f);
+                    this.state = 39;
                     return true;
                     case 39:
-                    this.gpc = -1;
-                    this.gpd = this.gpf.fak("enemy-5");
-                    this.gpc = 40;
+                    this.state = -1;
+                    this.current = this.context.CaptureShot("enemy-5");
+                    this.state = 40;
                     return true;
                     case 40:
-                    this.gpc = -1;
-                    owner.simulationRunner.EventsDrained -= new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.gpf.faj);
+                    this.state = -1;
+                    owner.simulationRunner.EventsDrained -= new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.context.WatchSpirits);
                     // Player boxes go to "unit-bbox.json" and enemy boxes to
                     // "unit-bbox-enemy.json".
-                    VisualSmokeController.WriteUnitBoxes(this.gpf.outputDirectory, this.gpf.boxes, "unit-bbox.json");
+                    VisualSmokeController.WriteUnitBoxes(this.context.outputDirectory, this.context.boxes, "unit-bbox.json");
                     // Writes one key per capture, each mapped to the four values of its box, such
                     // as "enemy-5": [x, y, w, h] in the stored order. With no boxes the file holds
                     // only "{", a newline and "}".
                     json = new System.Text.StringBuilder("{");
-                    for (int index = 0; index < this.gpf.enemyBoxes.Count; index++)
+                    for (int index = 0; index < this.context.enemyBoxes.Count; index++)
                     {
-                        int[] box = this.gpf.enemyBoxes[index].Value;
+                        int[] box = this.context.enemyBoxes[index].Value;
                         // The first entry follows the brace on a new line and later entries are
                         // separated by a comma and newline, which keeps the JSON valid for any
                         // count.
                         json.Append((index == 0) ? "\n" : ",\n").Append(string.Format("  \"{0}\": [{1}, {2}, {3}, {4}]", new object[]
                         {
-                            this.gpf.enemyBoxes[index].Key,
+                            this.context.enemyBoxes[index].Key,
                             box[0],
                             box[1],
                             box[2],
@@ -372,11 +372,11 @@ namespace Zalrotro.Presentation.Runtime
                         }));
                     }
                     json.Append("\n}\n");
-                    System.IO.File.WriteAllText(System.IO.Path.Combine(this.gpf.outputDirectory, "unit-bbox-enemy.json"), json.ToString());
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(this.context.outputDirectory, "unit-bbox-enemy.json"), json.ToString());
                     // The camera target is handed back and the focus destroyed only when the full
                     // spirits sequence has finished.
-                    owner.cameraRig.target = this.gph;
-                    UnityEngine.Object.Destroy(this.gpi);
+                    owner.cameraRig.target = this.previousCameraTarget;
+                    UnityEngine.Object.Destroy(this.focusObject);
                     return false;
                 }
             }
@@ -385,14 +385,14 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // With the counter at 4 the loop exits and moves on to the capture one second
                 // after the last gather.
-                if (this.gpj <= 3)
+                if (this.gather <= 3)
                 {
-                    this.gpd = new UnityEngine.WaitForSecondsRealtime(this.gpf.fal("gatherSpirit"));
-                    this.gpc = 24;
+                    this.current = new UnityEngine.WaitForSecondsRealtime(this.context.SkillDelaySeconds("gatherSpirit"));
+                    this.state = 24;
                     return true;
                 }
-                this.gpd = VisualSmokeController.ekm(this.gpf.gatheredAt, 1f);
-                this.gpc = 26;
+                this.current = VisualSmokeController.WaitSpiritsElapsed(this.context.gatheredAt, 1f);
+                this.state = 26;
                 return true;
             }
 
@@ -401,7 +401,7 @@ namespace Zalrotro.Presentation.Runtime
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.gpd;
+                    return this.current;
                 }
             }
 
@@ -417,18 +417,18 @@ namespace Zalrotro.Presentation.Runtime
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.gpd;
+                    return this.current;
                 }
             }
         }
 
         private sealed partial class ahk : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
-            private int gpk;
+            private int state;
 
-            private object gpl;
+            private object current;
 
-            public VisualSmokeController gpm;
+            public VisualSmokeController owner;
 
             private VisualSmokeController.aar gpn;
 
@@ -437,9 +437,9 @@ namespace Zalrotro.Presentation.Runtime
             private float gpo;
 
             [System.Diagnostics.DebuggerHidden]
-            public ahk(int a)
+            public ahk(int initialState)
             {
-                this.gpk = a;
+                this.state = initialState;
             }
 
             [System.Diagnostics.DebuggerHidden]
@@ -452,7 +452,7 @@ namespace Zalrotro.Presentation.Runtime
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.gpl;
+                    return this.current;
                 }
             }
 
@@ -467,18 +467,18 @@ namespace Zalrotro.Presentation.Runtime
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.gpl;
+                    return this.current;
                 }
             }
         }
 
         private sealed partial class ahl : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
-            private int gpp;
+            private int state;
 
-            private object gpq;
+            private object current;
 
-            public VisualSmokeController gpr;
+            public VisualSmokeController owner;
 
             private VisualSmokeController.wf gps;
 
@@ -501,9 +501,9 @@ namespace Zalrotro.Presentation.Runtime
             private float gqa;
 
             [System.Diagnostics.DebuggerHidden]
-            public ahl(int a)
+            public ahl(int initialState)
             {
-                this.gpp = a;
+                this.state = initialState;
             }
 
             [System.Diagnostics.DebuggerHidden]
@@ -516,7 +516,7 @@ namespace Zalrotro.Presentation.Runtime
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.gpq;
+                    return this.current;
                 }
             }
 
@@ -531,22 +531,22 @@ namespace Zalrotro.Presentation.Runtime
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.gpq;
+                    return this.current;
                 }
             }
         }
 
-        private sealed class ahn : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class CaptureBlizzardFullIterator : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private int state;
 
             private object current;
 
-            public VisualSmokeController gqt;
+            public VisualSmokeController owner;
 
-            private VisualSmokeController.aam playerScope;
+            private VisualSmokeController.PlayerFilter playerScope;
 
-            private VisualSmokeController.aan tracker;
+            private VisualSmokeController.IceFieldState tracker;
 
             public string outputDirectory;
 
@@ -583,9 +583,9 @@ namespace Zalrotro.Presentation.Runtime
             private int residualIndex;
 
             [System.Diagnostics.DebuggerHidden]
-            public ahn(int a)
+            public CaptureBlizzardFullIterator(int initialState)
             {
-                this.state = a;
+                this.state = initialState;
             }
 
             [System.Diagnostics.DebuggerHidden]
@@ -623,7 +623,7 @@ namespace Zalrotro.Presentation.Runtime
 
             private bool Step()
             {
-                VisualSmokeController owner = this.gqt;
+                VisualSmokeController owner = this.owner;
                 switch (this.state)
                 {
                     case 0:
@@ -739,7 +739,7 @@ namespace Zalrotro.Presentation.Runtime
             private bool Begin(VisualSmokeController owner)
             {
                 this.state = -1;
-                this.playerScope = new VisualSmokeController.aam();
+                this.playerScope = new VisualSmokeController.PlayerFilter();
                 // All checks come before any camera, art set or loadout change, so an early exit
                 // leaves nothing to restore.
                 if (owner.simulationRunner.Arena == null || owner.simulationRunner.Arena.DummySpawnCells.Count == 0 || owner.tuningPanel == null)
@@ -751,7 +751,7 @@ namespace Zalrotro.Presentation.Runtime
                 this.spawnCell = owner.simulationRunner.Arena.DummySpawnCells[0];
                 // First throws if no entity matches, so the player must be present in the
                 // simulation state.
-                this.originalHeldItemId = System.Linq.Enumerable.First<Zalrotro.Simulation.EntitySnapshot>(owner.simulationRunner.Sim.State.Entities, new System.Func<Zalrotro.Simulation.EntitySnapshot, bool>(this.playerScope.fha)).CurrentHeldItemId;
+                this.originalHeldItemId = System.Linq.Enumerable.First<Zalrotro.Simulation.EntitySnapshot>(owner.simulationRunner.Sim.State.Entities, new System.Func<Zalrotro.Simulation.EntitySnapshot, bool>(this.playerScope.IsPlayer)).CurrentHeldItemId;
                 // The art set and held item are recorded before anything is changed and restored
                 // in NextLoadout once all loadouts have run.
                 this.originalArtSet = VfxArtSetService.SelectedArtSet;
@@ -778,7 +778,7 @@ namespace Zalrotro.Presentation.Runtime
                     ValueTuple<string, string> loadout = this.loadouts[this.loadoutIndex];
                     string heldItemId = loadout.Item1;
                     this.shotPrefix = loadout.Item2;
-                    this.tracker = new VisualSmokeController.aan();
+                    this.tracker = new VisualSmokeController.IceFieldState();
                     owner.simulationRunner.SubmitCommand(new SwitchHeldItemCommand(this.playerScope.player, heldItemId));
                     // A 0.5 second realtime wait after the switch command, before the cast.
                     this.current = new UnityEngine.WaitForSecondsRealtime(0.5f);
@@ -824,7 +824,7 @@ namespace Zalrotro.Presentation.Runtime
                 // Subscribed once per loadout and removed in NextResidual, after both residual
                 // shots. Every loadout must run through NextResidual or handlers would pile up on
                 // the runner.
-                owner.simulationRunner.EventsDrained += new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.tracker.fhb);
+                owner.simulationRunner.EventsDrained += new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.tracker.CollectEvents);
                 owner.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(this.playerScope.player, "iceField", this.spawnCell));
                 this.elapsed = 0f;
                 return this.WaitForCastStart(owner);
@@ -879,11 +879,11 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     shots.Add(new ValueTuple<float, string>(1.2f + 0.05f * spin, string.Format("{0}-spin-{1:00}", this.shotPrefix, spin)));
                 }
-                Comparison<ValueTuple<float, string>> byTime = VisualSmokeController.uq.eor;
+                Comparison<ValueTuple<float, string>> byTime = VisualSmokeController.CachedLambdas.ShotTimeComparison;
                 if (byTime == null)
                 {
-                    byTime = new Comparison<ValueTuple<float, string>>(VisualSmokeController.uq.eoe.eph);
-                    VisualSmokeController.uq.eor = byTime;
+                    byTime = new Comparison<ValueTuple<float, string>>(VisualSmokeController.CachedLambdas.Instance.CompareShotTimes);
+                    VisualSmokeController.CachedLambdas.ShotTimeComparison = byTime;
                 }
                 // The list is sorted with the shared comparison before the walk, so the order in
                 // which shots are added above does not fix the capture order.
@@ -953,7 +953,7 @@ namespace Zalrotro.Presentation.Runtime
                     return this.WaitForResidual();
                 }
                 this.residualShots = null;
-                owner.simulationRunner.EventsDrained -= new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.tracker.fhb);
+                owner.simulationRunner.EventsDrained -= new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.tracker.CollectEvents);
                 // A 2 second realtime gap before the next loadout, once this loadout's handler is
                 // removed.
                 this.current = new UnityEngine.WaitForSecondsRealtime(2f);
