@@ -14,25 +14,25 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class ahy : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class CaptureCantorHealCoverageIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             /// <summary>
-            /// Hand-written coroutine state machine: gvo holds the resume point, and each case
+            /// Hand-written coroutine state machine: state holds the resume point, and each case
             /// first sets it to -1 so a throw or an unexpected re-entry ends the sequence instead
-            /// of replaying a step. The yielded object sits in gvp and is handed back through
+            /// of replaying a step. The yielded object sits in current and is handed back through
             /// Current.
             /// </summary>
             bool IEnumerator.MoveNext()
             {
-                int num = gvo;
-                VisualSmokeController visualSmokeController = gvq;
-                switch (num)
+                int currentState = state;
+                VisualSmokeController visualSmokeController = owner;
+                switch (currentState)
                 {
                 default:
                     return false;
                 case 0:
-                    gvo = -1;
-                    gvr = new yu();
+                    state = -1;
+                    watch = new LocalAsceticRiteObserver();
                     // All three references are used unguarded in later steps, so the phase gives
                     // up here with a warning rather than fail partway with the capture covers
                     // hidden.
@@ -52,82 +52,83 @@ namespace Zalrotro.Presentation.Runtime
                     }
                     // One realtime second lets the class change settle before the panel is hidden.
                     // Realtime waits keep running even when Time.timeScale is 0.
-                    gvp = new WaitForSecondsRealtime(1f);
-                    gvo = 1;
+                    current = new WaitForSecondsRealtime(1f);
+                    state = 1;
                     return true;
                 case 1:
-                    gvo = -1;
+                    state = -1;
                     if (visualSmokeController.prepPanel.PanelRoot != null)
                     {
                         visualSmokeController.prepPanel.PanelRoot.SetActive(false);
                     }
-                    // The id and the pre-heal snapshot gvs are stored for later steps. gvs is read
-                    // again in the final log line, so it must not be overwritten in between.
-                    gvr.localId = visualSmokeController.simulationRunner.LocalEntityId;
-                    visualSmokeController.simulationRunner.TryGetEntitySnapshot(gvr.localId, out gvs);
+                    // The id and the pre-heal snapshot preHealSnapshot are stored for later steps.
+                    // preHealSnapshot is read again in the final log line, so it must not be
+                    // overwritten in between.
+                    watch.localId = visualSmokeController.simulationRunner.LocalEntityId;
+                    visualSmokeController.simulationRunner.TryGetEntitySnapshot(watch.localId, out preHealSnapshot);
                     // This sets HP to a fifth of max so a heal has room to show. For example,
                     // MaxHp 500 gives 100. The Max(1, …) floor keeps a MaxHp below 5 from setting
                     // HP to 0.
-                    visualSmokeController.simulationRunner.SubmitCommand(new SetHealthCommand(gvr.localId, Mathf.Max(1, gvs.MaxHp / 5)));
-                    gvp = new WaitForSecondsRealtime(0.5f);
-                    gvo = 2;
+                    visualSmokeController.simulationRunner.SubmitCommand(new SetHealthCommand(watch.localId, Mathf.Max(1, preHealSnapshot.MaxHp / 5)));
+                    current = new WaitForSecondsRealtime(0.5f);
+                    state = 2;
                     return true;
                 case 2:
-                    gvo = -1;
+                    state = -1;
                     // CaptureAfterSettling returns a value that is yielded, so the coroutine
                     // resumes only after that object is done.
-                    gvp = VisualSmokeController.CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_cantor_heal_00_before_low_hp.png"));
-                    gvo = 3;
+                    current = VisualSmokeController.CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_cantor_heal_00_before_low_hp.png"));
+                    state = 3;
                     return true;
                 case 3:
                     {
-                        gvo = -1;
+                        state = -1;
                         // The heal slot and the completion mark are cleared before the handler is
                         // attached, so nothing left over can end the wait early.
-                        gvr.healed = null;
-                        gvr.completedAt = -1f;
+                        watch.healed = null;
+                        watch.completedAt = -1f;
                         // The handler is attached before the cast is submitted, so the HealedEvent
                         // from this cast cannot be drained before anyone listens. It is detached
                         // in case 6 on every path that reaches that case.
-                        visualSmokeController.simulationRunner.EventsDrained += gvr.fbe;
-                        if (visualSmokeController.simulationRunner.TryGetEntitySnapshot(gvr.localId, out var snapshot))
+                        visualSmokeController.simulationRunner.EventsDrained += watch.OnTickEvents;
+                        if (visualSmokeController.simulationRunner.TryGetEntitySnapshot(watch.localId, out var snapshot))
                         {
                             // The caster's own cell is passed as the click target, which makes
                             // this a self-heal. A null command is skipped, and the wait below then
                             // runs to its timeout.
-                            ICommand command = ClickCommandResolver.ResolveSkillCast(visualSmokeController.simulationRunner.State, gvr.localId, "heal", snapshot.CurrentCell, visualSmokeController.simulationRunner.Skills, null);
+                            ICommand command = ClickCommandResolver.ResolveSkillCast(visualSmokeController.simulationRunner.State, watch.localId, "heal", snapshot.CurrentCell, visualSmokeController.simulationRunner.Skills, null);
                             if (command != null)
                             {
                                 visualSmokeController.simulationRunner.SubmitCommand(command);
                             }
                         }
-                        // gvt counts unscaled seconds from the moment of submission.
-                        gvt = 0f;
+                        // waited counts unscaled seconds from the moment of submission.
+                        waited = 0f;
                         // Whether a heal has been seen or not, this leads on to the capture. A
                         // missing event shows up only as null values in the log.
                         return AwaitHealed();
                     }
                 case 4:
-                    gvo = -1;
-                    gvt += Time.unscaledDeltaTime;
+                    state = -1;
+                    waited += Time.unscaledDeltaTime;
                     return AwaitHealed();
                 case 5:
-                    gvo = -1;
-                    gvp = VisualSmokeController.CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_cantor_heal_01_burst_and_green_number.png"));
-                    gvo = 6;
+                    state = -1;
+                    current = VisualSmokeController.CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_cantor_heal_01_burst_and_green_number.png"));
+                    state = 6;
                     return true;
                 case 6:
                     {
-                        gvo = -1;
+                        state = -1;
                         // The handler must be detached before the coroutine ends, or the runner
                         // keeps a reference to this closure and its handler keeps firing.
-                        visualSmokeController.simulationRunner.EventsDrained -= gvr.fbe;
-                        visualSmokeController.simulationRunner.TryGetEntitySnapshot(gvr.localId, out var healedSnapshot);
-                        string text = "VisualSmokeController: -visualSmokeCantorHeal HealedEvent hasAmount={0} amount={1} maxHp={2} hp {3} -> {4}.";
+                        visualSmokeController.simulationRunner.EventsDrained -= watch.OnTickEvents;
+                        visualSmokeController.simulationRunner.TryGetEntitySnapshot(watch.localId, out var healedSnapshot);
+                        string format = "VisualSmokeController: -visualSmokeCantorHeal HealedEvent hasAmount={0} amount={1} maxHp={2} hp {3} -> {4}.";
                         // The expected low HP is recomputed with the same formula used in step 1
                         // instead of being stored. If one of the two changes, the other must
                         // change with it.
-                        Debug.Log(string.Format(text, gvr.healed?.HasAmount, gvr.healed?.Amount, gvs.MaxHp, Mathf.Max(1, gvs.MaxHp / 5), healedSnapshot.CurrentHp));
+                        Debug.Log(string.Format(format, watch.healed?.HasAmount, watch.healed?.Amount, preHealSnapshot.MaxHp, Mathf.Max(1, preHealSnapshot.MaxHp / 5), healedSnapshot.CurrentHp));
                         // This undoes the HideCaptureCovers call from step 0. The early return in
                         // step 0 comes before the hide, so no restore is owed there.
                         visualSmokeController.RestoreCaptureCovers();
@@ -140,15 +141,15 @@ namespace Zalrotro.Presentation.Runtime
             {
                 // Yielding null resumes the coroutine each frame until a HealedEvent arrives or 6
                 // unscaled seconds pass.
-                if (!gvr.healed.HasValue && gvt < 6f)
+                if (!watch.healed.HasValue && waited < 6f)
                 {
-                    gvp = null;
-                    gvo = 4;
+                    current = null;
+                    state = 4;
                     return true;
                 }
                 // A 0.1 s pause lets the burst and the floating number render before the capture.
-                gvp = new WaitForSecondsRealtime(0.1f);
-                gvo = 5;
+                current = new WaitForSecondsRealtime(0.1f);
+                state = 5;
                 return true;
             }
 
@@ -157,7 +158,7 @@ namespace Zalrotro.Presentation.Runtime
                 [DebuggerHidden]
                 get
                 {
-                    return gvp;
+                    return current;
                 }
             }
 
@@ -172,7 +173,7 @@ namespace Zalrotro.Presentation.Runtime
                 [DebuggerHidden]
                 get
                 {
-                    return gvp;
+                    return current;
                 }
             }
         }
@@ -181,15 +182,15 @@ namespace Zalrotro.Presentation.Runtime
         /// ally, and every other client logs as ENEMY. Each client captures its own view, named by
         /// role.
         /// </summary>
-        private sealed class ahz : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class CaptureCantorHealOnlineCoverageIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
             private object current;
 
-            public VisualSmokeController gvw;
+            public VisualSmokeController owner;
 
-            private yv closure;
+            private StaleSmokeHealObserver closure;
             public string outputDirectory;
 
             private float waited;
@@ -205,9 +206,9 @@ namespace Zalrotro.Presentation.Runtime
             private float spawnWait;
 
             [DebuggerHidden]
-            public ahz(int a)
+            public CaptureCantorHealOnlineCoverageIterator(int initialState)
             {
-                state = a;
+                state = initialState;
             }
 
             [DebuggerHidden]
@@ -217,15 +218,15 @@ namespace Zalrotro.Presentation.Runtime
 
             bool IEnumerator.MoveNext()
             {
-                int num = state;
-                VisualSmokeController visualSmokeController = gvw;
-                switch (num)
+                int currentState = state;
+                VisualSmokeController visualSmokeController = owner;
+                switch (currentState)
                 {
                 default:
                     return false;
                 case 0:
                     state = -1;
-                    closure = new yv();
+                    closure = new StaleSmokeHealObserver();
                     if (visualSmokeController.simulationRunner == null)
                     {
                         return false;
@@ -290,7 +291,7 @@ namespace Zalrotro.Presentation.Runtime
                     state = -1;
                     // The handler is detached before the heal list is logged, so the list cannot
                     // change during the foreach.
-                    visualSmokeController.simulationRunner.EventsDrained -= closure.fbf;
+                    visualSmokeController.simulationRunner.EventsDrained -= closure.OnTickEvents;
                     foreach (HealedEvent heal in closure.heals)
                     {
                         Debug.Log($"VisualSmokeController: -visualSmokeCantorHealOnline {role} received HealedEvent caster={heal.CasterId.Value} target={heal.TargetId.Value} hasAmount={heal.HasAmount} amount={heal.Amount}.");
@@ -302,7 +303,7 @@ namespace Zalrotro.Presentation.Runtime
 
             private bool AwaitConnection()
             {
-                VisualSmokeController visualSmokeController = gvw;
+                VisualSmokeController visualSmokeController = owner;
                 // A client that is not networked passes at once. A networked one waits up to 20
                 // unscaled seconds for a connection and then goes on without one.
                 if (visualSmokeController.simulationRunner.IsNetworked && (visualSmokeController.simulationRunner.Network == null || !visualSmokeController.simulationRunner.Network.IsConnected) && waited < 20f)
@@ -319,7 +320,7 @@ namespace Zalrotro.Presentation.Runtime
 
             private bool AwaitLocalEntity()
             {
-                VisualSmokeController visualSmokeController = gvw;
+                VisualSmokeController visualSmokeController = owner;
                 if (!visualSmokeController.simulationRunner.TryGetEntitySnapshot(visualSmokeController.simulationRunner.LocalEntityId, out var _) && waited < 10f)
                 {
                     current = null;
@@ -336,7 +337,7 @@ namespace Zalrotro.Presentation.Runtime
                 closure.heals = new List<HealedEvent>();
                 // The handler is attached on every client, including observers, before any cast
                 // can happen.
-                visualSmokeController.simulationRunner.EventsDrained += closure.fbf;
+                visualSmokeController.simulationRunner.EventsDrained += closure.OnTickEvents;
                 visualSmokeController.cameraRig.ResetToDefault();
                 // A large negative zoom, presumably clamped by the rig, pulls the camera out so
                 // that all the characters are in frame.
@@ -358,7 +359,7 @@ namespace Zalrotro.Presentation.Runtime
                 if (spawnWait < 40f)
                 {
                     int characters = 0;
-                    foreach (EntitySnapshot entity in gvw.simulationRunner.State.Entities)
+                    foreach (EntitySnapshot entity in owner.simulationRunner.State.Entities)
                     {
                         if (entity.Kind == EntityKind.Player)
                         {
@@ -419,15 +420,15 @@ namespace Zalrotro.Presentation.Runtime
         /// caster's own cell. The client with the lower entity id acts as caster, and the other one
         /// only observes.
         /// </summary>
-        private sealed class aib : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class CaptureCantorOnlineCoverageIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
             private object current;
 
-            public VisualSmokeController gwq;
+            public VisualSmokeController owner;
 
-            private yt closure;
+            private AsceticRiteProgressObserver closure;
             public string outputDirectory;
 
             private float waited;
@@ -445,9 +446,9 @@ namespace Zalrotro.Presentation.Runtime
             private float captureWait;
 
             [DebuggerHidden]
-            public aib(int a)
+            public CaptureCantorOnlineCoverageIterator(int initialState)
             {
-                state = a;
+                state = initialState;
             }
 
             [DebuggerHidden]
@@ -457,15 +458,15 @@ namespace Zalrotro.Presentation.Runtime
 
             bool IEnumerator.MoveNext()
             {
-                int num = state;
-                VisualSmokeController visualSmokeController = gwq;
-                switch (num)
+                int currentState = state;
+                VisualSmokeController visualSmokeController = owner;
+                switch (currentState)
                 {
                 default:
                     return false;
                 case 0:
                     state = -1;
-                    closure = new yt();
+                    closure = new AsceticRiteProgressObserver();
                     if (visualSmokeController.simulationRunner == null)
                     {
                         return false;
@@ -541,7 +542,7 @@ namespace Zalrotro.Presentation.Runtime
 
             private bool AwaitConnection()
             {
-                VisualSmokeController visualSmokeController = gwq;
+                VisualSmokeController visualSmokeController = owner;
                 if (visualSmokeController.simulationRunner.IsNetworked && (visualSmokeController.simulationRunner.Network == null || !visualSmokeController.simulationRunner.Network.IsConnected) && waited < 10f)
                 {
                     current = null;
@@ -554,7 +555,7 @@ namespace Zalrotro.Presentation.Runtime
 
             private bool AwaitLocalEntity()
             {
-                VisualSmokeController visualSmokeController = gwq;
+                VisualSmokeController visualSmokeController = owner;
                 if (!visualSmokeController.simulationRunner.TryGetEntitySnapshot(visualSmokeController.simulationRunner.LocalEntityId, out var _) && waited < 5f)
                 {
                     current = null;
@@ -570,7 +571,7 @@ namespace Zalrotro.Presentation.Runtime
 
             private bool AwaitOtherCharacter()
             {
-                VisualSmokeController visualSmokeController = gwq;
+                VisualSmokeController visualSmokeController = owner;
                 if (!otherFound && waited < 10f)
                 {
                     foreach (EntitySnapshot entity in visualSmokeController.simulationRunner.State.Entities)
@@ -595,7 +596,7 @@ namespace Zalrotro.Presentation.Runtime
                 Debug.Log($"VisualSmokeController: -visualSmokeCantorOnline this client is {(isCaster ? "the CASTER (clicks)" : "the ALLY (observes)")} localId={localId.Value} otherFound={otherFound}.");
                 closure.seen = new List<string>();
                 closure.capturePending = 0;
-                visualSmokeController.simulationRunner.EventsDrained += closure.fbd;
+                visualSmokeController.simulationRunner.EventsDrained += closure.OnTickEvents;
                 if (isCaster & otherFound && visualSmokeController.simulationRunner.TryGetEntitySnapshot(otherId, out var otherSnapshot))
                 {
                     // The caster moves two cells on X from the other character so that clicks on
@@ -610,7 +611,7 @@ namespace Zalrotro.Presentation.Runtime
 
             private bool NextCast()
             {
-                VisualSmokeController visualSmokeController = gwq;
+                VisualSmokeController visualSmokeController = owner;
                 // Observers skip the cast and only wait for the capture, so the screenshots of
                 // both clients line up by castIndex.
                 if (castIndex < 2)
@@ -624,7 +625,7 @@ namespace Zalrotro.Presentation.Runtime
                     captureWait = 0f;
                     return AwaitCapture();
                 }
-                visualSmokeController.simulationRunner.EventsDrained -= closure.fbd;
+                visualSmokeController.simulationRunner.EventsDrained -= closure.OnTickEvents;
                 foreach (string item in closure.seen)
                 {
                     Debug.Log("VisualSmokeController: -visualSmokeCantorOnline event: " + item);
@@ -677,11 +678,11 @@ namespace Zalrotro.Presentation.Runtime
         }
         private sealed partial class aic : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int gwz;
+            private int state;
 
-            private object gxa;
+            private object current;
 
-            public VisualSmokeController gxb;
+            public VisualSmokeController owner;
 
             private zg gxc;
             public string outputDirectory;
@@ -703,9 +704,9 @@ namespace Zalrotro.Presentation.Runtime
             private float gxk;
 
             [DebuggerHidden]
-            public aic(int a)
+            public aic(int initialState)
             {
-                gwz = a;
+                state = initialState;
             }
 
             [DebuggerHidden]
