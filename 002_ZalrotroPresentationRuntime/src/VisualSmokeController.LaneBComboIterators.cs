@@ -14,13 +14,13 @@ namespace Zalrotro.Presentation.Runtime
         /// ascetic, then records unit bounding boxes for the measured and the other unit into two
         /// JSON files.
         /// </summary>
-        private sealed class akc : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class CaptureLaneBComboIterator : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private int state;
             private object current;
-            public VisualSmokeController hqf;
+            public VisualSmokeController owner;
             public string outputDirectory;
-            private VisualSmokeController.aer scope;
+            private VisualSmokeController.LaneBComboScope scope;
             private Zalrotro.Simulation.EntityId allyId;
             private Zalrotro.Simulation.EntityId enemyId;
             private Zalrotro.Simulation.Grid.Cell anchorCell;
@@ -34,9 +34,9 @@ namespace Zalrotro.Presentation.Runtime
             private float waitedSeconds;
             private System.Collections.Generic.IEnumerator<object> steps;
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public akc(int a)
+            public CaptureLaneBComboIterator(int initialState)
             {
-                this.state = a;
+                this.state = initialState;
             }
             [System.Diagnostics.DebuggerHiddenAttribute]
             void System.IDisposable.Dispose()
@@ -63,9 +63,9 @@ namespace Zalrotro.Presentation.Runtime
             }
             private System.Collections.Generic.IEnumerator<object> Steps()
             {
-                VisualSmokeController visualSmokeController = this.hqf;
-                this.scope = new VisualSmokeController.aer();
-                this.scope.fwm = this.hqf;
+                VisualSmokeController visualSmokeController = this.owner;
+                this.scope = new VisualSmokeController.LaneBComboScope();
+                this.scope.owner = this.owner;
                 this.scope.outputDirectory = this.outputDirectory;
                 // With no --combo argument the run falls back to combo "a". Any value other than
                 // a, b, c or d is rejected below before anything is staged.
@@ -95,13 +95,13 @@ namespace Zalrotro.Presentation.Runtime
                 // "b" and the ally elsewhere.
                 this.scope.measuredId = (this.scope.combo == "d") ? this.scope.enemyAsceticId : this.scope.playerId;
                 this.scope.otherId = ((this.scope.combo == "b") ? this.enemyId : this.allyId);
-                Zalrotro.Simulation.Grid.Cell cell = visualSmokeController.simulationRunner.Sim.State.Entities.First(this.scope.fwn).CurrentCell;
+                Zalrotro.Simulation.Grid.Cell cell = visualSmokeController.simulationRunner.Sim.State.Entities.First(this.scope.IsPlayer).CurrentCell;
                 // The player is walked three cells north of its starting cell first. The anchor
                 // cell is read only after this walk, so all later placements are relative to where
                 // the player ends up.
                 yield return visualSmokeController.WalkPlayerTo(new Zalrotro.Simulation.Grid.Cell(cell.X, cell.Y + 3), "-visualSmokeLaneBVfxCombo");
 
-                this.anchorCell = visualSmokeController.simulationRunner.Sim.State.Entities.First(this.scope.fwo).CurrentCell;
+                this.anchorCell = visualSmokeController.simulationRunner.Sim.State.Entities.First(this.scope.IsPlayerSnapshot).CurrentCell;
                 // farCell sits 12 cells east and 6 cells north of the anchor. Units parked there
                 // are kept out of the staged frame, for example the enemy and ascetic in combo
                 // "a".
@@ -112,23 +112,23 @@ namespace Zalrotro.Presentation.Runtime
                 switch (this.scope.combo)
                 {
                     case "a":
-                        yield return this.scope.fwp(this.enemyId, this.farCell);
-                        yield return this.scope.fwp(this.scope.enemyAsceticId, new Zalrotro.Simulation.Grid.Cell(this.farCell.X, this.farCell.Y + 2));
+                        yield return this.scope.PlaceAt(this.enemyId, this.farCell);
+                        yield return this.scope.PlaceAt(this.scope.enemyAsceticId, new Zalrotro.Simulation.Grid.Cell(this.farCell.X, this.farCell.Y + 2));
                         break;
                     case "b":
-                        yield return this.scope.fwp(this.allyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X - 1, this.anchorCell.Y + 2));
-                        yield return this.scope.fwp(this.enemyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X + 2, this.anchorCell.Y));
-                        yield return this.scope.fwp(this.scope.enemyAsceticId, this.farCell);
+                        yield return this.scope.PlaceAt(this.allyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X - 1, this.anchorCell.Y + 2));
+                        yield return this.scope.PlaceAt(this.enemyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X + 2, this.anchorCell.Y));
+                        yield return this.scope.PlaceAt(this.scope.enemyAsceticId, this.farCell);
                         break;
                     case "c":
-                        yield return this.scope.fwp(this.allyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X - 3, this.anchorCell.Y));
-                        yield return this.scope.fwp(this.enemyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X + 5, this.anchorCell.Y));
-                        yield return this.scope.fwp(this.scope.enemyAsceticId, this.farCell);
+                        yield return this.scope.PlaceAt(this.allyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X - 3, this.anchorCell.Y));
+                        yield return this.scope.PlaceAt(this.enemyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X + 5, this.anchorCell.Y));
+                        yield return this.scope.PlaceAt(this.scope.enemyAsceticId, this.farCell);
                         break;
                     default:
-                        yield return this.scope.fwp(this.allyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X - 1, this.anchorCell.Y + 1));
-                        yield return this.scope.fwp(this.scope.enemyAsceticId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X + 1, this.anchorCell.Y));
-                        yield return this.scope.fwp(this.enemyId, this.farCell);
+                        yield return this.scope.PlaceAt(this.allyId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X - 1, this.anchorCell.Y + 1));
+                        yield return this.scope.PlaceAt(this.scope.enemyAsceticId, new Zalrotro.Simulation.Grid.Cell(this.anchorCell.X + 1, this.anchorCell.Y));
+                        yield return this.scope.PlaceAt(this.enemyId, this.farCell);
                         break;
                 }
 
@@ -155,12 +155,12 @@ namespace Zalrotro.Presentation.Runtime
                 this.scope.windwallEffectId = 0;
                 // The handler stays subscribed through the whole combo and is removed only after
                 // it. Exiting before that point leaves it attached to the runner.
-                visualSmokeController.simulationRunner.EventsDrained += new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.fwq);
+                visualSmokeController.simulationRunner.EventsDrained += new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.OnEvents);
                 this.scope.measuredBoxes = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int[]>>();
                 this.scope.otherBoxes = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int[]>>();
                 // "clear-p" is a baseline box sample taken before any skill plays. It uses the
                 // current time plus 0.3 s.
-                yield return this.scope.fwr("clear-p", UnityEngine.Time.time, 0.3f);
+                yield return this.scope.CaptureAt("clear-p", UnityEngine.Time.time, 0.3f);
 
                 switch (this.scope.combo)
                 {
@@ -168,30 +168,30 @@ namespace Zalrotro.Presentation.Runtime
                         // Spirit convergence is cast before and again after awakening, with a 1.5
                         // s wait in between. This stages the converged state both before and after
                         // the awakening spend.
-                        yield return this.scope.fwz(this.scope.playerId, "spiritConvergence", this.scope.convergedAt);
-                        yield return this.scope.fwz(this.scope.playerId, "awakening", this.scope.spentAt);
+                        yield return this.scope.CastSelfAndWait(this.scope.playerId, "spiritConvergence", this.scope.convergedAt);
+                        yield return this.scope.CastSelfAndWait(this.scope.playerId, "awakening", this.scope.spentAt);
                         yield return new UnityEngine.WaitForSecondsRealtime(1.5f);
-                        yield return this.scope.fwz(this.scope.playerId, "spiritConvergence", this.scope.convergedAt);
-                        yield return this.scope.fwr("clear-awakened", UnityEngine.Time.time, 0.2f);
-                        yield return this.scope.fwv(this.allyId, "sanctifiedShield", this.scope.playerId);
+                        yield return this.scope.CastSelfAndWait(this.scope.playerId, "spiritConvergence", this.scope.convergedAt);
+                        yield return this.scope.CaptureAt("clear-awakened", UnityEngine.Time.time, 0.2f);
+                        yield return this.scope.CastAtEntity(this.allyId, "sanctifiedShield", this.scope.playerId);
                         this.sampleOffsets = new float[] { 0.3f, 1f, 3f };
                         for (this.sampleIndex = 0; this.sampleIndex < this.sampleOffsets.Length; this.sampleIndex++)
                         {
-                            float num2 = this.sampleOffsets[this.sampleIndex];
-                            // Each shield sample uses the shield's start time from fws plus an
-                            // offset of 0.3, 1 or 3 s. The labels come out as "shield-0.3",
-                            // "shield-1.0" and "shield-3.0" in any culture, because of the
-                            // invariant format.
-                            yield return this.scope.fwr("shield-" + num2.ToString("0.0#", CultureInfo.InvariantCulture), this.scope.fws(VisualSmokeController.elo(this.allyId, "sanctifiedShield")), num2);
+                            float offset = this.sampleOffsets[this.sampleIndex];
+                            // Each shield sample uses the shield's start time from
+                            // CompletedAtOrNow plus an offset of 0.3, 1 or 3 s. The labels come
+                            // out as "shield-0.3", "shield-1.0" and "shield-3.0" in any culture,
+                            // because of the invariant format.
+                            yield return this.scope.CaptureAt("shield-" + offset.ToString("0.0#", CultureInfo.InvariantCulture), this.scope.CompletedAtOrNow(VisualSmokeController.SkillKey(this.allyId, "sanctifiedShield")), offset);
                         }
                         break;
                     case "b":
-                        yield return this.scope.fwz(this.scope.playerId, "spiritConvergence", this.scope.convergedAt);
-                        yield return this.scope.fwz(this.scope.playerId, "awakening", this.scope.spentAt);
+                        yield return this.scope.CastSelfAndWait(this.scope.playerId, "spiritConvergence", this.scope.convergedAt);
+                        yield return this.scope.CastSelfAndWait(this.scope.playerId, "awakening", this.scope.spentAt);
                         yield return new UnityEngine.WaitForSecondsRealtime(1.5f);
-                        yield return this.scope.fwz(this.scope.playerId, "spiritConvergence", this.scope.convergedAt);
-                        yield return this.scope.fwy(this.allyId, "canticle");
-                        yield return this.scope.fwr("floor", this.scope.fws(VisualSmokeController.elo(this.allyId, "canticle")), 1.2f);
+                        yield return this.scope.CastSelfAndWait(this.scope.playerId, "spiritConvergence", this.scope.convergedAt);
+                        yield return this.scope.Sing(this.allyId, "canticle");
+                        yield return this.scope.CaptureAt("floor", this.scope.CompletedAtOrNow(VisualSmokeController.SkillKey(this.allyId, "canticle")), 1.2f);
                         // The command is submitted without waiting, and the loop below polls the
                         // player's snapshot for the cast's progress. Each mark (0.5, then 0.9)
                         // gets at most 8 s of scaled time. On timeout it still samples, so a box
@@ -212,18 +212,18 @@ namespace Zalrotro.Presentation.Runtime
                                 yield return null;
                                 this.waitedSeconds += UnityEngine.Time.deltaTime;
                             }
-                            yield return this.scope.fwr("wind-" + this.castProgressMark.ToString("0.0#", CultureInfo.InvariantCulture), UnityEngine.Time.time, 0f);
+                            yield return this.scope.CaptureAt("wind-" + this.castProgressMark.ToString("0.0#", CultureInfo.InvariantCulture), UnityEngine.Time.time, 0f);
                         }
                         break;
                     case "c":
-                        yield return this.scope.fwx(this.allyId, "windwall", this.anchorCell);
-                        // The wait lasts as long as fwu reports for windwall, so the divine haste
-                        // cast only starts after that much real time. A zero or negative value
-                        // means no real wait.
-                        yield return new UnityEngine.WaitForSecondsRealtime(this.scope.fwu("windwall"));
-                        yield return this.scope.fwv(this.allyId, "divineHaste", this.scope.playerId);
-                        yield return this.scope.fwr("haste-0.3", this.scope.fws(VisualSmokeController.elo(this.allyId, "divineHaste")), 0.3f);
-                        yield return this.scope.fwr("ww-up", UnityEngine.Time.time, 0f);
+                        yield return this.scope.CastAtCell(this.allyId, "windwall", this.anchorCell);
+                        // The wait lasts as long as SkillDelaySeconds reports for windwall, so the
+                        // divine haste cast only starts after that much real time. A zero or
+                        // negative value means no real wait.
+                        yield return new UnityEngine.WaitForSecondsRealtime(this.scope.SkillDelaySeconds("windwall"));
+                        yield return this.scope.CastAtEntity(this.allyId, "divineHaste", this.scope.playerId);
+                        yield return this.scope.CaptureAt("haste-0.3", this.scope.CompletedAtOrNow(VisualSmokeController.SkillKey(this.allyId, "divineHaste")), 0.3f);
+                        yield return this.scope.CaptureAt("ww-up", UnityEngine.Time.time, 0f);
                         // blockedAt is fixed before the synthetic blocked-hit event is raised, so
                         // all three block samples (0.1, 0.3 and 0.6 s) measure from the same
                         // moment rather than from each sample's own time.
@@ -239,15 +239,15 @@ namespace Zalrotro.Presentation.Runtime
                         this.sampleOffsets = new float[] { 0.1f, 0.3f, 0.6f };
                         for (this.sampleIndex = 0; this.sampleIndex < this.sampleOffsets.Length; this.sampleIndex++)
                         {
-                            float num3 = this.sampleOffsets[this.sampleIndex];
-                            yield return this.scope.fwr("block-" + num3.ToString("0.0#", CultureInfo.InvariantCulture), this.blockedAt, num3);
+                            float offset = this.sampleOffsets[this.sampleIndex];
+                            yield return this.scope.CaptureAt("block-" + offset.ToString("0.0#", CultureInfo.InvariantCulture), this.blockedAt, offset);
                         }
                         break;
                     default:
-                        yield return this.scope.fwz(this.scope.enemyAsceticId, "spiritConvergence", this.scope.convergedAt);
-                        yield return this.scope.fwr("clear-p-orbs", UnityEngine.Time.time, 0.2f);
-                        yield return this.scope.fwy(this.allyId, "requiem");
-                        yield return this.scope.fwr("inside-0.6", this.scope.fws(VisualSmokeController.elo(this.allyId, "requiem")), 0.6f);
+                        yield return this.scope.CastSelfAndWait(this.scope.enemyAsceticId, "spiritConvergence", this.scope.convergedAt);
+                        yield return this.scope.CaptureAt("clear-p-orbs", UnityEngine.Time.time, 0.2f);
+                        yield return this.scope.Sing(this.allyId, "requiem");
+                        yield return this.scope.CaptureAt("inside-0.6", this.scope.CompletedAtOrNow(VisualSmokeController.SkillKey(this.allyId, "requiem")), 0.6f);
                         // teleAt is reset right before the Flash command, so only a teleport seen
                         // from here on ends the wait below.
                         this.scope.teleAt = float.NaN;
@@ -288,13 +288,13 @@ namespace Zalrotro.Presentation.Runtime
                         this.sampleOffsets = new float[] { 0.05f, 0.3f, 1f };
                         for (this.sampleIndex = 0; this.sampleIndex < this.sampleOffsets.Length; this.sampleIndex++)
                         {
-                            float num10 = this.sampleOffsets[this.sampleIndex];
-                            yield return this.scope.fwr("flash-" + num10.ToString("0.0#", CultureInfo.InvariantCulture), float.IsNaN(this.scope.teleAt) ? UnityEngine.Time.time : this.scope.teleAt, num10);
+                            float offset = this.sampleOffsets[this.sampleIndex];
+                            yield return this.scope.CaptureAt("flash-" + offset.ToString("0.0#", CultureInfo.InvariantCulture), float.IsNaN(this.scope.teleAt) ? UnityEngine.Time.time : this.scope.teleAt, offset);
                         }
                         break;
                 }
 
-                visualSmokeController.simulationRunner.EventsDrained -= new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.fwq);
+                visualSmokeController.simulationRunner.EventsDrained -= new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.OnEvents);
                 // Box files are written after unsubscribing, so no late event can add entries
                 // while the lists are serialised.
                 VisualSmokeController.CantorWriteBoxFile(this.scope.outputDirectory, "unit-bbox.json", this.scope.measuredBoxes);
@@ -330,12 +330,12 @@ namespace Zalrotro.Presentation.Runtime
         /// captures a reference view, and keeps recasting Barrier so a viewer that joins later
         /// still has active effects to observe.
         /// </summary>
-        private sealed class akd : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class CaptureLateGroundEffectsCasterOnlineCoverageIterator : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private int state;
             private object current;
-            public VisualSmokeController hqu;
-            private VisualSmokeController.xu scope;
+            public VisualSmokeController owner;
+            private VisualSmokeController.OwnGroundEffectsContext scope;
             public string outputDirectory;
             private float connectWait;
             private float barrierWait;
@@ -343,9 +343,9 @@ namespace Zalrotro.Presentation.Runtime
             private int recastCount;
             private System.Collections.Generic.IEnumerator<object> steps;
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public akd(int a)
+            public CaptureLateGroundEffectsCasterOnlineCoverageIterator(int initialState)
             {
-                this.state = a;
+                this.state = initialState;
             }
             [System.Diagnostics.DebuggerHiddenAttribute]
             void System.IDisposable.Dispose()
@@ -367,9 +367,9 @@ namespace Zalrotro.Presentation.Runtime
             }
             private System.Collections.Generic.IEnumerator<object> Steps()
             {
-                VisualSmokeController visualSmokeController = this.hqu;
-                this.scope = new VisualSmokeController.xu();
-                this.scope.eyn = this.hqu;
+                VisualSmokeController visualSmokeController = this.owner;
+                this.scope = new VisualSmokeController.OwnGroundEffectsContext();
+                this.scope.owner = this.owner;
                 // Unlike the combo run, this only needs the runner and not an offline Sim, because
                 // it must also work when networked.
                 if (visualSmokeController.simulationRunner == null)
@@ -406,7 +406,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
                 this.scope.sawBarrierSpawn = false;
                 this.scope.sawNullGroundSpawn = false;
-                visualSmokeController.simulationRunner.EventsDrained += new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.eyo);
+                visualSmokeController.simulationRunner.EventsDrained += new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.TrackOwnSpawns);
                 UnityEngine.Debug.Log((object)string.Format("VisualSmokeController: ticket 13 caster walking to {0} to cast Barrier.", VisualSmokeController.LateGroundEffectsBarrierCell));
                 visualSmokeController.simulationRunner.SubmitCommand(new Zalrotro.Simulation.Commands.MoveCommand(visualSmokeController.simulationRunner.LocalEntityId, VisualSmokeController.LateGroundEffectsBarrierCell));
                 // Movement isn't awaited by arrival. The fixed 14 s (and 8 s below) must cover the
@@ -449,7 +449,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     UnityEngine.Debug.Log((object)string.Format("VisualSmokeController: ticket 13 caster's own Null Ground spawned at {0} — this must erode Barrier's own Cell {1} server-side now.", VisualSmokeController.LateGroundEffectsNullGroundCell, VisualSmokeController.LateGroundEffectsBarrierCell));
                 }
-                visualSmokeController.simulationRunner.EventsDrained -= new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.eyo);
+                visualSmokeController.simulationRunner.EventsDrained -= new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.TrackOwnSpawns);
                 visualSmokeController.cameraRig.ResetToDefault();
                 // A large negative zoom is applied after the reset, so the reference capture shows
                 // the whole field at the zoom limit.
@@ -509,9 +509,9 @@ namespace Zalrotro.Presentation.Runtime
         }
         private sealed partial class akg : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
-            private int hrl;
-            private object hrm;
-            public VisualSmokeController hrn;
+            private int state;
+            private object current;
+            public VisualSmokeController owner;
             public string outputDirectory;
             private Zalrotro.Simulation.EntityId hro;
             private Zalrotro.Simulation.EntitySnapshot hrp;
@@ -520,9 +520,9 @@ namespace Zalrotro.Presentation.Runtime
             private bool hrs;
             private float hrt;
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public akg(int a)
+            public akg(int initialState)
             {
-                this.hrl = a;
+                this.state = initialState;
             }
             [System.Diagnostics.DebuggerHiddenAttribute]
             void System.IDisposable.Dispose()
