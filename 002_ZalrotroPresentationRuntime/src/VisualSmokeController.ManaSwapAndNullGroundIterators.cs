@@ -16,7 +16,7 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class agc : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed partial class CaptureArcanistManaSwapOnlineCoverageIterator : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             /// <summary>
             /// Hand-written coroutine for the online Mana Swap check. It advances one phase per
@@ -31,13 +31,13 @@ namespace Zalrotro.Presentation.Runtime
                 const int AwaitAlly = 2;
                 const int AwaitSwap = 3;
 
-                VisualSmokeController visualSmokeController = geg;
+                VisualSmokeController visualSmokeController = owner;
                 int phase;
                 // A resume value of 1, 2, 3 or 6 re-enters a polling phase after a single-frame
                 // wait. A value of 4 or 5 resumes after a realtime wait. A value of 7 resumes
                 // after the capture. Any other value, including -1 while a step is running, ends
                 // the coroutine.
-                switch (gee)
+                switch (state)
                 {
                     default:
                         return false;
@@ -45,8 +45,8 @@ namespace Zalrotro.Presentation.Runtime
                         // The state is set to -1 before any work is done, so a re-entrant or late
                         // MoveNext falls through to the default branch and returns false. It
                         // cannot repeat a step.
-                        gee = -1;
-                        geh = new VisualSmokeController.yb();
+                        state = -1;
+                        allyState = new VisualSmokeController.ManaSwapAllyState();
                         // The runner is needed for every phase below. Without it the run stops
                         // before any panels are hidden, so there is nothing to restore afterwards.
                         if (visualSmokeController.simulationRunner == null)
@@ -76,30 +76,30 @@ namespace Zalrotro.Presentation.Runtime
                             visualSmokeController.prepPanel.PanelRoot.SetActive(value: false);
                         }
 
-                        gei = 0f;
+                        connectWaited = 0f;
                         phase = AwaitConnection;
                         break;
                     case 1:
-                        gee = -1;
+                        state = -1;
                         // Scaled time drives the connection timeout. If the time scale is 0, this
                         // wait never reaches its 10-second limit.
-                        gei += UnityEngine.Time.deltaTime;
+                        connectWaited += UnityEngine.Time.deltaTime;
                         phase = AwaitConnection;
                         break;
                     case 2:
-                        gee = -1;
-                        gej += UnityEngine.Time.deltaTime;
+                        state = -1;
+                        snapshotWaited += UnityEngine.Time.deltaTime;
                         phase = AwaitOwnSnapshot;
                         break;
                     case 3:
-                        gee = -1;
+                        state = -1;
                         // The wait for the ally uses unscaled time, unlike the two phases before
                         // it, so a paused time scale does not stretch this 10-second limit.
-                        geo += UnityEngine.Time.unscaledDeltaTime;
+                        otherWaited += UnityEngine.Time.unscaledDeltaTime;
                         phase = AwaitAlly;
                         break;
                     case 4:
-                        gee = -1;
+                        state = -1;
                         // The camera is reset and zoomed fully out so both players stay in frame
                         // wherever they stand. -1000 is assumed to be clamped by the rig to its
                         // widest zoom.
@@ -107,36 +107,36 @@ namespace Zalrotro.Presentation.Runtime
                         visualSmokeController.cameraRig.ApplyZoom(-1000f);
                         // These flags are cleared before the handler is subscribed, so only events
                         // drained after this point can set them.
-                        geh.swapLanded = false;
-                        geh.hasCasterSpAfterSeen = false;
-                        geh.hasTargetSpAfterSeen = false;
+                        allyState.swapLanded = false;
+                        allyState.hasCasterSpAfterSeen = false;
+                        allyState.hasTargetSpAfterSeen = false;
                         // This handler must be removed again before branch 7, and that happens
                         // just before the capture. Any new early exit between here and that point
                         // would leave it subscribed to the runner.
-                        visualSmokeController.simulationRunner.EventsDrained += geh.ezh;
+                        visualSmokeController.simulationRunner.EventsDrained += allyState.WatchSwap;
                         // Only the caster client submits the cast, and only once the ally is
                         // known. It waits 2 s of real time first so the move submitted in the ally
                         // phase can settle. An observer client goes straight to waiting for the
                         // swap.
-                        if (gen && gep)
+                        if (isCaster && foundOther)
                         {
-                            gef = new UnityEngine.WaitForSecondsRealtime(2f);
-                            gee = 5;
+                            current = new UnityEngine.WaitForSecondsRealtime(2f);
+                            state = 5;
                             return true;
                         }
 
-                        ger = 0f;
+                        swapWaited = 0f;
                         phase = AwaitSwap;
                         break;
                     case 5:
-                        gee = -1;
-                        if (visualSmokeController.simulationRunner.TryGetEntitySnapshot(geh.allyId, out EntitySnapshot ally))
+                        state = -1;
+                        if (visualSmokeController.simulationRunner.TryGetEntitySnapshot(allyState.allyId, out EntitySnapshot ally))
                         {
                             // The cast goes through the same click resolver a player would use,
                             // aimed at the ally's current cell, so the resolver's own targeting
                             // rules are exercised. If the ally snapshot is missing, nothing is
                             // submitted and the run just waits out the 12-second limit.
-                            ICommand command = ClickCommandResolver.ResolveSkillCast(visualSmokeController.simulationRunner.State, gem, "manaSwap", ally.CurrentCell, false, null);
+                            ICommand command = ClickCommandResolver.ResolveSkillCast(visualSmokeController.simulationRunner.State, localId, "manaSwap", ally.CurrentCell, false, null);
                             if (command != null)
                             {
                                 Debug.Log($"VisualSmokeController: -visualSmokeArcanistManaSwapOnline resolved a real click on the ally's own Cell {ally.CurrentCell} into {command.GetType().Name} — submitting.");
@@ -151,16 +151,16 @@ namespace Zalrotro.Presentation.Runtime
                         // The swap timer starts here on the caster, after the cast. On an observer
                         // it starts at branch 4, so it also covers the delay while the caster's
                         // own client sends its cast.
-                        ger = 0f;
+                        swapWaited = 0f;
                         phase = AwaitSwap;
                         break;
                     case 6:
-                        gee = -1;
-                        ger += UnityEngine.Time.unscaledDeltaTime;
+                        state = -1;
+                        swapWaited += UnityEngine.Time.unscaledDeltaTime;
                         phase = AwaitSwap;
                         break;
                     case 7:
-                        gee = -1;
+                        state = -1;
                         // This undoes the hiding done in branch 0. It runs only after the capture
                         // has finished.
                         if (visualSmokeController.tuningPanel != null)
@@ -189,10 +189,10 @@ namespace Zalrotro.Presentation.Runtime
                     // A local, non-networked runner skips this wait entirely. A networked runner
                     // polls once per frame until it connects or until 10 s of scaled time have
                     // passed.
-                    if (visualSmokeController.simulationRunner.IsNetworked && (visualSmokeController.simulationRunner.Network == null || !visualSmokeController.simulationRunner.Network.IsConnected) && gei < 10f)
+                    if (visualSmokeController.simulationRunner.IsNetworked && (visualSmokeController.simulationRunner.Network == null || !visualSmokeController.simulationRunner.Network.IsConnected) && connectWaited < 10f)
                     {
-                        gef = null;
-                        gee = 1;
+                        current = null;
+                        state = 1;
                         return true;
                     }
 
@@ -204,11 +204,11 @@ namespace Zalrotro.Presentation.Runtime
                         }
                     }
 
-                    gej = 0f;
+                    snapshotWaited = 0f;
                     // The snapshot and the found flag are reset before polling, so a stale value
                     // from the default state is never read as "arrived".
-                    gek = default(EntitySnapshot);
-                    gel = false;
+                    ownSnapshot = default(EntitySnapshot);
+                    ownSnapshotFound = false;
                     phase = AwaitOwnSnapshot;
                 }
 
@@ -216,112 +216,112 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     // The snapshot is polled once per frame for up to 5 s of scaled time. Once it
                     // has been found it is not fetched again.
-                    if (!gel && gej < 5f)
+                    if (!ownSnapshotFound && snapshotWaited < 5f)
                     {
-                        gel = visualSmokeController.simulationRunner.TryGetEntitySnapshot(visualSmokeController.simulationRunner.LocalEntityId, out gek);
-                        if (!gel)
+                        ownSnapshotFound = visualSmokeController.simulationRunner.TryGetEntitySnapshot(visualSmokeController.simulationRunner.LocalEntityId, out ownSnapshot);
+                        if (!ownSnapshotFound)
                         {
-                            gef = null;
-                            gee = 2;
+                            current = null;
+                            state = 2;
                             return true;
                         }
                     }
 
-                    if (!gel)
+                    if (!ownSnapshotFound)
                     {
                         Debug.LogWarning("VisualSmokeController: -visualSmokeArcanistManaSwapOnline requested but the local player's own snapshot never arrived within the timeout — capturing whatever is on screen anyway.");
                     }
 
-                    gem = visualSmokeController.simulationRunner.LocalEntityId;
+                    localId = visualSmokeController.simulationRunner.LocalEntityId;
                     // The role depends on the held item's class. If the snapshot never arrived,
                     // this client is always treated as the ally or observer, even if it is really
                     // the caster.
-                    gen = gel && VisualSmokeController.HasManaSwapSkillOwnClass(visualSmokeController.simulationRunner.Classes, gek.CurrentHeldItemId);
-                    Debug.Log($"VisualSmokeController: -visualSmokeArcanistManaSwapOnline this client's own role is {(gen ? "the Arcanist CASTER" : "the ally OBSERVER/TARGET")} (localId={gem.Value}).");
-                    geo = 0f;
-                    gep = false;
-                    geq = default(EntityId);
+                    isCaster = ownSnapshotFound && VisualSmokeController.HasManaSwapSkillOwnClass(visualSmokeController.simulationRunner.Classes, ownSnapshot.CurrentHeldItemId);
+                    Debug.Log($"VisualSmokeController: -visualSmokeArcanistManaSwapOnline this client's own role is {(isCaster ? "the Arcanist CASTER" : "the ally OBSERVER/TARGET")} (localId={localId.Value}).");
+                    otherWaited = 0f;
+                    foundOther = false;
+                    otherId = default(EntityId);
                     phase = AwaitAlly;
                 }
 
                 if (phase == AwaitAlly)
                 {
-                    if (!gep && geo < 10f)
+                    if (!foundOther && otherWaited < 10f)
                     {
                         // The first Player entity whose id is not this client's is taken as the
                         // other party. With more than two players, which one is picked depends on
                         // the enumeration order of the entity list.
                         foreach (EntitySnapshot entity in visualSmokeController.simulationRunner.State.Entities)
                         {
-                            EntitySnapshot current = entity;
-                            if (current.Kind == EntityKind.Player && !current.Id.Equals(gem))
+                            EntitySnapshot candidate = entity;
+                            if (candidate.Kind == EntityKind.Player && !candidate.Id.Equals(localId))
                             {
-                                geq = current.Id;
-                                gep = true;
+                                otherId = candidate.Id;
+                                foundOther = true;
                                 break;
                             }
                         }
 
-                        if (!gep)
+                        if (!foundOther)
                         {
-                            gef = null;
-                            gee = 3;
+                            current = null;
+                            state = 3;
                             return true;
                         }
                     }
 
-                    if (!gep)
+                    if (!foundOther)
                     {
                         Debug.LogWarning("VisualSmokeController: -visualSmokeArcanistManaSwapOnline never found the other real Player within the timeout — capturing whatever is on screen anyway.");
                     }
 
                     // The caster and ally ids follow this client's role. If no other player was
                     // found, the id from that side is the default EntityId.
-                    geh.casterId = (gen ? gem : geq);
-                    geh.allyId = (gen ? geq : gem);
+                    allyState.casterId = (isCaster ? localId : otherId);
+                    allyState.allyId = (isCaster ? otherId : localId);
                     // The caster walks to two cells in +X of the ally, so that the two are apart
                     // when the link effect is drawn. The 10 s realtime wait that follows gives the
                     // move time to finish.
-                    if (gen && gep)
+                    if (isCaster && foundOther)
                     {
-                        if (visualSmokeController.simulationRunner.TryGetEntitySnapshot(geq, out var snapshot))
+                        if (visualSmokeController.simulationRunner.TryGetEntitySnapshot(otherId, out var snapshot))
                         {
                             Cell destination = new Cell(snapshot.CurrentCell.X + 2, snapshot.CurrentCell.Y);
-                            visualSmokeController.simulationRunner.SubmitCommand(new MoveCommand(gem, destination));
+                            visualSmokeController.simulationRunner.SubmitCommand(new MoveCommand(localId, destination));
                         }
                     }
 
-                    gef = new UnityEngine.WaitForSecondsRealtime(10f);
-                    gee = 4;
+                    current = new UnityEngine.WaitForSecondsRealtime(10f);
+                    state = 4;
                     return true;
                 }
 
                 // The swap event is polled each frame for up to 12 s of unscaled time.
-                if (!geh.swapLanded && ger < 12f)
+                if (!allyState.swapLanded && swapWaited < 12f)
                 {
-                    gef = null;
-                    gee = 6;
+                    current = null;
+                    state = 6;
                     return true;
                 }
 
                 // The handler is removed before the capture. This stops late events from changing
                 // the flags while the log line below is being written.
-                visualSmokeController.simulationRunner.EventsDrained -= geh.ezh;
-                if (!geh.swapLanded)
+                visualSmokeController.simulationRunner.EventsDrained -= allyState.WatchSwap;
+                if (!allyState.swapLanded)
                 {
                     Debug.LogWarning("VisualSmokeController: -visualSmokeArcanistManaSwapOnline never observed a real ManaSwapCompletedEvent within 12s — capturing whatever is on screen anyway.");
                 }
                 else
                 {
                     // -1 is logged when this client's own snapshot cannot be read after the swap.
-                    int ownSpAfter = visualSmokeController.simulationRunner.TryGetEntitySnapshot(gem, out EntitySnapshot own) ? own.CurrentSp : -1;
-                    Debug.Log($"VisualSmokeController: -visualSmokeArcanistManaSwapOnline REAL ManaSwapCompletedEvent landed — this client's own role={(gen ? "CASTER" : "ALLY")}, own SP after={ownSpAfter}, decoded HasCasterSpAfter={geh.hasCasterSpAfterSeen}, HasTargetSpAfter={geh.hasTargetSpAfterSeen} (ADR-0006: the caster's own client should see true/false, the ally's own client false/true).");
+                    int ownSpAfter = visualSmokeController.simulationRunner.TryGetEntitySnapshot(localId, out EntitySnapshot own) ? own.CurrentSp : -1;
+                    Debug.Log($"VisualSmokeController: -visualSmokeArcanistManaSwapOnline REAL ManaSwapCompletedEvent landed — this client's own role={(isCaster ? "CASTER" : "ALLY")}, own SP after={ownSpAfter}, decoded HasCasterSpAfter={allyState.hasCasterSpAfterSeen}, HasTargetSpAfter={allyState.hasTargetSpAfterSeen} (ADR-0006: the caster's own client should see true/false, the ally's own client false/true).");
                 }
 
                 // Control returns to branch 7 once the capture has settled, so the panels come
                 // back only after the shot is taken.
-                gef = VisualSmokeController.CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_arcanist_manaswap_online_00_landed.png"));
-                gee = 7;
+                current = VisualSmokeController.CaptureAfterSettling(Path.Combine(outputDirectory, "smoke_arcanist_manaswap_online_00_landed.png"));
+                state = 7;
                 return true;
             }
 
@@ -330,7 +330,7 @@ namespace Zalrotro.Presentation.Runtime
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return gef;
+                    return current;
                 }
             }
 
@@ -345,27 +345,27 @@ namespace Zalrotro.Presentation.Runtime
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return gef;
+                    return current;
                 }
             }
         }
 
-        private sealed class agd : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class CaptureArcanistManaSwapVfxIterator : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private int state;
             private object current;
-            public VisualSmokeController gev;
+            public VisualSmokeController owner;
 
             public string outputDirectory;
 
-            private VisualSmokeController.ws locals;
+            private VisualSmokeController.ManaSwapCapture locals;
 
             private float clearStartTime;
 
             private float elapsed;
 
             [System.Diagnostics.DebuggerHidden]
-            public agd(int initialState)
+            public CaptureArcanistManaSwapVfxIterator(int initialState)
             {
                 state = initialState;
             }
@@ -381,15 +381,15 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             bool System.Collections.IEnumerator.MoveNext()
             {
-                VisualSmokeController visualSmokeController = gev;
+                VisualSmokeController visualSmokeController = owner;
                 switch (state)
                 {
                     default:
                         return false;
                     case 0:
                         state = -1;
-                        locals = new VisualSmokeController.ws();
-                        locals.ewa = gev;
+                        locals = new VisualSmokeController.ManaSwapCapture();
+                        locals.owner = owner;
                         locals.outputDirectory = outputDirectory;
                         locals.state = new VisualSmokeController.ArcanistManaCaptureState();
                         current = visualSmokeController.ArcanistManaCapturePrepare("-visualSmokeManaSwapVfx", locals.state, 4);
@@ -409,7 +409,7 @@ namespace Zalrotro.Presentation.Runtime
                         locals.casterBoxes = new List<KeyValuePair<string, int[]>>();
                         locals.completedAt = -1f;
                         locals.swapped = false;
-                        visualSmokeController.simulationRunner.EventsDrained += locals.ewb;
+                        visualSmokeController.simulationRunner.EventsDrained += locals.OnEvents;
                         // The handler is subscribed before the cast is submitted, so the
                         // completion event cannot be drained before anyone is listening.
                         visualSmokeController.simulationRunner.SubmitCommand(new CastSkillCommand(locals.playerId, "manaSwap", locals.state.DummyId));
@@ -425,17 +425,17 @@ namespace Zalrotro.Presentation.Runtime
                         // The sample times are offsets from completedAt, not from the moment the
                         // cast was submitted. For example, if completedAt is 3.0, the samples fall
                         // at 3.1, 3.4 and 3.9.
-                        current = locals.ewc("link-0.1", elapsed, 0.1f);
+                        current = locals.CaptureAt("link-0.1", elapsed, 0.1f);
                         state = 4;
                         return true;
                     case 4:
                         state = -1;
-                        current = locals.ewc("swap-0.4", elapsed, 0.4f);
+                        current = locals.CaptureAt("swap-0.4", elapsed, 0.4f);
                         state = 5;
                         return true;
                     case 5:
                         state = -1;
-                        current = locals.ewc("dissolve-0.9", elapsed, 0.9f);
+                        current = locals.CaptureAt("dissolve-0.9", elapsed, 0.9f);
                         state = 6;
                         return true;
                     case 6:
@@ -448,19 +448,19 @@ namespace Zalrotro.Presentation.Runtime
                         // The clear-phase samples are taken against a new time mark, 0.1 s and 0.5
                         // s after the 2.5 s realtime gap.
                         clearStartTime = UnityEngine.Time.time;
-                        current = locals.ewc("clear-p-a", clearStartTime, 0.1f);
+                        current = locals.CaptureAt("clear-p-a", clearStartTime, 0.1f);
                         state = 8;
                         return true;
                     case 8:
                         state = -1;
-                        current = locals.ewc("clear-p-b", clearStartTime, 0.5f);
+                        current = locals.CaptureAt("clear-p-b", clearStartTime, 0.5f);
                         state = 9;
                         return true;
                     case 9:
                         state = -1;
                         // Unsubscribing before the boxes are written keeps the box lists from
                         // changing while they are being saved.
-                        visualSmokeController.simulationRunner.EventsDrained -= locals.ewb;
+                        visualSmokeController.simulationRunner.EventsDrained -= locals.OnEvents;
                         VisualSmokeController.ArcanistWriteBoxes(locals.outputDirectory, locals.targetBoxes, locals.casterBoxes);
                         current = new UnityEngine.WaitForSecondsRealtime(0.5f);
                         state = 10;
@@ -521,7 +521,7 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        private sealed class agf : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class CaptureArcanistNullGroundGalleryIterator : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private int state;
 
@@ -529,11 +529,11 @@ namespace Zalrotro.Presentation.Runtime
 
             public string outputDirectory;
 
-            public VisualSmokeController gfb;
+            public VisualSmokeController owner;
 
             public string caseName;
 
-            private VisualSmokeController.xv locals;
+            private VisualSmokeController.NullGroundGalleryContext locals;
 
             private float erosionStartTime;
 
@@ -544,7 +544,7 @@ namespace Zalrotro.Presentation.Runtime
             private float timeMark;
 
             [System.Diagnostics.DebuggerHidden]
-            public agf(int initialState)
+            public CaptureArcanistNullGroundGalleryIterator(int initialState)
             {
                 state = initialState;
             }
@@ -561,14 +561,14 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             bool System.Collections.IEnumerator.MoveNext()
             {
-                VisualSmokeController visualSmokeController = gfb;
+                VisualSmokeController visualSmokeController = owner;
                 switch (state)
                 {
                     default:
                         return false;
                     case 0:
                         state = -1;
-                        locals = new VisualSmokeController.xv();
+                        locals = new VisualSmokeController.NullGroundGalleryContext();
                         locals.outputDirectory = outputDirectory;
                         visualSmokeController.vfxGallery.SelectSkill("nullGround");
                         current = new UnityEngine.WaitForSecondsRealtime(0.5f);
@@ -594,12 +594,12 @@ namespace Zalrotro.Presentation.Runtime
                         // 0.4 s samples are measured from the moment the field expires.
                         timeMark = UnityEngine.Time.time;
                         visualSmokeController.vfxGallery.FireGroundExpire();
-                        current = locals.eyp("expiry-0.15", timeMark, 0.15f);
+                        current = locals.CaptureAt("expiry-0.15", timeMark, 0.15f);
                         state = 3;
                         return true;
                     case 3:
                         state = -1;
-                        current = locals.eyp("expiry-0.4", timeMark, 0.4f);
+                        current = locals.CaptureAt("expiry-0.4", timeMark, 0.4f);
                         state = 4;
                         return true;
                     case 4:
@@ -609,12 +609,12 @@ namespace Zalrotro.Presentation.Runtime
                         state = -1;
                         erosionStartTime = UnityEngine.Time.time;
                         visualSmokeController.vfxGallery.FireOverlapDemoNullGroundEnemy();
-                        current = locals.eyp("erosion-0.1", erosionStartTime, 0.1f);
+                        current = locals.CaptureAt("erosion-0.1", erosionStartTime, 0.1f);
                         state = 6;
                         return true;
                     case 6:
                         state = -1;
-                        current = locals.eyp("erosion-0.4", erosionStartTime, 0.4f);
+                        current = locals.CaptureAt("erosion-0.4", erosionStartTime, 0.4f);
                         state = 7;
                         return true;
                     case 7:
@@ -670,13 +670,13 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        private sealed class agg : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class CaptureArcanistNullGroundGapIterator : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private int state;
             private object current;
-            public VisualSmokeController gfj;
+            public VisualSmokeController owner;
 
-            private VisualSmokeController.yd locals;
+            private VisualSmokeController.NullGroundState locals;
 
             public string outputDirectory;
 
@@ -697,7 +697,7 @@ namespace Zalrotro.Presentation.Runtime
             private Cell cellB;
 
             [System.Diagnostics.DebuggerHidden]
-            public agg(int initialState)
+            public CaptureArcanistNullGroundGapIterator(int initialState)
             {
                 state = initialState;
             }
@@ -714,15 +714,15 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             bool System.Collections.IEnumerator.MoveNext()
             {
-                VisualSmokeController visualSmokeController = gfj;
+                VisualSmokeController visualSmokeController = owner;
                 switch (state)
                 {
                     default:
                         return false;
                     case 0:
                         state = -1;
-                        locals = new VisualSmokeController.yd();
-                        locals.ezj = gfj;
+                        locals = new VisualSmokeController.NullGroundState();
+                        locals.owner = owner;
                         if (visualSmokeController.simulationRunner == null || visualSmokeController.simulationRunner.Sim == null)
                         {
                             return false;
@@ -749,7 +749,7 @@ namespace Zalrotro.Presentation.Runtime
                         }
 
                         locals.idA = World.PlayerEntityId;
-                        EntitySnapshot entitySnapshot = visualSmokeController.simulationRunner.Sim.State.Entities.FirstOrDefault(locals.ezk);
+                        EntitySnapshot entitySnapshot = visualSmokeController.simulationRunner.Sim.State.Entities.FirstOrDefault(locals.IsOtherPlayer);
                         // FirstOrDefault returns a default snapshot when no entity matches, so a
                         // default Id means that no second player exists.
                         if (entitySnapshot.Id.Equals(default(EntityId)))
@@ -770,7 +770,7 @@ namespace Zalrotro.Presentation.Runtime
                         focus = new GameObject("VisualSmoke_Focus_NullGroundGap");
                         visualSmokeController.cameraRig.target = focus.transform;
                         locals.spawnCounter = 0;
-                        visualSmokeController.simulationRunner.EventsDrained += locals.ezl;
+                        visualSmokeController.simulationRunner.EventsDrained += locals.WatchSpawns;
                         gaps = new (string Name, Cell A, Cell B)[3]
                         {
                         ("gap-straight", new Cell(26, 34), new Cell(26, 42)),
@@ -781,7 +781,7 @@ namespace Zalrotro.Presentation.Runtime
                         break;
                     case 1:
                         state = -1;
-                        current = locals.ezm(secondPlayerId, cellB);
+                        current = locals.CastNullGround(secondPlayerId, cellB);
                         state = 2;
                         return true;
                     case 2:
@@ -832,7 +832,7 @@ namespace Zalrotro.Presentation.Runtime
                     focus.transform.position = GridWorldMapping.CellCenterToWorld(new Cell((cellA.X + cellB.X) / 2, (cellA.Y + cellB.Y) / 2), 0f);
                     visualSmokeController.cameraRig.ResetToDefault();
                     visualSmokeController.cameraRig.ApplyZoom(-1000f);
-                    current = locals.ezm(locals.idA, cellA);
+                    current = locals.CastNullGround(locals.idA, cellA);
                     state = 1;
                     return true;
                 }
@@ -840,7 +840,7 @@ namespace Zalrotro.Presentation.Runtime
                 gaps = null;
                 // The handler is removed and the camera target is restored before the short final
                 // wait, so nothing from this run stays attached to the rig.
-                visualSmokeController.simulationRunner.EventsDrained -= locals.ezl;
+                visualSmokeController.simulationRunner.EventsDrained -= locals.WatchSpawns;
                 visualSmokeController.cameraRig.target = previousTarget;
                 UnityEngine.Object.Destroy(focus);
                 current = new UnityEngine.WaitForSecondsRealtime(0.3f);
@@ -872,26 +872,26 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        private sealed partial class agh : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed partial class CaptureArcanistNullGroundOfflineCoverageIterator : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
-            private int gft;
-            private object gfu;
-            public VisualSmokeController gfv;
+            private int state;
+            private object current;
+            public VisualSmokeController owner;
 
-            private VisualSmokeController.xo gfw;
+            private VisualSmokeController.NullGroundAttemptContext attemptContext;
 
             public string outputDirectory;
 
-            private Transform gfx;
+            private Transform previousTarget;
 
-            private GameObject gfy;
+            private GameObject focus;
 
-            private float gfz;
+            private float spawnWaitElapsed;
 
             [System.Diagnostics.DebuggerHidden]
-            public agh(int initialState)
+            public CaptureArcanistNullGroundOfflineCoverageIterator(int initialState)
             {
-                gft = initialState;
+                state = initialState;
             }
 
             [System.Diagnostics.DebuggerHidden]
