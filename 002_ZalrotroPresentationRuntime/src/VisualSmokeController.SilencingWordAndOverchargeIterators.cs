@@ -21,27 +21,27 @@ namespace Zalrotro.Presentation.Runtime
     /// </summary>
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class akl : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class CaptureOverchargeVfxIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             /// <summary>
             /// Overcharge run: it places the caster, casts Overcharge on itself and shoots its
             /// phases, then has Frostlock consume it and shoots the clear-out. Each `return true`
-            /// hands the yielded object in hsw to Unity and resumes at the next state.
+            /// hands the yielded object in current to Unity and resumes at the next state.
             /// </summary>
             bool IEnumerator.MoveNext()
             {
                 // The state is read before it is set to -1 so that merged cases (3/4, 9/10) can
                 // tell a first entry from a per-frame resume. While a step runs, -1 sends any
                 // re-entry to the default branch, which returns false.
-                int resumeState = hsv;
-                VisualSmokeController visualSmokeController = hsx;
+                int resumeState = state;
+                VisualSmokeController visualSmokeController = owner;
                 switch (resumeState)
                 {
                     default:
                         return false;
                     case 0:
-                        hsv = -1;
-                        hsy = new wu();
+                        state = -1;
+                        scope = new OverchargeCapture();
                         if (visualSmokeController.simulationRunner.Arena == null ||
                             visualSmokeController.simulationRunner.Arena.DummySpawnCells.Count == 0)
                         {
@@ -52,157 +52,157 @@ namespace Zalrotro.Presentation.Runtime
 
                         if (visualSmokeController.tuningPanel != null)
                             visualSmokeController.tuningPanel.SetArtSet(VfxArtSet.Redrawn);
-                        hsy.playerId = World.PlayerEntityId;
-                        hsy.dummyId = default;
-                        hsy.dummyCell = default;
+                        scope.playerId = World.PlayerEntityId;
+                        scope.dummyId = default;
+                        scope.dummyCell = default;
                         // dummyId and dummyCell start at default so the focus cell and the
                         // Frostlock target are computed only from what placement produces in this
                         // run.
-                        hsw = visualSmokeController.PlaceCasterWestOfDummy("-visualSmokeOverchargeVfx", 4,
-                            hsy.ewg);
-                        hsv = 1;
+                        current = visualSmokeController.PlaceCasterWestOfDummy("-visualSmokeOverchargeVfx", 4,
+                            scope.OnDummySpawned);
+                        state = 1;
                         return true;
                     case 1:
-                        hsv = -1;
-                        hsz = visualSmokeController.cameraRig.target;
-                        hta = new GameObject("VisualSmoke_Focus_OverchargeVfx");
+                        state = -1;
+                        previousTarget = visualSmokeController.cameraRig.target;
+                        focus = new GameObject("VisualSmoke_Focus_OverchargeVfx");
                         // The camera focus sits three cells west of the dummy on the same row. For
                         // example, a dummy at (10,5) gives a focus at (7,5).
-                        hta.transform.position = GridWorldMapping.CellCenterToWorld(
-                            new Cell(hsy.dummyCell.X - 3, hsy.dummyCell.Y), 0f);
-                        visualSmokeController.cameraRig.target = hta.transform;
+                        focus.transform.position = GridWorldMapping.CellCenterToWorld(
+                            new Cell(scope.dummyCell.X - 3, scope.dummyCell.Y), 0f);
+                        visualSmokeController.cameraRig.target = focus.transform;
                         visualSmokeController.cameraRig.ResetToDefault();
-                        hsw = new WaitForSecondsRealtime(0.6f);
-                        hsv = 2;
+                        current = new WaitForSecondsRealtime(0.6f);
+                        state = 2;
                         return true;
                     case 2:
-                        hsv = -1;
-                        hsy.appliedAt = -1f;
-                        hsy.expiredAt = -1f;
+                        state = -1;
+                        scope.appliedAt = -1f;
+                        scope.expiredAt = -1f;
                         // The handler must be subscribed before the cast is submitted, or the
                         // events that stamp appliedAt and expiredAt could drain before anything
                         // listens. It is unsubscribed in state 14. The arena guard returns before
                         // this point, so an early skip has nothing to undo.
-                        visualSmokeController.simulationRunner.EventsDrained += hsy.ewh;
-                        htb = new List<KeyValuePair<string, int[]>>();
-                        htc = Time.time;
+                        visualSmokeController.simulationRunner.EventsDrained += scope.OnEvents;
+                        boxes = new List<KeyValuePair<string, int[]>>();
+                        baseTime = Time.time;
                         visualSmokeController.simulationRunner.SubmitCommand(
-                            new CastSelfSkillCommand(hsy.playerId, "overcharge"));
-                        hsw = visualSmokeController.VfxShot(outputDirectory, "cast", htc, 0.08f, htb);
-                        hsv = 3;
+                            new CastSelfSkillCommand(scope.playerId, "overcharge"));
+                        current = visualSmokeController.VfxShot(outputDirectory, "cast", baseTime, 0.08f, boxes);
+                        state = 3;
                         return true;
                     case 3:
                     case 4:
-                        hsv = -1;
+                        state = -1;
                         if (resumeState == 3)
-                            hte = 0f;
+                            elapsed = 0f;
                         else
-                            hte += Time.deltaTime;
+                            elapsed += Time.deltaTime;
 
-                        // Yielding null waits one frame. hte is zeroed on the first entry and then
+                        // Yielding null waits one frame. elapsed is zeroed on the first entry and then
                         // grows by Time.deltaTime, so this polls for about 6 s of scaled time.
                         // Once the limit passes, the run continues with a warning and does not
                         // abort.
-                        if (hsy.appliedAt < 0f && hte < 6f)
+                        if (scope.appliedAt < 0f && elapsed < 6f)
                         {
-                            hsw = null;
-                            hsv = 4;
+                            current = null;
+                            state = 4;
                             return true;
                         }
 
-                        if (hsy.appliedAt < 0f)
+                        if (scope.appliedAt < 0f)
                             UnityEngine.Debug.LogWarning(
                                 "VisualSmokeController: -visualSmokeOverchargeVfx Overcharge never applied.");
                         // Later phase shots are timed from the moment Overcharge applied, not from
-                        // the cast submitted at htc. For example, if it applied at 12.3 s, "burst"
+                        // the cast submitted at baseTime. For example, if it applied at 12.3 s, "burst"
                         // targets 12.7 s.
-                        htc = hsy.appliedAt;
-                        hsw = visualSmokeController.VfxShot(outputDirectory, "surge", htc, 0.15f, htb);
-                        hsv = 5;
+                        baseTime = scope.appliedAt;
+                        current = visualSmokeController.VfxShot(outputDirectory, "surge", baseTime, 0.15f, boxes);
+                        state = 5;
                         return true;
                     case 5:
-                        hsv = -1;
-                        hsw = visualSmokeController.VfxShot(outputDirectory, "burst", htc, 0.4f,
-                            htb);
-                        hsv = 6;
+                        state = -1;
+                        current = visualSmokeController.VfxShot(outputDirectory, "burst", baseTime, 0.4f,
+                            boxes);
+                        state = 6;
                         return true;
                     case 6:
-                        hsv = -1;
-                        hsw = visualSmokeController.VfxShot(outputDirectory, "loop-1", htc, 1f, htb);
-                        hsv = 7;
+                        state = -1;
+                        current = visualSmokeController.VfxShot(outputDirectory, "loop-1", baseTime, 1f, boxes);
+                        state = 7;
                         return true;
                     case 7:
-                        hsv = -1;
-                        hsw = visualSmokeController.VfxShot(outputDirectory, "loop-2", htc,
-                            CantorVfxBodyHeightCells, htb);
-                        hsv = 8;
+                        state = -1;
+                        current = visualSmokeController.VfxShot(outputDirectory, "loop-2", baseTime,
+                            CantorVfxBodyHeightCells, boxes);
+                        state = 8;
                         return true;
                     case 8:
-                        hsv = -1;
-                        hsw = visualSmokeController.VfxShot(outputDirectory, "loop-3", htc, 4f, htb);
-                        hsv = 9;
+                        state = -1;
+                        current = visualSmokeController.VfxShot(outputDirectory, "loop-3", baseTime, 4f, boxes);
+                        state = 9;
                         return true;
                     case 9:
                     case 10:
-                        hsv = -1;
+                        state = -1;
                         if (resumeState == 9)
                         {
                             visualSmokeController.simulationRunner.SubmitCommand(
-                                new CastSkillCommand(hsy.playerId, "frostlock", hsy.dummyId));
-                            hte = 0f;
+                                new CastSkillCommand(scope.playerId, "frostlock", scope.dummyId));
+                            elapsed = 0f;
                         }
                         else
-                            hte += Time.deltaTime;
+                            elapsed += Time.deltaTime;
 
-                        if (hsy.expiredAt < 0f && hte < 6f)
+                        if (scope.expiredAt < 0f && elapsed < 6f)
                         {
-                            hsw = null;
-                            hsv = 10;
+                            current = null;
+                            state = 10;
                             return true;
                         }
 
-                        if (hsy.expiredAt < 0f)
+                        if (scope.expiredAt < 0f)
                             UnityEngine.Debug.LogWarning(
                                 "VisualSmokeController: -visualSmokeOverchargeVfx Overcharge was never consumed.");
                         // The "consumed" shot is timed from the moment Overcharge expired, 0.2 s
                         // after it.
-                        hsw = visualSmokeController.VfxShot(outputDirectory, "consumed", hsy.expiredAt, 0.2f, htb);
-                        hsv = 11;
+                        current = visualSmokeController.VfxShot(outputDirectory, "consumed", scope.expiredAt, 0.2f, boxes);
+                        state = 11;
                         return true;
                     case 11:
-                        hsv = -1;
-                        // A 7 s realtime wait comes before the clear shots. htd then takes a fresh
+                        state = -1;
+                        // A 7 s realtime wait comes before the clear shots. clearStartedAt then takes a fresh
                         // base, so "clear-a" and "clear-b" fall 0.1 s and 0.5 s after that wait.
-                        hsw = new WaitForSecondsRealtime(7f);
-                        hsv = 12;
+                        current = new WaitForSecondsRealtime(7f);
+                        state = 12;
                         return true;
                     case 12:
-                        hsv = -1;
-                        htd = Time.time;
-                        hsw = visualSmokeController.VfxShot(outputDirectory, "clear-a", htd, 0.1f, htb);
-                        hsv = 13;
+                        state = -1;
+                        clearStartedAt = Time.time;
+                        current = visualSmokeController.VfxShot(outputDirectory, "clear-a", clearStartedAt, 0.1f, boxes);
+                        state = 13;
                         return true;
                     case 13:
-                        hsv = -1;
-                        hsw = visualSmokeController.VfxShot(outputDirectory, "clear-b", htd, 0.5f, htb);
-                        hsv = 14;
+                        state = -1;
+                        current = visualSmokeController.VfxShot(outputDirectory, "clear-b", clearStartedAt, 0.5f, boxes);
+                        state = 14;
                         return true;
                     case 14:
-                        hsv = -1;
+                        state = -1;
                         // The handler is unsubscribed before the boxes are written, so the list no
-                        // longer changes while it is saved. htb has gathered the boxes from every
+                        // longer changes while it is saved. boxes has gathered the boxes from every
                         // VfxShot in this run.
-                        visualSmokeController.simulationRunner.EventsDrained -= hsy.ewh;
-                        WriteUnitBoxes(outputDirectory, htb, "unit-bbox.json");
-                        hsw = new WaitForSecondsRealtime(0.5f);
-                        hsv = 15;
+                        visualSmokeController.simulationRunner.EventsDrained -= scope.OnEvents;
+                        WriteUnitBoxes(outputDirectory, boxes, "unit-bbox.json");
+                        current = new WaitForSecondsRealtime(0.5f);
+                        state = 15;
                         return true;
                     case 15:
-                        hsv = -1;
+                        state = -1;
                         // The camera target is restored only after a final 0.5 s realtime wait.
                         // The temporary focus object is destroyed afterwards.
-                        visualSmokeController.cameraRig.target = hsz;
-                        Destroy(hta);
+                        visualSmokeController.cameraRig.target = previousTarget;
+                        Destroy(focus);
                         break;
                 }
 
@@ -212,7 +212,7 @@ namespace Zalrotro.Presentation.Runtime
             object IEnumerator<object>.Current
             {
                 [System.Diagnostics.DebuggerHidden]
-                get { return hsw; }
+                get { return current; }
             }
 
             /// <summary>
@@ -227,20 +227,20 @@ namespace Zalrotro.Presentation.Runtime
             object IEnumerator.Current
             {
                 [System.Diagnostics.DebuggerHidden]
-                get { return hsw; }
+                get { return current; }
             }
         }
 
-        private sealed partial class akn : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class CapturePickColumnIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int htp;
-            private object htq;
-            public VisualSmokeController htr;
-            private afc hts;
-            private ClickInputController htt;
+            private int state;
+            private object current;
+            public VisualSmokeController owner;
+            private PickColumnScope scope;
+            private ClickInputController clickInput;
             public string outputDirectory;
-            private EntityId htu;
-            private Camera htv;
+            private EntityId playerId;
+            private Camera camera;
             private (string label, bool playerTurn)[] htw;
             private int htx;
             private string hty;
@@ -256,13 +256,13 @@ namespace Zalrotro.Presentation.Runtime
             private int huk;
             private float hul;
             private int hum;
-            private SpriteRenderer[] hun;
-            private Texture2D huo;
+            private SpriteRenderer[] spriteRenderers;
+            private Texture2D texture;
 
             [System.Diagnostics.DebuggerHidden]
-            public akn(int initialState)
+            public CapturePickColumnIterator(int initialState)
             {
-                htp = initialState;
+                state = initialState;
             }
 
             [System.Diagnostics.DebuggerHidden]
@@ -273,7 +273,7 @@ namespace Zalrotro.Presentation.Runtime
             object IEnumerator<object>.Current
             {
                 [System.Diagnostics.DebuggerHidden]
-                get { return htq; }
+                get { return current; }
             }
 
             [System.Diagnostics.DebuggerHidden]
@@ -285,16 +285,16 @@ namespace Zalrotro.Presentation.Runtime
             object IEnumerator.Current
             {
                 [System.Diagnostics.DebuggerHidden]
-                get { return htq; }
+                get { return current; }
             }
         }
 
-        private sealed class akr : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class CaptureSilencingWordVfxIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
-            public VisualSmokeController hvn;
-            private ur scope;
+            public VisualSmokeController owner;
+            private SilencingWordVfxCapture scope;
             public string outputDirectory;
             private Transform previousTarget;
             private GameObject focus;
@@ -303,7 +303,7 @@ namespace Zalrotro.Presentation.Runtime
             private float travelTime;
 
             [System.Diagnostics.DebuggerHidden]
-            public akr(int initialState)
+            public CaptureSilencingWordVfxIterator(int initialState)
             {
                 state = initialState;
             }
@@ -321,15 +321,15 @@ namespace Zalrotro.Presentation.Runtime
             bool IEnumerator.MoveNext()
             {
                 int resumeState = state;
-                VisualSmokeController visualSmokeController = hvn;
+                VisualSmokeController visualSmokeController = owner;
                 switch (resumeState)
                 {
                     default:
                         return false;
                     case 0:
                         state = -1;
-                        scope = new ur();
-                        scope.epl = hvn;
+                        scope = new SilencingWordVfxCapture();
+                        scope.owner = owner;
                         scope.outputDirectory = outputDirectory;
                         // prepPanel is required because the class must be cycled to Arcanist. The
                         // run returns before any subscription or focus object exists, so a skip
@@ -378,7 +378,7 @@ namespace Zalrotro.Presentation.Runtime
                             scope.dummyCell = default(Cell);
                             scope.dummyTransform = null;
                             current = visualSmokeController.PlaceCasterWestOfDummy(
-                                "-visualSmokeSilencingWordVfx", 4, scope.epm);
+                                "-visualSmokeSilencingWordVfx", 4, scope.OnCasterPlaced);
                             state = 2;
                             return true;
                         }
@@ -410,7 +410,7 @@ namespace Zalrotro.Presentation.Runtime
                             scope.completedAt = -1f;
                             scope.dummyCastStarted = false;
                             scope.interrupted = false;
-                            visualSmokeController.simulationRunner.EventsDrained += scope.epn;
+                            visualSmokeController.simulationRunner.EventsDrained += scope.OnEventsDrained;
                             // The dummy starts Decoherence first so that Silencing Word has a cast
                             // in progress to hit. scope.interrupted is logged later to show the
                             // result.
@@ -485,23 +485,23 @@ namespace Zalrotro.Presentation.Runtime
                             Debug.Log(string.Format(
                                 "VisualSmokeController: {0} interrupted={1} travel={2:0.000}.",
                                 "-visualSmokeSilencingWordVfx", scope.interrupted, travelTime));
-                            current = scope.epo("dart", castTime, travelTime * 0.5f);
+                            current = scope.CaptureShot("dart", castTime, travelTime * 0.5f);
                             state = 8;
                             return true;
                         }
                     case 8:
                         state = -1;
-                        current = scope.epo("shatter-0.1", castTime, travelTime + 0.1f);
+                        current = scope.CaptureShot("shatter-0.1", castTime, travelTime + 0.1f);
                         state = 9;
                         return true;
                     case 9:
                         state = -1;
-                        current = scope.epo("bar-0.1", castTime, travelTime + 0.12f);
+                        current = scope.CaptureShot("bar-0.1", castTime, travelTime + 0.12f);
                         state = 10;
                         return true;
                     case 10:
                         state = -1;
-                        current = scope.epo("bar-0.3", castTime, travelTime + 0.3f);
+                        current = scope.CaptureShot("bar-0.3", castTime, travelTime + 0.3f);
                         state = 11;
                         return true;
                     case 11:
@@ -554,7 +554,7 @@ namespace Zalrotro.Presentation.Runtime
                                 : 0.2f;
                             // Here travelTime is the second completion time. The shot lands 0.1 s
                             // after the projectile's travel.
-                            current = scope.epo("not-casting", travelTime, travel + 0.1f);
+                            current = scope.CaptureShot("not-casting", travelTime, travel + 0.1f);
                             state = 15;
                             return true;
                         }
@@ -566,18 +566,18 @@ namespace Zalrotro.Presentation.Runtime
                     case 16:
                         state = -1;
                         clearStartedAt = Time.time;
-                        current = scope.epo("clear-p-a", clearStartedAt, 0.1f);
+                        current = scope.CaptureShot("clear-p-a", clearStartedAt, 0.1f);
                         state = 17;
                         return true;
                     case 17:
                         state = -1;
-                        current = scope.epo("clear-p-b", clearStartedAt, 0.5f);
+                        current = scope.CaptureShot("clear-p-b", clearStartedAt, 0.5f);
                         state = 18;
                         return true;
                     case 18:
                         state = -1;
-                        visualSmokeController.simulationRunner.EventsDrained -= scope.epn;
-                        // scope.boxes holds the boxes gathered by every scope.epo shot in this
+                        visualSmokeController.simulationRunner.EventsDrained -= scope.OnEventsDrained;
+                        // scope.boxes holds the boxes gathered by every scope.CaptureShot shot in this
                         // run.
                         WriteUnitBoxes(scope.outputDirectory, scope.boxes, "unit-bbox.json");
                         current = new WaitForSecondsRealtime(0.5f);
@@ -616,12 +616,12 @@ namespace Zalrotro.Presentation.Runtime
         /// Spellbolt run: one shot sequence per element, in a fixed order, with the camera restored
         /// at the end.
         /// </summary>
-        private sealed class akt : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class CaptureSpellboltVfxIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
-            public VisualSmokeController hvz;
-            private wx scope;
+            public VisualSmokeController owner;
+            private SpellboltCapture scope;
             public string outputDirectory;
             private Transform previousTarget;
             private GameObject focus;
@@ -629,7 +629,7 @@ namespace Zalrotro.Presentation.Runtime
             private int elementIndex;
 
             [System.Diagnostics.DebuggerHidden]
-            public akt(int initialState)
+            public CaptureSpellboltVfxIterator(int initialState)
             {
                 state = initialState;
             }
@@ -642,15 +642,15 @@ namespace Zalrotro.Presentation.Runtime
             bool IEnumerator.MoveNext()
             {
                 int resumeState = state;
-                VisualSmokeController visualSmokeController = hvz;
+                VisualSmokeController visualSmokeController = owner;
                 switch (resumeState)
                 {
                     default:
                         return false;
                     case 0:
                         state = -1;
-                        scope = new wx();
-                        scope.ewp = hvz;
+                        scope = new SpellboltCapture();
+                        scope.owner = owner;
                         scope.outputDirectory = outputDirectory;
                         if (visualSmokeController.simulationRunner.Arena == null ||
                             visualSmokeController.simulationRunner.Arena.DummySpawnCells.Count == 0)
@@ -666,7 +666,7 @@ namespace Zalrotro.Presentation.Runtime
                         scope.dummyId = default(EntityId);
                         scope.dummyCell = default(Cell);
                         current = visualSmokeController.PlaceCasterWestOfDummy("-visualSmokeSpellboltVfx", 5,
-                            scope.ewq);
+                            scope.OnDummySpawned);
                         state = 1;
                         return true;
                     case 1:
@@ -685,11 +685,11 @@ namespace Zalrotro.Presentation.Runtime
                         state = -1;
                         {
                             scope.completedAt = -1f;
-                            visualSmokeController.simulationRunner.EventsDrained += scope.ewr;
+                            visualSmokeController.simulationRunner.EventsDrained += scope.OnEvents;
                             // The element order fixes the shot order. Only the first element,
                             // "fire", is passed true.
-                            var source = new[] { "fire", "water", "wind", "earth" };
-                            elements = source;
+                            var order = new[] { "fire", "water", "wind", "earth" };
+                            elements = order;
                             elementIndex = 0;
                             break;
                         }
@@ -704,8 +704,8 @@ namespace Zalrotro.Presentation.Runtime
 
                 if (elementIndex < elements.Length)
                 {
-                    var text = elements[elementIndex];
-                    current = scope.ews(text, text == "fire");
+                    var element = elements[elementIndex];
+                    current = scope.CaptureElement(element, element == "fire");
                     state = 3;
                     return true;
                 }
@@ -713,7 +713,7 @@ namespace Zalrotro.Presentation.Runtime
                 // Unsubscribing and restoring the camera happen only after the last element, on
                 // the final MoveNext.
                 elements = null;
-                visualSmokeController.simulationRunner.EventsDrained -= scope.ewr;
+                visualSmokeController.simulationRunner.EventsDrained -= scope.OnEvents;
                 visualSmokeController.cameraRig.target = previousTarget;
                 Destroy(focus);
                 return false;
@@ -743,12 +743,12 @@ namespace Zalrotro.Presentation.Runtime
         /// captured, up to 4, before a 20 s timeout. The number captured is always reported through
         /// onPushesCaptured, including 0 when the run is skipped.
         /// </summary>
-        private sealed class aku : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class CaptureSpiralKnockbackCoverageIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
-            public VisualSmokeController hwh;
-            private xi scope;
+            public VisualSmokeController owner;
+            private PushTrackingContext scope;
             public string outputDirectory;
             private Transform previousTarget;
             private GameObject focus;
@@ -757,7 +757,7 @@ namespace Zalrotro.Presentation.Runtime
             public Action<int> onPushesCaptured;
 
             [System.Diagnostics.DebuggerHidden]
-            public aku(int initialState)
+            public CaptureSpiralKnockbackCoverageIterator(int initialState)
             {
                 state = initialState;
             }
@@ -770,7 +770,7 @@ namespace Zalrotro.Presentation.Runtime
             bool IEnumerator.MoveNext()
             {
                 int resumeState = state;
-                VisualSmokeController visualSmokeController = hwh;
+                VisualSmokeController visualSmokeController = owner;
                 switch (resumeState)
                 {
                     default:
@@ -778,7 +778,7 @@ namespace Zalrotro.Presentation.Runtime
                     case 0:
                     {
                         state = -1;
-                        scope = new xi();
+                        scope = new PushTrackingContext();
                         if (visualSmokeController.simulationRunner.Arena == null ||
                             visualSmokeController.simulationRunner.Arena.DummySpawnCells.Count == 0)
                         {
@@ -793,7 +793,7 @@ namespace Zalrotro.Presentation.Runtime
                         // the first is used.
                         scope.targetCell = dummySpawnCells.Count > 1 ? dummySpawnCells[1] : dummySpawnCells[0];
                         scope.dummyId = visualSmokeController.simulationRunner.Sim.State.Entities
-                            .FirstOrDefault(scope.exp).Id;
+                            .FirstOrDefault(scope.IsTargetDummy).Id;
                         previousTarget = visualSmokeController.cameraRig.target;
                         focus = new GameObject("VisualSmoke_SpiralKnockback_Focus");
                         focus.transform.position =
@@ -808,7 +808,7 @@ namespace Zalrotro.Presentation.Runtime
                     case 1:
                         state = -1;
                         scope.pushes = new List<Cell>();
-                        visualSmokeController.simulationRunner.EventsDrained += scope.exq;
+                        visualSmokeController.simulationRunner.EventsDrained += scope.RecordPushes;
                         visualSmokeController.simulationRunner.SubmitCommand(
                             new SetTuningValueCommand(TuningParameter.IceFieldCastCellCooldownTurns, 10d, "iceField", null, -1));
                         visualSmokeController.simulationRunner.SubmitCommand(
@@ -854,7 +854,7 @@ namespace Zalrotro.Presentation.Runtime
 
                 // Cleanup runs on both the success and the timeout path. The skip path above
                 // returns before subscribing or creating the focus object.
-                visualSmokeController.simulationRunner.EventsDrained -= scope.exq;
+                visualSmokeController.simulationRunner.EventsDrained -= scope.RecordPushes;
                 if (captured < 4)
                     Debug.LogWarning(
                         $"VisualSmokeController: -visualSmokeSpiralKnockback requested but only {captured} of {4} pushes landed within the timeout.");
@@ -883,24 +883,24 @@ namespace Zalrotro.Presentation.Runtime
             }
         }
 
-        private sealed partial class akx : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class CaptureStarfallCoverageIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int hwx;
-            private object hwy;
-            public VisualSmokeController hwz;
-            private aah hxa;
-            private aai hxb;
+            private int state;
+            private object current;
+            public VisualSmokeController owner;
+            private StunSmokeState stunState;
+            private ShadowSmokeState shadowState;
             public string outputDirectory;
-            private Transform hxc;
-            private GameObject hxd;
-            private int hxe;
-            private bool hxf;
-            private float hxg;
+            private Transform previousTarget;
+            private GameObject focus;
+            private int attempt;
+            private bool shadowCaptured;
+            private float waited;
 
             [System.Diagnostics.DebuggerHidden]
-            public akx(int initialState)
+            public CaptureStarfallCoverageIterator(int initialState)
             {
-                hwx = initialState;
+                state = initialState;
             }
 
             [System.Diagnostics.DebuggerHidden]
