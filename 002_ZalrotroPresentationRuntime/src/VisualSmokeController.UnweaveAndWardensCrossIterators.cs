@@ -16,14 +16,14 @@ namespace Zalrotro.Presentation.Runtime
 {
     public sealed partial class VisualSmokeController : MonoBehaviour
     {
-        private sealed partial class aml : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class CaptureUnearthVfxIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             object IEnumerator<object>.Current
             {
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.ije;
+                    return this.current;
                 }
             }
 
@@ -32,24 +32,24 @@ namespace Zalrotro.Presentation.Runtime
                 [System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.ije;
+                    return this.current;
                 }
             }
 
             bool global::System.Collections.IEnumerator.MoveNext()
             {
-                int num = this.ijd;
-                VisualSmokeController visualSmokeController = this.ijf;
-                switch (num)
+                int resumeState = this.state;
+                VisualSmokeController visualSmokeController = this.owner;
+                switch (resumeState)
                 {
                 default:
                     return false;
                 case 0:
                     {
-                        this.ijd = -1;
-                        this.ijg = new wk();
-                        this.ijg.euv = this.ijf;
-                        this.ijg.outputDirectory = this.outputDirectory;
+                        this.state = -1;
+                        this.scope = new UnearthCapture();
+                        this.scope.owner = this.owner;
+                        this.scope.outputDirectory = this.outputDirectory;
                         // The routine needs at least one dummy spawn cell. Without one it logs a
                         // warning and ends at once, before changing the camera target or
                         // subscribing to events.
@@ -62,193 +62,193 @@ namespace Zalrotro.Presentation.Runtime
                         {
                             visualSmokeController.tuningPanel.SetArtSet(VfxArtSet.Redrawn);
                         }
-                        this.ijh = World.PlayerEntityId;
-                        this.ijg.dummyCell = visualSmokeController.simulationRunner.Arena.DummySpawnCells[0];
+                        this.playerId = World.PlayerEntityId;
+                        this.scope.dummyCell = visualSmokeController.simulationRunner.Arena.DummySpawnCells[0];
                         // Takes the first entity that matches the predicate. FirstOrDefault on a
                         // struct with no match would give a default Id, so the hide command in
                         // state 13 would then target that Id.
-                        this.iji = visualSmokeController.simulationRunner.Sim.State.Entities.FirstOrDefault(this.ijg.euw).Id;
+                        this.dummyId = visualSmokeController.simulationRunner.Sim.State.Entities.FirstOrDefault(this.scope.IsDummy).Id;
                         DummyVisualsController dummyVisualsController = UnityEngine.Object.FindAnyObjectByType<DummyVisualsController>();
-                        this.ijg.dummyTransform = VisualSmokeController.FirstDummyCapsule(dummyVisualsController);
+                        this.scope.dummyTransform = VisualSmokeController.FirstDummyCapsule(dummyVisualsController);
                         // Save the camera target so state 18 can restore it after the temporary
                         // focus object is destroyed.
-                        this.ijj = visualSmokeController.cameraRig.target;
-                        this.ijk = new GameObject("VisualSmoke_Focus_UnearthVfx");
-                        this.ijk.transform.position = GridWorldMapping.CellCenterToWorld(this.ijg.dummyCell, 0f);
-                        visualSmokeController.cameraRig.target = this.ijk.transform;
+                        this.previousCameraTarget = visualSmokeController.cameraRig.target;
+                        this.focusObject = new GameObject("VisualSmoke_Focus_UnearthVfx");
+                        this.focusObject.transform.position = GridWorldMapping.CellCenterToWorld(this.scope.dummyCell, 0f);
+                        visualSmokeController.cameraRig.target = this.focusObject.transform;
                         visualSmokeController.cameraRig.ResetToDefault();
                         // Approach from two cells east of the dummy so the cast target is in range
                         // and the player is not standing on the target cell.
-                        Cell approachCell = new Cell(this.ijg.dummyCell.X + 2, this.ijg.dummyCell.Y);
-                        visualSmokeController.simulationRunner.SubmitCommand(new MoveCommand(this.ijh, approachCell));
-                        this.ije = visualSmokeController.WaitForArrival(approachCell);
-                        this.ijd = 1;
+                        Cell approachCell = new Cell(this.scope.dummyCell.X + 2, this.scope.dummyCell.Y);
+                        visualSmokeController.simulationRunner.SubmitCommand(new MoveCommand(this.playerId, approachCell));
+                        this.current = visualSmokeController.WaitForArrival(approachCell);
+                        this.state = 1;
                         return true;
                     }
                 case 1:
                     {
-                        this.ijd = -1;
-                        this.ije = new WaitForSecondsRealtime(0.6f);
-                        this.ijd = 2;
+                        this.state = -1;
+                        this.current = new WaitForSecondsRealtime(0.6f);
+                        this.state = 2;
                         return true;
                     }
                 case 2:
                     {
-                        this.ijd = -1;
+                        this.state = -1;
                         // A negative spawnedAt means "not spawned yet". The wait helpers test for
                         // values below zero, so reset it to -1 before subscribing.
-                        this.ijg.spawnedAt = -1f;
+                        this.scope.spawnedAt = -1f;
                         // Subscribe before the first cast is submitted, so the spawn event from
                         // that cast cannot be drained before the handler is attached.
-                        visualSmokeController.simulationRunner.EventsDrained += this.ijg.eux;
-                        this.ijg.centreBoxes = new List<KeyValuePair<string, int[]>>();
-                        this.ijg.edgeBoxes = new List<KeyValuePair<string, int[]>>();
-                        float time = Time.time;
+                        visualSmokeController.simulationRunner.EventsDrained += this.scope.RecordEvents;
+                        this.scope.centreBoxes = new List<KeyValuePair<string, int[]>>();
+                        this.scope.edgeBoxes = new List<KeyValuePair<string, int[]>>();
+                        float baselineTime = Time.time;
                         // This baseline shot is timed from the current Time.time, before any cast,
                         // so the ground is recorded with nothing on it.
-                        this.ije = this.ijg.euy("clear-a", time, 0.1f, false);
-                        this.ijd = 3;
+                        this.current = this.scope.CaptureAt("clear-a", baselineTime, 0.1f, false);
+                        this.state = 3;
                         return true;
                     }
                 case 3:
                     {
-                        this.ijd = -1;
-                        float time2 = Time.time;
+                        this.state = -1;
+                        float castTime = Time.time;
                         // The cast shot is timed from the moment of submission. The spawn-relative
                         // shots start only after the spawn event is seen.
-                        visualSmokeController.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(this.ijh, "unearth", this.ijg.dummyCell));
-                        this.ije = this.ijg.euy("cast", time2, 0.1f, false);
-                        this.ijd = 4;
+                        visualSmokeController.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(this.playerId, "unearth", this.scope.dummyCell));
+                        this.current = this.scope.CaptureAt("cast", castTime, 0.1f, false);
+                        this.state = 4;
                         return true;
                     }
                 case 4:
-                    this.ijd = -1;
-                    this.ijm = 0f;
+                    this.state = -1;
+                    this.elapsed = 0f;
                     // The elapsed counter is reset here and advanced by Time.deltaTime in state 5,
                     // so the timeout follows scaled game time, not real time.
                     return this.WaitForFirstSpawn();
                 case 5:
-                    this.ijd = -1;
-                    this.ijm += Time.deltaTime;
+                    this.state = -1;
+                    this.elapsed += Time.deltaTime;
                     return this.WaitForFirstSpawn();
                 case 6:
                     {
-                        this.ijd = -1;
-                        // All capture offsets from here on are counted from the spawn time in ijl,
+                        this.state = -1;
+                        // All capture offsets from here on are counted from the spawn time in spawnedAt,
                         // not from the cast time. For example, 0.42 means 0.42 s after the effect
                         // spawned.
-                        this.ije = this.ijg.euy("erupt", this.ijl, 0.42f, true);
-                        this.ijd = 7;
+                        this.current = this.scope.CaptureAt("erupt", this.spawnedAt, 0.42f, true);
+                        this.state = 7;
                         return true;
                     }
                 case 7:
                     {
-                        this.ijd = -1;
-                        this.ije = this.ijg.euy("hold", this.ijl, 0.7f, true);
-                        this.ijd = 8;
+                        this.state = -1;
+                        this.current = this.scope.CaptureAt("hold", this.spawnedAt, 0.7f, true);
+                        this.state = 8;
                         return true;
                     }
                 case 8:
                     {
-                        this.ijd = -1;
-                        this.ije = this.ijg.euy("settle", this.ijl, 1.1f, true);
-                        this.ijd = 9;
+                        this.state = -1;
+                        this.current = this.scope.CaptureAt("settle", this.spawnedAt, 1.1f, true);
+                        this.state = 9;
                         return true;
                     }
                 case 9:
                     {
-                        this.ijd = -1;
-                        this.ije = this.ijg.euy("rubble", this.ijl, 1.7f, true);
-                        this.ijd = 10;
+                        this.state = -1;
+                        this.current = this.scope.CaptureAt("rubble", this.spawnedAt, 1.7f, true);
+                        this.state = 10;
                         return true;
                     }
                 case 10:
                     {
-                        this.ijd = -1;
-                        this.ije = this.ijg.euy("clear", this.ijl, 2.6f, false);
-                        this.ijd = 11;
+                        this.state = -1;
+                        this.current = this.scope.CaptureAt("clear", this.spawnedAt, 2.6f, false);
+                        this.state = 11;
                         return true;
                     }
                 case 11:
                     {
-                        this.ijd = -1;
-                        this.ije = this.ijg.euy("clear-b", this.ijl, 2.9f, false);
-                        this.ijd = 12;
+                        this.state = -1;
+                        this.current = this.scope.CaptureAt("clear-b", this.spawnedAt, 2.9f, false);
+                        this.state = 12;
                         return true;
                     }
                 case 12:
                     {
-                        this.ijd = -1;
+                        this.state = -1;
                         // A long real-time pause lets the first effect finish fully before the
                         // dummy is hidden and the skill is recast.
-                        this.ije = new WaitForSecondsRealtime(4f);
-                        this.ijd = 13;
+                        this.current = new WaitForSecondsRealtime(4f);
+                        this.state = 13;
                         return true;
                     }
                 case 13:
                     {
-                        this.ijd = -1;
+                        this.state = -1;
                         // Hide the dummy entity, then cast again, so the second capture series
                         // shows the effect without the dummy present.
-                        visualSmokeController.simulationRunner.SubmitCommand(new SetHiddenCommand(this.iji, true));
-                        this.ije = new WaitForSecondsRealtime(0.3f);
-                        this.ijd = 14;
+                        visualSmokeController.simulationRunner.SubmitCommand(new SetHiddenCommand(this.dummyId, true));
+                        this.current = new WaitForSecondsRealtime(0.3f);
+                        this.state = 14;
                         return true;
                     }
                 case 14:
                     {
-                        this.ijd = -1;
+                        this.state = -1;
                         // Reset the marker before the second cast. Otherwise WaitForSecondSpawn
                         // would see the first spawn time and skip the wait.
-                        this.ijg.spawnedAt = -1f;
-                        visualSmokeController.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(this.ijh, "unearth", this.ijg.dummyCell));
-                        this.ijm = 0f;
+                        this.scope.spawnedAt = -1f;
+                        visualSmokeController.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(this.playerId, "unearth", this.scope.dummyCell));
+                        this.elapsed = 0f;
                         return this.WaitForSecondSpawn();
                     }
                 case 15:
-                    this.ijd = -1;
-                    this.ijm += Time.deltaTime;
+                    this.state = -1;
+                    this.elapsed += Time.deltaTime;
                     return this.WaitForSecondSpawn();
                 case 16:
                     {
-                        this.ijd = -1;
-                        this.ije = this.ijg.euy("revealed-after", this.ijl, 2.6f, false);
-                        this.ijd = 17;
+                        this.state = -1;
+                        this.current = this.scope.CaptureAt("revealed-after", this.spawnedAt, 2.6f, false);
+                        this.state = 17;
                         return true;
                     }
                 case 17:
                     {
-                        this.ijd = -1;
+                        this.state = -1;
                         // Unsubscribe before the files are written so later drained events cannot
                         // add boxes to the lists being saved.
-                        visualSmokeController.simulationRunner.EventsDrained -= this.ijg.eux;
-                        VisualSmokeController.WriteUnitBoxes(this.ijg.outputDirectory, this.ijg.centreBoxes, "unit-bbox.json");
+                        visualSmokeController.simulationRunner.EventsDrained -= this.scope.RecordEvents;
+                        VisualSmokeController.WriteUnitBoxes(this.scope.outputDirectory, this.scope.centreBoxes, "unit-bbox.json");
                         // Keep the centre-box JSON text, because the next call to WriteUnitBoxes
                         // writes the edge boxes to the same "unit-bbox.json" path and would
                         // replace it.
-                        string contents = File.ReadAllText(Path.Combine(this.ijg.outputDirectory, "unit-bbox.json"));
+                        string contents = File.ReadAllText(Path.Combine(this.scope.outputDirectory, "unit-bbox.json"));
                         // The edge boxes are written under the shared file name and then renamed
                         // below, so the two box lists end up in "unit-bbox.json" and
                         // "unit-bbox-edge.json".
-                        VisualSmokeController.WriteUnitBoxes(this.ijg.outputDirectory, this.ijg.edgeBoxes, "unit-bbox.json");
+                        VisualSmokeController.WriteUnitBoxes(this.scope.outputDirectory, this.scope.edgeBoxes, "unit-bbox.json");
                         // File.Move throws if the destination already exists, so any edge file
                         // from an earlier run is deleted first. File.Delete does nothing when the
                         // file is absent.
-                        File.Delete(Path.Combine(this.ijg.outputDirectory, "unit-bbox-edge.json"));
-                        File.Move(Path.Combine(this.ijg.outputDirectory, "unit-bbox.json"), Path.Combine(this.ijg.outputDirectory, "unit-bbox-edge.json"));
+                        File.Delete(Path.Combine(this.scope.outputDirectory, "unit-bbox-edge.json"));
+                        File.Move(Path.Combine(this.scope.outputDirectory, "unit-bbox.json"), Path.Combine(this.scope.outputDirectory, "unit-bbox-edge.json"));
                         // Write the centre boxes back under the main name after the edge file has
                         // been moved out of the way.
-                        File.WriteAllText(Path.Combine(this.ijg.outputDirectory, "unit-bbox.json"), contents);
-                        this.ije = new WaitForSecondsRealtime(0.5f);
-                        this.ijd = 18;
+                        File.WriteAllText(Path.Combine(this.scope.outputDirectory, "unit-bbox.json"), contents);
+                        this.current = new WaitForSecondsRealtime(0.5f);
+                        this.state = 18;
                         return true;
                     }
                 case 18:
-                    this.ijd = -1;
-                    visualSmokeController.cameraRig.target = this.ijj;
+                    this.state = -1;
+                    visualSmokeController.cameraRig.target = this.previousCameraTarget;
                     // Restore the camera target before destroying the focus object, so the rig
                     // never points at a destroyed Transform.
-                    UnityEngine.Object.Destroy(this.ijk);
+                    UnityEngine.Object.Destroy(this.focusObject);
                     return false;
                 }
             }
@@ -260,21 +260,21 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             private bool WaitForFirstSpawn()
             {
-                if (this.ijg.spawnedAt < 0f && this.ijm < 6f)
+                if (this.scope.spawnedAt < 0f && this.elapsed < 6f)
                 {
-                    this.ije = null;
-                    this.ijd = 5;
+                    this.current = null;
+                    this.state = 5;
                     return true;
                 }
-                if (this.ijg.spawnedAt < 0f)
+                if (this.scope.spawnedAt < 0f)
                 {
                     Debug.LogWarning("VisualSmokeController: -visualSmokeUnearthVfx Unearth never spawned.");
                 }
                 // On timeout spawnedAt is still -1, so every later shot offset is measured from -1
                 // rather than from a real spawn time.
-                this.ijl = this.ijg.spawnedAt;
-                this.ije = this.ijg.euy("cracks", this.ijl, 0.15f, true);
-                this.ijd = 6;
+                this.spawnedAt = this.scope.spawnedAt;
+                this.current = this.scope.CaptureAt("cracks", this.spawnedAt, 0.15f, true);
+                this.state = 6;
                 return true;
             }
 
@@ -284,19 +284,19 @@ namespace Zalrotro.Presentation.Runtime
             /// </summary>
             private bool WaitForSecondSpawn()
             {
-                if (this.ijg.spawnedAt < 0f && this.ijm < 8f)
+                if (this.scope.spawnedAt < 0f && this.elapsed < 8f)
                 {
-                    this.ije = null;
-                    this.ijd = 15;
+                    this.current = null;
+                    this.state = 15;
                     return true;
                 }
-                if (this.ijg.spawnedAt < 0f)
+                if (this.scope.spawnedAt < 0f)
                 {
                     Debug.LogWarning("VisualSmokeController: -visualSmokeUnearthVfx the second Unearth never spawned.");
                 }
-                this.ijl = this.ijg.spawnedAt;
-                this.ije = this.ijg.euy("revealed", this.ijl, 0.7f, true);
-                this.ijd = 16;
+                this.spawnedAt = this.scope.spawnedAt;
+                this.current = this.scope.CaptureAt("revealed", this.spawnedAt, 0.7f, true);
+                this.state = 16;
                 return true;
             }
 
@@ -320,7 +320,7 @@ namespace Zalrotro.Presentation.Runtime
 
             public VisualSmokeController owner;
 
-            private aap scope;
+            private UnweaveState scope;
 
             public string outputDirectory;
 
@@ -363,16 +363,16 @@ namespace Zalrotro.Presentation.Runtime
 
             bool global::System.Collections.IEnumerator.MoveNext()
             {
-                int num = this.state;
+                int resumeState = this.state;
                 VisualSmokeController visualSmokeController = this.owner;
-                switch (num)
+                switch (resumeState)
                 {
                 default:
                     return false;
                 case 0:
                     {
                         this.state = -1;
-                        this.scope = new aap();
+                        this.scope = new UnweaveState();
                         visualSmokeController.cameraRig.ResetToDefault();
                         // First throws if the player entity is missing. The routine relies on the
                         // player existing.
@@ -388,7 +388,7 @@ namespace Zalrotro.Presentation.Runtime
                         this.scope.erasedThisAttempt = false;
                         // Subscribe before submitting the casts so the handler sees both the spawn
                         // and the erase events.
-                        visualSmokeController.simulationRunner.EventsDrained += this.scope.fhe;
+                        visualSmokeController.simulationRunner.EventsDrained += this.scope.CollectEvents;
                         // Raise the iceField effect duration before casting so the storm is still
                         // alive when unweave lands about 5.5 s later.
                         visualSmokeController.simulationRunner.SubmitCommand(new SetTuningValueCommand(TuningParameter.EffectDurationTicks, 15000.0, "iceField", null, -1));
@@ -463,7 +463,7 @@ namespace Zalrotro.Presentation.Runtime
                 VisualSmokeController visualSmokeController = this.owner;
                 // Unsubscribe here, on every path, before the final capture. State 5 only restores
                 // the camera.
-                visualSmokeController.simulationRunner.EventsDrained -= this.scope.fhe;
+                visualSmokeController.simulationRunner.EventsDrained -= this.scope.CollectEvents;
                 GroundEffectSnapshot? groundEffectSnapshot = null;
                 foreach (GroundEffectSnapshot item in visualSmokeController.simulationRunner.Sim.State.GroundEffects)
                 {
@@ -475,7 +475,7 @@ namespace Zalrotro.Presentation.Runtime
                 }
                 // A hole counts as landed only when the snapshot exists and has at least one
                 // erased cell. Receiving the event alone is not enough.
-                bool flag = groundEffectSnapshot.HasValue && groundEffectSnapshot.Value.ErasedCells.Count > 0;
+                bool holeLanded = groundEffectSnapshot.HasValue && groundEffectSnapshot.Value.ErasedCells.Count > 0;
                 if (!this.scope.erasedThisAttempt)
                 {
                     Debug.LogWarning("VisualSmokeController: -visualSmokeUnweave requested but GroundAreaErasedEvent never arrived within the timeout — capturing whatever is on screen anyway.");
@@ -484,7 +484,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     Debug.LogWarning("VisualSmokeController: -visualSmokeUnweave's own Unweave cast completed, but the Blizzard Ground Effect is already gone (expired or never found) — the capture below cannot show a real hole in it.");
                 }
-                else if (!flag)
+                else if (!holeLanded)
                 {
                     Debug.LogWarning("VisualSmokeController: -visualSmokeUnweave's own Unweave cast completed, but the Blizzard's own GroundEffectSnapshot.ErasedCells is still empty — the erasure never actually landed on the real, overlapping storm.");
                 }
@@ -516,7 +516,7 @@ namespace Zalrotro.Presentation.Runtime
 
             public VisualSmokeController owner;
 
-            private wg scope;
+            private MudsnareWatch scope;
 
             public string outputDirectory;
 
@@ -567,16 +567,16 @@ namespace Zalrotro.Presentation.Runtime
 
             bool global::System.Collections.IEnumerator.MoveNext()
             {
-                int num = this.state;
+                int resumeState = this.state;
                 VisualSmokeController visualSmokeController = this.owner;
-                switch (num)
+                switch (resumeState)
                 {
                 default:
                     return false;
                 case 0:
                     {
                         this.state = -1;
-                        this.scope = new wg();
+                        this.scope = new MudsnareWatch();
                         // Same precondition as the unearth routine: with no dummy spawn cell it
                         // warns and exits before touching the camera or events.
                         if (visualSmokeController.simulationRunner.Arena == null || visualSmokeController.simulationRunner.Arena.DummySpawnCells.Count == 0)
@@ -599,7 +599,7 @@ namespace Zalrotro.Presentation.Runtime
                         // A negative unweaveSpawnedAt means not spawned. WaitForUnweave polls for
                         // a value of zero or more.
                         this.scope.unweaveSpawnedAt = -1f;
-                        visualSmokeController.simulationRunner.EventsDrained += this.scope.eum;
+                        visualSmokeController.simulationRunner.EventsDrained += this.scope.RecordEvents;
                         visualSmokeController.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(this.playerId, "mudsnare", this.dummyCell));
                         this.elapsed = 0f;
                         return this.WaitForMudsnare();
@@ -702,7 +702,7 @@ namespace Zalrotro.Presentation.Runtime
                         this.state = -1;
                         // Unsubscribe before writing the boxes so the list is not changed while it
                         // is being saved.
-                        visualSmokeController.simulationRunner.EventsDrained -= this.scope.eum;
+                        visualSmokeController.simulationRunner.EventsDrained -= this.scope.RecordEvents;
                         VisualSmokeController.WriteUnitBoxes(this.outputDirectory, this.unitBoxes, "unit-bbox.json");
                         this.current = new WaitForSecondsRealtime(0.5f);
                         this.state = 15;
@@ -781,7 +781,7 @@ namespace Zalrotro.Presentation.Runtime
 
             public string outputDirectory;
 
-            private aau scope;
+            private BlizzardLandingWatch scope;
 
             private Cell blizzardCell;
 
@@ -818,16 +818,16 @@ namespace Zalrotro.Presentation.Runtime
 
             bool global::System.Collections.IEnumerator.MoveNext()
             {
-                int num = this.state;
+                int resumeState = this.state;
                 VisualSmokeController visualSmokeController = this.owner;
-                switch (num)
+                switch (resumeState)
                 {
                 default:
                     return false;
                 case 0:
                     {
                         this.state = -1;
-                        this.scope = new aau();
+                        this.scope = new BlizzardLandingWatch();
                         // The fixed cells below belong to this arena's layout, so any other arena
                         // ends the routine without moving anything.
                         if (visualSmokeController.simulationRunner.ArenaId != ArenaId.WardensCross)
@@ -845,9 +845,9 @@ namespace Zalrotro.Presentation.Runtime
                         this.state = -1;
                         // Hard-coded cells for this arena. Changing the map layout means updating
                         // these coordinates.
-                        Cell cell = new Cell(34, 16);
-                        visualSmokeController.simulationRunner.SubmitMoveTo(cell);
-                        this.current = visualSmokeController.WaitForArrival(cell);
+                        Cell rampCell = new Cell(34, 16);
+                        visualSmokeController.simulationRunner.SubmitMoveTo(rampCell);
+                        this.current = visualSmokeController.WaitForArrival(rampCell);
                         this.state = 2;
                         return true;
                     }
@@ -860,9 +860,9 @@ namespace Zalrotro.Presentation.Runtime
                 case 3:
                     {
                         this.state = -1;
-                        Cell cell2 = new Cell(15, 10);
-                        visualSmokeController.simulationRunner.SubmitMoveTo(cell2);
-                        this.current = visualSmokeController.WaitForArrival(cell2);
+                        Cell ledgeCell = new Cell(15, 10);
+                        visualSmokeController.simulationRunner.SubmitMoveTo(ledgeCell);
+                        this.current = visualSmokeController.WaitForArrival(ledgeCell);
                         this.state = 4;
                         return true;
                     }
@@ -890,7 +890,7 @@ namespace Zalrotro.Presentation.Runtime
                     // A null spawned value means the cast has not landed. It is cleared before
                     // subscribing so the wait starts clean.
                     this.scope.spawned = null;
-                    visualSmokeController.simulationRunner.EventsDrained += this.scope.fhp;
+                    visualSmokeController.simulationRunner.EventsDrained += this.scope.OnEventsDrained;
                     visualSmokeController.simulationRunner.SubmitCommand(new CastSkillAtCellCommand(World.PlayerEntityId, "iceField", this.blizzardCell));
                     this.elapsed = 0f;
                     return this.WaitForBlizzard();
@@ -926,7 +926,7 @@ namespace Zalrotro.Presentation.Runtime
                     return true;
                 }
                 VisualSmokeController visualSmokeController = this.owner;
-                visualSmokeController.simulationRunner.EventsDrained -= this.scope.fhp;
+                visualSmokeController.simulationRunner.EventsDrained -= this.scope.OnEventsDrained;
                 if (!this.scope.spawned.HasValue)
                 {
                     Debug.LogWarning("VisualSmokeController: -visualSmokeWardensCross's Blizzard cast never landed within the timeout — capturing whatever is on screen anyway.");
@@ -952,9 +952,9 @@ namespace Zalrotro.Presentation.Runtime
 
             public VisualSmokeController owner;
 
-            private vw scope;
+            private ShotSequenceScope scope;
 
-            private vz shotScope;
+            private ShotSequenceShotScope shotScope;
 
             public string outputDirectory;
 
