@@ -829,19 +829,18 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                         : (party ? GroundHeightCells : UnitHeightCells) + c.ExtraHeightCells) + topExtraCells;
             float distHeight = vert / (2f * halfTan);
             _distance = Mathf.Max(distWidth, distHeight);
-            if (_rig != null)
-            {
-                _rig.SetYawDegrees(_yaw);
-            }
             PlaceCamera();
             _cam.targetTexture = _rtBig;
             if (_dump)
             {
-                Debug.Log($"SkillPreviewExporter: camera yaw={_yaw} focus={_focus} dist={_distance} fov={_cam.fieldOfView} pitch={(_rig != null ? _rig.PitchDegrees : _cam.transform.eulerAngles.x)} caster={casterW} target={targetW}");
+                Debug.Log($"SkillPreviewExporter: camera yaw={_yaw} focus={_focus} dist={_distance} fov={_cam.fieldOfView} pitch={Pitch} caster={casterW} target={targetW}");
             }
             _casterFootStage = StagePoint(casterW);
             _targetFootStage = StagePoint(targetW);
         }
+
+        /// <summary>The rig's pitch, or the camera's own where the lab has no rig.</summary>
+        private float Pitch => _rig != null ? _rig.PitchDegrees : _cam.transform.eulerAngles.x;
 
         /// <summary>Exact CameraRigController orbit transform for the current framing (one source of truth).</summary>
         private void PlaceCamera()
@@ -850,8 +849,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             {
                 _rig.SetYawDegrees(_yaw);
             }
-            float pitch = _rig != null ? _rig.PitchDegrees : _cam.transform.eulerAngles.x;
-            CameraRigController.ComputeTransform(_focus, pitch, _yaw, _distance,
+            CameraRigController.ComputeTransform(_focus, Pitch, _yaw, _distance,
                 out Vector3 pos, out Quaternion rot);
             _cam.transform.SetPositionAndRotation(pos, rot);
         }
