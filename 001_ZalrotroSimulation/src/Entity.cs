@@ -37,8 +37,8 @@ namespace Zalrotro.Simulation
         public int CurrentSp;
         public int Atk;       // physical-class total (STR-class + weapon)
         public int Matk;      // magic-class total (INT-class + magic weapon)
-        public readonly int Def;       // class 0, no gear in this slice
-        public readonly int Mdef;      // class 0, no gear in this slice
+        public readonly int Def;       // class 0, no gear
+        public readonly int Mdef;      // class 0, no gear
 
         // Build + the character's class base values.
         public PlayerBuild Build;

@@ -3,7 +3,7 @@ using Zalrotro.Simulation.Events;
 
 namespace Zalrotro.Simulation
 {
-    // Display-side gate over the already-functional visibility tags (D6). Sim / engine
+    // Display-side gate over the already-functional visibility tags. Sim / engine
     // is never affected — it still produces every event with its declared tag. The
     // filter only decides what a given viewer reads.
     public static class EventVisibilityFilter
