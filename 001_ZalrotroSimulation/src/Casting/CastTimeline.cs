@@ -571,14 +571,14 @@ namespace Zalrotro.Simulation.Casting
         private void ArmMotion(Entity caster, double elapsedSeconds)
         {
             double agiMultiplier = StatFormulas.PerPointMultiplier(caster.Build.Agi, -0.025);
-            double uncancellableMultiplier = _config.MotionUncancellableFloorMs * agiMultiplier;
-            double uncancellableMs = StatusSystem.ApplyCharacterSpeedBuffs(uncancellableMultiplier, caster, elapsedSeconds);
+            double agiScaledUncancellableMs = _config.MotionUncancellableFloorMs * agiMultiplier;
+            double uncancellableMs = StatusSystem.ApplyCharacterSpeedBuffs(agiScaledUncancellableMs, caster, elapsedSeconds);
             if (uncancellableMs < _config.MotionUncancellableFloorMs)
             {
                 uncancellableMs = _config.MotionUncancellableFloorMs;
             }
-            double remainderMultiplier = _config.MotionWalkCancellableRemainderBaseMs * agiMultiplier;
-            double cancellableRemainderMs = StatusSystem.ApplyCharacterSpeedBuffs(remainderMultiplier, caster, elapsedSeconds);
+            double agiScaledRemainderMs = _config.MotionWalkCancellableRemainderBaseMs * agiMultiplier;
+            double cancellableRemainderMs = StatusSystem.ApplyCharacterSpeedBuffs(agiScaledRemainderMs, caster, elapsedSeconds);
             if (cancellableRemainderMs < 0.0)
             {
                 cancellableRemainderMs = 0.0;

@@ -182,13 +182,13 @@ namespace Zalrotro.Simulation.GroundEffects
                     if (!effect.IsCellActive(target.CurrentCell)) continue;
 
                     var hitKey = (target.Id, effect.SkillId);
-                    var nextEligibleTick = _groundEffectNextEligibleTickAtSeconds.TryGetValue(hitKey, out var stored)
+                    var nextEligibleAtSeconds = _groundEffectNextEligibleTickAtSeconds.TryGetValue(hitKey, out var stored)
                         ? stored
                         : double.NegativeInfinity;
                     // The first hit on a target is always eligible. After that, a target waits one
                     // TickIntervalSeconds per skill, e.g. a hit at 2.0 s with a 0.5 s interval
                     // allows the next at 2.5 s.
-                    if (elapsedSeconds + Epsilon < nextEligibleTick) continue;
+                    if (elapsedSeconds + Epsilon < nextEligibleAtSeconds) continue;
 
                     _groundEffectNextEligibleTickAtSeconds[hitKey] = elapsedSeconds + effect.TickIntervalSeconds;
                     module.OnGroundEffectHit(effect, skill, owner, target, elapsedSeconds, _ctx.Services);
@@ -307,22 +307,22 @@ namespace Zalrotro.Simulation.GroundEffects
             // not yet due.
             while (_pendingSteamVents.Count > 0 && _pendingSteamVents[0].ImpactTick <= _ctx.Tick)
             {
-                var f = _pendingSteamVents[0];
+                var vent = _pendingSteamVents[0];
                 _pendingSteamVents.RemoveAt(0);
 
                 bool hit = false;
-                if (_skills.TryGetValue(f.SkillId, out var skill) &&
-                    _entities.TryGetValue(f.OwnerId, out var owner) &&
-                    _entities.TryGetValue(f.TargetId, out var target) &&
+                if (_skills.TryGetValue(vent.SkillId, out var skill) &&
+                    _entities.TryGetValue(vent.OwnerId, out var owner) &&
+                    _entities.TryGetValue(vent.TargetId, out var target) &&
                     !target.IsDead &&
-                    target.CurrentCell == f.VentCell)
+                    target.CurrentCell == vent.VentCell)
                 {
                     hit = true;
-                    _ctx.Services.ApplyMagicDamage(owner, target, f.RatioPct, DamageSource.Skill, elapsedSeconds, skill.Element, f.IsOvercharged);
+                    _ctx.Services.ApplyMagicDamage(owner, target, vent.RatioPct, DamageSource.Skill, elapsedSeconds, skill.Element, vent.IsOvercharged);
                 }
 
                 _pendingEvents.Add(new SteamVentImpactEvent(
-                    f.Id, f.OwnerId, f.OwnerTeam, f.VentCell, hit));
+                    vent.Id, vent.OwnerId, vent.OwnerTeam, vent.VentCell, hit));
             }
         }
 

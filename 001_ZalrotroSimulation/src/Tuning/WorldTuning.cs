@@ -309,29 +309,29 @@ internal sealed class WorldTuning
 			}
 
 			case TuningParameter.SkillBaseCastTimeMs:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? s))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? castTimeSkill))
 				{
-					s.BaseCastTimeMs = Clamp(command.Value, 0, MaxSkillBaseCastTimeMs);
+					castTimeSkill.BaseCastTimeMs = Clamp(command.Value, 0, MaxSkillBaseCastTimeMs);
 				}
 				break;
 
 			case TuningParameter.SkillDelayMs:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? sd))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? delaySkill))
 				{
-					sd.SkillDelayMs = Clamp(command.Value, 0, MaxSkillDelayMs);
+					delaySkill.SkillDelayMs = Clamp(command.Value, 0, MaxSkillDelayMs);
 				}
 				break;
 
 			case TuningParameter.SkillHitsRequiredToFreeze:
 			{
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? sh))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? freezeHitsSkill))
 				{
 					// Rounded half away from zero, so 2.5 hits becomes 3.
 					int hits = (int)System.Math.Round(Clamp(command.Value, MinHitsRequiredToFreeze, MaxHitsRequiredToFreeze), System.MidpointRounding.AwayFromZero);
-					sh.HitsRequiredToFreeze = hits;
-					if (sh.Variants != null)
+					freezeHitsSkill.HitsRequiredToFreeze = hits;
+					if (freezeHitsSkill.Variants != null)
 					{
-						foreach (SkillVariantDefinition variant in sh.Variants.Values)
+						foreach (SkillVariantDefinition variant in freezeHitsSkill.Variants.Values)
 						{
 							// The skill-level edit overwrites every variant's own value,
 							// discarding any per-variant tuning made before.
@@ -343,9 +343,9 @@ internal sealed class WorldTuning
 			}
 
 			case TuningParameter.SkillFreezeDurationBaseMs:
-				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? sf))
+				if (command.SkillId != null && _ctx.Skills.TryGetValue(command.SkillId, out SkillDefinition? freezeDurationSkill))
 				{
-					sf.FreezeDurationBaseMs = Clamp(command.Value, 0, MaxFreezeDurationBaseMs);
+					freezeDurationSkill.FreezeDurationBaseMs = Clamp(command.Value, 0, MaxFreezeDurationBaseMs);
 				}
 				break;
 
