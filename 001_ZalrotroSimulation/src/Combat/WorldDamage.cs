@@ -43,7 +43,7 @@ internal sealed class WorldDamage
     {
         // The effective MATK is truncated to int before the overcharge multiplier and the hit
         // formula are applied.
-        int attackerAttack = (int)Zalrotro.Simulation.Statuses.BaseAttackBuffs.EffectiveBaseMatk(caster, elapsedSeconds);
+        int attackerAttack = Zalrotro.Simulation.Statuses.BaseAttackBuffs.EffectiveBaseMatk(caster, elapsedSeconds);
         Entity mitigationRecipient = MitigationRecipient(target, elapsedSeconds);
         // Cover is detected by reference identity, because MitigationRecipient returns the target
         // itself when no templar covers it.
