@@ -500,7 +500,7 @@ namespace Zalrotro.Simulation.Casting
                 if (HeldItemRules.TryGetCurrentHeldItem(caster, out currentHeldItem)
                     && currentHeldItem.GrantsTwoHandStaffCastReduction)
                 {
-                    castReductionFraction += 0.10;
+                    castReductionFraction += CastFormulas.TwoHandStaffTier1Reduction;
                 }
 
                 castReductionFraction += _songs.CastTimeReductionFraction(caster, elapsedSeconds);
@@ -570,7 +570,7 @@ namespace Zalrotro.Simulation.Casting
         /// </summary>
         private void ArmMotion(Entity caster, double elapsedSeconds)
         {
-            double agiMultiplier = StatFormulas.PerPointMultiplier(caster.Build.Agi, -0.025);
+            double agiMultiplier = StatFormulas.PerPointMultiplier(caster.Build.Agi, StatFormulas.AgiMotionAndAttackIntervalRatePerPoint);
             double agiScaledUncancellableMs = _config.MotionUncancellableFloorMs * agiMultiplier;
             double uncancellableMs = StatusSystem.ApplyCharacterSpeedBuffs(agiScaledUncancellableMs, caster, elapsedSeconds);
             if (uncancellableMs < _config.MotionUncancellableFloorMs)

@@ -18,7 +18,7 @@ namespace Zalrotro.Simulation.Combat
         // ────────────────────────────────────────────────────────────────────
 
         /// <summary>Dexterity's Tier-1 cast-time term, from a per-point coefficient of -0.025 per DEX point.</summary>
-        public static double DexTier1Reduction(int dex) => 1.0 - StatFormulas.PerPointMultiplier(dex, -0.025);
+        public static double DexTier1Reduction(int dex) => 1.0 - StatFormulas.PerPointMultiplier(dex, StatFormulas.DexCastTimeRatePerPoint);
 
         // ────────────────────────────────────────────────────────────────────
         // Combined cast time

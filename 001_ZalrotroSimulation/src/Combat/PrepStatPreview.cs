@@ -41,7 +41,7 @@ namespace Zalrotro.Simulation.Combat
             double castReduction = CastFormulas.DexTier1Reduction(build.Dex);
             if (heldItem != null && heldItem.GrantsTwoHandStaffCastReduction)
             {
-                castReduction += 0.1;
+                castReduction += CastFormulas.TwoHandStaffTier1Reduction;
             }
 
             if (castReduction < 0.0)
@@ -49,7 +49,7 @@ namespace Zalrotro.Simulation.Combat
                 castReduction = 0.0;
             }
 
-            const double totalCastReductionCap = 0.9;
+            const double totalCastReductionCap = CastFormulas.Tier1Cap;
             if (castReduction > totalCastReductionCap)
             {
                 castReduction = totalCastReductionCap;

@@ -134,10 +134,10 @@ namespace Zalrotro.Simulation.Commands
 
             entity.Build = command.Build;
             // Derived stats from the build and the class's base HP/SP: +4% MaxHP per Vit, +4% MaxSP per Int.
-            entity.MaxHp = StatFormulas.ApplyPerPoint(entity.ClassBaseHp, command.Build.Vit, 0.04);
+            entity.MaxHp = StatFormulas.ApplyPerPoint(entity.ClassBaseHp, command.Build.Vit, StatFormulas.VitMaxHpRatePerPoint);
             // The max-SP buff marker is cleared here, but MaxSp itself is overwritten just above,
             // so no buff amount survives.
-            entity.MaxSp = StatFormulas.ApplyPerPoint(entity.ClassBaseSp, command.Build.IntStat, 0.04);
+            entity.MaxSp = StatFormulas.ApplyPerPoint(entity.ClassBaseSp, command.Build.IntStat, StatFormulas.IntMaxSpRatePerPoint);
             // A new build drops any prior max-SP buff.
             entity.AppliedStatBuffIntBonus = 0;
             // Re-base CurrentHp/Sp onto the new max so lowering VIT/INT doesn't leave CurrentHp > MaxHp.

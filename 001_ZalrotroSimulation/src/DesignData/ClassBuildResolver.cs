@@ -18,8 +18,8 @@ namespace Zalrotro.Simulation.DesignData
             // Carry capacity is ClassDefinition.BaseCarryCapacity. MaxHp/MaxSp are
             // derived from the base + per-point stat so the combat values come from this
             // resolver rather than being patched after construction.
-            double hpPer = 0.04;
-            double spPer = 0.04;
+            double hpPer = Zalrotro.Simulation.Combat.StatFormulas.VitMaxHpRatePerPoint;
+            double spPer = Zalrotro.Simulation.Combat.StatFormulas.IntMaxSpRatePerPoint;
             int maxHp = Zalrotro.Simulation.Combat.StatFormulas.ApplyPerPoint(classDef.BaseHp, build.Vit, hpPer);
             int maxSp = Zalrotro.Simulation.Combat.StatFormulas.ApplyPerPoint(classDef.BaseSp, build.IntStat, spPer);
             return new ArchetypeStats(
