@@ -180,7 +180,7 @@ namespace Zalrotro.Simulation.Commands
             }
 
             // At most 40 stat points may be spent.
-            if (build.PointsSpent > 40) return BuildRejectReason.OverBudget;
+            if (build.PointsSpent > PlayerBuild.PointsBudget) return BuildRejectReason.OverBudget;
 
             return null;
         }
