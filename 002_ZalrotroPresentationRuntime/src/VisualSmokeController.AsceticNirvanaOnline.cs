@@ -61,7 +61,7 @@ namespace Zalrotro.Presentation.Runtime
             run.localId = simulationRunner.LocalEntityId;
             simulationRunner.SubmitCommand(new MoveCommand(
                 run.localId,
-                snapshot.Team == Team.B ? new Cell(HitsShotCount, 35) : new Cell(32, 35)));
+                snapshot.Team == Team.B ? new Cell(34, 35) : new Cell(32, 35)));
 
             EntityId otherId = default(EntityId);
             bool found = false;
@@ -243,7 +243,7 @@ namespace Zalrotro.Presentation.Runtime
             switch (slot)
             {
                 case 0:
-                    start = new Cell(HitsShotCount, 35);
+                    start = new Cell(34, 35);
                     break;
                 case 1:
                     start = new Cell(32, 35);

@@ -487,8 +487,8 @@ namespace Zalrotro.Presentation.Runtime
             switch (simulationRunner.ArenaId)
             {
                 case ArenaId.WardensCross:
-                    standCell = new Cell(13, HitsShotCount);
-                    castCell = new Cell(16, HitsShotCount);
+                    standCell = new Cell(13, 34);
+                    castCell = new Cell(16, 34);
                     shotName = "smoke_wardenscross_blizzard_straddle";
                     break;
                 case ArenaId.CrownfallIsles:

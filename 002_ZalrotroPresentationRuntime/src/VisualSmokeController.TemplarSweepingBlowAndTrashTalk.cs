@@ -73,9 +73,9 @@ namespace Zalrotro.Presentation.Runtime
             foreach (var step in steps)
             {
                 int distance = 1;
-                // The walk stops at HitsShotCount even if the floor is still open, so nearestWall
+                // The walk stops at 34 cells even if the floor is still open, so nearestWall
                 // is capped there. A Dummy with no wall nearby still gets a direction.
-                while (distance < HitsShotCount
+                while (distance < 34
                        && arena.IsWalkable(new Cell(probe.dummyCell.X + step.Item1 * distance, probe.dummyCell.Y + step.Item2 * distance)))
                 {
                     distance++;
