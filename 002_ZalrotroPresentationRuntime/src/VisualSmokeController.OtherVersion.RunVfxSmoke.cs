@@ -171,7 +171,7 @@ namespace Zalrotro.Presentation.Runtime
                         var oct = statusAt.TryGetValue("overcharge", out var ocRel) ? ocRel : Time.time;
                         yield return CaptureFrozenShot("barrier-overcharge-mud-1", oct, 0.5f);
                         yield return CaptureFrozenShot("barrier-overcharge-mud", oct, 1.2f);
-                        yield return CaptureFrozenShot("barrier-overcharge-mud-3", oct, CantorVfxBodyHeightCells);
+                        yield return CaptureFrozenShot("barrier-overcharge-mud-3", oct, 2.3f);
                         break;
                     case "f":
                         yield return CastAtCellAndWaitForSpawn("mudsnare", new Cell(dummyCell.X - 1, dummyCell.Y));

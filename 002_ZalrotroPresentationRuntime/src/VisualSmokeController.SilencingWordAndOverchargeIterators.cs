@@ -134,7 +134,7 @@ namespace Zalrotro.Presentation.Runtime
                     case 7:
                         state = -1;
                         current = visualSmokeController.VfxShot(outputDirectory, "loop-2", baseTime,
-                            CantorVfxBodyHeightCells, boxes);
+                            2.3f, boxes);
                         state = 8;
                         return true;
                     case 8:

@@ -426,7 +426,7 @@ namespace Zalrotro.Presentation.Runtime
                 yield return owner.VfxShot(outputDirectory, key + "-0.2", applied, peakSeconds + 0.2f, boxes, true, false, null, null);
                 if (afterShot)
                 {
-                    yield return owner.VfxShot(outputDirectory, "after-2.3", applied, CantorVfxBodyHeightCells, boxes, true, false, null, null);
+                    yield return owner.VfxShot(outputDirectory, "after-2.3", applied, 2.3f, boxes, true, false, null, null);
                     BuffAuraVisualsController buffs = FindAnyObjectByType<BuffAuraVisualsController>();
                     // A value of -1 means no BuffAuraVisualsController was found. Otherwise this
                     // is the number of beats still active.

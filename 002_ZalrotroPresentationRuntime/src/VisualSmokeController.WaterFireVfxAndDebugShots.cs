@@ -417,9 +417,9 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.EventsDrained -= state.OnEventsDrained;
             if (!withClear) yield break;
 
-            // Clear shots are timed from expiry: 2 s after, then CantorVfxBodyHeightCells seconds
+            // Clear shots are timed from expiry: 2 s after, then 2.3 s
             // after.
-            items = new[] { (2f, "clear-a"), (CantorVfxBodyHeightCells, "clear-b") };
+            items = new[] { (2f, "clear-a"), (2.3f, "clear-b") };
             for (int i = 0; i < items.Length; i++)
             {
                 var item = items[i];

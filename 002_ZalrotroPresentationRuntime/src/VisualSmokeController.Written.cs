@@ -2499,7 +2499,7 @@ namespace Zalrotro.Presentation.Runtime
                     float overchargeT0 = MarkedTimeOrNow(capture.statusAt, "overcharge");
                     yield return capture.CaptureAt("barrier-overcharge-mud-1", overchargeT0, 0.5f);
                     yield return capture.CaptureAt("barrier-overcharge-mud", overchargeT0, 1.2f);
-                    yield return capture.CaptureAt("barrier-overcharge-mud-3", overchargeT0, CantorVfxBodyHeightCells);
+                    yield return capture.CaptureAt("barrier-overcharge-mud-3", overchargeT0, 2.3f);
                     break;
                 case "f":
                     yield return WarlockComboMudsnare(capture, new Cell(capture.dummyCell.X - 1, capture.dummyCell.Y));

@@ -449,10 +449,10 @@ namespace Zalrotro.Presentation.Runtime
                 yield return new WaitForEndOfFrame();
                 Debug.Log($"VisualSmokeController: Templar viewer capture {shotName} at +{Time.time - start:0.000}s.");
                 SaveShot(Path.Combine(outputDirectory, shotName + ".png"));
-                // Each beat is held until CantorVfxBodyHeightCells seconds have passed, counted in
+                // Each beat is held until 2.3 s have passed, counted in
                 // scaled time, before the next one starts; after IronWill a second frame is also
                 // saved.
-                while (Time.time - start < CantorVfxBodyHeightCells)
+                while (Time.time - start < 2.3f)
                     yield return null;
                 if (beat == TemplarBeat.IronWill)
                 {
