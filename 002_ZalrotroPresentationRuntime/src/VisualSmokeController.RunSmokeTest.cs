@@ -122,10 +122,7 @@ namespace Zalrotro.Presentation.Runtime
             if (HasFlag("-visualSmokeBarrierVfx"))
             {
                 yield return CaptureBarrierVfx(outputDirectory);
-                // Several unrelated scenarios reuse WaterFireVfxShotCount as their increment. If
-                // any one of them changes its shot total, the shared constant no longer fits the
-                // others.
-                shotCount += WaterFireVfxShotCount;
+                shotCount += 12;
             }
 
             if (HasFlag("-visualSmokeBarrierVfxViewers"))
@@ -157,7 +154,7 @@ namespace Zalrotro.Presentation.Runtime
             if (HasFlag("-visualSmokeUnearthVfx"))
             {
                 yield return CaptureUnearthVfx(outputDirectory);
-                shotCount += WaterFireVfxShotCount;
+                shotCount += 12;
             }
 
             if (HasFlag("-visualSmokeOverchargeVfx"))
@@ -630,7 +627,7 @@ namespace Zalrotro.Presentation.Runtime
             if (HasFlag("-visualSmokeStarfallFullRain"))
             {
                 yield return CaptureStarfallFullRain(outputDirectory);
-                shotCount += WaterFireVfxShotCount;
+                shotCount += 12;
             }
 
             if (HasFlag("-visualSmokeStarfallViewers"))
@@ -837,7 +834,7 @@ namespace Zalrotro.Presentation.Runtime
             if (HasFlag("-visualSmokeStillwater"))
             {
                 yield return CaptureStillwater(outputDirectory);
-                shotCount += WaterFireVfxShotCount;
+                shotCount += 12;
             }
 
             if (HasFlag("-visualSmokeHotkeys"))

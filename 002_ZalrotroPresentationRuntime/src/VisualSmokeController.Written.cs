@@ -1946,7 +1946,7 @@ namespace Zalrotro.Presentation.Runtime
         /// Stillwater: the Arcanist (infinite SP) stands four cells west of the first dummy and
         /// casts Stillwater on the dummy's cell (marker, pool, erupt, with GIF frames of the pool
         /// under stillwater_gif), then freezes the dummy in it and casts Steam Vent on it
-        /// (committed, telegraph, impact) and the clear-out: WaterFireVfxShotCount shots.
+        /// (committed, telegraph, impact) and the clear-out: 12 shots.
         /// </summary>
         private IEnumerator CaptureStillwater(string outputDirectory)
         {
