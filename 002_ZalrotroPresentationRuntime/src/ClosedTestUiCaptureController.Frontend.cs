@@ -54,7 +54,7 @@ namespace Zalrotro.Presentation.Runtime
             Debug.Log(string.Format(
                 "ClosedTestUiCaptureController: esc[live] menuOpen={0} tick {1}->{2} pos ({3:0.00},{4:0.00})->({5:0.00},{6:0.00}) moved={7:0.00}",
                 esc.Model.IsOpen, tick0, tick1, p0.X, p0.Y, p1.X, p1.Y,
-                Math.Sqrt((double)((p1.X - p0.X) * (p1.X - p0.X) + (p1.Y - p0.Y) * (p1.Y - p0.Y)))));
+                Math.Sqrt((p1.X - p0.X) * (p1.X - p0.X) + (p1.Y - p0.Y) * (p1.Y - p0.Y))));
 
             esc.OpenKeybindings();
             yield return new WaitForSecondsRealtime(0.3f);
