@@ -74,12 +74,12 @@ namespace Zalrotro.Presentation.Runtime
                 // a runner or Sim the run logs and ends without moving anyone.
                 if (visualSmokeController.simulationRunner == null || visualSmokeController.simulationRunner.Sim == null)
                 {
-                    UnityEngine.Debug.LogWarning((object)"VisualSmokeController: -visualSmokeLaneBVfxCombo requested but there is no offline simulation - skipping.");
+                    UnityEngine.Debug.LogWarning("VisualSmokeController: -visualSmokeLaneBVfxCombo requested but there is no offline simulation - skipping.");
                     yield break;
                 }
                 if (this.scope.combo != "a" && this.scope.combo != "b" && this.scope.combo != "c" && this.scope.combo != "d")
                 {
-                    UnityEngine.Debug.LogWarning((object)("VisualSmokeController: -visualSmokeLaneBVfxCombo unknown --combo=" + this.scope.combo + "."));
+                    UnityEngine.Debug.LogWarning("VisualSmokeController: -visualSmokeLaneBVfxCombo unknown --combo=" + this.scope.combo + ".");
                     yield break;
                 }
                 if (visualSmokeController.tuningPanel != null)
@@ -270,7 +270,7 @@ namespace Zalrotro.Presentation.Runtime
                                 flashDistance = step;
                             }
                         }
-                        UnityEngine.Debug.Log((object)string.Format("VisualSmokeController: {0} combo d: the enemy Flashes {1} Cells east.", "-visualSmokeLaneBVfxCombo", flashDistance));
+                        UnityEngine.Debug.Log(string.Format("VisualSmokeController: {0} combo d: the enemy Flashes {1} Cells east.", "-visualSmokeLaneBVfxCombo", flashDistance));
                         visualSmokeController.simulationRunner.SubmitCommand(new Zalrotro.Simulation.Commands.CastSkillAtCellCommand(this.scope.enemyAsceticId, "flash", new Zalrotro.Simulation.Grid.Cell(flashOriginX + flashDistance, this.anchorCell.Y)));
                         this.waitedSeconds = 0f;
                         // This waits at most 5 s of scaled time for the teleport. If the teleport
@@ -283,7 +283,7 @@ namespace Zalrotro.Presentation.Runtime
                         }
                         if (float.IsNaN(this.scope.teleAt))
                         {
-                            UnityEngine.Debug.LogWarning((object)"VisualSmokeController: -visualSmokeLaneBVfxCombo combo d: the enemy Flash never teleported.");
+                            UnityEngine.Debug.LogWarning("VisualSmokeController: -visualSmokeLaneBVfxCombo combo d: the enemy Flash never teleported.");
                         }
                         this.sampleOffsets = new float[] { 0.05f, 0.3f, 1f };
                         for (this.sampleIndex = 0; this.sampleIndex < this.sampleOffsets.Length; this.sampleIndex++)
@@ -374,7 +374,7 @@ namespace Zalrotro.Presentation.Runtime
                 // it must also work when networked.
                 if (visualSmokeController.simulationRunner == null)
                 {
-                    UnityEngine.Debug.LogWarning((object)"VisualSmokeController: -visualSmokeArcanistLateGroundEffectsCaster requested but simulationRunner wasn't wired — skipping.");
+                    UnityEngine.Debug.LogWarning("VisualSmokeController: -visualSmokeArcanistLateGroundEffectsCaster requested but simulationRunner wasn't wired — skipping.");
                     yield break;
                 }
                 if (visualSmokeController.tuningPanel != null)
@@ -402,12 +402,12 @@ namespace Zalrotro.Presentation.Runtime
                 }
                 if (visualSmokeController.simulationRunner.IsNetworked && (visualSmokeController.simulationRunner.Network == null || !visualSmokeController.simulationRunner.Network.IsConnected))
                 {
-                    UnityEngine.Debug.LogWarning((object)"VisualSmokeController: -visualSmokeArcanistLateGroundEffectsCaster requested but the connection never came up within the timeout — proceeding anyway.");
+                    UnityEngine.Debug.LogWarning("VisualSmokeController: -visualSmokeArcanistLateGroundEffectsCaster requested but the connection never came up within the timeout — proceeding anyway.");
                 }
                 this.scope.sawBarrierSpawn = false;
                 this.scope.sawNullGroundSpawn = false;
                 visualSmokeController.simulationRunner.EventsDrained += new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.TrackOwnSpawns);
-                UnityEngine.Debug.Log((object)string.Format("VisualSmokeController: ticket 13 caster walking to {0} to cast Barrier.", VisualSmokeController.LateGroundEffectsBarrierCell));
+                UnityEngine.Debug.Log(string.Format("VisualSmokeController: ticket 13 caster walking to {0} to cast Barrier.", VisualSmokeController.LateGroundEffectsBarrierCell));
                 visualSmokeController.simulationRunner.SubmitCommand(new Zalrotro.Simulation.Commands.MoveCommand(visualSmokeController.simulationRunner.LocalEntityId, VisualSmokeController.LateGroundEffectsBarrierCell));
                 // Movement isn't awaited by arrival. The fixed 14 s (and 8 s below) must cover the
                 // walk, or the cast is issued away from the target cell.
@@ -424,13 +424,13 @@ namespace Zalrotro.Presentation.Runtime
                 }
                 if (!this.scope.sawBarrierSpawn)
                 {
-                    UnityEngine.Debug.LogWarning((object)"VisualSmokeController: ticket 13 caster's own Barrier never spawned within the timeout — continuing anyway.");
+                    UnityEngine.Debug.LogWarning("VisualSmokeController: ticket 13 caster's own Barrier never spawned within the timeout — continuing anyway.");
                 }
                 else
                 {
-                    UnityEngine.Debug.Log((object)string.Format("VisualSmokeController: ticket 13 caster's own Barrier spawned at {0}.", VisualSmokeController.LateGroundEffectsBarrierCell));
+                    UnityEngine.Debug.Log(string.Format("VisualSmokeController: ticket 13 caster's own Barrier spawned at {0}.", VisualSmokeController.LateGroundEffectsBarrierCell));
                 }
-                UnityEngine.Debug.Log((object)string.Format("VisualSmokeController: ticket 13 caster walking to {0} to cast Null Ground.", VisualSmokeController.LateGroundEffectsNullGroundCell));
+                UnityEngine.Debug.Log(string.Format("VisualSmokeController: ticket 13 caster walking to {0} to cast Null Ground.", VisualSmokeController.LateGroundEffectsNullGroundCell));
                 visualSmokeController.simulationRunner.SubmitCommand(new Zalrotro.Simulation.Commands.MoveCommand(visualSmokeController.simulationRunner.LocalEntityId, VisualSmokeController.LateGroundEffectsNullGroundCell));
                 yield return new UnityEngine.WaitForSecondsRealtime(8f);
 
@@ -443,11 +443,11 @@ namespace Zalrotro.Presentation.Runtime
                 }
                 if (!this.scope.sawNullGroundSpawn)
                 {
-                    UnityEngine.Debug.LogWarning((object)"VisualSmokeController: ticket 13 caster's own Null Ground never spawned within the timeout — continuing anyway.");
+                    UnityEngine.Debug.LogWarning("VisualSmokeController: ticket 13 caster's own Null Ground never spawned within the timeout — continuing anyway.");
                 }
                 else
                 {
-                    UnityEngine.Debug.Log((object)string.Format("VisualSmokeController: ticket 13 caster's own Null Ground spawned at {0} — this must erode Barrier's own Cell {1} server-side now.", VisualSmokeController.LateGroundEffectsNullGroundCell, VisualSmokeController.LateGroundEffectsBarrierCell));
+                    UnityEngine.Debug.Log(string.Format("VisualSmokeController: ticket 13 caster's own Null Ground spawned at {0} — this must erode Barrier's own Cell {1} server-side now.", VisualSmokeController.LateGroundEffectsNullGroundCell, VisualSmokeController.LateGroundEffectsBarrierCell));
                 }
                 visualSmokeController.simulationRunner.EventsDrained -= new System.Action<System.Collections.Generic.IReadOnlyList<Zalrotro.Simulation.Events.ISimEvent>>(this.scope.TrackOwnSpawns);
                 visualSmokeController.cameraRig.ResetToDefault();
@@ -473,7 +473,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     visualSmokeController.prepPanel.PanelRoot.SetActive(true);
                 }
-                UnityEngine.Debug.Log((object)"VisualSmokeController: ticket 13 caster now idling (recasting Barrier periodically) so the late-viewer capture has a real window to connect and observe.");
+                UnityEngine.Debug.Log("VisualSmokeController: ticket 13 caster now idling (recasting Barrier periodically) so the late-viewer capture has a real window to connect and observe.");
                 this.recastCount = 0;
                 // Barrier is recast twice, 35 s apart, so it stays alive for about 70 s after the
                 // capture. The coroutine then ends and does no more recasts.
@@ -481,7 +481,7 @@ namespace Zalrotro.Presentation.Runtime
                 {
                     yield return new UnityEngine.WaitForSecondsRealtime(35f);
                     visualSmokeController.simulationRunner.SubmitCommand(new Zalrotro.Simulation.Commands.CastSkillAtCellCommand(visualSmokeController.simulationRunner.LocalEntityId, "barrier", VisualSmokeController.LateGroundEffectsBarrierCell));
-                    UnityEngine.Debug.Log((object)string.Format("VisualSmokeController: ticket 13 caster recast Barrier at {0} (recast #{1}) to keep it alive for the late viewer.", VisualSmokeController.LateGroundEffectsBarrierCell, this.recastCount + 1));
+                    UnityEngine.Debug.Log(string.Format("VisualSmokeController: ticket 13 caster recast Barrier at {0} (recast #{1}) to keep it alive for the late viewer.", VisualSmokeController.LateGroundEffectsBarrierCell, this.recastCount + 1));
                     this.recastCount++;
                 }
             }
