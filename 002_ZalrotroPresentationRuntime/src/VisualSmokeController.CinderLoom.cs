@@ -148,9 +148,9 @@ namespace Zalrotro.Presentation.Runtime
             simulationRunner.SubmitCommand(new SetInfiniteSpCommand(clutter.dummyId, true));
             // The camera focus sits 2 cells west of the dummy, between the two casters.
             clutter.origin = new Cell(clutter.dummyCell.X - 2, clutter.dummyCell.Y);
-            var gameObject = new GameObject("VisualSmoke_Focus_CinderClutter");
-            gameObject.transform.position = GridWorldMapping.CellCenterToWorld(clutter.origin, 0f);
-            cameraRig.target = gameObject.transform;
+            var focus = new GameObject("VisualSmoke_Focus_CinderClutter");
+            focus.transform.position = GridWorldMapping.CellCenterToWorld(clutter.origin, 0f);
+            cameraRig.target = focus.transform;
             cameraRig.ResetToDefault();
             yield return new WaitForSecondsRealtime(0.5f);
             clutter.spawned = 0;
@@ -275,10 +275,10 @@ namespace Zalrotro.Presentation.Runtime
 
             Debug.Log(
                 $"VisualSmokeController: -visualSmokeCinderVfx crossing at ({crossing.x0},{crossing.y0}) spawn ({playerSpawnCell.X},{playerSpawnCell.Y})");
-            var gameObject = new GameObject("VisualSmoke_Focus_CinderVfx");
-            gameObject.transform.position =
+            var focus = new GameObject("VisualSmoke_Focus_CinderVfx");
+            focus.transform.position =
                 GridWorldMapping.CellCenterToWorld(new Cell(crossing.x0, crossing.y0), 0f);
-            cameraRig.target = gameObject.transform;
+            cameraRig.target = focus.transform;
             cameraRig.ResetToDefault();
             yield return new WaitForSecondsRealtime(0.6f);
             crossing.owner = World.PlayerEntityId;
