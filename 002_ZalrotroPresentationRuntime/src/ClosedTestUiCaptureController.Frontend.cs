@@ -329,50 +329,50 @@ namespace Zalrotro.Presentation.Runtime
             {
                 fe.OpenSettings();
                 yield return new WaitForSecondsRealtime(0.5f);
-                var esc2 = FindFirstObjectByType<EscMenuController>();
-                esc2.OpenKeybindings();
+                var keysEsc = FindFirstObjectByType<EscMenuController>();
+                keysEsc.OpenKeybindings();
                 yield return new WaitForSecondsRealtime(0.6f);
                 string[] classes = { "Warlock", "Arcanist", "Cantor", "Templar", "Ascetic" };
                 foreach (string cls in classes)
                 {
-                    esc2.SelectKeysClass(cls);
+                    keysEsc.SelectKeysClass(cls);
                     // Tabs is read again for each class because the classes can have different
                     // numbers of tabs. A tab with no held item is named "tab", so those
                     // screenshots can overwrite each other.
-                    for (int t = 0; t < esc2.KeysModel.Tabs.Count; t++)
+                    for (int t = 0; t < keysEsc.KeysModel.Tabs.Count; t++)
                     {
-                        esc2.SelectKeysTab(t);
+                        keysEsc.SelectKeysTab(t);
                         yield return new WaitForSecondsRealtime(0.4f);
-                        yield return FrontendShot("keys_" + cls + "_" + (esc2.KeysModel.Tab.HeldItemId ?? "tab"));
+                        yield return FrontendShot("keys_" + cls + "_" + (keysEsc.KeysModel.Tab.HeldItemId ?? "tab"));
                     }
                 }
                 // Cross-item duplicates: rebind "cover" onto Alpha4 on the first Templar
                 // tab, then onto Alpha7, and look at what sticks on the next tab.
-                esc2.SelectKeysClass("Templar");
-                esc2.SelectKeysTab(0);
-                esc2.BeginRowCapture("cover");
-                esc2.ApplyCapturedKey("Alpha4");
+                keysEsc.SelectKeysClass("Templar");
+                keysEsc.SelectKeysTab(0);
+                keysEsc.BeginRowCapture("cover");
+                keysEsc.ApplyCapturedKey("Alpha4");
                 yield return new WaitForSecondsRealtime(0.4f);
                 Debug.Log(string.Format(
                     "ClosedTestUiCaptureController: keys[duplicate] message={0} other={1} warning='{2}'",
-                    esc2.KeysModel.Message, esc2.KeysModel.PendingOtherAction, esc2.View.WarningText));
+                    keysEsc.KeysModel.Message, keysEsc.KeysModel.PendingOtherAction, keysEsc.View.WarningText));
                 yield return FrontendShot("keys_Templar_warning");
                 // Discards the pending swap from the duplicate warning so the next capture starts
                 // clean.
-                esc2.KeysModel.CancelSwap();
-                esc2.BeginRowCapture("cover");
-                esc2.ApplyCapturedKey("Alpha7");
+                keysEsc.KeysModel.CancelSwap();
+                keysEsc.BeginRowCapture("cover");
+                keysEsc.ApplyCapturedKey("Alpha7");
                 yield return new WaitForSecondsRealtime(0.4f);
                 Debug.Log(string.Format(
                     "ClosedTestUiCaptureController: keys[cross-item] message={0} cover={1} flurry={2}",
-                    esc2.KeysModel.Message, esc2.KeysModel.KeyOf("cover"), esc2.KeysModel.KeyOf("flurry")));
+                    keysEsc.KeysModel.Message, keysEsc.KeysModel.KeyOf("cover"), keysEsc.KeysModel.KeyOf("flurry")));
                 yield return FrontendShot("keys_Templar_cover7_applied");
-                esc2.SelectKeysTab(1);
+                keysEsc.SelectKeysTab(1);
                 yield return new WaitForSecondsRealtime(0.4f);
                 yield return FrontendShot("keys_Templar_twohand_flurry7");
                 // Restores the class's default bindings so the rebinds above do not carry into
                 // later runs.
-                esc2.KeysModel.ResetClass();
+                keysEsc.KeysModel.ResetClass();
             }
             else if (mode == "frontend-training-reconnect")
             {
