@@ -180,7 +180,7 @@ namespace Zalrotro.Presentation.Runtime
                 settleWaitedSeconds += Time.deltaTime;
             }
             
-            // Unsubscribe before the second phase installs OnEvents2; otherwise OnEvents would
+            // Unsubscribe before the second phase installs OnRefreezeEvents; otherwise OnEvents would
             // still react to the refreeze's expiry on the same entity.
             this.simulationRunner.EventsDrained -= OnEvents;
             
@@ -228,7 +228,7 @@ namespace Zalrotro.Presentation.Runtime
             
             // Same latching as OnEvents, but writes separate locals so an event from the first
             // phase cannot satisfy a wait in this phase.
-            void OnEvents2(IReadOnlyList<ISimEvent> events)
+            void OnRefreezeEvents(IReadOnlyList<ISimEvent> events)
             {foreach (ISimEvent e in events)
                 {switch (e)
                     {case StatusAppliedEvent applied
@@ -269,7 +269,7 @@ namespace Zalrotro.Presentation.Runtime
             
             }
             
-            this.simulationRunner.EventsDrained += OnEvents2;
+            this.simulationRunner.EventsDrained += OnRefreezeEvents;
             
             // A freeze duration of 0 is submitted here, and the wait below expects the status to
             // end with DurationElapsed within 10 s. The ice field is shortened to 1 s again before
@@ -309,7 +309,7 @@ namespace Zalrotro.Presentation.Runtime
             
                 // Both the handler and the fade time have to be undone on this early exit, because
                 // the normal restore at the end is skipped.
-                this.simulationRunner.EventsDrained -= OnEvents2;
+                this.simulationRunner.EventsDrained -= OnRefreezeEvents;
             
                 if (frozenStatusController != null)
                 {frozenStatusController.fadeOutSeconds =
@@ -329,7 +329,7 @@ namespace Zalrotro.Presentation.Runtime
                 settleWaitedSeconds += Time.deltaTime;
             }
             
-            this.simulationRunner.EventsDrained -= OnEvents2;
+            this.simulationRunner.EventsDrained -= OnRefreezeEvents;
             
             // Any reason other than DurationElapsed, including a timeout that leaves it null,
             // still produces a capture, so the image may not show the fade.
