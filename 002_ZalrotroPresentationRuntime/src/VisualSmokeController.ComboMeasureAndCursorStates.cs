@@ -29,10 +29,10 @@ namespace Zalrotro.Presentation.Runtime
                         interruptedAt[ci.CasterId.Value] = Time.time;
                         Debug.Log(string.Format("VisualSmokeController: {0} combo {1} interrupted caster {2}.", "-visualSmokeCrossClassVfx", combo, ci.CasterId.Value));
                     }
-                    else if (e is CounterChangedEvent cc2)
+                    else if (e is CounterChangedEvent counterChanged)
                     {
-                        if (cc2.Reason == SpiritChangeReason.Converged) { convergedAt[cc2.TargetId.Value] = Time.time; }
-                        else if (cc2.Reason == SpiritChangeReason.SpentByAwakening) { spentAt[cc2.TargetId.Value] = Time.time; }
+                        if (counterChanged.Reason == SpiritChangeReason.Converged) { convergedAt[counterChanged.TargetId.Value] = Time.time; }
+                        else if (counterChanged.Reason == SpiritChangeReason.SpentByAwakening) { spentAt[counterChanged.TargetId.Value] = Time.time; }
                     }
                     else if (e is StatusAppliedEvent sa)
                     {
