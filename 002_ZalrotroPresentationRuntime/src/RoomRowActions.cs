@@ -54,7 +54,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             if (room.Status != RoomStatusKind.InMatch) return Loc.T("lobby.status.waiting");
             return Loc.T("lobby.status.inMatch",
-                ("round", (object)room.Round), ("a", (object)room.ScoreA), ("b", (object)room.ScoreB));
+                ("round", room.Round), ("a", room.ScoreA), ("b", room.ScoreB));
         }
 
         // An unknown or out-of-range id is never presented as Warden's Cross.

@@ -505,7 +505,7 @@ namespace Zalrotro.Presentation.Runtime
                 // Only additive renderers get a base colour stored, and SetA uses it later. The
                 // key is weakly held, so a destroyed renderer does not stay pinned in the table. A
                 // renderer must be added only once, because adding the same key twice throws.
-                AdditiveBase.Add(r, sprite != null ? (object)(tint ?? Color.white) : fallback);
+                AdditiveBase.Add(r, sprite != null ? (tint ?? Color.white) : fallback);
             }
             if (sprite == null && hideIfMissing)
             {
@@ -526,7 +526,7 @@ namespace Zalrotro.Presentation.Runtime
             r.sortingOrder = sorting;
             if (additive)
             {
-                AdditiveBase.Add(r, sprite != null ? (object)Color.white : fallback);
+                AdditiveBase.Add(r, sprite != null ? Color.white : fallback);
             }
             return r;
         }
