@@ -242,7 +242,7 @@ namespace Zalrotro.Presentation.Runtime
         /// </summary>
         private const double GalleryBlizzardDurationSeconds = 60.0;
         private readonly List<int> _overlapDemoGroundEffectIds = new List<int>();
-        private int _enemySpiritsCount = 5;
+        private int _enemySpiritsCount = MaxSpiritsCount;
         private int _barrierBlockedCount;
         private Coroutine _overlapDemoRoutine;
         private static readonly string[] BuffBarStackDemoSkillIds =
@@ -1841,7 +1841,7 @@ namespace Zalrotro.Presentation.Runtime
             _overlapDemoGroundEffectIds.Clear();
             _spiritsCount = 0;
             _coverLinkId = null;
-            _enemySpiritsCount = 5;
+            _enemySpiritsCount = MaxSpiritsCount;
             _heldItemIndex = 0;
             _source.SetEntity(new EntitySnapshot(
                 GalleryCasterId, GalleryCell, null, 0f, Vec2.FromCell(GalleryCell),
