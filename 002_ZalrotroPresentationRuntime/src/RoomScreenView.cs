@@ -257,9 +257,9 @@ namespace Zalrotro.Presentation.Runtime
                 _yourTeam[t].style.display = DisplayStyle.None;
                 header.Add(_yourTeam[t]);
                 header.Add(Lbl(Loc.T(t == 0 ? "room.teamAHint" : "room.teamBHint"), "rs-dim"));
-                var header2 = new VisualElement { pickingMode = PickingMode.Ignore };
-                header2.style.flexGrow = 1f;
-                header.Add(header2);
+                var fill = new VisualElement { pickingMode = PickingMode.Ignore };
+                fill.style.flexGrow = 1f;
+                header.Add(fill);
                 _teamCount[t] = Lbl("", "rs-team-count font-title");
                 header.Add(_teamCount[t]);
                 panel.Add(header);
@@ -363,9 +363,9 @@ namespace Zalrotro.Presentation.Runtime
             var chatHeader = new VisualElement { pickingMode = PickingMode.Ignore };
             chatHeader.AddToClassList("rs-row");
             chatHeader.Add(Lbl(Loc.T("room.chat.tab"), "rs-chat-tab"));
-            var fill2 = new VisualElement { pickingMode = PickingMode.Ignore };
-            fill2.style.flexGrow = 1f;
-            chatHeader.Add(fill2);
+            var chatFill = new VisualElement { pickingMode = PickingMode.Ignore };
+            chatFill.style.flexGrow = 1f;
+            chatHeader.Add(chatFill);
             chatHeader.Add(Lbl(Loc.T("room.chat.hint"), "rs-dim"));
             chat.Add(chatHeader);
             _chatScroll = new ScrollView(ScrollViewMode.Vertical) { name = "rs-chat-log" };
