@@ -19,8 +19,8 @@ namespace Zalrotro.Presentation.Runtime
 
         private static readonly Color Fire = new Color(1f, 0.663f, 0.302f, 1f);
         private static readonly Color FrostGlow = new Color(0.812f, 0.902f, 1f, 1f);
-        private static readonly Color VentCream = new Color(WaterFireVfxPhases.VentWarningRgb.Item1, WaterFireVfxPhases.VentWarningRgb.Item2,
-            WaterFireVfxPhases.VentWarningRgb.Item3, 1f);
+        private static readonly Color VentCream = new Color(WaterFireVfxPhases.VentWarningRgb.r, WaterFireVfxPhases.VentWarningRgb.g,
+            WaterFireVfxPhases.VentWarningRgb.b, 1f);
         private static readonly Color Steam = new Color(0.957f, 0.965f, 0.98f, 1f);
 
         private static readonly ConditionalWeakTable<SpriteRenderer, object> AdditiveBase =
@@ -866,11 +866,11 @@ namespace Zalrotro.Presentation.Runtime
                 var p = WaterFireVfxPhases.Fizzle(age);
                 foreach (var (r, a) in parts)
                 {
-                    SetA(r, a * p.Item2);
+                    SetA(r, a * p.jetAlpha);
                 }
-                SetA(cloud, p.Item3);
+                SetA(cloud, p.burstAlpha);
                 Stand(cloud, view.Ground, 0.6f, 0.6f, lift: 0.3f);
-                return p.Item1;
+                return p.done;
             };
             _bursts.Add(fade);
             fade.Tick(0f);
