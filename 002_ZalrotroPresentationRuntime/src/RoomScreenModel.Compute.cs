@@ -138,7 +138,7 @@ public static class RoomScreenModel
             IReadOnlyList<RoomMember> team_ = t == 0 ? room.TeamA : room.TeamB;
             // Only the first 5 entries of each team are seats. Anything past index 4 is ignored
             // here, and likewise in PlayerCount and StartRule.
-            for (int s = 0; s < 5; s++)
+            for (int s = 0; s < RoomStateData.SlotsPerTeam; s++)
             {
                 RoomMember m = team_ != null && s < team_.Count ? team_[s] : null;
                 if (m != null && m.PlayerId == playerId)
@@ -157,9 +157,8 @@ public static class RoomScreenModel
     /// <summary>Player-slot capacity; spectators never count against it.</summary>
     public static int Capacity(RoomStateData room)
     {
-        // Capacity is 20 seats in FFA and 10 in Standard, which is two teams of 5. The constants
-        // are reused here only for their values.
-        return room.Mode != RoomMode.Standard ? FfaKillTarget : FfaMinutes;
+        // Capacity is 20 seats in FFA and 10 in Standard, which is two teams of 5.
+        return room.Mode != RoomMode.Standard ? RoomStateData.FfaSlots : 2 * RoomStateData.SlotsPerTeam;
     }
 
     /// <summary>Occupied player slots in the mirror.</summary>
@@ -176,7 +175,7 @@ public static class RoomScreenModel
         {
             IReadOnlyList<RoomMember> team = t == 0 ? room.TeamA : room.TeamB;
             if (team == null) continue;
-            for (int s = 0; s < 5 && s < team.Count; s++)
+            for (int s = 0; s < RoomStateData.SlotsPerTeam && s < team.Count; s++)
                 if (team[s] != null) n++;
         }
         return n;
@@ -193,7 +192,7 @@ public static class RoomScreenModel
         {
             IReadOnlyList<RoomMember> team = t == 0 ? room.TeamA : room.TeamB;
             if (team == null) continue;
-            for (int s = 0; s < 5 && s < team.Count; s++)
+            for (int s = 0; s < RoomStateData.SlotsPerTeam && s < team.Count; s++)
             {
                 RoomMember m = team[s];
                 if (m == null) continue;
@@ -222,7 +221,7 @@ public static class RoomScreenModel
         enabled = true;
         // Bot fill tops the teams up, so any total below 10 players gets the bot wording. With 6
         // players, 4 bots are implied.
-        if (room.BotFill && counts[0] + counts[1] < FfaMinutes)
+        if (room.BotFill && counts[0] + counts[1] < 2 * RoomStateData.SlotsPerTeam)
             return Loc.T("room.start.readyBots");
         if (counts[0] != counts[1])
             return Loc.T("room.start.readyShortHanded", ("a", counts[0]), ("b", counts[1]));
@@ -288,7 +287,7 @@ public static class RoomScreenModel
 
         int players = PlayerCount(room);
         s.PlayersText = players + "/" + Capacity(room);
-        s.SpectatorsText = room.Spectators.Count + "/" + 5;
+        s.SpectatorsText = room.Spectators.Count + "/" + RoomStateData.MaxSpectators;
 
         // Result banner: shown only while waiting in the room after a match.
         s.BannerText = s.Waiting ? BannerFor(lastResult, room) : null;
@@ -330,9 +329,9 @@ public static class RoomScreenModel
             // TeamCountText[t] without null checks.
             if (s.IsFfa) { s.Slots[t] = new RoomSlotState[0]; s.TeamCountText[t] = ""; continue; }
             IReadOnlyList<RoomMember> team_ = t == 0 ? room.TeamA : room.TeamB;
-            s.Slots[t] = new RoomSlotState[5];
+            s.Slots[t] = new RoomSlotState[RoomStateData.SlotsPerTeam];
             int filled = 0;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < RoomStateData.SlotsPerTeam; i++)
             {
                 RoomMember m = team_ != null && i < team_.Count ? team_[i] : null;
                 var slot = new RoomSlotState { Team = t, Index = i, MoveTargetTeam = 1 - t };
@@ -374,11 +373,11 @@ public static class RoomScreenModel
                 }
                 s.Slots[t][i] = slot;
             }
-            s.TeamCountText[t] = filled + "/" + 5;
+            s.TeamCountText[t] = filled + "/" + RoomStateData.SlotsPerTeam;
         }
 
         // Spectator chips: exactly 5 slots.
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < RoomStateData.MaxSpectators; i++)
         {
             // Only the first 5 spectators get chips. When the list is shorter, the remaining chips
             // are free.
@@ -452,7 +451,7 @@ public static class RoomScreenModel
         s.FfaOpenSeats = open;
         // The count shows occupied rows out of the 20 FFA seats. Open seats are tallied
         // separately.
-        s.FfaCountText = s.FfaRows.Count + "/" + FfaKillTarget;
+        s.FfaCountText = s.FfaRows.Count + "/" + RoomStateData.FfaSlots;
     }
 
     /// <summary>Party dropdown for the viewer's own row.</summary>
@@ -476,7 +475,7 @@ public static class RoomScreenModel
             bool mine = h == s.ViewerPartyId;
             // A party of 5 is closed to others, but the viewer's own party stays listed so the
             // selection can still be shown.
-            if (!mine && counts[h] >= 5) continue;   // full: not joinable
+            if (!mine && counts[h] >= RoomStateData.MaxPartySize) continue;   // full: not joinable
             s.PartyOptions.Add(new RoomOption<int>
             {
                 Value = h, Label = Loc.T("room.party.join", ("n", h), ("count", counts[h])), Selected = mine,
@@ -486,7 +485,7 @@ public static class RoomScreenModel
         // since it would differ from that party only by handle. The viewer is in FfaPlayers, so a
         // nonzero ViewerPartyId is always present in counts and the lookup cannot miss.
         if (!(s.ViewerPartyId != 0 && counts[s.ViewerPartyId] == 1))
-            for (int h = 1; h <= FfaKillTarget; h++)
+            for (int h = 1; h <= RoomStateData.MaxPartyId; h++)
             {
                 // Lowest unused handle = a fresh party.
                 if (!counts.ContainsKey(h))
@@ -528,7 +527,7 @@ public static class RoomScreenModel
             s.SpectatorMoveDisabledReason = Loc.T(room.Mode == RoomMode.Standard ? "room.move.playersFull" : "room.move.ffaFull");
             return;
         }
-        if (!toPlayers && room.Spectators.Count >= 5)
+        if (!toPlayers && room.Spectators.Count >= RoomStateData.MaxSpectators)
         {
             s.SpectatorMoveDisabledReason = Loc.T("room.move.spectatorsFull");
             return;
@@ -666,7 +665,7 @@ public static class RoomScreenModel
         {
             int humans = room.TeamA.Count(m => m != null && !m.IsBot) + room.TeamB.Count(m => m != null && !m.IsBot);
             // The bot count is the remainder of the 10 Standard seats, so 7 humans gives 3 bots.
-            s.MatchedSummary = MatchmakingText.Composition(humans, FfaMinutes - humans);
+            s.MatchedSummary = MatchmakingText.Composition(humans, 2 * RoomStateData.SlotsPerTeam - humans);
         }
     }
 }
