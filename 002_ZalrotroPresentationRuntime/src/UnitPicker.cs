@@ -38,7 +38,7 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>
         /// Radius defaults to 0.75 world units; radiusPx of 0 means no pixel radius was given.
         /// </summary>
-        public AimRing(Vector2[] polygon, Vector3 ground, float radius = 0.75f, float radiusPx = 0f)
+        public AimRing(Vector2[] polygon, Vector3 ground, float radius = UnitPicker.AimRingRadiusCells, float radiusPx = 0f)
         {
             Polygon = polygon;
             Ground = ground;
