@@ -21,7 +21,7 @@ namespace Zalrotro.Presentation.Runtime {
         public const string Interrupt = "interrupt";
         public const string Collision = "collision";
 
-        // Status-layer moments.
+        // The set of skill-layer moments.
         internal static readonly HashSet<string> SkillMoments = new HashSet<string> {
             CastStart, CastLoop, Release, Telegraph, Impact, EffectLoop, Expire, Fizzle, Interrupt, Collision,
         };
