@@ -21,7 +21,7 @@ namespace Zalrotro.Presentation.Runtime
         public static RoomRowAction Choose(RoomListEntry room)
         {
             // Fewer than 5 spectators leaves room to watch; at 5 or more a full room shows Full.
-            bool watchable = room.Spectators < 5;
+            bool watchable = room.Spectators < RoomStateData.MaxSpectators;
             // A match in progress can only be watched, even with free player slots.
             if (room.Status == RoomStatusKind.InMatch)
                 return watchable ? RoomRowAction.Watch : RoomRowAction.Full;

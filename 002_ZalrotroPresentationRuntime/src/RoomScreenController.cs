@@ -414,7 +414,7 @@ namespace Zalrotro.Presentation.Runtime
             System.Collections.Generic.IReadOnlyList<RoomMember> list =
                 team == 0 ? room.TeamA : room.TeamB;
             int humans = 0;
-            for (int i = 0; i < 5 && i < list.Count; i++)
+            for (int i = 0; i < RoomStateData.SlotsPerTeam && i < list.Count; i++)
                 if (list[i] != null)
                     humans++;
             return humans;
@@ -428,14 +428,14 @@ namespace Zalrotro.Presentation.Runtime
         {
             if (room.Mode != RoomMode.Standard)
             {
-                for (int i = 0; i < 20; i++)
+                for (int i = 0; i < RoomStateData.FfaSlots; i++)
                     if (i >= room.FfaPlayers.Count || room.FfaPlayers[i] == null)
                         return i;
                 return -1;
             }
             System.Collections.Generic.IReadOnlyList<RoomMember> list =
                 team == 0 ? room.TeamA : room.TeamB;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < RoomStateData.SlotsPerTeam; i++)
                 if (i >= list.Count || list[i] == null)
                     return i;
             return -1;
