@@ -135,12 +135,12 @@ public static class RoomScreenModel
         }
         for (int t = 0; t < 2; t++)
         {
-            IReadOnlyList<RoomMember> team_ = t == 0 ? room.TeamA : room.TeamB;
+            IReadOnlyList<RoomMember> members = t == 0 ? room.TeamA : room.TeamB;
             // Only the first 5 entries of each team are seats. Anything past index 4 is ignored
             // here, and likewise in PlayerCount and StartRule.
             for (int s = 0; s < RoomStateData.SlotsPerTeam; s++)
             {
-                RoomMember m = team_ != null && s < team_.Count ? team_[s] : null;
+                RoomMember m = members != null && s < members.Count ? members[s] : null;
                 if (m != null && m.PlayerId == playerId)
                 {
                     team = t;
@@ -328,12 +328,12 @@ public static class RoomScreenModel
             // FFA still gets empty arrays and empty texts, so views can index Slots[t] and
             // TeamCountText[t] without null checks.
             if (s.IsFfa) { s.Slots[t] = new RoomSlotState[0]; s.TeamCountText[t] = ""; continue; }
-            IReadOnlyList<RoomMember> team_ = t == 0 ? room.TeamA : room.TeamB;
+            IReadOnlyList<RoomMember> members = t == 0 ? room.TeamA : room.TeamB;
             s.Slots[t] = new RoomSlotState[RoomStateData.SlotsPerTeam];
             int filled = 0;
             for (int i = 0; i < RoomStateData.SlotsPerTeam; i++)
             {
-                RoomMember m = team_ != null && i < team_.Count ? team_[i] : null;
+                RoomMember m = members != null && i < members.Count ? members[i] : null;
                 var slot = new RoomSlotState { Team = t, Index = i, MoveTargetTeam = 1 - t };
                 if (m == null)
                 {
