@@ -21,7 +21,7 @@ namespace Zalrotro.Presentation.Runtime
         public static RoomRowAction Choose(RoomListEntry room)
         {
             // Fewer than 5 spectators leaves room to watch; at 5 or more a full room shows Full.
-            bool watchable = room.Spectators < 5;
+            bool watchable = room.Spectators < RoomStateData.MaxSpectators;
             // A match in progress can only be watched, even with free player slots.
             if (room.Status == RoomStatusKind.InMatch)
                 return watchable ? RoomRowAction.Watch : RoomRowAction.Full;
@@ -54,7 +54,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             if (room.Status != RoomStatusKind.InMatch) return Loc.T("lobby.status.waiting");
             return Loc.T("lobby.status.inMatch",
-                ("round", (object)room.Round), ("a", (object)room.ScoreA), ("b", (object)room.ScoreB));
+                ("round", room.Round), ("a", room.ScoreA), ("b", room.ScoreB));
         }
 
         // An unknown or out-of-range id is never presented as Warden's Cross.
