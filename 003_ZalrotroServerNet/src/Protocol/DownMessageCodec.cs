@@ -51,10 +51,10 @@ namespace Zalrotro.Server.Net.Protocol
             // field, so this path always writes whole entries.
             var entries = new List<byte[]>(changedEntities.Count);
             foreach (var entity in changedEntities)
-                entries.Add(FieldDeltaCodec.Encode(entity, catalogue).Select(0x7FFFFFu));
+                entries.Add(FieldDeltaCodec.Encode(entity, catalogue).Select(FieldDeltaCodec.EntityFullMask));
             var effects = new List<byte[]>(changedGroundEffects.Count);
             foreach (var effect in changedGroundEffects)
-                effects.Add(FieldDeltaCodec.Encode(effect, catalogue).Select(0x7FFu));
+                effects.Add(FieldDeltaCodec.Encode(effect, catalogue).Select(FieldDeltaCodec.GroundEffectFullMask));
             return EncodeSnapshotHeader(serverTick, baselineTick, lastProcessedClientSeq,
                 EncodeBody(entries, removedEntityIds, effects, removedGroundEffectIds, eventsByTick, serverTick, catalogue),
                 role, followedEntityId, catalogue);
@@ -189,7 +189,7 @@ namespace Zalrotro.Server.Net.Protocol
                 effects.Add(FieldDeltaCodec.ReadGroundEffect(reader, out uint mask));
                 // 0x7FF is the all-fields ground-effect mask that EncodeSnapshot selects, so any
                 // other mask means a partial entry where no baseline exists.
-                if (baselineTick < 0 && mask != 0x7FFu)
+                if (baselineTick < 0 && mask != FieldDeltaCodec.GroundEffectFullMask)
                     throw new MalformedPacketException("Partial Ground Effect in full snapshot.");
                 effectMasks.Add(mask);
             }
