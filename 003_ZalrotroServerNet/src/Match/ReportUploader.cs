@@ -51,16 +51,16 @@ namespace Zalrotro.Server.Net.Match
         /// The stream is cut into 400-byte chunks. For example, a 1,001-byte stream becomes 3
         /// chunks of 400, 400 and 201 bytes.
         /// </summary>
-        private const int ChunkBytes = 400;
-        private const int MaxMetaBytes = 3072;
-        private const int MaxTextChars = 2000;
-        private const int MaxScreenshotBytes = 1572864;
-        private const int MaxPlayerLogBytes = 1048576;
+        private const int ChunkBytes = ReportLimits.MaxChunkPayloadBytes;
+        private const int MaxMetaBytes = ReportLimits.MaxMetaJsonBytes;
+        private const int MaxTextChars = ReportLimits.MaxTextChars;
+        private const int MaxScreenshotBytes = ReportLimits.MaxScreenshotBytes;
+        private const int MaxPlayerLogBytes = ReportLimits.MaxPlayerLogBytes;
         /// <summary>
         /// The limit applies to the built container, framing included. So meta, text, screenshot
         /// and log can each be within their own limits and still be rejected here.
         /// </summary>
-        private const int MaxReportBytes = 2621440;
+        private const int MaxReportBytes = ReportLimits.MaxReportBytes;
 
         private readonly IdCatalogue _catalogue;
         private readonly Func<long> _ackedTick;
@@ -78,7 +78,7 @@ namespace Zalrotro.Server.Net.Match
         /// <param name="sendReliable">Carries one datagram on the reliable ordered lane.</param>
         /// <param name="chunksPerPump">Most packets queued per <see cref="Pump"/> call.</param>
         public ReportUploader(IdCatalogue catalogue, Func<long> ackedTick,
-            Action<byte[]> sendReliable, int chunksPerPump = 6)
+            Action<byte[]> sendReliable, int chunksPerPump = ReportLimits.DefaultChunksPerTick)
         {
             _catalogue = catalogue ?? throw new ArgumentNullException(nameof(catalogue));
             _ackedTick = ackedTick ?? throw new ArgumentNullException(nameof(ackedTick));
@@ -169,7 +169,7 @@ namespace Zalrotro.Server.Net.Match
             ReportId = reportId ?? Guid.NewGuid().ToByteArray();
             // A caller-supplied id of the wrong length throws after ReportId has already been
             // overwritten, while State stays unchanged.
-            if (ReportId.Length != 16) throw new ArgumentException("reportId must be 16 bytes.", nameof(reportId));
+            if (ReportId.Length != ReportLimits.ReportIdBytes) throw new ArgumentException("reportId must be 16 bytes.", nameof(reportId));
 
             _stream = stream;
             using (var sha = SHA256.Create()) _sha = sha.ComputeHash(stream);

@@ -43,8 +43,8 @@ namespace Zalrotro.Server.Net.Protocol
             RequireId(reportId);
             // 400 is the chunk ceiling, and the decoder checks the same number. Change both
             // together.
-            if(count<0||count>400)
-                throw new ArgumentOutOfRangeException(nameof(count),$"a chunk carries at most {400} bytes.");
+            if(count<0||count>ReportLimits.MaxChunkPayloadBytes)
+                throw new ArgumentOutOfRangeException(nameof(count),$"a chunk carries at most {ReportLimits.MaxChunkPayloadBytes} bytes.");
             using var w=WireWriter.Rent(catalogue??throw new ArgumentNullException(nameof(catalogue)));
             w.WriteByte((byte)UpMessageType.ReportChunk);
             w.WriteInt64(ackedServerTick);
@@ -63,7 +63,7 @@ namespace Zalrotro.Server.Net.Protocol
         {
             RequireId(reportId);
             // 32 bytes is the SHA-256 digest length.
-            if(sha256==null||sha256.Length!=32)
+            if(sha256==null||sha256.Length!=ReportLimits.Sha256Bytes)
                 throw new ArgumentException("sha256 must be 32 bytes.",nameof(sha256));
             using var w=WireWriter.Rent(catalogue??throw new ArgumentNullException(nameof(catalogue)));
             w.WriteByte((byte)UpMessageType.ReportEnd);
@@ -79,7 +79,7 @@ namespace Zalrotro.Server.Net.Protocol
         public static DecodedReportMessage DecodeUpBody(UpMessageType type,WireReader reader)
         {
             // Every report message starts with the 16-byte report id, whichever type it is.
-            var reportId=reader.ReadBytes(16);
+            var reportId=reader.ReadBytes(ReportLimits.ReportIdBytes);
             switch(type)
             {
                 case UpMessageType.ReportBegin:
@@ -97,8 +97,8 @@ namespace Zalrotro.Server.Net.Protocol
                     // exactly that many bytes, THEN refuses trailing bytes
                     // too, so a peer cannot smuggle extra data past either
                     // declaration.
-                    if(count>400)
-                        throw new MalformedPacketException($"ReportChunk: payload {count} over {400}.");
+                    if(count>ReportLimits.MaxChunkPayloadBytes)
+                        throw new MalformedPacketException($"ReportChunk: payload {count} over {ReportLimits.MaxChunkPayloadBytes}.");
                     // The cast to int is safe because count was already limited to 400 or less.
                     var chunk=reader.ReadBytes((int)count);
                     if(reader.HasMore)
@@ -106,7 +106,7 @@ namespace Zalrotro.Server.Net.Protocol
                     return new DecodedReportMessage{Type=type,Index=index,Payload=chunk,ReportId=reportId};
 
                 case UpMessageType.ReportEnd:
-                    var sha=reader.ReadBytes(32);
+                    var sha=reader.ReadBytes(ReportLimits.Sha256Bytes);
                     if(reader.HasMore)
                         throw new MalformedPacketException("ReportEnd: trailing bytes.");
                     return new DecodedReportMessage{Type=type,Sha256=sha,ReportId=reportId};
@@ -132,7 +132,7 @@ namespace Zalrotro.Server.Net.Protocol
 
         public static (byte[] ReportId,ReportAckStatus Status) DecodeAck(WireReader reader)
         {
-            var id=reader.ReadBytes(16);
+            var id=reader.ReadBytes(ReportLimits.ReportIdBytes);
             var raw=reader.ReadByte();
             // Unlike a report kind, an unknown ack status fails the decode.
             if(!Enum.IsDefined(typeof(ReportAckStatus),raw))
@@ -143,7 +143,7 @@ namespace Zalrotro.Server.Net.Protocol
 
         static void RequireId(byte[] reportId)
         {
-            if(reportId==null||reportId.Length!=16)
+            if(reportId==null||reportId.Length!=ReportLimits.ReportIdBytes)
                 throw new ArgumentException("reportId must be 16 bytes.",nameof(reportId));
         }
     }
