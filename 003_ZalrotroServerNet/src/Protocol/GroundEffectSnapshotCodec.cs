@@ -38,7 +38,7 @@ namespace Zalrotro.Server.Net.Protocol
                 throw new MalformedPacketException("Invalid seed index.");
             }
             // Byte 1 decodes to seed 0 and byte 3 to seed 2.
-            return b == 0 ? (int?)null : b - 1;
+            return b == 0 ? null : b - 1;
         }
 
         // `time` is omitted by design (the protocol mirror can diverge from the

@@ -218,7 +218,7 @@ namespace Zalrotro.Server.Net.Protocol
             int victim = reader.ReadInt32();
             // Only a true flag is followed by a killer id, mirroring the conditional write in
             // Encode.
-            int? killer = reader.ReadBool() ? reader.ReadInt32() : (int?)null;
+            int? killer = reader.ReadBool() ? reader.ReadInt32() : null;
             string? skillId = reader.ReadNullableShortString();
             byte assists = reader.ReadByte();
             if (reader.HasMore)

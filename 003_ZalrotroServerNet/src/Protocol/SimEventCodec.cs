@@ -743,7 +743,7 @@ public static class SimEventCodec
                     int roundWinsTeamB = reader.ReadInt32();
                     long phaseEndsAtTick = reader.ReadInt64();
                     Team? matchWinner = reader.ReadBool()
-                        ? (Team?)reader.ReadTeam()
+                        ? reader.ReadTeam()
                         : null;
                     return new MatchPhaseChangedEvent(
                         phase, roundNumber,
