@@ -10,7 +10,7 @@ namespace Zalrotro.Server.Net.Protocol
         {
             using WireWriter writer = WireWriter.Rent(catalogue);
             // Status byte 0 means accept; reject replies start with 1.
-            writer.WriteByte(0);
+            writer.WriteByte((byte)DownMessageType.HelloAck);
             writer.WriteByte((byte)role);
             writer.WriteTeam(team);
             writer.WriteNullableEntityId(entityId);
@@ -25,7 +25,7 @@ namespace Zalrotro.Server.Net.Protocol
         public static byte[] EncodeReject(HelloRejectReason reason)
         {
             using WireWriter writer = WireWriter.Rent(null);
-            writer.WriteByte(1);
+            writer.WriteByte((byte)DownMessageType.HelloReject);
             writer.WriteByte((byte)reason);
             return writer.ToArray();
         }
@@ -36,7 +36,7 @@ namespace Zalrotro.Server.Net.Protocol
         public static byte[] EncodeVersionMismatch(byte serverVersion, string downloadUrl)
         {
             using WireWriter writer = WireWriter.Rent(null);
-            writer.WriteByte(1);
+            writer.WriteByte((byte)DownMessageType.HelloReject);
             writer.WriteByte((byte)HelloRejectReason.VersionMismatch);
             writer.WriteByte(serverVersion);
             string capped = downloadUrl ?? "";
