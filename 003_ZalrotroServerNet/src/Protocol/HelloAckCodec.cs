@@ -42,7 +42,7 @@ namespace Zalrotro.Server.Net.Protocol
             string capped = downloadUrl ?? "";
             // Trims until the UTF-8 form fits the 255-byte short-string limit. A long URL drops
             // one char per pass and recounts the whole string each time.
-            while (System.Text.Encoding.UTF8.GetByteCount(capped) > 255)
+            while (System.Text.Encoding.UTF8.GetByteCount(capped) > byte.MaxValue)
             {
                 int last = capped.Length - 1;
                 // If the cut splits a surrogate pair, step one char further back so the tail never carries a

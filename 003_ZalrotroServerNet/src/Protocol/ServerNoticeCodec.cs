@@ -29,7 +29,7 @@ namespace Zalrotro.Server.Net.Protocol
 
         static string Truncate(string message)
         {
-            while(System.Text.Encoding.UTF8.GetByteCount(message)>255) message=message.Substring(0,message.Length-1);
+            while(System.Text.Encoding.UTF8.GetByteCount(message)>byte.MaxValue) message=message.Substring(0,message.Length-1);
             return message;
         }
     }
