@@ -84,7 +84,7 @@ namespace Zalrotro.Server.Net.Protocol
 
             WireReader.RequireWithinBudget(
                 holes.Count,
-                255,
+                byte.MaxValue,
                 "performing hole count");
             writer.WriteByte((byte)holes.Count);
             for (int i = 0; i < holes.Count; i++)
@@ -112,7 +112,7 @@ namespace Zalrotro.Server.Net.Protocol
             byte count = reader.ReadByte();
             WireReader.RequireWithinBudget(
                 count,
-                255,
+                byte.MaxValue,
                 "performing hole count");
             // An empty hole list is read back as null rather than an empty array, so consumers
             // must treat null and empty alike.
