@@ -95,7 +95,7 @@ namespace Zalrotro.Server.Net.Protocol
                 case LobbyRequestKind.RoomChat:
                     // 360 is the chat byte cap, shared with RoomChatLine's encode and decode and
                     // the request decode. All four must change together.
-                    writer.WriteBoundedString(r.Text ?? "", 360);
+                    writer.WriteBoundedString(r.Text ?? "", ChatRules.MaxWireBytes);
                     break;
                 case LobbyRequestKind.OwnerSetMode:
                     writer.WriteByte((byte)r.Mode);
@@ -218,7 +218,7 @@ namespace Zalrotro.Server.Net.Protocol
                     break;
                 case LobbyRequestKind.RoomChat:
                     // Same 360-byte chat cap as the encoder.
-                    request = new LobbyRequest { Kind = kind, Text = reader.ReadBoundedString(360) };
+                    request = new LobbyRequest { Kind = kind, Text = reader.ReadBoundedString(ChatRules.MaxWireBytes) };
                     break;
                 case LobbyRequestKind.OwnerSetMode:
                     byte modeByte = reader.ReadByte();
@@ -408,7 +408,7 @@ namespace Zalrotro.Server.Net.Protocol
             using var writer = StartPush(LobbyPushKind.RoomChatLine);
             writer.WriteInt32(senderPlayerId);
             // A sender's text is bounded to 360 bytes, matching RoomChat's request cap.
-            writer.WriteBoundedString(text, 360); // the same codec cap as the request side
+            writer.WriteBoundedString(text, ChatRules.MaxWireBytes); // the same codec cap as the request side
             return writer.ToArray();
         }
 
@@ -709,7 +709,7 @@ namespace Zalrotro.Server.Net.Protocol
                     {
                         Kind = kind,
                         ChatSenderPlayerId = reader.ReadInt32(),
-                        ChatText = reader.ReadBoundedString(360)
+                        ChatText = reader.ReadBoundedString(ChatRules.MaxWireBytes)
                     };
                     break;
                 default:
