@@ -102,8 +102,8 @@ namespace Zalrotro.Presentation.Runtime
         }
 
         /// <summary>
-        /// Pure presentation host for the warlock character. Keypose/action composition starts in
-        /// slice 2-3; this may be a bare child of the player rig when no clips are assigned yet.
+        /// Pure presentation host for the warlock character, on which keypose/action composition
+        /// builds; this may be a bare child of the player rig when no clips are assigned yet.
         /// </summary>
         // Editor-asset composite rig + keypose/walk runtime (skills/items bound externally).
         public static GameObject CreateWarlockCharacterHost(

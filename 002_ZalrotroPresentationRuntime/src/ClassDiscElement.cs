@@ -17,7 +17,7 @@ namespace Zalrotro.Presentation.Runtime
 
         string _lastClass;
         CharacterSex _lastSex;
-        bool _lastPortrait;   // class identity prefix + portrait-flag push, both identity-change-only (track 67)
+        bool _lastPortrait;   // class identity prefix + portrait-flag push, both identity-change-only
 
         public ClassDiscElement()
         {
@@ -54,9 +54,9 @@ namespace Zalrotro.Presentation.Runtime
         /// <param name="alive">false = defeated: red cross.</param>
         /// <param name="connected">false = dropped: unplugged icon (orthogonal to alive).</param>
         /// <param name="relation">Side hue: ally or enemy.</param>
-        /// <param name="classId">The holder's class id (track 60): when a portrait applies it replaces the
+        /// <param name="classId">The holder's class id: when a portrait applies it replaces the
         /// 2-letter badge; otherwise exactly the badge shows.</param>
-        /// <param name="sex">Track 67 portrait gender. Identity-change-only like classId.</param>
+        /// <param name="sex">Portrait gender. Identity-change-only like classId.</param>
         public void Bind(string abbreviation, SideRelation relation, bool alive, bool connected,
                          bool self, string classId = null, CharacterSex sex = CharacterSex.Male)
         {

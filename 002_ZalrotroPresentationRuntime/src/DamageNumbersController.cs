@@ -54,7 +54,7 @@ namespace Zalrotro.Presentation.Runtime
         public float spawnHeight = 4.35f;
 
         /// <summary>
-        /// A2/F4: seconds each successive same-target hit within one drained batch is
+        /// Seconds each successive same-target hit within one drained batch is
         /// delayed by, so multi-hit damage reads as a stacked sequence instead of one
         /// overlapping blob.
         /// </summary>

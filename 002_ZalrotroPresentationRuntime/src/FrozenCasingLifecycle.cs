@@ -3,7 +3,7 @@ using Zalrotro.Simulation.Events;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// ADR 0005 §7 — the pure lifecycle half of the casing presentation. One per frozen unit,
+    /// The pure lifecycle half of the casing presentation. One per frozen unit,
     /// driven by the caller's own <see cref="StatusAppliedEvent"/>/<see cref="StatusExpiredEvent"/>
     /// subscription. No Unity object model instantiated — the caller owns instantiating the actual
     /// shard-spray/fade/flash GameObjects and reporting finished.
