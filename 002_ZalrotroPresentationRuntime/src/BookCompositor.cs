@@ -87,32 +87,32 @@ namespace Zalrotro.Presentation.Runtime
         {
             public int x0, y0, x1, y1, nf, ne, ni;
             public bool convex = true;                 // every face footprint inside every edge half-plane
-            public readonly double[][] a = new double[3][], e1 = new double[3][], e2 = new double[3][];
-            public readonly double[] det = new double[3], shade = new double[3];
-            public readonly int[] tex = new int[3];    // per-visible-face texture index
+            public readonly double[][] a = new double[MaxFaces][], e1 = new double[MaxFaces][], e2 = new double[MaxFaces][];
+            public readonly double[] det = new double[MaxFaces], shade = new double[MaxFaces];
+            public readonly int[] tex = new int[MaxFaces];    // per-visible-face texture index
             /// <summary>
             /// c is the inset threshold that BookAt tests. c0 is the exact edge line that the
             /// convexity check uses.
             /// </summary>
-            public readonly double[][] edge = new double[6][];   // [face, nx, ny, c, c0]
-            public readonly double[][] inner = new double[3][];  // inner edge [ax,ay,bx,by]
+            public readonly double[][] edge = new double[MaxEdges][];   // [face, nx, ny, c, c0]
+            public readonly double[][] inner = new double[MaxInner][];  // inner edge [ax,ay,bx,by]
             // Float copies of the frame fields, packed as Vector4s for the GPU.
             public UnityEngine.Vector4 box, faceTex, counts;
-            public readonly UnityEngine.Vector4[] faceA = new UnityEngine.Vector4[3], faceB = new UnityEngine.Vector4[3],
-                edgeV = new UnityEngine.Vector4[6], innerV = new UnityEngine.Vector4[3];
+            public readonly UnityEngine.Vector4[] faceA = new UnityEngine.Vector4[MaxFaces], faceB = new UnityEngine.Vector4[MaxFaces],
+                edgeV = new UnityEngine.Vector4[MaxEdges], innerV = new UnityEngine.Vector4[MaxInner];
         }
 
         public static Frame BuildFrame(Track t, int k, SkinParam p)
         {
-            (double ax, double ay, double bx, double by) Key(double[] id, double[] me)
+            (double ax, double ay, double bx, double by) Key(double[] start, double[] end)
             {
                 // Endpoints are ordered so that A→B and B→A give the same key. Adjacent faces walk
                 // a shared edge in opposite directions.
-                var A = new[] { R3(id[0]), R3(id[1]) };
-                var b = new[] { R3(me[0]), R3(me[1]) };
-                return A[0] < b[0] || (A[0] == b[0] && A[1] <= b[1])
-                    ? (A[0], A[1], b[0], b[1])
-                    : (b[0], b[1], A[0], A[1]);
+                var a = new[] { R3(start[0]), R3(start[1]) };
+                var b = new[] { R3(end[0]), R3(end[1]) };
+                return a[0] < b[0] || (a[0] == b[0] && a[1] <= b[1])
+                    ? (a[0], a[1], b[0], b[1])
+                    : (b[0], b[1], a[0], a[1]);
             }
 
             var fr = new Frame();
@@ -236,7 +236,7 @@ namespace Zalrotro.Presentation.Runtime
             }
 
             // GPU mirror: narrow to float and pack; unused face slots are zero.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < MaxFaces; i++)
             {
                 // The shader reads only the first nf/ne/ni slots, guided by counts.
                 fr.faceA[i] = i < nf
