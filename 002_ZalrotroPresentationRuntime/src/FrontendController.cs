@@ -183,7 +183,7 @@ namespace Zalrotro.Presentation.Runtime
 
             Title = new TitleView();
             Title.SetFields(settings.nickname, settings.testCode, _server.ToString());
-            Title.SetServerLine(Loc.T("title.serverLine", ("address", (object)_server.ToString())));
+            Title.SetServerLine(Loc.T("title.serverLine", ("address", _server.ToString())));
             Title.ConnectClicked += OnConnectClicked;
             Title.PracticeClicked += () => OpenTraining(fromLobby: false);
             TrainingConfirm = new TrainingConfirmView();
@@ -1619,7 +1619,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 return null;
             }
-            return Loc.T("title.serverLine", ("address", (object)saved.ToString()));
+            return Loc.T("title.serverLine", ("address", saved.ToString()));
         }
 
         void OnAddressEdited(string raw)
@@ -1656,7 +1656,7 @@ namespace Zalrotro.Presentation.Runtime
                 return;
             }
             Title.SetFields(TitleState.Nickname, TitleState.TestCode, _server.ToString());
-            Title.SetServerLine(Loc.T("title.serverLine", ("address", (object)_server.ToString())));
+            Title.SetServerLine(Loc.T("title.serverLine", ("address", _server.ToString())));
             Title.SetAdvancedShown(false);
         }
 
