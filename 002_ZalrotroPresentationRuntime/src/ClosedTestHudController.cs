@@ -115,8 +115,8 @@ namespace Zalrotro.Presentation.Runtime
                 : 2;
             var viewerTeam = ResolveViewerTeam();
             ViewerTeam = viewerTeam;
-            var session0 = simulationRunner.IsNetworked ? simulationRunner.Network : null;
-            Mode = session0?.Score?.Mode ?? MatchMode.Standard;
+            var networkSession = simulationRunner.IsNetworked ? simulationRunner.Network : null;
+            Mode = networkSession?.Score?.Mode ?? MatchMode.Standard;
             _bannerModel.ViewerTeam = viewerTeam;
             _bannerModel.RoundsToWin = roundsToWin;
             // In a non-Standard mode the Standard win banner is suppressed so only one win panel

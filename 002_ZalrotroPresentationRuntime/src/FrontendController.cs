@@ -947,7 +947,7 @@ namespace Zalrotro.Presentation.Runtime
             // With accounts, fetch a game token and the equipped loadout first; a
             // rejected token gets one retry with a fresh one.
             int attempts = _accounts == null ? 1 : 2;
-            string name2 = "";
+            string nickname = "";
             for (int attempt = 0; attempt < attempts; attempt++)
             {
                 byte[] gameToken = null;
@@ -996,12 +996,12 @@ namespace Zalrotro.Presentation.Runtime
                 // client exists.
                 TearDownConnection();
                 ConnectedLoadout = loadout ?? new string[0];
-                name2 = TitleState.Nickname.Trim();
-                // TryNormalize writes its out value over name2 whatever it returns, so the trimmed
+                nickname = TitleState.Nickname.Trim();
+                // TryNormalize writes its out value over nickname whatever it returns, so the trimmed
                 // nickname is replaced by its normalized form.
-                Zalrotro.Server.Net.Protocol.NicknameRules.TryNormalize(name2, out name2);
+                Zalrotro.Server.Net.Protocol.NicknameRules.TryNormalize(nickname, out nickname);
                 _transport = new LiteNetLibClientTransport(_server.Host, _server.Port);
-                _client = new LobbyClient(_transport, name2, TitleState.TestCode.Trim(),
+                _client = new LobbyClient(_transport, nickname, TitleState.TestCode.Trim(),
                     ClientKeys.ToBytes(LocalProfile.Settings.clientKey), designHash)
                 {
                     Log = message => UnityEngine.Debug.Log(TokenRedactor.Mask(message)),
@@ -1019,7 +1019,7 @@ namespace Zalrotro.Presentation.Runtime
                     _client.PollEvents();
                     if (_client.IsWelcomed)
                     {
-                        OnWelcomed(name2);
+                        OnWelcomed(nickname);
                         yield break;
                     }
                     if (_client.WasRejected)
