@@ -116,7 +116,7 @@ namespace Zalrotro.Presentation.Runtime
         void Awake()
         {
             // Built before the first render rather than on the next Refresh.
-            Init(); // build before the first render, not on the next Refresh
+            Init();
         }
 
         // DefaultExecutionOrder 1002: after the clip's sprite has been set.
