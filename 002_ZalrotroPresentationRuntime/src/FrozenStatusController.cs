@@ -419,7 +419,7 @@ namespace Zalrotro.Presentation.Runtime
                 pending.Elapsed += dt;
                 // The climb timeline starts 0.4 s after the hit. At Elapsed 0.6, sinceClimb is
                 // 0.2; before 0.4 it is negative.
-                var sinceClimb = pending.Elapsed - 0.4f;
+                var sinceClimb = pending.Elapsed - FrostlockShotPhases.TravelSeconds;
                 var onset = FrostlockShotPhases.OnsetAt(pending.Elapsed, false);
                 // The climb is created once, on the first tick past Wait, and only while the
                 // casing onset has not happened yet.
@@ -447,7 +447,7 @@ namespace Zalrotro.Presentation.Runtime
 
                 // The entry is retired only after the casing has begun and the climb has run 0.45
                 // s, which means at Elapsed ≥ 0.85.
-                if (pending.OnsetDone && sinceClimb >= 0.45000002f)
+                if (pending.OnsetDone && sinceClimb >= FrostlockShotPhases.ClimbSeconds + FrostlockShotPhases.CrossfadeSeconds)
                 {
                     _pendingDone.Add(pair.Key);
                 }
