@@ -206,8 +206,8 @@ namespace Zalrotro.Presentation.Runtime
                         && cast.TargetId.HasValue && !cast.TargetId.Value.Equals(cast.CasterId))
                     {
                         if (_cantorShields.TryGetValue(cast.TargetId.Value, out var arriving)
-                            && arriving.Elapsed < 0.45f)
-                            arriving.FormStart = 0.45f;
+                            && arriving.Elapsed < SanctifiedShieldPhases.FormStartAlly)
+                            arriving.FormStart = SanctifiedShieldPhases.FormStartAlly;
                         else
                             _cantorAllyCasts[cast.TargetId.Value] = Time.frameCount; // normal case: the status follows this frame
                     }
@@ -825,7 +825,7 @@ namespace Zalrotro.Presentation.Runtime
                 existing.Restart();
                 // An ally cast recorded within the last few frames latches the formation start.
                 if (_cantorAllyCasts.TryGetValue(id, out var castFrame) && Time.frameCount - castFrame <= CantorAllyCastFrames)
-                    existing.FormStart = 0.45f;
+                    existing.FormStart = SanctifiedShieldPhases.FormStartAlly;
                 _cantorAllyCasts.Remove(id);
                 existing.SetShieldHits(CantorShieldHits);
                 return existing;
@@ -844,7 +844,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 _cantorAllyCasts.Remove(id);
                 if (Time.frameCount - frame <= CantorAllyCastFrames)
-                    visual.FormStart = 0.45f;
+                    visual.FormStart = SanctifiedShieldPhases.FormStartAlly;
             }
             _cantorShields[id] = visual;
             return visual;
