@@ -339,25 +339,25 @@ namespace Zalrotro.Presentation.Runtime
                 // Gold crossfades only over 0.3..0.7 of sphere.Gold. For example, Gold 0.5 gives a
                 // fade of 0.5, so orb and gold each draw at half of sphere.Alpha.
                 var goldFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.7f, sphere.Gold));
-                PlaceTinted(view.Orb, position, camRotation, 0.575f * sphere.Scale, 0.575f * sphere.Scale, sphere.Alpha * (1f - goldFade), tint,
+                PlaceTinted(view.Orb, position, camRotation, SpiritOrbitLayout.OrbCanvasCells * sphere.Scale, SpiritOrbitLayout.OrbCanvasCells * sphere.Scale, sphere.Alpha * (1f - goldFade), tint,
                     0f, order);
-                PlaceTinted(view.Gold, position, camRotation, 0.71f * sphere.Scale, 0.71f * sphere.Scale, sphere.Alpha * goldFade, Color.white,
+                PlaceTinted(view.Gold, position, camRotation, SpiritOrbitLayout.GoldCanvasCells * sphere.Scale, SpiritOrbitLayout.GoldCanvasCells * sphere.Scale, sphere.Alpha * goldFade, Color.white,
                     0f, order);
                 // Rims follow whichever base orb is drawing now.
                 SyncRim(view.OrbRim, view.Orb, team, source, sphere.Alpha * (1f - goldFade), order);
                 SyncRim(view.GoldRim, view.Gold, team, source, sphere.Alpha * goldFade, order);
-                var glowFade = 0.8f * sphere.Alpha;
-                PlaceTinted(view.Glow, position, camRotation, 0.9f * sphere.Scale, 0.9f * sphere.Scale, glowFade,
+                var glowFade = SpiritOrbitLayout.GlowBaseAlpha * sphere.Alpha;
+                PlaceTinted(view.Glow, position, camRotation, SpiritOrbitLayout.GlowCanvasCells * sphere.Scale, SpiritOrbitLayout.GlowCanvasCells * sphere.Scale, glowFade,
                     Color.Lerp(Color.white, RedTint, sphere.Red), 0f, SpiritOrbitLayout.GlowSortingOrder(order));
                 // Trail: offset behind the orb and rolled along its direction of travel; its width
                 // stretches with the pose's trail stretch.
                 var trailRoll = SpiritOrbitLayout.TangentRollDegrees(sphere.Angle, yaw, camRotation);
-                var trailWidth = 0.91f * sphere.TrailStretch;
+                var trailWidth = SpiritOrbitLayout.TrailCanvasWidthCells * sphere.TrailStretch;
                 // The trail is pushed back along the roll direction by 0.275 of its width. With a
                 // stretch of 1 (width 0.91), that offset is about 0.25.
                 var trailBack = camRotation * (Quaternion.Euler(0f, 0f, trailRoll) * Vector3.left);
                 PlaceTinted(view.Trail, position + trailBack * (0.5f * trailWidth * 0.55f), camRotation,
-                    trailWidth, 0.23f, sphere.TrailAlpha * sphere.Alpha, tint, trailRoll,
+                    trailWidth, SpiritOrbitLayout.TrailCanvasHeightCells, sphere.TrailAlpha * sphere.Alpha, tint, trailRoll,
                     SpiritOrbitLayout.TrailSortingOrder(order));
                 // Pop flare: additive, also shown during the white beat.
                 const int topOrder = 5;
@@ -365,12 +365,12 @@ namespace Zalrotro.Presentation.Runtime
                 // whenever White exceeds PopAlpha.
                 var popAlpha = Mathf.Max(sphere.PopAlpha, sphere.White * 0.9f);
                 var popScale = sphere.White > sphere.PopAlpha ? 0.7f : sphere.PopScale;
-                PlaceTinted(view.Pop, position, camRotation, 0.82f * popScale, 0.82f * popScale, popAlpha, Color.white,
+                PlaceTinted(view.Pop, position, camRotation, SpiritOrbitLayout.PopCanvasCells * popScale, SpiritOrbitLayout.PopCanvasCells * popScale, popAlpha, Color.white,
                     0f, topOrder);
                 // Light streak: offset from the orb along its horizontal orbit direction, rotated by the yaw.
                 var tangent = new Vector3(sphere.Offset.x, 0f, sphere.Offset.z).normalized;
                 var streakPos = position + yaw * (tangent * 0.595f);
-                PlaceTinted(view.Streak, streakPos, camRotation, 0.21f, 1.70f, sphere.StreakAlpha, Color.white,
+                PlaceTinted(view.Streak, streakPos, camRotation, SpiritOrbitLayout.StreakCanvasWidthCells, SpiritOrbitLayout.StreakCanvasLengthCells, sphere.StreakAlpha, Color.white,
                     sphere.StreakRoll, 4);
             }
 
