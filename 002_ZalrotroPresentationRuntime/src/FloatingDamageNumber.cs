@@ -35,7 +35,7 @@ namespace Zalrotro.Presentation.Runtime
                                     worldPosition, cameraRig);
             num._isDamage = true;
             num._side = side;
-            num._lifetime = 1.15f;
+            num._lifetime = DamageNumberMotion.LifetimeSeconds;
             return num;
         }
 
