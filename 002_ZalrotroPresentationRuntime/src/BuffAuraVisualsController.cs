@@ -629,7 +629,7 @@ namespace Zalrotro.Presentation.Runtime
             _templarBerserkImpulses++;
             var source = ResolveSource();
             if (cameraRig == null || source == null || !source.IsReady) return;
-            cameraRig.AddImpulse(0.080f, 0.25f, TemplarAuraAnchor.GroundOf(source, target));
+            cameraRig.AddImpulse(BerserkAuraPhases.CameraShakeCells, BerserkAuraPhases.CameraShakeSeconds, TemplarAuraAnchor.GroundOf(source, target));
         }
 
         private static bool TemplarIsDead(IVfxEventSource source, EntityId id)
@@ -750,7 +750,7 @@ namespace Zalrotro.Presentation.Runtime
                 _templarScratchIds.Clear();
                 _templarLinks.AlliesOf(owner, _templarScratchIds);
                 foreach (var ally in _templarScratchIds)
-                    if (!_templarShellWanted.ContainsKey(ally) && !TemplarIsDead(source, ally)) _templarShellWanted[ally] = 0.75f;
+                    if (!_templarShellWanted.ContainsKey(ally) && !TemplarIsDead(source, ally)) _templarShellWanted[ally] = TemplarAuraPhases.AllyWeight;
             }
             _templarScratchIds.Clear();
             foreach (var kvp in _templarShellWanted)
@@ -767,13 +767,13 @@ namespace Zalrotro.Presentation.Runtime
                 // not replay that intro.
                 if (_templarWallOwners.TryGetValue(id, out var onlyViewer) && onlyViewer)
                 {
-                    _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, 0.35f, 0.35f, false);
+                    _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, TemplarAuraPhases.ShellOwnerDelay, TemplarAuraPhases.ShellOwnerFadeIn, false);
                     _templarWallOwners[id] = false;
                 }
                 else if (_templarWallOwners.TryGetValue(id, out _))
                     _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, 0f, 0.30f, true);
                 else
-                    _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, 0f, 0.30f, false);
+                    _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, 0f, TemplarAuraPhases.ShellAllyFadeIn, false);
             }
             // Any shell no longer wanted, because its owner expired, died or lost its link, fades
             // out rather than being destroyed at once. Its destruction happens on a later tick
