@@ -409,7 +409,7 @@ namespace Zalrotro.Presentation.Runtime
             // Clamped with an 8-cell margin, the same as FocusOnCell, so both paths keep the focus
             // within the same bounds.
             SpectatorCameraModel.ClampToArena(ref nextX, ref nextY, arenaWidthCells, arenaHeightCells,
-                8f);
+                SpectatorCameraModel.FreeCameraInsetCells);
             FreeFocusCells = new Vector2(nextX, nextY);
         }
 
@@ -423,7 +423,7 @@ namespace Zalrotro.Presentation.Runtime
             var x = cellPosition.x;
             var y = cellPosition.y;
             SpectatorCameraModel.ClampToArena(ref x, ref y, arenaWidthCells, arenaHeightCells,
-                8f);
+                SpectatorCameraModel.FreeCameraInsetCells);
             FreeFocusCells = new Vector2(x, y);
             // Marks the focus seeded so the arena-centre seed in UpdateSpectatorFreeCamera runs
             // only once.
