@@ -765,7 +765,7 @@ namespace Zalrotro.Presentation.Runtime
                 // A first shell for an owner seen through a live apply uses the 0.35 and 0.35
                 // timings. Its flag is then set to false, so a later shell for the same owner does
                 // not replay that intro.
-                if (_templarWallOwners.TryGetValue(id, out var onlyViewer) && onlyViewer)
+                if (_templarWallOwners.TryGetValue(id, out var liveApplied) && liveApplied)
                 {
                     _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, TemplarAuraPhases.ShellOwnerDelay, TemplarAuraPhases.ShellOwnerFadeIn, false);
                     _templarWallOwners[id] = false;
