@@ -206,8 +206,8 @@ namespace Zalrotro.Presentation.Runtime
                         && cast.TargetId.HasValue && !cast.TargetId.Value.Equals(cast.CasterId))
                     {
                         if (_cantorShields.TryGetValue(cast.TargetId.Value, out var arriving)
-                            && arriving.Elapsed < 0.45f)
-                            arriving.FormStart = 0.45f;
+                            && arriving.Elapsed < SanctifiedShieldPhases.FormStartAlly)
+                            arriving.FormStart = SanctifiedShieldPhases.FormStartAlly;
                         else
                             _cantorAllyCasts[cast.TargetId.Value] = Time.frameCount; // normal case: the status follows this frame
                     }
@@ -629,7 +629,7 @@ namespace Zalrotro.Presentation.Runtime
             _templarBerserkImpulses++;
             var source = ResolveSource();
             if (cameraRig == null || source == null || !source.IsReady) return;
-            cameraRig.AddImpulse(0.080f, 0.25f, TemplarAuraAnchor.GroundOf(source, target));
+            cameraRig.AddImpulse(BerserkAuraPhases.CameraShakeCells, BerserkAuraPhases.CameraShakeSeconds, TemplarAuraAnchor.GroundOf(source, target));
         }
 
         private static bool TemplarIsDead(IVfxEventSource source, EntityId id)
@@ -750,7 +750,7 @@ namespace Zalrotro.Presentation.Runtime
                 _templarScratchIds.Clear();
                 _templarLinks.AlliesOf(owner, _templarScratchIds);
                 foreach (var ally in _templarScratchIds)
-                    if (!_templarShellWanted.ContainsKey(ally) && !TemplarIsDead(source, ally)) _templarShellWanted[ally] = 0.75f;
+                    if (!_templarShellWanted.ContainsKey(ally) && !TemplarIsDead(source, ally)) _templarShellWanted[ally] = TemplarAuraPhases.AllyWeight;
             }
             _templarScratchIds.Clear();
             foreach (var kvp in _templarShellWanted)
@@ -765,15 +765,15 @@ namespace Zalrotro.Presentation.Runtime
                 // A first shell for an owner seen through a live apply uses the 0.35 and 0.35
                 // timings. Its flag is then set to false, so a later shell for the same owner does
                 // not replay that intro.
-                if (_templarWallOwners.TryGetValue(id, out var onlyViewer) && onlyViewer)
+                if (_templarWallOwners.TryGetValue(id, out var liveApplied) && liveApplied)
                 {
-                    _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, 0.35f, 0.35f, false);
+                    _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, TemplarAuraPhases.ShellOwnerDelay, TemplarAuraPhases.ShellOwnerFadeIn, false);
                     _templarWallOwners[id] = false;
                 }
                 else if (_templarWallOwners.TryGetValue(id, out _))
                     _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, 0f, 0.30f, true);
                 else
-                    _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, 0f, 0.30f, false);
+                    _templarShells[id] = new TemplarShellVisual(transform, id, kvp.Value, 0f, TemplarAuraPhases.ShellAllyFadeIn, false);
             }
             // Any shell no longer wanted, because its owner expired, died or lost its link, fades
             // out rather than being destroyed at once. Its destruction happens on a later tick
@@ -825,7 +825,7 @@ namespace Zalrotro.Presentation.Runtime
                 existing.Restart();
                 // An ally cast recorded within the last few frames latches the formation start.
                 if (_cantorAllyCasts.TryGetValue(id, out var castFrame) && Time.frameCount - castFrame <= CantorAllyCastFrames)
-                    existing.FormStart = 0.45f;
+                    existing.FormStart = SanctifiedShieldPhases.FormStartAlly;
                 _cantorAllyCasts.Remove(id);
                 existing.SetShieldHits(CantorShieldHits);
                 return existing;
@@ -844,7 +844,7 @@ namespace Zalrotro.Presentation.Runtime
             {
                 _cantorAllyCasts.Remove(id);
                 if (Time.frameCount - frame <= CantorAllyCastFrames)
-                    visual.FormStart = 0.45f;
+                    visual.FormStart = SanctifiedShieldPhases.FormStartAlly;
             }
             _cantorShields[id] = visual;
             return visual;
