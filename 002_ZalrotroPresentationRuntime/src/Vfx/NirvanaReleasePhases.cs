@@ -8,7 +8,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
     /// <summary>
     /// Pure phase & geometry math for the Warlock's
     /// <c>nirvanasJudgment</c> release (<c>art/vfx/skills/nirvanas-judgment.md</c>,
-    /// the flagship exception in ADR-0091). The fist strikes the target
+    /// the flagship exception). The fist strikes the target
     /// at 0.12 s (additive star, dash streak, column, shockwave ring,
     /// debris, crater and dust), or — on a miss — shatters into faint
     /// shards in place.
