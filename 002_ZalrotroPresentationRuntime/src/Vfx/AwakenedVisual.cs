@@ -266,8 +266,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         {
             // Hashes the burst index and the ember index together, so the same pair always lands
             // on the same spot and a burst scatters the same way every time it is replayed.
-            uint h = (uint)((unchecked((uint)burstIndex) * 73856093u)
-                            ^ (unchecked((uint)(k + 1)) * 19349663u));
+            uint h = (unchecked((uint)burstIndex) * 73856093u)
+                     ^ (unchecked((uint)(k + 1)) * 19349663u);
             h = (h ^ (h >> 13)) * 1540483477u;
             h = h ^ (h >> 15);
             // The low byte and the next byte give two independent fractions, each in 256 steps

@@ -99,7 +99,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
 
             // Key by the resolved path, so each art set's file gets its own sprite.
-            var key = (resolved.ResolvedPath, (float)pivot.x, (float)pivot.y);
+            var key = (resolved.ResolvedPath, pivot.x, pivot.y);
             // The pivot is part of the key, so the same file anchored two ways gets two sprites
             // sharing one texture.
             if (Cache.TryGetValue(key, out Sprite cached) && cached != null)
