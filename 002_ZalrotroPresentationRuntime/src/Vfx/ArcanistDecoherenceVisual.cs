@@ -171,16 +171,16 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             {
                 Glyph g = _glyphs[i];
                 // Each slot starts GlyphStart(i) after arrival, so later glyphs are offset from
-                // earlier ones; since2 is negative until that slot's start, and the phase curves
+                // earlier ones; glyphSince is negative until that slot's start, and the phase curves
                 // decide what shows before it.
-                float since2 = since - DecoherenceGlyphPhases.GlyphStart(i);
+                float glyphSince = since - DecoherenceGlyphPhases.GlyphStart(i);
                 Vector2 fan = DecoherenceGlyphPhases.GlyphOffset(i, _glyphs.Count);
                 // The fan is built from the camera's right vector, so the glyph row stays level on
                 // screen whatever the camera yaw.
                 Vector3 anchor = _head + Vector3.up * fan.y + right * fan.x;
-                float glyphA = DecoherenceGlyphPhases.GlyphAlpha(since2);
-                bool cracked = DecoherenceGlyphPhases.ShowCracked(since2);
-                float gw = DecoherenceGlyphPhases.Canvas(DecoherenceGlyphPhases.GlyphSizeCells(g.Halo) * DecoherenceGlyphPhases.GlyphScale(since2), 0.85f);
+                float glyphA = DecoherenceGlyphPhases.GlyphAlpha(glyphSince);
+                bool cracked = DecoherenceGlyphPhases.ShowCracked(glyphSince);
+                float gw = DecoherenceGlyphPhases.Canvas(DecoherenceGlyphPhases.GlyphSizeCells(g.Halo) * DecoherenceGlyphPhases.GlyphScale(glyphSince), 0.85f);
                 // Whole and cracked share one anchor and size, and exactly one of them carries
                 // glyphA at a time, so the swap to cracked has no overlap.
                 g.Whole.PlaceBillboard(anchor, cam, gw, gw, cracked ? 0f : glyphA);
@@ -190,18 +190,18 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 Tint(g.Whole, g.Color, cracked ? 0f : glyphA);
                 Tint(g.Cracked, g.Color, cracked ? glyphA : 0f);
                 float shardW = DecoherenceGlyphPhases.Canvas(0.2f, 0.8f);
-                float shardA = DecoherenceGlyphPhases.ShardAlpha(since2);
+                float shardA = DecoherenceGlyphPhases.ShardAlpha(glyphSince);
                 for (int k = 0; k < g.Shards.Length; k++)
                 {
-                    Vector2 so = DecoherenceGlyphPhases.ShardOffset(k, since2);
-                    g.Shards[k].PlaceBillboard(anchor + right * so.x + Vector3.up * so.y, cam, shardW, shardW, shardA, k * 40f + since2 * 120f);
+                    Vector2 so = DecoherenceGlyphPhases.ShardOffset(k, glyphSince);
+                    g.Shards[k].PlaceBillboard(anchor + right * so.x + Vector3.up * so.y, cam, shardW, shardW, shardA, k * 40f + glyphSince * 120f);
                     Tint(g.Shards[k], g.Color, shardA);
                 }
                 float sparkW = DecoherenceGlyphPhases.Canvas(0.16f, 0.8f);
-                float sparkA = DecoherenceGlyphPhases.SparkleAlpha(since2);
+                float sparkA = DecoherenceGlyphPhases.SparkleAlpha(glyphSince);
                 for (int k = 0; k < g.Sparkles.Length; k++)
                 {
-                    Vector2 so = DecoherenceGlyphPhases.SparkleOffset(k, since2);
+                    Vector2 so = DecoherenceGlyphPhases.SparkleOffset(k, glyphSince);
                     g.Sparkles[k].PlaceBillboard(anchor + right * so.x + Vector3.up * so.y, cam, sparkW, sparkW, sparkA);
                 }
             }

@@ -564,11 +564,11 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
 
             var local = SpiritOrbitLayout.GatherHandoff;
-            var position2 = s.Ground + yaw * new Vector3(local.x, 0f, local.z) + Vector3.up * local.y;
-            CounterVisualsController.PlaceTinted(view.Orb, position2, camRotation, 0.575f * orbScale,
+            var orbPosition = s.Ground + yaw * new Vector3(local.x, 0f, local.z) + Vector3.up * local.y;
+            CounterVisualsController.PlaceTinted(view.Orb, orbPosition, camRotation, 0.575f * orbScale,
                 0.575f * orbScale, orbAlpha, Color.white, 0f, 5);
             CounterVisualsController.SyncRim(view.OrbRim, view.Orb, s.Team, source, orbAlpha, 5);
-            CounterVisualsController.PlaceTinted(view.Glow, position2, camRotation,
+            CounterVisualsController.PlaceTinted(view.Glow, orbPosition, camRotation,
                 0.9f * orbScale, 0.9f * orbScale,
                 0.8f * orbAlpha, Color.white, 0f,
                 SpiritOrbitLayout.GlowSortingOrder(5));
@@ -576,7 +576,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // glow, which scale with orbScale.
             float popAlpha = AsceticCastPhases.OrbPopAlpha(s.P) * (s.Stage == AsceticCastStage.Release ? 0f
                 : s.Stage == AsceticCastStage.Collapse ? AsceticCastPhases.OrbCollapseFactor(s.Age) : 1f);
-            CounterVisualsController.PlaceTinted(view.Pop, position2, camRotation, 0.574f, 0.574f,
+            CounterVisualsController.PlaceTinted(view.Pop, orbPosition, camRotation, 0.574f, 0.574f,
                 popAlpha, Color.white, 0f, 5);
         }
 
