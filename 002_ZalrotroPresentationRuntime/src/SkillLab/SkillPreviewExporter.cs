@@ -218,7 +218,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             if (_cam == null) { Fail("no camera"); yield break; }
             // A fixed capture rate makes each frame advance time by 1/30 s however long rendering
             // takes, so frame counts map to ms at 30 fps.
-            Time.captureFramerate = 30;
+            Time.captureFramerate = SkillPreviewSegments.RawFps;
             // Only the big texture needs depth. The small one receives a Blit only.
             _rtBig = new RenderTexture(RenderW, RenderH, 24, RenderTextureFormat.ARGB32) { antiAliasing = 1 };
             _rtSmall = new RenderTexture(StageW, StageH, 0, RenderTextureFormat.ARGB32) { antiAliasing = 1 };
@@ -439,16 +439,16 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             _pressed = false;
             _castDurationMs = 0;
 
-            int introF = SkillPreviewSegments.Frames(500.0, 30);
-            int releaseF = SkillPreviewSegments.Frames(400.0, 30);
+            int introF = SkillPreviewSegments.Frames(SkillPreviewSegments.IdleMs, SkillPreviewSegments.RawFps);
+            int releaseF = SkillPreviewSegments.Frames(SkillPreviewSegments.IntroMs, SkillPreviewSegments.RawFps);
             double loopMs = LoopMsOfCircle();
-            int loopF = SkillPreviewSegments.Frames(loopMs, 30);
-            int lingerReleaseF = SkillPreviewSegments.Frames(3000.0, 30);
-            int linger5sF = SkillPreviewSegments.Frames(1000.0, 30);
-            int linger15sF = SkillPreviewSegments.Frames(1500.0, 30);
+            int loopF = SkillPreviewSegments.Frames(loopMs, SkillPreviewSegments.RawFps);
+            int lingerReleaseF = SkillPreviewSegments.Frames(SkillPreviewSegments.ReleaseCapMs, SkillPreviewSegments.RawFps);
+            int linger5sF = SkillPreviewSegments.Frames(SkillPreviewSegments.LingerWindowMs, SkillPreviewSegments.RawFps);
+            int linger15sF = SkillPreviewSegments.Frames(SkillPreviewSegments.OutroMaxMs, SkillPreviewSegments.RawFps);
             int captureAbortF = lingerReleaseF
-                + SkillPreviewSegments.Frames(15000.0, 30)
-                + SkillPreviewSegments.Frames(300.0, 30) + 30;
+                + SkillPreviewSegments.Frames(SkillPreviewSegments.LingerCapMs, SkillPreviewSegments.RawFps)
+                + SkillPreviewSegments.Frames(SkillPreviewSegments.SettleMs, SkillPreviewSegments.RawFps) + 30;
 
             // Idle phase: render half a second before casting, which calibrates the
             // idle-ground energy.
@@ -503,10 +503,10 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             }
             _pressed = true;
 
-            int maxCastF = SkillPreviewSegments.Frames(30000.0, 30);
+            int maxCastF = SkillPreviewSegments.Frames(30000.0, SkillPreviewSegments.RawFps);
             bool done = false;
             int castWait = 0;
-            int noReleaseF = SkillPreviewSegments.Frames(300.0, 30);
+            int noReleaseF = SkillPreviewSegments.Frames(SkillPreviewSegments.SettleMs, SkillPreviewSegments.RawFps);
             // Run frames until the release has settled or the capture budget is spent.
             while (!done)
             {
@@ -572,14 +572,14 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                         done = true; // capture-budget guard
                     }
                     // Done once a settled stretch follows the release.
-                    else if (since >= noReleaseF + 9 && SkillPreviewSegments.FirstSettledStretch(_settled.ToArray(), idx + 1, _ccFrame, noReleaseF) >= 0)
+                    else if (since >= noReleaseF + SettleStep && SkillPreviewSegments.FirstSettledStretch(_settled.ToArray(), idx + 1, _ccFrame, noReleaseF) >= 0)
                     {
                         done = true;
                     }
                 }
                 // Drop pixels of rendered frames outside the kept ranges around the cast
                 // start and the release.
-                Prune(releaseF + loopF, lingerReleaseF + linger5sF, linger15sF + 9 + 2);
+                Prune(releaseF + loopF, lingerReleaseF + linger5sF, linger15sF + SettleStep + 2);
                 if (_dump && idx % 15 == 0)
                 {
                     Debug.Log($"SkillPreviewExporter: frame {idx} cs={_csFrame} cc={_ccFrame} rendered={lateRec != null}");
@@ -589,12 +589,12 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             // Keep counting without rendering so late damage/heal/status events are recorded.
             if (!c.Hurt && _ccFrame >= 0)
             {
-                int tailEnd = _frame + SkillPreviewSegments.Frames(EventTailMs, 30);
+                int tailEnd = _frame + SkillPreviewSegments.Frames(EventTailMs, SkillPreviewSegments.RawFps);
                 // The event tail stops at EventTailMs, or at the first status expiry, or once both
                 // a status and damage have been seen. A heal with no status also stops it, but
                 // only after 1.5 s have passed since the release.
                 while (_frame < tailEnd && !_seenExpire && (!_seenStatus || !_seenDamage)
-                    && (!_seenHeal || _seenStatus || _frame <= _ccFrame + SkillPreviewSegments.Frames(1500.0, 30)))
+                    && (!_seenHeal || _seenStatus || _frame <= _ccFrame + SkillPreviewSegments.Frames(1500.0, SkillPreviewSegments.RawFps)))
                 {
                     yield return null;
                 }
@@ -1390,7 +1390,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             float midProgress = 0;
             double midMsSinceCastStart = 0;
             var shots = new StringBuilder();
-            int shotDeadline = SkillPreviewSegments.Frames(40000.0, 30);
+            int shotDeadline = SkillPreviewSegments.Frames(40000.0, SkillPreviewSegments.RawFps);
             _counting = true;
             string shotInfo = "";
             bool landDone = false;
@@ -1411,7 +1411,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 {
                     // The land shot is taken 400 ms (12 frames at 30 fps) after the release,
                     // matching landMsAfterRelease in the JSON.
-                    land = _ccFrame + SkillPreviewSegments.Frames(400.0, 30);
+                    land = _ccFrame + SkillPreviewSegments.Frames(400.0, SkillPreviewSegments.RawFps);
                 }
                 string shotPath = null;
                 // The mid shot is taken at the first frame with cast progress at least 0.5.
