@@ -439,14 +439,14 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             _pressed = false;
             _castDurationMs = 0;
 
-            int introF = SkillPreviewSegments.Frames(SkillPreviewSegments.IdleMs, SkillPreviewSegments.RawFps);
-            int releaseF = SkillPreviewSegments.Frames(SkillPreviewSegments.IntroMs, SkillPreviewSegments.RawFps);
+            int idleF = SkillPreviewSegments.Frames(SkillPreviewSegments.IdleMs, SkillPreviewSegments.RawFps);
+            int introF = SkillPreviewSegments.Frames(SkillPreviewSegments.IntroMs, SkillPreviewSegments.RawFps);
             double loopMs = LoopMsOfCircle();
             int loopF = SkillPreviewSegments.Frames(loopMs, SkillPreviewSegments.RawFps);
-            int lingerReleaseF = SkillPreviewSegments.Frames(SkillPreviewSegments.ReleaseCapMs, SkillPreviewSegments.RawFps);
-            int linger5sF = SkillPreviewSegments.Frames(SkillPreviewSegments.LingerWindowMs, SkillPreviewSegments.RawFps);
-            int linger15sF = SkillPreviewSegments.Frames(SkillPreviewSegments.OutroMaxMs, SkillPreviewSegments.RawFps);
-            int captureAbortF = lingerReleaseF
+            int releaseCapF = SkillPreviewSegments.Frames(SkillPreviewSegments.ReleaseCapMs, SkillPreviewSegments.RawFps);
+            int lingerF = SkillPreviewSegments.Frames(SkillPreviewSegments.LingerWindowMs, SkillPreviewSegments.RawFps);
+            int outroF = SkillPreviewSegments.Frames(SkillPreviewSegments.OutroMaxMs, SkillPreviewSegments.RawFps);
+            int captureAbortF = releaseCapF
                 + SkillPreviewSegments.Frames(SkillPreviewSegments.LingerCapMs, SkillPreviewSegments.RawFps)
                 + SkillPreviewSegments.Frames(SkillPreviewSegments.SettleMs, SkillPreviewSegments.RawFps) + 30;
 
@@ -455,7 +455,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             _frame = 0;
             _counting = true;
             FrameRec lateRec = null;
-            for (int i = 0; i < introF; i++)
+            for (int i = 0; i < idleF; i++)
             {
                 int idx = _frame;
                 // The render runs in LateUpdate of this same frame, so lateRec is set by the time
@@ -506,7 +506,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             int maxCastF = SkillPreviewSegments.Frames(30000.0, SkillPreviewSegments.RawFps);
             bool done = false;
             int castWait = 0;
-            int noReleaseF = SkillPreviewSegments.Frames(SkillPreviewSegments.SettleMs, SkillPreviewSegments.RawFps);
+            int settleNeedF = SkillPreviewSegments.Frames(SkillPreviewSegments.SettleMs, SkillPreviewSegments.RawFps);
             // Run frames until the release has settled or the capture budget is spent.
             while (!done)
             {
@@ -528,10 +528,10 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                     yield break;
                 }
                 // Render only while the frames can still be kept: every frame after the release,
-                // every frame until the cast starts, and during the cast only its first releaseF +
+                // every frame until the cast starts, and during the cast only its first introF +
                 // loopF frames. Cast frames past that window are never rendered, so they cost
                 // nothing while a long cast runs.
-                bool needsRender = _ccFrame >= 0 || _csFrame < 0 || idx < _csFrame + releaseF + loopF;
+                bool needsRender = _ccFrame >= 0 || _csFrame < 0 || idx < _csFrame + introF + loopF;
                 lateRec = null;
                 if (needsRender)
                 {
@@ -572,14 +572,14 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                         done = true; // capture-budget guard
                     }
                     // Done once a settled stretch follows the release.
-                    else if (since >= noReleaseF + SettleStep && SkillPreviewSegments.FirstSettledStretch(_settled.ToArray(), idx + 1, _ccFrame, noReleaseF) >= 0)
+                    else if (since >= settleNeedF + SettleStep && SkillPreviewSegments.FirstSettledStretch(_settled.ToArray(), idx + 1, _ccFrame, settleNeedF) >= 0)
                     {
                         done = true;
                     }
                 }
                 // Drop pixels of rendered frames outside the kept ranges around the cast
                 // start and the release.
-                Prune(releaseF + loopF, lingerReleaseF + linger5sF, linger15sF + SettleStep + 2);
+                Prune(introF + loopF, releaseCapF + lingerF, outroF + SettleStep + 2);
                 if (_dump && idx % 15 == 0)
                 {
                     Debug.Log($"SkillPreviewExporter: frame {idx} cs={_csFrame} cc={_ccFrame} rendered={lateRec != null}");
