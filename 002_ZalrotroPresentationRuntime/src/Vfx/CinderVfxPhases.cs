@@ -77,7 +77,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // The dim floor ramps up with k, times a cosine that completes two cycles over k in
             // 0..1. At k = 0.4375 the cosine peaks, giving 0.6906 × 1.0 ≈ 0.69.
             return Clamp01((SeedArmDimBrightness + SeedRimMaxAlpha * k)
-                * (SeedGlowBaseAlpha + SeedArmPulseSeconds * (float)System.Math.Cos(4.0 * System.Math.PI * (k - 0.4375f))));
+                * (SeedGlowBaseAlpha + 0.25f * (float)System.Math.Cos(4.0 * System.Math.PI * (k - 0.4375f))));
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // without clamping t.
             if (t >= BeamSeconds)
             {
-                return new BeamFrame(true, 0f, Crack600ShardSideCells, 1f, 0f);
+                return new BeamFrame(true, 0f, 0.4f, 1f, 0f);
             }
             t = Mathf.Max(0f, t);
             float headT = Clamp01(t / BeamPulseSeconds);
@@ -123,7 +123,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             float k = Clamp01(t / Crack600Seconds);
             // The scale grows from 0.55 to 1.0 along √k, so it is quick early and eases late. For
             // example, k = 0.25 gives 0.775.
-            float scale = SeedRimMaxAlpha + 0.45f * (float)System.Math.Sqrt(k);
+            float scale = 0.55f + 0.45f * (float)System.Math.Sqrt(k);
             // Alpha rises over the first 15% of the life, then decays linearly to 0 at k = 1.
             float alpha = k < 0.15f ? k / 0.15f : 1f - (k - 0.15f) / 0.85f;
             return new CrackFrame(false, scale, Clamp01(alpha), Crack600ShardSpreadCells * (float)System.Math.Sqrt(k), Clamp01(1f - k * k));
