@@ -472,7 +472,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 }
             }
             // Mean ground-layer energy over the idle frames. It is the baseline that SettledFlag
-            // compares post-release ground energy against. Max(1, ...) guards against a zero intro
+            // compares post-release ground energy against. Max(1, ...) guards against a zero idle
             // length.
             _idleGroundEnergy = 0;
             foreach (float[][] s in _idleSigs)
@@ -637,7 +637,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 int idx = kv.Key;
                 if (idx < _pressFrame)
                 {
-                    continue; // intro frames before the press
+                    continue; // idle frames before the press
                 }
                 // Every frame in the rolling window keeps its pixels, whatever its phase.
                 bool keep = idx >= _frame - rollingF;
