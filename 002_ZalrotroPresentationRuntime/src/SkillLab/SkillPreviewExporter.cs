@@ -1420,7 +1420,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 {
                     midDone = true;
                     midProgress = progress;
-                    midMsSinceCastStart = _csFrame >= 0 ? (idx - _csFrame) * 1000.0 / 30.0 : 0;
+                    midMsSinceCastStart = _csFrame >= 0 ? (idx - _csFrame) * 1000.0 / SkillPreviewSegments.RawFps : 0;
                     shotPath = Path.Combine(refDir, c.ClassId + "-mid.png");
                 }
                 else if (idx >= land)
