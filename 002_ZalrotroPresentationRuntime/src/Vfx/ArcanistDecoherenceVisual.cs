@@ -66,7 +66,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 // Only the first five removed ids get a glyph; further ids are dropped, and a null
                 // list yields a bolt and burst with no glyphs, so TotalSeconds then uses the
                 // zero-glyph timeline.
-                for (int i = 0; i < statusIds.Count && i < 5; i++)
+                for (int i = 0; i < statusIds.Count && i < ArcanistBatchCorrelation.MaxGlyphs; i++)
                 {
                     string id = statusIds[i];
                     bool halo = ArcanistDispelGlyphs.UsesHaloArt(id);

@@ -13,7 +13,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         public static Color ForIndex(int index)
         {
             // Golden-ratio hue steps keep successive bar colours apart, starting at hue 0.25.
-            return Color.HSVToRGB(NudgeAwayFromReservedHues(((float)index * 0.618034f + 0.25f) % 1f), 0.65f, 1f);
+            return Color.HSVToRGB(NudgeAwayFromReservedHues(((float)index * GoldenRatioConjugate + StartOffset) % 1f), 0.65f, 1f);
         }
 
         internal static float NudgeAwayFromReservedHues(float hue)

@@ -34,14 +34,14 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         public static Vector3 ShieldPoint(Vector3 ground, float yawDegrees)
         {
-            return Offset(ground, yawDegrees, -0.35f, 0.9f);
+            return Offset(ground, yawDegrees, ShieldRightCells, ShieldUpCells);
         }
 
         public static void BladeLine(Vector3 ground, float yawDegrees, out Vector3 grip, out Vector3 tip)
         {
-            grip = Offset(ground, yawDegrees, 0.45f, 0.6f);
+            grip = Offset(ground, yawDegrees, BladeRightCells, BladeBaseUpCells);
             // The tip sits 0.1 cells further right than the grip, which is BladeTipLeanCells.
-            tip = Offset(ground, yawDegrees, 0.55f, 2.1f);
+            tip = Offset(ground, yawDegrees, 0.55f, BladeTipUpCells);
         }
 
         public static Vector3 BladePoint(Vector3 ground, float yawDegrees, float t)

@@ -72,7 +72,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         {
             // A hit lasts until the last wisp ends at 1.1 s. A miss lasts until the fizzle ends,
             // 0.25 + 0.4 = 0.65 s.
-            return landed ? 1.1f : 0.4f + 0.25f;
+            return landed ? WispEndSeconds : FizzleSeconds + FizzleStartSeconds;
         }
 
         public static float PortalAlpha(float t)
