@@ -53,15 +53,15 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         private GameObject _holeRoot;
         private HashSet<Cell> _live = new HashSet<Cell>();
         private List<WindwallVeilPhases.Edge> _outer = new List<WindwallVeilPhases.Edge>();
-        private readonly Vector3[][] _pts = new Vector3[8][];
-        private readonly Vector3[][] _wid = new Vector3[8][];
+        private readonly Vector3[][] _pts = new Vector3[WindwallVeilPhases.LineCount][];
+        private readonly Vector3[][] _wid = new Vector3[WindwallVeilPhases.LineCount][];
         /// <summary>
         /// For each of the 8 x 48 line segments, which ribbon it went into (0 back, 1 front) and
         /// where its ten vertices start, so colour updates can reach them without rebuilding
         /// geometry.
         /// </summary>
-        private readonly int[] _segMesh = new int[8 * 48];
-        private readonly int[] _segBase = new int[8 * 48];
+        private readonly int[] _segMesh = new int[WindwallVeilPhases.LineCount * WindwallVeilPhases.SegmentsPerLine];
+        private readonly int[] _segBase = new int[WindwallVeilPhases.LineCount * WindwallVeilPhases.SegmentsPerLine];
         private readonly float[] _ringD = new float[RingSegments + 1];
         /// <summary>
         /// One alpha per sample row of a line, reused for each of the eight lines in turn.
@@ -94,12 +94,12 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             // Eight dome lines of 49 sample points each; each point carries its sample position
             // and the camera-facing width direction used to widen it.
-            for (int line = 0; line < 8; line++)
+            for (int line = 0; line < WindwallVeilPhases.LineCount; line++)
             {
                 _pts[line] = new Vector3[49];
                 _wid[line] = new Vector3[49];
             }
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < WindwallVeilPhases.SparkleCount; i++)
             {
                 _sparkles.Add(WarlockVfxLayer.CreateFromSprite("WindSparkle" + i, Root.transform,
                     SoftDiscSprite.GetShared(), WarlockVfxLayer.Blend.AdditiveOnTop, false, false, FrontSorting));
@@ -480,7 +480,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         private void CreateWisps()
         {
             _wispsMade = true;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < WindwallVeilPhases.WispCount; i++)
                 _wisps.Add(WarlockVfxLayer.Create("DomeWisp" + i, Root.transform, SkillId,
                     i % 2 == 0 ? "wind_streak_0.png" : "wind_streak_1.png",
                     WarlockVfxLayer.Blend.AlphaOnTop, false, false, FrontSorting, 0f));
@@ -512,9 +512,9 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 r.C.Clear();
                 r.T.Clear();
             }
-            for (int line = 0; line < 8; line++)
+            for (int line = 0; line < WindwallVeilPhases.LineCount; line++)
             {
-                for (int n = 0; n <= 48; n++)
+                for (int n = 0; n <= WindwallVeilPhases.SegmentsPerLine; n++)
                 {
                     (float lx, float ly, float lh) = WindwallVeilPhases.LinePoint(line, n / 48f, hs);
                     (float drift, float rise) = WindwallVeilPhases.UnravelDrift(line, n / 48f, u);
@@ -524,15 +524,15 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                         ? rr.normalized : Vector3.zero;
                     _pts[line][n] = c + new Vector3(lx, lh + rise, ly) + radial * drift;
                 }
-                for (int n = 0; n <= 48; n++)
+                for (int n = 0; n <= WindwallVeilPhases.SegmentsPerLine; n++)
                 {
                     // Central difference along the line, clamped at the ends as for the arc.
-                    Vector3 along = _pts[line][Mathf.Min(48, n + 1)] - _pts[line][Mathf.Max(0, n - 1)];
+                    Vector3 along = _pts[line][Mathf.Min(WindwallVeilPhases.SegmentsPerLine, n + 1)] - _pts[line][Mathf.Max(0, n - 1)];
                     Vector3 across = Vector3.Cross(along, toCamera);
                     _wid[line][n] = across.sqrMagnitude > 1e-8f ? across.normalized
                         : camRot * Vector3.right;
                 }
-                for (int n = 0; n < 48; n++)
+                for (int n = 0; n < WindwallVeilPhases.SegmentsPerLine; n++)
                 {
                     Vector3 mid = (_pts[line][n] + _pts[line][n + 1]) * 0.5f - c;
                     // Each segment is classed front or back by its midpoint relative to the camera
@@ -540,8 +540,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                     int kind = WindwallVeilPhases.IsFront(mid.x, mid.z, dirX, dirY) ? 1 : 0;
                     Ribbon r = _lines[kind];
                     int vb = r.V.Count;
-                    _segMesh[line * 48 + n] = kind;
-                    _segBase[line * 48 + n] = vb;
+                    _segMesh[line * WindwallVeilPhases.SegmentsPerLine + n] = kind;
+                    _segBase[line * WindwallVeilPhases.SegmentsPerLine + n] = vb;
                     // Each segment owns its own two rows of five vertices, with none shared with
                     // its neighbour, so adjacent segments can live in different ribbons.
                     for (int j = 0; j < 2; j++)
@@ -618,9 +618,9 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
         private void UpdateLineColors(float e, float scale, float u)
         {
-            for (int line = 0; line < 8; line++)
+            for (int line = 0; line < WindwallVeilPhases.LineCount; line++)
             {
-                for (int n = 0; n <= 48; n++)
+                for (int n = 0; n <= WindwallVeilPhases.SegmentsPerLine; n++)
                 {
                     float flash = 1f;
                     // Each live deflect multiplies in its brightening by this point's distance
@@ -630,10 +630,10 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                     _rowAlpha[n] = Mathf.Clamp01(WindwallVeilPhases.LineAlpha(line, n / 48f, e)
                         * WindwallVeilPhases.UnravelMask(line, n / 48f, u) * scale * flash);
                 }
-                for (int n = 0; n < 48; n++)
+                for (int n = 0; n < WindwallVeilPhases.SegmentsPerLine; n++)
                 {
-                    Ribbon r = _lines[_segMesh[line * 48 + n]];
-                    int vb = _segBase[line * 48 + n];
+                    Ribbon r = _lines[_segMesh[line * WindwallVeilPhases.SegmentsPerLine + n]];
+                    int vb = _segBase[line * WindwallVeilPhases.SegmentsPerLine + n];
                     for (int j = 0; j < 2; j++)
                         for (int i = 0; i < Across; i++)
                         {
@@ -703,7 +703,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         private sealed class Deflect
         {
             public WarlockVfxLayer Spark;
-            public readonly WarlockVfxLayer[] Shards = new WarlockVfxLayer[5];
+            public readonly WarlockVfxLayer[] Shards = new WarlockVfxLayer[WindwallVeilPhases.ShardCount];
             public Ribbon Arc;
             public Vector3 Hit;
             public Vector3 Tangent;
