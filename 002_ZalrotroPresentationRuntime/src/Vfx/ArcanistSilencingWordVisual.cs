@@ -56,7 +56,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 false, false, Sorting);
             // Shards are built only on an interrupt; otherwise the array is empty and the shard
             // loop does nothing.
-            _shards = new WarlockVfxLayer[interrupted ? 5 : 0];
+            _shards = new WarlockVfxLayer[interrupted ? SilencingWordPhases.ShardCount : 0];
             for (int i = 0; i < _shards.Length; i++)
             {
                 _shards[i] = WarlockVfxLayer.Create($"Shard{i}", _root.transform, folder,

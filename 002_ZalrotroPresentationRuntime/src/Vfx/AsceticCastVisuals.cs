@@ -37,9 +37,9 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             public WarlockVfxLayer Pop;  // gather: the pop
             public SpriteRenderer OrbRim;  // gather: the reclaimed orb's unit-colored rim
             public NirvanaWindupLayers Nirvana;  // nirvana: the aura / bead ring / fist layers
-            public readonly WarlockVfxLayer[] Streaks = new WarlockVfxLayer[3];
+            public readonly WarlockVfxLayer[] Streaks = new WarlockVfxLayer[AsceticCastPhases.StreakCount];
             public readonly WarlockVfxLayer[] Sparks = new WarlockVfxLayer[2];  // shatter
-            public readonly WarlockVfxLayer[] Motes = new WarlockVfxLayer[4];  // convergence
+            public readonly WarlockVfxLayer[] Motes = new WarlockVfxLayer[AsceticCastPhases.MoteCount];  // convergence
         }
 
         private sealed class State

@@ -81,7 +81,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 fallback ? "base_ring.png" : "rune_circle.png",
                 WarlockVfxLayer.Blend.Additive, true, false, RuneSorting);
 
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < BarrierDomePhases.StreakCount; i++)
             {
                 var s = WarlockVfxLayer.CreateFromSprite("Streak" + i, t, BarrierDomeSprites.Streak,
                     WarlockVfxLayer.Blend.AdditiveOnTop, false, true, FrontSorting);
@@ -447,7 +447,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 {
                     _flash = WarlockVfxLayer.CreateFromSprite("BreakFlash", Root.transform, SoftDiscSprite.GetShared(),
                         WarlockVfxLayer.Blend.AdditiveOnTop, false, false, FrontSorting);
-                    for (var i = 0; i < 8; i++)
+                    for (var i = 0; i < BarrierDomePhases.ShardCount; i++)
                     {
                         var sh = WarlockVfxLayer.CreateFromSprite("Shard" + i, Root.transform,
                             KyrieBubbleSprites.Shard(BarrierDomePhases.ShardArt(i)),

@@ -54,7 +54,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         private readonly WarlockVfxLayer _ring;
         private readonly WarlockVfxLayer _rim;
         private readonly WarlockVfxLayer[] _beads = new WarlockVfxLayer[2];
-        private readonly WarlockVfxLayer[] _sparkles = new WarlockVfxLayer[6];
+        private readonly WarlockVfxLayer[] _sparkles = new WarlockVfxLayer[CoverLinkPhases.SparkleCount];
         private readonly WarlockVfxLayer _phantomFlash;
         private readonly WarlockVfxLayer _templarFlash;
         private readonly WarlockVfxLayer _redirectBead;

@@ -34,7 +34,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         private readonly GameObject _root;
         private readonly WarlockVfxLayer _ring;
         private readonly WarlockVfxLayer _rim;  // team-colour outline ring
-        private readonly WarlockVfxLayer[] _runes = new WarlockVfxLayer[3];
+        private readonly WarlockVfxLayer[] _runes = new WarlockVfxLayer[OverchargeAuraPhases.GlyphCount];
         private readonly WarlockVfxLayer[] _surge = new WarlockVfxLayer[3];
         private readonly WarlockVfxLayer[] _crackle = new WarlockVfxLayer[3];
         private readonly WarlockVfxLayer _burst;

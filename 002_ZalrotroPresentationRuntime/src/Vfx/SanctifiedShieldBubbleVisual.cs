@@ -47,10 +47,10 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         private readonly WarlockVfxLayer _beam;
         private readonly WarlockVfxLayer _topCross;
         private readonly WarlockVfxLayer[] _beamCores = new WarlockVfxLayer[2];
-        private readonly WarlockVfxLayer[] _motes = new WarlockVfxLayer[24];
-        private readonly WarlockVfxLayer[] _streaks = new WarlockVfxLayer[6];
-        private readonly WarlockVfxLayer[] _sparks = new WarlockVfxLayer[6];
-        private readonly WarlockVfxLayer[] _shards = new WarlockVfxLayer[12];
+        private readonly WarlockVfxLayer[] _motes = new WarlockVfxLayer[SanctifiedShieldPhases.ShatterMoteCount];
+        private readonly WarlockVfxLayer[] _streaks = new WarlockVfxLayer[SanctifiedShieldPhases.PillarStreakCount];
+        private readonly WarlockVfxLayer[] _sparks = new WarlockVfxLayer[SanctifiedShieldPhases.LastingSparkleCount];
+        private readonly WarlockVfxLayer[] _shards = new WarlockVfxLayer[SanctifiedShieldPhases.ShardCount];
 
         private float _used;
         private Vector3 _hitDelta;

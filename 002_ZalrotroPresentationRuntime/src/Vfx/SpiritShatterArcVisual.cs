@@ -43,8 +43,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// Four bolt segments produce five zigzag points in Place (n + 1), and each glow index
         /// pairs with the bolt of the same index.
         /// </summary>
-        private readonly WarlockVfxLayer[] _bolt = new WarlockVfxLayer[4];
-        private readonly WarlockVfxLayer[] _glow = new WarlockVfxLayer[4];
+        private readonly WarlockVfxLayer[] _bolt = new WarlockVfxLayer[SpiritShatterArc.SegmentCount];
+        private readonly WarlockVfxLayer[] _glow = new WarlockVfxLayer[SpiritShatterArc.SegmentCount];
         private readonly WarlockVfxLayer _spark;
 
         public SpiritShatterArcVisual(Transform parent, IVfxEventSource source,
