@@ -452,9 +452,9 @@ namespace Zalrotro.Presentation.Runtime.Vfx {
             // The jet runs at landed pacing (0.7 s) inside the 0.9 s Shatter. It reports its own
             // Done first, while the burst and cloud continue.
             var jet = JetAt(t, true, ShatterJetScale);
-            // The Done frame's ShardSpread of ShatterSeconds is the full spread that the square
+            // The Done frame's ShardSpread of ShardReach is the full spread that the square
             // root below reaches at t 0.6.
-            if (t >= ShatterSeconds) return new ShatterFrame(true, jet, 0f, ShatterBurstPeakSide, ShatterSeconds, 0f, 0f, 2f);
+            if (t >= ShatterSeconds) return new ShatterFrame(true, jet, 0f, ShatterBurstPeakSide, ShardReach, 0f, 0f, CloudEndSide);
             t = Math.Max(0f, t);
             var scatter = Clamp01(t / 0.35f);
             var burstAlpha = t < 0.35f ? 1f : 1f - Clamp01((t - 0.35f) / 0.15f);
@@ -468,7 +468,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx {
                 jet,
                 burstAlpha,
                 ShatterBurstPeakSide * (0.6f + 0.4f * scatter),
-                ShatterSeconds * (float)Math.Sqrt(spread),
+                ShardReach * (float)Math.Sqrt(spread),
                 1f - spread * spread,
                 cloud,
                 CloudStartSide + (CloudEndSide - CloudStartSide) * e);
