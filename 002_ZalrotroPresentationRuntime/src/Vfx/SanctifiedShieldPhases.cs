@@ -111,10 +111,10 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// Offsets are centred on index 2.5, so six streaks spread symmetrically from -0.45 to
         /// +0.45.
         /// </summary>
-        public static float StreakOffset(int i) => (i - MinDiameterCells) * 0.18f;
+        public static float StreakOffset(int i) => (i - 2.5f) * 0.18f;
 
         public static float FloorRingAcross(float t) =>
-            Mathf.Lerp(1.2f, GlowPeriodSeconds, Mathf.Clamp01((t - PillarStart) / (PillarEnd - PillarStart)));
+            Mathf.Lerp(1.2f, 2.4f, Mathf.Clamp01((t - PillarStart) / (PillarEnd - PillarStart)));
 
         public static float RingAlpha(float t)
         {
