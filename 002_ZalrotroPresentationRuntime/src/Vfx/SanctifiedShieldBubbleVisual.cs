@@ -368,8 +368,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             var ringAlpha = shattering ? 0f : SanctifiedShieldPhases.RingAlpha(elapsed) * life;
             var groundCenter = body + Vector3.up * 0.045f;
-            // Dividing by 0.859 scales the sprite so its ring art spans FloorRingAcross.
-            _ring.PlaceFlat(groundCenter, SanctifiedShieldPhases.FloorRingAcross(elapsed) / 0.859f, ringAlpha, 0f);
+            // Dividing by RingFraction scales the sprite so its ring art spans FloorRingAcross.
+            _ring.PlaceFlat(groundCenter, SanctifiedShieldPhases.FloorRingAcross(elapsed) / SanctifiedShieldPhases.RingFraction, ringAlpha, 0f);
             if (ringAlpha > 0f)
             {
                 visible++;
