@@ -537,8 +537,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
                 // Orbit in the terrain basis; streaks on the far side sort behind.
                 float theta = AsceticCastPhases.StreakAngleDegrees(i) * Mathf.Deg2Rad;
-                var position = s.Ground + yaw * new Vector3(Mathf.Cos(theta) * 0.8f, 0f,
-                    Mathf.Sin(theta) * 0.8f) + Vector3.up * (AsceticCastPhases.StreakHeight(i, s.T) + 0.45f);
+                var position = s.Ground + yaw * new Vector3(Mathf.Cos(theta) * AsceticCastPhases.StreakRadiusCells, 0f,
+                    Mathf.Sin(theta) * AsceticCastPhases.StreakRadiusCells) + Vector3.up * (AsceticCastPhases.StreakHeight(i, s.T) + 0.45f);
                 // A streak on the far half of the orbit (sin θ ≤ 0) uses sorting order -1 so it
                 // draws behind the caster, and otherwise 5.
                 view.Streaks[i].Renderer.sortingOrder = Mathf.Sin(theta) > 0f ? 5 : -1;

@@ -433,11 +433,11 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             var t = Root.transform;
             const string G = "awakening";
             _cylBack = WarlockVfxLayer.Create("red_cylinder_back", t, G, "red_cylinder.png",
-                WarlockVfxLayer.Blend.AlphaOnTop, false, true, BackOrder, 0.02f);
+                WarlockVfxLayer.Blend.AlphaOnTop, false, true, BackOrder, AwakenedPhases.CylinderPivotY);
             _cylFront = WarlockVfxLayer.Create("red_cylinder_front", t, G, "red_cylinder.png",
-                WarlockVfxLayer.Blend.AlphaOnTop, false, true, FrontOrder, 0.02f);
+                WarlockVfxLayer.Blend.AlphaOnTop, false, true, FrontOrder, AwakenedPhases.CylinderPivotY);
             _cylGlow = WarlockVfxLayer.Create("red_cylinder_glow", t, G, "red_cylinder_glow.png",
-                WarlockVfxLayer.Blend.AdditiveOnTop, false, true, BackOrder, 0.008f);
+                WarlockVfxLayer.Blend.AdditiveOnTop, false, true, BackOrder, AwakenedPhases.GlowPivotY);
             _ring = WarlockVfxLayer.Create("burst_ring", t, G, "burst_ring.png",
                 WarlockVfxLayer.Blend.Alpha, true, false, RingOrder, 0f);
 

@@ -79,8 +79,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             // Both lines share one default material; only width and sorting order tell them apart,
             // so the core draws above the outer rim.
-            _outer = MakeLine("Outer", T, GroundFootprintMarker.GetSharedDefaultMaterial(), 0.07f, 4);
-            _core = MakeLine("Core", T, GroundFootprintMarker.GetSharedDefaultMaterial(), 0.03f, 5);
+            _outer = MakeLine("Outer", T, GroundFootprintMarker.GetSharedDefaultMaterial(), CoverLinkPhases.OuterWidthCells, 4);
+            _core = MakeLine("Core", T, GroundFootprintMarker.GetSharedDefaultMaterial(), CoverLinkPhases.CoreWidthCells, 5);
             // The rim sorts one step under the gold ring and is drawn slightly larger, so it shows
             // as a team-tinted edge around the ring.
             _rim = WarlockVfxLayer.Create("GuardRingRim", T, "templar", "guard_ring.png",
@@ -164,7 +164,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             float cameraYaw = camRotation.eulerAngles.y;
             var ownerGround = TemplarAuraAnchor.GroundOf(source, OwnerId);
             var allyGround = TemplarAuraAnchor.GroundOf(source, AllyId);
-            var chestLift = Vector3.up * 0.7f;
+            var chestLift = Vector3.up * CoverLinkPhases.LinkHeightCells;
             LastOwnerChest = ownerGround + chestLift;
             LastAllyChest = allyGround + chestLift;
 
@@ -182,7 +182,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             var tint = VfxTeamColorPalette.ForRole(VfxViewerColorResolver.Resolve(OwnerTeam, viewer));
             // With effect rims turned off the outer line keeps its width but draws fully
             // transparent.
-            var rimColor = new Color(tint.r, tint.g, tint.b, VfxTeamColorPalette.EffectRimsOn ? 0.6f : 0f);
+            var rimColor = new Color(tint.r, tint.g, tint.b, VfxTeamColorPalette.EffectRimsOn ? CoverLinkPhases.OuterAlpha : 0f);
             _outer.startColor = _outer.endColor = rimColor;
             _core.startColor = _core.endColor = CoreGold;
 
@@ -211,11 +211,11 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             float rise = CoverLinkPhases.PhantomLift(_age) + CoverLinkPhases.EndRise(_endAge);
             // Sinks the billboard by 1.6% of its canvas height so the figure's feet sit on the
             // ground rather than floating.
-            float foot = 0.016f * canvasH;
+            float foot = CoverLinkPhases.PhantomBottomMargin * canvasH;
             var lookAt = phantomGround + Vector3.up * (rise - foot);
             _phantom.PlaceBillboard(lookAt, camRotation, canvasH * 0.5f, canvasH, LastPhantomAlpha, 0f);
 
-            float ringA = 0.8f * CoverLinkPhases.PhantomIn(_age) * endFade;
+            float ringA = CoverLinkPhases.RingAlpha * CoverLinkPhases.PhantomIn(_age) * endFade;
             float ringE = 1.4227642f;
             // Raised 0.045 above the ground to avoid z-fighting; the rim sits 0.005 below the ring
             // so the ring draws over it.

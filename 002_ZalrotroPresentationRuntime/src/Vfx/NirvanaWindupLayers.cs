@@ -387,9 +387,9 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 var height = 0.1f + AsceticCastPhases.RockHeight(i, p) * bodyFade;
                 var centre = ground + right * (Mathf.Cos(angle) * radius) + Vector3.up * height;
                 var front = Mathf.Sin(angle) < 0f;
-                // Dividing by 0.891 turns the content height into a canvas height; the width then
+                // Dividing by RockContent turns the content height into a canvas height; the width then
                 // follows the art's aspect.
-                var rockFrontCells = AsceticCastPhases.RockCells[i] / 0.891f;
+                var rockFrontCells = AsceticCastPhases.RockCells[i] / AsceticCastPhases.RockContent;
                 var rockAspect = AspectOf(_rocks[i], 1f);
                 CounterVisualsController.PlaceTinted(_rocks[i], centre, cam, rockFrontCells * rockAspect, rockFrontCells,
                     rockAlpha, Color.white, AsceticCastPhases.RockRollDegrees(i, clock), front ? FrontOrder : BackOrder);
