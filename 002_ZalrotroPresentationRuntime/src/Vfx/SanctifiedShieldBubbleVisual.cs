@@ -283,7 +283,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             {
                 var edge = diameter * scale;
                 var fillAlpha = SanctifiedShieldPhases.FillAlpha(formAge)
-                                * life * (Stage >= 2 ? 0.85f : 1f);
+                                * life * (Stage >= 2 ? SanctifiedShieldPhases.Stage2FillFactor : 1f);
                 _fill.PlaceBillboard(center, cam, edge, edge, fillAlpha, 0f);
                 if (fillAlpha > 0f)
                 {

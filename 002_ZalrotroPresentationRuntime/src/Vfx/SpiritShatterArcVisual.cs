@@ -99,7 +99,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 out _, out float targetHeight);
 
             // Only a body that is still found updates its anchor.
-            if (casterOk) LastCasterChest = casterFeet + Vector3.up * 1.1f;
+            if (casterOk) LastCasterChest = casterFeet + Vector3.up * SpiritShatterArc.CasterChestHeightCells;
             // Caster chest height is a fixed 1.1 above the feet, but the target's is half its
             // reported height; a 2.0-tall target anchors at 1.0.
             if (targetOk) LastTargetChest = targetFeet + Vector3.up * (targetHeight * 0.5f);
@@ -155,10 +155,10 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                 // 0.633 ≈ 0.853.
                 float span = len + 0.04f;
                 CounterVisualsController.PlaceTinted(_glow[i], pos, cam,
-                    span / 0.543f, 0.6502463f,
+                    span / SpiritShatterArc.GlowContentX, 0.6502463f,
                     a0 * 0.8f, Color.white, rot, SortingOrder - 1);
                 CounterVisualsController.PlaceTinted(_bolt[i], pos, cam,
-                    span / 0.633f, 0.2057143f,
+                    span / SpiritShatterArc.BoltContentX, 0.2057143f,
                     a0, Color.white, rot, SortingOrder);
             }
 
@@ -167,8 +167,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             float sa = SpiritShatterArc.ImpactAlpha(Age, NothingToBreak);
             // Dividing by 0.477 turns 0.6 world units into a sprite scale; at an ImpactScale of 1
             // that gives 0.6 / 0.477 ≈ 1.258.
-            float s0 = 0.6f * SpiritShatterArc.ImpactScale(Age, NothingToBreak)
-                     / 0.477f;
+            float s0 = SpiritShatterArc.ImpactCells * SpiritShatterArc.ImpactScale(Age, NothingToBreak)
+                     / SpiritShatterArc.SparkContent;
             CounterVisualsController.PlaceTinted(_spark, b, cam, s0, s0, sa,
                 Color.white, 0f, SortingOrder);
         }

@@ -126,7 +126,7 @@ public sealed class TemplarSharpenVisual
         LastFlareAlpha = TemplarAuraPhases.FlareAlpha(_introAge) * endScale;
         if (LastFlareAlpha > 0f)
         {
-            var side = 1.2f * TemplarAuraPhases.FlareScale(_introAge) / 0.89f;
+            var side = TemplarAuraPhases.FlareSizeCells * TemplarAuraPhases.FlareScale(_introAge) / TemplarAuraPhases.FlareContent;
             _flare.PlaceBillboard(mid, camRotation, side, side, LastFlareAlpha, 0f);
             TemplarAuraAnchor.Tint(_flare, TemplarAuraPhases.SharpenTint);
         }

@@ -293,7 +293,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             BuildArc(d, new Vector3(nx, 0f, nz), CameraFrame().rot);
             // At most four deflects are live; the oldest is destroyed first so a burst of hits
             // cannot pile up renderers.
-            if (_deflects.Count >= 4) { DestroyDeflect(_deflects[0]); _deflects.RemoveAt(0); }
+            if (_deflects.Count >= WindwallVeilPhases.MaxArcs) { DestroyDeflect(_deflects[0]); _deflects.RemoveAt(0); }
             _deflects.Add(d);
             Apply();
         }
@@ -304,17 +304,17 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // camera's forward axis, so they face the camera.
             Vector3 toCamera = camRot * Vector3.forward;
             Vector3[] span = new Vector3[21];
-            for (int step = 0; step <= 20; step++)
+            for (int step = 0; step <= WindwallVeilPhases.ArcSegments; step++)
             {
                 (float o, float t, float y) = WindwallVeilPhases.ArcPoint(step / 20f);
                 span[step] = d.Hit + outDir * o + d.Tangent * t + Vector3.up * y;
             }
             Ribbon a = d.Arc;
-            for (int step = 0; step <= 20; step++)
+            for (int step = 0; step <= WindwallVeilPhases.ArcSegments; step++)
             {
                 // Central difference over neighbours, clamped at both ends, gives the direction at
                 // each of the 21 arc points.
-                Vector3 across = Vector3.Cross(span[Mathf.Min(20, step + 1)] - span[Mathf.Max(0, step - 1)], toCamera);
+                Vector3 across = Vector3.Cross(span[Mathf.Min(WindwallVeilPhases.ArcSegments, step + 1)] - span[Mathf.Max(0, step - 1)], toCamera);
                 // When the span runs parallel to the view the cross product is near zero, so the
                 // camera's right axis is used instead.
                 across = across.sqrMagnitude > 1e-8f ? across.normalized : camRot * Vector3.right;
@@ -326,7 +326,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
             // Each of the 20 steps joins two rows of five vertices with four quads, two triangles
             // each: 20 x 4 x 6 = 480 indices.
-            for (int step = 0; step < 20; step++)
+            for (int step = 0; step < WindwallVeilPhases.ArcSegments; step++)
                 for (int c = 0; c < 4; c++)
                 {
                     int i = step * Across + c;
@@ -463,7 +463,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
                     d.Shards[k].PlaceBillboard(d.Hit + dir * WindwallVeilPhases.ShardTravel(d.Since), camRot,
                         0.12f, 0.12f, WindwallVeilPhases.ShardAlpha(d.Since), 0f);
                 }
-                for (int step = 0; step <= 20; step++)
+                for (int step = 0; step <= WindwallVeilPhases.ArcSegments; step++)
                 {
                     float arc = WindwallVeilPhases.ArcAlpha(step / 20f, d.Since);
                     for (int i = 0; i < Across; i++)
