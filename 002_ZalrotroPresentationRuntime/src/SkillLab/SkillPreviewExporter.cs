@@ -218,7 +218,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             if (_cam == null) { Fail("no camera"); yield break; }
             // A fixed capture rate makes each frame advance time by 1/30 s however long rendering
             // takes, so frame counts map to ms at 30 fps.
-            Time.captureFramerate = 30;
+            Time.captureFramerate = SkillPreviewSegments.RawFps;
             // Only the big texture needs depth. The small one receives a Blit only.
             _rtBig = new RenderTexture(RenderW, RenderH, 24, RenderTextureFormat.ARGB32) { antiAliasing = 1 };
             _rtSmall = new RenderTexture(StageW, StageH, 0, RenderTextureFormat.ARGB32) { antiAliasing = 1 };
@@ -439,23 +439,23 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             _pressed = false;
             _castDurationMs = 0;
 
-            int introF = SkillPreviewSegments.Frames(500.0, 30);
-            int releaseF = SkillPreviewSegments.Frames(400.0, 30);
+            int idleF = SkillPreviewSegments.Frames(SkillPreviewSegments.IdleMs, SkillPreviewSegments.RawFps);
+            int introF = SkillPreviewSegments.Frames(SkillPreviewSegments.IntroMs, SkillPreviewSegments.RawFps);
             double loopMs = LoopMsOfCircle();
-            int loopF = SkillPreviewSegments.Frames(loopMs, 30);
-            int lingerReleaseF = SkillPreviewSegments.Frames(3000.0, 30);
-            int linger5sF = SkillPreviewSegments.Frames(1000.0, 30);
-            int linger15sF = SkillPreviewSegments.Frames(1500.0, 30);
-            int captureAbortF = lingerReleaseF
-                + SkillPreviewSegments.Frames(15000.0, 30)
-                + SkillPreviewSegments.Frames(300.0, 30) + 30;
+            int loopF = SkillPreviewSegments.Frames(loopMs, SkillPreviewSegments.RawFps);
+            int releaseCapF = SkillPreviewSegments.Frames(SkillPreviewSegments.ReleaseCapMs, SkillPreviewSegments.RawFps);
+            int lingerF = SkillPreviewSegments.Frames(SkillPreviewSegments.LingerWindowMs, SkillPreviewSegments.RawFps);
+            int outroF = SkillPreviewSegments.Frames(SkillPreviewSegments.OutroMaxMs, SkillPreviewSegments.RawFps);
+            int captureAbortF = releaseCapF
+                + SkillPreviewSegments.Frames(SkillPreviewSegments.LingerCapMs, SkillPreviewSegments.RawFps)
+                + SkillPreviewSegments.Frames(SkillPreviewSegments.SettleMs, SkillPreviewSegments.RawFps) + 30;
 
             // Idle phase: render half a second before casting, which calibrates the
             // idle-ground energy.
             _frame = 0;
             _counting = true;
             FrameRec lateRec = null;
-            for (int i = 0; i < introF; i++)
+            for (int i = 0; i < idleF; i++)
             {
                 int idx = _frame;
                 // The render runs in LateUpdate of this same frame, so lateRec is set by the time
@@ -472,7 +472,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 }
             }
             // Mean ground-layer energy over the idle frames. It is the baseline that SettledFlag
-            // compares post-release ground energy against. Max(1, ...) guards against a zero intro
+            // compares post-release ground energy against. Max(1, ...) guards against a zero idle
             // length.
             _idleGroundEnergy = 0;
             foreach (float[][] s in _idleSigs)
@@ -503,10 +503,10 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             }
             _pressed = true;
 
-            int maxCastF = SkillPreviewSegments.Frames(30000.0, 30);
+            int maxCastF = SkillPreviewSegments.Frames(30000.0, SkillPreviewSegments.RawFps);
             bool done = false;
             int castWait = 0;
-            int noReleaseF = SkillPreviewSegments.Frames(300.0, 30);
+            int settleNeedF = SkillPreviewSegments.Frames(SkillPreviewSegments.SettleMs, SkillPreviewSegments.RawFps);
             // Run frames until the release has settled or the capture budget is spent.
             while (!done)
             {
@@ -528,10 +528,10 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                     yield break;
                 }
                 // Render only while the frames can still be kept: every frame after the release,
-                // every frame until the cast starts, and during the cast only its first releaseF +
+                // every frame until the cast starts, and during the cast only its first introF +
                 // loopF frames. Cast frames past that window are never rendered, so they cost
                 // nothing while a long cast runs.
-                bool needsRender = _ccFrame >= 0 || _csFrame < 0 || idx < _csFrame + releaseF + loopF;
+                bool needsRender = _ccFrame >= 0 || _csFrame < 0 || idx < _csFrame + introF + loopF;
                 lateRec = null;
                 if (needsRender)
                 {
@@ -572,14 +572,14 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                         done = true; // capture-budget guard
                     }
                     // Done once a settled stretch follows the release.
-                    else if (since >= noReleaseF + 9 && SkillPreviewSegments.FirstSettledStretch(_settled.ToArray(), idx + 1, _ccFrame, noReleaseF) >= 0)
+                    else if (since >= settleNeedF + SettleStep && SkillPreviewSegments.FirstSettledStretch(_settled.ToArray(), idx + 1, _ccFrame, settleNeedF) >= 0)
                     {
                         done = true;
                     }
                 }
                 // Drop pixels of rendered frames outside the kept ranges around the cast
                 // start and the release.
-                Prune(releaseF + loopF, lingerReleaseF + linger5sF, linger15sF + 9 + 2);
+                Prune(introF + loopF, releaseCapF + lingerF, outroF + SettleStep + 2);
                 if (_dump && idx % 15 == 0)
                 {
                     Debug.Log($"SkillPreviewExporter: frame {idx} cs={_csFrame} cc={_ccFrame} rendered={lateRec != null}");
@@ -589,12 +589,12 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             // Keep counting without rendering so late damage/heal/status events are recorded.
             if (!c.Hurt && _ccFrame >= 0)
             {
-                int tailEnd = _frame + SkillPreviewSegments.Frames(EventTailMs, 30);
+                int tailEnd = _frame + SkillPreviewSegments.Frames(EventTailMs, SkillPreviewSegments.RawFps);
                 // The event tail stops at EventTailMs, or at the first status expiry, or once both
                 // a status and damage have been seen. A heal with no status also stops it, but
                 // only after 1.5 s have passed since the release.
                 while (_frame < tailEnd && !_seenExpire && (!_seenStatus || !_seenDamage)
-                    && (!_seenHeal || _seenStatus || _frame <= _ccFrame + SkillPreviewSegments.Frames(1500.0, 30)))
+                    && (!_seenHeal || _seenStatus || _frame <= _ccFrame + SkillPreviewSegments.Frames(1500.0, SkillPreviewSegments.RawFps)))
                 {
                     yield return null;
                 }
@@ -637,7 +637,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 int idx = kv.Key;
                 if (idx < _pressFrame)
                 {
-                    continue; // intro frames before the press
+                    continue; // idle frames before the press
                 }
                 // Every frame in the rolling window keeps its pixels, whatever its phase.
                 bool keep = idx >= _frame - rollingF;
@@ -1390,7 +1390,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             float midProgress = 0;
             double midMsSinceCastStart = 0;
             var shots = new StringBuilder();
-            int shotDeadline = SkillPreviewSegments.Frames(40000.0, 30);
+            int shotDeadline = SkillPreviewSegments.Frames(40000.0, SkillPreviewSegments.RawFps);
             _counting = true;
             string shotInfo = "";
             bool landDone = false;
@@ -1411,7 +1411,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 {
                     // The land shot is taken 400 ms (12 frames at 30 fps) after the release,
                     // matching landMsAfterRelease in the JSON.
-                    land = _ccFrame + SkillPreviewSegments.Frames(400.0, 30);
+                    land = _ccFrame + SkillPreviewSegments.Frames(400.0, SkillPreviewSegments.RawFps);
                 }
                 string shotPath = null;
                 // The mid shot is taken at the first frame with cast progress at least 0.5.
@@ -1420,7 +1420,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
                 {
                     midDone = true;
                     midProgress = progress;
-                    midMsSinceCastStart = _csFrame >= 0 ? (idx - _csFrame) * 1000.0 / 30.0 : 0;
+                    midMsSinceCastStart = _csFrame >= 0 ? (idx - _csFrame) * 1000.0 / SkillPreviewSegments.RawFps : 0;
                     shotPath = Path.Combine(refDir, c.ClassId + "-mid.png");
                 }
                 else if (idx >= land)

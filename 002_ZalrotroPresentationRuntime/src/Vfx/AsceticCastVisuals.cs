@@ -37,9 +37,9 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             public WarlockVfxLayer Pop;  // gather: the pop
             public SpriteRenderer OrbRim;  // gather: the reclaimed orb's unit-colored rim
             public NirvanaWindupLayers Nirvana;  // nirvana: the aura / bead ring / fist layers
-            public readonly WarlockVfxLayer[] Streaks = new WarlockVfxLayer[3];
+            public readonly WarlockVfxLayer[] Streaks = new WarlockVfxLayer[AsceticCastPhases.StreakCount];
             public readonly WarlockVfxLayer[] Sparks = new WarlockVfxLayer[2];  // shatter
-            public readonly WarlockVfxLayer[] Motes = new WarlockVfxLayer[4];  // convergence
+            public readonly WarlockVfxLayer[] Motes = new WarlockVfxLayer[AsceticCastPhases.MoteCount];  // convergence
         }
 
         private sealed class State
@@ -537,8 +537,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
                 // Orbit in the terrain basis; streaks on the far side sort behind.
                 float theta = AsceticCastPhases.StreakAngleDegrees(i) * Mathf.Deg2Rad;
-                var position = s.Ground + yaw * new Vector3(Mathf.Cos(theta) * 0.8f, 0f,
-                    Mathf.Sin(theta) * 0.8f) + Vector3.up * (AsceticCastPhases.StreakHeight(i, s.T) + 0.45f);
+                var position = s.Ground + yaw * new Vector3(Mathf.Cos(theta) * AsceticCastPhases.StreakRadiusCells, 0f,
+                    Mathf.Sin(theta) * AsceticCastPhases.StreakRadiusCells) + Vector3.up * (AsceticCastPhases.StreakHeight(i, s.T) + 0.45f);
                 // A streak on the far half of the orbit (sin θ ≤ 0) uses sorting order -1 so it
                 // draws behind the caster, and otherwise 5.
                 view.Streaks[i].Renderer.sortingOrder = Mathf.Sin(theta) > 0f ? 5 : -1;
@@ -564,11 +564,11 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             }
 
             var local = SpiritOrbitLayout.GatherHandoff;
-            var position2 = s.Ground + yaw * new Vector3(local.x, 0f, local.z) + Vector3.up * local.y;
-            CounterVisualsController.PlaceTinted(view.Orb, position2, camRotation, 0.575f * orbScale,
+            var orbPosition = s.Ground + yaw * new Vector3(local.x, 0f, local.z) + Vector3.up * local.y;
+            CounterVisualsController.PlaceTinted(view.Orb, orbPosition, camRotation, 0.575f * orbScale,
                 0.575f * orbScale, orbAlpha, Color.white, 0f, 5);
             CounterVisualsController.SyncRim(view.OrbRim, view.Orb, s.Team, source, orbAlpha, 5);
-            CounterVisualsController.PlaceTinted(view.Glow, position2, camRotation,
+            CounterVisualsController.PlaceTinted(view.Glow, orbPosition, camRotation,
                 0.9f * orbScale, 0.9f * orbScale,
                 0.8f * orbAlpha, Color.white, 0f,
                 SpiritOrbitLayout.GlowSortingOrder(5));
@@ -576,7 +576,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             // glow, which scale with orbScale.
             float popAlpha = AsceticCastPhases.OrbPopAlpha(s.P) * (s.Stage == AsceticCastStage.Release ? 0f
                 : s.Stage == AsceticCastStage.Collapse ? AsceticCastPhases.OrbCollapseFactor(s.Age) : 1f);
-            CounterVisualsController.PlaceTinted(view.Pop, position2, camRotation, 0.574f, 0.574f,
+            CounterVisualsController.PlaceTinted(view.Pop, orbPosition, camRotation, 0.574f, 0.574f,
                 popAlpha, Color.white, 0f, 5);
         }
 

@@ -266,8 +266,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         {
             // Hashes the burst index and the ember index together, so the same pair always lands
             // on the same spot and a burst scatters the same way every time it is replayed.
-            uint h = (uint)((unchecked((uint)burstIndex) * 73856093u)
-                            ^ (unchecked((uint)(k + 1)) * 19349663u));
+            uint h = (unchecked((uint)burstIndex) * 73856093u)
+                     ^ (unchecked((uint)(k + 1)) * 19349663u);
             h = (h ^ (h >> 13)) * 1540483477u;
             h = h ^ (h >> 15);
             // The low byte and the next byte give two independent fractions, each in 256 steps
@@ -433,11 +433,11 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             var t = Root.transform;
             const string G = "awakening";
             _cylBack = WarlockVfxLayer.Create("red_cylinder_back", t, G, "red_cylinder.png",
-                WarlockVfxLayer.Blend.AlphaOnTop, false, true, BackOrder, 0.02f);
+                WarlockVfxLayer.Blend.AlphaOnTop, false, true, BackOrder, AwakenedPhases.CylinderPivotY);
             _cylFront = WarlockVfxLayer.Create("red_cylinder_front", t, G, "red_cylinder.png",
-                WarlockVfxLayer.Blend.AlphaOnTop, false, true, FrontOrder, 0.02f);
+                WarlockVfxLayer.Blend.AlphaOnTop, false, true, FrontOrder, AwakenedPhases.CylinderPivotY);
             _cylGlow = WarlockVfxLayer.Create("red_cylinder_glow", t, G, "red_cylinder_glow.png",
-                WarlockVfxLayer.Blend.AdditiveOnTop, false, true, BackOrder, 0.008f);
+                WarlockVfxLayer.Blend.AdditiveOnTop, false, true, BackOrder, AwakenedPhases.GlowPivotY);
             _ring = WarlockVfxLayer.Create("burst_ring", t, G, "burst_ring.png",
                 WarlockVfxLayer.Blend.Alpha, true, false, RingOrder, 0f);
 

@@ -47,10 +47,10 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         private readonly WarlockVfxLayer _beam;
         private readonly WarlockVfxLayer _topCross;
         private readonly WarlockVfxLayer[] _beamCores = new WarlockVfxLayer[2];
-        private readonly WarlockVfxLayer[] _motes = new WarlockVfxLayer[24];
-        private readonly WarlockVfxLayer[] _streaks = new WarlockVfxLayer[6];
-        private readonly WarlockVfxLayer[] _sparks = new WarlockVfxLayer[6];
-        private readonly WarlockVfxLayer[] _shards = new WarlockVfxLayer[12];
+        private readonly WarlockVfxLayer[] _motes = new WarlockVfxLayer[SanctifiedShieldPhases.ShatterMoteCount];
+        private readonly WarlockVfxLayer[] _streaks = new WarlockVfxLayer[SanctifiedShieldPhases.PillarStreakCount];
+        private readonly WarlockVfxLayer[] _sparks = new WarlockVfxLayer[SanctifiedShieldPhases.LastingSparkleCount];
+        private readonly WarlockVfxLayer[] _shards = new WarlockVfxLayer[SanctifiedShieldPhases.ShardCount];
 
         private float _used;
         private Vector3 _hitDelta;
@@ -283,7 +283,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
             {
                 var edge = diameter * scale;
                 var fillAlpha = SanctifiedShieldPhases.FillAlpha(formAge)
-                                * life * (Stage >= 2 ? 0.85f : 1f);
+                                * life * (Stage >= 2 ? SanctifiedShieldPhases.Stage2FillFactor : 1f);
                 _fill.PlaceBillboard(center, cam, edge, edge, fillAlpha, 0f);
                 if (fillAlpha > 0f)
                 {
@@ -368,8 +368,8 @@ namespace Zalrotro.Presentation.Runtime.Vfx
 
             var ringAlpha = shattering ? 0f : SanctifiedShieldPhases.RingAlpha(elapsed) * life;
             var groundCenter = body + Vector3.up * 0.045f;
-            // Dividing by 0.859 scales the sprite so its ring art spans FloorRingAcross.
-            _ring.PlaceFlat(groundCenter, SanctifiedShieldPhases.FloorRingAcross(elapsed) / 0.859f, ringAlpha, 0f);
+            // Dividing by RingFraction scales the sprite so its ring art spans FloorRingAcross.
+            _ring.PlaceFlat(groundCenter, SanctifiedShieldPhases.FloorRingAcross(elapsed) / SanctifiedShieldPhases.RingFraction, ringAlpha, 0f);
             if (ringAlpha > 0f)
             {
                 visible++;
