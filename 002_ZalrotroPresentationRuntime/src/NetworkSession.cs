@@ -100,12 +100,12 @@ namespace Zalrotro.Presentation.Runtime
         /// <summary>The authoritative class the server assigned on the participant accept; empty until it arrives.</summary>
         public string AssignedClassId => _client.AssignedClassId;
         /// <summary>
-        /// The team this session's player belongs to (ADR 0026): 0 until the participant accept ships
+        /// The team this session's player belongs to: 0 until the participant accept ships
         /// the value; afterwards Team1/Team2 on 2v2, always Team1 on solo. The viewer uses this to classify
         /// own vs. ally vs. enemy on the health bars (PRESENTATION DESIGN §3.5).
         /// </summary>
         public Team Team => _client.Team;
-        /// <summary>This member's spectate viewer role (ADR 0027): Participant until the view confirmation arrives.</summary>
+        /// <summary>This member's spectate viewer role: Participant until the view confirmation arrives.</summary>
         public ViewerRole Role => _client.Role;
         public EntityId? FollowedEntityId => _client.FollowedEntityId;
 
@@ -116,7 +116,7 @@ namespace Zalrotro.Presentation.Runtime
         public double ServerTickRateHz => _client.ServerTickRateHz;
 
         /// <summary>
-        /// The transport's measured round-trip time in whole milliseconds (ADR 0028 batch HUD band): 0
+        /// The transport's measured round-trip time in whole milliseconds: 0
         /// until the first round trip is measured.
         /// </summary>
         public int PingMs => _realTransport.RoundTripMs;

@@ -254,12 +254,12 @@ namespace Zalrotro.Presentation.Runtime
     }
 
     /// <summary>The banner layer: a passthrough stage over the HUD with one centred element (GUI_WIREFRAME §3.1). Built as UI Toolkit
-    /// elements under a layer dictionary element (I-28) so the closed-test scene can host it on any root; the Bind(BannerState) binding is
+    /// elements under a layer dictionary element so the closed-test scene can host it on any root; the Bind(BannerState) binding is
     /// the whole presentation contract — ClosedTestUi owns the model and the lifetime.</summary>
     public sealed class PhaseBannerView
     {
         /// <summary>Layer dictionary element name (STYLEGUIDE §1.2) — the passthrough half of the PRD §8.4 invariant (the игровая HUD
-        /// layer sits below it; under `ui-debug` the Debug panel is ABOVE it, КТ-В-034 — both halves pinned in
+        /// layer sits below it; under `ui-debug` the Debug panel is ABOVE it — both halves pinned in
         /// `HudPassthroughInvariantTests`).</summary>
         public const string RootName = "banner-layer";
 

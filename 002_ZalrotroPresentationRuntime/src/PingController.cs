@@ -84,7 +84,7 @@ namespace Zalrotro.Presentation.Runtime
             _subscribedTo = null;
         }
 
-        /// <summary>The localized word for a ping kind (ERR-08 hint).</summary>
+        /// <summary>The localized word for a ping kind.</summary>
         public static string KindWord(PingKind kind)
         {
             return kind switch
@@ -203,7 +203,7 @@ namespace Zalrotro.Presentation.Runtime
                     return;
                 }
 
-                // ERR-A-09: a modifier-click over a pickable UI element (chat input, modal, dialog, full screen) is not a ping
+                // A modifier-click over a pickable UI element (chat input, modal, dialog, full screen) is not a ping
                 // (UiToolkitFocus.IsPointerOverPickableElement, the shared classification).
                 if (UiToolkitFocus.IsPointerOverPickableElement(Input.mousePosition))
                 {
