@@ -167,7 +167,7 @@ namespace Zalrotro.Presentation.Runtime
         /// 40 is the stat budget, the same one passed to PrepPanelMath.TryAdjustStat and shown as
         /// the budget in SummaryLine.
         /// </summary>
-        public int PointsLeft => 40 - PointsSpent;
+        public int PointsLeft => PrepPanelController.TotalBudget - PointsSpent;
 
         public PlayerBuild ToBuild()
         {
@@ -220,7 +220,7 @@ namespace Zalrotro.Presentation.Runtime
             int next;
             // The bounds are 1 to 20 per stat and a total budget of 40. These must agree with
             // PointsLeft and the summary's budget.
-            if (!PrepPanelMath.TryAdjustStat(Stats, index, delta, 1, 20, 40, out next))
+            if (!PrepPanelMath.TryAdjustStat(Stats, index, delta, PrepPanelController.StatMin, PrepPanelController.StatMax, PrepPanelController.TotalBudget, out next))
             {
                 return false;
             }
@@ -419,7 +419,7 @@ namespace Zalrotro.Presentation.Runtime
             HeldItemDefinition held = FindItem(classDef, draft.HeldItemId);
             return Loc.T("prep.summary", ("item", held != null ? held.DisplayName : ""),
                 ("hp", Thousands(d.Readout.MaxHp)), ("sp", Thousands(d.Readout.MaxSp)),
-                ("pts", draft.PointsSpent), ("budget", 40));
+                ("pts", draft.PointsSpent), ("budget", PrepPanelController.TotalBudget));
         }
 
         /// <summary>
