@@ -319,11 +319,11 @@ namespace Zalrotro.Presentation.Runtime
             }
             File.WriteAllText(Path.Combine(_out, $"{stage}.tsv"), sb.ToString());
 
-            var sb2 = new StringBuilder("type\tcount\tbytes\n");
+            var typesTsv = new StringBuilder("type\tcount\tbytes\n");
             // Types are written largest total bytes first.
             foreach (var kv in byType.OrderByDescending(k => k.Value.bytes))
-                sb2.Append(kv.Key).Append('\t').Append(kv.Value.count).Append('\t').Append(kv.Value.bytes).Append('\n');
-            File.WriteAllText(Path.Combine(_out, $"{stage}.types.tsv"), sb2.ToString());
+                typesTsv.Append(kv.Key).Append('\t').Append(kv.Value.count).Append('\t').Append(kv.Value.bytes).Append('\n');
+            File.WriteAllText(Path.Combine(_out, $"{stage}.types.tsv"), typesTsv.ToString());
 
             var totals = new StringBuilder();
             void Add(string k, long v) => totals.Append(k).Append('=').Append(v).Append('\t');

@@ -174,14 +174,14 @@ namespace Zalrotro.Presentation.Runtime
                 return BannerState.None;
             }
 
-            // Match end caps elapsed at 0.2 s, so t2 stops at 0.1, the end of the fade-in, and the
+            // Match end caps elapsed at 0.2 s, so lifeFraction stops at 0.1, the end of the fade-in, and the
             // banner stays fully shown.
-            float t2 = (float)(holds ? Math.Min(elapsed, 0.2) / MaxBannerSeconds : elapsed / MaxBannerSeconds);
+            float lifeFraction = (float)(holds ? Math.Min(elapsed, 0.2) / MaxBannerSeconds : elapsed / MaxBannerSeconds);
             // Fade in over the first 10% (0.2 s) and out over the last 15% (0.3 s) of the 2 s
-            // life: at 1.9 s, t2 = 0.95 and alpha is about 0.33.
-            float alpha = t2 < 0.1f ? t2 / 0.1f : (t2 > 0.85f ? 1f - (t2 - 0.85f) / 0.15f : 1f);
+            // life: at 1.9 s, lifeFraction = 0.95 and alpha is about 0.33.
+            float alpha = lifeFraction < 0.1f ? lifeFraction / 0.1f : (lifeFraction > 0.85f ? 1f - (lifeFraction - 0.85f) / 0.15f : 1f);
             // The banner slides down from -10 px to 0 during the fade-in.
-            float offsetY = t2 < 0.1f ? -10f * (1f - t2 / 0.1f) : 0f;
+            float offsetY = lifeFraction < 0.1f ? -10f * (1f - lifeFraction / 0.1f) : 0f;
             return new BannerState(_activeKind, _activeTitle, _activeSubtitle, Math.Max(0f, Math.Min(1f, alpha)), offsetY, 1f, _activeHint);
         }
 
