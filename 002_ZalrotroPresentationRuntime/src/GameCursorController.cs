@@ -195,9 +195,9 @@ namespace Zalrotro.Presentation.Runtime {
             // The overlay preview appears only when the big reticle did not draw and a texture was
             // applied.
             if (!DrawOverlay || _overlayTexture == null || _current == null) return;
-            Vector2 mouse2 = CursorOverride ?? (Vector2)Input.mousePosition, hot = Hotspot(_current.Value, _size);
+            Vector2 pointer = CursorOverride ?? (Vector2)Input.mousePosition, hot = Hotspot(_current.Value, _size);
             // The hotspot is subtracted so the preview's hotspot sits on the pointer.
-            GUI.DrawTexture(new Rect(mouse2.x - hot.x, Screen.height - mouse2.y - hot.y, _overlayTexture.width, _overlayTexture.height), _overlayTexture);
+            GUI.DrawTexture(new Rect(pointer.x - hot.x, Screen.height - pointer.y - hot.y, _overlayTexture.width, _overlayTexture.height), _overlayTexture);
         }
     }
 }

@@ -530,11 +530,11 @@ namespace Zalrotro.Presentation.Runtime
                 : square;
             var underfoot = new HashSet<Cell>();
             // underfoot = square minus covered, i.e. exactly the erased cells.
-            foreach (Cell square0 in square) // set subtraction without LINQ
+            foreach (Cell cell in square) // set subtraction without LINQ
             {
-                if (!covered.Contains(square0))
+                if (!covered.Contains(cell))
                 {
-                    underfoot.Add(square0);
+                    underfoot.Add(cell);
                 }
             }
 
