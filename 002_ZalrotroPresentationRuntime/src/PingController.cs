@@ -341,19 +341,18 @@ namespace Zalrotro.Presentation.Runtime
             {
                 foreach (PingMarkerState state in _live)
                 {
-                    var state2 = state;
                     // An entity ping follows the actor while a render position exists; otherwise
                     // it falls back to the cell.
-                    Vec2 pos = state2.Entity.HasValue && simulationRunner.TryGetRenderPosition(state2.Entity.Value, out Vec2 rendered)
+                    Vec2 pos = state.Entity.HasValue && simulationRunner.TryGetRenderPosition(state.Entity.Value, out Vec2 rendered)
                         ? rendered
-                        : new Vec2(state2.Cell.X, state2.Cell.Y);
+                        : new Vec2(state.Cell.X, state.Cell.Y);
                     Vector3 world = GridWorldMapping.CellPositionToWorld(pos, simulationRunner.SampleTerrainHeight(pos));
                     Vector3 view = _camera.WorldToViewportPoint(world);
                     // Points behind the camera (z ≤ 0) or outside the viewport are skipped.
                     if (view.z <= 0f || view.x < 0f || view.x > 1f || view.y < 0f || view.y > 1f) continue;
                     // Viewport y grows upward and panel y downward; for example, view.y = 0.25 on
                     // a 800 px layout gives y = 600.
-                    _items.Add((state2.Kind, state2.Label, new Vector2(view.x * layout.width, (1f - view.y) * layout.height)));
+                    _items.Add((state.Kind, state.Label, new Vector2(view.x * layout.width, (1f - view.y) * layout.height)));
                 }
             }
 
