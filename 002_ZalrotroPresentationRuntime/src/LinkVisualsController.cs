@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Presentation-only cover-link visual lifecycle (A09): reads drained sim
+    /// Presentation-only cover-link visual lifecycle: reads drained sim
     /// events, drives one <see cref="CoverLinkVisual"/> per active link. No sim
     /// mutation; never added by the headless sim assembly.
     /// </summary>
@@ -21,7 +21,7 @@ namespace Zalrotro.Presentation.Runtime
 	        public IVfxEventSource galleryEventSource;
 	        private IVfxEventSource _subscribedSource;
 	        // The arc's chord height and the mesh's rib
-	        // widths are no longer inspector knobs (A11) — they're the
+	        // widths are no longer inspector knobs — they're the
 	        // CoverLinkPhases constants, reached through the visual. heightCells
 	        // and widthCells survive only so the serialized scenes stay loadable.
 	        [Tooltip("Unused since A11 (the link height and widths are CoverLinkPhases "
@@ -143,7 +143,7 @@ namespace Zalrotro.Presentation.Runtime
 	            var camRotation = DebugCameraRotation
 	                ?? (cam != null ? cam.transform.rotation : Quaternion.Euler(45f, 0f, 0f));
 
-	            // A11 bug-fix reconcile: a link whose owner or ally died, or whose
+	            // Reconcile: a link whose owner or ally died, or whose
 	            // ally no longer carries the cover status, is dropped even when no
 	            // LinkEndedEvent arrived for it.
 	            if (ReconcileWithSnapshots && source.IsReady)
