@@ -158,7 +158,7 @@ namespace Zalrotro.Presentation.Runtime
 
         private void LateUpdate()
         {
-            // Presentation architecture round-3+5 fix: dual-source, same
+            // Dual-source, same
             // priority as CharacterLookController/UnitRigLookup's own
             // event-subscription split.
             var source = ResolveSource();
