@@ -9,16 +9,15 @@ using UnityEngine.UI;
 namespace Zalrotro.Presentation.Runtime
 {
     /// <summary>
-    /// Spot: "Held Item identity has
-    /// no UI" — a billboarded World Space text caption of the Local
+    /// A billboarded World Space text caption of the Local
     /// Character's current Held Item (<c>bible</c> → "Night Order: Bible",
     /// <c>mic</c> → "Open Mic", <c>knuckle</c> → "Brawler's Stance",
     /// <c>rosary</c> → "Penance") above the head and above the existing
     /// action cast bar/pip rows/hairline, flashing to full white and back
     /// over ~0.6 seconds on every <see cref="HeldItemChangedEvent"/>.
-    /// Deliberately does NOT replace Frost Pips / Cast Bar / hairline (the
-    /// Spot's own instruction); the flash lives here rather than reusing
-    /// <c>HeldItemMarkerController</c>'s own colour swap so this fix never
+    /// Deliberately does NOT replace Frost Pips / Cast Bar / hairline; the
+    /// flash lives here rather than reusing
+    /// <c>HeldItemMarkerController</c>'s own colour swap so this label never
     /// collides with a later
     /// rework of that marker.
     /// </summary>
