@@ -503,10 +503,10 @@ namespace Zalrotro.Presentation.Runtime
                 if (spark == null) continue;
                 Vector3 offset = BlizzardSpiral.SparkOffset(i, v.Elapsed, r, v.ArmAngle, out float rise);
                 // Wisps run dimmer than crisp snow.
-                float tierFactor = BlizzardSpiral.IsWisp(i) && v.HasWisps ? 0.85f : 1f;
+                float tierFactor = BlizzardSpiral.IsWisp(i) && v.HasWisps ? BlizzardSpiral.WispPeakAlpha : BlizzardSpiral.SparkPeakAlpha;
                 // Dividing by 0.9 treats a glint value of 0.9 as full brightness. Example: Glint
                 // 0.45 with rise 1 gives alpha 0.5 for a spark, and 0.425 for a wisp.
-                float alpha = (f.Glint / 0.9f) * tierFactor * rise;
+                float alpha = (f.Glint / BlizzardSpiral.GlintPeakAlpha) * tierFactor * rise;
                 PlaceAir(v, spark, v.CenterWorld + offset, billboard, offset, camForwardFlat, alpha);
             }
         }
@@ -515,7 +515,6 @@ namespace Zalrotro.Presentation.Runtime
         /// the storm's motion.
         private static void PlaceShards(StormVisual v, BlizzardSpiral.Frame f, Quaternion billboard, Vector3 camForwardFlat)
         {
-            const float shardBaseScale = 0.55f;
             for (int i = 0; i < v.Shards.Length; i++)
             {
                 var shard = v.Shards[i];
@@ -524,9 +523,9 @@ namespace Zalrotro.Presentation.Runtime
                 BlizzardSpiral.ShardTumble(i, v.Elapsed, out float turn, out float flip);
                 // A negative flip mirrors the sprite on x; this is how the side-to-side flip is
                 // drawn.
-                shard.transform.localScale = new Vector3(shardBaseScale * flip, shardBaseScale, 1f);
+                shard.transform.localScale = new Vector3(BlizzardSpiral.ShardSizeCells * flip, BlizzardSpiral.ShardSizeCells, 1f);
                 PlaceAir(v, shard, v.CenterWorld + offset, billboard * Quaternion.Euler(0f, 0f, turn), offset,
-                    camForwardFlat, f.Glint / 0.9f * 0.95f);
+                    camForwardFlat, f.Glint / BlizzardSpiral.GlintPeakAlpha * BlizzardSpiral.ShardAlpha);
             }
         }
 
@@ -682,7 +681,7 @@ namespace Zalrotro.Presentation.Runtime
         {
             var material = VfxStatusArt.GetOverlayMaterial(VfxStatusArt.ArtBlendKind.Alpha);
             var glintSprite = BlizzardArt.TryResolve(
-                "glint.png", new Vector2(0.82f, 0.59f), out _);
+                "glint.png", new Vector2(BlizzardSpiral.GlintPivotX, BlizzardSpiral.GlintPivotY), out _);
             for (int i = 0; i < visual.Glints.Length; i++)
             {
                 var glint = GroundFootprintMarker
@@ -692,7 +691,7 @@ namespace Zalrotro.Presentation.Runtime
                     glint.sprite = glintSprite;
                     // Only the fallback marker below is stretched to a flat bar; the glint art
                     // keeps an even 0.36 scale.
-                    glint.transform.localScale = new Vector3(0.36f, 0.36f, 1f);   // steady, no pulse
+                    glint.transform.localScale = new Vector3(BlizzardSpiral.GlintScale, BlizzardSpiral.GlintScale, 1f);   // steady, no pulse
                 }
                 else
                 {
@@ -742,7 +741,7 @@ namespace Zalrotro.Presentation.Runtime
                 particle.sprite = isWisp ? wisp : spark;
                 float s = BlizzardSpiral.SparkSizeCells(i);
                 // Wisps are twice as tall as they are wide; specks are square.
-                particle.transform.localScale = new Vector3(s, isWisp ? s * 2f : s, 1f);
+                particle.transform.localScale = new Vector3(s, isWisp ? s * BlizzardSpiral.WispAspect : s, 1f);
                 visual.Sparks[i] = particle;
             }
         }
@@ -824,34 +823,34 @@ namespace Zalrotro.Presentation.Runtime
                     var fill = GroundFootprintMarker.Create(
                         $"Fill_{cell.X}_{cell.Y}", v.GroundRoot,
                         new Color(noArt.r, noArt.g, noArt.b, FallbackFill.a), fillMaterial);
-                    fill.transform.position = GridWorldMapping.CellCenterToWorld(cell, cellHeights[cell] + 0.02f);
+                    fill.transform.position = GridWorldMapping.CellCenterToWorld(cell, cellHeights[cell] + BlizzardSpiral.FrostHeightAboveGround);
                     fill.transform.localScale = new Vector3(1f, 1f, 1f);
-                    fill.sortingOrder = -10;
+                    fill.sortingOrder = BlizzardSpiral.FrostSortingOrder;
                     v.Frost.Add(fill);
                 }
             }
             else
             {
                 BuildGroundLayer(v, "FrostTint", v.GroundRoot, v.FrostSprite, v.FrostCanvasCells,
-                    fullRenderedCells, cellHeights, 0.02f, -10, v.Frost);
+                    fullRenderedCells, cellHeights, BlizzardSpiral.FrostHeightAboveGround, BlizzardSpiral.FrostSortingOrder, v.Frost);
             }
             if (v.RimGlowSprite != null)
             {
                 BuildGroundLayer(v, "RimGlow", v.GroundRoot, v.RimGlowSprite, v.RimGlowCanvasCells,
-                    fullRenderedCells, cellHeights, 0.02f, -7, v.RimGlow);
+                    fullRenderedCells, cellHeights, 0.02f, BlizzardSpiral.RimGlowSortingOrder, v.RimGlow);
             }
             if (v.TelegraphSprite != null)
             {
                 BuildGroundLayer(v, "Telegraph", v.GroundRoot, v.TelegraphSprite, v.TelegraphCanvasCells,
-                    fullRenderedCells, cellHeights, 0.024f, -6, v.Telegraph);
+                    fullRenderedCells, cellHeights, BlizzardSpiral.TelegraphHeightAboveGround, BlizzardSpiral.TelegraphSortingOrder, v.Telegraph);
             }
-            var teamRimRoot = new GameObject("TeamRim");
+            var teamRimRoot = new GameObject(BlizzardSpiral.TeamRimName);
             teamRimRoot.transform.SetParent(v.GroundRoot, false);
             v.TeamRimObject = teamRimRoot;
             if (v.TelegraphSprite != null)
             {
                 BuildGroundLayer(v, "TeamRimRing", teamRimRoot.transform, v.TelegraphSprite, v.TeamRimCanvasCells,
-                    fullRenderedCells, cellHeights, 0.026f, -6, v.TeamRim);
+                    fullRenderedCells, cellHeights, 0.026f, BlizzardSpiral.TeamRimSortingOrder, v.TeamRim);
             }
 
             // Eye wall at the centre, hidden once the centre cell has eroded.
@@ -860,8 +859,8 @@ namespace Zalrotro.Presentation.Runtime
                 var eyeWall = GroundFootprintMarker.CreateWithSprite(
                     "EyeWall", v.GroundRoot, v.EyeSprite, Color.white,
                     GroundFootprintMarker.GetSharedDefaultMaterial());
-                eyeWall.transform.position = v.CenterWorld + Vector3.up * 0.026f;
-                eyeWall.sortingOrder = -4;
+                eyeWall.transform.position = v.CenterWorld + Vector3.up * BlizzardSpiral.EyeHeightAboveGround;
+                eyeWall.sortingOrder = BlizzardSpiral.EyeSortingOrder;
                 v.EyeWall = eyeWall;
                 v.EyeBaseScale = v.EyeCanvasCells;   // EyeScale multiplies this at runtime
             }
@@ -898,7 +897,7 @@ namespace Zalrotro.Presentation.Runtime
                         continue;
                     }
                     var world = GridWorldMapping.CellCenterToWorld(cell, 0f);
-                    float h = SurfaceTopOf(cell) + 0.03f;   // lifted slightly above the ground
+                    float h = SurfaceTopOf(cell) + BlizzardSpiral.ArmsHeightAboveGround;   // lifted slightly above the ground
                     // These are the four corners of each cell's unit quad, relative to the storm
                     // centre, in the order (-,-), (-,+), (+,+), (+,-). The triangles below rely on
                     // this order.
@@ -949,9 +948,9 @@ namespace Zalrotro.Presentation.Runtime
                 tris[ti + 5] = vi + 3;
             }
 
-            AddArmLayer(v, "ArmsBody", v.BodyTexture, -9, 0.55f, 0.95f, verts, tris);
-            AddArmLayer(v, "ArmsMist", v.MistTexture, -8, 0.3f, 0.9f, verts, tris);
-            AddArmLayer(v, "Arms", v.ArmsTexture, -5, 1f, 1f, verts, tris);
+            AddArmLayer(v, "ArmsBody", v.BodyTexture, BlizzardSpiral.BodySortingOrder, BlizzardSpiral.BodySpinFactor, BlizzardSpiral.BodyAlpha, verts, tris);
+            AddArmLayer(v, "ArmsMist", v.MistTexture, BlizzardSpiral.MistSortingOrder, BlizzardSpiral.MistSpinFactor, BlizzardSpiral.MistAlpha, verts, tris);
+            AddArmLayer(v, "Arms", v.ArmsTexture, BlizzardSpiral.ArmsSortingOrder, 1f, 1f, verts, tris);
 
             // The Arms layer is added last, and its texture was checked non-null above. The last
             // entry in Layers is therefore always that layer.
@@ -1024,7 +1023,7 @@ namespace Zalrotro.Presentation.Runtime
             // Canvas sizes divide the storm radius by the art's own radius fraction. Example:
             // spawnR 2.5 gives a frost canvas of 2.5 / 0.48 ≈ 5.21 cells and a rim glow of (2.5 -
             // 0.4) / 0.4 = 5.25.
-            v.RimGlowCanvasCells = (spawnR - 0.4f) / 0.4f;
+            v.RimGlowCanvasCells = (spawnR - BlizzardSpiral.RimGlowInsetCells) / BlizzardSpiral.RingSoftContentFraction;
             v.BodyTexture = BlizzardArt.TryResolve("body.png", out _)?.texture;
             v.MistTexture = BlizzardArt.TryResolve("mist.png", out _)?.texture;
             // Clamp stops arm UVs outside 0..1 from tiling the art across the footprint.
@@ -1034,10 +1033,10 @@ namespace Zalrotro.Presentation.Runtime
             v.ArmsTexture = armsSprite != null ? armsSprite.texture : null;
             if (v.ArmsTexture != null) v.ArmsTexture.wrapMode = TextureWrapMode.Clamp;
             v.FrostIsFallback = v.FrostSprite == null;
-            v.FrostCanvasCells = spawnR / 0.48f;
-            v.TelegraphCanvasCells = (spawnR - 0.08f) / 0.48f;
-            v.TeamRimCanvasCells = (spawnR - 0.02f) / 0.48f;
-            v.EyeCanvasCells = 0.21f * spawnR / 0.4f;   // eye-wall ring reaches 0.21R
+            v.FrostCanvasCells = spawnR / BlizzardSpiral.DiscSoftContentFraction;
+            v.TelegraphCanvasCells = (spawnR - BlizzardSpiral.TelegraphInsetCells) / BlizzardSpiral.RingLineContentFraction;
+            v.TeamRimCanvasCells = (spawnR - BlizzardSpiral.TeamRimInsetCells) / BlizzardSpiral.RingLineContentFraction;
+            v.EyeCanvasCells = BlizzardSpiral.EyeRingRadiusFraction * spawnR / BlizzardSpiral.RingSoftContentFraction;   // eye-wall ring reaches 0.21R
         }
 
         /// Builds one ground layer: a single full quad when every footprint cell is
@@ -1139,7 +1138,7 @@ namespace Zalrotro.Presentation.Runtime
                 SetAlpha(v.Frost, FrostTint, f.Frost * frostScale);
             }
             SetAlpha(v.Telegraph, TelegraphTint, f.Telegraph);
-            SetAlpha(v.RimGlow, RimGlowTint, f.Telegraph * 0.75f);
+            SetAlpha(v.RimGlow, RimGlowTint, f.Telegraph * BlizzardSpiral.RimGlowAlphaK);
             SetAlpha(v.TeamRim, v.EdgeColor, f.TeamRim);
         }
 
@@ -1267,9 +1266,9 @@ namespace Zalrotro.Presentation.Runtime
             public Vector2[] ArmsOffset;
             public float[] ArmsHeight;
             public float[] ArmsDist;
-            public readonly SpriteRenderer[] Sparks = new SpriteRenderer[44];
-            public readonly SpriteRenderer[] Shards = new SpriteRenderer[10];   // the ice shards floating over the storm
-            public readonly SpriteRenderer[] Glints = new SpriteRenderer[3];    // the bearing glints around the rim
+            public readonly SpriteRenderer[] Sparks = new SpriteRenderer[BlizzardSpiral.SparkCount];
+            public readonly SpriteRenderer[] Shards = new SpriteRenderer[BlizzardSpiral.ShardCount];   // the ice shards floating over the storm
+            public readonly SpriteRenderer[] Glints = new SpriteRenderer[BlizzardSpiral.ArmCount];    // the bearing glints around the rim
             public bool HasWisps;   // whether wisp art was resolved for the wisp slots
         }
 
