@@ -373,30 +373,30 @@ namespace Zalrotro.Presentation.Runtime
 
             var lines = new string[PrepDraft.StatCount];
             lines[0] = Loc.T("prep.stat.str", ("dmg", Signed(Percent(StatFormulas.PerPointMultiplier(b.Str,
-                    0.04) - 1.0))),
+                    StatFormulas.StrPhysicalDamageRatePerPoint) - 1.0))),
                 ("n", r.MaxPotions),
                 ("h", WeightFormulas.MaxCount(r.MaxPotions, true, 0,
                     config.PotionHpWeightUnits, config.PotionWeightUnits)));
             lines[1] = Loc.T("prep.stat.agi", ("ms", Math.Round(r.AttackIntervalSeconds * 1000.0)
                     .ToString("0", CultureInfo.InvariantCulture)),
                 ("motion", Signed(Percent(StatFormulas.PerPointMultiplier(b.Agi,
-                    -0.025) - 1.0))));
+                    StatFormulas.AgiMotionAndAttackIntervalRatePerPoint) - 1.0))));
             lines[2] = Loc.T("prep.stat.vit", ("hp", Thousands(r.MaxHp)),
                 ("taken", Signed(Percent(StatFormulas.PerPointMultiplier(b.Vit,
-                    -0.015) - 1.0))),
+                    StatFormulas.VitPhysicalDamageTakenRatePerPoint) - 1.0))),
                 ("stun", Signed(Percent(StatFormulas.PerPointMultiplier(b.Vit,
-                    -0.025) - 1.0))));
+                    StatFormulas.VitStunDurationRatePerPoint) - 1.0))));
             lines[3] = Loc.T("prep.stat.int", ("sp", Thousands(r.MaxSp)),
                 ("magic", Signed(Percent(StatFormulas.PerPointMultiplier(b.IntStat,
-                    0.04) - 1.0))),
+                    StatFormulas.IntMagicDamageAndMaxSpRatePerPoint) - 1.0))),
                 ("regen", Signed(Percent(StatFormulas.PerPointMultiplier(b.IntStat,
-                    0.05) - 1.0))),
+                    StatFormulas.IntSpRegenRatePerPoint) - 1.0))),
                 ("taken", Signed(Percent(StatFormulas.PerPointMultiplier(b.IntStat,
-                    -0.015) - 1.0))));
+                    StatFormulas.IntMagicDamageTakenRatePerPoint) - 1.0))));
             // 0.1 is the staff's share of the cast reduction. It is subtracted out below so the
             // line can show the DEX share and the staff share separately.
             double grantReduction = held != null && held.GrantsTwoHandStaffCastReduction
-                ? 0.1
+                ? CastFormulas.TwoHandStaffTier1Reduction
                 : 0d;
             lines[4] = grantReduction > 0d
                 ? Loc.T("prep.stat.dex.staff", ("cast", Signed(Percent(-r.CastTimeReduction))),
