@@ -848,7 +848,7 @@ namespace Zalrotro.Presentation.Runtime
             v.Star = MakeWarlockLayer("FlashStar", root.transform, UnweaveSkillId, "flash_star.png", mat, flat: true, bottomAnchored: false, -3);
             v.Core = MakeWarlockLayer("FlashCore", root.transform, "overcharge", "surge_burst.png", add, flat: false, bottomAnchored: false, 5);
 
-            v.Motes = new Layer[12];
+            v.Motes = new Layer[UnweavePhases.MoteCount];
             for (int i = 0; i < v.Motes.Length; i++)
             {
                 v.Motes[i] = MakeWarlockLayer($"Mote_{i}", root.transform, UnweaveSkillId,
@@ -905,14 +905,14 @@ namespace Zalrotro.Presentation.Runtime
             for (int i = 0; i < v.Motes.Length; i++)
             {
                 (float x, float z) = UnweavePhases.MotePosition(i, v.Radius, elapsed);
-                PlaceBillboard(v.Motes[i], ground + new Vector3(x, lift + 0.25f, z), camRot, camUp, 0.28f,
+                PlaceBillboard(v.Motes[i], ground + new Vector3(x, lift + 0.25f, z), camRot, camUp, UnweavePhases.MoteSizeCells,
                     new Color(1f, 1f, 1f, moteAlpha), moteAlpha > 0f);
             }
 
             float edgeAlpha = UnweavePhases.EdgeAlpha(elapsed);
             // Each torn edge sits 0.12 cells inside the footprint's outer border (radius + 0.5
             // from the centre).
-            float edgeOffset = v.Radius + 0.5f - 0.12f;
+            float edgeOffset = v.Radius + 0.5f - UnweavePhases.EdgeInsetCells;
             for (int i = 0; i < v.Edges.Length; i++)
             {
                 // Indices 0 and 1 are the north and south edges, 2 and 3 east and west; even
@@ -1121,7 +1121,7 @@ namespace Zalrotro.Presentation.Runtime
 
             v.Smoke = MakeLayer("Smoke", root.transform, "smoke_0.png", mat, flat: false,
                 bottomAnchored: true, sortingOrder: 10);
-            v.SmokeFrames = new Sprite[3];
+            v.SmokeFrames = new Sprite[StarfallImpactPhases.SmokeFrameCount];
             for (int i = 0; i < v.SmokeFrames.Length; i++)
             {
                 v.SmokeFrames[i] = StarfallArt.TryResolve($"smoke_{i}.png", bottomCenter, out _);
@@ -1129,7 +1129,7 @@ namespace Zalrotro.Presentation.Runtime
 
             // The seed comes from the cell, so the same impact cell always produces the same ember
             // pattern.
-            v.EmberSpecs = StarfallImpactPhases.BuildEmbers(StarfallImpactPhases.SeedForCell(impact.Cell.X, impact.Cell.Y), 8);
+            v.EmberSpecs = StarfallImpactPhases.BuildEmbers(StarfallImpactPhases.SeedForCell(impact.Cell.X, impact.Cell.Y), StarfallImpactPhases.EmberCount);
             v.Embers = new Layer[v.EmberSpecs.Length];
             for (int i = 0; i < v.Embers.Length; i++)
             {
@@ -1139,7 +1139,7 @@ namespace Zalrotro.Presentation.Runtime
 
             v.Explosion = MakeLayer("Explosion", root.transform, "explosion_0.png", mat, flat: false,
                 bottomAnchored: true, sortingOrder: 30);
-            v.ExplosionFrames = new Sprite[6];
+            v.ExplosionFrames = new Sprite[StarfallImpactPhases.ExplosionFrameCount];
             for (int i = 0; i < v.ExplosionFrames.Length; i++)
             {
                 v.ExplosionFrames[i] = StarfallArt.TryResolve($"explosion_{i}.png", bottomCenter, out _);
@@ -1214,7 +1214,7 @@ namespace Zalrotro.Presentation.Runtime
                 new Color(1f, 1f, 1f, frame.ShockwaveAlpha), frame.ShockwaveAlpha > 0f);
 
             Vector3 flashPosition = ground + Vector3.up * (lift + 0.9f);
-            PlaceBillboard(v.Flash, flashPosition, camRot, camUp, 3.6f * frame.FlashScale,
+            PlaceBillboard(v.Flash, flashPosition, camRot, camUp, StarfallImpactPhases.FlashSizeCells * frame.FlashScale,
                 new Color(1f, 1f, 1f, frame.FlashAlpha), frame.FlashAlpha > 0f);
 
             // The phase frame index must stay within the six explosion frames and the three smoke
@@ -1230,7 +1230,7 @@ namespace Zalrotro.Presentation.Runtime
             // back to the centre.
             camForward = camForward.sqrMagnitude > 1e-6f ? camForward.normalized : Vector3.zero;
             Vector3 explosionBase = ground - camForward * (v.SplashRadius * 1f);
-            PlaceBillboard(v.Explosion, explosionBase + Vector3.up * lift, camRot, camUp, 3.6f,
+            PlaceBillboard(v.Explosion, explosionBase + Vector3.up * lift, camRot, camUp, StarfallImpactPhases.ExplosionSizeCells,
                 new Color(1f, 1f, 1f, frame.ExplosionAlpha), frame.ExplosionVisible);
 
             if (v.SmokeFrames[frame.SmokeFrame] != null && !v.Smoke.Procedural)
