@@ -81,16 +81,16 @@ namespace Zalrotro.Presentation.Runtime
             public Vector3 Target;
             public Vector3 FanAxis;
             public Vector3 GroundAxis;
-            public Vector3[] Launch = new Vector3[5];
-            public Vector3[] Arrival = new Vector3[5];
+            public Vector3[] Launch = new Vector3[SpellboltVolleyLayout.BoltCount];
+            public Vector3[] Arrival = new Vector3[SpellboltVolleyLayout.BoltCount];
             public Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[] Bolts =
-                new Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[5];
+                new Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[SpellboltVolleyLayout.BoltCount];
             public Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[] Impact0 =
-                new Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[5];
+                new Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[SpellboltVolleyLayout.BoltCount];
             public Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[] Impact1 =
-                new Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[5];
+                new Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[SpellboltVolleyLayout.BoltCount];
             public Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[] Flecks =
-                new Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[4];
+                new Zalrotro.Presentation.Runtime.Vfx.WarlockVfxLayer[SpellboltVolleyLayout.FleckCount];
         }
 
         /// <summary>
@@ -1625,7 +1625,7 @@ namespace Zalrotro.Presentation.Runtime
                     TickFrostShot(frostShot);
                     // Frost shot lifetime: 0.4s shard flight plus max(0.35, 0.8) = 0.8s of burst
                     // and mist, so the entry is removed at 1.2s elapsed.
-                    if (active.Elapsed >= 0.4f + Mathf.Max(0.35f, 0.8f))
+                    if (active.Elapsed >= FrostlockShotPhases.TravelSeconds + Mathf.Max(FrostlockShotPhases.BurstEndSeconds, FrostlockShotPhases.MistSeconds))
                     {
                         RemoveAt(i);
                     }
@@ -1716,7 +1716,7 @@ namespace Zalrotro.Presentation.Runtime
 
             const string fxNamespace = "spellbolt";
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < SpellboltVolleyLayout.BoltCount; i++)
             {
                 volley.Launch[i] = SpellboltVolleyLayout.LaunchPoint(casterWorld, volley.FanAxis, i);
                 volley.Arrival[i] = SpellboltVolleyLayout.ArrivalPoint(targetWorld, volley.FanAxis, i, volleyIndex);
@@ -1731,7 +1731,7 @@ namespace Zalrotro.Presentation.Runtime
                     WarlockVfxLayer.Blend.AlphaOnTop, false, false, 5, 0f);
             }
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SpellboltVolleyLayout.FleckCount; i++)
             {
                 // Flecks reuse the element's second impact frame as their art.
                 volley.Flecks[i] = WarlockVfxLayer.Create($"Fleck_{i}", root.transform, fxNamespace, ImpactFile(element, 1),
@@ -1747,14 +1747,14 @@ namespace Zalrotro.Presentation.Runtime
         private void TickVolley(VolleyVisual volley)
         {
             var cam = BillboardRotation();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < SpellboltVolleyLayout.BoltCount; i++)
             {
                 float sinceLaunch = volley.Elapsed - SpellboltVolleyLayout.LaunchSeconds(i);
                 // Each bolt flies for 0.4s from its own staggered launch time; before launch or
                 // after landing it is hidden.
-                if (sinceLaunch >= 0f && sinceLaunch < 0.4f)
+                if (sinceLaunch >= 0f && sinceLaunch < SpellboltVolleyLayout.FlightSeconds)
                 {
-                    float t = sinceLaunch / 0.4f;
+                    float t = sinceLaunch / SpellboltVolleyLayout.FlightSeconds;
                     Vector3 current = SpellboltVolleyLayout.BoltPosition(volley.Launch[i], volley.Arrival[i], t, volley.Earth, volley.FanAxis);
                     // The lead sample 0.05 further along the path gives the travel direction used
                     // for the bolt's roll. It is clamped to 1 so the last frames still face
@@ -1773,7 +1773,7 @@ namespace Zalrotro.Presentation.Runtime
 
                 // An impact starts exactly when its bolt's 0.4s flight ends. Negative values,
                 // before landing, are left to ImpactFrame to classify.
-                float sinceImpact = sinceLaunch - 0.4f;
+                float sinceImpact = sinceLaunch - SpellboltVolleyLayout.FlightSeconds;
                 int frame = SpellboltVolleyLayout.ImpactFrame(sinceImpact);
                 float cellsTall = SpellboltVolleyLayout.ImpactCanvasCells(sinceImpact);
                 float alpha = SpellboltVolleyLayout.ImpactAlpha(sinceImpact);
@@ -1800,7 +1800,7 @@ namespace Zalrotro.Presentation.Runtime
             float residueAlpha = SpellboltVolleyLayout.ResidueAlpha(sinceLastImpactEnd);
             // 10/44.
             float fleckSize = 10f / 44f;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SpellboltVolleyLayout.FleckCount; i++)
             {
                 if (residueAlpha <= 0f)
                 {
@@ -1849,11 +1849,11 @@ namespace Zalrotro.Presentation.Runtime
             float elapsed = shot.Elapsed;
 
             // --- Shard: target-ward flight over the first 0.4s, then hidden.
-            if (elapsed < 0.4f)
+            if (elapsed < FrostlockShotPhases.TravelSeconds)
             {
                 // The shard flies from spawn-time positions; unlike the class visuals it does not
                 // track the target if the target moves.
-                float t = elapsed / 0.4f;
+                float t = elapsed / FrostlockShotPhases.TravelSeconds;
                 Vector3 shardPos = Vector3.Lerp(shot.Start, shot.End, t) + Vector3.up * FrostlockShotPhases.ShardBob(t);
                 float shardRoll = SpellboltVolleyLayout.RollDegrees(shot.End - shot.Start, cam)
                     + FrostlockShotPhases.ShardSpinDegrees(elapsed);
@@ -1867,12 +1867,12 @@ namespace Zalrotro.Presentation.Runtime
 
             // --- Burst: frame 0 then frame 1 over the burst window, padded
             // canvas so the hoarfrost stays inside the square matte.
-            float sinceImpact = elapsed - 0.4f;
+            float sinceImpact = elapsed - FrostlockShotPhases.TravelSeconds;
             // The hidden-burst diagnostic reads a -1 sentinel: no burst frame draws.
             int burstFrame = DebugHideFrostBurst ? -1 : FrostlockShotPhases.BurstFrame(sinceImpact);
             // Dividing by 0.89 enlarges the square canvas so the burst content, which fills about
             // 89% of it, still reaches the intended cell size.
-            float burstCells = FrostlockShotPhases.BurstContentCells(sinceImpact) / 0.89f;
+            float burstCells = FrostlockShotPhases.BurstContentCells(sinceImpact) / FrostlockShotPhases.BurstContentFraction;
             float burstAlpha = FrostlockShotPhases.BurstAlpha(sinceImpact);
             if (burstFrame == 0)
             {
@@ -1897,7 +1897,7 @@ namespace Zalrotro.Presentation.Runtime
             float mistAlpha = FrostlockShotPhases.MistAlpha(sinceImpact);
             shot.Mist.PlaceFlat(
                 new Vector3(shot.End.x, shot.FootY + 0.05f, shot.End.z),
-                FrostlockShotPhases.MistContentCells(sinceImpact) / 0.895f,
+                FrostlockShotPhases.MistContentCells(sinceImpact) / FrostlockShotPhases.MistContentFraction,
                 mistAlpha, 0f);
         }
 
