@@ -83,9 +83,9 @@ namespace Zalrotro.Presentation.Runtime
         /// Five stats, each with a row of pips. The inner arrays are filled in the constructor, 20
         /// pips per stat.
         /// </summary>
-        readonly VisualElement[][] _pips = new VisualElement[5][];
-        readonly Label[] _statValues = new Label[5];
-        readonly Label[] _statLines = new Label[5];
+        readonly VisualElement[][] _pips = new VisualElement[PrepDraft.StatCount][];
+        readonly Label[] _statValues = new Label[PrepDraft.StatCount];
+        readonly Label[] _statLines = new Label[PrepDraft.StatCount];
 
         public ScrollView SkillsScroll => _skillsGrid;
 
@@ -233,7 +233,7 @@ namespace Zalrotro.Presentation.Runtime
             statHead.Add(_pointsLeft);
             centre.Add(statHead);
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < PrepDraft.StatCount; i++)
             {
                 // A copy for each iteration, so each button's lambda raises its own stat index and
                 // not the final value of i.
@@ -428,8 +428,8 @@ namespace Zalrotro.Presentation.Runtime
         {
             // The budget shown is fixed at 40 here, whatever the draft holds. For example, 12
             // points left reads as 12 of 40.
-            _pointsLeft.text = Loc.T("prep.points.left", ("n", draft.PointsLeft), ("budget", 40));
-            for (int i = 0; i < 5; i++)
+            _pointsLeft.text = Loc.T("prep.points.left", ("n", draft.PointsLeft), ("budget", PrepPanelController.TotalBudget));
+            for (int i = 0; i < PrepDraft.StatCount; i++)
             {
                 _statValues[i].text = draft.Stats[i].ToString(CultureInfo.InvariantCulture);
                 _statLines[i].text = derived.StatLines[i];
@@ -790,7 +790,7 @@ namespace Zalrotro.Presentation.Runtime
             VisualElement stats = Row("prep-build-stats");
             // Five chips, one for each of the five entries in StatKeys. c.Stats must have at least
             // five values.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < PrepDraft.StatCount; i++)
             {
                 VisualElement chip = new() { pickingMode = PickingMode.Ignore };
                 chip.AddToClassList("prep-build-stat");

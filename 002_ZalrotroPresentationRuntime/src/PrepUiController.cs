@@ -550,7 +550,7 @@ namespace Zalrotro.Presentation.Runtime
                     ? Loc.T("prep.preset.default")
                     : p.DisplayName));
                 _presetCards.Add(new PrepBuildCard(PrepAutoSubmit.PresetKey(p.Id), display, d.Stats,
-                    Loc.T("prep.preset.summary", ("pts", d.PointsSpent), ("budget", 40)), false));
+                    Loc.T("prep.preset.summary", ("pts", d.PointsSpent), ("budget", PrepPanelController.TotalBudget)), false));
             }
             View.BindBuilds(className, classSaved.Count, _savedCards, _presetCards, Draft.SourceKey);
             View.BindStats(Draft, derived);
