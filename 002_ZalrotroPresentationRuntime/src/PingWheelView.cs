@@ -160,7 +160,7 @@ namespace Zalrotro.Presentation.Runtime
                         // Each sector covers ±45° about its centre angle, so the four sectors tile
                         // the whole circle with radius 115 inside the 250 square, which leaves 10
                         // pixels of margin.
-                        p.Arc(c, 115f, new Angle(mid - 45f), new Angle(mid + 45f));
+                        p.Arc(c, PingWheelModel.OuterRadius, new Angle(mid - 45f), new Angle(mid + 45f));
                         p.ClosePath();
                         p.Fill();
                         p.Stroke();
@@ -173,7 +173,7 @@ namespace Zalrotro.Presentation.Runtime
                 p.BeginPath();
                 // The disc is drawn after every sector so it covers their shared tip at the
                 // centre.
-                p.Arc(c, 34f, new Angle(0), new Angle(360));
+                p.Arc(c, PingWheelModel.CenterRadius, new Angle(0), new Angle(360));
                 p.ClosePath();
                 p.Fill();
                 p.Stroke();
