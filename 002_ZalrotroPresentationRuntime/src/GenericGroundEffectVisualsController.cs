@@ -611,7 +611,7 @@ namespace Zalrotro.Presentation.Runtime
                     continue;
                 ripple.Age += dt;
                 // Rings live 0.8 s and then return to the pool.
-                if (ripple.Age >= 0.8f)
+                if (ripple.Age >= MudsnarePatchPhases.RippleLifeSeconds)
                 {
                     ripple.Live = false;
                     ripple.Renderer.enabled = false;
@@ -621,7 +621,7 @@ namespace Zalrotro.Presentation.Runtime
                 ripple.Renderer.transform.localScale = new Vector3(
                     diameter / RippleContentFractionX, diameter / RippleContentFractionY, 1f);
                 // Additive ring: the grey level carries the brightness; alpha stays 1.
-                float bright = Mathf.Clamp01(MudsnarePatchPhases.RippleAlpha(ripple.Age) * 1.2f);
+                float bright = Mathf.Clamp01(MudsnarePatchPhases.RippleAlpha(ripple.Age) * MudsnarePatchPhases.RippleAdditiveGain);
                 ripple.Renderer.color = new Color(bright, bright, bright, 1f);
                 ripple.Renderer.enabled = true;
             }

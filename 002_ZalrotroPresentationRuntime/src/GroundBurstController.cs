@@ -1389,7 +1389,7 @@ namespace Zalrotro.Presentation.Runtime
                 v.Border[i] = WarlockVfxLayer.Create($"Border_{i}", root.transform, TruesightSkillId, "border_strip.png",
                     WarlockVfxLayer.Blend.Alpha, true, false, -4, 0f);
             }
-            v.Sparkles = new WarlockVfxLayer[4];
+            v.Sparkles = new WarlockVfxLayer[TruesightPulsePhases.SparkleCount];
             for (int i = 0; i < v.Sparkles.Length; i++)
             {
                 v.Sparkles[i] = WarlockVfxLayer.Create($"Sparkle_{i}", root.transform, TruesightSkillId, "gold_sparkle.png",
