@@ -16,7 +16,7 @@ namespace Zalrotro.Presentation.Runtime
         public float heightAboveGround = UnderFeetHeightAboveGround;
 
         [Tooltip("Fable review: Cells the bar is pushed toward the camera along the ground so it reads UNDER the soles on screen instead of across the boots — StatBarPresentation.UnderFeetTowardCameraCells (see its own doc comment).")]
-        public float towardCameraCells = 0.6f;
+        public float towardCameraCells = StatBarPresentation.UnderFeetTowardCameraCells;
 
         [Tooltip("Assigned by the editor scene-builder script.")]
         public SimulationRunner simulationRunner;
