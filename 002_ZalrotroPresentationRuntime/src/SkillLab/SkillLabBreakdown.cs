@@ -119,7 +119,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             {
                 b.DexTerm = CastFormulas.DexTier1Reduction(b.EffectiveDex);
                 b.TwoHandTerm = input.HeldItem != null && input.HeldItem.GrantsTwoHandStaffCastReduction
-                    ? 0.1
+                    ? CastFormulas.TwoHandStaffTier1Reduction
                     : 0;
                 b.SongTerm = input.SongCastReductionFraction;
             }
@@ -127,7 +127,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             b.Tier1Sum = b.DexTerm + b.TwoHandTerm + b.SongTerm;
             // Kept for display only; the uncapped sum goes to ComputeCastSeconds, which is
             // expected to apply the cap itself.
-            b.Tier1Capped = Math.Max(0, Math.Min(0.9, b.Tier1Sum));
+            b.Tier1Capped = Math.Max(0, Math.Min(CastFormulas.Tier1Cap, b.Tier1Sum));
             b.CastMsBeforeSlow = CastFormulas.ComputeCastSeconds(
                                      b.Tier1Sum, input.QuickeningRite, b.BaseMs, b.MinMs) * 1000d;
             // Slow is applied after the minimum, so it can lengthen a cast past the floor; e.g.
@@ -243,7 +243,7 @@ namespace Zalrotro.Presentation.Runtime.SkillLab
             }
             // Source-faithful tier-1 total: not floored (negative totals = longer cast).
             lines.Add($"tier 1  -{Pct(b.Tier1Sum)}" +
-                      (b.Tier1Sum > 0.9
+                      (b.Tier1Sum > CastFormulas.Tier1Cap
                           ? $"  capped to -{Pct(b.Tier1Capped)}"
                           : string.Empty));
             // The 0.55 shown here is a display literal, not read from CastFormulas, so it must be

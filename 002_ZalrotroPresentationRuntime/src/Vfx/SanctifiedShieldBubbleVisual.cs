@@ -15,7 +15,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         /// Seconds of Elapsed given to a late viewer so the formation is already past.
         /// </summary>
         public const float LateViewerElapsed = 3f;
-        public float FormStart { get; set; } = 0.35f;
+        public float FormStart { get; set; } = SanctifiedShieldPhases.FormStartSelf;
 
         public enum EndKind
         {
@@ -150,7 +150,7 @@ namespace Zalrotro.Presentation.Runtime.Vfx
         {
             Elapsed = 0f;
             // Must match the FormStart initial value, since OnAbsorbed can pull FormStart earlier.
-            FormStart = 0.35f;
+            FormStart = SanctifiedShieldPhases.FormStartSelf;
             End = EndKind.None;
             EndElapsed = 0f;
             SinceHit = -1f;
