@@ -415,7 +415,7 @@ namespace Zalrotro.Presentation.Runtime
     /// Pure: spectator free-camera movement.
     public static class SpectatorCameraModel
     {
-        /// Clamp inset (CameraRigController.FreeCameraInsetCells); any
+        /// Clamp inset (CameraRigController clamps with it too); any
         /// client-local free camera keeps at least this much arena visible.
         public const float FreeCameraInsetCells = 8f;
 
