@@ -48,7 +48,7 @@ public sealed class LatencySimulatingClientTransport : IClientTransport, IDispos
     private void OnInnerDataReceived(byte[] data)
     {
         // The first payload byte is the message-type discriminator:
-        // control (0), input (1) and feedback (3) are latency-only;
+        // hello ack (0), hello reject (1) and server notice (3) are latency-only;
         // every other type may be lost.
         var bypassLoss = data.Length != 0 && (data[0] == 0 || data[0] == 1 || data[0] == 3);
         // An empty payload has no discriminator, so it is subject to loss like any other unknown
