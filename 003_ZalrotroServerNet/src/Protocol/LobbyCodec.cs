@@ -93,8 +93,8 @@ namespace Zalrotro.Server.Net.Protocol
                     writer.WriteByte((byte)r.PrepSeconds);
                     break;
                 case LobbyRequestKind.RoomChat:
-                    // 360 is the chat byte cap, shared with RoomChatLine's encode and decode and
-                    // the request decode. All four must change together.
+                    // ChatRules.MaxWireBytes (360) is the chat byte cap, shared with RoomChatLine's
+                    // encode and decode and the request decode.
                     writer.WriteBoundedString(r.Text ?? "", ChatRules.MaxWireBytes);
                     break;
                 case LobbyRequestKind.OwnerSetMode:
