@@ -571,7 +571,7 @@ namespace Zalrotro.Simulation.Casting
         private void ArmMotion(Entity caster, double elapsedSeconds)
         {
             double agiMultiplier = StatFormulas.PerPointMultiplier(caster.Build.Agi, StatFormulas.AgiMotionAndAttackIntervalRatePerPoint);
-            double agiScaledUncancellableMs = _config.MotionUncancellableFloorMs * agiMultiplier;
+            double agiScaledUncancellableMs = _config.PostCastWalkLockBaseMs * agiMultiplier;
             double uncancellableMs = StatusSystem.ApplyCharacterSpeedBuffs(agiScaledUncancellableMs, caster, elapsedSeconds);
             if (uncancellableMs < _config.MotionUncancellableFloorMs)
             {

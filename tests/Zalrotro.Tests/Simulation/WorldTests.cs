@@ -82,6 +82,22 @@ namespace Zalrotro.Tests.Simulation
         }
 
         [Fact]
+        public void Recovery_AfterACast_IsThePostCastWalkLockScaledByAgi()
+        {
+            // AGI 10 scales the 300 ms walk lock and the 150 ms remainder by 0.775, so recovery
+            // ends about 0.35 s after the cast completes and a cast 0.3 s later is refused.
+            World world = SimDesignSet.SandboxWorld();
+            world.Submit(new CastSkillCommand(SimDesignSet.Player, "spellbolt.fire", SimDesignSet.Second));
+            int ticks = 0;
+            while (!SimDesignSet.StepCollect(world, 1).OfType<CastCompletedEvent>().Any()) Assert.True(++ticks < 40);
+            SimDesignSet.StepCollect(world, 6);
+
+            world.Submit(new CastSkillCommand(SimDesignSet.Player, "spellbolt.fire", SimDesignSet.Second));
+            Assert.True(world.LastSubmitWasARejectedSkillCast);
+            Assert.Contains(world.DrainEvents(), e => e is SkillRejectedEvent { Reason: SkillRejectReason.Motion });
+        }
+
+        [Fact]
         public void SetStatus_WithZeroDuration_EndsATimedSlowCarrierWithItsSlow()
         {
             string skills = SimDesignSet.Skills.Replace(@"""note"": ""test set"",", @"""note"": ""test set"",
