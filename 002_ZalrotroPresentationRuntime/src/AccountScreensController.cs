@@ -627,7 +627,7 @@ namespace Zalrotro.Presentation.Runtime
         public async Task DeleteAsync(LoginProvider? confirmWith)
         {
             // the busy state is on screen before the request starts
-            _delete = confirmWith == null ? DeleteStage.Confirm : DeleteStage.Working;
+            _delete = DeleteStage.Working;
             _deleteMessage = "";
             DrawDelete();
             AccountReply reply = await _client.DeleteAccountAsync(confirmWith);

@@ -2,12 +2,14 @@
 // process. The account is signed in through the client's own AccountClient: its browser step
 // (PKCE, loopback listener) with a browser that takes the provider's page from the stand-in,
 // then sign-up. Its texts come from the client's static string table (Loc), which the client
-// tests load, so it runs in their collection.
+// tests load, so it runs in their collection. Also the account screens' deletion, through the
+// same signed-in client.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
+using UnityEngine.UIElements;
 using Zalrotro.Presentation.Runtime;
 using Zalrotro.Tests.Client;
 
@@ -86,6 +88,22 @@ namespace Zalrotro.Tests.Account
             ShopFlow next = Flow(client);
             next.RestoreFromDisk();
             Assert.Null(next.Pending);
+        }
+
+        [Fact]
+        public async Task AccountDeletion_ShowsTheWorkingStage_UntilTheServiceAnswers()
+        {
+            await using AccountStandIn service = await AccountStandIn.StartAsync();
+            AccountClient client = await SignedInAsync(service);
+            var view = new AccountScreensView();
+            var screens = new AccountScreensController(client, view, () => _now, () => DateTimeOffset.UtcNow);
+
+            Task deletion = screens.DeleteAsync(null);
+            // While the request is out, the confirm button is gone, so a second click cannot send it again.
+            Assert.Equal(DisplayStyle.None, view.DeleteConfirmButton.style.display.value);
+            await deletion;
+
+            Assert.Equal(AccountNotice.DeletionRequested, client.Model.Notice);
         }
 
         [Fact]
