@@ -40,11 +40,15 @@ namespace Zalrotro.Presentation.Runtime
         public TerrainHeightField(ArenaLayout arena)
         {
             _arena = arena;
-            _width = arena.Width;
-            _height = arena.Height;
+            _width = arena?.Width ?? 0;
+            _height = arena?.Height ?? 0;
             // One height per grid corner, so a W by H grid stores (W+1)*(H+1) values in row-major
-            // order.
+            // order. Without an arena the one corner stays at height 0.
             _vertexHeights = new float[(_width + 1) * (_height + 1)];
+            if (arena == null)
+            {
+                return;
+            }
 
             for (int y = 0; y <= _height; y++)
             {
