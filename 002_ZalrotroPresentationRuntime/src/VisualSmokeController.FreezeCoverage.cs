@@ -76,7 +76,7 @@ namespace Zalrotro.Presentation.Runtime
             // after the cast cannot be missed.
             this.simulationRunner.EventsDrained += OnEvents;
             // The ice field lasts 1 s so it does not reapply Freeze after Frost Bolt shatters it.
-            // The 20000 s freeze keeps the dummy frozen for the half-melt captures unless a hit
+            // The 20 s freeze keeps the dummy frozen for the half-melt captures unless a hit
             // breaks it.
             this.simulationRunner.SubmitCommand(
                 new SetTuningValueCommand(
@@ -87,7 +87,7 @@ namespace Zalrotro.Presentation.Runtime
             this.simulationRunner.SubmitCommand(
                 new SetTuningValueCommand(
                     TuningParameter.SkillFreezeDurationBaseMs,
-                    20000000.0,
+                    20000.0,
                     "iceField"));
             
             this.simulationRunner.SubmitCommand(
@@ -137,7 +137,7 @@ namespace Zalrotro.Presentation.Runtime
                         suffix)));
             
             // Realtime wait, unaffected by Time.timeScale, for half the applied duration. With the
-            // 20000 s tuning this is 10000 s, unless the simulation reports a different duration.
+            // 20 s tuning this is 10 s, unless the simulation reports a different duration.
             yield return new WaitForSecondsRealtime(
                     (float)totalDurationSeconds * 0.5f);
             
