@@ -290,14 +290,19 @@ namespace Zalrotro.Presentation.Runtime
                 SkillTargeting.Self(UnityEngine.Random.Range(int.MinValue / 2, int.MaxValue / 2)));
             cast.Execute(simulationRunner.Sim);
 
-            // Unlike the sibling captures, this one does not check tuning, player, or its
-            // components for null before using them.
+            // Like the sibling captures, a missing tuning panel only skips the tab switch. The
+            // player's components are not checked for null before use.
             TuningPanelController tuning = CaptureTuningPanelController();
 
-            tuning.SelectAsceticTab();
+            if (tuning != null) tuning.SelectAsceticTab();
             yield return new WaitForSecondsRealtime(1.2f);
 
             Entity player = simulationRunner.Sim.ResolveEntity(CapturePlayerEntityId);
+            if (player == null)
+            {
+                Debug.LogWarning("VisualSmokeController: -visualSmokeAsceticSpirits requested but the capture player wasn't resolved — skipping.");
+                yield break;
+            }
             float maxHpBefore = player.Get<DerivedStats>().MaxHP;
             float lastHpBeforeHit = player.Get<ResourceState>().CurrentHP;
             // The hit is set to 110% of the spirit-walk breakpoint so that it lands above that
