@@ -99,7 +99,7 @@ namespace Zalrotro.Tests.Account
             var screens = new AccountScreensController(client, view, () => _now, () => DateTimeOffset.UtcNow);
 
             Task deletion = screens.DeleteAsync(null);
-            // While the request is out, the confirm button is gone, so a second click cannot send it again.
+            // While the request is out, the working stage hides the confirm button, so it cannot be clicked again.
             Assert.Equal(DisplayStyle.None, view.DeleteConfirmButton.style.display.value);
             await deletion;
 
